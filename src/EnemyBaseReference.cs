@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Points from this object to its EnemyBase.
+/// </summary>
+public class EnemyBaseReference : MonoBehaviour
+{
+    public EnemyBase enemy;
+}

@@ -1,0 +1,30 @@
+using UnityEngine;
+
+public class ExclamationMarkNPC : MonoBehaviour
+{
+    public bool acolyte;
+
+    public bool blacksmith;
+
+    public bool seer;
+
+    private void Start()
+    {
+        // Priority 1000 sets this listener's order among the GameHandler-initialized listeners.
+        GameHandler.INSTANCE.GameHandlerInitializedListeners.AddEventListener(RefreshState, 1000);
+    }
+
+    private void OnDestroy()
+    {
+        GameHandler.INSTANCE.GameHandlerInitializedListeners.RemoveEventListener(RefreshState);
+    }
+
+    private void RefreshState(bool a)
+    {
+        // A marker shows if any role it is flagged for has a current event other than "none".
+        bool flag = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventAcolyte != "none" && acolyte;
+        bool flag2 = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventBlacksmith != "none" && blacksmith;
+        bool flag3 = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventSeer != "none" && seer;
+        ((Component)this).gameObject.SetActive(flag || flag2 || flag3);
+    }
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public class HintGameDoesNotStartInVR : MonoBehaviour
+{
+    private void Update()
+    {
+        // Pressing H on the keyboard hides this hint.
+        if (Keyboard.current[Key.H].wasPressedThisFrame)
+        {
+            ((Component)this).gameObject.SetActive(false);
+        }
+    }
+}

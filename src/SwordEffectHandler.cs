@@ -1,0 +1,10 @@
+using Fusion;
+using ItemInterpretation.Effects;
+using UnityEngine;
+
+/// <summary>
+/// Has no members, so adding it to an object has no effect.
+/// </summary>
+public class SwordEffectHandler : MonoBehaviour
+{
+}
