@@ -186,7 +186,7 @@ public partial class GameHandler : MonoBehaviour
             Destroy(gameObject);
         }
 
-        if (debugSettings.SaveSimulation != DebugSettings.SAVE_SIMULATION.NONE && debugSettings.SaveSimulation != DebugSettings.SAVE_SIMULATION.DONT_SAVE_OVER_CURRENT_SAVE)
+        if (debugSettings.SaveSimulation != DebugSettings.SAVE_SIMULATION.NO_SIMULATION && debugSettings.SaveSimulation != DebugSettings.SAVE_SIMULATION.DONT_SAVE_OVER_CURRENT_SAVE)
         {
             switch (debugSettings.SaveSimulation)
             {
@@ -997,7 +997,7 @@ public partial class GameHandler : MonoBehaviour
     {
         if (_refreshHomeBaseUICoroutine != null)
             StopCoroutine(_refreshHomeBaseUICoroutine);
-        _refreshHomeBaseUICoroutine = StartCoroutine(RefreshHomeBaseUIsCoroutine(flags));
+        _refreshHomeBaseUICoroutine = StartCoroutine(RefreshHomeBaseUICoroutine(flags));
     }
 
     /// <summary>

@@ -210,7 +210,7 @@ public partial class GameHandler : MonoBehaviour
             weaponComboInterpreter.currentSelectedWeaponCombo?.Execute("onRunStart");
         }
 
-        StartCoroutine(GenerationRoutine(worldGenerator, encodedConfig));
+        worldGenerator.GenerateWorld(encodedConfig);
     }
 
     /// <summary>
@@ -222,6 +222,7 @@ public partial class GameHandler : MonoBehaviour
         return weaponComboInterpreter.currentSelectedWeaponCombo;
     }
 
+#if OTHER_VERSION_GENERATION // another version's generation pipeline (WorldConfig, LevelStreamer): not built, see README
     private IEnumerator GenerationRoutine(WorldGeneratorEvolved worldGenerator, string encodedConfig)
     {
         // Save the config if generated manually
@@ -286,6 +287,7 @@ public partial class GameHandler : MonoBehaviour
         // state is set.
         TryInvokeRunStart();
     }
+#endif
 
     public void RegisterEnemy(EnemyBase _e)
     {
@@ -805,5 +807,4 @@ public partial class GameHandler : MonoBehaviour
     }
 
     private const int _statPopupsPerRow = 3;
-    private const float _statPopupHorizontalSpacing = 0.5f;
 }

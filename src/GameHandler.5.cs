@@ -287,7 +287,7 @@ public partial class GameHandler : MonoBehaviour
             // set.
             yield return null;
 
-            if (afterLoadBehavior == AfterLoadBehavior.MAIN_MENU)
+            if (afterLoadBehavior == LOAD_BEHAVIOR.SHOW_MAIN_MENU)
             {
                 playerController.networkedPlayerCurrentScreen = PlayerController.PLAYER_CURRENT_SCREEN.IN_MAIN_MENU;
                 mainMenu.RefreshUniquePosition();

@@ -27,7 +27,7 @@ public partial class GameHandler : MonoBehaviour
     /// Startup runs as a coroutine so each stage can yield a frame; later stages depend on fields
     /// set by earlier ones, so keep the order.
     /// </summary>
-    private System.Collections.IEnumerator Start()
+    private System.Collections.IEnumerator OnStartup()
     {
         timeToLoad = Time.time;
         ADVRLogger.Log("This is a SteamVR build!");
@@ -214,7 +214,7 @@ public partial class GameHandler : MonoBehaviour
 
         playerLiving.playerHitEffect.FadeScreen(true, 2);
 
-        if (debugSettings.LoadMode == LOAD_BEHAVIOR.SHOW_MAIN_MENU)
+        if (afterLoadBehavior == LOAD_BEHAVIOR.SHOW_MAIN_MENU)
         {
             yield return new WaitForSecondsRealtime(.6f);
         }

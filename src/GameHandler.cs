@@ -615,9 +615,6 @@ public partial class GameHandler : MonoBehaviour
     };
     #endregion
 
-    // Handle the upgrade of the weapon parts
-    private static readonly List<(string, string, int, string)> _weaponPartsVersionUpgrade = new();
-
     /// <summary>
     /// This entry point exists only when running under Wine. On plain Windows, calling it throws
     /// EntryPointNotFoundException, and on other platforms loading ntdll.dll fails, so callers must

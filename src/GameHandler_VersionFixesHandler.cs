@@ -8,7 +8,7 @@ public partial class GameHandler : MonoBehaviour
 	private void HandleSaveVersionUpgrade(int lastSavedVersion, int saveSlotIndex, out bool specialEventsLoaded)
 	{
 		specialEventsLoaded = false;
-		if (debugSettings.SaveSimulation != SaveSimulator.NONE)
+		if (debugSettings.SaveSimulation != DebugSettings.SAVE_SIMULATION.NO_SIMULATION)
 		{
 			return;
 		}
