@@ -95,7 +95,7 @@ namespace Fusion
             if (prefab == null) throw new ArgumentNullException(nameof(prefab));
             if (prefab.GetComponent<NetworkObject>() == null) throw new ArgumentException($"Prefab '{prefab.name}' has no NetworkObject.");
             if (!IsRunning) { Debug.LogError("Spawn called on a runner that is not running."); return null; }
-            var go = Instantiate(prefab, position ?? Vector3.zero, rotation ?? Quaternion.identity);
+            var go = Instantiate(prefab, position ?? prefab.transform.position, rotation ?? prefab.transform.rotation);
             var root = go.GetComponent<NetworkObject>();
             var all = go.GetComponentsInChildren<NetworkObject>(true);
             foreach (var no in all) Attach(no, inputAuthority ?? PlayerRef.None);

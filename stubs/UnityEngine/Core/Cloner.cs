@@ -144,12 +144,12 @@ namespace UnityEngine
         }
 
         static bool IsCustomSerializable(Type t)
-            => t.IsSerializable && !t.IsAbstract && !(t.Namespace ?? "").StartsWith("System") && !typeof(Delegate).IsAssignableFrom(t);
+            => t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !(t.Namespace ?? "").StartsWith("System") && !typeof(Delegate).IsAssignableFrom(t);
 
         // Unity serializes public and [SerializeField] fields (not static, readonly or [NonSerialized]) of serializable types.
         internal static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) return false;
+            if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             if (f.IsDefined(typeof(SerializeReference), false)) return true;
             if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) return false;
             return IsSerializableType(f.FieldType, true);

@@ -56,7 +56,7 @@ namespace UnityEngine
         internal static void ResetState() { logMessageReceived = null; logMessageReceivedThreaded = null; PlayerLoopRunner.quitRequested = false; }
     }
 
-    public static class Debug
+    public class Debug
     {
         [ThreadStatic] static bool s_InLog;
         public static bool isDebugBuild => false;

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine (Unity engine): Time. Frames advance by PlayerLoopRunner.frameDeltaTime; real time is simulated too.
 namespace UnityEngine
 {
-    public static class Time
+    public class Time
     {
         static double s_Time, s_UnscaledTime, s_FixedTime, s_FixedUnscaledTime, s_Realtime, s_LevelLoadTime;
         static float s_DeltaTime, s_UnscaledDeltaTime;

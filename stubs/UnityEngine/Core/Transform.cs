@@ -196,7 +196,7 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         internal Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f), m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
-        public RectTransform() { }
+        internal RectTransform() { }
         Rect ParentRect => m_Parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
         Vector2 AnchorRef
         {
