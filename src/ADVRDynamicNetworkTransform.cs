@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 [DisallowMultipleComponent]
-public class ADVRDynamicNetworkTransform : ADVRNetworkBehaviourSimple, Fusion.IRemotePrefabCreated
+public partial class ADVRDynamicNetworkTransform : ADVRNetworkBehaviourSimple, Fusion.IRemotePrefabCreated
 {
     public const int DESIRED_TICK_DELAY = 1;
 
@@ -17,11 +17,17 @@ public class ADVRDynamicNetworkTransform : ADVRNetworkBehaviourSimple, Fusion.IR
 
     [Fusion.Networked]
     public new Quaternion syncedRotation { get; set; }
+    [Fusion.Networked] public Vector3 syncedPosition { get; set; }
+    [Fusion.Networked] public Vector3 syncedInitialPosition { get; set; }
+    [Fusion.Networked] public Vector3 syncedScale { get; set; }
 
     public bool optimizeNetworkTrafficBasedOnDistance = false;
     public SyncMap syncMap;
 
     private Quaternion _latestInterpolatedRotation;
+    private Vector3 _latestInterpolatedPosition;
+    private Vector3 _latestInterpolatedScale;
+    private BufferedState[] _bufferedPositions;
 
     private int _updateRate = 1;
     private float _interpolationAlphaMultiplier = 1f;

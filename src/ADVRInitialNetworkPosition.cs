@@ -4,7 +4,7 @@ using UnityEngine;
 public class ADVRInitialNetworkPosition : NetworkBehaviour, IAfterSpawned
 {
 	[Networked]
-	private Vector3 _syncedPosition { get; set; }
+	protected Vector3 _syncedPosition { get; set; }
 
 	/// <summary>
 	/// The authority writes the spawn position once, and other clients copy it.

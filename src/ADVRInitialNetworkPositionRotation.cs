@@ -4,7 +4,7 @@ using UnityEngine;
 public class ADVRInitialNetworkPositionRotation : ADVRInitialNetworkPosition
 {
 	[Networked]
-	private Quaternion _syncedRotation { get; set; }
+	protected Quaternion _syncedRotation { get; set; }
 
 	public override void AfterSpawned()
 	{

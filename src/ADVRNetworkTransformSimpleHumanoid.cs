@@ -22,6 +22,7 @@ public class ADVRNetworkTransformSimpleHumanoid : ADVRNetworkBehaviour, IAfterAl
 
     private LivingBase _livingBase;
     private int _tickCounter;
+    private Vector3[] _velocitySamples;
 
     private bool _hasSetInitialPosition;
     private bool _hasSetInitialRotation;

@@ -41,6 +41,7 @@ public abstract class AI : ADVRNetworkBehaviour
     
     [Header("Exclamation Mark")]
     public bool showExclamationMark = true;
+    public Vector3 exclamationOffset;
     
     [Header("Override only if not in same Transform")]
     public EnemyBase enemyBase;
@@ -277,8 +278,8 @@ public abstract class AI : ADVRNetworkBehaviour
                 
                 //IF WE ARE NOT IN, THE AREA OF THAT PLAYER
                 if (!Util.IsIn3DBox(potentialLocalPlayer.playerLiving.transform.position, transform.position,
-                        dimensionsPlayerOfThatArea.radius * 0.5f, dimensionsPlayerOfThatArea.visibleHeight * 0.5f,
-                        dimensionsPlayerOfThatArea.radius * 0.5f))
+                        dimensionsPlayerOfThatArea.x * 0.5f, dimensionsPlayerOfThatArea.z * 0.5f,
+                        dimensionsPlayerOfThatArea.x * 0.5f))
                 {
                     
                     //GET THE DIMENSIONS OF THE STATE AUTHORITY (US). AND THEN CHECK IF WE ARE CLOSE ENOUGH
@@ -290,8 +291,8 @@ public abstract class AI : ADVRNetworkBehaviour
                     // Control is requested only when the enemy is outside the current authority's
                     // navmesh box but inside ours. Half sizes are half the radius and half the
                     // visible height.
-                    if (Util.IsIn3DBox(myPosition, transform.position, dimensionsPlayerArea.radius * 0.5f,
-                            dimensionsPlayerArea.visibleHeight * 0.5f, dimensionsPlayerArea.radius * 0.5f))
+                    if (Util.IsIn3DBox(myPosition, transform.position, dimensionsPlayerArea.x * 0.5f,
+                            dimensionsPlayerArea.z * 0.5f, dimensionsPlayerArea.x * 0.5f))
                     {
                         var targetLiving = networkObject.GetComponent<LivingBase>();
 

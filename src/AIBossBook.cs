@@ -37,6 +37,8 @@ public partial class AIBossBook : ADVRNetworkBehaviour
 
     bool _tmpHit;
     bool _inTeleport;
+    List<Vector3> _possiblePositions;
+    List<Vector3> _occupiedPositions = new List<Vector3>();
 
     bool _hardMode;
 

@@ -19,6 +19,7 @@ public partial class AIBossMushroom : ADVRNetworkBehaviour
     string _previousAttack;
 
     public float timeToStayOnGround = 2f;
+    public Vector3 jumpVelocity;
     float _dashDistance = 6f;
     float _probabilityToSkipBullet = 0.33f;
 

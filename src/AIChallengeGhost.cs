@@ -46,6 +46,7 @@ public class AIChallengeGhost : AI
     private readonly List<EnemyBase> _wispsAlive = new List<EnemyBase>();
     
     private Collider[] _collsToIgnore;
+    private Vector3 _startSpawnPosition;
     private HumanBase _fallenAdventurerHumanBase;
     
     private LivingBase _ghost;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Fusion;
 using UnityEngine;
 
-public class AICompanionWisp : BELLEMEXNetworkBehaviourSimple
+public class AICompanionWisp : ADVRNetworkBehaviourSimple
 {
     [Header("Settings")] public float detectRange = 6f;
     public float moveSpeed = 3.5f;
@@ -21,6 +21,8 @@ public class AICompanionWisp : BELLEMEXNetworkBehaviourSimple
     private PlayerLiving _owner;
     private Rigidbody _rigidb;
     private Color _initialColor;
+    private Vector3 _initialScale;
+    private Vector3 _randPlayerTargetHeight;
     private float _lastHit;
     private static readonly int _shaderEmissionId = Shader.PropertyToID("_EmissionColor");
 

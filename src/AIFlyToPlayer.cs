@@ -35,6 +35,8 @@ public class AIFlyToPlayer : AI {
 #region Counters
     private float _erraticMovementTimer = 0f;
     private float _stunCooldown = 0f;
+    private Vector3 _targetPosition;
+    private Vector3 _randPlayerTargetHeight;
 
     private bool _tooFarAwayToNotice;
 #endregion

@@ -23,6 +23,7 @@ public partial class AIHumanoidAttack : AIWalkToEnemyExtended {
     public partial class AttackInfos {
         public string animationId;
         public float attackTime;
+        public Vector3 animSwingDir;
         public AttackInfos() {
             animSwingDir = new Vector3(0, 0, 1f);
         }
@@ -36,6 +37,8 @@ public partial class AIHumanoidAttack : AIWalkToEnemyExtended {
     LivingBase _livingBase;
 
     float _canDamageCounter;
+    Vector3 _currentAimDir;
+    Vector3 animatedSwingDirection;
 
     public override void Spawned() {
         base.Spawned();

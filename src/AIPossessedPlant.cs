@@ -22,6 +22,8 @@ public class AIPossessedPlant : AI
     private LivingBase _lb;
     private FABRIK _fabrik;
     private bool _inMeleeAttack;
+    private Vector3 _correctedShootPos;
+    private Vector3 _goalForward;
 
     public override void Spawned()
     {

@@ -13,6 +13,7 @@ public class AIRandDirectionBud : AI
     public int amountToShoot;
     public float shootInterval;
     public float unitCircleRadius = 1f;
+    public Vector3 shootOffset;
     public float timeBetweenSpawnAndShoot = 1.5f;
     public float timeToGrow = 0.5f;
     public GameObject shootProjectile;

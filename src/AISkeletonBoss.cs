@@ -22,6 +22,7 @@ public class AISkeletonBoss : AI
     private string _lastAttack = "";
 
     private Collider[] _collsToIgnore;
+    private System.Collections.Generic.List<Vector3> _possiblePositions;
 
     private float _lastAttackTime;
 

@@ -16,6 +16,7 @@ public class AISkeletonTheMine : AISkeletonDefault
     private int _pickaxeThrownState;
 
     private Collider[] _skeleColls;
+    private Vector3 _pickaxePos;
     public override void Spawned()
     {
         base.Spawned();

@@ -36,6 +36,9 @@ public class AIWalkToEnemy : AI {
 
     [Networked]
     private int networkedCurrentCornerIndex { get; set; } = 1;
+    [Networked, Capacity(10)]
+    private NetworkArray<Vector3> networkedCalculatedPath { get; }
+    private Vector3 _debugStartPos;
 
     // AI state
     [Header("Helper Stuff")]

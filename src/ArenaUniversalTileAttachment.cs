@@ -44,7 +44,7 @@ public class ArenaUniversalTileAttachment: MonoBehaviour
     /// </summary>
     public void EnableTrap(TILE_SHAPE_ATTACHMENT attachment, bool stateAuthority)
     {
-        BELLEMEXLogger.Log($"Enable trap {attachment}");
+        ADVRLogger.Log($"Enable trap {attachment}");
         if (attachment != TILE_SHAPE_ATTACHMENT.NONE)
         {
             // The object must be active before StartCoroutine, which fails on an inactive object;

@@ -10,6 +10,7 @@ public partial class Arrow : MonoBehaviour {
     private bool _stuck;
     private SphereCollider _coll;
     private List<LivingBase> _eventSubscriptions;
+    private Vector3 _orientation, _localStuckPosition;
     
     void Start() {
         _eventSubscriptions = new List<LivingBase>();

@@ -68,11 +68,11 @@ public class BELLEMEXDebugTestUI : MonoBehaviour
             {
                 if (textToUpdate == null)
                 {
-                    BELLEMEXLogger.Log("UPDATE TEXT NOT SET!");
+                    ADVRLogger.Log("UPDATE TEXT NOT SET!");
                 }
                 else
                 {
-                    BELLEMEXLogger.Log("Could not update: " +
+                    ADVRLogger.Log("Could not update: " +
                                    (fieldInfo != null ? fieldInfo.Name : "") +
                                    (propertyInfo != null ? propertyInfo.Name : ""));
                 }
@@ -306,7 +306,7 @@ public class BELLEMEXDebugTestUI : MonoBehaviour
                 {
                     // Each member is read once during setup. If the read throws, the member is
                     // left out instead of failing on every frame.
-                    BELLEMEXLogger.Log(field.FieldType + " " + field.Name + " " + field.GetValue(pBehaviour));
+                    ADVRLogger.Log(field.FieldType + " " + field.Name + " " + field.GetValue(pBehaviour));
                     UIEntry newEntry = new UIEntry
                     {
                         fieldInfo = field,
@@ -316,7 +316,7 @@ public class BELLEMEXDebugTestUI : MonoBehaviour
                 }
                 catch
                 {
-                    BELLEMEXLogger.LogError("Could not read field " + field.Name);
+                    ADVRLogger.LogError("Could not read field " + field.Name);
                 }
             }
         }
@@ -334,7 +334,7 @@ public class BELLEMEXDebugTestUI : MonoBehaviour
                 
                 try
                 {
-                    BELLEMEXLogger.Log(propertyInfo.PropertyType + " " + propertyInfo.Name + " " + propertyInfo.GetValue(pBehaviour));
+                    ADVRLogger.Log(propertyInfo.PropertyType + " " + propertyInfo.Name + " " + propertyInfo.GetValue(pBehaviour));
                     UIEntry newEntry = new UIEntry
                     {
                         propertyInfo = propertyInfo,
@@ -344,7 +344,7 @@ public class BELLEMEXDebugTestUI : MonoBehaviour
                 }
                 catch
                 {
-                    BELLEMEXLogger.LogError("Could not read property " + propertyInfo.Name);
+                    ADVRLogger.LogError("Could not read property " + propertyInfo.Name);
                 }
             }
         }

@@ -3,7 +3,7 @@ using UnityEngine;
 using Fusion;
 
 [DisallowMultipleComponent]
-public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, IRemotePrefabCreated, IStateAuthorityChanged
+public partial class BELLEMEXNetworkRigidbody : ADVRNetworkBehaviourSimple, IRemotePrefabCreated, IStateAuthorityChanged
 {
     public const int DESIRED_TICK_DELAY = 1;
     public SyncMap syncMap;
@@ -11,6 +11,10 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
     [Networked]
     public Quaternion syncedRotation { get; set; }
     
+    [Networked] public Vector3 syncedPosition { get; set; }
+    [Networked] public Vector3 syncedInitialPosition { get; set; }
+    [Networked] public Vector3 syncedScale { get; set; }
+
     [Networked]
     public NetworkBool syncedUseGravity { get; set; }
     
@@ -34,6 +38,9 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
     private int _latestTick;
     private int _currentCleanupTick = 0; // 이전 데이터 정리 기준 틱
     private Quaternion _latestInterpolatedRotation;
+    private Vector3 _latestInterpolatedPosition;
+    private Vector3 _latestInterpolatedScale;
+    private ADVRDynamicNetworkTransform.BufferedState[] _bufferedPositions;
     private float _interpolationAlpha;
     private bool _wasRenderedThisUpdate = false;
     private Tick _latestSnapshotTick;
@@ -87,7 +94,7 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
         _wasRenderedThisUpdate = false;
         
         // GI.bellemexObjectInterestHandler를 이용해 오브젝트가 렌더링 도중에 끼어드는 것을 방지
-        if (!GI.bellemexObjectInterestHandler.GetState(networkObject)) {
+        if (!GI.advrObjectInterestHandler.GetState(networkObject)) {
             return;
         }
         
@@ -103,7 +110,7 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
     public override void Render() {
         // GI.bellemexObjectInterestHandler를 이용해 오브젝트가 렌더링 도중에 끼어드는 것을 방지
         
-        if (!GI.bellemexObjectInterestHandler.GetState(networkObject)) {
+        if (!GI.advrObjectInterestHandler.GetState(networkObject)) {
             if (!HasStateAuthority && _hasReferences) {
                 if(this.syncMap.syncPosition) transform.position = syncedPosition;
                 if(this.syncMap.syncRotation) transform.rotation = syncedRotation;
@@ -145,7 +152,7 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
 
     public void Initialize()
     {
-        _bufferedPositions = new BELLEMEXDynamicNetworkTransform.BufferedState[BUFFER_CAPACITY];
+        _bufferedPositions = new ADVRDynamicNetworkTransform.BufferedState[BUFFER_CAPACITY];
     }
 
     private int GetBufferIndex(int pTick)
@@ -276,8 +283,8 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
         }
 
         if (!_bufferedPositions[GetBufferIndex(_currentTick)].hasValue) {
-            BELLEMEXDynamicNetworkTransform.BufferedState previousData = _bufferedPositions[GetBufferIndex(_currentTick - 1)];
-            BELLEMEXDynamicNetworkTransform.BufferedState nextData = _bufferedPositions[GetBufferIndex(_currentTick + 1)];
+            ADVRDynamicNetworkTransform.BufferedState previousData = _bufferedPositions[GetBufferIndex(_currentTick - 1)];
+            ADVRDynamicNetworkTransform.BufferedState nextData = _bufferedPositions[GetBufferIndex(_currentTick + 1)];
 
             if (nextData.hasValue && previousData.hasValue) {
                 var position = syncMap.syncPosition
@@ -293,7 +300,7 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
                 _bufferedPositions[GetBufferIndex(_currentTick)].Update(position, rotation, scale, true);
             }
             else if (!nextData.hasValue && previousData.hasValue) {
-                BELLEMEXDynamicNetworkTransform.BufferedState beforePreviousData = _bufferedPositions[GetBufferIndex(_currentTick - 2)];
+                ADVRDynamicNetworkTransform.BufferedState beforePreviousData = _bufferedPositions[GetBufferIndex(_currentTick - 2)];
                 var position = syncMap.syncPosition
                     ? Vector3.LerpUnclamped(beforePreviousData.position, previousData.position, 2f)
                     : Vector3.zero;
@@ -308,8 +315,8 @@ public partial class BELLEMEXNetworkRigidbody : BELLEMEXNetworkBehaviourSimple, 
             }
         }
 
-        BELLEMEXDynamicNetworkTransform.BufferedState state1 = _bufferedPositions[GetBufferIndex(_currentTick)];
-        BELLEMEXDynamicNetworkTransform.BufferedState state0 = _bufferedPositions[GetBufferIndex(_currentTick - 1)];
+        ADVRDynamicNetworkTransform.BufferedState state1 = _bufferedPositions[GetBufferIndex(_currentTick)];
+        ADVRDynamicNetworkTransform.BufferedState state0 = _bufferedPositions[GetBufferIndex(_currentTick - 1)];
 
         // 선형 보간으로 값 설정
         if(this.syncMap.syncPosition) _latestInterpolatedPosition = Vector3.LerpUnclamped(state0.position, state1.position, _interpolationAlpha);

@@ -1,7 +1,5 @@
 using System;
-using BNG;
 using System.Threading.Tasks;
-using BezierSolution;
 using Fusion;
 using Newtonsoft.Json;
 using RootMotion.FinalIK;

@@ -1,4 +1,3 @@
-using DarkTonic.MasterAudio;
 using Fusion;
 using System;
 using System.Collections;

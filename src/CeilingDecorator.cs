@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
-using XRMultiplayer;
 using Random = System.Random;
 
 public partial class CeilingDecorator : MonoBehaviour

@@ -1,10 +1,9 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using RoomCreator;
+using static RoomCreator;
 using UnityEngine;
 
-using static GI;
 
 public class ChallengeInterpreter : MonoBehaviour 
 {

@@ -42,7 +42,7 @@ public class CrossbowBase : WeaponBase
     float _lastTimeImpactEffectSent;
 
     [Networked, Capacity(16), OnChangedRender(nameof(OnNetworkedEncodedImpactChanged)), HideInInspector]
-    public override NetworkImpactInfo NetworkImpactInfo { get; set; }
+    public override NetworkImpactInfo NetworkImpactInfo { get; set; } = new NetworkImpactInfo();
 
     /// <summary>
     /// Starts true so a new crossbow has its bolt in place and can be loaded without first

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Fusion;
-using RuntimeLevelDesign;
 using UnityEngine;
 using UnityEngine.Events;
 using Object = UnityEngine.Object;
@@ -25,6 +24,8 @@ public class EnemyBase : LivingBase
     public bool instakillOnMeeleDamage;
     public bool destroyPropsOnTouch = true;
     public bool canBeTargetedByWisps = true;
+    public Vector3 spawnOffset;
+    public static float ENEMY_HP_SCALE = 1f;
 
     [Header("Basic Animation")]
     public HIT_FLASH_TYPE hitFlashType;

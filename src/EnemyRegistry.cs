@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Features;
 using Random = System.Random;
 using UnityEngine;
 using Unity.Multiplayer.Playmode;
-using Util = Features.Util;
 
 public class EnemyRegistry : MonoBehaviour
 {

@@ -14,7 +14,7 @@ public partial class FlailBase : WeaponBase
     /// </summary>
     public enum BOMB_STATE : int
     {
-        BOMB_DISABLED, RETRACTING, BOMB_CREATION, BOMB_CREATED
+        BOMB_DISABLED, RETRACTING, BOMB_CREATION, BOMB_CREATED, NONE = BOMB_DISABLED, BOMB_CLOSED = BOMB_DISABLED
     }
 
     /// <summary>
@@ -22,7 +22,7 @@ public partial class FlailBase : WeaponBase
     /// </summary>
     public enum FLAIL_STATE : int
     {
-        EXPANDED, RETRACT_ANIMATION_START, RETRACTED
+        EXPANDED, RETRACT_ANIMATION_START, RETRACTED, UNWAVERING_NORMAL = EXPANDED
     }
     #endregion
 
@@ -194,6 +194,11 @@ public partial class FlailBase : WeaponBase
     /// </summary>
     private Rigidbody _originalHeadAttach;
 
+    [Networked, OnChangedRender(nameof(OnNetworkedBombStateChanged))] public BOMB_STATE networkedBombState { get; set; }
+    [Networked, OnChangedRender(nameof(OnNetworkedFlailStateChanged))] public FLAIL_STATE networkedFlailState { get; set; }
+    private NetworkImpactInfo _prevNetworkImpactInfo = new NetworkImpactInfo();
+    private Vector3 _previousCharacterVelocity;
+
     #endregion
 
     #region Events
@@ -269,8 +274,8 @@ public partial class FlailBase : WeaponBase
             // back on when expanded.
             if (!HasStateAuthority)
             {
-                flailHeadActual.bellemexNetworkRigidbody.syncMap.syncPosition = false;
-                flailHeadActual.bellemexNetworkRigidbody.syncMap.syncRotation = false;
+                flailHeadActual.advrNetworkRigidbody.syncMap.syncPosition = false;
+                flailHeadActual.advrNetworkRigidbody.syncMap.syncRotation = false;
             }
 
         }
@@ -295,8 +300,8 @@ public partial class FlailBase : WeaponBase
 
             if (!HasStateAuthority)
             {
-                flailHeadActual.bellemexNetworkRigidbody.syncMap.syncPosition = true;
-                flailHeadActual.bellemexNetworkRigidbody.syncMap.syncRotation = true;
+                flailHeadActual.advrNetworkRigidbody.syncMap.syncPosition = true;
+                flailHeadActual.advrNetworkRigidbody.syncMap.syncRotation = true;
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using StateParameters;
 using UnityEngine;
 using Fusion;
 using Bhaptics.SDK2;
@@ -49,6 +48,7 @@ public partial class FlailBase_Head : ADVRNetworkBehaviourSimple {
     public float retractDurationMax = 0.15f;
     
     private Coroutine _expansionAnimationCoroutine;
+    private Vector3[] _cachedOriginalLocalPositions;
     [NonSerialized]
     public ADVRNetworkRigidbody advrNetworkRigidbody;
 
@@ -221,7 +221,7 @@ public partial class FlailBase_Head : ADVRNetworkBehaviourSimple {
                     usedWeapon = flail
                 };
             
-                if (flail.weaponTier == FlailBase.FLAIL_TIER.REGULAR) {
+                if (flail.weaponTier == WeaponGenerator.WeaponTier.PRIMARY) {
                     hInfos.damage = GI.InvokeModdingEventFloat(GI.e_onPrimaryHitEntity, hInfos.damage, v => hInfos.damage = v, hInfos);
                 } else {
                     hInfos.damage = GI.InvokeModdingEventFloat(GI.e_onSecondaryHitEntity, hInfos.damage, v => hInfos.damage = v, hInfos);
@@ -307,7 +307,7 @@ public partial class FlailBase_Head : ADVRNetworkBehaviourSimple {
             hitInfos.damage *= dmgMult.multiplier;
         }
 
-        if (flail.weaponTier == FlailBase.FLAIL_TIER.REGULAR) {
+        if (flail.weaponTier == WeaponGenerator.WeaponTier.PRIMARY) {
             hitInfos.damage = GI.InvokeModdingEventFloat(GI.e_onPrimaryHitEntity, hitInfos.damage, v => hitInfos.damage = v, hitInfos);
         } else {
             hitInfos.damage = GI.InvokeModdingEventFloat(GI.e_onSecondaryHitEntity, hitInfos.damage, v => hitInfos.damage = v, hitInfos);

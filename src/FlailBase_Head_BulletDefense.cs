@@ -50,7 +50,7 @@ public class FlailBase_Head_BulletDefense : MonoBehaviour {
                     usedWeapon = flailHead.flail,
                 };
                 
-                if (flailHead.flail.weaponTier == ItemInterpreter.WEAPON_TIER.PRIMARY) {
+                if (flailHead.flail.weaponTier == WeaponGenerator.WeaponTier.PRIMARY) {
                     // Each modding event may rewrite the damage through its setter; order is tier
                     // event, then weapon, then melee, each seeing the previous result.
                     hInfos.damage = GI.InvokeModdingEventFloat(GI.e_onPrimaryHitEntity,hInfos.damage, v => { hInfos.damage = v; }, hInfos);

@@ -37,6 +37,7 @@ public class FlailBombBase : WeaponBase
 
     private float _bombTimer;
     private float _lastExplodeTime;
+    private Queue<Vector3> _velocityHistoryLeft, _velocityHistoryRight;
 
     public FlailBombBase()
     {

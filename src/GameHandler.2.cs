@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Fusion;
 using OpenXRRuntimeJsons;
-using Rogue3D.Scripts.Util;
+using Unity.Services.Authentication;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
@@ -73,7 +73,7 @@ public partial class GameHandler : MonoBehaviour
         ADVRLogger.Log("Initialization complete: " + XRGeneralSettings.Instance.Manager.isInitializationComplete);
 
         // Initialize and Launch XR if not already done.
-        if (!XRGeneralSettings.Instance.Manager.isInitializationComplete && debugSettings.launchMode == DebugSettings.LAUNCH_MODE.VR)
+        if (!XRGeneralSettings.Instance.Manager.isInitializationComplete && debugSettings.launchMode == DebugSettings.LAUNCH_MODE.DEFAULT)
         {
             ADVRLogger.Log("Initializing XR...");
             yield return XRGeneralSettings.Instance.Manager.InitializeLoader();
@@ -104,6 +104,24 @@ public partial class GameHandler : MonoBehaviour
         StartCoroutine(StartXRRoutine());
         _logQueue = new Queue<(string condition, string stackTrace, LogType type)>();
         Application.logMessageReceived += ApplicationOnlogMessageReceived;
+    }
+
+    /// <summary>
+    /// Publishes the frame time as DELTA_TIME and raises the Lua onGlobalTick for every script whose
+    /// own globalTickDelay (0.5 s by default) has passed since its last tick.
+    /// </summary>
+    void Update()
+    {
+        DELTA_TIME = Time.deltaTime;
+        if (!initialized) return;
+
+        for (int i = 0; i < e_onGlobalTick.Count; i++)
+        {
+            GenericRepresentation representation = e_onGlobalTick[i];
+            if (Time.time - representation.lastGlobalTick < representation.globalTickDelay) continue;
+            representation.lastGlobalTick = Time.time;
+            representation.Execute("onGlobalTick");
+        }
     }
 
     /// <summary>
@@ -140,6 +158,7 @@ public partial class GameHandler : MonoBehaviour
     void Awake()
     {
         DebugManager.instance.enableRuntimeUI = false;
+        CreateModdingEventLists();
         CreateEventNameRefs();
         if (ovrManager != null)
         {
@@ -392,6 +411,39 @@ public partial class GameHandler : MonoBehaviour
         yield break;
     }
 
+    private IEnumerator ForceReloadGameWithFadeoutRoutine() => DoFadeToLobbyLocal();
+
+    /// <summary>
+    /// Writes Easy Save's cached save file (everything saved through e3Settings) to disk and
+    /// refreshes the slot summary of the save slot menu. Nothing is written while console usage has
+    /// disabled saving or a debug save simulation must not overwrite the save. inCoopMode marks a
+    /// save during a multiplayer session; the local player's own file is written either way. A
+    /// failed write is tried again twice, attempt counting the tries so far.
+    /// </summary>
+    public static void SaveAllValuesToFile(bool inCoopMode, int attempt = 0)
+    {
+        GameHandler gh = INSTANCE;
+        if (gh == null || gh.consoleUsageDisabledSaving || gh.debugSettings.SaveSimulation == DebugSettings.SAVE_SIMULATION.DONT_SAVE_OVER_CURRENT_SAVE)
+            return;
+
+        if (!SaveGameHandler.SaveToFile(gh.currentlyCachedSaveFileName, gh.e3Settings))
+        {
+            if (attempt < 2 && gh.currentlyCachedSaveFileName != "none") SaveAllValuesToFile(inCoopMode, attempt + 1);
+            return;
+        }
+
+        // The summary reads the loaded catalogues and the local player, so before startup has
+        // finished only the file is written.
+        if (gh.initialized && gh.playerLiving)
+            SaveGameHandler.UpdateSlotMetadata(SaveGameHandler.GetLastUsedSlotIndex(), gh.CalculateTotalGameProgress(), gh.playerLiving.Insight, gh.playerLiving.BeastBlood, gh.playerLiving.GrandLibraryCoins);
+    }
+
+    public static bool LoadBool(string key, bool defaultValue = false) => ES3.Load(key, defaultValue, INSTANCE.e3Settings);
+    public static int LoadInt(string key, int defaultValue) => ES3.Load(key, defaultValue, INSTANCE.e3Settings);
+    public static byte LoadByte(string key, byte defaultValue) => ES3.Load(key, defaultValue, INSTANCE.e3Settings);
+    public static void SaveInt(string key, int value) => ES3.Save(key, value, INSTANCE.e3Settings);
+    public static void SaveByte(string key, byte value) => ES3.Save(key, value, INSTANCE.e3Settings);
+
     /// <summary>
     /// Ends a multiplayer run for the player
     /// </summary>
@@ -639,7 +691,7 @@ public partial class GameHandler : MonoBehaviour
         {
             foreach (NetworkHandler.SpawnedPlayerInfo spawnedPlayerInfo in GetAllPlayers())
             {
-                spawnedPlayerInfo.playerLiving.RpcRevivePlayer(6, 6);
+                spawnedPlayerInfo.playerLiving.RpcRevivePlayer(6, 6, false);
             }
         }
 
@@ -722,6 +774,82 @@ public partial class GameHandler : MonoBehaviour
         }
 
         InvokeModdingEvent(ModLoader.e_onPostGameReload);
+    }
+
+    /// <summary>
+    /// Clears what belongs to one run: the shop pedestals' purchase counts and the seeded and
+    /// challenge run flags.
+    /// </summary>
+    private void ResetRunStates()
+    {
+        BuyItem.ClearRunStates();
+        IN_SEEDED_RUN = false;
+        IN_CHALLENGE_RUN = false;
+    }
+
+    /// <summary>
+    /// Destroys the generators of the last run with everything they built (it is parented under
+    /// them) and creates a fresh generator from each prefab in allWorldGenerators.
+    /// </summary>
+    private void RefreshAndRespawnWorldGenerators()
+    {
+        if (worldGeneratorList != null)
+        {
+            foreach (WorldGeneratorEvolved worldGenerator in worldGeneratorList)
+            {
+                if (worldGenerator) Destroy(worldGenerator.gameObject);
+            }
+        }
+
+        worldGeneratorList = (allWorldGenerators ?? Array.Empty<GameObject>()).Select(x => Instantiate(x).GetComponent<WorldGeneratorEvolved>()).ToList();
+    }
+
+    /// <summary>
+    /// Places the local player as afterLoadBehavior asks after startup or a finished run: in the
+    /// main menu, or at the preferred spawn point in the home base.
+    /// </summary>
+    private void HandleRespawnLocation()
+    {
+        if (afterLoadBehavior == LOAD_BEHAVIOR.SHOW_MAIN_MENU)
+        {
+            mainMenu.OpenMainMenu();
+            return;
+        }
+
+        FaceInDir(GetPreferredSpawnLocationYaw());
+        TeleportTo(GetPreferredSpawnLocation() + Vector3.up * 0.1f, true);
+        playerController.useGravity = true;
+        InvokeModdingEvent(e_onSpawnInHomeBase);
+    }
+
+    /// <summary>
+    /// The player walks at their own speed in the home base, and stands still while the main menu
+    /// is open.
+    /// </summary>
+    private void SetHomeBaseMovementSpeed()
+    {
+        ChangePlayerMoveSpeed(mainMenu && mainMenu.inMainMenu ? 0 : playerLiving.MoveSpeed.GetValueFloat());
+    }
+
+    /// <summary>
+    /// The home base spawn point, or in front of the seer when a challenge run brought the player
+    /// back (kept at the spawn point's height).
+    /// </summary>
+    public Vector3 GetPreferredSpawnLocation()
+    {
+        GameObject spawn = GameObject.Find("SpawnOnStartup");
+        Vector3 position = spawn ? spawn.transform.position : Vector3.zero;
+        if (afterLoadBehavior != LOAD_BEHAVIOR.SPAWN_CHALLENGE_RUN || !seerUI) return position;
+
+        Vector3 seerFront = seerUI.transform.position - seerUI.transform.forward * 1.5f;
+        return new Vector3(seerFront.x, position.y, seerFront.z);
+    }
+
+    public float GetPreferredSpawnLocationYaw()
+    {
+        if (afterLoadBehavior == LOAD_BEHAVIOR.SPAWN_CHALLENGE_RUN && seerUI) return seerUI.transform.eulerAngles.y;
+        GameObject spawn = GameObject.Find("SpawnOnStartup");
+        return spawn ? spawn.transform.eulerAngles.y : 0f;
     }
 
     public void ToggleLivSystems()
@@ -902,6 +1030,70 @@ public partial class GameHandler : MonoBehaviour
         return minDist;
     }
 
+    /// <summary>
+    /// The network handler's own list of spawned players, not a copy.
+    /// </summary>
+    public List<NetworkHandler.SpawnedPlayerInfo> GetAllPlayers() => networkHandler.spawnedPlayers;
+
+    public List<NetworkHandler.SpawnedPlayerInfo> GetAllAlivePlayers() => networkHandler.spawnedPlayers.FindAll(x => x.playerLiving != null && !x.playerLiving.isDead);
+
+    /// <summary>
+    /// Adds every spawned player except the local one to pPlayers, which the caller clears.
+    /// </summary>
+    public void GetAllNonLocalPlayers(List<NetworkHandler.SpawnedPlayerInfo> pPlayers)
+    {
+        foreach (NetworkHandler.SpawnedPlayerInfo player in networkHandler.spawnedPlayers)
+        {
+            if (!networkHandler.IsLocalPlayer(player.spawnedPlayerId)) pPlayers.Add(player);
+        }
+    }
+
+    /// <summary>
+    /// Null when no spawned player has this id or index.
+    /// </summary>
+    public NetworkHandler.SpawnedPlayerInfo GetPlayerById(PlayerRef pPlayerRef) => networkHandler.spawnedPlayers.Find(x => x.spawnedPlayerId == pPlayerRef);
+    public NetworkHandler.SpawnedPlayerInfo GetPlayerBySpawnedIndex(int pIndex) => networkHandler.spawnedPlayers.Find(x => x.spawnedPlayerIndex == pIndex);
+
+    public PlayerRef GetLocalPlayer() => networkHandler.GetNetworkRunner().LocalPlayer;
+
+    /// <summary>
+    /// In shared mode a peer only knows whether it is the master client itself, so the other peers
+    /// get null.
+    /// </summary>
+    public PlayerRef? GetMasterClient() => IsMasterClient() ? GetLocalPlayer() : null;
+
+    public int TotalConnectedPlayers => networkHandler.spawnedPlayers.Count;
+
+    /// <summary>
+    /// Single player until a multiplayer session is running.
+    /// </summary>
+    public bool IsSinglePlayer()
+    {
+        NetworkRunner runner = networkHandler ? networkHandler.GetNetworkRunner() : null;
+        return !runner || !runner.IsRunning || runner.IsSinglePlayer;
+    }
+
+    public bool IsMultiPlayer() => !IsSinglePlayer();
+    public bool IsOnePlayerMultiPlayer() => IsMultiPlayer() && TotalConnectedPlayers == 1;
+    public bool IsMasterClient() => networkHandler && networkHandler.IsMasterClient();
+
+    /// <summary>
+    /// The Unity Services player id, or LOCAL_PLAYER_ACCOUNT_ID while not signed in.
+    /// </summary>
+    public string GetLocalPlayerAccountId() => AuthenticationHandler.IsInitialized ? AuthenticationService.Instance.PlayerId : LOCAL_PLAYER_ACCOUNT_ID;
+
+    /// <summary>
+    /// Other players' ids are the user ids their peers authenticated the session with.
+    /// </summary>
+    public string GetPlayerAccountId(PlayerRef pPlayerRef) => networkHandler.IsLocalPlayer(pPlayerRef) ? GetLocalPlayerAccountId() : networkHandler.GetNetworkRunner().GetPlayerUserId(pPlayerRef);
+
+    public bool IsInArenaMode() => currentFloor == DUNGEON_FLOOR.ARENA;
+
+    /// <summary>
+    /// True while the main menu is open or the player is in any other menu.
+    /// </summary>
+    public bool IsInMenu() => (mainMenu && mainMenu.inMainMenu) || (playerLiving && playerLiving.inMenu);
+
     public void OnControllerSet(string _s)
     {
     }
@@ -968,6 +1160,7 @@ public partial class GameHandler : MonoBehaviour
             {
                 if (!skipNoAuthority)
                     StartCoroutine(RequestDelete());
+                StartCoroutine(DespawnWithStateAuthority(lNetworkObject, g));
             }
         }
 
@@ -1038,9 +1231,38 @@ public partial class GameHandler : MonoBehaviour
         return true;
     }
 
-    public void TeleportTo(Vector3 position, bool precision)
+    public void TeleportTo(Vector3 position, bool precision = false)
     {
         playerController.TeleportPlayerToLocation(position, false);
+    }
+
+    /// <summary>
+    /// Turns the rig so that the player looks towards the yaw, keeping the headset's turn inside the
+    /// rig. Example: rig at 0 and head turned 30 inside it, FaceInDir(90) sets the rig to 60.
+    /// </summary>
+    public void FaceInDir(float yaw)
+    {
+        FaceInDirCameraRig(yaw - (playerHeadset.eulerAngles.y - cameraRig.eulerAngles.y));
+    }
+
+    /// <summary>
+    /// Sets the rig's yaw, turning it around the headset so the player does not move.
+    /// </summary>
+    private void FaceInDirCameraRig(float rigYaw)
+    {
+        cameraRig.RotateAround(playerHeadset.position, Vector3.up, Mathf.DeltaAngle(cameraRig.eulerAngles.y, rigYaw));
+    }
+
+    /// <summary>
+    /// With snap turning, turns the rig back onto the nearest multiple of the snap angle (a free
+    /// FaceInDir leaves it in between), behind a fade of the given speed.
+    /// </summary>
+    public void RotateTowardsClosestSnapTurnAngle(float fadeSpeed)
+    {
+        if (!mainMenu || mainMenu.settingsObject.settings["turning_mode"] != "snap") return;
+        if (!float.TryParse(mainMenu.settingsObject.settings["snap_turn_angle"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float snapAngle) || snapAngle <= 0) return;
+
+        StartCoroutine(FadeAndFaceInDirCameraRig(Mathf.Round(cameraRig.eulerAngles.y / snapAngle) * snapAngle, fadeSpeed));
     }
 
     [WattleScriptHidden]

@@ -26,7 +26,7 @@ public partial class GameHandler : MonoBehaviour
     public void SpawnHit(string dmg, Vector3 pos, DamageType damageType, bool critical = false, float timeToStay = 1f, bool doAnimation = true)
     {
         // Purge old entries outside time window
-        _recentHitSplashes.RemoveAll(h => Time.time - h.time > _hitSplashDedupTime);
+        _recentHitSplashes.RemoveAll(IsHitSplashExpired);
 
         // Only the byte id is kept for comparison, so two DamageType instances with the same id
         // count as the same type.
@@ -57,7 +57,7 @@ public partial class GameHandler : MonoBehaviour
         // Destroyed splashes compare equal to null through Unity's bool conversion and drop out
         // here. This keeps the overlap passes from touching destroyed transforms and stops the
         // list from growing without limit.
-        _spawnedHits = _spawnedHits.Where(x => x).ToList();
+        _spawnedHits = _spawnedHits.Where(IsTransformAlive).ToList();
 
         // Resolve overlaps in multiple non-destructive passes (or skip if not overlapping any sides)
         float overlapThreshold = .5f;
@@ -309,6 +309,230 @@ public partial class GameHandler : MonoBehaviour
         globalLivingList.Remove(_l);
     }
 
+    /// <summary>
+    /// Every registered living within the radius. With useCenter the distance is measured to each
+    /// living's centre, otherwise to its transform position.
+    /// </summary>
+    public LivingBase[] GetLivingInRadius(float radius, Vector3 position, bool useCenter = true)
+    {
+        return globalLivingList.Where(x => x && Vector3.Distance(useCenter ? x.GetCenterInWorld() : x.transform.position, position) <= radius).ToArray();
+    }
+
+    public EnemyBase[] GetEnemiesInRadius(float radius, Vector3 position)
+    {
+        return globalEnemyList.Where(x => x && Vector3.Distance(x.GetCenterInWorld(), position) <= radius).ToArray();
+    }
+
+    /// <summary>
+    /// The prefab registered under the id in the string to object mapper, or null.
+    /// </summary>
+    public GameObject GetObjectMapping(string id) => stringToObjectMapper.GetObject(id);
+
+    /// <summary>
+    /// Creates an instance of the prefab right away and returns it (null for a missing prefab).
+    /// Prefabs with a NetworkObject are spawned through the runner while a session runs, which
+    /// calls onBeforeSpawned before the object's Spawned; other objects are instantiated locally and
+    /// a NetworkObject on them still gets the callback. Mods registered for the prefab get
+    /// onPreObjectSpawn and onPostObjectSpawn. In shared mode every peer spawns for itself, so
+    /// useLocal (spawn from this peer) needs no separate path.
+    /// </summary>
+    public GameObject QueueInstantiate(GameObject prefab, Vector3 position, Quaternion rotation, NetworkRunner.OnBeforeSpawned onBeforeSpawned = null, bool useLocal = false)
+    {
+        return InstantiateObject(prefab, position, rotation, null, onBeforeSpawned, true);
+    }
+
+    public GameObject QueueInstantiate(GameObject prefab, Vector3 position)
+    {
+        return InstantiateObject(prefab, position, Quaternion.identity, null, null, true);
+    }
+
+    /// <summary>
+    /// registerNetwork false keeps a networked prefab a local object, as the world generator does
+    /// for pieces every peer builds itself.
+    /// </summary>
+    public GameObject QueueInstantiate(GameObject prefab, Vector3 position, Quaternion rotation, Transform parent, NetworkRunner.OnBeforeSpawned onBeforeSpawned = null, bool registerNetwork = true)
+    {
+        return InstantiateObject(prefab, position, rotation, parent, onBeforeSpawned, registerNetwork);
+    }
+
+    /// <summary>
+    /// Places the instance at the parent's position and rotation, under the parent. Every spawn
+    /// here is immediate, so prewarm has nothing left to do.
+    /// </summary>
+    public GameObject QueueInstantiate(GameObject prefab, Transform parent, bool networked = false, NetworkRunner.OnBeforeSpawned beforeSpawned = null, bool prewarm = false)
+    {
+        return InstantiateObject(prefab, parent.position, parent.rotation, parent, beforeSpawned, networked);
+    }
+
+    private GameObject InstantiateObject(GameObject prefab, Vector3 position, Quaternion rotation, Transform parent, NetworkRunner.OnBeforeSpawned onBeforeSpawned, bool networked)
+    {
+        if (prefab == null)
+        {
+            ADVRLogger.LogError("[GameHandler] Tried to instantiate a missing prefab!");
+            return null;
+        }
+
+        if (e_onPreObjectSpawn.TryGetValue(prefab, out List<GenericRepresentation> preListeners))
+        {
+            foreach (GenericRepresentation representation in preListeners.ToArray()) representation.Execute("onPreObjectSpawn", prefab);
+        }
+
+        NetworkRunner runner = networkHandler ? networkHandler.GetNetworkRunner() : null;
+        GameObject instance;
+        if (networked && runner && runner.IsRunning && prefab.GetComponent<NetworkObject>())
+        {
+            instance = runner.Spawn(prefab, position, rotation, null, onBeforeSpawned).gameObject;
+            if (parent) instance.transform.SetParent(parent, true);
+        }
+        else
+        {
+            instance = Instantiate(prefab, position, rotation, parent);
+            if (onBeforeSpawned != null && instance.TryGetComponent(out NetworkObject networkObject)) onBeforeSpawned(runner, networkObject);
+        }
+
+        if (e_onPostObjectSpawn.TryGetValue(prefab, out List<GenericRepresentation> postListeners))
+        {
+            foreach (GenericRepresentation representation in postListeners.ToArray()) representation.Execute("onPostObjectSpawn", prefab, instance);
+        }
+
+        ObjectSpawned?.Invoke(instance);
+        return instance;
+    }
+
+    /// <summary>
+    /// Spawns the mapped object for everyone. Mods can pass their representation and the name of a
+    /// function that gets the network object before it is spawned.
+    /// </summary>
+    public GameObject SpawnObjectNetwork(string id, Vector3 position, GenericRepresentation representation = null, string onBeforeSpawnedMethodName = null)
+    {
+        NetworkRunner.OnBeforeSpawned onBeforeSpawned = representation != null && !string.IsNullOrEmpty(onBeforeSpawnedMethodName) ? CreateRepresentationBeforeSpawned(representation, onBeforeSpawnedMethodName) : null;
+        return QueueInstantiate(GetObjectMapping(id), position, Quaternion.identity, onBeforeSpawned);
+    }
+
+    public void SpawnObjectsNetwork(string id, int amount, Vector3 position)
+    {
+        for (int i = 0; i < amount; i++) SpawnObjectNetwork(id, position);
+    }
+
+    /// <summary>
+    /// An instance of the mapped object on this peer only.
+    /// </summary>
+    public GameObject SpawnObjectLocal(string id, Vector3 position)
+    {
+        return InstantiateObject(GetObjectMapping(id), position, Quaternion.identity, null, null, false);
+    }
+
+    /// <summary>
+    /// Spawns a companion wisp for the local player. A player keeps at most
+    /// AICompanionWisp.MAXIMUM_WISPS_PER_PLAYER wisps; beyond that the wisp with the fewest merges
+    /// absorbs the new one.
+    /// </summary>
+    public void SpawnCompanionWisp(Vector3 position)
+    {
+        _foundCompanionWispsCache.Clear();
+        foreach (AICompanionWisp wisp in FindObjectsByType<AICompanionWisp>(FindObjectsSortMode.None))
+        {
+            if (wisp.HasStateAuthority) _foundCompanionWispsCache.Add(wisp);
+        }
+
+        if (_foundCompanionWispsCache.Count < AICompanionWisp.MAXIMUM_WISPS_PER_PLAYER)
+        {
+            QueueInstantiate(companionWispPrefab, position, Quaternion.identity);
+            return;
+        }
+
+        _foundCompanionWispsCache.OrderBy(x => x.MergedWispCount).First().MergedWispCount++;
+    }
+
+    /// <summary>
+    /// Spawns an item by id. "prefix:name" forces the item: "item_upgrade_all:velvet_purse" spawns
+    /// that relic, "item_orb:name" that potion.
+    /// </summary>
+    public GameObject DropItem(string id, Vector3 position)
+    {
+        string[] idParts = id.Split(':');
+        GameObject prefab = GetObjectMapping(idParts[0]);
+        if (prefab == null)
+        {
+            ADVRLogger.LogError($"[GameHandler] Can not drop '{id}', no object is mapped to it!");
+            return null;
+        }
+
+        bool forced = idParts.Length > 1;
+        return QueueInstantiate(prefab, position, Quaternion.identity, CreateForcedItemBeforeSpawned(prefab, forced && prefab.GetComponent<ItemUpgrade>() != null, forced && prefab.GetComponent<ItemPotion>() != null, id));
+    }
+
+    /// <summary>
+    /// Rolls one entry of the drop table by weight, seeded with the hash so the same source drops
+    /// the same thing, and spawns it (between the entry's min and max amount, at least one) at
+    /// position + offset. Returns the spawned objects; an unknown table, or an entry without a
+    /// mapped object (a "nothing" entry), drops nothing.
+    /// </summary>
+    public GameObject[] DropItemsFromTable(string dropTableName, Vector3 position, Vector3 offset, int hash)
+    {
+        DropTable dropTable = dropTableHandler.GetDropTableByName(dropTableName);
+        float totalWeight = dropTable == null ? 0 : dropTable.dropEntries.Sum(GetDropEntryWeight);
+        if (totalWeight <= 0)
+        {
+            if (dropTable == null) ADVRLogger.LogError($"[GameHandler] Drop table '{dropTableName}' does not exist!");
+            return Array.Empty<GameObject>();
+        }
+
+        System.Random random = new System.Random(hash);
+        float roll = (float)random.NextDouble() * totalWeight;
+        DropTable.DropEntry rolledDrop = dropTable.dropEntries.FirstOrDefault(x => (roll -= GetDropEntryWeight(x)) < 0) ?? dropTable.dropEntries.Last(x => GetDropEntryWeight(x) > 0);
+
+        string[] idParts = rolledDrop.objectId.Split(':');
+        GameObject prefab = GetObjectMapping(idParts[0]);
+        if (prefab == null) return Array.Empty<GameObject>();
+
+        bool forced = idParts.Length > 1;
+        bool isItemUpgradeAllForced = forced && prefab.GetComponent<ItemUpgrade>() != null;
+        bool isItemOrbForced = forced && prefab.GetComponent<ItemPotion>() != null;
+        int amount = Math.Max(1, random.Next(rolledDrop.minAmount, Math.Max(rolledDrop.minAmount, rolledDrop.maxAmount) + 1));
+
+        dropPosition = position;
+        List<GameObject> drops = new List<GameObject>();
+        for (int i = 0; i < amount; i++)
+        {
+            GameObject drop = QueueInstantiate(prefab, position + offset, Quaternion.identity, CreateDropBeforeSpawned(prefab, isItemUpgradeAllForced, isItemOrbForced, rolledDrop));
+            if (drop) drops.Add(drop);
+        }
+
+        return drops.ToArray();
+    }
+
+    /// <summary>
+    /// Spawns a projectile at the position flying along the direction at the given speed, ignoring
+    /// the colliders in collsToIgnore. A maxDist of zero or less keeps the bullet's own range; the
+    /// sound, when given, plays for everyone at the muzzle.
+    /// </summary>
+    public GameObject FireProjectile(NetworkObject source, Vector3 direction, GameObject projectile, Vector3 position, Collider[] collsToIgnore = null, float speed = 5f, string sound = null, float maxDist = -1f)
+    {
+        if (!string.IsNullOrEmpty(sound)) audioManager.PlaySoundNetwork(sound, position);
+
+        forward = direction.normalized;
+        return QueueInstantiate(projectile, position, Quaternion.LookRotation(forward), CreateBulletBeforeSpawned(source, speed, maxDist, collsToIgnore));
+    }
+
+    /// <summary>
+    /// Fires amount projectiles fanned out around the direction: degrees apart sideways and
+    /// xDegrees apart up and down, centred on the direction. Example: 3 projectiles 10 degrees
+    /// apart fly at -10, 0 and +10 degrees. The sound plays once.
+    /// </summary>
+    public void FireMultiProjectile(int amount, float degrees, NetworkObject source, Vector3 direction, GameObject projectile, Vector3 position, Collider[] collsToIgnore, float speed, string sound, float xDegrees = 0f)
+    {
+        if (!string.IsNullOrEmpty(sound)) audioManager.PlaySoundNetwork(sound, position);
+
+        Vector3 side = Vector3.Cross(Vector3.up, direction);
+        for (int i = 0; i < amount; i++)
+        {
+            float step = i - (amount - 1) / 2f;
+            Vector3 fannedDirection = Quaternion.AngleAxis(step * degrees, Vector3.up) * Quaternion.AngleAxis(step * xDegrees, side) * direction;
+            FireProjectile(source, fannedDirection, projectile, position, collsToIgnore, speed);
+        }
+    }
+
     public void SetAmbientLight(Color c)
     {
         RenderSettings.ambientLight = c;
@@ -317,6 +541,20 @@ public partial class GameHandler : MonoBehaviour
     public Color GetAmbientLight()
     {
         return RenderSettings.ambientLight;
+    }
+
+    /// <summary>
+    /// Lets every renderer in the scene cast shadows or not, following the shadow setting.
+    /// Shadow-only renderers (the player's body shadow) are left alone.
+    /// </summary>
+    public void ToggleShadowsForObjectsInScene(bool includeInactive)
+    {
+        bool shadowsEnabled = mainMenu && mainMenu.settingsObject.GetShadowsEnabled();
+        foreach (Renderer sceneRenderer in FindObjectsByType<Renderer>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+        {
+            if (sceneRenderer.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly)
+                sceneRenderer.shadowCastingMode = shadowsEnabled ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off;
+        }
     }
 
     public CONNECT_TYPE GetConnectTypeForPlatform()
@@ -442,6 +680,19 @@ public partial class GameHandler : MonoBehaviour
     }
 
     /// <summary>
+    /// Gives every modding event field (e_...) that is still null an empty list or dictionary, so
+    /// listeners can register and InvokeModdingEvent finds them. Runs before CreateEventNameRefs.
+    /// </summary>
+    private void CreateModdingEventLists()
+    {
+        foreach (FieldInfo field in GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+        {
+            if (field.Name.StartsWith("e_") && field.GetValue(this) == null)
+                field.SetValue(this, Activator.CreateInstance(field.FieldType));
+        }
+    }
+
+    /// <summary>
     /// Scans itself with reflection and creates refs from list to event name
     /// </summary>
     private void CreateEventNameRefs()
@@ -467,6 +718,8 @@ public partial class GameHandler : MonoBehaviour
             // e_onRunStart maps to onRunStart, the name that is passed to Execute.
             _eventNameLookup[reps] = field.Name.Replace("e_", string.Empty);
         }
+        _eventNameLookup[ModLoader.e_onPreGameReload] = "onPreGameReload";
+        _eventNameLookup[ModLoader.e_onPostGameReload] = "onPostGameReload";
     }
 
     /// <summary>
@@ -534,6 +787,25 @@ public partial class GameHandler : MonoBehaviour
             events[i].Execute(eventName, parameters);
         }
     }
+
+    // Motion controller buttons, bound in the startup and in InitializePlayerRigLate: each raises
+    // onButtonPress with the button id and whether it went down (true) or up (false).
+    private void ControllerButtonOnePressedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_one_left", true);
+    private void ControllerButtonOnePressedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_one_right", true);
+    private void ControllerButtonOneReleasedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_one_left", false);
+    private void ControllerButtonOneReleasedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_one_right", false);
+    private void ControllerButtonTwoPressedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_two_left", true);
+    private void ControllerButtonTwoPressedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_two_right", true);
+    private void ControllerButtonTwoReleasedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_two_left", false);
+    private void ControllerButtonTwoReleasedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "button_two_right", false);
+    private void ControllerTriggerPressedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "trigger_left", true);
+    private void ControllerTriggerPressedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "trigger_right", true);
+    private void ControllerTriggerReleasedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "trigger_left", false);
+    private void ControllerTriggerReleasedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "trigger_right", false);
+    private void ControllerGripPressedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "grip_left", true);
+    private void ControllerGripPressedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "grip_right", true);
+    private void ControllerGripReleasedLeft(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "grip_left", false);
+    private void ControllerGripReleasedRight(InputAction.CallbackContext _) => InvokeModdingEvent(e_onButtonPress, "grip_right", false);
 
     public float InvokeModdingEventFloat(List<GenericRepresentation> events, float defaultValue, Action<float> onValueUpdated, object parameter)
     {

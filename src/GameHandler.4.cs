@@ -417,6 +417,24 @@ public partial class GameHandler : MonoBehaviour
     }
 
     /// <summary>
+    /// Continue on the pause screen: hides it and lets time run again (only single player stops
+    /// time).
+    /// </summary>
+    public void OnPausedResumePress()
+    {
+        if (pauseScreen) pauseScreen.gameObject.SetActive(false);
+        if (IsSinglePlayer()) Time.timeScale = 1f;
+    }
+
+    /// <summary>
+    /// Deletes the save slot's files; the slot in use can not be reset.
+    /// </summary>
+    public void ResetSaveSlot(int slotIndex)
+    {
+        SaveGameHandler.ResetSaveSlot(slotIndex);
+    }
+
+    /// <summary>
     /// This is true once the runner has reached tick 15.
     /// </summary>
     private bool HangTickNumberBugCheck()

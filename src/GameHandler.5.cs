@@ -262,7 +262,7 @@ public partial class GameHandler : MonoBehaviour
 
         // Waits until the runner has reached tick 15 before queuing the stat screen and refreshing
         // networked configuration, so those steps never run on the first ticks of a session.
-        yield return new WaitUntil(() => networkHandler.GetNetworkRunner().Tick >= 15);
+        yield return new WaitUntil(HangTickNumberBugCheck);
 
         QueueInstantiate(networkHandler.statScreenPrefab, Vector3.forward * 500f, Quaternion.identity, null, true);
         RefreshNetworkedSystemConfiguration();

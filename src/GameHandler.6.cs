@@ -46,10 +46,7 @@ public partial class GameHandler : MonoBehaviour
             yield return null;
         }
 
-        playerController.EnsurePlayerServerInfosLoadedAsync(() =>
-        {
-            premiumAddonManager.InitializeAddons();
-        });
+        playerController.EnsurePlayerServerInfosLoadedAsync(TryInitializePremiumAddons);
 
         // Removes the headset's horizontal offset from the rig so the player starts centred;
         // height is zeroed so only x and z shift.
@@ -165,7 +162,7 @@ public partial class GameHandler : MonoBehaviour
         specialEventsGraph.InitializeAugmentCrystals(this);
         // Picks the longest version string found in the cached save file name, so a version whose
         // text contains a shorter one wins. With no match the key defaults to 0.
-        var lastCachedMatch = GameVersions.OrderByDescending(x => x.Value.Length).FirstOrDefault(x => currentlyCachedSaveFileName.Contains(x.Value));
+        var lastCachedMatch = GameVersions.OrderByDescending(GetCharsetLength).FirstOrDefault(CheckSaveFileNameIsBeforeVersion);
         int saveVersion = lastCachedMatch.Key;
         HandleSaveVersionUpgrade(saveVersion, SaveGameHandler.GetLastUsedSlotIndex(), out bool earlyUpgrade);
         // When the upgrade ran early, found events are not loaded here.
@@ -242,7 +239,7 @@ public partial class GameHandler : MonoBehaviour
         bool mpBetaSaveUpgrade = ES3.Load<bool>("mp_beta_save_upgrade_check", false, e3Settings);
         // The transfer prompt shows only if the upgrade check was never recorded and a save file
         // name holds both "mp" and the regular save name.
-        if (!mpBetaSaveUpgrade && ES3.GetFiles(Application.persistentDataPath).Any(x => x.Contains("mp") && x.Contains(REGULAR_SAVE_FILE_NAME)))
+        if (!mpBetaSaveUpgrade && ES3.GetFiles(Application.persistentDataPath).Any(IsMultiplayerSaveFile))
         {
             mainMenu.multiplayerBetaSaveTransfer.gameObject.SetActive(true);
         }
@@ -271,8 +268,7 @@ public partial class GameHandler : MonoBehaviour
         if (modLoader.brokenMods.Count > 0)
         {
             mainMenu.moddingErrorsObj.SetActive(true);
-            var errorString = modLoader.brokenMods.Aggregate("",
-                (current, x) => current + $"{x.modName} could not initialize without errors! Make sure that you are on the latest mod and game version and check if the mod is compatible with the current version of Ancient Dungeon. Leaving broken mods enabled can cause the game to break in unexpected ways. \n\n");
+            var errorString = modLoader.brokenMods.Aggregate("", AppendModInitializationError);
             mainMenu.moddingErrorsObj.GetComponentInChildren<TMPro.TextMeshProUGUI>().text = errorString;
         }
         // Canvases get the main camera except the one named "ModdingHandler", and only while that
@@ -331,15 +327,49 @@ public partial class GameHandler : MonoBehaviour
             InvokeModdingEvent(e_onPlayerServerInfoLoaded);
         } else
         {
-            playerController.OnPlayerServerInfoLoaded += () =>
-            {
-                InvokeModdingEvent(e_onPlayerServerInfoLoaded);
-            };
+            playerController.OnPlayerServerInfoLoaded += WhenPlayerServerInfoIsLoadedRunCallbacks;
         }
         yield return null;
 
         SetHomeBaseMovementSpeed();
         HandleRespawnLocation();
         ADVRLogger.Log("Time to load: " + (Time.time - timeToLoad));
+    }
+
+    /// <summary>
+    /// Tells the other players which headset family this player uses, taken from the controller
+    /// preset chosen at first start (none chosen: UNDEFINED).
+    /// </summary>
+    private void RefreshNetworkedSystemConfiguration()
+    {
+        if (!playerController) return;
+
+        playerController.networkedSystemConfiguration = ES3.Load("settings_controller_preset", "none", e3Settings) switch
+        {
+            "rift" => SystemConfiguration.OCULUS_RIFT,
+            "vive" => SystemConfiguration.HTC_VIVE,
+            "index" => SystemConfiguration.VALVE_INDEX,
+            "wmr" => SystemConfiguration.WINDOWS_MIXED_REALITY,
+            _ => SystemConfiguration.UNDEFINED
+        };
+    }
+
+    /// <summary>
+    /// PC headsets get the full picture: post-processing on, and shadows as the settings say.
+    /// </summary>
+    private void RefreshGraphicsSettingsForPlatform()
+    {
+        if (globalVolume) globalVolume.SetActive(true);
+        ToggleShadowsForObjectsInScene(true);
+    }
+
+    /// <summary>
+    /// Looks up again the references that live on the player rig, after a new rig has spawned.
+    /// </summary>
+    private void RefreshAllInstanceGlobals()
+    {
+        playerHeadset = GameObject.FindGameObjectWithTag("MainCamera").transform;
+        teleportLocomotion = FindAnyObjectByType<TeleportLocomotion>();
+        cameraRigVelocity = cameraRig.GetComponentInChildren<VelocityEstimator>();
     }
 }

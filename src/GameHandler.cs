@@ -24,7 +24,7 @@ public partial class GameHandler : MonoBehaviour
     public 				 string 							currentlyCachedSaveFileName;
     private				 string							    psvrSaveVersion;
     private				 string							    psvrsaveVersionString;
-    [NonSerialized]		 public 	   List<PlayerLiving.EtherealHeartSprite> etherealHeartSprites;
+    [NonSerialized]		 public 	   List<PlayerLiving.EtherealHeartSprite> etherealHeartSprites = new();
 
     /// <summary>
     /// Stands in for an account id when there is no online account, so it must not collide with a
@@ -196,7 +196,7 @@ public partial class GameHandler : MonoBehaviour
     public const string EXPERIMENTAL_SAVE_FILE_NAME = "AncientSave_Experimental"; // NOTE: This has to be exactly 24 characters in length, otherwise it's over the limit as it were for the quota compressed save data limit on PC / MAC / Linux
 
     public static	 bool								USER_DATA_REGISTERED;
-    public 	  		 GameHandler.DebugSettings 			debugSettings;
+    public 	  		 GameHandler.DebugSettings 			debugSettings = new();
     /// <summary>
     /// WattleScriptHidden keeps this flag out of the scripting API, so mods can neither read nor
     /// reset it.
@@ -326,12 +326,20 @@ public partial class GameHandler : MonoBehaviour
     /// A HashSet, so locking the same item twice has no extra effect and lookups do not depend on
     /// how many items are locked.
     /// </summary>
-    public HashSet<string> lockedItems;
+    public HashSet<string> lockedItems = new();
     /// <summary>
     /// Exceptions raised while ending a run are collected here so that one failing step does not
     /// stop the others. The list is readonly and must be cleared between runs, not replaced.
     /// </summary>
     private readonly List<Exception> _endRunExceptions = new();
+    /// <summary>
+    /// Origin of the drop being spawned and direction of the shot being fired. The runner calls the
+    /// spawn callbacks (CreateDropBeforeSpawned, CreateBulletBeforeSpawned) inside Spawn, so they
+    /// read the values set just before.
+    /// </summary>
+    private Vector3 dropPosition;
+    private Vector3 forward;
+    private AudioManager audioManager => AudioManager.INSTANCE;
 
     // This contains a list of every RPC that is registered in the current play session
     // Specifically relevant for our modding API so that it knows which function is which by getting a hash in its FUN
@@ -374,7 +382,7 @@ public partial class GameHandler : MonoBehaviour
 	/// <summary>
 	/// Holds the message, stack trace and log type for each entry, kept in arrival order.
 	/// </summary>
-	private Queue<(string, string, LogType)> _logQueue;
+	private Queue<(string condition, string stackTrace, LogType type)> _logQueue;
 
 	public event Action OnPreRunEnd;
 	public event Action<bool> GameHandlerInitialized
@@ -458,7 +466,7 @@ public partial class GameHandler : MonoBehaviour
 
     public LOAD_BEHAVIOR afterLoadBehavior;
     [NonSerialized] public float timeToLoad;
-    private List<Transform> _spawnedHits;
+    private List<Transform> _spawnedHits = new();
     /// <summary>
     /// Hit splashes closer together in time than 0.1 seconds count as duplicates of the same hit.
     /// </summary>
@@ -471,7 +479,7 @@ public partial class GameHandler : MonoBehaviour
     /// <summary>
     /// Modding coroutines are tracked here so they can be found and stopped as a group.
     /// </summary>
-    public List<GenericRepresentation.ModdingCoroutine> activeModdingCoroutines;
+    public List<GenericRepresentation.ModdingCoroutine> activeModdingCoroutines = new();
 
 
     // List of events

@@ -36,6 +36,9 @@ public partial class GrassCut : MonoBehaviour
     private bool _addedToList;
     private float _normalizedVelMagnitude;
     private float _invertFactor;
+    private Vector3 _closestPoint;
+    private Vector3 _vel;
+    private Vector3 _hitOffset;
 
     private void Start()
     {
@@ -148,12 +151,12 @@ public partial class GrassCut : MonoBehaviour
                 // Below 0.1 there is no haptic; exactly 1 matches neither case and also gets none.
                 case < 1 and > 0.1f:
                     GameHandler.INSTANCE.DoHapticPulse(
-                        handIndex == 1 ? PlayerHand.HandType.right : PlayerHand.HandType.left,
+                        handIndex == 1 ? PlayerHand.HandType.Right : PlayerHand.HandType.Left,
                         0.08f * _normalizedVelMagnitude, 0.07f, 0.01f);
                     break;
                 case > 1:
                     GameHandler.INSTANCE.DoHapticPulse(
-                        handIndex == 1 ? PlayerHand.HandType.right : PlayerHand.HandType.left,
+                        handIndex == 1 ? PlayerHand.HandType.Right : PlayerHand.HandType.Left,
                         0.175f, 0.1f, 0.01f);
                     break;
             }

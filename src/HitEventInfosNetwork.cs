@@ -5,6 +5,7 @@ public partial class HitEventInfosNetwork
     public DamageType damageType;
     public short damage;
     public bool isCritical;
+    public Vector3 hitPosition;
 
     /// <summary>
     /// hitPosition is set here but declared in another part of this partial class.

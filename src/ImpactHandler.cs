@@ -9,7 +9,8 @@ public partial class ImpactHandler : MonoBehaviour
         UNDEFINED,//0
         KNIFE,
         SWORD,
-        FLAIL
+        FLAIL,
+        BLUNT, BODY, BULLET, FLAME, PROJECTILE, StaticImpact, V_FX
     }
     [System.Serializable]
     public class ImpactInfo

@@ -1,5 +1,5 @@
 using System.Linq;
-using RoomCreator;
+using static RoomCreator;
 using UnityEngine;
 
 /// <summary>

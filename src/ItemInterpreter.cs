@@ -78,6 +78,7 @@ public class ItemInterpreter : MonoBehaviour
         public float damage;
         public WeaponBase usedWeapon;
         public bool isCritical;
+        public Vector3 hitPosition;
         public string customData = "";
     }
 

@@ -1,9 +1,6 @@
 using System.Collections;
-using BitStrap;
 using FusionHelpers;
 using UnityEngine;
-using UnityEngine.SocialPlatforms.Impl;
-using UnityHFSM;
 
 public class ItemSpawn : MonoBehaviour
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Fusion;
-using RootMotion.Dynamics;
 using UnityEngine;
 using Random = UnityEngine.Random;
 
@@ -181,6 +180,8 @@ public partial class KnuckleBase : WeaponBase
     /// The timer used for the cooldown between punches
     /// </summary>
     private float _punchCooldownTimer = 0;
+    private Vector3 _lastFrameVelocity, _playerPositionAtPunchStart, _peakCurrentPunchVelocity;
+    private List<Vector3> _punchPositions = new List<Vector3>();
 
     /// <summary>
     /// A list of debug objects that show the punch path, for visualization purposes
@@ -286,15 +287,15 @@ public partial class KnuckleBase : WeaponBase
     {
         foreach (var p in bladeCreators)
         {
-            p.UpdateWeaponColors(0, 1, region0, false, false, history:history);
-            p.UpdateWeaponColors(1, 1, region1, false, false, history:history);
-            p.UpdateWeaponColors(2, 1, region2, false, false, history:history);
-            p.UpdateWeaponColors(3, 1, region3, false, false, history:history);
-            p.UpdateWeaponColors(4, 1, region4, false, false, history:history);
-            p.UpdateWeaponColors(5, 1, region5, false, false, history:history);
+            p.UpdateWeaponColors(0, 1, region0, false, false, history);
+            p.UpdateWeaponColors(1, 1, region1, false, false, history);
+            p.UpdateWeaponColors(2, 1, region2, false, false, history);
+            p.UpdateWeaponColors(3, 1, region3, false, false, history);
+            p.UpdateWeaponColors(4, 1, region4, false, false, history);
+            p.UpdateWeaponColors(5, 1, region5, false, false, history);
             // Only the last region passes true in the fifth argument, so that work runs once per
             // blade creator, after all seven regions are set.
-            p.UpdateWeaponColors(6, 1, region6, false, true, history:history);
+            p.UpdateWeaponColors(6, 1, region6, false, true, history);
         }
     }
 

@@ -2,7 +2,7 @@ using Fusion;
 using UnityEngine;
 
 public class
-	KnuckleBase_PunchExtension : BELLEMEXNetworkBehaviourSimple //do not use "TransformWithCullingBaked", it breaks the weaponStateMachine multi state thingo
+	KnuckleBase_PunchExtension : ADVRNetworkBehaviourSimple //do not use "TransformWithCullingBaked", it breaks the weaponStateMachine multi state thingo
 {
 	#region Variables
 
@@ -12,6 +12,8 @@ public class
 	private Collider _collider;
 
 	private DamageType _damageType;
+
+	[Networked, OnChangedRender(nameof(OnNetworkedEncodedImpactChanged))] public NetworkImpactInfo NetworkImpactInfo { get; set; } = new NetworkImpactInfo();
 
 	private void OnNetworkedEncodedImpactChanged()
 	{

@@ -31,10 +31,13 @@ public partial class LivingBase : ADVRNetworkBehaviour
     public bool showHitSplashs;
     public bool preventStateAuthoritySwitches;
     public bool startsAsInvincible;
+    public Vector3 objectCenter;
+    public Vector3 hitSplashOffset;
     [System.NonSerialized] public bool isDead;
     public const string DEFAULT_INVINCIBLE_ID = "LivingBaseDefaultInvincible";
     [Header("Health")] [SerializeField] protected short maxHealth;
     protected short _lastNetworkedHealth;
+    [Networked] public short networkedMaxHealth { get; set; }
 
     [Header("Networking")]
     public bool predictDestroyAnimation;
@@ -56,6 +59,21 @@ public partial class LivingBase : ADVRNetworkBehaviour
         set => NetworkLivingInfoRef.networkHealth = value;
     }
     public bool IsInvincible => NetworkedInvincible;
+    [Networked] public NetworkBool NetworkedInvincible { get; set; }
+    [Networked] public ref NetworkLivingInfo NetworkLivingInfoRef => ref MakeRef<NetworkLivingInfo>();
+    public struct NetworkLivingInfo : INetworkStruct
+    {
+        public short networkHealth;
+        public short lastHitDamage;
+        public NetworkBool lastHitCritical;
+        public PlayerRef lastPlayerThatHit;
+        public byte lastHitDamageType;
+        public Vector3 lastHitPosition;
+        public byte impactAmountParticles;
+        public ImpactHandler.IMPACT_TYPE impactType;
+        public byte impactMaterialId;
+        public float impactVolume;
+    }
     private readonly System.Collections.Generic.HashSet<string> _invincibleRegisteredObjects = new System.Collections.Generic.HashSet<string>();
 
     [Header("Dismemberment/Ragdoll/Hit Impact")]
@@ -251,7 +269,7 @@ public partial class LivingBase : ADVRNetworkBehaviour
             return false;
         }
 
-        if (damageType.affectsCooldown == DamageType.AFFECTS_COOLDOWN.NONE && hitCooldownTimerPrimary > 0f)
+        if (damageType.affectsCooldown == DamageType.AFFECTS_COOLDOWN.PRIMARY_COOLDOWN && hitCooldownTimerPrimary > 0f)
         {
             return false;
         }

@@ -2,7 +2,7 @@ using System.Collections;
 using Fusion;
 using UnityEngine;
 
-public class LookAtTarget : BELLEMEXNetworkBehaviourSimple
+public class LookAtTarget : ADVRNetworkBehaviourSimple
 {
     [Networked]
     public float networkedDistanceToBeginLooking { get; set; } = 16;

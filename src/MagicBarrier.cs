@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Linq;
 using Fusion;
-using RoomCreator;
+using static RoomCreator;
 using Unity.Collections;
 using UnityEngine;
 

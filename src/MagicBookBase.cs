@@ -83,6 +83,7 @@ public class MagicBookBase : WeaponBase
     [Networked, OnChangedRender(nameof(OnWantsToChargeChanged))]
     private NetworkBool _networkedWantsToCharge { get; set; }
     private float _timeInSpecialCharge;
+    private NetworkImpactInfo _prevNetworkImpactInfo = new NetworkImpactInfo();
 
     public override void Render()
     {
@@ -694,7 +695,7 @@ public class MagicBookBase : WeaponBase
                     usedWeapon = this,
                 };
                     
-                if (weaponTier == ItemInterpreter.WeaponTier.PRIMARY)
+                if (weaponTier == WeaponGenerator.WeaponTier.PRIMARY)
                 {
                     hInfos.damage = GI.InvokeModdingEventFloat(GI.e_onPrimaryHitEntity, hInfos.damage, v => hInfos.damage = v, hInfos);
                 }
@@ -741,7 +742,7 @@ public class MagicBookBase : WeaponBase
                 lHitInfos.damage *= multiplier.multiplier;
             }
             
-            if (weaponTier == ItemInterpreter.WeaponTier.PRIMARY)
+            if (weaponTier == WeaponGenerator.WeaponTier.PRIMARY)
             {
                 lHitInfos.damage = GI.InvokeModdingEventFloat(GI.e_onPrimaryHitEntity, lHitInfos.damage, v => lHitInfos.damage = v, lHitInfos);
             }

@@ -95,7 +95,7 @@ public class MagicBookBase_ParticleDamage : ADVRNetworkBehaviour
             
             // Poison ignores crits and always scales from SecondaryDamage. Example:
             // SecondaryDamage 10, multiplier 1 gives RoundToInt(11) * 5 = 55 as the countdown.
-            lb.ApplyEffect(DamageType.POISON, shortCustomCountdown: damageAmount);
+            lb.ApplyEffect(DamageType.POISON, damageAmount);
         }
         else if (isLightningDamage)
         {

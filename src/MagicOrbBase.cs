@@ -87,6 +87,8 @@ public partial class MagicOrbBase : WeaponBase
     public const byte STATE_CHARGING_SPECIAL_POISON = 2;
     public const byte STATE_CHARGING_SPECIAL_LIGHTNING = 3;
     public const byte STATE_CHARGING_SPECIAL_FIRE = 4;
+    [Networked] public byte networkedState { get; set; }
+    private Vector3 _ballStartPosition, _orbReturnStartPosition;
 
     private int _currentChargeLevel = 0;
     private bool _wasSuccessfulSpecialAttack = false;
@@ -574,7 +576,7 @@ public partial class MagicOrbBase : WeaponBase
                     // cancel if the wand is released close to the book's charge position
                     if (!wandForwardAttackParticles.isPlaying && Vector3.Distance(
                             velocityEstimatorTip.transform.position,
-                            _magicBook.GetDesiredChargeBallPosition(0)) < 0.2f)
+                            _magicBook.GetDesiredChargeBallPosition(0, _magicBook.isBookOpenAndCharged, Vector3.forward)) < 0.2f)
                     {
                         StartReturningOrb();
                         return;

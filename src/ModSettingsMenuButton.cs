@@ -1,5 +1,5 @@
 using UnityEngine;
-using ModLoader;
+using static ModLoader;
 using System.Collections.Generic;
 
 /// <summary>

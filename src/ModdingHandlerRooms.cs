@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using Better.StreamingAssets;
 using RLD;
 using SFB;
 using TMPro;
@@ -1309,7 +1308,7 @@ public class ModdingHandlerRooms : MonoBehaviour
             _loadedRoomFile = currentWorldGenerator.roomCreator.SetupRoomFile();
         }
 
-        var result = currentWorldGenerator.ForceSpawnRoom(_loadedRoomFile, forceSeed);
+        var result = currentWorldGenerator.ForceSpawnRoom(_loadedRoomFile, forceSeed, currentGroupId);
         _currentGeneratedRoom = result;
         
         // The placeholder replacement runs on every transform under the generator.

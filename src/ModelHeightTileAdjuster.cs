@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using System.Linq;
-using RoomCreator;
+using static RoomCreator;
 using UnityEngine.Rendering;
 public class ModelHeightTileAdjuster : MonoBehaviour
 {

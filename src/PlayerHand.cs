@@ -61,6 +61,8 @@ public partial class PlayerHand : NetworkBehaviour
     }
 
     private bool _uiLineTraceEnabled;
+    private Vector3 _originalWeaponAttachmentPosition;
+    private Vector3 _originalWeaponAttachmentRotation;
 
 
     public override void Spawned()
@@ -161,9 +163,9 @@ public partial class PlayerHand : NetworkBehaviour
             {
                 // An item in an inventory slot keeps only its matching hand busy; hovering the
                 // other slot leaves the hand free.
-                if (hoversOverObject.NetworkedCurrentState == BaseInteract.INTERACT_STATE.INVENTORY_LEFT_HAND &&
+                if (hoversOverObject.NetworkedCurrentState == BaseInteract.STATE_IN_INVENTORY_LEFT &&
                     handType == HandType.Left) return false;
-                if (hoversOverObject.NetworkedCurrentState == BaseInteract.INTERACT_STATE.INVENTORY_RIGHT_HAND &&
+                if (hoversOverObject.NetworkedCurrentState == BaseInteract.STATE_IN_INVENTORY_RIGHT &&
                     handType == HandType.Right) return false;
             }
             else return false;

@@ -7,8 +7,6 @@ using Bhaptics.SDK2;
 using Fusion;
 using Newtonsoft.Json;
 using RootMotion;
-using Rogue3D.Scripts.Components;
-using Rogue3D.Scripts.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;

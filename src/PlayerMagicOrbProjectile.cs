@@ -199,7 +199,7 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 		// Explosion damage is applied only by the owner, because _magicOrbBase is null on proxies.
 		if (base.HasStateAuthority && _magicOrbBase.explosionRadius > 0f)
 		{
-			List<LivingBase> livingInRadius = GI.GetLivingInRadius(_magicOrbBase.explosionRadius, base.transform.position);
+			LivingBase[] livingInRadius = GI.GetLivingInRadius(_magicOrbBase.explosionRadius, base.transform.position);
 			foreach (LivingBase item in livingInRadius)
 			{
 				if (isSpecialOrbFire)

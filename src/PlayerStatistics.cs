@@ -69,7 +69,7 @@ public class PlayerStatistics : MonoBehaviour
 
                 if (_verbose)
                 {
-                    BELLEMEXLogger.LogWarning("PlayerStats",
+                    ADVRLogger.LogWarning("PlayerStats",
                         $"Loaded existing statistics dict from save but {key} was missing. Added {key} with {defaultValue}");
                 }
             }
@@ -154,12 +154,12 @@ public class PlayerStatistics : MonoBehaviour
 
             if (_verbose)
             {
-                BELLEMEXLogger.Log("Statistics", $"Increased stat {statistic.ToString()} by {value}");
+                ADVRLogger.Log("Statistics", $"Increased stat {statistic.ToString()} by {value}");
             }
         }
         else
         {
-            BELLEMEXLogger.LogError("Statistics",
+            ADVRLogger.LogError("Statistics",
                 $"Called IncreasePlayerStatistic() of {statistic.ToString()} with wrong value type. Called with int, but statistic has type: {_statisticDataTypes[statistic].ToString()}");
         }
     }
@@ -190,7 +190,7 @@ public class PlayerStatistics : MonoBehaviour
 
                     if (_verbose)
                     {
-                        BELLEMEXLogger.Log("Statistics", $"Set new Highscore of {value} for stat {statistic.ToString()}");
+                        ADVRLogger.Log("Statistics", $"Set new Highscore of {value} for stat {statistic.ToString()}");
                     }
                 }
             }
@@ -201,13 +201,13 @@ public class PlayerStatistics : MonoBehaviour
 
                 if (_verbose)
                 {
-                    BELLEMEXLogger.Log("Statistics", $"Set new Lowscore of {value} for stat {statistic.ToString()}");
+                    ADVRLogger.Log("Statistics", $"Set new Lowscore of {value} for stat {statistic.ToString()}");
                 }
             }
         }
         else
         {
-            BELLEMEXLogger.LogError("Statistics",
+            ADVRLogger.LogError("Statistics",
                 $"Called SetHighscore() of {statistic.ToString()} with wrong value type. Called with int, but statistic has type: {_statisticDataTypes[statistic].ToString()}");
         }
     }
@@ -239,7 +239,7 @@ public class PlayerStatistics : MonoBehaviour
 
                     if (_verbose)
                     {
-                        BELLEMEXLogger.Log("Statistics", $"Set new Highscore of {value} for stat {statistic.ToString()}");
+                        ADVRLogger.Log("Statistics", $"Set new Highscore of {value} for stat {statistic.ToString()}");
                     }
                 }
             }
@@ -250,13 +250,13 @@ public class PlayerStatistics : MonoBehaviour
 
                 if (_verbose)
                 {
-                    BELLEMEXLogger.Log("Statistics", $"Set new Lowscore of {value} for stat {statistic.ToString()}");
+                    ADVRLogger.Log("Statistics", $"Set new Lowscore of {value} for stat {statistic.ToString()}");
                 }
             }
         }
         else
         {
-            BELLEMEXLogger.LogError("Statistics",
+            ADVRLogger.LogError("Statistics",
                 $"Called SetHighscore() of {statistic.ToString()} with wrong value type. Called with float, but statistic has type: {_statisticDataTypes[statistic].ToString()}");
         }
     }
@@ -312,7 +312,7 @@ public class PlayerStatistics : MonoBehaviour
             // A stored value of any other type, such as a double or long from a save, is logged
             // and returned as Nil instead of throwing.
             default:
-                BELLEMEXLogger.LogError("Statistics", $"Unsupported type for statistic {statistic}");
+                ADVRLogger.LogError("Statistics", $"Unsupported type for statistic {statistic}");
                 return DynValue.Nil;
         }
     }

@@ -1,5 +1,4 @@
 using Fusion;
-using RuntimeLevelDesign;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,9 +1,8 @@
-using _ADVR.draganddrop;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using WeaponComboInterpreter;
+using static WeaponComboInterpreter;
 
 /// <summary>
 /// One augment slot of a weapon combo. It shows a crystal price while locked, and the equipped

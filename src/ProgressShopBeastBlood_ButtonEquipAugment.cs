@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using WeaponComboInterpreter;
+using static WeaponComboInterpreter;
 using Debug = UnityEngine.Debug;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using WeaponComboInterpreter;
+using static WeaponComboInterpreter;
 using Object = UnityEngine.Object;
 
 /// <summary>

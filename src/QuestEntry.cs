@@ -1,4 +1,4 @@
-using AchievementInterpreter;
+using static AchievementInterpreter;
 using System.Collections;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,4 @@
-using AchievementInterpreter;
+using static AchievementInterpreter;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

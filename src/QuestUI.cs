@@ -1,4 +1,4 @@
-using AchievementInterpreter;
+using static AchievementInterpreter;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;

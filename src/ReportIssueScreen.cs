@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Rogue3D.Scripts.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

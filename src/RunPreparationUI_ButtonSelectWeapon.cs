@@ -4,7 +4,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using WeaponComboInterpreter;
+using static WeaponComboInterpreter;
 
 /// <summary>
 /// Weapon combo button in run preparation; it shows the combo and the names of co-op players who

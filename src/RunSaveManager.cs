@@ -5,7 +5,7 @@ using System.Linq;
 using AOT;
 using Fusion;
 using Fusion.Sockets;
-using RoomCreator;
+using static RoomCreator;
 using Unity.AI.Navigation;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Fusion;
 using UnityEngine;
 using UnityEngine.Serialization;
-using static SceneHandler;
 
 /// <summary>
 /// Base for items that only their owning player can collect; other players see the model faded and

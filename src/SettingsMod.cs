@@ -1,7 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ModLoader;
+using static ModLoader;
 
 /// <summary>
 /// Lists every loaded mod with a toggle button and builds the settings panel for one mod from its

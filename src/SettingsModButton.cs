@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ModLoader;
+using static ModLoader;
 
 /// <summary>
 /// One row in the mod list: shows name, version and on/off state, and shows the mod description

@@ -31,7 +31,7 @@ public class StartHoverWhenLowVelocity : NetworkBehaviour
     {
         // Only the state authority changes state, and only for free, non-kinematic items; any
         // other case resets the two-check sequence.
-        if (HasStateAuthority && _baseInteract.NetworkedCurrentState == ItemBase.State.Free && !_rigidbody.isKinematic)
+        if (HasStateAuthority && _baseInteract.NetworkedCurrentState == BaseInteract.STATE_IDLE && !_rigidbody.isKinematic)
         {
             if (_rigidbody.linearVelocity.magnitude < 2f)
             {
@@ -43,7 +43,7 @@ public class StartHoverWhenLowVelocity : NetworkBehaviour
                     return;
                 }
 
-                _baseInteract.NetworkedCurrentState = ItemBase.State.Hovering;
+                _baseInteract.NetworkedCurrentState = BaseInteract.STATE_HOVERING;
                 SetDistanceOverGround(GameHandler.INSTANCE.defaultItemHoverHeight, 0.15f);
                 // Resets the sequence so a later free period again needs two slow readings.
                 _firstTimeCheckSuccessful = false;

@@ -30,7 +30,7 @@ public static class SteamAuthentication
     /// <exception cref="RequestFailedException">Potential Errors.</exception>
     public static async Task SignInWithSteam()
     {
-        BELLEMEXLogger.Log("Trying to sign in with Steam...");
+        ADVRLogger.Log("Trying to sign in with Steam...");
         _mAuthTicketForWebApiResponseCallback = Callback<GetTicketForWebApiResponse_t>.Create(OnAuthCallback);
         // The ticket arrives later through OnAuthCallback, so this returned task completes before
         // the Unity sign-in has run.
@@ -57,12 +57,12 @@ public static class SteamAuthentication
         try
         {
             await AuthenticationService.Instance.SignInWithSteamAsync(ticket, identity);
-            BELLEMEXLogger.Log("Successfully signed in with Steam via Unity Authentication.");
+            ADVRLogger.Log("Successfully signed in with Steam via Unity Authentication.");
 
             // Acquire the session validation ticket needed for SetSteamNameFromTicket
             if (!AcquireSessionValidationTicket())
             {
-                BELLEMEXLogger.Log("Failed to acquire Steam session validation ticket.");
+                ADVRLogger.Log("Failed to acquire Steam session validation ticket.");
                 return;
             }
 
@@ -89,7 +89,7 @@ public static class SteamAuthentication
         {
             if (!SteamManager.Initialized)
             {
-                BELLEMEXLogger.Log("Steam API not initialized when attempting to get session validation ticket.");
+                ADVRLogger.Log("Steam API not initialized when attempting to get session validation ticket.");
                 return false;
             }
 
@@ -99,19 +99,19 @@ public static class SteamAuthentication
             _sessionValidationHandle = SteamUser.GetAuthSessionTicket(ticketBuf, ticketBuf.Length, out size, ref identity);
             if (size == 0)
             {
-                BELLEMEXLogger.Log("GetAuthSessionTicket returned size 0.");
+                ADVRLogger.Log("GetAuthSessionTicket returned size 0.");
                 return false;
             }
 
             // Only the first size bytes of the buffer hold the ticket; the rest of the 4096 bytes
             // are left out of the hex string.
             _sessionValidationTicketHex = BitConverter.ToString(ticketBuf, 0, (int)size).Replace("-", String.Empty);
-            BELLEMEXLogger.Log($"Acquired session validation ticket (length {size}).");
+            ADVRLogger.Log($"Acquired session validation ticket (length {size}).");
             return true;
         }
         catch (Exception ex)
         {
-            BELLEMEXLogger.Log($"Exception while acquiring session validation ticket: {ex.Message}");
+            ADVRLogger.Log($"Exception while acquiring session validation ticket: {ex.Message}");
             Debug.LogException(ex);
             return false;
         }
@@ -123,13 +123,13 @@ public static class SteamAuthentication
         {
             var cloudCode = new BELLEMEXCloudCodeFunctionsEA01100(CloudCodeService.Instance);
             await cloudCode.SetSteamNameFromTicket(_sessionValidationTicketHex);
-            BELLEMEXLogger.Log("SetSteamNameFromTicket Cloud Code call succeeded.");
+            ADVRLogger.Log("SetSteamNameFromTicket Cloud Code call succeeded.");
         }
         catch (Exception ex)
         {
             // Errors here are logged but not passed to AuthenticationHandler, so a failed name
             // update leaves the sign-in counted as successful.
-            BELLEMEXLogger.Log($"SetSteamNameFromTicket Cloud Code call failed: {ex.Message}");
+            ADVRLogger.Log($"SetSteamNameFromTicket Cloud Code call failed: {ex.Message}");
             Debug.LogException(ex);
         }
         finally
@@ -142,7 +142,7 @@ public static class SteamAuthentication
                 // Resetting the handle keeps a later pass through this block from cancelling the
                 // same ticket twice.
                 _sessionValidationHandle = HAuthTicket.Invalid;
-                BELLEMEXLogger.Log("Canceled session validation ticket.");
+                ADVRLogger.Log("Canceled session validation ticket.");
             }
         }
     }

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Bhaptics.SDK2;
 using Fusion;
-using Items.DialSystem;
 using RootMotion.FinalIK;
 using UnityEngine;
-using Weapons.Metadata;
 
 public class SwordBase : WeaponBase
 {
@@ -31,6 +29,7 @@ public class SwordBase : WeaponBase
     public ParticleSystem enemyHitParticles;
     public MeshRenderer handleMaterial, bladeMaterial;
     private Material _trailMaterial;
+    private NetworkImpactInfo _prevNetworkImpactInfo = new NetworkImpactInfo();
     public float trailMinTipVelocity = 4f, trailMinHandleVelocity = 2f;
 
     [Header("Upgrade Information")]

@@ -1,5 +1,4 @@
 using Fusion;
-using ItemInterpretation.Effects;
 using UnityEngine;
 
 /// <summary>

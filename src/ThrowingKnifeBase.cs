@@ -722,6 +722,8 @@ public partial class ThrowingKnifeBase : WeaponBase
 	[NonSerialized]
 	public VelocityEstimator velocityEstimatorRight;
 
+	private System.Collections.Generic.Queue<Vector3> _velocityHistoryLeft = new(), _velocityHistoryRight = new();
+
 	[NonSerialized]
 	public new MeshRenderer meshRenderer;
 

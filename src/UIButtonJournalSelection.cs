@@ -58,7 +58,7 @@ public class UIButtonJournalSelection : MonoBehaviour
         // disabled and the title shows "?".
         if (journals.Length == 0)
         {
-            BELLEMEXLogger.LogError("No journal pages found for: " + belongsTo, null);
+            ADVRLogger.LogError("No journal pages found for: " + belongsTo, null);
             return false;
         }
 

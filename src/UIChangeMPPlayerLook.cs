@@ -85,6 +85,7 @@ public partial class UIChangeMPPlayerLook : MonoBehaviour
 
     private CosmeticSlot _currentObjectBeingColorEdited;
     private Transform _cachedPreviewCapeOffsetTarget;
+    private Vector3 _previewCapeOffsetTargetBaseLocalPosition;
 
     [Header("Player Movement Mirroring")]
     public Transform previewPlayerHead;

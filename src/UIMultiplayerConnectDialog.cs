@@ -274,7 +274,7 @@ public class UIMultiplayerConnectDialog : MonoBehaviour
     {
         _currentSelectedRegion = region;
         btnChangeRegionText.text = LocalizationInterpreter.GetTranslation("region_" + _currentSelectedRegion, "");
-        BELLEMEXLogger.Log("Changed region to: " + _currentSelectedRegion);
+        ADVRLogger.Log("Changed region to: " + _currentSelectedRegion);
     }
 
     private void OnInputFieldChanged() {
@@ -410,7 +410,7 @@ public class UIMultiplayerConnectDialog : MonoBehaviour
                             textErrorCode.text =  $"Error: {result.Result!.ShutdownReason}";
                             break;
                     }
-                    BELLEMEXLogger.LogError("Shutdown of Network Handler! Reason: " + result.Result.ShutdownReason);
+                    ADVRLogger.LogError("Shutdown of Network Handler! Reason: " + result.Result.ShutdownReason);
                 }
                 else if (result.Error != null) {
                     switch (result.Error) {
@@ -450,7 +450,7 @@ public class UIMultiplayerConnectDialog : MonoBehaviour
                             textErrorCode.text = $"Error: {result.Error}";
                             break;
                     }
-                    BELLEMEXLogger.LogError("Shutdown of Network Handler! Reason: " + result.Error);
+                    ADVRLogger.LogError("Shutdown of Network Handler! Reason: " + result.Error);
                 }
                 
                 waitingForConnection.SetActive(false);

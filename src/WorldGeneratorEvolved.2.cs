@@ -1,38 +1,23 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using RoomCreator;
-using RoomCreator.TileObjectCreator;
+using static RoomCreator;
 using Unity.AI.Navigation;
 using UnityEngine;
 using UnityEngine.Rendering;
-using static GroundTileInterpreter;
 using static Fusion.NetworkProjectConfig;
 using static Fusion.NetworkProjectConfig.ImportFlags;
 using static RoomCreator.RoomFile;
 using static RoomCreator.RoomFile.TileInRoom;
-using static VisualEffectHandler.VisualEffect;
 using static WorldGeneratorEvolved.GenerationDetails;
 using Newtonsoft.Json;
 using Fusion;
-using LIV.SDK.Unity;
 using System;
-using service_accessors;
-using usercontent_models;
-using usercontent_operations;
 using System.Security.Cryptography;
 using Photon.Voice.Unity;
 using TMPro;
 using UnityEngine.SceneManagement;
-using usercontent_models_generated;
-using usercontent_models_generated.file;
-using usercontent_selector_models;
-using usercontent_operations_generated.file.create.request;
-using usercontent_operations_generated.file.create.response;
 using Fusion.Addons.SimpleKCC;
-using static ClientHelper;
-using BetterStreamingAssets;
-using TMPro.Examples;
 
 #pragma warning disable CS1998
 public partial class WorldGeneratorEvolved : MonoBehaviour

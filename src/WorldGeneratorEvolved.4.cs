@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using Fusion;
 using Newtonsoft.Json;
-using RoomCreator;
+using static RoomCreator;
 using UnityEngine;
 using UnityEngine.AI;
 using Random = System.Random;

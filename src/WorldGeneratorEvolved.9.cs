@@ -7,13 +7,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Fusion;
-using RoomCreator;
+using static RoomCreator;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Random = UnityEngine.Random;
 using static RoomCreator.RoomFile;
 using static RoomMapping.RoomMappingEntry;
-using Util = RoomCreator.Util;
 
 public partial class WorldGeneratorEvolved : MonoBehaviour {
 	/// <summary>

@@ -7,7 +7,7 @@ using M = MoonSharp.Interpreter;
 namespace WattleScript.Interpreter
 {
     [Flags]
-    public enum CoreModules { Preset_SoftSandbox = (int)M.CoreModules.Preset_SoftSandbox }
+    public enum CoreModules { Preset_SoftSandbox = (int)M.CoreModules.Preset_SoftSandbox, Preset_Default = (int)M.CoreModules.Preset_Default }
 
     public enum DataType
     {
@@ -26,6 +26,7 @@ namespace WattleScript.Interpreter
 
         static Script() => Bridge.Init();
 
+        public Script() : this(CoreModules.Preset_Default) { }
         public Script(CoreModules modules)
         {
             S = new M.Script((M.CoreModules)modules);

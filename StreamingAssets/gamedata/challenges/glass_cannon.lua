@@ -1,0 +1,6 @@
+function onLoad()
+    challenge.name = "Glass Cannon"
+    challenge.desc = "Finish a run with a single heart."
+    challenge.insightReward = 5
+    challenge.crystalAward = augmentCrystalId.OvergrownGatehouse1
+end

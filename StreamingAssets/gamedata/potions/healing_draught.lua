@@ -1,0 +1,21 @@
+function onLoad()
+    potion.name = "Healing Draught"
+    potion.desc = "Mends wounds for a short while."
+    potion.weight = 10
+    potion.price = 10
+    potion.spawnsIn = { "chest", "shop" }
+    potion.effectTime = 5
+    potion.color = col(0.9, 0.2, 0.2, 1)
+    potion.affectsEnemies = false
+    potion.supportedInMultiplayer = true
+end
+
+function canSpawnPotion()
+    return true
+end
+
+function onPotionBreak(itemPotion, effectInstance, isStateAuthority)
+end
+
+function onPotionRunOut(effectInstance)
+end

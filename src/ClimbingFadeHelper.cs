@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Fade shown around the view while the player climbs. PlayerLiving switches its GameObject on while climbing
+/// and off otherwise; the visuals live on that object.
+/// </summary>
+public class ClimbingFadeHelper : MonoBehaviour
+{
+}
