@@ -149,15 +149,16 @@ public partial class ArenaManager : ADVRNetworkBehaviourSimple
     public PodestGroupArenaMode podestGroupArenas;
 
     [Networked]
-    private int networkedCurrentWave { get; set; } = 0;
+    public int networkedCurrentWave { get; set; } = 0;
 
     [Networked]
-    private NetworkString<_32> networkedCurrentGuid { get; set; }
+    public NetworkString<_32> networkedCurrentGuid { get; set; }
 
     [Networked]
-    private int networkedCurrentKills { get; set; } = 0;
+    public int networkedCurrentKills { get; set; } = 0;
 
     private int _enemiesAlive = 0;
+    private List<(BuyItem buyItem, Vector3 point)> _shopBuyAreas;
 
     public class SpawnPosition
     {
@@ -1074,7 +1075,7 @@ public partial class ArenaManager : ADVRNetworkBehaviourSimple
                         }
 
                         SpawnEnemy(
-                            GI.enemyRegistry.GetRandomEnemyFromArray(new string[] { enemyId }).objToSpawn,
+                            GI.enemyRegistry.GetRandomEnemyFromArray(new string[] { enemyId }, GI.enemyRegistry.GetCurrentChampionProbability()).objToSpawn,
                             randomPosition, transform1
                         );
                         randomPosition = null;

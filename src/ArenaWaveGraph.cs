@@ -11,7 +11,7 @@ public class ArenaWaveGraph : ScriptableObject
     public WaveEdge[] edges = Array.Empty<WaveEdge>();
     public string[] blockedRelics = Array.Empty<string>();
     public EnemyDifficultyEntry[] perceivedDifficultyEntries = Array.Empty<EnemyDifficultyEntry>();
-    public LootWaveWeights lootWeights = new LootWaveWeights();
+    public ArenaWaves.LootWaveWeights lootWeights = new ArenaWaves.LootWaveWeights();
 
     // --- Enemy difficulty read/write ---
 

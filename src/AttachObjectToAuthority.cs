@@ -22,6 +22,9 @@ public partial class AttachObjectToAuthority : NetworkBehaviour
     }
     
     private Transform _transformToFollow;
+    public ATTACH_POINT attachPoint;
+    public FOLLOW_MODE followMode;
+    public Vector3 offset;
     
     /// <summary>
     /// Takes an int so the value can be set from untyped callers; out-of-range values are cast

@@ -2,6 +2,8 @@ using UnityEngine;
 
 public partial class AttachToCeilingDuringGen : MonoBehaviour
 {
+    public Vector3 fruOffset;
+
     void Start()
     {
         DoAttach();

@@ -6,6 +6,8 @@ using UnityEngine;
 using Logic = NetworkHandler;
 
 public class AugmentCrystalItem : ScryingGlassItem {
+	[Networked] public AugmentCrystalId CrystalId { get; set; }
+
 	public override void Spawned() {
 		transparency = 0.4f;
 		base.Spawned();

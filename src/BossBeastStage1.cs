@@ -33,6 +33,7 @@ public class BossBeastStage1 : ADVRNetworkBehaviour
     public GameObject crossPrefab;
 
     private ADVRNetworkAnimator _networkAnimator;
+    private Vector3 _spawnedAtPosition;
 
     private Animator _localAnimator;
 

@@ -19,6 +19,7 @@ public class BossBeastStage2 : ADVRNetworkBehaviour
 
     bool _hasBeenHit;
     bool _isInAttack;
+    Vector3 _spawnedAtPosition;
 
     public override void Spawned()
     {

@@ -106,7 +106,7 @@ public class BossBeastStage3 : ADVRNetworkBehaviour {
 			var lRunTimeText = lRunTime.ToString("hh\\:mm\\:ss\\:fff");
 			GI.ShowMessageInWorld(LocalizationInterpreter.GetTranslation("speedrun_timer_final_time", "") + "\n\n" + lRunTimeText + "\n" + GameHandler.GetGameVersionString(), 8f);
 		}
-		AudioManager.INSTANCE.CrossFadeMusicTo(null, 1.25f, overWriteTarget: true);
+		AudioManager.INSTANCE.CrossFadeMusicTo(null, 1.25f);
 		yield return new WaitForSeconds(0.5f);
 		AudioManager.INSTANCE.PlaySoundLocal("bc_beast_dream_end", GameHandler.INSTANCE.playerHeadset.position);
 		// The counter grows ten times per frame delta up to 30, so the rise lasts about 3 seconds
@@ -135,7 +135,7 @@ public class BossBeastStage3 : ADVRNetworkBehaviour {
 		// the victory area together.
 		if (GI.playerLiving.isDead) {
 			GI.playerLiving.RpcRevivePlayer(4, GI.playerLiving.MaxHealth, true);
-			GI.TeleportTo(GI.GetAllAlivePlayers()[0].playerHead.transform.position, force: true);
+			GI.TeleportTo(GI.GetAllAlivePlayers()[0].playerHead.transform.position);
 		}
 		yield return new WaitForSeconds(2.75f);
 		if (GI.IsMasterClient()) {
@@ -177,8 +177,8 @@ public class BossBeastStage3 : ADVRNetworkBehaviour {
 		GI.playerLiving.playerHitEffect.FadeScreen(false, 0.2f);
 		GI.currentFloor = DUNGEON_FLOOR.WON_RUN_AREA;
 		GI.mainMenu.ClearDisallowOpeningMenu(_disallowMenuIdentifier);
-		GI.TeleportTo(networkedWonRunArea.transform.position + Vector3.up * .81f, force: true);
-		AudioManager.INSTANCE.CrossFadeMusicTo(AudioManager.INSTANCE.idleTheme, 1.25f, overWriteTarget: true);
+		GI.TeleportTo(networkedWonRunArea.transform.position + Vector3.up * .81f);
+		AudioManager.INSTANCE.CrossFadeMusicTo(AudioManager.INSTANCE.idleTheme, 1.25f);
 		yield return null;
 		// The nav mesh is rebuilt around the player's new position, after one frame so the
 		// teleport has been applied.

@@ -150,7 +150,7 @@ public class BulletBase : LivingBase {
             }
 
             if (e) {
-                e.DoHit(Origin, (short)(GI.playerLiving.GetRangedDamageWithPickupModifiers() * damageMultiplier), damageType);
+                e.DoHit(Origin, (short)(GI.playerLiving.GetRangedDamageWithPickupModifiers() * damageMultiplier), damageType, transform.position);
             }
 
             // This one we gain damage from so destroy server side, clients will be destroyed via hook in EnemyBase so no need to be Rpc'd
@@ -183,7 +183,7 @@ public class BulletBase : LivingBase {
             }
 
             if (e) {
-                e.DoHit(Origin, (short)(GI.playerLiving.GetRangedDamageWithPickupModifiers() * damageMultiplier), damageType);
+                e.DoHit(Origin, (short)(GI.playerLiving.GetRangedDamageWithPickupModifiers() * damageMultiplier), damageType, transform.position);
             }
 
             // Only destroy on authority

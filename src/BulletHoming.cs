@@ -13,6 +13,7 @@ public class BulletHoming : BulletBase
     public Transform homingTarget;
 
     private float _lastClosestPlayerCheckTime;
+    private Vector3 _closestCachedPlayerPosition;
 
     public override void Spawned()
     {

@@ -20,6 +20,9 @@ public class BulletHomingCrystalPlant : BulletBase
     private float _hoverStartTime;
     private BulletState _bulletState;
     private float _lastClosestPlayerCheckTime;
+    private Vector3 _closestCachedPlayerPosition;
+    private Vector3 _initialPosition;
+    private Vector3 _targetPosition;
 
     public override void Spawned()
     {

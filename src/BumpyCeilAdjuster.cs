@@ -33,23 +33,23 @@ public class BumpyCeilAdjuster : MonoBehaviour {
 
         // A neighbour counts as an edge if it is empty or blocked, or if its ceiling sits at a
         // different height.
-        bool isLeftEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[0].tileInRoom.tileId) ||
-                                      neighboringTiles[0].tileInRoom.GetCeilOffset() != myRoomTile.GetCeilOffset();
+        bool isLeftEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[0].Item1.tileId) ||
+                                      neighboringTiles[0].Item1.GetCeilOffset() != myRoomTile.GetCeilOffset();
 
-        bool isRightEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[1].tileInRoom.tileId) ||
-                                       neighboringTiles[1].tileInRoom.GetCeilOffset() != myRoomTile.GetCeilOffset();
+        bool isRightEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[1].Item1.tileId) ||
+                                       neighboringTiles[1].Item1.GetCeilOffset() != myRoomTile.GetCeilOffset();
 
-        bool isUpEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[2].tileInRoom.tileId) ||
-                                    neighboringTiles[2].tileInRoom.GetCeilOffset() != myRoomTile.GetCeilOffset();
+        bool isUpEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[2].Item1.tileId) ||
+                                    neighboringTiles[2].Item1.GetCeilOffset() != myRoomTile.GetCeilOffset();
 
-        bool isDownEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[3].tileInRoom.tileId) ||
-                                      neighboringTiles[3].tileInRoom.GetCeilOffset() != myRoomTile.GetCeilOffset();
+        bool isDownEmptyOrNotMatching = generatorEvolved.IsEmptyOrBlocked(neighboringTiles[3].Item1.tileId) ||
+                                      neighboringTiles[3].Item1.GetCeilOffset() != myRoomTile.GetCeilOffset();
 
         if (printHelperStatements) {
-            print($"left {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[0].tileInRoom.tileId)} {neighboringTiles[0].tileInRoom.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
-            print($"right {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[1].tileInRoom.tileId)} {neighboringTiles[1].tileInRoom.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
-            print($"up {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[2].tileInRoom.tileId)} {neighboringTiles[2].tileInRoom.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
-            print($"down {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[3].tileInRoom.tileId)} {neighboringTiles[3].tileInRoom.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
+            print($"left {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[0].Item1.tileId)} {neighboringTiles[0].Item1.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
+            print($"right {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[1].Item1.tileId)} {neighboringTiles[1].Item1.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
+            print($"up {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[2].Item1.tileId)} {neighboringTiles[2].Item1.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
+            print($"down {generatorEvolved.IsEmptyOrBlocked(neighboringTiles[3].Item1.tileId)} {neighboringTiles[3].Item1.GetCeilOffset()} vs {myRoomTile.GetCeilOffset()}");
         }
 
         int amountEmptyOrBlocked = new[] { isLeftEmptyOrNotMatching, isRightEmptyOrNotMatching, isUpEmptyOrNotMatching, isDownEmptyOrNotMatching }

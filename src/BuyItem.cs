@@ -23,6 +23,7 @@ public partial class BuyItem : ADVRNetworkBehaviour
     /// </summary>
     private static readonly Dictionary<RoomCreator.RoomFile, int> _amountBoughtInRoom = new Dictionary<RoomCreator.RoomFile, int>();
 
+    [Networked, OnChangedRender(nameof(OnSpawnedItemChanged))] public NetworkObject spawnedItem { get; set; }
     private ItemBase _spawnedItemReference;
     private Rigidbody _spawnedRigidbody;
     private int _hashOffset = 0;

@@ -16,6 +16,9 @@ public partial class CeilingDecorator : MonoBehaviour
         
         [Header("Basic Config")] public float amountPer4Tile; //The amount of the objects that will spawn per 4x4 tile.
         [Range(0f, 1f)] public float randomness; //The randomness of the spawn amount.
+        public Vector3 minDistFromCenter;
+        public Vector3 maxDistFromCenter;
+        public Vector3 extraRot;
         public GameObject[] vegetationObjects; //The gameobjects that should be randomly spawned under the ceiling.
         [NonSerialized] public bool shouldNetwork;
         public float questMultiplier = 1;

@@ -10,6 +10,7 @@ public partial class CollisionEnhancer : ADVRNetworkBehaviour
     public PhysicsMaterial[] ignoreMaterials;
     public float minVelocityForImpact;
     public ImpactHandler.IMPACT_TYPE impactType = ImpactHandler.IMPACT_TYPE.KNIFE;
+    [Networked, OnChangedRender(nameof(OnNetworkImpactInformationChanged))] public NetworkImpactInfo NetworkImpactInformation { get; set; } = new NetworkImpactInfo();
     
     [Header("Network Behaviour")]
     public bool switchStateAuthorityOnTouch;

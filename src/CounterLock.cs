@@ -9,7 +9,7 @@ public class CounterLock : Lock
 {
     [Header("Lock Specific")]
     [Networked(OnChanged = nameof(OnNetworkedChargesChanged))]
-    private int networkedCharges { get; set; }
+    public int networkedCharges { get; set; }
 
     private TextMeshPro _chargeText;
 

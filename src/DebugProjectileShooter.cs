@@ -22,7 +22,7 @@ public class DebugProjectileShooter : ADVRNetworkBehaviourSimple
         if (HasStateAuthority)
         {
             // The muzzle is the first child transform, so the prefab needs at least one child.
-            GI.FireProjectile(networkObject, transform.forward, objToShoot, transform.GetChild(0).position, null, shootSpeed,default, PRE_ProjectileFireBase.FireSoundType.BaseFire);
+            GI.FireProjectile(networkObject, transform.forward, objToShoot, transform.GetChild(0).position, null, shootSpeed);
         }
     }
 }

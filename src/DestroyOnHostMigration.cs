@@ -3,6 +3,8 @@ using Fusion;
 
 public partial class DestroyOnHostMigration : ADVRNetworkBehaviourSimple
 {
+    [Networked] public NetworkBool Registered { get; set; }
+
     /// <summary>
     /// Builds a spawn callback that marks the object as Registered. Only registered instances are
     /// later destroyed on host migration.

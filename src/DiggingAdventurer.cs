@@ -5,6 +5,7 @@ public partial class DiggingAdventurer : MonoBehaviour
 {
     private Animator _animo;
     private bool _interactionFinished;
+    private Vector3 _initialForward;
 
     public GameObject speechbubble;
     // Start is called before the first frame update

@@ -7,6 +7,7 @@ public partial class DropOnDeath : NetworkBehaviour
 
     [Droptable]
     public string dropTableName;
+    public Vector3 dropOffset;
 
     protected int hash;
 

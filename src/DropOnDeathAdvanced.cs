@@ -4,6 +4,8 @@ public class DropOnDeathAdvanced : DropOnDeath
 {
     [Header("Living Settings")]
     public bool inheritHashFromDrop;
+    public Vector3 maxOffsetFromCenter;
+    public Vector3 localForceInDirection;
 
     /// <summary>
     /// Unlike the base class, this passes dropOffset to DropItemsFromTable instead of applying it

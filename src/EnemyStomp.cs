@@ -8,6 +8,7 @@ public partial class EnemyStomp : MonoBehaviour
 
     Animator _animo;
     float _animCounter;
+    Vector3 _currentFootPos;
 
     void Start()
     {

@@ -27,7 +27,7 @@ public class IntroductionScreenUI : MonoBehaviour
         // The player is teleported and frozen with noclip on and movement speed 0 while the intro
         // plays; BackToHomeBase undoes this.
         GameHandler.INSTANCE.TeleportTo(((Component)this).transform.position, true);
-        GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeBlack: false, 0.9f);
+        GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeout: false, 0.9f);
         GameHandler.INSTANCE.ChangePlayerMoveSpeed(0f);
         GameHandler.INSTANCE.playerLiving.Noclip = true;
         Vector3 vector = GameHandler.INSTANCE.playerHeadset.forward;
@@ -100,11 +100,11 @@ public class IntroductionScreenUI : MonoBehaviour
 
     private IEnumerator BackToHomeBase()
     {
-        GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeBlack: true, 0.9f);
+        GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeout: true, 0.9f);
         yield return new WaitForSeconds(3.5f);
         // This relies on an object named SpawnOnStartup existing in the scene.
         GameHandler.INSTANCE.TeleportTo(GameObject.Find("SpawnOnStartup").transform.position + Vector3.up * 0.1f, true);
-        GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeBlack: false, 0.9f);
+        GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeout: false, 0.9f);
         GameHandler.INSTANCE.playerLiving.Noclip = false;
         GameHandler.INSTANCE.playerLiving.MoveSpeed.ChangeAddend("defaultValue", 3.33f);
         Object.Destroy((Object)(object)((Component)this).gameObject);

@@ -24,7 +24,7 @@ public class Inventory : ADVRNetworkBehaviourSimple
     public WeaponBase currentSecondaryWeapon;
     public PlayerHand primaryWeaponHand;
     public PlayerHand secondaryWeaponHand;
-    [Networked, Capacity(7)] public NetworkArray<short> MostRecentStatValues => default;
+    [Networked, Capacity(7)] public NetworkArray<short> MostRecentStatValues { get; }
     [Networked, OnChangedRender(nameof(CurrentNetworkedWeaponInfoChanged))] public ref InventoryWeaponInfo CurrentNetworkedWeaponInfo => ref MakeRef<InventoryWeaponInfo>();
     private void CurrentNetworkedWeaponInfoChanged()
     {
@@ -728,19 +728,19 @@ public class Inventory : ADVRNetworkBehaviourSimple
             // Damage and mortality totals add the pickup modifiers to the unclamped base value,
             // then clamp the sum, so modifiers are not lost to an earlier clamp.
             var knifeDamageTotal =
-                knifeDamagePickupModifiers.Sum(x => x.Item2) + authority.SecondaryDamage.GetValueFloat(clamp: false);
+                knifeDamagePickupModifiers.Sum(x => x.Item2) + authority.SecondaryDamage.GetValueFloat();
             UpdatePlayerStat(statKnifeDmg, authority.SecondaryDamage, knifeDamageTotal, true,
                 pickupModifiersAsList: knifeDamagePickupModifiers);
 
             var swordDamagePickupModifiers = authority.GetPrimaryDamageWithPickupModifiersAsList();
             var swordDamageTotal =
-                swordDamagePickupModifiers.Sum(x => x.Item2) + authority.PrimaryDamage.GetValueFloat(clamp: false);
+                swordDamagePickupModifiers.Sum(x => x.Item2) + authority.PrimaryDamage.GetValueFloat();
             UpdatePlayerStat(statSwordDmg, authority.PrimaryDamage, swordDamageTotal, true,
                 pickupModifiersAsList: swordDamagePickupModifiers);
 
             var mortalityPickupModifiers = authority.GetMortalityWithPickupModifiersAsList();
             var mortalityTotal =
-                mortalityPickupModifiers.Sum(x => x.Item2) + authority.Mortality.GetValueFloat(clamp: false);
+                mortalityPickupModifiers.Sum(x => x.Item2) + authority.Mortality.GetValueFloat();
             UpdatePlayerStat(statMortality, authority.Mortality, mortalityTotal, true,
                 pickupModifiersAsList: mortalityPickupModifiers);
             

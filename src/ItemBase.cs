@@ -173,8 +173,8 @@ public class ItemBase : BaseInteract
     private void LivingBase_DeathEventNetwork(LivingBase l)
     {
         // Additionally to normal behaviour, force remove highlight info display from HUD
-        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, isLeftHand: true);
-        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, isLeftHand: false);
+        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, true);
+        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, false);
     }
 
     /// <summary>
@@ -215,7 +215,7 @@ public class ItemBase : BaseInteract
 
         // The hand whose info is removed is the opposite of the slot: isLeftHand is true when the
         // slot is the right hand.
-        GI.UnregisterFromHighlightInfo(this, isLeftHand: slot.slotID == Slot.SLOT_ID.RIGHT_HAND);
+        GI.UnregisterFromHighlightInfo(this, slot.slotID == Slot.SLOT_ID.RIGHT_HAND);
 
     }
 
@@ -274,7 +274,7 @@ public class ItemBase : BaseInteract
         // Disabled hidden info that was showed on start of touch, but if item is in inventory keep displaying the text
         if (!IsInInventory)
         {
-            GI.UnregisterFromHighlightInfo(this, isLeftHand: left);
+            GI.UnregisterFromHighlightInfo(this, left);
         }
     }
 
@@ -295,7 +295,7 @@ public class ItemBase : BaseInteract
 
         AudioManager.INSTANCE.PlaySoundLocal("item_grab", transform.position, 1.0f, 1.0f);
         GI.UnregisterFromHighlightInfo(this, left);
-        GI.UnregisterFromHighlightInfo(this, isLeftHand: !left);
+        GI.UnregisterFromHighlightInfo(this, !left);
 
         // Disable non-trigger colliders containing in this script object
         _solidColliders = GetComponentsInChildren<Collider>().Where(x => !x.isTrigger).ToArray();
@@ -335,8 +335,8 @@ public class ItemBase : BaseInteract
     /// </summary>
     private void OnDisable()
     {
-        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, isLeftHand: true);
-        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, isLeftHand: false);
+        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, true);
+        GameHandler.INSTANCE.UnregisterFromHighlightInfo(this, false);
     }
 
     #endregion EVENT HANDLING // ========================================

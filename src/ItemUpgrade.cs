@@ -108,7 +108,7 @@ public class ItemUpgrade : ItemBase
         // its position.
         if (isPushaway)//Sets spawn height only when state authority
         {
-            SetDistanceOverGround(GameHandler.INSTANCE.defaultItemHoverHeight);
+            SetDistanceOverGround(GameHandler.INSTANCE.defaultItemHoverHeight, 0f);
         }
     }
 

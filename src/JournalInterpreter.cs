@@ -61,7 +61,7 @@ public class JournalInterpreter : MonoBehaviour
             JournalPage journalPage = new JournalPage()
             {
                 fileID = splitPath[splitPath.Length - 1].Split('.')[0],
-                journalPageRepresentation = new GenericRepresentation(element.content, key),
+                journalPageRepresentation = new GenericRepresentation(element.content, key, element.parentMod),
                 belongsTo = splitPath[splitPath.Length - 2],
             };
             journalPage.journalPageRepresentation.modFileReference = element.parentMod;

@@ -12,7 +12,7 @@ public class JournalPageItem : ItemBase
     public bool ignoreDeadPlayers;
 
     [Networked]
-    private ushort networkedJournalId { get; set; }
+    public ushort networkedJournalId { get; set; }
 
     private bool _pickedUp;
     private int _amountPlayersPickedUp;

@@ -8,6 +8,7 @@ public partial class KickstarterNpc : ADVRNetworkBehaviourSimple
 
     private GameObject _model;
     private bool _registeredEvents;
+    [Networked, OnChangedRender(nameof(OnVisibilityChanged))] public NetworkBool Visible { get; set; }
 
     public override void Spawned()
     {

@@ -7,6 +7,7 @@ public partial class LivingBaseParticles : NetworkBehaviour
     [Header("Death Particles / Objects")]
     public GameObject deathParticles;
     public Material deathParticlesOverrideMat;
+    public Vector3 deathParticlesOffset;
 
     public float destroyAfter = 20;
      

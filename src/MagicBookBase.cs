@@ -802,7 +802,7 @@ public class MagicBookBase : WeaponBase
                         DamageType.PLAYER_PRIMARY_KNOCKBACK,
                         lHitInfos.hitPosition,
                         false, physicsMaterialIndex,
-                        velocity: velocityBasedVolume,
+                        8, velocityBasedVolume,
                         impactType: ImpactHandler.IMPACT_TYPE.BODY);
                     
                 if (EquippedHand != null)

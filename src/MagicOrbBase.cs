@@ -981,7 +981,7 @@ public partial class MagicOrbBase : WeaponBase
         var damageTaken = hitInformation.damage;
         damageTaken = entity.DoHit(networkObject,
             instakill ? (short)Mathf.Max(entity.Health + 1, damageTaken) : (short)damageTaken,
-            DamageType.PLAYER_PRIMARY_KNOCKBACK, hitInformation.hitPosition, false, matIndex, shakeIntensity: 1);
+            DamageType.PLAYER_PRIMARY_KNOCKBACK, hitInformation.hitPosition, false, matIndex, 8, 1f, ImpactHandler.IMPACT_TYPE.KNIFE);
 
         GameHandler.INSTANCE.DoHapticPulse(EquippedHand.handType, 1f, 0.07f, 0.01f);
 

@@ -30,6 +30,7 @@ public partial class Minimap : MonoBehaviour
     public Transform[] playerPositions;
     public Transform[] playerLabelTransforms;
     public float updateInterval = 0.6f;
+    public Vector3 playerLabelPadding;
 
     #region Mesh Settings
 
@@ -50,6 +51,7 @@ public partial class Minimap : MonoBehaviour
     public bool shouldUpdateMap = false;
     private Coroutine _creationRoutine;
     private Coroutine _revealMapRoutine;
+    private Vector3 _offsetPosOfPreviousFloor;
     #endregion
 
     #region Private Fields
@@ -466,12 +468,12 @@ public partial class Minimap : MonoBehaviour
             if (_minimapRepresentation.ContainsKey(gridPos))
                 continue;
 
-            if (pair.Value.tile == null || worldGenerator.IsEmptyOrBlocked(pair.Value.tile))
+            if (pair.Value.Item1 == null || worldGenerator.IsEmptyOrBlocked(pair.Value.Item1))
                 continue;
 
             // Passing false makes secret and wall_space neighbours count as connections, so the
             // whole-floor shapes include them.
-            AddTileToMinimap(pair.Value.tile, pair.Value.room, worldGenerator, px, py, false);
+            AddTileToMinimap(pair.Value.Item1, pair.Value.Item2, worldGenerator, px, py, false);
             // Cells not yet seen are drawn at _fogOfWarAlpha, 0.35. Proximity reveal later brings
             // them to full alpha.
             if (!_tilesRevealed.Contains(gridPos))

@@ -24,6 +24,7 @@ public partial class MoveToTargetPosition : MonoBehaviour
 
     private float                _lifetime;
     private bool                 _hasReachedTarget;
+    private Vector3              _initialPosition;
     private ParticleSystem[] _particleSystems;
     public  event Action         OnTargetReached;
 

@@ -22,6 +22,7 @@ public partial class MovingPortal : MonoBehaviour
 
     private MovingPortal _goalMovingPortal;
     private float _teleportCooldown;
+    private Vector3 _startPosition;
     public string finalId;
     public string finalGoalId;
     public float leftRightMovementDist;

@@ -11,6 +11,7 @@ public partial class MovingWall : MonoBehaviour
     public float switchDelay = 0.5f;
     private float _moveOutCounter;
     private bool _isMovingOut;
+    private Vector3 _startPos;
     private AudioSource _audioSource;
 
     void Start()

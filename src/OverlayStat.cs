@@ -22,6 +22,7 @@ public partial class OverlayStat : MonoBehaviour, IPointerEnterHandler, IPointer
     private Image _statIcon; // grabbed from component of the gameobject
 
     private bool _isPointerEntered;
+    private Vector3 _initialHoverInfoPosition;
 
     /// <summary>
     /// Requires an Image on this object; UpdateStatUi assigns the weapon icon to it.
@@ -221,7 +222,7 @@ public partial class OverlayStat : MonoBehaviour, IPointerEnterHandler, IPointer
                 }
 
                 // Mortality rows always show a sign.
-                statEntry.GetComponent<StatScreen_HoverDetailInfos>().SetValues(modifier.Item1, sb, forceSigned: isMortality);
+                statEntry.GetComponent<StatScreen_HoverDetailInfos>().SetValues(modifier.Item1, sb);
             }
         }
     }

@@ -812,7 +812,7 @@ public class PlayerLiving : LivingBase
 	/// At most 20 bonus heart slots of 0 to 2 hp each, so the ethereal pool caps at 40.
 	/// </summary>
 	[Networked, Capacity(20)]
-	private NetworkArray<EtherealHeart> _etherealHearts => default(NetworkArray<EtherealHeart>);
+	private NetworkArray<EtherealHeart> _etherealHearts { get; }
 
 	[Header("Sound Settings")]
 	[Sound]

@@ -140,7 +140,7 @@ public class PlayerStatistics : MonoBehaviour
     /// </summary>
     /// <param name="statistic">The statistic to update.</param>
     /// <param name="value">The value to add to the current statistic.</param>
-    public void IncreasePlayerStatistic(STATISTIC statistic, int value)
+    public void IncreasePlayerStatistic(STATISTIC statistic, int value = 1)
     {
         // The indexer throws KeyNotFoundException if the statistic has no entry, which happens
         // only when InitStatistics has not run or the statistic has no declared type.

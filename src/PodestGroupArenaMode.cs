@@ -194,7 +194,7 @@ public partial class PodestGroupArenaMode : ADVRNetworkBehaviourSimple
         podest.SetActive(false);
     }
 
-    public void InitializeSpawns(List<ArenaWaves.LootWaveWeights.LootWaveEntry> lootWaveEntries, int amountToPickUp, bool isReroll)
+    public void InitializeSpawns(List<ArenaWaves.LootWaveWeights.LootWaveEntry> lootWaveEntries, int amountToPickUp, bool isReroll = false)
     {
         IEnumerator SpawnLoot()
         {

@@ -19,7 +19,7 @@ public class PropDungeonItemScryingGlass : ADVRNetworkBehaviourSimple
 	/// i, so more than four items would overflow it.
 	/// </summary>
 	[Networked, Capacity(4)]
-	private NetworkArray<PlayerRef> PlayersWithItem => default;
+	private NetworkArray<PlayerRef> PlayersWithItem { get; }
 
 	[Header("Settings")]
 	public float rotateSpeed = 1f;

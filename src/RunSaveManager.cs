@@ -1599,6 +1599,9 @@ public partial class RunSaveManager : MonoBehaviour
             public int ArenaCurrentWave;
             public int ArenaTotalKills;
             public ArenaManager.ArenaRuntimeValues ArenaRuntimeValues;
+            public List<(Vector3, int)> ArenaDoorStates;
+            public List<(Vector3, bool, bool)> ArenaChestStates;
+            public List<(string, Vector3)> ArenaRelicStates;
 
             public ArenaRunData()
             {

@@ -26,6 +26,8 @@ public abstract class ScryingGlassItem : ItemBase, IAfterSpawned
     /// that runs.
     /// </summary>
     [NonSerialized] public float transparency = 0.5f;
+    [Networked] public PlayerRef Owner { get; set; }
+    [Networked] public PropDungeonItemScryingGlass ScryingGlass { get; set; }
 
     /// <summary>
     /// Also set to true on non-owners so OnUseStart always returns early for them.

@@ -971,7 +971,7 @@ public class SpecialEventGraph : MonoBehaviour
 		ES3.Save("crystal_augments_found", _foundCrystals, gameHandler.e3Settings);
 	}
 
-	public bool TrySpawnCrystal(AugmentCrystalId id, Vector3 position, bool adjustForGround, Func<NetworkHandler.SpawnedPlayerInfo, bool> perPlayerCondition = null)
+	public bool TrySpawnCrystal(AugmentCrystalId id, Vector3 position, bool adjustForGround = true, Func<NetworkHandler.SpawnedPlayerInfo, bool> perPlayerCondition = null)
 	{
 		AssertValidCrystalId(id);
 

@@ -32,7 +32,7 @@ public class StatScreen_HoverDetailInfos : MonoBehaviour
     }
 
 
-    public void SetValues(string id, string text, Sprite sprite, bool negativeIsGood = false)
+    public void SetValues(string id, string text, Sprite sprite = null, bool negativeIsGood = false)
     {
         // Any minus sign anywhere in the text counts as negative; negativeIsGood flips red to
         // green for stats where a lower value is better.

@@ -13,6 +13,8 @@ public partial class UIMainMenu : MonoBehaviour
 
 	public bool inMainMenu;
 
+	public bool busyWithUpdate;
+
 	public GameObject continueLastRunButtonDungeon;
 
 	public GameObject continueLastRunButtonArena;
@@ -103,6 +105,10 @@ public partial class UIMainMenu : MonoBehaviour
 	private readonly HashSet<string> _blockOpenIds = new HashSet<string>();
 
 	private float _lastFaceDir;
+
+	private Vector3 _lastSavedPosition;
+
+	private Vector3 _offsetOfPlayerInCameraRig;
 
 	private bool _enteredOnceThisSession;
 
@@ -251,8 +257,8 @@ public partial class UIMainMenu : MonoBehaviour
 			_lastUsedScreen = GI.playerController.networkedPlayerCurrentScreen;
 			GI.playerController.networkedPlayerCurrentScreen = PlayerController.PLAYER_CURRENT_SCREEN.IN_MAIN_MENU;
 			GI.playerController.useGravity = false;
-			continueLastRunButtonDungeon.SetActive(RunSaveManager.DoesDungeonSaveExist() && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE);
-			continueLastRunButtonArena.SetActive(RunSaveManager.DoesArenaSaveExist() && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE);
+			continueLastRunButtonDungeon.SetActive(RunSaveManager.DoesDungeonSaveExist(0) && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE);
+			continueLastRunButtonArena.SetActive(RunSaveManager.DoesArenaSaveExist(0) && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE);
 			continueRunsLayout.SetActive(continueLastRunButtonArena.activeSelf || continueLastRunButtonDungeon.activeSelf);
 			// Only the first entry of a session at the home base offers a new run; every later
 			// entry shows "continue".
@@ -318,7 +324,7 @@ public partial class UIMainMenu : MonoBehaviour
 		{
 			brokenMod.ToggleMod();
 		}
-		GI.ForceReloadGame(reloadCurrentScene: true);
+		GI.ForceReloadGame(true);
 	}
 
 	public void ResetEnteredOnceThisSession()
@@ -335,11 +341,11 @@ public partial class UIMainMenu : MonoBehaviour
 		_enteredOnceThisSession = true;
 		if (arena)
 		{
-			GI.runSaveManager.LoadRunArena();
+			GI.runSaveManager.LoadRunArena(0);
 		}
 		else
 		{
-			GI.runSaveManager.LoadRunDungeon();
+			GI.runSaveManager.LoadRunDungeon(0);
 		}
 		GI.ChangePlayerMoveSpeed(GI.playerLiving.MoveSpeed.GetValueFloat());
 		GI.playerController.UnregisterForUiPointer("UIMainMenu");
@@ -371,7 +377,7 @@ public partial class UIMainMenu : MonoBehaviour
 		}
 		ES3.DeleteFile(GI.currentlyCachedSaveFileName);
 		GI.currentlyCachedSaveFileName = "none";
-		GI.ForceReloadGame(reloadCurrentScene: true);
+		GI.ForceReloadGame(true);
 	}
 
 	public void CloseMainMenu()
@@ -416,7 +422,7 @@ public partial class UIMainMenu : MonoBehaviour
 		base.gameObject.SetActive(value: false);
 		if (!_enteredOnceThisSession)
 		{
-			GI.playerLiving.playerHitEffect.FadeScreen(fadeIn: true, 9999f);
+			GI.playerLiving.playerHitEffect.FadeScreen(true, 9999f);
 			GI.StartCoroutine(fos());
 		}
 		_enteredOnceThisSession = true;
@@ -441,7 +447,7 @@ public partial class UIMainMenu : MonoBehaviour
 	{
 		if (!ES3.Load("has_seen_intro_sequence", defaultValue: false, GI.e3Settings))
 		{
-			GI.playerLiving.playerHitEffect.FadeScreen(fadeIn: true, 9999f);
+			GI.playerLiving.playerHitEffect.FadeScreen(true, 9999f);
 			Object.Instantiate(introductionScreen, Vector3.one * 1000f, Quaternion.identity);
 			ES3.Save("has_seen_intro_sequence", value: true, GI.e3Settings);
 		}
@@ -463,7 +469,7 @@ public partial class UIMainMenu : MonoBehaviour
 	{
 		// The 9999 fade from CloseMainMenu is reversed here after half a second.
 		yield return new WaitForSeconds(0.5f);
-		GI.playerLiving.playerHitEffect.FadeScreen(fadeIn: false, 0.9f);
+		GI.playerLiving.playerHitEffect.FadeScreen(false, 0.9f);
 	}
 
 	private void Update()

@@ -65,7 +65,7 @@ public class UIMainMenu_ButtonSaveSlot : MonoBehaviour
 		}
 		GameHandler.SaveAllValuesToFile(inCoopMode: false);
 		SaveGameHandler.SetLastUsedSlotIndex(saveSlotId);
-		GameHandler.INSTANCE.ForceReloadGame(reloadCurrentScene: false);
+		GameHandler.INSTANCE.ForceReloadGame(false);
 	}
 
 	private bool DoesSaveExist()

@@ -1,0 +1,37 @@
+// The start: does what the engine does when it opens the game's first scene, then runs frames.
+// Usage: dotnet run --project host [-- --data DIR] [--frames N] [--preset NAME]
+//   --data DIR     the save folder (Application.persistentDataPath); default ADVR_DATA or ~/.local/share/vr-dungeon
+//   --frames N     frames to run after the game reports initialized (default: until stopped)
+//   --preset NAME  the controller preset the player picks when the first start asks for one (default "index")
+using System;
+using System.IO;
+using UnityEngine;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        string data = Environment.GetEnvironmentVariable("ADVR_DATA") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "vr-dungeon");
+        int frames = -1;
+        string preset = "index";
+        for (int i = 0; i + 1 < args.Length; i++)
+        {
+            if (args[i] == "--data") data = args[++i];
+            else if (args[i] == "--frames") frames = int.Parse(args[++i]);
+            else if (args[i] == "--preset") preset = args[++i];
+        }
+        GameHandler game = FirstScene.Load(FirstScene.FindStreamingAssets(), data, preset);
+        if (!PlayerLoopRunner.RunUntil(() => game.initialized, 20000))
+        {
+            Console.Error.WriteLine("The game did not finish its startup.");
+            return 1;
+        }
+        Console.WriteLine("Game initialized.");
+        for (int i = 0; frames < 0 || i < frames; i++)
+        {
+            PlayerLoopRunner.Frame();
+            if (PlayerLoopRunner.quitRequested) break;
+        }
+        return 0;
+    }
+}
