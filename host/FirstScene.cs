@@ -70,11 +70,21 @@ public static class FirstScene
         gh.selectPresetPrompt = New("SelectPresetPrompt", scene.transform);
         var presetButton = New("Preset_" + presetChoice, gh.selectPresetPrompt.transform).AddComponent<Button>();
         presetButton.onClick.AddListener(() => mainMenu.settingsObject.SetControllerPresetTo(presetChoice));
-        gh.selectPresetPrompt.AddComponent<PresetPromptClick>().button = presetButton;
         gh.selectPresetPrompt.SetActive(false);
 
         scene.SetActive(true);
         return gh;
+    }
+
+    /// <summary>Runs frames until the game reports it is initialized; when the controller-preset prompt shows, the
+    /// player's click on its button is delivered, as the engine would deliver it.</summary>
+    public static bool RunUntilInitialized(GameHandler gh, int maxFrames = 20000)
+    {
+        return PlayerLoopRunner.RunUntil(() =>
+        {
+            if (gh.selectPresetPrompt.activeInHierarchy) gh.selectPresetPrompt.GetComponentInChildren<Button>().onClick.Invoke();
+            return gh.initialized;
+        }, maxFrames);
     }
 
     static GameObject CreatePlayer(Transform parent)
@@ -120,11 +130,4 @@ public static class FirstScene
     }
 
     static bool IsUi(Type t) => !t.IsAbstract && (t.Namespace == "UnityEngine.UI" || t.Namespace == "TMPro");
-}
-
-/// <summary>The player's click on the controller-preset prompt, delivered when the prompt shows.</summary>
-public class PresetPromptClick : MonoBehaviour
-{
-    public Button button;
-    void Update() => button.onClick.Invoke();
 }

@@ -21,7 +21,7 @@ public static class Program
             else if (args[i] == "--preset") preset = args[++i];
         }
         GameHandler game = FirstScene.Load(FirstScene.FindStreamingAssets(), data, preset);
-        if (!PlayerLoopRunner.RunUntil(() => game.initialized, 20000))
+        if (!FirstScene.RunUntilInitialized(game))
         {
             Console.Error.WriteLine("The game did not finish its startup.");
             return 1;

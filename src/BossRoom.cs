@@ -24,6 +24,7 @@ public partial class BossRoom : ADVRNetworkBehaviour {
     }
 
     public BossSpawnInfo[] bossSpawnInfos;
+    [Networked, OnChangedRender(nameof(OnBossSpawnedNetwork))] public NetworkObject spawnedBoss { get; set; }
 
     private void OnBossSpawnedNetwork() {
         if (spawnedBoss == null) return;
@@ -115,7 +116,7 @@ public partial class BossRoom : ADVRNetworkBehaviour {
     }
 
     void CleanUpPreviousGenerator() {
-        GI.StartCoroutine(GI.currentWorldGenerator.DisablePreviousWorldGeneratorRoutine(instantReset: false));
+        GI.StartCoroutine(GI.currentWorldGenerator.CollapseOldDungeon());
     }
 
     private IEnumerator BossRoutineAuthority() {

@@ -86,7 +86,7 @@ public class ChallengeInterpreter : MonoBehaviour
             if (crystalAward == AugmentCrystalId.None)
                 return;
 
-            GI.specialEventsGraph.CollectCrystal(crystalAward, showPopUp: true);
+            GI.specialEventsGraph.CollectCrystal(crystalAward, true);
         }
         
         public bool IsUnlocked()

@@ -32,7 +32,7 @@ public class CollapsedTransitionMultiplayerHelper : ADVRNetworkBehaviourSimple
     {
         // Polls up to 30 times at 0.25 s, about 7.5 s, for the room to exist before giving up.
         int maxIterations = 30;
-        RoomFile currentRoom = null; 
+        RoomCreator.RoomFile currentRoom = null; 
         
         //We need to account for the fact that this might not be spawned yet. There is a possibility that this componment is spawned and network is enabled before the room is set. BUT this always happens when loading in..
         //So we have to wait until the room is valid at least.

@@ -4,6 +4,9 @@ using System.Linq;
 
 public partial class ImpactHandler : MonoBehaviour
 {
+    // Particle amount of a flail hit (FlailBase passes the same 8).
+    public enum SOUND_MODE : byte { FLAIL = 8 }
+
     public enum IMPACT_TYPE : byte
     {
         UNDEFINED,//0

@@ -98,7 +98,7 @@ public class ItemCreator : MonoBehaviour {
         GenerateMesh();
     }
 
-    public void SetTransparent(bool transparent, float alpha) {
+    public void SetTransparent(bool transparent = true, float alpha = 0.5f) {
         _isTransparent = transparent;
 
         UpdateItemMesh();

@@ -862,6 +862,8 @@ public class PlayerLiving : LivingBase
 	private bool _currentlyPressingTrigger;
 
 	private float _heartbeatCounter = 0f;
+	private Vector3 _currentStepSoundPos;
+	private Vector3 _lastStepSoundPos;
 
 	private bool _daggerInLeftHand = false;
 
@@ -2358,7 +2360,7 @@ public class PlayerLiving : LivingBase
 		}
 		if (generatorAtRealPos.worldGeneratorFloor == DUNGEON_FLOOR.ARENA)
 		{
-			ArenaManager.INSTANCE.TeleportPlayerToNearestSolidTile(base.transform.position, playerDropDamage: false);
+			ArenaManager.INSTANCE.TeleportPlayerToNearestSolidTile(base.transform.position, false);
 			return;
 		}
 		RoomCreator.RoomFile roomAtRealPos = generatorAtRealPos.GetRoomAtRealPos(base.transform.position);

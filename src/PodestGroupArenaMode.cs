@@ -19,9 +19,10 @@ public partial class PodestGroupArenaMode : ADVRNetworkBehaviourSimple
     [Networked, Capacity(10)]
     public NetworkArray<NetworkObject> PodestObjects { get; }
     
-    [Networked]
+    [Networked, OnChangedRender(nameof(OnNetworkedStuffLeftToPickUpChanged))]
     public int networkedStuffLeftToPickUp { get; set; }
     private bool _isCurseWave;
+    private Vector3 _rerollPodestInitialPosition;
 
     private void OnNetworkedStuffLeftToPickUpChanged()
     {
@@ -291,7 +292,7 @@ public partial class PodestGroupArenaMode : ADVRNetworkBehaviourSimple
         rerollPodest.transform.position = _rerollPodestInitialPosition;
         if (active)
         {
-            AudioManager.INSTANCE.PlaySoundNetwork("arena_relics_spawn_relic", rerollPodest.transform.position, 0.7f);
+            AudioManager.INSTANCE.PlaySoundNetwork("arena_relics_spawn_relic", rerollPodest.transform.position, 0.7f, 1f);
             StartCoroutine(MovePodestUp(rerollPodest, 1f, null));
         }
         else

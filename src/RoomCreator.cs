@@ -579,7 +579,7 @@ public partial class RoomCreator : MonoBehaviour
 			return new Vector3((float)this.globalPos.x * 4f, this.GetRoomYBase(), (float)this.globalPos.y * 4f);
 		}
 
-		public void Initialize(int pParentHash, int forceGroup = 0)
+		public void Initialize(int pParentHash = 0, int forceGroup = 0)
 		{
 			void TryLoadEnemy(RoomCreator.RoomFile.ExtraObjectsInRoom pExtra)
 			{
@@ -779,6 +779,19 @@ public partial class RoomCreator : MonoBehaviour
 				{
 					this.baseTiles.RemoveAt(i);
 				}
+			}
+		}
+
+		/// <summary>
+		/// Counts an object built for this room (e.g. a ceiling wall at its filler tile) in the
+		/// given cluster of the generator that holds the room.
+		/// </summary>
+		public void AssignWorldObject(GameObject obj, int clusterId)
+		{
+			WorldGeneratorEvolved generator = WorldGeneratorEvolved.GetGeneratorAtRealPos(this.GetWorldPosBase());
+			if (generator != null)
+			{
+				generator.AddClusterParentTo(obj, clusterId);
 			}
 		}
 
@@ -1048,6 +1061,10 @@ public partial class RoomCreator : MonoBehaviour
 
 			public string identifier;
 
+			public Vector3 pos;
+
+			public Vector3 rot;
+
 			public string customData;
 
 			public int groupID;
@@ -1171,6 +1188,12 @@ public partial class RoomCreator : MonoBehaviour
 			public float randomness;
 
 			public string[] decorationObjects;
+
+			public Vector3 minDistFromCenter;
+
+			public Vector3 maxDistFromCenter;
+
+			public Vector3 extraRot;
 		}
 
 		[Serializable]
@@ -1197,6 +1220,10 @@ public partial class RoomCreator : MonoBehaviour
 			public string[] vegetationObjects;
 
 			public bool checkCollisions = false;
+
+			public Vector3 minDistFromCenter;
+
+			public Vector3 maxDistFromCenter;
 		}
 
 		[Serializable]
@@ -1229,6 +1256,10 @@ public partial class RoomCreator : MonoBehaviour
 			public bool canOnlyBeOverNothingness;
 
 			public bool checkCollisions = false;
+
+			public Vector3 maxDistancesFromMiddle;
+
+			public Vector3 offset;
 		}
 
 		/// <summary>

@@ -4,6 +4,7 @@ using UnityEngine;
 public class SpawnGameobject : ItemBase
 {
     public GameObject objToSpawn;
+    public Vector3 pointToSpawnAt;
 
     public override void OnGripStart(bool left)
     {

@@ -6,6 +6,7 @@ public class SpawnMultiBullets : ADVRNetworkBehaviour
     public int amount;
     public int degreesDiff;
     public int speed;
+    public Vector3 offset;
 
     private LivingBase _livingBase;
     

@@ -4,6 +4,7 @@ public partial class SpawnNetworkObject : MonoBehaviour
 {
     public GameObject networkPrefabToSpawn;
     public string idToSpawn;
+    public Vector3 offset;
 
     void Start()
     {

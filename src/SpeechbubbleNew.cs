@@ -39,6 +39,7 @@ public partial class SpeechbubbleNew : MonoBehaviour
 
     private PlayerController.PLAYER_CURRENT_SCREEN _lastCurrentScreen;
     private float? _lastYaw;
+    private Vector3? _lastLocation;
 
     // At first, set the bubble scale to zero and make sure the text is cleared, as well as change the text that is to be displayed.
     private void Start()
@@ -370,7 +371,7 @@ public partial class SpeechbubbleNew : MonoBehaviour
     private IEnumerator RemoveSpeechbubble()
     {
         float _s = 1f;
-        AudioManager.INSTANCE.PlaySoundLocal("speechbubble_close", transform.position, clipId: null);
+        AudioManager.INSTANCE.PlaySoundLocal("speechbubble_close", transform.position);
 
         while (_s > 0f)
         {
@@ -440,7 +441,7 @@ public partial class SpeechbubbleNew : MonoBehaviour
             }
             
             // Plays the clack sound on every other character.
-            if (i % 2 == 0) AudioManager.INSTANCE.PlaySoundLocal("speechbubble_clack", transform.position, clipId: null);
+            if (i % 2 == 0) AudioManager.INSTANCE.PlaySoundLocal("speechbubble_clack", transform.position);
         }
         canContinue = true;
     }
@@ -449,7 +450,7 @@ public partial class SpeechbubbleNew : MonoBehaviour
     private IEnumerator PopOutText()
     {
         float s = 0f;
-        AudioManager.INSTANCE.PlaySoundLocal("speechbubble_open", transform.position, clipId: null);
+        AudioManager.INSTANCE.PlaySoundLocal("speechbubble_open", transform.position);
         while (s < 1f)
         {
             bubble.localScale = Vector3.one * s;

@@ -40,6 +40,7 @@ public abstract class UIPrepareBase : NetworkBehaviour
         _panels.Add(this);
         GI.AfterPlayerJoined += OnPlayerJoined;
         GI.PlayerLeft += OnPlayerLeft;
+        GI.GameReloaded += OnGameReloaded;
         GI.EnsureGameHandlerInitialized(RefreshPreparation);
     }
 
@@ -49,6 +50,14 @@ public abstract class UIPrepareBase : NetworkBehaviour
         if (!GameHandler.INSTANCE) return;
         GI.AfterPlayerJoined -= OnPlayerJoined;
         GI.PlayerLeft -= OnPlayerLeft;
+        GI.GameReloaded -= OnGameReloaded;
+    }
+
+    /// <summary>Back in the home base after a run: the panel can start again.</summary>
+    private void OnGameReloaded()
+    {
+        PressedStart = false;
+        RefreshContinueSavedRunButtons();
     }
 
     private void RefreshPreparation()
@@ -186,7 +195,8 @@ public abstract class UIPrepareBase : NetworkBehaviour
         else if (debug.UseStaticSeed == GameHandler.DebugSettings.STATIC_SEED_TYPE.ONLY_INTEGER_SEED && debug.StaticEncodedConfig != null)
             config = WorldGenConfig.CreateFromCurrentState(WorldGenConfig.Decode(debug.StaticEncodedConfig).seed, floor);
         else if (!string.IsNullOrWhiteSpace(customSeed))
-            config = WorldGenConfig.CreateFromCurrentState(ParseSeed(customSeed.Trim()), floor);
+            // A shared full config (Encode's "a|b|..." form) is used as given; anything else is a seed.
+            config = customSeed.Contains('|') ? WorldGenConfig.Decode(customSeed) : WorldGenConfig.CreateFromCurrentState(ParseSeed(customSeed.Trim()), floor);
         else
             config = WorldGenConfig.CreateFromCurrentState(Random.Range(int.MinValue, int.MaxValue), floor);
 

@@ -72,8 +72,7 @@ public static class VoxelCompositor
         var mesh = new Mesh { name = "VoxelCosmetic" };
         mesh.vertices = vertices.ToArray();
         mesh.triangles = triangles.ToArray();
-        // Set through reflection: Mesh.colors32 is Unity API that the engine stand-in does not offer yet.
-        typeof(Mesh).GetProperty("colors32")?.SetValue(mesh, colors.ToArray());
+        mesh.colors32 = colors.ToArray();
         mesh.RecalculateNormals();
         return mesh;
     }

@@ -208,7 +208,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         navMesh.BuildNavMesh();
 
         //Init world objects for start room, pretty early
-        StartCoroutine(GenerateWorldObjects());
+        StartCoroutine(GenerateNoBatching());
         StartCoroutine(UpdateNavmesh());
 
         //Wait for first set of world objects
@@ -495,7 +495,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                                     {
                                         ADVRLogger.LogEditor($"Found Special Event from config: {specialEvent.id}");
 
-                                        if (specialEvent.type == SpecialEventGraph.SpecialEventType.Lore)
+                                        if (specialEvent.type == SpecialEventGraph.EVENT_TYPE.LORE)
                                         {
                                             lVariantToPlace = "lore";
                                             lRoomVariant = "lore";
@@ -539,7 +539,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                                         }
                                     }
 
-                                    var AfterPlacing = TryPlaceRoomAt(lRoom, lVariantToPlace, lRoomVariant, lRoom.deepness, 0, false, lRoom.clusterID, sideQuestIdToPlace: sideQuestIdToPlace);
+                                    var AfterPlacing = TryPlaceRoomAt(lRoom, lVariantToPlace, lRoomVariant, lRoom.deepness, 0, false, lRoom.clusterID, customData: sideQuestIdToPlace);
 
                                     if (AfterPlacing != null)
                                     {
@@ -599,7 +599,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                         {
                             string lRoomTypeToPlace = generationDetails.CanGenerateTransitions() ? "transition" : "corridor";
 
-                            var placedEnd = TryPlaceRoomAt(lRoom, lRoomTypeToPlace, "normal", lConsiderRoom.deepness + 1, 0, false, currentClusterId, alignToRoomBounds: true);
+                            var placedEnd = TryPlaceRoomAt(lRoom, lRoomTypeToPlace, "normal", lConsiderRoom.deepness + 1, 0, false, currentClusterId);
 
                             if (placedEnd != null)
                             {
@@ -897,7 +897,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 
                     GameHandler.INSTANCE.currentWorldGenerator.voidClearer.position = new Vector3(transform.position.x, yRoomPos - 100, transform.position.z);
 
-                    StartCoroutine(GenerateWorldObjects());
+                    StartCoroutine(GenerateNoBatching());
                 }
             }
         }
@@ -913,7 +913,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             yield return new WaitUntil(() => _canGenerateWorldObjects);
             lPlayerRoomStart = GetRoomAtRealPos(GI.playerController.transform.position);
 
-            StartCoroutine(GenerateWorldObjects());
+            StartCoroutine(GenerateNoBatching());
         }
 
         while (true)
@@ -1048,7 +1048,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 
             if (_canGenerateWorldObjects)
             {
-                StartCoroutine(GenerateWorldObjects());
+                StartCoroutine(GenerateNoBatching());
             }
         }
     }

@@ -2,6 +2,7 @@
 #define ADVR_LOGGING_ERROR
 
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -54,12 +55,12 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 		string pConfig = worldGenConfig.Encode();
 		// Floor items and challenge-run augments are kept here, since the player carries on into
 		// the attached floor.
-		GI.GenerateNewDungeon(pClearPreviousGeneratedFloorItemsAndChallengeRunAugments: false, world, pConfig);
+		GI.GenerateNewDungeon(false, world, pConfig);
 	}
 
 	private void ForceRefreshDoors()
 	{
-		StartCoroutine(cxm());
+		StartCoroutine(RefreshPlacedDoors());
 	}
 
 	public void GenerateAfterBossArea(RoomCreator.RoomFile pBossRoom, string encodedGeneratorConfig, string encodedAltFloorConfig)
@@ -124,13 +125,28 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 			throw;
 		}
 		StartCoroutine(cxn());
+
+		// Once the after-boss rooms stand, each transition gets its next floor attached: the main
+		// one with the floor its config names, the alternate one with the alternate floor.
+		IEnumerator cxn()
+		{
+			yield return null;
+			if (lTransitionToNextDungeonDefault != null)
+			{
+				AttachNextDungeonAndGenerate(lTransitionToNextDungeonDefault, WorldGenConfig.Decode(encodedGeneratorConfig).floor, encodedGeneratorConfig);
+			}
+			if (lTransitionToNextDungeonAlt != null && !string.IsNullOrEmpty(encodedAltFloorConfig))
+			{
+				AttachNextDungeonAndGenerate(lTransitionToNextDungeonAlt, lNextAltFloor, encodedAltFloorConfig);
+			}
+		}
 	}
 
 	/// <summary>
 	/// NextTier returns the floor that follows. Variant 0 is the main route and any other variant
 	/// is the alternate route. NONE means that floor has no alternate.
 	/// </summary>
-	public static DUNGEON_FLOOR NextTier(DUNGEON_FLOOR floor, int variant)
+	public static DUNGEON_FLOOR NextTier(DUNGEON_FLOOR floor, int variant = 0)
 	{
 		switch (floor)
 		{
@@ -532,7 +548,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 		return placedRooms;
 	}
 
-	public RoomCreator.RoomFile TryPlaceRoomAt(RoomCreator.RoomFile pFromRoom, string pRoomType, string pRoomVariant, int pDeepness, int pMinDoors, bool pSpawnWallSpace, int pClusterId, bool pRandRotations, bool pAllowFallbackToEnemyRoom, bool ignoreDontGenerate = false, string customData = null)
+	public RoomCreator.RoomFile TryPlaceRoomAt(RoomCreator.RoomFile pFromRoom, string pRoomType, string pRoomVariant, int pDeepness, int pMinDoors, bool pSpawnWallSpace, int pClusterId, bool pRandRotations = false, bool pAllowFallbackToEnemyRoom = false, bool ignoreDontGenerate = false, string customData = null)
 	{
 		int lFromRoomHash = pFromRoom.GetConsistentHashCode();
 		// The four directions are tried in a hashed but repeatable order. The first successful

@@ -12,13 +12,11 @@ using Random = System.Random;
 
 public partial class WorldGeneratorEvolved : MonoBehaviour
 {
-    public bool rotateFillerTile;
-
     //Tries to place a new room. This gets called as soon as DOORS are created. Not rooms, doorways.
     public RoomFile PlaceRoomAt(RoomFile pFromRoom, RoomFile.DOORDIRECTION pDoorDirection, string pRoomType,
         string pRoomVariant,
-        int pDeepness, int pMinDoors, bool pSpawnWallSpace, int pClusterId, bool pAllowRandomRotations,
-        bool allowFallbackToEnemyRoom,
+        int pDeepness, int pMinDoors, bool pSpawnWallSpace, int pClusterId, bool pAllowRandomRotations = false,
+        bool allowFallbackToEnemyRoom = false,
         bool ignoreDontGenerate = false, string customData = null)
     {
         Vector2Int[] allDoorsOnThisSide =
@@ -390,6 +388,12 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         return randRoomFile;
     }
 
+    private Random _rng;
+
+    // Draws from a random seeded with the floor seed on first use (InitValues drops it), so a seed
+    // repeats its layout.
+    private int rng() => (_rng ??= new Random(seed)).Next();
+
     int GetAmountOfRoomsHash()
     {
         return Util.Hash(_tmpSpawnedRooms.Count);
@@ -565,11 +569,11 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         var root = roomFiles[0].DeepCopy();
         root.Initialize(seed, forceGroup); //From room 0 = the room file
         root.RollTilesAndEnemyOption(seed);
-        InsertRoomIntoWorld(root, 0, 0, zPos: 0, pDeepness: 0);
+        InsertRoomIntoWorld(root, 0, 0, 0, 0);
 
         _clusterToObjectList = new Dictionary<int, List<GameObject>>();
 
-        StartCoroutine(GenerateWorldObjects());
+        StartCoroutine(GenerateNoBatching());
 
         return root;
     }
@@ -674,6 +678,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         }
     }
 
+#if OTHER_VERSION_GENERATION // another version's floor teardown (persistent object cache, medals, BASEMENT): not built; BossRoom uses CollapseOldDungeon
     public IEnumerator DisablePreviousWorldGeneratorRoutine(bool ngPlus)
     {
         //Take care of upgrades etc
@@ -762,6 +767,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 
         yield break;
     }
+#endif
 
     public void CleanDungeon(bool pWithBossRoom)
     {

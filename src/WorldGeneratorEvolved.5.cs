@@ -233,6 +233,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         lObject.AddComponent<ModdingBelongsToSubgroup>().belongToSubgroup = lSubgroupId;
     }
 
+#if OTHER_VERSION_GENERATION // another version's object pass (strategy handler, waypoints, collectables): not built; GenerateNoBatching builds the objects
     /// <summary>
     /// Coroutine that builds one floor in this order: purge old objects, then floor, ceiling and
     /// wall tiles, navmesh, waypoints, special items, extra objects, and static batching. It stops
@@ -668,6 +669,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         }
 
     }
+#endif
     #endregion
 
     private IEnumerator RefreshDoor(DoorWallParent _doorP)
@@ -757,6 +759,13 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         }
 
         return t.GetCeilOffset();
+    }
+
+    // The floor height of a tile, or float.MinValue for a missing, empty or blocked one, as GetCeilHeight.
+    private float GetGroundHeight(int x, int y)
+    {
+        RoomCreator.RoomFile.TileInRoom t = TG(x, y).Item1;
+        return t == null || IsEmptyOrBlocked(t.tileId) ? Single.MinValue : t.GetGroundOffset();
     }
 
     public RoomCreator.RoomFile.TileInRoom TileAt(Vector2Int pos)
@@ -932,7 +941,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         return new[] { TileAt(x - 1, y), TileAt(x + 1, y), TileAt(x, y + 1), TileAt(x, y - 1) };
     }
 
-    public (RoomCreator.RoomFile.TileInRoom, RoomCreator.RoomFile)[] GetNeighboringTiles(Vector2Int pos)
+    public (RoomCreator.RoomFile.TileInRoom tileInRoom, RoomCreator.RoomFile room)[] GetNeighboringTiles(Vector2Int pos)
     {
         // This overload lists the neighbours in the order left, right, y-1, y+1. The int overload
         // lists left, right, y+1, y-1.
@@ -1037,17 +1046,13 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             return ContainsCond(queryTile.tileId);
         }
 
+        // PlaceWallSegment widens and shifts the wall towards the sides that meet other walls, queues
+        // it for decoration when asked and adds it to placedWalls.
         void PlaceWallTowards(bool isOpen, float offsetX, float offsetY, float rotation, bool sideA, bool sideB, bool isSideAxis)
         {
-            if (!isOpen) return;
-
-            GameObject placed = PlaceWall(x + offsetX, y + offsetY, rotation, wallToSpawn, flags,
-                groundOffset, procDims, sideA, sideB
-            );
-            if (placed != null)
-            {
-                placedWalls.Add(placed);
-            }
+            var ctx = new WallPlacementContext { x = x, y = y, tg = tg, wallToSpawn = wallToSpawn, expandWalls = expandWalls, groundOffset = groundOffset,
+                procDims = procDims, flags = flags, checkAgainst = checkAgainst, ignore = ignore, decorate = decorate, placedWalls = placedWalls };
+            PlaceWallSegment(isOpen, offsetX, offsetY, rotation, sideA, sideB, isSideAxis, ref ctx);
         }
 
         bool up = IsWallNeighbour(x, y - 1);
@@ -1194,7 +1199,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         return placedDoors;
     }
 
-    public Dictionary<Vector2Int, (RoomCreator.RoomFile.TileInRoom, RoomCreator.RoomFile)> GetWorld()
+    public Dictionary<Vector2Int, (RoomCreator.RoomFile.TileInRoom tile, RoomCreator.RoomFile room)> GetWorld()
     {
         return _tileGrid;
     }

@@ -20,6 +20,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         public Mesh meshToOverride;
         [Range(0.0f, 1.0f)] public float probToOverride;
         public Mesh[] possibleMeshes;
+        public string prefabName;
     }
 
     [Serializable]
@@ -373,6 +374,44 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         return go;
     }
     
+    /// <summary>
+    /// Registers a generated object with its cluster, the list the ceiling decorator adds to as
+    /// well, and counts it for the save routine that waits until the count stops changing.
+    /// </summary>
+    public void AddClusterParentTo(GameObject pObject, int pClusterId)
+    {
+        if (!pObject) return;
+
+        if (!_clusterToObjectList.TryGetValue(pClusterId, out var lObjects))
+        {
+            lObjects = new List<GameObject>();
+            _clusterToObjectList.Add(pClusterId, lObjects);
+        }
+
+        lObjects.Add(pObject);
+        totalObjectsTracked++;
+    }
+
+    /// <summary>
+    /// Keeps the enemy navmesh around the local player: once a second, while no object pass runs,
+    /// the surface's box (sized in Start) is moved to the player and rebuilt. Runs until InitValues.
+    /// </summary>
+    private IEnumerator UpdateNavmesh()
+    {
+        while (true)
+        {
+            yield return new WaitUntil(() => _canGenerateWorldObjects);
+
+            if (GI.playerController)
+            {
+                navMesh.center = transform.InverseTransformPoint(GI.playerController.transform.position);
+            }
+
+            yield return navMesh.BuildNavMeshAsync();
+            yield return new WaitForSeconds(1f);
+        }
+    }
+
     public void InitValues()
     {
         int lCount = 0;
@@ -411,6 +450,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         navMeshSurface.navMeshData = null;
 
         _tmpSpawnedRooms.Clear();
+        _rng = null;
         totalObjectsTracked = 0;
         _clusterToObjectList = new Dictionary<int, List<GameObject>>();
         _placedDoorParents = new List<DoorWallParent>();
@@ -436,10 +476,10 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                     
                 // Filler tiles around the room are removed too, so a later room can reuse that
                 // space.
-                foreach (var fillerTile in GetNeighboringTiles(pos).Where(x => x.tile.isFillerTile)) {
-                    if (_tileGrid.ContainsKey(fillerTile.tile.pos)) {
-                        _tileGrid.Remove(fillerTile.tile.pos);
-                        GLOBAL_TILE_GRID.Remove(fillerTile.tile.pos);
+                foreach (var fillerTile in GetNeighboringTiles(pos).Where(x => x.tileInRoom.isFillerTile)) {
+                    if (_tileGrid.ContainsKey(fillerTile.tileInRoom.pos)) {
+                        _tileGrid.Remove(fillerTile.tileInRoom.pos);
+                        GLOBAL_TILE_GRID.Remove(fillerTile.tileInRoom.pos);
                     }
                 }
                 
@@ -526,7 +566,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 
     // if ignoreRoom is not null and at the position that ignoreRoom would be the room cannot be placed there,
     // the room is still considered to fit - useful for changing room variants
-    private bool DoesRoomFitAtPosition(RoomCreator.RoomFile _room, int px, int py, int padding, RoomCreator.RoomFile _ignoreRoom)
+    private bool DoesRoomFitAtPosition(RoomCreator.RoomFile _room, int px, int py, int padding = 0, RoomCreator.RoomFile _ignoreRoom = null)
     {
         // Checks the room's whole bounding box plus padding on every side, not just its non-empty
         // tiles.
@@ -662,6 +702,8 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             ADVRLogger.Log("Could not disable previous generator, because it does not exist");
         }
     }
+
+    private void DespawnFloor(DUNGEON_FLOOR floor, bool pWithBossRoom) => DisableGeneratorOfFloor(floor, pWithBossRoom);
 
     private bool IsMatchingWallTile(int cx, int cy, ref WallPlacementContext ctx)
     {

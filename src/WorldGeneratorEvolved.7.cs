@@ -9,7 +9,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
     /// Coroutine run once the player has entered a different generator's area. Each branch below
     /// keeps state that a later one relies on, so the order matters.
     /// </summary>
-    private IEnumerator CollapseOldDungeon()
+    public IEnumerator CollapseOldDungeon()
     {
         // The doors are gathered before the wait so the same set can be despawned afterwards, even
         // if they have since been reparented.

@@ -49,9 +49,10 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         
         // Keeps only keys whose x and y are whole numbers. The two "% 1 > 0" tests repeat the "% 1
         // == 0" tests, so, for example, (3, 5) is kept and (3.5, 5) is left out. Later passes walk
-        // this list, and the neighbour lookups still read the full grid through TileAt.
+        // this list, and the neighbour lookups still read the full grid through TileAt. Tiles an
+        // earlier pass built (generationStep 1) are left out, so each tile is built once.
         _subTileGrid = _tileGrid
-            .Where(kvp => kvp.Key.x % 1 == 0 && kvp.Key.y % 1 == 0 && !(kvp.Key.x % 1 > 0) && !(kvp.Key.y % 1 > 0))
+            .Where(kvp => kvp.Key.x % 1 == 0 && kvp.Key.y % 1 == 0 && !(kvp.Key.x % 1 > 0) && !(kvp.Key.y % 1 > 0) && kvp.Value.Item1.generationStep < 0)
             .ToList();
 
         // _clusterParent is swapped for a door parent while each door is built and set back

@@ -15,6 +15,7 @@ using static RoomCreator.RoomFile;
 using static RoomMapping.RoomMappingEntry;
 
 public partial class WorldGeneratorEvolved : MonoBehaviour {
+#if OTHER_VERSION_GENERATION // another version's repeat of WorldGenerationRoutine (named arguments, roomType, player_pos markers): not built
 	/// <summary>
 	/// Generates one floor from the seed, then runs the post-generation flow: player placement, the
 	/// title or tutorial, and the autosave. Placement decisions come from hashes of the seed and
@@ -996,4 +997,5 @@ public partial class WorldGeneratorEvolved : MonoBehaviour {
 			StartCoroutine(GenerateWorldObjects());
 		}
 	}
+#endif
 }

@@ -52,12 +52,12 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 
     [HideInInspector] public WallPlacer wallPlacer;
 
-    private Dictionary<Vector2Int, (RoomCreator.RoomFile.TileInRoom t, RoomCreator.RoomFile rf)> _tileGrid;
+    private Dictionary<Vector2Int, (RoomCreator.RoomFile.TileInRoom tile, RoomCreator.RoomFile room)> _tileGrid;
 
     private GameObject _clusterParent;
     private List<DoorWallParent> _placedDoorParents;
     private List<(RoomCreator.RoomFile.ExtraObjectsInRoom, RoomCreator.RoomFile rf)> _extraObjectsToSpawn;
-    private List<(RoomCreator.RoomFile rf, Vector2Int pos)> _pendingWallSpaceRequests;
+    private List<(RoomCreator.RoomFile rf, Vector2Int pos)> _pendingWallSpaceRequests = new();
     public Dictionary<int, List<GameObject>> _clusterToObjectList = new Dictionary<int, List<GameObject>>();
 
     [NonSerialized] public NavMeshSurface navMesh;
@@ -68,7 +68,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
     [NonSerialized] public bool _canGenerateWorldObjects;
     [NonSerialized] public bool _generationRoutineRunning;
     [NonSerialized] public List<SamePositionChecker> samePositionCheckerList;
-    [NonSerialized] public List<string> typesOfPOIsToSpawn;
+    [NonSerialized] public List<string> typesOfPOIsToSpawn = new();
 
     [NonSerialized]
     public Dictionary<Vector2Int, HashSet<Collider>> worldCollisionDict =
@@ -87,13 +87,14 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
     [NonSerialized] public bool FORCE_SPAWN_MODE;
     public bool printVerboseRoomLogs;
     
-    private List<GameObject> _objsToStaticBatch;
-    private List<(Transform, int, int)> _wallsToDecorate;
-    private List<(Transform, int, int, bool)> _groundsToVegetate;
-    private List<(Transform, int, int)> _ceilingsToVegetate;
+    private List<GameObject> _objsToStaticBatch = new();
+    private List<(Transform, int, int)> _wallsToDecorate = new();
+    private List<(Transform, int, int, bool)> _groundsToVegetate = new();
+    private List<(Transform, int, int)> _ceilingsToVegetate = new();
     private List<KeyValuePair<Vector2Int, (RoomCreator.RoomFile.TileInRoom t,RoomCreator.RoomFile rf)>> _subTileGrid;
 
     public int totalObjectsTracked;
+    [NonSerialized] public Vector3 currentGenerationOffset;
 
     public GameHandler GI => GameHandler.INSTANCE;
 
@@ -143,13 +144,13 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         return ForceSpawn(forceSeed, forceGroup);
     }
 
-    public (RoomCreator.RoomFile.TileInRoom, RoomCreator.RoomFile) TG(int x, int y)
+    public (RoomCreator.RoomFile.TileInRoom tile, RoomCreator.RoomFile room) TG(int x, int y)
     {
         var pos = new Vector2Int(x, y);
         return TG(pos);
     }
 
-    public (RoomCreator.RoomFile.TileInRoom, RoomCreator.RoomFile) TG(Vector2Int _pos)
+    public (RoomCreator.RoomFile.TileInRoom tile, RoomCreator.RoomFile room) TG(Vector2Int _pos)
     {
         if (_tileGrid.TryGetValue(_pos, out var t))
         {

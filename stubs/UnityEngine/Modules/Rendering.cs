@@ -93,6 +93,7 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
+        public Color32[] colors32 { get; set; } = Array.Empty<Color32>();
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
         public int[] triangles
         {
