@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using Fusion;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -15,9 +14,10 @@ public static class FirstScene
 {
     public static string FindStreamingAssets()
     {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, "StreamingAssets", "gamedata"))) return Path.Combine(dir.FullName, "StreamingAssets");
-        throw new DirectoryNotFoundException("StreamingAssets/gamedata not found above " + AppContext.BaseDirectory);
+        foreach (var start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory })
+            for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                if (Directory.Exists(Path.Combine(dir.FullName, "StreamingAssets", "gamedata"))) return Path.Combine(dir.FullName, "StreamingAssets");
+        throw new DirectoryNotFoundException("StreamingAssets/gamedata not found above " + Environment.CurrentDirectory);
     }
 
     /// <summary>Sets the paths, creates the first scene's objects and activates them (Awake, OnEnable); the player
@@ -27,6 +27,7 @@ public static class FirstScene
         Application.streamingAssetsPath = streamingAssets;
         Directory.CreateDirectory(persistentData);
         Application.persistentDataPath = persistentData;
+        SceneManager.sceneLoaded += (loaded, mode) => { if (loaded.name == "HomeBase") LoadHomeBase(); };
 
         // Prefabs are assets: they sit under an inactive root so that they run no callbacks until instantiated.
         var prefabs = new GameObject("Prefabs");
@@ -35,21 +36,13 @@ public static class FirstScene
         scene.SetActive(false);
 
         var networkHandlerPrefab = New("NetworkHandler", prefabs.transform);
-        var networkHandler = networkHandlerPrefab.AddComponent<NetworkHandler>();
-        networkHandler.playerPrefab = CreatePlayer(prefabs.transform).GetComponent<NetworkObject>();
+        networkHandlerPrefab.AddComponent<NetworkHandler>().playerPrefab = CreatePlayer(prefabs.transform).GetComponent<NetworkObject>();
         UnityEngine.Object.Instantiate(networkHandlerPrefab, scene.transform).name = "NetworkHandler";
 
-        New("AudioManager", scene.transform).AddComponent<AudioManager>();
+        var audioManager = New("AudioManager", scene.transform).AddComponent<AudioManager>();
+        FillSceneReferences(audioManager, false);
+        audioManager.psvrSoundSettings = new TextAsset("[]");
         New("DestroyAfterInit", scene.transform);
-
-        var mainMenuObject = New("MainMenu", scene.transform);
-        var mainMenu = mainMenuObject.AddComponent<UIMainMenu>();
-        mainMenu.settingsObject = New("Settings", mainMenuObject.transform).AddComponent<Settings>();
-        mainMenu.howToPlay = New("HowToPlay", mainMenuObject.transform).AddComponent<HowToPlay>();
-        New("PauseScreen", scene.transform).AddComponent<PauseScreen>();
-        New("SpawnOnStartup", scene.transform);
-        New("HomeBaseObject", scene.transform);
-        foreach (var c in mainMenuObject.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c);
 
         var ghObject = New("GameHandler", scene.transform);
         var gh = ghObject.AddComponent<GameHandler>();
@@ -59,17 +52,28 @@ public static class FirstScene
                      typeof(BaseScriptInterpreter), typeof(ItemInterpreter), typeof(RelicColorManager), typeof(EffectHelper),
                      typeof(RunSaveManager), typeof(SpecialEventGraph), typeof(ADVRObjectInterestHandler) })
             ghObject.AddComponent(t);
+        FillSceneReferences(gh.GetComponent<HomeBaseStoryHandler>(), false);
         gh.networkHandlerPrefab = networkHandlerPrefab;
+        gh.currentFloor = DUNGEON_FLOOR.HOME_BASE;
         gh.dropTableHandler = ghObject.AddComponent<DropTableHandler>();
         gh.progressHandler = ghObject.AddComponent<ProgressHandler>();
         gh.premiumAddonManager = ghObject.AddComponent<PremiumAddonManager>();
         gh.helperMethods = ghObject.AddComponent<HelperMethods>();
         gh.stringToObjectMapper = ghObject.AddComponent<StringToObjectMapper>();
+        var inventoryObject = New("Inventory", scene.transform);
+        inventoryObject.AddComponent<NetworkObject>();
+        gh.inventory = inventoryObject.AddComponent<Inventory>();
+        gh.activePickupSlot = inventoryObject.AddComponent<ActivePickupSlot>();
+        FillSceneReferences(gh.inventory, false);
+        FillSceneReferences(gh.activePickupSlot, false);
+        New("npc_seer", scene.transform);
 
-        // The controller-preset prompt: its button applies the player's choice, as the click would.
+        // The controller-preset prompt: its button applies the player's choice through the prompt's own Settings
+        // (whose preset buttons are unassigned in this scene), as the click would.
         gh.selectPresetPrompt = New("SelectPresetPrompt", scene.transform);
-        var presetButton = New("Preset_" + presetChoice, gh.selectPresetPrompt.transform).AddComponent<Button>();
-        presetButton.onClick.AddListener(() => mainMenu.settingsObject.SetControllerPresetTo(presetChoice));
+        var promptSettings = gh.selectPresetPrompt.AddComponent<Settings>();
+        New("Preset_" + presetChoice, gh.selectPresetPrompt.transform).AddComponent<Button>()
+            .onClick.AddListener(() => { promptSettings.SetControllerPresetTo(presetChoice); gh.selectPresetPrompt.SetActive(false); });
         gh.selectPresetPrompt.SetActive(false);
 
         scene.SetActive(true);
@@ -87,6 +91,48 @@ public static class FirstScene
         }, maxFrames);
     }
 
+    /// <summary>The additive "HomeBase" scene: the main menu with its settings and how-to-play screens, the pause
+    /// screen and the named spots the game finds.</summary>
+    static void LoadHomeBase()
+    {
+        var scene = new GameObject("HomeBase");
+        scene.SetActive(false);
+        var mainMenuObject = New("MainMenu", scene.transform);
+        var mainMenu = mainMenuObject.AddComponent<UIMainMenu>();
+        mainMenu.settingsObject = New("Settings", mainMenuObject.transform).AddComponent<Settings>();
+        mainMenu.howToPlay = New("HowToPlay", mainMenuObject.transform).AddComponent<HowToPlay>();
+        // The settings' per-weapon row templates: a label, then the row's control (two hand buttons, or a slider).
+        var settings = mainMenu.settingsObject;
+        settings.settingsCombatGroup = New("Combat", settings.transform).transform;
+        settings.dominantHandSettingsGroup = Row("DominantHand", settings.settingsCombatGroup, false);
+        settings.primaryHoldAngleSettingsGroup = Row("PrimaryHoldAngle", settings.settingsCombatGroup, true);
+        settings.secondaryHoldAngleSettingsGroup = Row("SecondaryHoldAngle", settings.settingsCombatGroup, true);
+        settings.tabs = new[] { "Misc", "Audio", "Controls" }.Select(t => New("Tab" + t, settings.transform)).ToArray();
+        settings.buttonTabs = settings.tabs.Select(t => (Button)Control(New("Button" + t.name, settings.transform), typeof(Button))).ToArray();
+        New("PauseScreen", scene.transform).AddComponent<PauseScreen>();
+        New("SpawnOnStartup", scene.transform);
+        New("HomeBaseObject", scene.transform);
+        for (int depth = 0; depth < 2; depth++)
+            foreach (var c in scene.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        mainMenu.buttonSaveSlot.AddComponent<Button>();
+        scene.SetActive(true);
+    }
+
+    static GameObject Row(string name, Transform parent, bool slider)
+    {
+        var row = New(name, parent);
+        New("Label", row.transform).AddComponent<TMPro.TextMeshProUGUI>();
+        var control = New("Control", row.transform);
+        if (slider)
+        {
+            control.AddComponent<TMPro.TextMeshProUGUI>();
+            Control(control, typeof(SettingsSlider));
+        }
+        else
+            for (int i = 0; i < 2; i++) Control(New("Button" + i, control.transform), typeof(Button));
+        return row;
+    }
+
     static GameObject CreatePlayer(Transform parent)
     {
         var player = New("Player", parent);
@@ -97,13 +143,17 @@ public static class FirstScene
         var head = New("Headset", vrRoot.transform);
         head.tag = "MainCamera";
         head.AddComponent<Camera>();
+        head.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
         head.AddComponent<NetworkObject>();
         foreach (var side in new[] { PlayerHand.HandType.Left, PlayerHand.HandType.Right })
             New("Hand" + side, vrRoot.transform).AddComponent<PlayerHand>().handType = side;
-        var living = New("PlayerLiving", player.transform);
-        living.AddComponent<PlayerLiving>().playerHitEffect = New("HitEffect", living.transform).AddComponent<PlayerHitEffect>();
+        New("PlayerLiving", player.transform).AddComponent<PlayerLiving>();
         New("MockController", player.transform).AddComponent<PlayerMockController>();
         New("Minimap", player.transform).AddComponent<Minimap>();
+        New("Model", player.transform).AddComponent<PlayerNetworkModel>();
+        for (int depth = 0; depth < 3; depth++)
+            foreach (var c in player.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        player.GetComponentInChildren<ComfortVignette>(true).gameObject.AddComponent<MeshRenderer>();
         return player;
     }
 
@@ -114,20 +164,33 @@ public static class FirstScene
         return go;
     }
 
-    /// <summary>A screen's authored children: each empty reference to a plain object, text, button or other
-    /// component gets a child object that holds it, as the scene's hierarchy would.</summary>
-    static void FillSceneReferences(Component owner)
+    /// <summary>A scene object's authored parts: each empty reference to a plain object, an asset, a text, button
+    /// or other engine component (and, inside a prefab, to the game's own helper behaviours) gets a child object
+    /// that holds it, as the scene's hierarchy would.</summary>
+    static void FillSceneReferences(Component owner, bool withBehaviours)
     {
         for (var type = owner.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
                 if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || (!f.IsPublic && !f.IsDefined(typeof(SerializeField)))) continue;
                 if (f.GetValue(owner) is UnityEngine.Object existing && existing != null) continue;
-                if (f.FieldType == typeof(GameObject)) f.SetValue(owner, New(f.Name, owner.transform));
-                else if (typeof(Component).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && !typeof(MonoBehaviour).IsAssignableFrom(f.FieldType) || IsUi(f.FieldType))
-                    f.SetValue(owner, New(f.Name, owner.transform).AddComponent(f.FieldType));
+                Type t = f.FieldType;
+                if (t == typeof(GameObject)) f.SetValue(owner, New(f.Name, owner.transform));
+                else if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract) f.SetValue(owner, ScriptableObject.CreateInstance(t));
+                else if (t == typeof(UnityEngine.Audio.AudioMixerGroup)) f.SetValue(owner, new UnityEngine.Audio.AudioMixerGroup());
+                else if (typeof(Component).IsAssignableFrom(t) && !t.IsAbstract && (IsUi(t) || !typeof(MonoBehaviour).IsAssignableFrom(t)
+                             || withBehaviours && !typeof(NetworkBehaviour).IsAssignableFrom(t) && t.Assembly == owner.GetType().Assembly))
+                    f.SetValue(owner, Control(New(f.Name, owner.transform), t));
             }
     }
 
-    static bool IsUi(Type t) => !t.IsAbstract && (t.Namespace == "UnityEngine.UI" || t.Namespace == "TMPro");
+    /// <summary>A control as the editor creates it: a button, toggle or slider comes with its Image.</summary>
+    static Component Control(GameObject go, Type t)
+    {
+        if (typeof(Selectable).IsAssignableFrom(t)) go.AddComponent<Image>();
+        if (t == typeof(SettingsSlider)) Control(go, typeof(Slider));
+        return go.AddComponent(t);
+    }
+
+    static bool IsUi(Type t) => t.Namespace == "UnityEngine.UI" || t.Namespace == "TMPro";
 }

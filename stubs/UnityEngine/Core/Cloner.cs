@@ -143,6 +143,28 @@ namespace UnityEngine
             return engine || t.Assembly == s_Engine ? v : Skip;
         }
 
+        // A new component or asset as Unity's serializer leaves it: serialized strings, arrays, lists and
+        // [Serializable] class fields of game classes are never null.
+        internal static void InitSerializedFields(object o, int depth = 0)
+        {
+            if (depth > 5) return;
+            for (Type t = o.GetType(); t != null && t.Assembly != s_Engine && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(Flags))
+                {
+                    if (!IsSerialized(f) || f.GetValue(o) != null) continue;
+                    Type ft = f.FieldType;
+                    if (ft == typeof(string)) f.SetValue(o, "");
+                    else if (ft.IsArray) f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(ft));
+                    else if (!ft.IsValueType && !typeof(Object).IsAssignableFrom(ft) && IsCustomSerializable(ft) && ft != t && ft.GetConstructor(Type.EmptyTypes) != null)
+                    {
+                        var n = Activator.CreateInstance(ft);
+                        InitSerializedFields(n, depth + 1);
+                        f.SetValue(o, n);
+                    }
+                }
+        }
+
         static bool IsCustomSerializable(Type t)
             => t.IsDefined(typeof(SerializableAttribute), false) && !t.IsAbstract && !(t.Namespace ?? "").StartsWith("System") && !typeof(Delegate).IsAssignableFrom(t);
 

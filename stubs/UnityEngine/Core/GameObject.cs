@@ -113,6 +113,7 @@ namespace UnityEngine
                 foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
                     if (req != null && GetComponent(req) is null && !req.IsAbstract) AddComponent(req);
             var c = (Component)Activator.CreateInstance(componentType, true);
+            Cloner.InitSerializedFields(c);
             AttachComponent(c);
             if (c is Behaviour b) b.RefreshActive();
             return c;

@@ -137,6 +137,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Cloner.InitSerializedFields(so);
             so.m_Name = "";
             Messages.Call(so, "Awake");
             Messages.Call(so, "OnEnable");
