@@ -12,9 +12,9 @@ using UnityEngine.UI;
 
 public static class FirstScene
 {
-    public static string FindStreamingAssets()
+    public static string FindStreamingAssets([System.Runtime.CompilerServices.CallerFilePath] string thisFile = "")
     {
-        foreach (var start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory })
+        foreach (var start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory, Path.GetDirectoryName(thisFile) })
             for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 if (Directory.Exists(Path.Combine(dir.FullName, "StreamingAssets", "gamedata"))) return Path.Combine(dir.FullName, "StreamingAssets");
         throw new DirectoryNotFoundException("StreamingAssets/gamedata not found above " + Environment.CurrentDirectory);
