@@ -36,13 +36,18 @@ public static class FirstScene
         scene.SetActive(false);
 
         var networkHandlerPrefab = New("NetworkHandler", prefabs.transform);
-        networkHandlerPrefab.AddComponent<NetworkHandler>().playerPrefab = CreatePlayer(prefabs.transform).GetComponent<NetworkObject>();
+        var networkHandlerTemplate = networkHandlerPrefab.AddComponent<NetworkHandler>();
+        networkHandlerTemplate.playerPrefab = CreatePlayer(prefabs.transform).GetComponent<NetworkObject>();
+        networkHandlerTemplate.statScreenPrefab = New("StatScreen", prefabs.transform); // its art is not here: a blank placeholder
         UnityEngine.Object.Instantiate(networkHandlerPrefab, scene.transform).name = "NetworkHandler";
 
         var audioManager = New("AudioManager", scene.transform).AddComponent<AudioManager>();
         FillSceneReferences(audioManager, false);
         audioManager.psvrSoundSettings = new TextAsset("[]");
+        audioManager.dungeonMusicInfos = new[] { new AudioManager.DungeonMusicInfo { dFloor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE } };
         New("DestroyAfterInit", scene.transform);
+        New("VoidClearer", scene.transform).AddComponent<VoidClearer>();
+        New("RoomCreator", scene.transform).AddComponent<RoomCreator>();
 
         var ghObject = New("GameHandler", scene.transform);
         var gh = ghObject.AddComponent<GameHandler>();
@@ -54,18 +59,14 @@ public static class FirstScene
             ghObject.AddComponent(t);
         FillSceneReferences(gh.GetComponent<HomeBaseStoryHandler>(), false);
         gh.networkHandlerPrefab = networkHandlerPrefab;
+        gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform) };
+        gh.debugSettings.debugVersionCode = "";
         gh.currentFloor = DUNGEON_FLOOR.HOME_BASE;
         gh.dropTableHandler = ghObject.AddComponent<DropTableHandler>();
         gh.progressHandler = ghObject.AddComponent<ProgressHandler>();
         gh.premiumAddonManager = ghObject.AddComponent<PremiumAddonManager>();
         gh.helperMethods = ghObject.AddComponent<HelperMethods>();
         gh.stringToObjectMapper = ghObject.AddComponent<StringToObjectMapper>();
-        var inventoryObject = New("Inventory", scene.transform);
-        inventoryObject.AddComponent<NetworkObject>();
-        gh.inventory = inventoryObject.AddComponent<Inventory>();
-        gh.activePickupSlot = inventoryObject.AddComponent<ActivePickupSlot>();
-        FillSceneReferences(gh.inventory, false);
-        FillSceneReferences(gh.activePickupSlot, false);
         New("npc_seer", scene.transform);
 
         // The controller-preset prompt: its button applies the player's choice through the prompt's own Settings
@@ -101,6 +102,8 @@ public static class FirstScene
         var mainMenu = mainMenuObject.AddComponent<UIMainMenu>();
         mainMenu.settingsObject = New("Settings", mainMenuObject.transform).AddComponent<Settings>();
         mainMenu.howToPlay = New("HowToPlay", mainMenuObject.transform).AddComponent<HowToPlay>();
+        mainMenu.firstTimeSetup = New("FirstTimeSetup", mainMenuObject.transform);
+        mainMenu.firstTimeSetup.AddComponent<UIMainMenuFirstTimeSetup>().settingsObject = mainMenu.settingsObject;
         // The settings' per-weapon row templates: a label, then the row's control (two hand buttons, or a slider).
         var settings = mainMenu.settingsObject;
         settings.settingsCombatGroup = New("Combat", settings.transform).transform;
@@ -115,6 +118,7 @@ public static class FirstScene
         for (int depth = 0; depth < 2; depth++)
             foreach (var c in scene.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         mainMenu.buttonSaveSlot.AddComponent<Button>();
+        New("Text", mainMenu.buttonSaveSlot.transform).AddComponent<TMPro.TextMeshProUGUI>();
         scene.SetActive(true);
     }
 
@@ -146,15 +150,61 @@ public static class FirstScene
         head.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
         head.AddComponent<NetworkObject>();
         foreach (var side in new[] { PlayerHand.HandType.Left, PlayerHand.HandType.Right })
+        {
             New("Hand" + side, vrRoot.transform).AddComponent<PlayerHand>().handType = side;
+            New("ItemHighlightInfo" + side, vrRoot.transform).AddComponent<ItemHightlightInfo>();
+            var slot = New("Slot" + side, player.transform);
+            New("Sprite", slot.transform).AddComponent<SpriteRenderer>();
+            slot.AddComponent<Slot>().slotID = side == PlayerHand.HandType.Left ? Slot.SLOT_ID.LEFT_HAND : Slot.SLOT_ID.RIGHT_HAND;
+        }
         New("PlayerLiving", player.transform).AddComponent<PlayerLiving>();
         New("MockController", player.transform).AddComponent<PlayerMockController>();
         New("Minimap", player.transform).AddComponent<Minimap>();
         New("Model", player.transform).AddComponent<PlayerNetworkModel>();
+        var wrist = New("Inventory", player.transform);
+        var inventory = wrist.AddComponent<Inventory>();
+        wrist.AddComponent<ActivePickupSlot>();
+        // One row per player (at most four) in the wrist inventory's relic and stat lists.
+        inventory.uiParentOfPickupPlayers = Enumerable.Range(0, 4).Select(i => New("PickupsOfPlayer" + i, wrist.transform).AddComponent<GridLayoutGroup>().transform).ToArray();
+        inventory.uiParentOfPickupPlayerNameAndSettings = Enumerable.Range(0, 4).Select(i => New("PlayerSettings" + i, wrist.transform).AddComponent<StatScreen_PlayerSettings>()).ToArray();
+        inventory.networkedPlayerStats = Enumerable.Range(0, 4).Select(i => New("PlayerStats" + i, wrist.transform).AddComponent<NetworkedPlayerStatUI>()).ToArray();
         for (int depth = 0; depth < 3; depth++)
             foreach (var c in player.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         player.GetComponentInChildren<ComfortVignette>(true).gameObject.AddComponent<MeshRenderer>();
         return player;
+    }
+
+    /// <summary>The first floor's generator prefab: its building blocks (a ground, ceiling, door and wall piece), the
+    /// room types it grows and the special rooms per depth, all prefabs of their own (generation clears the generator's
+    /// children). Room layouts come from gamedata/world/overgrown_gatehouse.</summary>
+    static GameObject CreateWorldGenerator(Transform parent)
+    {
+        var go = New("WorldGenerator_OvergrownGatehouse", parent);
+        go.AddComponent<Unity.AI.Navigation.NavMeshSurface>();
+        go.AddComponent<WallPlacer>();
+        var generator = go.AddComponent<WorldGeneratorEvolved>();
+        generator.worldGeneratorFloor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE;
+        generator.enemySpawnPositionPrefab = New("EnemySpawnPosition", parent);
+        generator.enemySpawnPositionPrefab.AddComponent<EnemySpawnPosition>();
+        var details = generator.generationDetails;
+        details.folderName = "overgrown_gatehouse";
+        details.roomClusterSize = 3;
+        details.deepnessForEndRoom = 3;
+        var blocks = New("BaseGeneratorObjects", parent).AddComponent<BaseGeneratorObjects>();
+        blocks.groundMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.GroundMapping { identifier = "ground", gameObject4x4 = New("ground", blocks.transform) } };
+        blocks.ceilingMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.CeilingMapping { identifier = "stone", gameObject = New("stone", blocks.transform) } };
+        blocks.doorMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = "door", possibleObjects = new[] { New("door", blocks.transform) } } };
+        blocks.wallMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.WallMapping { wallType = "wall", wallHeights = new[] {
+            new WorldGeneratorEvolved.GenerationDetails.WallMapping.WallHeightDifferenceObject { height = 0, wallObject = New("wall", blocks.transform) } } } };
+        details.baseGeneratorObjects = blocks;
+        details.roomMappingsPrefab = New("RoomMappings", parent).AddComponent<RoomMapping>();
+        details.roomMappingsPrefab.roomMappingEntries = new[] { "start", "enemy", "end" }
+            .Select(t => new RoomMapping.RoomMappingEntry { identifier = t, variations = new[] { new RoomMapping.RoomMappingEntry.Variation() } }).ToArray();
+        details.wallspaceMappingsPrefab = New("WallspaceMappings", parent).AddComponent<RoomMapping>();
+        details.specialRoomsForDeepnesses = Enumerable.Range(0, details.deepnessForEndRoom + 1)
+            .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>(),
+                deadends = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>() }).ToArray();
+        return go;
     }
 
     static GameObject New(string name, Transform parent)

@@ -1008,7 +1008,7 @@ public class Settings : MonoBehaviour
             var idSecondaryHoldAngle = SECONDARY_HOLD_ANGLE + weapon.id;
 
             if (!settings.ContainsKey(idDominantHand))
-                settings.Add(idDominantHand, "right");
+                settings.Add(idDominantHand, settings.GetValueOrDefault(weapon.id == "swordknife" ? "dominant_hand_sword" : weapon.id == "crossbowdagger" ? "dominant_hand_crossbow" : "", "right"));
 
             if (!settings.ContainsKey(idPrimaryHoldAngle))
                 settings.Add(idPrimaryHoldAngle, "0");

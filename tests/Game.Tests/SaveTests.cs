@@ -1,0 +1,164 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+using STAT = PlayerStatistics.STATISTIC;
+
+public class SaveTests
+{
+    const string Current = "Slot_0/AncientSave_4.0.6.es3";
+
+    /// <summary>A new start of the program: what it held in memory (Easy Save's cached file, the cached slot
+    /// metadata) is gone, only the data folder stays.</summary>
+    static GameHandler Restart(string folder)
+    {
+        ES3.DeleteFile(GameHandler.INSTANCE.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
+        SaveGameHandler.ClearMetadataCache();
+        return GameBoot.Boot(folder);
+    }
+
+    /// <summary>A data folder holding save files written by an earlier game (key -> value per file).</summary>
+    static string FolderWith(params (string file, string key, object value)[] entries)
+    {
+        SaveGameHandler.ClearMetadataCache();
+        string folder = GameBoot.NewDataFolder();
+        Application.persistentDataPath = folder;
+        foreach (var (file, key, value) in entries)
+            ES3.Save(key, value, new ES3Settings { path = file });
+        return folder;
+    }
+
+    [Fact]
+    public void SecondStartReadsTheSaveAndSlotSummaryTheFirstWrote()
+    {
+        SaveGameHandler.ClearMetadataCache();
+        string folder = GameBoot.NewDataFolder();
+        var gh = GameBoot.Boot(folder);
+        for (int i = 0; i < 3; i++) Assert.True(Directory.Exists(Path.Combine(folder, "Slot_" + i)));
+        Assert.Equal(Current, gh.currentlyCachedSaveFileName);
+        Assert.True(File.Exists(Path.Combine(folder, SaveGameHandler.SAVE_METADATA_FILE_NAME)));
+
+        gh.playerLiving.GrandLibraryCoins = 7;
+        GameHandler.SaveAllValuesToFile(false);
+
+        gh = Restart(folder);
+        Assert.Equal(7, gh.playerLiving.GrandLibraryCoins);
+        Assert.Equal(7, SaveGameHandler.GetSlotInfo(0).coinsDonated);
+        Assert.False(gh.saveWasUpgradedThisSession);
+    }
+
+    [Fact]
+    public void OlderVersionSaveIsUpgradedIntoTheNewestVersionsFile()
+    {
+        string folder = FolderWith(("Slot_0/AncientSave_4.0.5.es3", "grand_library_coins", 5));
+
+        var gh = GameBoot.Boot(folder);
+
+        Assert.True(gh.saveWasUpgradedThisSession);
+        Assert.Equal(Current, gh.currentlyCachedSaveFileName);
+        Assert.Equal(5, gh.playerLiving.GrandLibraryCoins);
+        Assert.Equal(GameHandler.GetGameVersion(), ES3.Load("version_id_of_save", 0, new ES3Settings { path = Current }));
+    }
+
+    [Fact]
+    public void LoadingPicksTheNewestOlderSaveAndRecoversFromBackupsAndRootFiles()
+    {
+        // Of two older saves the newer one is taken.
+        var gh = GameBoot.Boot(FolderWith(("Slot_0/AncientSave_4.0.4.es3", "grand_library_coins", 4),
+            ("Slot_0/AncientSave_4.0.5.es3", "grand_library_coins", 5)));
+        Assert.Equal(5, gh.playerLiving.GrandLibraryCoins);
+
+        // A save that cannot be read is replaced by its backup.
+        string folder = FolderWith((Current + ".bac", "grand_library_coins", 9));
+        File.WriteAllText(Path.Combine(folder, Current), "[1, 2]");
+        gh = GameBoot.Boot(folder);
+        Assert.Equal(9, gh.playerLiving.GrandLibraryCoins);
+        Assert.False(gh.saveWasUpgradedThisSession);
+
+        // A save kept in the data folder itself (before slots existed) moves into the first slot.
+        folder = FolderWith(("AncientSave_4.0.6.es3", "grand_library_coins", 3));
+        gh = GameBoot.Boot(folder);
+        Assert.Equal(3, gh.playerLiving.GrandLibraryCoins);
+        Assert.False(File.Exists(Path.Combine(folder, "AncientSave_4.0.6.es3")));
+    }
+
+    [Fact]
+    public void OnlyASlotOtherThanTheActiveOneCanBeReset()
+    {
+        var gh = GameBoot.Boot(FolderWith());
+        GameHandler.SaveAllValuesToFile(false);
+        Assert.NotNull(SaveGameHandler.GetSlotInfo(0));
+
+        Assert.False(SaveGameHandler.ResetSaveSlot(0));
+        Assert.True(SaveGameHandler.SaveSlotExists(0));
+
+        SaveGameHandler.UpdateSlotMetadata(1, 0.5f, 1, 2, 3);
+        SaveGameHandler.SetLastUsedSlotIndex(0);
+        ES3.Save("x", 1, new ES3Settings { path = "Slot_1/AncientSave_4.0.6.es3" });
+        Assert.True(SaveGameHandler.SaveSlotExists(1));
+        Assert.True(SaveGameHandler.ResetSaveSlot(1));
+        Assert.False(SaveGameHandler.SaveSlotExists(1));
+        Assert.Null(SaveGameHandler.GetSlotInfo(1));
+    }
+
+    [Fact]
+    public void AChangedSettingIsReadBackOnTheNextStart()
+    {
+        string folder = FolderWith();
+        var gh = GameBoot.Boot(folder);
+        var settings = gh.mainMenu.settingsObject;
+        settings.ApplySetting("snap_turn_angle:90");
+        settings.SaveSettings();
+
+        gh = Restart(folder);
+        Assert.Equal("90", gh.mainMenu.settingsObject.settings["snap_turn_angle"]);
+    }
+
+    [Fact]
+    public void SavedSettingsGainNewDefaultsAndLegacyKeysAndOldHoldAnglesAreReset()
+    {
+        var old = new Dictionary<string, string> { { "dominant_hand_sword", "left" }, { "primary_hold_angle_swordknife", "30" } };
+        // A save of the current version keeps the hold angle; one from before version 78 has it reset.
+        var gh = GameBoot.Boot(FolderWith((Current, "settings", old)));
+        var s = gh.mainMenu.settingsObject.settings;
+        Assert.Equal("left", s["dominant_hand_swordknife"]);
+        Assert.Equal("45", s["snap_turn_angle"]);
+        Assert.Equal("30", s["primary_hold_angle_swordknife"]);
+
+        gh = GameBoot.Boot(FolderWith(("Slot_0/AncientSave_1.9.8.es3", "settings", old)));
+        Assert.Equal("0", gh.mainMenu.settingsObject.settings["primary_hold_angle_swordknife"]);
+    }
+
+    [Fact]
+    public void AnIncreasedStatisticIsKeptAcrossASaveAndStart()
+    {
+        string folder = FolderWith();
+        var gh = GameBoot.Boot(folder);
+        gh.playerStatistics.IncreasePlayerStatistic(STAT.CHESTS_OPENED, 2);
+        gh.playerStatistics.SaveStatistics();
+        GameHandler.SaveAllValuesToFile(false);
+
+        gh = Restart(folder);
+        Assert.Equal(2, gh.playerStatistics.GetValue<int>(STAT.CHESTS_OPENED));
+    }
+
+    [Fact]
+    public void StatisticsKeepTheirTypesAndScoreRulesAcrossAStart()
+    {
+        string folder = FolderWith();
+        var stats = GameBoot.Boot(folder).playerStatistics;
+        Assert.Equal(float.MaxValue, stats.GetValue<float>(STAT.FASTEST_WIN));
+        stats.SetHighLowScore(STAT.FASTEST_WIN, 312.5f, false);
+        stats.SetHighLowScore(STAT.FASTEST_WIN, 400f, false);
+        stats.SetHighLowScore(STAT.HIGHEST_NG_PLUS_WIN, 2);
+        stats.SetHighLowScore(STAT.HIGHEST_NG_PLUS_WIN, 1);
+        stats.SaveStatistics();
+        GameHandler.SaveAllValuesToFile(false);
+
+        stats = Restart(folder).playerStatistics;
+        Assert.Equal(312.5f, stats.GetValue<float>(STAT.FASTEST_WIN));
+        Assert.Equal(2, stats.GetValue<int>(STAT.HIGHEST_NG_PLUS_WIN));
+        stats.IncreasePlayerStatistic(STAT.HIGHEST_NG_PLUS_WIN);
+        Assert.Equal(3, stats.GetValue<int>(STAT.HIGHEST_NG_PLUS_WIN));
+    }
+}

@@ -1,0 +1,156 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Fusion;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class ScreenTests
+{
+    const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    /// <summary>A screen as its prefab holds it (under an inactive root, as assets sit): the component with its
+    /// authored children (texts, buttons, entries), filled the way the first scene fills its objects. Moved to
+    /// the scene root it becomes a scene object and starts.</summary>
+    static T Build<T>(string name, params Type[] with) where T : Component
+    {
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var go = new GameObject(name);
+        go.transform.SetParent(prefabs.transform, false);
+        foreach (var t in with) go.AddComponent(t);
+        var screen = go.AddComponent<T>();
+        var fill = typeof(FirstScene).GetMethod("FillSceneReferences", BindingFlags.Static | BindingFlags.NonPublic);
+        for (int depth = 0; depth < 2; depth++)
+            foreach (var c in go.GetComponentsInChildren<MonoBehaviour>(true)) fill.Invoke(null, new object[] { c, true });
+        return screen;
+    }
+
+    static void Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private).Invoke(target, args);
+
+    [Fact]
+    public void GameOverSummaryShowsTheRunsInsightAndBeastBlood()
+    {
+        var gh = GameBoot.Boot();
+        var pl = gh.playerLiving;
+        gh.currentFloor = DUNGEON_FLOOR.DUNGEON_APPROACH;
+        pl.statsNewWeaponPartsFoundThisRun.AddRange(new[] { "story_flail", "story_tome" });
+        pl.statsBeastBloodCollectedThisRun[0] = 300;
+        pl.deathsThisRun = 1;
+        pl.newGamePlusLevel = 1;
+        pl.gameOverUI = Build<GameOverUI>("GameOverUI", typeof(NetworkObject), typeof(Animator)).gameObject;
+
+        Call(pl, "SpawnGameOverUi");
+        var ui = UnityEngine.Object.FindObjectOfType<GameOverUI>();
+        Assert.Equal("2", ui.entryNewWeaponParts.txtEntryAmount.text);
+        Assert.Equal("300", ui.entryBeastDamage.txtEntryAmount.text);
+        // 300 x 0.8 (one death) x 0.33 (lost in NG+) = 79
+        Assert.Equal("-221", ui.entryBeastDeathPenalties.txtEntryAmount.text);
+
+        int blood = pl.BeastBlood;
+        ui.CountUpInsight();
+        ui.CountUpBeastBlood();
+        PlayerLoopRunner.RunFrames(120);
+        Assert.Equal("+8<sprite=0>", ui.txtInsightGained.text);
+        Assert.Equal("+79<sprite=1>", ui.txtTotalBeastBlood.text);
+        Assert.Equal(blood + 79, pl.BeastBlood);
+    }
+
+    [Fact]
+    public void BuyingACosmeticWithCoinsIsSavedAndTheSupporterPackStaysLocked()
+    {
+        var gh = GameBoot.Boot();
+        var look = Build<UIChangeMPPlayerLook>("ChangeLook");
+        var hat = ScriptableObject.CreateInstance<VoxelCosmeticData>();
+        hat.id = 7; hat.slot = CosmeticSlot.Hat; hat.price = 30; hat.isBuyable = true;
+        look.voxelDatabase.allCosmetics.Add(hat);
+        look.unsavedCosmeticChangesTranslationId = "cosmetics_unsaved";
+        look.warningIndicator.AddComponent<TextMeshProUGUI>();
+        look.transform.SetParent(null, false);
+        PlayerLoopRunner.RunUntil(() => gh.premiumAddonManager.LoadedOnce, 600);
+        Assert.False(gh.premiumAddonManager.OwnsAddon(PremiumAddonManager.PremiumAddonId.SupporterPack));
+
+        gh.playerLiving.GrandLibraryCoins = 20;
+        look.ShowBuyCosmeticDialog(hat);
+        Assert.False(look.buyCosmeticButton.interactable);
+        look.OnBuyCosmeticConfirmed();
+        Assert.False(ES3.KeyExists("cosmetic_purchased_7", gh.e3Settings));
+
+        gh.playerLiving.GrandLibraryCoins = 50;
+        look.ShowBuyCosmeticDialog(hat);
+        look.OnBuyCosmeticConfirmed();
+        Assert.True(ES3.KeyExists("cosmetic_purchased_7", gh.e3Settings));
+        Assert.Equal(20, gh.playerLiving.GrandLibraryCoins);
+        Assert.Equal(7, gh.playerController.GetPlayerCosmetics().hat.id);
+    }
+
+    [Fact]
+    public void HomeBaseDialogueShowsTheTextOfItsLuaFile()
+    {
+        var gh = GameBoot.Boot();
+        var bubble = Build<SpeechbubbleNew>("npc_acolyte");
+        bubble.fileName = "acolyte";
+        bubble.firstDialog = "start";
+        bubble.speechbubbleButtonPrefab = Build<SpeechbubbleButton>("ChoiceButton").gameObject;
+        bubble.transform.position = gh.playerLiving.transform.position;
+        bubble.transform.SetParent(null, false);
+        PlayerLoopRunner.RunUntil(() => bubble.IsLoaded, 60);
+
+        bubble.OpenBubble();
+        bubble.OnPressTalk();
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.canContinue, 600));
+        Assert.Equal("Welcome back, wanderer.", bubble.txtText.text);
+
+        Call(bubble, "TriggerPressed");
+        var choices = bubble.buttonChoices.GetComponentsInChildren<SpeechbubbleButton>().Select(b => b.btnText.text).ToArray();
+        Assert.Equal(new[] { "Tell me about the dungeon.", "Farewell." }, choices);
+    }
+
+    [Fact]
+    public void BugReportCarriesSaveAndLogsAndFailsWithoutAReportAddress()
+    {
+        var gh = GameBoot.Boot();
+        Environment.SetEnvironmentVariable(BugReportSender.REPORT_URL_VARIABLE, null);
+        GameHandler.SaveAllValuesToFile(false);
+        var screen = Build<ReportIssueScreen>("ReportIssue");
+        screen.buttonSendReport.gameObject.AddComponent<TextMeshProUGUI>();
+        screen.transform.SetParent(null, false);
+
+        screen.OnOpenIssueReporter();
+        var payload = (BugReportPayload)typeof(ReportIssueScreen).GetField("_payload", Private).GetValue(screen);
+        Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(Application.persistentDataPath, gh.currentlyCachedSaveFileName)), payload.SaveFileBytes);
+        Assert.Equal(gh.GetLogQueue(), payload.RecentLogs);
+        Assert.Contains("\"SaveFileBytes\"", screen.bugReportMetadata.text);
+
+        Assert.False(BugReportSender.SendReport(payload).Result);
+        screen.AddKeyToDescription("x");
+        Call(screen, "SendBugReport");
+        Assert.True(PlayerLoopRunner.RunUntil(() => screen.buttonSendReport.interactable, 60));
+        Assert.True(screen.gameObject.activeSelf);
+        Assert.Equal("Send Report", screen.buttonSendReport.GetComponentInChildren<TextMeshProUGUI>().text);
+    }
+
+    [Fact]
+    public void ARoomReadFromItsFileAndSavedAgainGivesAnEqualFile()
+    {
+        GameBoot.Boot();
+        var creator = new GameObject("RoomCreator").AddComponent<RoomCreator>();
+        var room = Assert.Single(creator.ReadAllRoomFilesFromDisk("overgrown_gatehouse"));
+        string first = System.IO.Path.Combine(Application.persistentDataPath, "first.room"), second = first.Replace("first", "second");
+        try
+        {
+            Environment.SetEnvironmentVariable("SFB_PATH", first);
+            creator.SaveRoomFile(room);
+            Environment.SetEnvironmentVariable("SFB_PATH", second);
+            creator.SaveRoomFile(JsonUtility.FromJson<RoomCreator.RoomFile>(System.IO.File.ReadAllText(first)));
+        }
+        finally { Environment.SetEnvironmentVariable("SFB_PATH", null); }
+
+        Assert.Equal(System.IO.File.ReadAllText(first), System.IO.File.ReadAllText(second));
+        var saved = JsonUtility.FromJson<RoomCreator.RoomFile>(System.IO.File.ReadAllText(second));
+        Assert.Equal(("start", "overgrown", 9), (saved.type, saved.theme, saved.baseTiles.Count));
+        Assert.Equal(new Vector2Int(2, 1), Assert.Single(saved.baseTiles, t => t.isDoor).pos);
+    }
+}
