@@ -38,7 +38,9 @@ public static class FirstScene
         var networkHandlerPrefab = New("NetworkHandler", prefabs.transform);
         var networkHandlerTemplate = networkHandlerPrefab.AddComponent<NetworkHandler>();
         networkHandlerTemplate.playerPrefab = CreatePlayer(prefabs.transform).GetComponent<NetworkObject>();
-        networkHandlerTemplate.statScreenPrefab = New("StatScreen", prefabs.transform); // its art is not here: a blank placeholder
+        // The stat screen and the stand-in rig shown while connecting are art only: blank placeholders.
+        networkHandlerTemplate.statScreenPrefab = New("StatScreen", prefabs.transform);
+        networkHandlerTemplate.playerRigPrefabDummyForConnecting = New("ConnectingRig", prefabs.transform);
         UnityEngine.Object.Instantiate(networkHandlerPrefab, scene.transform).name = "NetworkHandler";
 
         var audioManager = New("AudioManager", scene.transform).AddComponent<AudioManager>();
@@ -62,6 +64,7 @@ public static class FirstScene
         gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform) };
         gh.debugSettings.debugVersionCode = "";
         gh.currentFloor = DUNGEON_FLOOR.HOME_BASE;
+        gh.impactHandler = ghObject.AddComponent<ImpactHandler>();
         gh.dropTableHandler = ghObject.AddComponent<DropTableHandler>();
         gh.progressHandler = ghObject.AddComponent<ProgressHandler>();
         gh.premiumAddonManager = ghObject.AddComponent<PremiumAddonManager>();
@@ -93,7 +96,7 @@ public static class FirstScene
     }
 
     /// <summary>The additive "HomeBase" scene: the main menu with its settings and how-to-play screens, the pause
-    /// screen and the named spots the game finds.</summary>
+    /// screen, the home base's networked objects (none authored here) and the named spots the game finds.</summary>
     static void LoadHomeBase()
     {
         var scene = new GameObject("HomeBase");
@@ -113,11 +116,13 @@ public static class FirstScene
         settings.tabs = new[] { "Misc", "Audio", "Controls" }.Select(t => New("Tab" + t, settings.transform)).ToArray();
         settings.buttonTabs = settings.tabs.Select(t => (Button)Control(New("Button" + t.name, settings.transform), typeof(Button))).ToArray();
         New("PauseScreen", scene.transform).AddComponent<PauseScreen>();
+        New("HomebaseNetworkedObjects", scene.transform).AddComponent<HomebaseNetworkedObjects>();
         New("SpawnOnStartup", scene.transform);
         New("HomeBaseObject", scene.transform);
         for (int depth = 0; depth < 2; depth++)
             foreach (var c in scene.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         mainMenu.buttonSaveSlot.AddComponent<Button>();
+        New("Text", mainMenu.moddingErrorsObj.transform).AddComponent<TMPro.TextMeshProUGUI>();
         New("Text", mainMenu.buttonSaveSlot.transform).AddComponent<TMPro.TextMeshProUGUI>();
         scene.SetActive(true);
     }
@@ -157,11 +162,20 @@ public static class FirstScene
             New("Sprite", slot.transform).AddComponent<SpriteRenderer>();
             slot.AddComponent<Slot>().slotID = side == PlayerHand.HandType.Left ? Slot.SLOT_ID.LEFT_HAND : Slot.SLOT_ID.RIGHT_HAND;
         }
-        New("PlayerLiving", player.transform).AddComponent<PlayerLiving>();
+        var living = New("PlayerLiving", player.transform).AddComponent<PlayerLiving>();
+        living.destroyOnDeath = false; // the rig stays when the player dies: the game-over screen follows
+        var gameOver = New("GameOverUI", parent);
+        gameOver.AddComponent<NetworkObject>();
+        gameOver.AddComponent<Animator>();
+        gameOver.AddComponent<GameOverUI>();
+        for (int depth = 0; depth < 2; depth++) // the screen's table entries, then their texts
+            foreach (var c in gameOver.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        living.gameOverUI = gameOver;
         New("MockController", player.transform).AddComponent<PlayerMockController>();
         New("Minimap", player.transform).AddComponent<Minimap>();
         New("Model", player.transform).AddComponent<PlayerNetworkModel>();
         var wrist = New("Inventory", player.transform);
+        wrist.AddComponent<NetworkObject>(); // the inventory finds its owner (and so its slots) through its own NetworkObject
         var inventory = wrist.AddComponent<Inventory>();
         wrist.AddComponent<ActivePickupSlot>();
         // One row per player (at most four) in the wrist inventory's relic and stat lists.
@@ -171,6 +185,8 @@ public static class FirstScene
         for (int depth = 0; depth < 3; depth++)
             foreach (var c in player.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         player.GetComponentInChildren<ComfortVignette>(true).gameObject.AddComponent<MeshRenderer>();
+        inventory.pickupInfosObj.AddComponent<Image>(); // the relic icon the wrist inventory lists
+        inventory.pickupInfosObj.AddComponent<UIPickupImage>();
         return player;
     }
 
@@ -217,7 +233,7 @@ public static class FirstScene
     /// <summary>A scene object's authored parts: each empty reference to a plain object, an asset, a text, button
     /// or other engine component (and, inside a prefab, to the game's own helper behaviours) gets a child object
     /// that holds it, as the scene's hierarchy would.</summary>
-    static void FillSceneReferences(Component owner, bool withBehaviours)
+    public static void FillSceneReferences(Component owner, bool withBehaviours)
     {
         for (var type = owner.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

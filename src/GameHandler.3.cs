@@ -559,7 +559,7 @@ public partial class GameHandler : MonoBehaviour
 
     public CONNECT_TYPE GetConnectTypeForPlatform()
     {
-        return CONNECT_TYPE.STEAM;
+        return debugSettings.enabled ? debugSettings._connectType : CONNECT_TYPE.STEAM;
     }
     
     private bool IsRunningOnProton()

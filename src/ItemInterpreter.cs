@@ -830,7 +830,7 @@ public class ItemInterpreter : MonoBehaviour
             // are two slashes, so the index is 1, which is wrong; the last segment is index 2.
             var foldNumber = lPath.Count(x => x == '/') - 1;
             var id = x[foldNumber].Split('.')[0];
-            PickupDiskRepresentation pickup = new PickupDiskRepresentation(result.Item1, lPath, id, null);
+            PickupDiskRepresentation pickup = new PickupDiskRepresentation(result.Item1, lPath, id, result.Item2);
 
             // Drops the ".lua" suffix, four characters, to find an image with the same base name.
             // A PNG is preferred over a PSD.

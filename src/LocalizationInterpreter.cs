@@ -47,7 +47,9 @@ public class LocalizationInterpreter : MonoBehaviour
         {
             // The file name without extension becomes the language id, for example
             // "gamedata/language/english.csv" gives "english".
-            Language language = new Language(item.Key.Split('/').Last().Replace(".csv", string.Empty));
+            // Files of the same language (the game's and each mod's) fill one Language.
+            string languageId = item.Key.Split('/').Last().Replace(".csv", string.Empty);
+            Language language = availableLanguages.FirstOrDefault(x => x.id == languageId) ?? new Language(languageId);
             string[] idTranslationSplit = item.Value.content.Split('\n');
             foreach (string line in idTranslationSplit)
             {
@@ -67,7 +69,8 @@ public class LocalizationInterpreter : MonoBehaviour
                     }
                 }
             }
-            availableLanguages.Add(language);
+            if (!availableLanguages.Contains(language))
+                availableLanguages.Add(language);
         }
 
         // First throws if languages were loaded but none has the id "english".

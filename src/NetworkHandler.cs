@@ -72,10 +72,14 @@ public class NetworkHandler : MonoBehaviour, INetworkRunnerCallbacks
         (bool isPublic, int maxPlayers, bool allowMods, bool allowMonke) pLobbySettings, bool pJoinOnly)
     {
         _runner = gameObject.AddComponent<NetworkRunner>();
-        // Photon admits players with their Steam ticket, so there is no room without the Steam client.
-        if (!SteamManager.Initialized)
+        // Photon admits players with their platform's ticket: Steam needs the Steam client, Oculus the user's auth
+        // values; the Fusion debug connection needs neither.
+        CONNECT_TYPE connectType = GI.GetConnectTypeForPlatform();
+        string error = connectType == CONNECT_TYPE.STEAM && !SteamManager.Initialized ? "steam_not_initialized"
+            : connectType == CONNECT_TYPE.OCULUS && string.IsNullOrEmpty(GI.oculusAuthValues.userID) ? "oculus_no_auth_values" : null;
+        if (error != null)
         {
-            pCallback((null, "steam_not_initialized"));
+            pCallback((null, error));
             Destroy(gameObject);
             return;
         }

@@ -37,8 +37,20 @@ namespace Fusion
         public NetworkBehaviourId Id => Link is { } l ? new NetworkBehaviourId { Object = l.Object.Id, Behaviour = l.Index } : new NetworkBehaviourId { Behaviour = -1 };
         /// <summary>Networked state may be edited in the inspector (only before spawning).</summary>
         public bool IsEditorWritable => Object == null;
-        /// <summary>Weaved RPC bodies run when this is set; here every call of an RPC method is its local invocation.</summary>
-        protected bool InvokeRpc { get => true; set { } }
+        /// <summary>Weaved RPC bodies run when this is set: a call of an RPC method is its local invocation when the local
+        /// peer is among the RPC's targets (an RPC to the proxies does not run on the authority that sends it).</summary>
+        protected bool InvokeRpc
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                var rpc = new System.Diagnostics.StackFrame(1).GetMethod()?.GetCustomAttribute<RpcAttribute>();
+                if (rpc == null || Object == null) return true;
+                return (rpc.Targets & RpcTargets.StateAuthority) != 0 && HasStateAuthority || (rpc.Targets & RpcTargets.InputAuthority) != 0 && HasInputAuthority
+                    || (rpc.Targets & RpcTargets.Proxies) != 0 && !HasStateAuthority && !HasInputAuthority;
+            }
+            set { }
+        }
 
         public virtual void Spawned() { }
         public virtual void Despawned(NetworkRunner runner, bool hasState) { }

@@ -45,4 +45,35 @@ public class RunTests
         Assert.NotNull(generator.GetRoomAtRealPos(gh.playerController.transform.position));
         Assert.True(gh.runSaveManager.HasValidSaveSlot());
     }
+
+    [Fact]
+    public void ASavedRunIsContinuedFromTheMainMenuAfterARestartOnItsFloorWithItsSeedAndThePlayersCash()
+    {
+        string folder = GameBoot.NewDataFolder();
+        var gh = GameBoot.Boot(folder);
+        StartRun(gh, "4242");
+        gh.playerLiving.CurrentCash = 37;
+        RunSaveManager.SavedRun saved = null;
+        gh.runSaveManager.StoreSavedRunForCurrentMode(false, run => saved = run);
+        Assert.True(PlayerLoopRunner.RunUntil(() => saved != null, 600), "the run was not saved");
+
+        // A new start of the program: only the data folder stays.
+        ES3.DeleteFile(gh.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
+        SaveGameHandler.ClearMetadataCache();
+        gh = GameBoot.Boot(folder);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
+        Assert.True(gh.mainMenu.continueLastRunButtonDungeon.activeSelf);
+        Assert.Equal(0, gh.playerLiving.CurrentCash);
+
+        bool loaded = false;
+        gh.runSaveManager.RunLoaded += () => loaded = true;
+        gh.mainMenu.ContinueLastRun(false);
+        Assert.True(PlayerLoopRunner.RunUntil(() => loaded, 3000), "the saved run was not continued");
+
+        Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
+        Assert.Equal(saved.GlobalData.WorldGenConfig, gh.currentWorldGenerator.worldGenConfig.Encode());
+        Assert.Equal(4242, gh.currentWorldGenerator.seed);
+        Assert.Equal(37, gh.playerLiving.CurrentCash);
+        Assert.NotNull(gh.currentWorldGenerator.GetRoomAtRealPos(gh.playerController.transform.position));
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using Fusion;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,17 +13,15 @@ public class ScreenTests
     /// <summary>A screen as its prefab holds it (under an inactive root, as assets sit): the component with its
     /// authored children (texts, buttons, entries), filled the way the first scene fills its objects. Moved to
     /// the scene root it becomes a scene object and starts.</summary>
-    static T Build<T>(string name, params Type[] with) where T : Component
+    static T Build<T>(string name) where T : Component
     {
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
         var go = new GameObject(name);
         go.transform.SetParent(prefabs.transform, false);
-        foreach (var t in with) go.AddComponent(t);
         var screen = go.AddComponent<T>();
-        var fill = typeof(FirstScene).GetMethod("FillSceneReferences", BindingFlags.Static | BindingFlags.NonPublic);
         for (int depth = 0; depth < 2; depth++)
-            foreach (var c in go.GetComponentsInChildren<MonoBehaviour>(true)) fill.Invoke(null, new object[] { c, true });
+            foreach (var c in go.GetComponentsInChildren<MonoBehaviour>(true)) FirstScene.FillSceneReferences(c, true);
         return screen;
     }
 
@@ -40,7 +37,6 @@ public class ScreenTests
         pl.statsBeastBloodCollectedThisRun[0] = 300;
         pl.deathsThisRun = 1;
         pl.newGamePlusLevel = 1;
-        pl.gameOverUI = Build<GameOverUI>("GameOverUI", typeof(NetworkObject), typeof(Animator)).gameObject;
 
         Call(pl, "SpawnGameOverUi");
         var ui = UnityEngine.Object.FindObjectOfType<GameOverUI>();
@@ -90,6 +86,10 @@ public class ScreenTests
     public void HomeBaseDialogueShowsTheTextOfItsLuaFile()
     {
         var gh = GameBoot.Boot();
+        // The game starts in the main menu, high above the home base; leaving it puts the player back down.
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
+        gh.mainMenu.CloseMainMenu();
+        PlayerLoopRunner.RunFrames(2);
         var bubble = Build<SpeechbubbleNew>("npc_acolyte");
         bubble.fileName = "acolyte";
         bubble.firstDialog = "start";
@@ -151,6 +151,7 @@ public class ScreenTests
         Assert.Equal(System.IO.File.ReadAllText(first), System.IO.File.ReadAllText(second));
         var saved = JsonUtility.FromJson<RoomCreator.RoomFile>(System.IO.File.ReadAllText(second));
         Assert.Equal(("start", "overgrown", 9), (saved.type, saved.theme, saved.baseTiles.Count));
-        Assert.Equal(new Vector2Int(2, 1), Assert.Single(saved.baseTiles, t => t.isDoor).pos);
+        Assert.Equal(new[] { (new Vector2Int(0, 1), "dont_generate"), (new Vector2Int(2, 1), "default") },
+            saved.baseTiles.Where(t => t.isDoor).Select(t => (t.pos, t.doorType)));
     }
 }

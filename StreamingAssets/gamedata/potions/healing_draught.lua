@@ -19,3 +19,8 @@ end
 
 function onPotionRunOut(effectInstance)
 end
+
+-- While the draught works, it mends one health every global tick.
+function onGlobalTick()
+    player.Heal(1)
+end

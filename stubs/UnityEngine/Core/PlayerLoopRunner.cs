@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine (Unity engine): the engine's player loop. The host calls Frame() to advance one frame.
 using System;
+using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,6 +29,8 @@ namespace UnityEngine
         // Advances one frame: time, fixed steps, Start, Update, coroutines, Invoke, LateUpdate, destroys, end of frame.
         public static void Frame()
         {
+            // As in Unity, awaited tasks continue on the main thread, inside the frame (after Update).
+            if (SynchronizationContext.Current != s_MainThreadContext) SynchronizationContext.SetSynchronizationContext(s_MainThreadContext);
             SceneManager.ProcessPending();
             Time.BeginFrame(frameDeltaTime);
             RunStarts();
@@ -42,6 +45,7 @@ namespace UnityEngine
             }
             RunStarts();
             ForEachBehaviour(b => b.Msgs.Update);
+            s_MainThreadContext.RunPending();
             ResumeCoroutines();
             RunInvokes();
             RunStarts();
@@ -71,8 +75,24 @@ namespace UnityEngine
             return cond();
         }
         // Destroys every object and clears the loop's static state (time, scenes, queues, events).
+        static readonly MainThreadContext s_MainThreadContext = new MainThreadContext();
+
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> m_Pending = new();
+            public override void Post(SendOrPostCallback d, object state) => m_Pending.Enqueue((d, state));
+            public override void Send(SendOrPostCallback d, object state) => d(state);
+            internal void RunPending()
+            {
+                for (int n = m_Pending.Count; n > 0 && m_Pending.TryDequeue(out var p); n--)
+                    try { p.Item1(p.Item2); } catch (Exception e) { Debug.LogException(e); }
+            }
+            internal void Clear() { while (m_Pending.TryDequeue(out _)) { } }
+        }
+
         public static void Reset()
         {
+            s_MainThreadContext.Clear();
             foreach (var go in s_GameObjects.ToArray())
                 if (!go.m_Destroyed && go.m_Transform.m_Parent is null) DestroyNow(go);
             foreach (var a in s_Assets) a.m_Destroyed = true;

@@ -9,3 +9,8 @@ function onLoad()
     pickup.spawnsIn = { "chest", "shop" }
     pickup.supportedInMultiplayer = true
 end
+
+function onPickup()
+    pickup.RegisterItem()
+    player.MaxHealth = player.MaxHealth + 2
+end
