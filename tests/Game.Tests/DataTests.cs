@@ -11,9 +11,7 @@ public class DataTests
     internal static GameHandler Restart(string folder)
     {
         GameHandler.SaveAllValuesToFile(false);
-        ES3.DeleteFile(GameHandler.INSTANCE.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
-        SaveGameHandler.ClearMetadataCache();
-        return GameBoot.Boot(folder);
+        return GameBoot.Restart(folder);
     }
 
     /// <summary>A relic as a chest or shop spawns it: forced to one id, with the mesh builder beside it.</summary>

@@ -14,8 +14,17 @@ public static class GameBoot
     public static GameHandler Boot(string dataFolder = null, string preset = "index")
     {
         PlayerLoopRunner.Reset();
+        SaveGameHandler.ClearMetadataCache();
         var gh = FirstScene.Load(FirstScene.FindStreamingAssets(), dataFolder ?? NewDataFolder(), preset);
         Assert.True(FirstScene.RunUntilInitialized(gh), "the game did not finish its startup");
         return gh;
+    }
+
+    /// <summary>A new start of the program on the same data folder: what the last one held in memory (Easy Save's
+    /// cached file) is gone, only the folder stays.</summary>
+    public static GameHandler Restart(string dataFolder)
+    {
+        ES3.DeleteFile(GameHandler.INSTANCE.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
+        return Boot(dataFolder);
     }
 }

@@ -57,10 +57,7 @@ public class RunTests
         gh.runSaveManager.StoreSavedRunForCurrentMode(false, run => saved = run);
         Assert.True(PlayerLoopRunner.RunUntil(() => saved != null, 600), "the run was not saved");
 
-        // A new start of the program: only the data folder stays.
-        ES3.DeleteFile(gh.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
-        SaveGameHandler.ClearMetadataCache();
-        gh = GameBoot.Boot(folder);
+        gh = GameBoot.Restart(folder);
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
         Assert.True(gh.mainMenu.continueLastRunButtonDungeon.activeSelf);
         Assert.Equal(0, gh.playerLiving.CurrentCash);

@@ -8,15 +8,6 @@ public class SaveTests
 {
     const string Current = "Slot_0/AncientSave_4.0.6.es3";
 
-    /// <summary>A new start of the program: what it held in memory (Easy Save's cached file, the cached slot
-    /// metadata) is gone, only the data folder stays.</summary>
-    static GameHandler Restart(string folder)
-    {
-        ES3.DeleteFile(GameHandler.INSTANCE.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
-        SaveGameHandler.ClearMetadataCache();
-        return GameBoot.Boot(folder);
-    }
-
     /// <summary>A data folder holding save files written by an earlier game (key -> value per file).</summary>
     static string FolderWith(params (string file, string key, object value)[] entries)
     {
@@ -31,7 +22,6 @@ public class SaveTests
     [Fact]
     public void SecondStartReadsTheSaveAndSlotSummaryTheFirstWrote()
     {
-        SaveGameHandler.ClearMetadataCache();
         string folder = GameBoot.NewDataFolder();
         var gh = GameBoot.Boot(folder);
         for (int i = 0; i < 3; i++) Assert.True(Directory.Exists(Path.Combine(folder, "Slot_" + i)));
@@ -41,7 +31,7 @@ public class SaveTests
         gh.playerLiving.GrandLibraryCoins = 7;
         GameHandler.SaveAllValuesToFile(false);
 
-        gh = Restart(folder);
+        gh = GameBoot.Restart(folder);
         Assert.Equal(7, gh.playerLiving.GrandLibraryCoins);
         Assert.Equal(7, SaveGameHandler.GetSlotInfo(0).coinsDonated);
         Assert.False(gh.saveWasUpgradedThisSession);
@@ -110,7 +100,7 @@ public class SaveTests
         settings.ApplySetting("snap_turn_angle:90");
         settings.SaveSettings();
 
-        gh = Restart(folder);
+        gh = GameBoot.Restart(folder);
         Assert.Equal("90", gh.mainMenu.settingsObject.settings["snap_turn_angle"]);
     }
 
@@ -138,7 +128,7 @@ public class SaveTests
         gh.playerStatistics.SaveStatistics();
         GameHandler.SaveAllValuesToFile(false);
 
-        gh = Restart(folder);
+        gh = GameBoot.Restart(folder);
         Assert.Equal(2, gh.playerStatistics.GetValue<int>(STAT.CHESTS_OPENED));
     }
 
@@ -155,7 +145,7 @@ public class SaveTests
         stats.SaveStatistics();
         GameHandler.SaveAllValuesToFile(false);
 
-        stats = Restart(folder).playerStatistics;
+        stats = GameBoot.Restart(folder).playerStatistics;
         Assert.Equal(312.5f, stats.GetValue<float>(STAT.FASTEST_WIN));
         Assert.Equal(2, stats.GetValue<int>(STAT.HIGHEST_NG_PLUS_WIN));
         stats.IncreasePlayerStatistic(STAT.HIGHEST_NG_PLUS_WIN);
