@@ -31,6 +31,7 @@ public static class Program
         {
             PlayerLoopRunner.Frame();
             if (PlayerLoopRunner.quitRequested) break;
+            if (frames < 0) System.Threading.Thread.Sleep((int)(PlayerLoopRunner.frameDeltaTime * 1000)); // until stopped: at the frame rate
         }
         return 0;
     }
