@@ -552,7 +552,7 @@ public partial class GameHandler : MonoBehaviour
         // Clearing these flags lets the pre-run and run-start events fire again on the next run.
         _hasPreRunStartInvoked = false;
         _hasRunStartInvoked = false;
-        InvokeModdingEvent(ModLoader.e_onPreGameReload);
+        InvokeModdingEvent(e_onPreGameReload);
         try
         {
             OnPreRunEnd?.Invoke();
@@ -773,7 +773,7 @@ public partial class GameHandler : MonoBehaviour
             }
         }
 
-        InvokeModdingEvent(ModLoader.e_onPostGameReload);
+        InvokeModdingEvent(e_onPostGameReload);
     }
 
     /// <summary>

@@ -718,8 +718,6 @@ public partial class GameHandler : MonoBehaviour
             // e_onRunStart maps to onRunStart, the name that is passed to Execute.
             _eventNameLookup[reps] = field.Name.Replace("e_", string.Empty);
         }
-        _eventNameLookup[ModLoader.e_onPreGameReload] = "onPreGameReload";
-        _eventNameLookup[ModLoader.e_onPostGameReload] = "onPostGameReload";
     }
 
     /// <summary>

@@ -19,11 +19,6 @@ public class ModLoader : MonoBehaviour
 
     public static string MODS_EXTRACTED_FOLDER_PATH => Path.Combine(Application.persistentDataPath, "mods", "extracted_content").Replace('\\', '/');
 
-    [ModdingEvent("onPreGameReload", "any", "This event gets called when a run ends, before the game is reset for the next one.")]
-    public static List<GenericRepresentation> e_onPreGameReload = new List<GenericRepresentation>();
-    [ModdingEvent("onPostGameReload", "any", "This event gets called when a run has ended and the game has been reset, after all events were registered again.")]
-    public static List<GenericRepresentation> e_onPostGameReload = new List<GenericRepresentation>();
-
     // The loader that was initialized last; the static readers take the enabled mods from it.
     private static ModLoader _current;
 
@@ -43,8 +38,6 @@ public class ModLoader : MonoBehaviour
         loadedMods.Clear();
         brokenMods.Clear();
         _modFilesRead = false;
-        e_onPreGameReload.Clear();
-        e_onPostGameReload.Clear();
 
         string root = MODS_EXTRACTED_FOLDER_PATH;
         if (!Directory.Exists(root))

@@ -8,7 +8,8 @@ public class ModdingTests
 {
     const string Relic = "function onLoad()\n    pickup.name = \"Lucky Coin\"\n    pickup.tier = 2\n    pickup.weight = 5\n    pickup.maxAmount = 1\n    pickup.spawnsIn = { \"chest\" }\nend\n";
     const string Base = "ticks = 0\nfunction onGameInitialized()\n    level = base.GetModSettingValueAsInt(\"level\", 1)\nend\n" +
-                        "function onGlobalTick()\n    ticks = ticks + 1\nend\nfunction onLevelChanged(value)\n    level = value\nend\n";
+                        "function onGlobalTick()\n    ticks = ticks + 1\nend\nfunction onLevelChanged(value)\n    level = value\nend\n" +
+                        "reloads = 0\nfunction onPostGameReload()\n    reloads = reloads + 1\nend\n";
 
     /// <summary>Writes a mod folder (mod.json and the given files) into a new save folder, as the mod browser extracts it.</summary>
     static string FolderWithMod(string modId, params (string path, string content)[] files)
@@ -40,6 +41,9 @@ public class ModdingTests
         Assert.Equal(1, script.Globals.Get("level").Number);
         PlayerLoopRunner.RunFrames(120);
         Assert.InRange(script.Globals.Get("ticks").Number, 3, 5);
+
+        gh.EndRun(false);
+        Assert.Equal(1, script.Globals.Get("reloads").Number);
     }
 
     [Fact]
