@@ -5,3 +5,19 @@ function onLoad()
     combo.orderInUI = 0
     combo.augmentSlotPrices = { 3, 6 }
 end
+
+-- The game runs these for the selected combo; the plain sword and knife need nothing extra.
+function onWeaponComboSelected()
+end
+
+function onRunStart()
+end
+
+function onTriggerPressed(weapon, hand, hasSomethingInHand)
+end
+
+function onTriggerReleased(weapon, hand, hasSomethingInHand)
+end
+
+function onSecondaryButtonPressed(weapon, hand)
+end
