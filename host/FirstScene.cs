@@ -70,6 +70,19 @@ public static class FirstScene
         gh.premiumAddonManager = ghObject.AddComponent<PremiumAddonManager>();
         gh.helperMethods = ghObject.AddComponent<HelperMethods>();
         gh.stringToObjectMapper = ghObject.AddComponent<StringToObjectMapper>();
+        // Art the game shows but that is not here, as blank placeholders: the first run's control hints, the weapon tutorial.
+        gh.stringToObjectMapper.mappingsAsset = ScriptableObject.CreateInstance<StringToObjectMappingsAsset>();
+        gh.stringToObjectMapper.mappingsAsset.mappings = new[] { new StringToObjectMappingsAsset.Mapping { id = "look_at_hint", obj = New("LookAtHint", prefabs.transform) } };
+        gh.stringToObjectMapper.mappingsAsset.mappings[0].obj.AddComponent<TMPro.TextMeshPro>();
+        gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);
+        gh.weaponTutorialUIPrefab.AddComponent<WeaponTutorialsUI>();
+        gh.worldMessagePopup = New("WorldMessagePopup", prefabs.transform);
+        gh.worldMessagePopup.AddComponent<WorldMessagePopup>().text = New("Text", gh.worldMessagePopup.transform).AddComponent<TMPro.TextMeshPro>();
+        gh.worldMessagePopupStat = New("WorldMessagePopupStat", prefabs.transform);
+        var statPopup = gh.worldMessagePopupStat.AddComponent<WorldMessagePopupStat>();
+        statPopup.text = New("Text", statPopup.transform).AddComponent<TMPro.TextMeshPro>();
+        statPopup.statNameText = New("StatName", statPopup.transform).AddComponent<TMPro.TextMeshPro>();
+        FillSceneReferences(statPopup, false);
         New("npc_seer", scene.transform);
 
         // The controller-preset prompt: its button applies the player's choice through the prompt's own Settings
@@ -171,8 +184,11 @@ public static class FirstScene
         for (int depth = 0; depth < 2; depth++) // the screen's table entries, then their texts
             foreach (var c in gameOver.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         living.gameOverUI = gameOver;
-        New("MockController", player.transform).AddComponent<PlayerMockController>();
-        New("Minimap", player.transform).AddComponent<Minimap>();
+        var controller = player.GetComponent<PlayerController>();
+        controller.playerMockController = New("MockController", player.transform).AddComponent<PlayerMockController>();
+        controller.minimap = New("Minimap", player.transform).AddComponent<Minimap>();
+        controller.minimap.minimapTile = New("MinimapTile", parent);
+        controller.minimap.minimapTile.AddComponent<SpriteRenderer>();
         New("Model", player.transform).AddComponent<PlayerNetworkModel>();
         var wrist = New("Inventory", player.transform);
         wrist.AddComponent<NetworkObject>(); // the inventory finds its owner (and so its slots) through its own NetworkObject
