@@ -10,8 +10,11 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-public static class FirstScene
+public static partial class FirstScene
 {
+    /// <summary>The prefabs the game finds by name (StringToObjectMapper's asset), gathered while the scene is built.</summary>
+    static readonly System.Collections.Generic.List<StringToObjectMappingsAsset.Mapping> mappings = new();
+
     public static string FindStreamingAssets([System.Runtime.CompilerServices.CallerFilePath] string thisFile = "")
     {
         foreach (var start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory, Path.GetDirectoryName(thisFile) })
@@ -71,9 +74,8 @@ public static class FirstScene
         gh.helperMethods = ghObject.AddComponent<HelperMethods>();
         gh.stringToObjectMapper = ghObject.AddComponent<StringToObjectMapper>();
         // Art the game shows but that is not here, as blank placeholders: the first run's control hints, the weapon tutorial.
-        gh.stringToObjectMapper.mappingsAsset = ScriptableObject.CreateInstance<StringToObjectMappingsAsset>();
-        gh.stringToObjectMapper.mappingsAsset.mappings = new[] { new StringToObjectMappingsAsset.Mapping { id = "look_at_hint", obj = New("LookAtHint", prefabs.transform) } };
-        gh.stringToObjectMapper.mappingsAsset.mappings[0].obj.AddComponent<TMPro.TextMeshPro>();
+        mappings.Clear();
+        Map("look_at_hint", New("LookAtHint", prefabs.transform)).AddComponent<TMPro.TextMeshPro>();
         gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);
         gh.weaponTutorialUIPrefab.AddComponent<WeaponTutorialsUI>();
         gh.worldMessagePopup = New("WorldMessagePopup", prefabs.transform);
@@ -93,6 +95,8 @@ public static class FirstScene
             .onClick.AddListener(() => { promptSettings.SetControllerPresetTo(presetChoice); gh.selectPresetPrompt.SetActive(false); });
         gh.selectPresetPrompt.SetActive(false);
 
+        gh.stringToObjectMapper.mappingsAsset = ScriptableObject.CreateInstance<StringToObjectMappingsAsset>();
+        gh.stringToObjectMapper.mappingsAsset.mappings = mappings.ToArray();
         scene.SetActive(true);
         return gh;
     }
@@ -237,6 +241,13 @@ public static class FirstScene
             .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>(),
                 deadends = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>() }).ToArray();
         return go;
+    }
+
+    /// <summary>Lists a prefab in the StringToObjectMapper under an id.</summary>
+    static GameObject Map(string id, GameObject prefab)
+    {
+        mappings.Add(new StringToObjectMappingsAsset.Mapping { id = id, obj = prefab });
+        return prefab;
     }
 
     static GameObject New(string name, Transform parent)

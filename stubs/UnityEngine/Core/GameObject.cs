@@ -161,12 +161,13 @@ namespace UnityEngine
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => m_Components.Where(c => !c.m_Destroyed && type.IsInstanceOfType(c)).ToArray();
 
+        // Unity's rule: the object a lookup is called on is searched even when inactive; inactive children are skipped.
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
             yield return this;
             foreach (var ch in m_Transform.m_Children.ToArray())
-                foreach (var g in ch.m_GameObject.SelfAndDescendants(includeInactive)) yield return g;
+                if (includeInactive || ch.m_GameObject.activeInHierarchy)
+                    foreach (var g in ch.m_GameObject.SelfAndDescendants(includeInactive)) yield return g;
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -189,7 +190,7 @@ namespace UnityEngine
         internal IEnumerable<GameObject> SelfAndAncestors(bool includeInactive)
         {
             for (Transform t = m_Transform; t is not null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeInHierarchy) yield return t.m_GameObject;
+                if (includeInactive || t == m_Transform || t.m_GameObject.activeInHierarchy) yield return t.m_GameObject;
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -221,6 +222,7 @@ namespace UnityEngine
         }
         public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
+            if (!activeInHierarchy) return;
             foreach (var g in SelfAndDescendants(false)) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
         }
 
