@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -26,5 +27,34 @@ public static class GameBoot
     {
         ES3.DeleteFile(GameHandler.INSTANCE.currentlyCachedSaveFileName, new ES3Settings(ES3.Location.Cache));
         return Boot(dataFolder);
+    }
+
+    /// <summary>The run preparation panel, as the home base holds it: a networked object with its seed field,
+    /// spawned by the game's own instantiation path.</summary>
+    public static UIPrepareRun SpawnPreparationPanel(GameHandler gh)
+    {
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var prefab = new GameObject("UIPrepareRun");
+        prefab.transform.SetParent(prefabs.transform);
+        prefab.AddComponent<Fusion.NetworkObject>();
+        var seedField = new GameObject("InputCustomSeed");
+        seedField.transform.SetParent(prefab.transform);
+        prefab.AddComponent<UIPrepareRun>().inputCustomSeed = seedField.AddComponent<TMPro.TMP_InputField>();
+        return gh.QueueInstantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<UIPrepareRun>();
+    }
+
+    /// <summary>Starts a run with the given seed from the preparation panel and runs frames until its floor is generated.</summary>
+    public static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
+    {
+        var panel = SpawnPreparationPanel(gh);
+        panel.inputCustomSeed.text = seed;
+        bool started = false;
+        gh.RunStarted += () => started = true;
+        panel.OnStartClick();
+        var generator = gh.worldGeneratorList.Single();
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
+        Assert.True(started);
+        return generator;
     }
 }

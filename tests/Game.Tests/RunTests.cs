@@ -4,40 +4,12 @@ using Xunit;
 
 public class RunTests
 {
-    /// <summary>The run preparation panel, as the home base holds it: a networked object with its seed field,
-    /// spawned by the game's own instantiation path.</summary>
-    static UIPrepareRun SpawnPreparationPanel(GameHandler gh)
-    {
-        var prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        var prefab = new GameObject("UIPrepareRun");
-        prefab.transform.SetParent(prefabs.transform);
-        prefab.AddComponent<Fusion.NetworkObject>();
-        var seedField = new GameObject("InputCustomSeed");
-        seedField.transform.SetParent(prefab.transform);
-        prefab.AddComponent<UIPrepareRun>().inputCustomSeed = seedField.AddComponent<TMPro.TMP_InputField>();
-        return gh.QueueInstantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<UIPrepareRun>();
-    }
-
-    static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
-    {
-        var panel = SpawnPreparationPanel(gh);
-        panel.inputCustomSeed.text = seed;
-        bool started = false;
-        gh.RunStarted += () => started = true;
-        panel.OnStartClick();
-        var generator = gh.worldGeneratorList.Single();
-        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
-        Assert.True(started);
-        return generator;
-    }
-
     [Fact]
     public void StartClickOnThePreparationPanelStartsTheRunOnTheFirstFloorWithTheEnteredSeed()
     {
         var gh = GameBoot.Boot();
 
-        var generator = StartRun(gh, "4242");
+        var generator = GameBoot.StartRun(gh, "4242");
 
         Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
         Assert.Same(generator, gh.currentWorldGenerator);
@@ -51,7 +23,7 @@ public class RunTests
     {
         string folder = GameBoot.NewDataFolder();
         var gh = GameBoot.Boot(folder);
-        StartRun(gh, "4242");
+        GameBoot.StartRun(gh, "4242");
         gh.playerLiving.CurrentCash = 37;
         RunSaveManager.SavedRun saved = null;
         gh.runSaveManager.StoreSavedRunForCurrentMode(false, run => saved = run);
