@@ -162,7 +162,17 @@ public class NetworkHandler : MonoBehaviour, INetworkRunnerCallbacks
             GI.StartCoroutine("InitializePlayerRigLate", networkObject);
             initialized = true;
         }
-        GI.InvokeAfterPlayerJoined(info.spawnedPlayerId);
+        StartCoroutine(InvokeAfterPlayerJoined(info.spawnedPlayerId));
+    }
+
+    /// <summary>
+    /// The startup (GameHandler.OnStartup) looks up what the join's listeners read only after this handler reports
+    /// initialized: a join during the startup is raised once the game handler is initialized.
+    /// </summary>
+    private IEnumerator InvokeAfterPlayerJoined(PlayerRef pPlayerRef)
+    {
+        if (!GI.initialized) yield return new WaitUntil(() => GI.initialized);
+        GI.InvokeAfterPlayerJoined(pPlayerRef);
     }
 
     public void RemoveSpawnedPlayer(PlayerController pPlayerController)
