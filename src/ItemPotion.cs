@@ -41,7 +41,7 @@ public class ItemPotion : ItemBase
     /// <summary>
     /// Starts at 255 until the state authority writes index + 1 in Spawned.
     /// </summary>
-    [Networked]
+    [Networked, OnChangedRender(nameof(OnNetworkRolledPotionChanged))]
     private byte _networkedRolledPotion { get; set; } = 255;
 
     private static readonly int _fillAmount = Shader.PropertyToID("_FillAmount");

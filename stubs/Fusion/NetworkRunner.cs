@@ -143,11 +143,13 @@ namespace Fusion
             return null;
         }
 
+        // The state an object spawns with is OnChangedRender's baseline: what its state authority changes from
+        // Spawned on is a change, seen at the next render.
         void SpawnedCallbacks(NetworkObject no)
         {
+            foreach (var b in no.Behaviours) if (b != null) _lastSeen[b] = ReadWatched(b);
             foreach (var b in no.Behaviours) if (b != null) Safe(b.Spawned);
             foreach (var b in no.Behaviours) if (b is IAfterSpawned a) Safe(a.AfterSpawned);
-            foreach (var b in no.Behaviours) if (b != null) _lastSeen[b] = ReadWatched(b);
         }
 
         internal void Detach(NetworkObject no, bool hasState)

@@ -101,16 +101,16 @@ public class DataTests
     }
 
     [Fact]
-    public void PotionEffectStartsOnBreakAndEndsWhenItsTimeRunsOut()
+    public void ADroppedPotionShowsItsScriptsValuesAndItsEffectStartsOnBreakAndEndsWhenItsTimeRunsOut()
     {
         var gh = GameBoot.Boot();
         var draught = gh.potionInterpreter.GetPotionByName("healing_draught");
-        var holder = new GameObject("Held");
-        holder.SetActive(false);
-        var bottle = new GameObject("Potion").AddComponent<ItemPotion>();
-        bottle.transform.SetParent(holder.transform, false);
-        bottle.transform.position = gh.playerLiving.GetCenterInWorld();
-        bottle.potionRepresentation = draught;
+        var bottle = gh.DropItem(Objects.ITEM_ORB + ":healing_draught", gh.playerLiving.GetCenterInWorld()).GetComponent<ItemPotion>();
+        PlayerLoopRunner.RunFrames(1);
+        Assert.Same(draught, bottle.potionRepresentation);
+        Assert.Equal("healing_draught", bottle.displayId);
+        Assert.Equal("5s", bottle.potionValue);
+        Assert.Equal(10, bottle.PriceInShop);
         gh.playerLiving.Health = 1;
 
         draught.OnPotionBreak(bottle, true);
