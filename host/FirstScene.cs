@@ -85,7 +85,7 @@ public static partial class FirstScene
         statPopup.text = New("Text", statPopup.transform).AddComponent<TMPro.TextMeshPro>();
         statPopup.statNameText = New("StatName", statPopup.transform).AddComponent<TMPro.TextMeshPro>();
         FillSceneReferences(statPopup, false);
-        CreatePotion(prefabs.transform);
+        CreateItems(prefabs.transform);
         New("npc_seer", scene.transform);
 
         // The controller-preset prompt: its button applies the player's choice through the prompt's own Settings

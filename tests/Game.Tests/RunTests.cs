@@ -19,15 +19,16 @@ public class RunTests
     }
 
     [Fact]
-    public void ASavedRunIsContinuedFromTheMainMenuAfterARestartOnItsFloorWithItsSeedAndThePlayersCash()
+    public void ARunSavedAndQuitIsContinuedFromTheMainMenuAfterARestartOnItsFloorWithItsSeedAndThePlayersCash()
     {
         string folder = GameBoot.NewDataFolder();
         var gh = GameBoot.Boot(folder);
         GameBoot.StartRun(gh, "4242");
         gh.playerLiving.CurrentCash = 37;
-        RunSaveManager.SavedRun saved = null;
-        gh.runSaveManager.StoreSavedRunForCurrentMode(false, run => saved = run);
-        Assert.True(PlayerLoopRunner.RunUntil(() => saved != null, 600), "the run was not saved");
+        string worldGenConfig = gh.currentWorldGenerator.worldGenConfig.Encode();
+        Object.FindObjectOfType<SaveAndQuit>().OnUseStartRight(default);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE, 3000), "Save and Quit did not end the run");
+        Assert.False(gh.runSaveManager.IsSaving);
 
         gh = GameBoot.Restart(folder);
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
@@ -40,7 +41,7 @@ public class RunTests
         Assert.True(PlayerLoopRunner.RunUntil(() => loaded, 3000), "the saved run was not continued");
 
         Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
-        Assert.Equal(saved.GlobalData.WorldGenConfig, gh.currentWorldGenerator.worldGenConfig.Encode());
+        Assert.Equal(worldGenConfig, gh.currentWorldGenerator.worldGenConfig.Encode());
         Assert.Equal(4242, gh.currentWorldGenerator.seed);
         Assert.Equal(37, gh.playerLiving.CurrentCash);
         Assert.NotNull(gh.currentWorldGenerator.GetRoomAtRealPos(gh.playerController.transform.position));

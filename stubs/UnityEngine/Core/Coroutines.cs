@@ -23,7 +23,7 @@ namespace UnityEngine
         internal long m_Target;
         internal Coroutine() { }
 
-        // Runs the routine up to its next yield.
+        // Runs the routine up to its next yield. A yielded instruction (WaitUntil...) is checked from the next frame on.
         internal void Step()
         {
             while (!m_Done && m_Stack.Count > 0)
@@ -36,7 +36,7 @@ namespace UnityEngine
                 if (m_Done) return;
                 if (!moved) { m_Stack.Pop(); continue; }
                 object y = top.Current;
-                if (y is IEnumerator nested) { m_Stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { m_Stack.Push(nested); if (!(y is CustomYieldInstruction)) continue; y = null; }
                 SetWait(y);
                 return;
             }

@@ -1,0 +1,36 @@
+// The first scene's items that the game spawns by id: the potion orb ("item_orb", "item_orb:<potion>") and the start
+// room's Save and Quit ("save_run_object"), blank placeholders carrying the game's item components.
+using Fusion;
+using UnityEngine;
+
+public static partial class FirstScene
+{
+    static void CreateItems(Transform prefabs)
+    {
+        var orb = Item(Objects.ITEM_ORB, "ItemOrb", prefabs);
+        orb.AddComponent<MeshCollider>();
+        orb.AddComponent<ADVRNetworkRigidbody>();
+        orb.AddComponent<LivingBase>();
+        orb.AddComponent<CollisionEnhancer>();
+        FillSceneReferences(orb.AddComponent<ItemPotion>(), false);
+
+        var saveAndQuit = Item(Objects.SAVE_RUN_OBJECT, "SaveAndQuit", prefabs);
+        saveAndQuit.AddComponent<MeshFilter>();
+        saveAndQuit.AddComponent<MeshRenderer>();
+        var mesh = saveAndQuit.AddComponent<ItemCreator>();
+        mesh.sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+        mesh.sourceMaterial = mesh.sourceMaterialTransparent = new Material(default(Shader));
+        var item = saveAndQuit.AddComponent<SaveAndQuit>();
+        item.meshCreator = mesh;
+        item.isUsable = true;
+    }
+
+    static GameObject Item(string id, string name, Transform prefabs)
+    {
+        var item = Map(id, New(name, prefabs));
+        item.AddComponent<NetworkObject>();
+        item.AddComponent<DestroyOnHostMigration>();
+        item.AddComponent<Rigidbody>();
+        return item;
+    }
+}
