@@ -46,10 +46,7 @@ public static partial class FirstScene
         networkHandlerTemplate.playerRigPrefabDummyForConnecting = New("ConnectingRig", prefabs.transform);
         UnityEngine.Object.Instantiate(networkHandlerPrefab, scene.transform).name = "NetworkHandler";
 
-        var audioManager = New("AudioManager", scene.transform).AddComponent<AudioManager>();
-        FillSceneReferences(audioManager, false);
-        audioManager.psvrSoundSettings = new TextAsset("[]");
-        audioManager.dungeonMusicInfos = new[] { new AudioManager.DungeonMusicInfo { dFloor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE } };
+        CreateAudio(scene.transform, prefabs.transform);
         New("DestroyAfterInit", scene.transform);
         New("VoidClearer", scene.transform).AddComponent<VoidClearer>();
         New("RoomCreator", scene.transform).AddComponent<RoomCreator>();
@@ -67,7 +64,7 @@ public static partial class FirstScene
         gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform) };
         gh.debugSettings.debugVersionCode = "";
         gh.currentFloor = DUNGEON_FLOOR.HOME_BASE;
-        gh.impactHandler = ghObject.AddComponent<ImpactHandler>();
+        gh.impactHandler = CreateImpactHandler(ghObject);
         gh.dropTableHandler = ghObject.AddComponent<DropTableHandler>();
         gh.progressHandler = ghObject.AddComponent<ProgressHandler>();
         gh.premiumAddonManager = ghObject.AddComponent<PremiumAddonManager>();
@@ -271,7 +268,7 @@ public static partial class FirstScene
                 Type t = f.FieldType;
                 if (t == typeof(GameObject)) f.SetValue(owner, New(f.Name, owner.transform));
                 else if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract) f.SetValue(owner, ScriptableObject.CreateInstance(t));
-                else if (t == typeof(UnityEngine.Audio.AudioMixerGroup)) f.SetValue(owner, new UnityEngine.Audio.AudioMixerGroup());
+                else if (t == typeof(UnityEngine.Audio.AudioMixerGroup)) f.SetValue(owner, new UnityEngine.Audio.AudioMixerGroup(mixer));
                 else if (typeof(Component).IsAssignableFrom(t) && !t.IsAbstract && (IsUi(t) || !typeof(MonoBehaviour).IsAssignableFrom(t)
                              || withBehaviours && !typeof(NetworkBehaviour).IsAssignableFrom(t) && t.Assembly == owner.GetType().Assembly))
                     f.SetValue(owner, Control(New(f.Name, owner.transform), t));

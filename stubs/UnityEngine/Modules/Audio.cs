@@ -59,8 +59,10 @@ namespace UnityEngine.Audio
         public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
     }
 
+    // A group is made in its mixer: the groups of one mixer share it, and so its exposed parameters.
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; } = new AudioMixer();
+        public AudioMixerGroup(AudioMixer mixer) { audioMixer = mixer; }
+        public AudioMixer audioMixer { get; }
     }
 }
