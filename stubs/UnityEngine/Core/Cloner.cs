@@ -111,7 +111,11 @@ namespace UnityEngine
                 case Object o: return map.TryGetValue(o, out var m) ? m : o;
                 case string _: return v;
                 case Delegate _: return Skip;
-                case UnityEventBase _: return Create(v.GetType());
+                case UnityEventBase e:
+                    var ne = (UnityEventBase)Create(v.GetType());
+                    foreach (var p in e.m_PersistentCalls)
+                        ne.m_PersistentCalls.Add(new UnityEventBase.PersistentCall { target = p.target is not null && map.TryGetValue(p.target, out var pt) ? pt : p.target, method = p.method, args = p.args });
+                    return ne;
             }
             Type t = v.GetType();
             if (t.IsValueType) return v;
