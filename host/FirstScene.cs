@@ -30,8 +30,23 @@ public static partial class FirstScene
         Application.streamingAssetsPath = streamingAssets;
         Directory.CreateDirectory(persistentData);
         Application.persistentDataPath = persistentData;
-        SceneManager.sceneLoaded += (loaded, mode) => { if (loaded.name == "HomeBase") LoadHomeBase(); };
+        FirstScene.presetChoice = presetChoice;
+        SceneManager.sceneLoaded += OnSceneLoaded;
+        return BuildFirstScene();
+    }
 
+    static string presetChoice;
+
+    /// <summary>The scenes the game loads: the additive "HomeBase", and the first scene again (by index 0 or its name),
+    /// which the engine builds anew after it destroyed the old one's objects.</summary>
+    static void OnSceneLoaded(Scene loaded, LoadSceneMode mode)
+    {
+        if (loaded.name == "HomeBase") LoadHomeBase();
+        else if (loaded.buildIndex == 0) BuildFirstScene();
+    }
+
+    static GameHandler BuildFirstScene()
+    {
         // Prefabs are assets: they sit under an inactive root so that they run no callbacks until instantiated.
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
