@@ -125,8 +125,9 @@ public static partial class FirstScene
         }, maxFrames);
     }
 
-    /// <summary>The additive "HomeBase" scene: the main menu with its settings and how-to-play screens, the pause
-    /// screen, the home base's networked objects (none authored here) and the named spots the game finds.</summary>
+    /// <summary>The additive "HomeBase" scene: the main menu with its settings and how-to-play screens and its dialogs
+    /// (FirstScene.Menu.cs), the pause screen, the home base's networked objects (none authored here) and the named
+    /// spots the game finds.</summary>
     static void LoadHomeBase()
     {
         var scene = new GameObject("HomeBase");
@@ -140,32 +141,33 @@ public static partial class FirstScene
         // The settings' per-weapon row templates: a label, then the row's control (two hand buttons, or a slider).
         var settings = mainMenu.settingsObject;
         settings.settingsCombatGroup = New("Combat", settings.transform).transform;
-        settings.dominantHandSettingsGroup = Row("DominantHand", settings.settingsCombatGroup, false);
-        settings.primaryHoldAngleSettingsGroup = Row("PrimaryHoldAngle", settings.settingsCombatGroup, true);
-        settings.secondaryHoldAngleSettingsGroup = Row("SecondaryHoldAngle", settings.settingsCombatGroup, true);
+        settings.dominantHandSettingsGroup = Row("DominantHand", settings, false);
+        settings.primaryHoldAngleSettingsGroup = Row("PrimaryHoldAngle", settings, true);
+        settings.secondaryHoldAngleSettingsGroup = Row("SecondaryHoldAngle", settings, true);
+        BuildSettingsRows(settings);
         settings.tabs = new[] { "Misc", "Audio", "Controls" }.Select(t => New("Tab" + t, settings.transform)).ToArray();
         settings.buttonTabs = settings.tabs.Select(t => (Button)Control(New("Button" + t.name, settings.transform), typeof(Button))).ToArray();
         New("PauseScreen", scene.transform).AddComponent<PauseScreen>();
         New("HomebaseNetworkedObjects", scene.transform).AddComponent<HomebaseNetworkedObjects>();
         New("SpawnOnStartup", scene.transform);
         New("HomeBaseObject", scene.transform);
+        var prefabs = New("Prefabs", scene.transform);
+        prefabs.SetActive(false);
+        BuildMainMenuScreens(mainMenu, prefabs.transform);
         for (int depth = 0; depth < 2; depth++)
             foreach (var c in scene.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
-        mainMenu.buttonSaveSlot.AddComponent<Button>();
-        New("Text", mainMenu.moddingErrorsObj.transform).AddComponent<TMPro.TextMeshProUGUI>();
-        New("Text", mainMenu.buttonSaveSlot.transform).AddComponent<TMPro.TextMeshProUGUI>();
         scene.SetActive(true);
     }
 
-    static GameObject Row(string name, Transform parent, bool slider)
+    static GameObject Row(string name, Settings settings, bool slider)
     {
-        var row = New(name, parent);
+        var row = New(name, settings.settingsCombatGroup);
         New("Label", row.transform).AddComponent<TMPro.TextMeshProUGUI>();
         var control = New("Control", row.transform);
         if (slider)
         {
             control.AddComponent<TMPro.TextMeshProUGUI>();
-            Control(control, typeof(SettingsSlider));
+            SettingsSliderFor(control, settings, null, -90, 90); // a hold angle in whole degrees
         }
         else
             for (int i = 0; i < 2; i++) Control(New("Button" + i, control.transform), typeof(Button));
