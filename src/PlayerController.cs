@@ -178,6 +178,7 @@ public class PlayerController : NetworkBehaviour
             GI.GameHandlerInitialized += OnGameHandlerInitialized;
         }
         Runner.GetComponent<NetworkHandler>().AddSpawnedPlayer(this);
+        EnsurePlayerServerInfosLoadedAsync(null);
     }
 
     public override void Despawned(NetworkRunner runner, bool hasState)
