@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>Lua mods: a folder under ModLoader.MODS_EXTRACTED_FOLDER_PATH in the save folder, read at startup.</summary>
@@ -9,7 +10,8 @@ public class ModdingTests
     const string Relic = "function onLoad()\n    pickup.name = \"Lucky Coin\"\n    pickup.tier = 2\n    pickup.weight = 5\n    pickup.maxAmount = 1\n    pickup.spawnsIn = { \"chest\" }\nend\n";
     const string Base = "ticks = 0\nfunction onGameInitialized()\n    level = base.GetModSettingValueAsInt(\"level\", 1)\nend\n" +
                         "function onGlobalTick()\n    ticks = ticks + 1\nend\nfunction onLevelChanged(value)\n    level = value\nend\n" +
-                        "reloads = 0\nfunction onPostGameReload()\n    reloads = reloads + 1\nend\n";
+                        "reloads = 0\nfunction onPostGameReload()\n    reloads = reloads + 1\nend\n" +
+                        "function onModSettingsInit(settings)\n    settings.Header(\"Luck\")\n    settings.Slider(\"level\", \"onLevelChanged\", 1, 5, 1)\nend\n";
 
     /// <summary>Writes a mod folder (mod.json and the given files) into a new save folder, as the mod browser extracts it.</summary>
     static string FolderWithMod(string modId, params (string path, string content)[] files)
@@ -46,35 +48,47 @@ public class ModdingTests
         Assert.Equal(1, script.Globals.Get("reloads").Number);
     }
 
-    [Fact]
-    public void ModSettingCallsItsCallbackAndIsSaved()
+    /// <summary>The main menu's mods page, opened: a row per mod.</summary>
+    static SettingsMod OpenModsPage(GameHandler gh)
     {
-        string folder = FolderWithMod("luckymod", ("base/main.lua", Base));
-        var gh = GameBoot.Boot(folder);
-        var mod = gh.modLoader.loadedMods[0];
+        gh.mainMenu.modPanel.SetActive(true);
+        return gh.mainMenu.modPanel.GetComponent<SettingsMod>();
+    }
 
-        mod.SetModSettingValue("level", "onLevelChanged", 3, false);
-        Assert.Equal(3, mod.basemodFiles[0].Globals.Get("level").Number);
-        mod.SaveModSettings();
+    [Fact]
+    public void ModSettingOnTheModsPageCallsItsCallbackAndIsReadAfterApply()
+    {
+        var gh = GameBoot.Boot(FolderWithMod("luckymod", ("base/main.lua", Base)));
+        var page = OpenModsPage(gh);
+        var row = page.layoutGroup.GetComponentInChildren<SettingsModButton>();
+        Assert.Equal(("Lucky Mod", "1.0"), (row.txtModName.text, row.txtModVersion.text));
 
-        gh = DataTests.Restart(folder);
+        page.layoutGroup.GetComponentInChildren<ModSettingsMenuButton>().settingsButtonObject.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal("Luck", page.modSettingsLayoutGroup.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        page.modSettingsLayoutGroup.GetComponentInChildren<Slider>().value = 3;
+        Assert.Equal(3, gh.modLoader.loadedMods[0].basemodFiles[0].Globals.Get("level").Number);
+        page.applyChangesButton.GetComponent<Button>().onClick.Invoke();
+
+        gh = SaveTests.Reloaded(gh);
         Assert.Equal(3, gh.modLoader.loadedMods[0].basemodFiles[0].Globals.Get("level").Number);
     }
 
     [Fact]
-    public void DisabledModIsListedButNotRead()
+    public void ModSwitchedOffOnTheModsPageIsListedButNotReadAfterApply()
     {
-        string folder = FolderWithMod("luckymod", ("items/lucky_coin/lucky_coin.lua", Relic), ("base/main.lua", Base));
-        var gh = GameBoot.Boot(folder);
+        var gh = GameBoot.Boot(FolderWithMod("luckymod", ("items/lucky_coin/lucky_coin.lua", Relic), ("base/main.lua", Base)));
+        var page = OpenModsPage(gh);
+        Assert.False(page.applyChangesButton.activeSelf);
+        page.layoutGroup.GetComponentInChildren<SettingsModButton>().GetComponent<Button>().onClick.Invoke();
+        page.applyChangesButton.GetComponent<Button>().onClick.Invoke();
 
-        gh.modLoader.loadedMods[0].ToggleMod();
-        gh = DataTests.Restart(folder);
-
+        gh = SaveTests.Reloaded(gh);
         var mod = Assert.Single(gh.modLoader.loadedMods);
         Assert.False(mod.IsEnabled());
         Assert.Empty(mod.basemodFiles);
         Assert.Null(gh.itemInterpreter.GetPickupById("lucky_coin"));
         Assert.False(gh.modLoader.AreModsEnabledOrLoaded());
+        Assert.False(OpenModsPage(gh).layoutGroup.GetComponentInChildren<ModSettingsMenuButton>().settingsButtonObject.activeSelf);
     }
 
     [Fact]
@@ -94,6 +108,12 @@ public class ModdingTests
         Assert.Equal(new[] { "parsefail", "tickfail" }, gh.modLoader.brokenMods.Select(m => m.modId).OrderBy(x => x));
         Assert.True(gh.mainMenu.moddingErrorsObj.activeSelf);
         Assert.Contains("Lucky Mod", gh.mainMenu.moddingErrorsObj.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+
+        gh.mainMenu.moddingErrorsObj.GetComponentInChildren<Button>().onClick.Invoke();
+        gh = SaveTests.Reloaded(gh);
+        Assert.Empty(gh.modLoader.brokenMods);
+        Assert.False(gh.mainMenu.moddingErrorsObj.activeSelf);
+        Assert.All(gh.modLoader.loadedMods, m => Assert.False(m.IsEnabled()));
     }
 
     [Fact]

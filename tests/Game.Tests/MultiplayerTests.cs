@@ -1,35 +1,27 @@
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 public class MultiplayerTests
 {
-    static T[] Parts<T>(Transform parent, string name) where T : Component =>
-        Enumerable.Range(0, 4).Select(i => { var go = new GameObject(name + i); go.transform.SetParent(parent, false); return go.AddComponent<T>(); }).ToArray();
-
-    /// <summary>The home base's multiplayer page: its windows, texts and buttons as the scene holds them.</summary>
+    /// <summary>The main menu's multiplayer dialog, opened as the game opens it (its canvas activated), at the room
+    /// code window.</summary>
     static UIMultiplayerConnectDialog OpenConnectDialog(GameHandler gh)
     {
-
-        var page = new GameObject("MultiplayerConnectDialog");
-        page.SetActive(false);
-        var dialog = page.AddComponent<UIMultiplayerConnectDialog>();
-        dialog.buttonsConnectToRoom = Parts<Button>(page.transform, "Connect").Take(1).ToArray();
-        dialog.txtPlayerNames = Parts<TextMeshProUGUI>(page.transform, "PlayerName");
-        dialog.hostPlayerIndicators = Parts<Transform>(page.transform, "HostIndicator").Select(t => t.gameObject).ToArray();
-        dialog.buttonsKickPlayer = Parts<Button>(page.transform, "Kick");
-        for (int depth = 0; depth < 2; depth++)
-            foreach (var c in page.GetComponentsInChildren<MonoBehaviour>(true)) FirstScene.FillSceneReferences(c, true);
-        dialog.connectionErrorWindow.SetActive(false);
-        page.SetActive(true);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
+        gh.mainMenu.multiplayerCanvas.SetActive(true);
         PlayerLoopRunner.RunFrames(2);
+        var dialog = Object.FindObjectOfType<UIMultiplayerConnectDialog>();
+        Press(dialog, "ButtonRoomCode");
         return dialog;
     }
 
+    static void Press(UIMultiplayerConnectDialog dialog, string button) =>
+        dialog.GetComponentsInChildren<Button>().First(b => b.name == button).onClick.Invoke();
+
     [Fact]
-    public void WithTheFusionDebugConnectionTheDialogCreatesASessionHostedByTheLocalPlayer()
+    public void WithTheFusionDebugConnectionTheDialogCreatesASessionAndItsDisconnectReloadsSingleplayer()
     {
         var gh = GameBoot.Boot();
         // The debug settings as the inspector serializes them: enabled, with the Fusion debug connection.
@@ -37,18 +29,25 @@ public class MultiplayerTests
         Assert.Equal(CONNECT_TYPE.FUSION_DEBUG, gh.GetConnectTypeForPlatform());
         var dialog = OpenConnectDialog(gh);
 
-        dialog.CreateRoom("ROOM1");
+        dialog.buttonsConnectToRoom[0].onClick.Invoke();
         PlayerLoopRunner.RunFrames(60);
 
         Assert.True(dialog.isConnectedWindow.activeSelf);
         Assert.False(dialog.connectionErrorWindow.activeSelf);
         Assert.True(gh.IsMultiPlayer());
         Assert.True(gh.IsMasterClient());
-        Assert.Equal("ROOM1", gh.networkHandler.GetNetworkRunner().SessionInfo.Name);
+        Assert.Equal(dialog.inputFieldRoomCode.text, gh.networkHandler.GetNetworkRunner().SessionInfo.Name);
         var player = Assert.Single(gh.GetAllPlayers());
         Assert.True(player.IsSharedModeMasterClient());
         Assert.Same(gh.playerController, player.playerController);
-        Assert.True(dialog.hostPlayerIndicators[0].activeSelf);
+        Assert.True(gh.playerController.HasLoadedPlayerServerInfo());
+        Assert.Equal(("Player 1", true), (dialog.txtPlayerNames[0].text, dialog.hostPlayerIndicators[0].activeSelf));
+
+        Press(dialog, "ButtonDisconnect");
+        gh = SaveTests.Reloaded(gh);
+        Assert.True(gh.IsSinglePlayer());
+        Assert.Same(gh.playerController, Assert.Single(gh.GetAllPlayers()).playerController);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
     }
 
     [Fact]
@@ -57,8 +56,10 @@ public class MultiplayerTests
         var gh = GameBoot.Boot();
         Assert.Equal(CONNECT_TYPE.STEAM, gh.GetConnectTypeForPlatform());
         var dialog = OpenConnectDialog(gh);
+        foreach (var key in new[] { "R", "O", "O", "M", "X", "del", "1" }) Press(dialog, "Key_" + key);
+        Assert.Equal("ROOM1", dialog.inputFieldRoomCode.text);
 
-        dialog.CreateRoom("ROOM1");
+        dialog.buttonsConnectToRoom[0].onClick.Invoke();
         PlayerLoopRunner.RunFrames(60);
 
         Assert.True(dialog.connectionErrorWindow.activeSelf);

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using STAT = PlayerStatistics.STATISTIC;
 
@@ -72,23 +74,51 @@ public class SaveTests
         Assert.False(File.Exists(Path.Combine(folder, "AncientSave_4.0.6.es3")));
     }
 
+    /// <summary>Runs frames until the game has loaded its first scene again and is initialized anew.</summary>
+    internal static GameHandler Reloaded(GameHandler old)
+    {
+        Assert.True(PlayerLoopRunner.RunUntil(() => GameHandler.INSTANCE != old, 600), "the game did not reload");
+        Assert.True(FirstScene.RunUntilInitialized(GameHandler.INSTANCE), "the reloaded game did not initialize");
+        return GameHandler.INSTANCE;
+    }
+
+    static UIMainMenu_ButtonSaveSlot[] OpenSaveSlots(GameHandler gh)
+    {
+        gh.mainMenu.buttonSaveSlot.GetComponent<Button>().onClick.Invoke();
+        return gh.mainMenu.windowSaveSlots.GetComponentsInChildren<UIMainMenu_ButtonSaveSlot>();
+    }
+
     [Fact]
-    public void OnlyASlotOtherThanTheActiveOneCanBeReset()
+    public void SwitchingTheSaveSlotReloadsOnThatSlotAndOnlyAnotherSlotCanBeDeleted()
     {
         var gh = GameBoot.Boot(FolderWith());
-        GameHandler.SaveAllValuesToFile(false);
-        Assert.NotNull(SaveGameHandler.GetSlotInfo(0));
+        gh.playerLiving.GrandLibraryCoins = 5;
+        OpenSaveSlots(gh)[1].GetComponent<Button>().onClick.Invoke();
 
-        Assert.False(SaveGameHandler.ResetSaveSlot(0));
-        Assert.True(SaveGameHandler.SaveSlotExists(0));
+        gh = Reloaded(gh);
+        Assert.Equal(("Slot_1/AncientSave_4.0.6.es3", 0), (gh.currentlyCachedSaveFileName, gh.playerLiving.GrandLibraryCoins));
+        // The menu opens again after it was closed, its save-slot button naming the slot.
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
+        gh.mainMenu.CloseMainMenu();
+        gh.inventory.OpenMainMenu();
+        Assert.True(gh.mainMenu.gameObject.activeSelf);
+        Assert.StartsWith("Save Slot 2", gh.mainMenu.buttonSaveSlot.GetComponent<TextMeshProUGUI>().text);
+        var slots = OpenSaveSlots(gh);
+        Assert.Contains("5<sprite=2>", slots[0].txtSaveSlotInfos.text);
+        Assert.Equal((true, false), (slots[0].btnDeleteSaveSlot.gameObject.activeSelf, slots[1].btnDeleteSaveSlot.gameObject.activeSelf));
+        Assert.False(SaveGameHandler.ResetSaveSlot(1));
+        slots[0].GetComponent<Button>().onClick.Invoke();
 
-        SaveGameHandler.UpdateSlotMetadata(1, 0.5f, 1, 2, 3);
-        SaveGameHandler.SetLastUsedSlotIndex(0);
-        ES3.Save("x", 1, new ES3Settings { path = "Slot_1/AncientSave_4.0.6.es3" });
-        Assert.True(SaveGameHandler.SaveSlotExists(1));
-        Assert.True(SaveGameHandler.ResetSaveSlot(1));
+        gh = Reloaded(gh);
+        Assert.Equal((Current, 5), (gh.currentlyCachedSaveFileName, gh.playerLiving.GrandLibraryCoins));
+        slots = OpenSaveSlots(gh);
+        slots[1].btnDeleteSaveSlot.onClick.Invoke();
+        var delete = gh.mainMenu.windowSaveSlots.GetComponentInChildren<UIMainMenu_ButtonDeleteSaveSlot>();
+        Assert.Equal("Are you sure you want to delete Save Slot 2? This operation cannot be undone.", delete.txtInfoText.text);
+        delete.GetComponentInChildren<Button>().onClick.Invoke();
         Assert.False(SaveGameHandler.SaveSlotExists(1));
         Assert.Null(SaveGameHandler.GetSlotInfo(1));
+        Assert.StartsWith("Empty", slots[1].txtSaveSlotInfos.text);
     }
 
     [Fact]
@@ -97,11 +127,15 @@ public class SaveTests
         string folder = FolderWith();
         var gh = GameBoot.Boot(folder);
         var settings = gh.mainMenu.settingsObject;
-        settings.ApplySetting("snap_turn_angle:90");
+        Slider HoldAngle(Settings s) => s.settingsCombatGroup.Find("primary_hold_angle_settings_swordknife").GetComponentInChildren<Slider>(true);
+        settings.sliderSmoothTurnSpeed.GetComponent<Slider>().value = 7;
+        HoldAngle(settings).value = 30;
+        Assert.Equal(("7", "30"), (settings.settings["smooth_turn_speed"], settings.settings["primary_hold_angle_swordknife"]));
         settings.SaveSettings();
 
-        gh = GameBoot.Restart(folder);
-        Assert.Equal("90", gh.mainMenu.settingsObject.settings["snap_turn_angle"]);
+        settings = GameBoot.Restart(folder).mainMenu.settingsObject;
+        Assert.Equal(("7", "30"), (settings.settings["smooth_turn_speed"], settings.settings["primary_hold_angle_swordknife"]));
+        Assert.Equal((7f, 30f), (settings.sliderSmoothTurnSpeed.GetComponent<Slider>().value, HoldAngle(settings).value));
     }
 
     [Fact]

@@ -109,27 +109,47 @@ public class ScreenTests
     }
 
     [Fact]
-    public void BugReportCarriesSaveAndLogsAndFailsWithoutAReportAddress()
+    public void BugReportOpenedFromTheMenuSendsSaveLogsAndDescriptionToTheReportAddressAndFailsWithoutOne()
     {
         var gh = GameBoot.Boot();
-        Environment.SetEnvironmentVariable(BugReportSender.REPORT_URL_VARIABLE, null);
         GameHandler.SaveAllValuesToFile(false);
-        var screen = Build<ReportIssueScreen>("ReportIssue");
-        screen.buttonSendReport.gameObject.AddComponent<TextMeshProUGUI>();
-        screen.transform.SetParent(null, false);
-
-        screen.OnOpenIssueReporter();
-        var payload = (BugReportPayload)typeof(ReportIssueScreen).GetField("_payload", Private).GetValue(screen);
-        Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(Application.persistentDataPath, gh.currentlyCachedSaveFileName)), payload.SaveFileBytes);
-        Assert.Equal(gh.GetLogQueue(), payload.RecentLogs);
+        GameObject.Find("ButtonReportIssue").GetComponent<Button>().onClick.Invoke();
+        var screen = UnityEngine.Object.FindObjectOfType<ReportIssueScreen>();
         Assert.Contains("\"SaveFileBytes\"", screen.bugReportMetadata.text);
+        void Press(string key) => screen.GetComponentsInChildren<Button>().First(b => b.name == "Key_" + key).onClick.Invoke();
+        foreach (var key in new[] { "H", "I", "X", "del" }) Press(key);
+        Assert.Equal("HI", screen.bugReportDescription.text);
 
-        Assert.False(BugReportSender.SendReport(payload).Result);
-        screen.AddKeyToDescription("x");
-        Call(screen, "SendBugReport");
+        Environment.SetEnvironmentVariable(BugReportSender.REPORT_URL_VARIABLE, null);
+        screen.buttonSendReport.onClick.Invoke();
         Assert.True(PlayerLoopRunner.RunUntil(() => screen.buttonSendReport.interactable, 60));
         Assert.True(screen.gameObject.activeSelf);
         Assert.Equal("Send Report", screen.buttonSendReport.GetComponentInChildren<TextMeshProUGUI>().text);
+
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        string url = $"http://localhost:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        using var service = new System.Net.HttpListener { Prefixes = { url } };
+        service.Start();
+        var received = service.GetContextAsync().ContinueWith(t =>
+        {
+            string body = new System.IO.StreamReader(t.Result.Request.InputStream).ReadToEnd();
+            t.Result.Response.Close();
+            return body;
+        });
+        try
+        {
+            Environment.SetEnvironmentVariable(BugReportSender.REPORT_URL_VARIABLE, url);
+            screen.buttonSendReport.onClick.Invoke();
+            Assert.True(received.Wait(10000), "no report arrived");
+            Assert.True(PlayerLoopRunner.RunUntil(() => { System.Threading.Thread.Sleep(1); return !screen.gameObject.activeSelf; }, 5000));
+        }
+        finally { Environment.SetEnvironmentVariable(BugReportSender.REPORT_URL_VARIABLE, null); }
+        var report = Newtonsoft.Json.JsonConvert.DeserializeObject<BugReportPayload>(received.Result);
+        Assert.Equal("HI", report.Description);
+        Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(Application.persistentDataPath, gh.currentlyCachedSaveFileName)), report.SaveFileBytes);
+        Assert.Contains("Writing save game", report.RecentLogs);
     }
 
     [Fact]
