@@ -74,7 +74,6 @@ public static partial class FirstScene
                      typeof(BaseScriptInterpreter), typeof(ItemInterpreter), typeof(RelicColorManager), typeof(EffectHelper),
                      typeof(RunSaveManager), typeof(SpecialEventGraph), typeof(ADVRObjectInterestHandler) })
             ghObject.AddComponent(t);
-        FillSceneReferences(gh.GetComponent<HomeBaseStoryHandler>(), false);
         gh.networkHandlerPrefab = networkHandlerPrefab;
         gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform) };
         gh.debugSettings.debugVersionCode = "";
@@ -98,7 +97,6 @@ public static partial class FirstScene
         statPopup.statNameText = New("StatName", statPopup.transform).AddComponent<TMPro.TextMeshPro>();
         FillSceneReferences(statPopup, false);
         CreateItems(prefabs.transform);
-        New("npc_seer", scene.transform);
 
         // The controller-preset prompt: its button applies the player's choice through the prompt's own Settings
         // (whose preset buttons are unassigned in this scene), as the click would.
@@ -108,6 +106,7 @@ public static partial class FirstScene
             .onClick.AddListener(() => { promptSettings.SetControllerPresetTo(presetChoice); gh.selectPresetPrompt.SetActive(false); });
         gh.selectPresetPrompt.SetActive(false);
 
+        CreateHomeBase(prefabs.transform, scene.transform, gh.GetComponent<HomeBaseStoryHandler>());
         gh.stringToObjectMapper.mappingsAsset = ScriptableObject.CreateInstance<StringToObjectMappingsAsset>();
         gh.stringToObjectMapper.mappingsAsset.mappings = mappings.ToArray();
         scene.SetActive(true);
@@ -156,6 +155,7 @@ public static partial class FirstScene
         BuildMainMenuScreens(mainMenu, prefabs.transform);
         for (int depth = 0; depth < 2; depth++)
             foreach (var c in scene.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        LoadHomeBaseObjects(scene.transform);
         scene.SetActive(true);
     }
 
@@ -196,6 +196,9 @@ public static partial class FirstScene
         }
         var living = New("PlayerLiving", player.transform).AddComponent<PlayerLiving>();
         living.destroyOnDeath = false; // the rig stays when the player dies: the game-over screen follows
+        var body = New("PlayerCollisionObject", player.transform); // the body that triggers (speakers, doors) see entering
+        body.tag = "PlayerCollisionObject";
+        body.AddComponent<CapsuleCollider>();
         var gameOver = New("GameOverUI", parent);
         gameOver.AddComponent<NetworkObject>();
         gameOver.AddComponent<Animator>();

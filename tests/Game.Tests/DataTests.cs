@@ -231,21 +231,30 @@ public class DataTests
     }
 
     [Fact]
-    public void BoughtInsightUpgradeSpendsInsightAndIsSaved()
+    public void AnInsightUpgradeIsBoughtAtTheInsightShopOnceAffordableAndIsSaved()
     {
         string folder = GameBoot.NewDataFolder();
         var gh = GameBoot.Boot(folder);
-        gh.challengeInterpreter.FindById("glass_cannon").CompleteChallenge();
-        var swiftFeet = gh.progressHandler.GetProgressById("swift_feet");
-        Assert.Equal(("acolyte", 5), (swiftFeet.npcId, swiftFeet.price));
+        var shop = Object.FindAnyObjectByType<ProgressShopInsight>();
+        var tile = shop.GetComponentsInChildren<ProgressItemUI>().Single(t => t.progressRepresentation.id == "swift_feet");
+        Assert.True(PlayerLoopRunner.RunUntil(() => tile.insightShop != null, 300), "the shop's tiles were not laid out");
+        Assert.Equal(("acolyte", 5), (tile.progressRepresentation.npcId, tile.progressRepresentation.price));
         int insight = gh.playerLiving.Insight;
+        Assert.True(insight < 5);
+        tile.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.False(shop.buyButton.interactable);
 
-        swiftFeet.OnBuy();
+        gh.challengeInterpreter.FindById("glass_cannon").CompleteChallenge();
+        tile.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(shop.buyButton.interactable);
+        shop.buyButton.onClick.Invoke();
 
-        Assert.Equal(insight - 5, gh.playerLiving.Insight);
-        Assert.Contains(swiftFeet.idAsHash, gh.playerController.networkedBoughtInsightUpgrades);
+        Assert.Equal(insight, gh.playerLiving.Insight);
+        Assert.Equal(insight.ToString(), shop.txtAmountCurrency.text);
+        Assert.False(shop.buyButton.gameObject.activeSelf);
+        Assert.Contains(tile.progressRepresentation.idAsHash, gh.playerController.networkedBoughtInsightUpgrades);
         gh = Restart(folder);
         Assert.True(gh.progressHandler.GetProgressById("swift_feet").IsBought());
-        Assert.Equal(insight - 5, gh.playerLiving.Insight);
+        Assert.Equal(insight, gh.playerLiving.Insight);
     }
 }

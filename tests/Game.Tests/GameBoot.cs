@@ -29,32 +29,21 @@ public static class GameBoot
         return Boot(dataFolder);
     }
 
-    /// <summary>The run preparation panel, as the home base holds it: a networked object with its seed field,
-    /// spawned by the game's own instantiation path.</summary>
-    public static UIPrepareRun SpawnPreparationPanel(GameHandler gh)
-    {
-        var prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        var prefab = new GameObject("UIPrepareRun");
-        prefab.transform.SetParent(prefabs.transform);
-        prefab.AddComponent<Fusion.NetworkObject>();
-        var seedField = new GameObject("InputCustomSeed");
-        seedField.transform.SetParent(prefab.transform);
-        prefab.AddComponent<UIPrepareRun>().inputCustomSeed = seedField.AddComponent<TMPro.TMP_InputField>();
-        return gh.QueueInstantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<UIPrepareRun>();
-    }
-
-    /// <summary>Starts a run with the given seed from the preparation panel and runs frames until its floor is generated.</summary>
+    /// <summary>Starts a run with the given seed from the home base's run preparation panel (spawned by its networked
+    /// objects) and runs frames until its floor is generated.</summary>
     public static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
     {
-        var panel = SpawnPreparationPanel(gh);
+        var panel = UnityEngine.Object.FindAnyObjectByType<UIPrepareRun>();
         panel.inputCustomSeed.text = seed;
         bool started = false;
         gh.RunStarted += () => started = true;
-        panel.OnStartClick();
+        Button(panel, "ButtonStart").onClick.Invoke();
         var generator = gh.worldGeneratorList.Single();
         Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
         Assert.True(started);
         return generator;
     }
+
+    /// <summary>The object's button of that name, as the player points at it.</summary>
+    public static UnityEngine.UI.Button Button(Component owner, string name) => owner.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == name);
 }

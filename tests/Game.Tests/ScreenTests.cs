@@ -55,57 +55,65 @@ public class ScreenTests
     }
 
     [Fact]
-    public void BuyingACosmeticWithCoinsIsSavedAndTheSupporterPackStaysLocked()
+    public void AtTheLookStationACosmeticIsBoughtWithEnoughCoinsAndTheSupporterPackStaysLocked()
     {
         var gh = GameBoot.Boot();
-        var look = Build<UIChangeMPPlayerLook>("ChangeLook");
-        var hat = ScriptableObject.CreateInstance<VoxelCosmeticData>();
-        hat.id = 7; hat.slot = CosmeticSlot.Hat; hat.price = 30; hat.isBuyable = true;
-        look.voxelDatabase.allCosmetics.Add(hat);
-        look.unsavedCosmeticChangesTranslationId = "cosmetics_unsaved";
-        look.warningIndicator.AddComponent<TextMeshProUGUI>();
-        look.transform.SetParent(null, false);
-        PlayerLoopRunner.RunUntil(() => gh.premiumAddonManager.LoadedOnce, 600);
-        Assert.False(gh.premiumAddonManager.OwnsAddon(PremiumAddonManager.PremiumAddonId.SupporterPack));
+        var look = UnityEngine.Object.FindAnyObjectByType<UIChangeMPPlayerLook>();
+        Assert.True(PlayerLoopRunner.RunUntil(() => look.cosmeticListContent.childCount > 0, 600), "the look station listed no cosmetics");
+        var cosmetics = look.cosmeticListContent.GetComponentsInChildren<UIChangeMPPlayerLook_VoxelCosmeticButton>(true);
+        var hat = cosmetics.Single(c => c.cosmeticData.id == 7);
+        Assert.Equal(30, hat.cosmeticData.price);
 
         gh.playerLiving.GrandLibraryCoins = 20;
-        look.ShowBuyCosmeticDialog(hat);
+        hat.button.onClick.Invoke();
+        Assert.True(look.buyCosmeticDialog.activeSelf);
         Assert.False(look.buyCosmeticButton.interactable);
-        look.OnBuyCosmeticConfirmed();
-        Assert.False(ES3.KeyExists("cosmetic_purchased_7", gh.e3Settings));
 
         gh.playerLiving.GrandLibraryCoins = 50;
-        look.ShowBuyCosmeticDialog(hat);
-        look.OnBuyCosmeticConfirmed();
+        hat.button.onClick.Invoke();
+        look.buyCosmeticButton.onClick.Invoke();
         Assert.True(ES3.KeyExists("cosmetic_purchased_7", gh.e3Settings));
         Assert.Equal(20, gh.playerLiving.GrandLibraryCoins);
         Assert.Equal(7, gh.playerController.GetPlayerCosmetics().hat.id);
+
+        // The supporter pack is not owned: its category offers the pack, and a pack cosmetic tried on is taken off
+        // when the player leaves the station.
+        Assert.False(gh.premiumAddonManager.OwnsAddon(PremiumAddonManager.PremiumAddonId.SupporterPack));
+        var offer = Assert.Single(look.cosmeticListContent.GetComponentsInChildren<BuyPremiumAddon>());
+        offer.buyButton.onClick.Invoke();
+        Assert.False(gh.premiumAddonManager.OwnsAddon(PremiumAddonManager.PremiumAddonId.SupporterPack));
+        cosmetics.Single(c => c.cosmeticData.id == 45).button.onClick.Invoke();
+        Assert.Equal(45, gh.playerController.GetPlayerCosmetics().hat.id);
+        look.gameObject.SetActive(false);
+        Assert.NotEqual(45, gh.playerController.GetPlayerCosmetics().hat.id);
     }
 
     [Fact]
-    public void HomeBaseDialogueShowsTheTextOfItsLuaFile()
+    public void TheAcolytesDialogueStartsWhenThePlayerEntersItsColliderAndTheAnswerButtonsAdvanceIt()
     {
         var gh = GameBoot.Boot();
         // The game starts in the main menu, high above the home base; leaving it puts the player back down.
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
         gh.mainMenu.CloseMainMenu();
         PlayerLoopRunner.RunFrames(2);
-        var bubble = Build<SpeechbubbleNew>("npc_acolyte");
-        bubble.fileName = "acolyte";
-        bubble.firstDialog = "start";
-        bubble.speechbubbleButtonPrefab = Build<SpeechbubbleButton>("ChoiceButton").gameObject;
-        bubble.transform.position = gh.playerLiving.transform.position;
-        bubble.transform.SetParent(null, false);
-        PlayerLoopRunner.RunUntil(() => bubble.IsLoaded, 60);
+        // A new player's introduction is due, so the acolyte's force-dialogue collider is there to walk into.
+        var dialogue = gh.homeBaseStoryHandler.acolyteForceDialogueCollider;
+        Assert.True(dialogue.activeInHierarchy);
+        var body = gh.playerController.GetComponentsInChildren<Collider>().Single(c => c.CompareTag("PlayerCollisionObject"));
+        Call(dialogue.GetComponent<ForceDialogueCollider>(), "OnTriggerEnter", body);
 
-        bubble.OpenBubble();
-        bubble.OnPressTalk();
+        var bubble = dialogue.GetComponent<ForceDialogueCollider>().bubble;
+        Assert.Equal("acolyte", bubble.fileName);
         Assert.True(PlayerLoopRunner.RunUntil(() => bubble.canContinue, 600));
         Assert.Equal("Welcome back, wanderer.", bubble.txtText.text);
 
-        Call(bubble, "TriggerPressed");
-        var choices = bubble.buttonChoices.GetComponentsInChildren<SpeechbubbleButton>().Select(b => b.btnText.text).ToArray();
-        Assert.Equal(new[] { "Tell me about the dungeon.", "Farewell." }, choices);
+        gh.playerController.InputActions.RightHand.Trigger.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+        var answers = bubble.buttonChoices.GetComponentsInChildren<SpeechbubbleButton>();
+        Assert.Equal(new[] { "Tell me about the dungeon.", "Farewell." }, answers.Select(b => b.btnText.text));
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.canContinue, 60));
+        answers[0].GetComponent<Button>().onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.canContinue, 600));
+        Assert.Equal("Its halls shift with every descent.", bubble.txtText.text);
     }
 
     [Fact]

@@ -6,6 +6,11 @@ function onLoad()
     combo.augmentSlotPrices = { 3, 6 }
 end
 
+-- The run preparation panel asks whether the combo can be picked; it always can.
+function isUnlocked()
+    return true
+end
+
 -- The game runs these for the selected combo; the plain sword and knife need nothing extra.
 function onWeaponComboSelected()
 end

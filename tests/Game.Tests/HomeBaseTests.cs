@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The home base's boards and stations, as the running game holds them.</summary>
+public class HomeBaseTests
+{
+    [Fact]
+    public void TheAnvilIsRepairedAtTheBeastBloodShopOnlyWithEnoughCoinsAndOpensTheShop()
+    {
+        var gh = GameBoot.Boot();
+        var shop = Object.FindAnyObjectByType<ProgressShopBeastBlood>();
+        var repair = GameBoot.Button(shop, "ButtonRepairAnvil");
+        gh.playerLiving.GrandLibraryCoins = 89;
+        repair.onClick.Invoke();
+        PlayerLoopRunner.RunFrames(5);
+        Assert.Equal(89, gh.playerLiving.GrandLibraryCoins);
+        Assert.True(shop.lockedShopParent.activeSelf);
+
+        gh.playerLiving.GrandLibraryCoins = 100;
+        repair.onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => shop.unlockedShopParent.activeSelf, 60), "the shop did not open");
+        Assert.Equal(10, gh.playerLiving.GrandLibraryCoins);
+        Assert.False(shop.lockedShopParent.activeSelf);
+        Assert.True(shop.blacksmithSpeechbubble.IsOpen);
+        var weapon = Assert.Single(shop.layoutWeaponGroups.GetComponentsInChildren<ProgressShopBeastBlood_WeaponGroup>());
+        Assert.Equal("swordknife", weapon.weaponComboDiskRepresentation.id);
+        Assert.Equal(2, weapon.layoutAugmentIcons.childCount);
+    }
+
+    [Fact]
+    public void TheSeerStartsTheChosenChallengeAsAChallengeRun()
+    {
+        var gh = GameBoot.Boot();
+        Assert.True(gh.seerUI.Object.IsValid);
+        var entry = gh.seerUI.layoutGroup.GetComponentsInChildren<ChallengeUIEntry>().Single(e => e.repre.id == "glass_cannon");
+
+        entry.GetComponent<Button>().onClick.Invoke();
+        GameBoot.Button(gh.seerUI, "ButtonStart").onClick.Invoke();
+
+        var generator = gh.worldGeneratorList.Single();
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
+        Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
+        Assert.True(gh.IN_CHALLENGE_RUN);
+        Assert.Equal("glass_cannon", gh.challengeInterpreter.currentSelectedChallenge.id);
+        Assert.Equal(SavedGameMode.Challenge, RunSaveManager.GetCurrentGameMode());
+    }
+
+    [Fact]
+    public void AfterARunsEndTheBoardsAreRefreshedAndListTheStatisticsAndFoundJournalPages()
+    {
+        var gh = GameBoot.Boot();
+        var errors = new List<string>();
+        Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Error) errors.Add(text); };
+        Application.logMessageReceived += onLog;
+        try
+        {
+            GameBoot.StartRun(gh, "4242");
+            gh.journalInterpreter.GetPagesFrom("acolyte").Single().CollectPage(gh.currentFloor);
+            gh.EndRun(false);
+            Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<UIPrepareRun>() != null, 600), "the run preparation panel was not spawned again");
+            PlayerLoopRunner.RunFrames(10);
+        }
+        finally { Application.logMessageReceived -= onLog; }
+
+        Assert.DoesNotContain(errors, e => e.Contains("was attempted to be refreshed but was invalid"));
+        var statistics = Object.FindAnyObjectByType<StatisticsUI>();
+        Assert.False(statistics.noDataYet.activeSelf);
+        var rows = statistics.layoutGroup.GetComponentsInChildren<StatisticsEntry>();
+        Assert.Equal(("run_performance_metrics", "longest_run_length"), (rows[0].textName.text, rows[1].textName.text));
+        var journals = Object.FindAnyObjectByType<UIJournalPages>();
+        var acolyte = Assert.Single(journals.journalSelectionButtons);
+        Assert.Equal("1/1", acolyte.txtAmountFound.text);
+        acolyte.GetComponent<Button>().onClick.Invoke();
+        var page = Assert.Single(journals.journalDetails.layoutCollectedPages.GetComponentsInChildren<UIButtonJournalPageDetal>());
+        Assert.Equal("A First Note", page.txtTitle.text);
+    }
+}
