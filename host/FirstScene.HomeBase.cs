@@ -1,6 +1,7 @@
 // The home base's boards, stations, look station and speakers, with the templates they instantiate. Buttons carry the
 // listeners the inspector wires.
 using System.Collections.Generic;
+using System.Linq;
 using Fusion;
 using TMPro;
 using UnityEditor.Events;
@@ -35,7 +36,13 @@ public static partial class FirstScene
             s.progressLayoutGroup = New("ProgressLayout", s.transform).AddComponent<RectTransform>();
             s.linePrefab = New("ProgressLine", prefabs).AddComponent<RectTransform>().gameObject;
             s.linePrefab.AddComponent<Image>();
-            var tile = Part<ProgressItemUI>("ProgressItem", prefabs, t => t.gameObject.AddComponent<RectTransform>());
+            var tile = Part<ProgressItemUI>("ProgressItem", prefabs, t =>
+            {
+                t.gameObject.AddComponent<RectTransform>();
+                // In a session: one lock per player (at most four) in a row the tile lays out below itself.
+                t.multiplayerUnlockProgress = New("MultiplayerUnlockProgress", t.transform).AddComponent<RectTransform>().gameObject;
+                t.playerLockImages = Enumerable.Range(0, 4).Select(i => New("Lock" + i, t.multiplayerUnlockProgress.transform).AddComponent<ProgressItemUI_LockedIcon>().gameObject.AddComponent<Image>()).ToArray();
+            });
             Wire(tile.gameObject, tile.OnButtonPress);
             s.progressItemButton = tile.gameObject;
         });

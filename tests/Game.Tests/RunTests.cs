@@ -8,6 +8,8 @@ public class RunTests
     public void StartClickOnThePreparationPanelStartsTheRunOnTheFirstFloorWithTheEnteredSeed()
     {
         var gh = GameBoot.Boot();
+        // The home base's networked objects spawned its run and arena panels.
+        Assert.All(new UIPrepareBase[] { Object.FindAnyObjectByType<UIPrepareRun>(), Object.FindAnyObjectByType<UIPrepareArena>() }, p => Assert.True(p.Object.IsValid));
 
         var generator = GameBoot.StartRun(gh, "4242");
 
