@@ -89,6 +89,29 @@ public class ScreenTests
     }
 
     [Fact]
+    public void InAFusionDebugSessionTheLookStationSellsACosmeticToTheSessionsPlayer()
+    {
+        var gh = GameBoot.Boot();
+        JsonUtility.FromJsonOverwrite($"{{\"enabled\":true,\"_connectType\":{(int)CONNECT_TYPE.FUSION_DEBUG}}}", gh.debugSettings);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
+        gh.mainMenu.multiplayerCanvas.SetActive(true);
+        PlayerLoopRunner.RunFrames(2);
+        var dialog = UnityEngine.Object.FindObjectOfType<UIMultiplayerConnectDialog>();
+        GameBoot.Button(dialog, "ButtonRoomCode").onClick.Invoke();
+        dialog.buttonsConnectToRoom[0].onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.IsMultiPlayer(), 120), "no session");
+
+        var look = UnityEngine.Object.FindAnyObjectByType<UIChangeMPPlayerLook>();
+        Assert.True(PlayerLoopRunner.RunUntil(() => look.cosmeticListContent.childCount > 0, 600), "the look station listed no cosmetics");
+        gh.playerLiving.GrandLibraryCoins = 50;
+        look.cosmeticListContent.GetComponentsInChildren<UIChangeMPPlayerLook_VoxelCosmeticButton>(true).Single(c => c.cosmeticData.id == 7).button.onClick.Invoke();
+        look.buyCosmeticButton.onClick.Invoke();
+        Assert.True(ES3.KeyExists("cosmetic_purchased_7", gh.e3Settings));
+        Assert.Equal(20, gh.playerLiving.GrandLibraryCoins);
+        Assert.Equal(7, gh.playerController.GetPlayerCosmetics().hat.id);
+    }
+
+    [Fact]
     public void TheAcolytesDialogueStartsWhenThePlayerEntersItsColliderAndTheAnswerButtonsAdvanceIt()
     {
         var gh = GameBoot.Boot();
