@@ -75,7 +75,8 @@ public static partial class FirstScene
                      typeof(RunSaveManager), typeof(SpecialEventGraph), typeof(ADVRObjectInterestHandler) })
             ghObject.AddComponent(t);
         gh.networkHandlerPrefab = networkHandlerPrefab;
-        gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform) };
+        gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, "overgrown_gatehouse"),
+            CreateWorldGenerator(prefabs.transform, DUNGEON_FLOOR.INFESTED_DUNGEON, "infested_dungeon") };
         gh.debugSettings.debugVersionCode = "";
         gh.currentFloor = DUNGEON_FLOOR.HOME_BASE;
         gh.impactHandler = CreateImpactHandler(ghObject);
@@ -87,6 +88,7 @@ public static partial class FirstScene
         // Art the game shows but that is not here, as blank placeholders: the first run's control hints, the weapon tutorial.
         mappings.Clear();
         Map("look_at_hint", New("LookAtHint", prefabs.transform)).AddComponent<TMPro.TextMeshPro>();
+        CreateDungeonObjects(gh, prefabs.transform);
         gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);
         gh.weaponTutorialUIPrefab.AddComponent<WeaponTutorialsUI>();
         gh.worldMessagePopup = New("WorldMessagePopup", prefabs.transform);
@@ -226,39 +228,6 @@ public static partial class FirstScene
         inventory.pickupInfosObj.AddComponent<Image>(); // the relic icon the wrist inventory lists
         inventory.pickupInfosObj.AddComponent<UIPickupImage>();
         return player;
-    }
-
-    /// <summary>The first floor's generator prefab: its building blocks (a ground, ceiling, door and wall piece), the
-    /// room types it grows and the special rooms per depth, all prefabs of their own (generation clears the generator's
-    /// children). Room layouts come from gamedata/world/overgrown_gatehouse.</summary>
-    static GameObject CreateWorldGenerator(Transform parent)
-    {
-        var go = New("WorldGenerator_OvergrownGatehouse", parent);
-        go.AddComponent<Unity.AI.Navigation.NavMeshSurface>();
-        go.AddComponent<WallPlacer>();
-        var generator = go.AddComponent<WorldGeneratorEvolved>();
-        generator.worldGeneratorFloor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE;
-        generator.enemySpawnPositionPrefab = New("EnemySpawnPosition", parent);
-        generator.enemySpawnPositionPrefab.AddComponent<EnemySpawnPosition>();
-        var details = generator.generationDetails;
-        details.folderName = "overgrown_gatehouse";
-        details.roomClusterSize = 3;
-        details.deepnessForEndRoom = 3;
-        var blocks = New("BaseGeneratorObjects", parent).AddComponent<BaseGeneratorObjects>();
-        blocks.groundMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.GroundMapping { identifier = "ground", gameObject4x4 = New("ground", blocks.transform) } };
-        blocks.ceilingMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.CeilingMapping { identifier = "stone", gameObject = New("stone", blocks.transform) } };
-        blocks.doorMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = "door", possibleObjects = new[] { New("door", blocks.transform) } } };
-        blocks.wallMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.WallMapping { wallType = "wall", wallHeights = new[] {
-            new WorldGeneratorEvolved.GenerationDetails.WallMapping.WallHeightDifferenceObject { height = 0, wallObject = New("wall", blocks.transform) } } } };
-        details.baseGeneratorObjects = blocks;
-        details.roomMappingsPrefab = New("RoomMappings", parent).AddComponent<RoomMapping>();
-        details.roomMappingsPrefab.roomMappingEntries = new[] { "start", "enemy", "end" }
-            .Select(t => new RoomMapping.RoomMappingEntry { identifier = t, variations = new[] { new RoomMapping.RoomMappingEntry.Variation() } }).ToArray();
-        details.wallspaceMappingsPrefab = New("WallspaceMappings", parent).AddComponent<RoomMapping>();
-        details.specialRoomsForDeepnesses = Enumerable.Range(0, details.deepnessForEndRoom + 1)
-            .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>(),
-                deadends = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>() }).ToArray();
-        return go;
     }
 
     /// <summary>Lists a prefab in the StringToObjectMapper under an id.</summary>

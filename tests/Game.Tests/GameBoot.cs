@@ -38,7 +38,7 @@ public static class GameBoot
         bool started = false;
         gh.RunStarted += () => started = true;
         Button(panel, "ButtonStart").onClick.Invoke();
-        var generator = gh.worldGeneratorList.Single();
+        var generator = gh.worldGeneratorList.Single(g => g.worldGeneratorFloor == DUNGEON_FLOOR.OVERGROWN_GATEHOUSE);
         Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
         Assert.True(started);
         return generator;

@@ -40,7 +40,7 @@ public class HomeBaseTests
         entry.GetComponent<Button>().onClick.Invoke();
         GameBoot.Button(gh.seerUI, "ButtonStart").onClick.Invoke();
 
-        var generator = gh.worldGeneratorList.Single();
+        var generator = gh.worldGeneratorList.Single(g => g.worldGeneratorFloor == DUNGEON_FLOOR.OVERGROWN_GATEHOUSE);
         Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
         Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
         Assert.True(gh.IN_CHALLENGE_RUN);

@@ -188,7 +188,7 @@ public class ScreenTests
     {
         GameBoot.Boot();
         var creator = new GameObject("RoomCreator").AddComponent<RoomCreator>();
-        var room = Assert.Single(creator.ReadAllRoomFilesFromDisk("overgrown_gatehouse"));
+        var room = creator.ReadAllRoomFilesFromDisk("overgrown_gatehouse").Single(r => r.type == RoomTypes.START);
         string first = System.IO.Path.Combine(Application.persistentDataPath, "first.room"), second = first.Replace("first", "second");
         try
         {
@@ -202,7 +202,7 @@ public class ScreenTests
         Assert.Equal(System.IO.File.ReadAllText(first), System.IO.File.ReadAllText(second));
         var saved = JsonUtility.FromJson<RoomCreator.RoomFile>(System.IO.File.ReadAllText(second));
         Assert.Equal(("start", "overgrown", 9), (saved.type, saved.theme, saved.baseTiles.Count));
-        Assert.Equal(new[] { (new Vector2Int(0, 1), "dont_generate"), (new Vector2Int(2, 1), "default") },
-            saved.baseTiles.Where(t => t.isDoor).Select(t => (t.pos, t.doorType)));
+        Assert.Equal(new[] { (new Vector2Int(0, 1), "dont_generate", false), (new Vector2Int(2, 1), "default", true) },
+            saved.baseTiles.Where(t => t.isDoor || t.doorType != "default").Select(t => (t.pos, t.doorType, t.isDoor)));
     }
 }

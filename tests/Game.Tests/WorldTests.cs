@@ -13,25 +13,149 @@ public class WorldTests
         gh.currentWorldGenerator = generator;
         gh.GenerateNewDungeon(true, generator, Config(seed));
         Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
-        return WorldGeneratorEvolved.GLOBAL_TILE_GRID.ToDictionary(t => t.Key, t => t.Value.room.fileName + ":" + t.Value.tile.tileId);
+        return Grid();
+    }
+
+    static Dictionary<Vector2Int, string> Grid() => WorldGeneratorEvolved.GLOBAL_TILE_GRID.ToDictionary(t => t.Key, t => t.Value.room.fileName + ":" + t.Value.tile.tileId);
+
+    /// <summary>A run started from the preparation panel after the main menu's play button (an empty seed rolls one),
+    /// until the generator has built the floor's objects.</summary>
+    static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
+    {
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
+        gh.mainMenu.CloseMainMenu();
+        var generator = GameBoot.StartRun(gh, seed);
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
+        return generator;
+    }
+
+    static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+
+    [Fact]
+    public void FirstFloorIsGeneratedFromTheShippedRoomsFromTheStartToTheBossRoomTheSameForTheSameSeed()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh, "23757");
+        var first = Grid();
+
+        var rooms = generator.GetAllRoomsInWorld();
+        Assert.All(rooms, r => Assert.StartsWith("gamedata/world/overgrown_gatehouse/rooms/", r.fileName));
+        var path = new List<string>();
+        for (var room = rooms.Single(r => r.type == RoomTypes.BOSS); room != null; room = room.predecessor) path.Insert(0, room.type);
+        Assert.Equal(RoomTypes.START, path[0]);
+        Assert.Contains(RoomTypes.CORRIDOR, path);
+        Assert.Contains(RoomTypes.ENEMY, path);
+        Assert.Contains(RoomTypes.TRANSITION, path);
+        Assert.NotNull(generator.GetRoomAtRealPos(gh.playerController.transform.position));
+
+        int generatedEvents = 0;
+        generator.DungeonGenerated += () => generatedEvents++;
+        Assert.Equal(first, Generate(gh, generator, 23757));
+        Assert.Equal(1, generatedEvents);
+        Assert.NotEqual(first, Generate(gh, generator, 1234));
     }
 
     [Fact]
-    public void DungeonFloorIsGeneratedFromTheRoomFilesAndRepeatsForTheSameSeed()
+    public void EnemyRoomSpawnsItsEnemiesFromTheRegistryWhenThePlayerComesNearAndAKilledOneDropsItsTable()
     {
         var gh = GameBoot.Boot();
-        var generator = gh.worldGeneratorList.Single();
-        int generatedEvents = 0;
-        generator.DungeonGenerated += () => generatedEvents++;
+        var generator = StartRun(gh, "23757");
+        var room = generator.GetAllRoomsInWorld().First(r => r.type == RoomTypes.ENEMY);
+        EnemyBase[] InRoom() => Spawned<EnemyBase>().Where(e => generator.GetRoomAtRealPos(e.transform.position) == room).ToArray();
+        Assert.Empty(InRoom());
 
-        var first = Generate(gh, generator, 1234);
+        gh.TeleportTo(room.GetWorldPosBase() + new Vector3(4, 0, 4));
+        PlayerLoopRunner.RunFrames(120);
 
-        Assert.Equal(1, generatedEvents);
-        // The 3x3 start room of gamedata/world/overgrown_gatehouse/rooms lies on the grid, and the player stands in it.
-        Assert.Equal(9, first.Count(t => t.Value.Contains("gatehouse_start")));
-        Assert.NotNull(generator.GetRoomAtRealPos(gh.playerController.transform.position));
-        Assert.Equal(first, Generate(gh, generator, 1234));
-        Assert.Equal(2, generatedEvents);
+        // gatehouse_enemy.room names a wight and a bat, each a registry entry of its own kind.
+        var enemies = InRoom();
+        Assert.Equal(new[] { "enemy_og_bat", "enemy_og_wight" }, enemies.Select(e => e.livingId).OrderBy(x => x));
+        Assert.IsType<AISkeletonDefault>(enemies.Single(e => e.livingId == "enemy_og_wight").GetComponent<AI>());
+        Assert.IsType<AIFlyToPlayer>(enemies.OfType<EnemyBat>().Single().GetComponent<AI>());
+
+        var killed = enemies[0];
+        killed.DoHit(null, 100, DamageType.BASE_DEFAULT, killed.transform.position);
+        PlayerLoopRunner.Frame();
+
+        Assert.True(killed.isDead);
+        var drop = Assert.Single(Spawned<ItemFood>()); // the "enemy" table of gamedata/droptables.json: an apple
+        Assert.Equal(ItemFood.FOOD_TYPE.APPLE, drop.type);
+        Assert.Equal(killed.transform.position + Vector3.up * 0.05f, drop.transform.position);
+    }
+
+    [Fact]
+    public void WithThePointOfInterestBoughtAFloorHoldsTheShippedShrineWhoseOnFoundMendsThePlayer()
+    {
+        var gh = GameBoot.Boot();
+        gh.progressHandler.GetProgressById(Progresses.A_POINT_OF_INTEREST).OnBuy();
+        var generator = StartRun(gh, ""); // a rolled seed: a seeded run finds no POI
+        Generate(gh, generator, 7919); // the floor again, from a seed whose floor has a dead end for the POI
+
+        var shrine = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.POI);
+        var poi = gh.poiInterpreter.GetPOIById(shrine.variant);
+        Assert.Equal("gatehouse_poi_shrine", poi.id);
+        gh.playerLiving.DoHit(null, 3, DamageType.BASE_DEFAULT, gh.playerLiving.transform.position);
+        Assert.True(gh.playerLiving.Health < gh.playerLiving.MaxHealth);
+        Assert.False(poi.HasFound);
+
+        gh.TeleportTo(shrine.GetWorldPosBase() + new Vector3(4, 0, 4));
+        PlayerLoopRunner.RunFrames(120);
+
+        Assert.True(poi.HasFound);
+        Assert.Equal(gh.playerLiving.MaxHealth, gh.playerLiving.Health);
+    }
+
+    [Fact]
+    public void AfterTheAnvilACrystalAppearsOnTheFloorAndPickingItUpAddsAndSavesThePlayersCrystal()
+    {
+        var gh = GameBoot.Boot();
+        ES3.Save("first_augment_crystal_story", true, gh.e3Settings); // the scrying glass told its story
+        var generator = StartRun(gh, "");
+        var at = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.START).GetWorldPosBase() + new Vector3(4, 1, 4);
+        Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
+
+        gh.achievementInterpreter.GetAchievementById("the_blacksmiths_anvil").Unlock();
+        Assert.True(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
+        PlayerLoopRunner.Frame();
+        var crystal = Assert.Single(Spawned<AugmentCrystalItem>());
+        Assert.Single(Spawned<PropDungeonItemScryingGlass>());
+        int crystals = gh.playerLiving.AugmentCrystals;
+
+        crystal.OnUseStart(new UnityEngine.InputSystem.InputAction.CallbackContext()); // the hand's use button on it
+        PlayerLoopRunner.Frame();
+
+        Assert.Equal(crystals + 1, gh.playerLiving.AugmentCrystals);
+        Assert.Contains(AugmentCrystalId.OvergrownGatehouse1, ES3.Load("crystal_augments_found", new HashSet<AugmentCrystalId>(), gh.e3Settings));
+    }
+
+    [Fact]
+    public void KillingTheFirstFloorsBossInItsBossRoomLeadsOnToTheNextFloorWhichIsGenerated()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh, "23757");
+        var activator = Assert.Single(Spawned<BossRoom>());
+        Assert.Equal(RoomTypes.BOSS, generator.GetRoomAtRealPos(activator.transform.position).type);
+        Assert.Single(Spawned<MonolithDoor>());
+
+        gh.TeleportTo(activator.transform.position);
+        // The engine reports the player's body entering the boss room's trigger.
+        activator.gameObject.SendMessage("OnTriggerEnter", GameObject.FindGameObjectWithTag("PlayerCollisionObject").GetComponent<Collider>());
+        Assert.True(PlayerLoopRunner.RunUntil(() => activator.spawnedBoss != null, 600), "the boss did not spawn");
+        var boss = activator.spawnedBoss.GetComponent<EnemyBase>();
+        Assert.True(boss.IsBoss());
+        Assert.NotNull(boss.GetComponent<AISkeletonBoss>());
+        PlayerLoopRunner.RunFrames(60); // past the hit grace of a just spawned living
+
+        boss.DoHit(null, 1000, DamageType.BASE_DEFAULT, boss.transform.position);
+        var next = gh.worldGeneratorList.Single(g => g.worldGeneratorFloor == DUNGEON_FLOOR.INFESTED_DUNGEON);
+        Assert.True(PlayerLoopRunner.RunUntil(() => next.hasFinishedGeneration, 3000), "the next floor was not generated");
+
+        Assert.Equal(DUNGEON_FLOOR.INFESTED_DUNGEON, gh.currentFloor);
+        Assert.Contains(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.AFTERBOSS_TRANSITION);
+        var rooms = next.GetAllRoomsInWorld().Where(r => r.type != "filler").ToList();
+        Assert.All(rooms, r => Assert.StartsWith("gamedata/world/infested_dungeon/rooms/", r.fileName));
+        Assert.Contains(rooms, r => r.type == RoomTypes.START);
+        Assert.Contains(rooms, r => r.type == RoomTypes.ENEMY);
     }
 
     [Fact]
@@ -64,24 +188,10 @@ public class WorldTests
         Assert.False(gh.specialEventsGraph.HasFoundSpecialEvent(3005));
     }
 
-    static GameObject Prefab(string name)
-    {
-        var root = new GameObject("Prefabs");
-        root.SetActive(false);
-        var prefab = new GameObject(name);
-        prefab.transform.SetParent(root.transform);
-        return prefab;
-    }
-
     [Fact]
     public void DropTableDropsItsEntriesByWeight()
     {
         var gh = GameBoot.Boot();
-        var apple = Prefab("item_food_apple");
-        var pear = Prefab("item_food_pear");
-        gh.stringToObjectMapper.AddObject(apple, "item_food_apple");
-        gh.stringToObjectMapper.AddObject(pear, "item_food_pear");
-
         var drops = Enumerable.Range(0, 400).Select(h => gh.DropItemsFromTable(DropTables.PODEST, Vector3.up, Vector3.forward, h)).ToList();
 
         // podest in gamedata/droptables.json: apple weight 3 (one), pear weight 1 (one or two).
@@ -99,12 +209,13 @@ public class WorldTests
     {
         var gh = GameBoot.Boot();
         Assert.Empty(gh.DropItemsFromTable("no_such_table", Vector3.zero, Vector3.zero, 1));
-        // The objects of podest are not mapped: nothing drops.
-        Assert.Empty(gh.DropItemsFromTable(DropTables.PODEST, Vector3.zero, Vector3.zero, 1));
+        // An entry whose object is not mapped drops nothing.
+        gh.dropTableHandler.CreateDropTable("unmapped");
+        gh.dropTableHandler.AddToDropTable("unmapped", "no_such_object", 1, 1, 1, 1, 1);
+        Assert.Empty(gh.DropItemsFromTable("unmapped", Vector3.zero, Vector3.zero, 1));
 
         gh.dropTableHandler.CreateDropTable("only_hard");
         gh.dropTableHandler.AddToDropTable("only_hard", "item_food_apple", 0, 5, 0, 1, 1);
-        gh.stringToObjectMapper.AddObject(Prefab("item_food_apple"), "item_food_apple");
         Assert.Empty(gh.DropItemsFromTable("only_hard", Vector3.zero, Vector3.zero, 1));
         gh.playerLiving.inHardMode = true;
         Assert.Single(gh.DropItemsFromTable("only_hard", Vector3.zero, Vector3.zero, 1));

@@ -1,7 +1,7 @@
 -- A point of interest; its room is the .room file of the same name beside it.
 function onLoad()
     poi.name = "Mossy Shrine"
-    poi.desc = "A shrine overgrown with moss."
+    poi.desc = "A shrine overgrown with moss. Finding it mends your wounds."
     poi.probability = 1
     poi.spawnAtDeepness = -1
     poi.replaceType = "deadend"
@@ -9,4 +9,5 @@ function onLoad()
 end
 
 function onFound(firstTime)
+    player.Heal(player.MaxHealth)
 end
