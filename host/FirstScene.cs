@@ -91,6 +91,8 @@ public static partial class FirstScene
         CreateDungeonObjects(gh, prefabs.transform);
         gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);
         gh.weaponTutorialUIPrefab.AddComponent<WeaponTutorialsUI>();
+        gh.hitSplash = CreateHitSplash("HitSplash", prefabs.transform);
+        gh.exclamationMark = CreateHitSplash("ExclamationMark", prefabs.transform);
         gh.worldMessagePopup = New("WorldMessagePopup", prefabs.transform);
         gh.worldMessagePopup.AddComponent<WorldMessagePopup>().text = New("Text", gh.worldMessagePopup.transform).AddComponent<TMPro.TextMeshPro>();
         gh.worldMessagePopupStat = New("WorldMessagePopupStat", prefabs.transform);
@@ -108,6 +110,7 @@ public static partial class FirstScene
             .onClick.AddListener(() => { promptSettings.SetControllerPresetTo(presetChoice); gh.selectPresetPrompt.SetActive(false); });
         gh.selectPresetPrompt.SetActive(false);
 
+        gh.allWorldGenerators = gh.allWorldGenerators.Append(CreateArenaGenerator(prefabs.transform)).ToArray();
         CreateHomeBase(prefabs.transform, scene.transform, gh.GetComponent<HomeBaseStoryHandler>());
         gh.stringToObjectMapper.mappingsAsset = ScriptableObject.CreateInstance<StringToObjectMappingsAsset>();
         gh.stringToObjectMapper.mappingsAsset.mappings = mappings.ToArray();

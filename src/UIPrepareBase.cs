@@ -257,6 +257,7 @@ public abstract class UIPrepareBase : NetworkBehaviour
                 progress.RegisterEvents();
 
         gi.currentFloor = floor;
+        gi.playerLiving.startFloor = floor;
         gi.currentWorldGenerator = generator;
         foreach (var worldGenerator in gi.worldGeneratorList) worldGenerator.gameObject.SetActive(worldGenerator == generator);
         gi.playerController.networkedPlayerCurrentScreen = PlayerController.PLAYER_CURRENT_SCREEN.IN_DUNGEON;
