@@ -114,6 +114,7 @@ public static partial class FirstScene
         var living = (LivingBase)enemy.AddComponent(livingType);
         living.livingId = id;
         living.MaxHealth = 10;
+        living.showHitSplashs = true; // the hit numbers over an enemy
         if (living is EnemyBat bat) bat.collisionSphere = enemy.AddComponent<SphereCollider>();
         enemy.AddComponent(aiType);
         enemy.AddComponent<DropOnDeath>().dropTableName = "enemy";

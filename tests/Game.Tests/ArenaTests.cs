@@ -1,0 +1,48 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ArenaTests
+{
+    [Fact]
+    public void ArenaRunFromTheHomeBasePanelShapesTheArenaAndRunsItsFirstWave()
+    {
+        var gh = GameBoot.Boot();
+        GameBoot.Button(Object.FindAnyObjectByType<UIPrepareArena>(), "ButtonStart").onClick.Invoke();
+
+        Assert.True(PlayerLoopRunner.RunUntil(() => ArenaManager.INSTANCE != null, 3000), "the arena was not generated");
+        var arena = ArenaManager.INSTANCE;
+        var generator = gh.currentWorldGenerator;
+        Assert.Equal(DUNGEON_FLOOR.ARENA, generator.worldGeneratorFloor);
+        Assert.Same(generator.GetRoomAtRealPos(arena.transform.position), generator.GetRoomAtRealPos(gh.playerController.transform.position));
+
+        // The first wave of gamedata/world/arena/wave_graph.json raises the arena room's corner tiles and spawns a wight and a bat.
+        Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the first wave did not spawn");
+        var enemies = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None);
+        Assert.Equal(new[] { "enemy_og_bat", "enemy_og_wight" }, enemies.Select(e => e.livingId).OrderBy(id => id));
+        var tiles = Object.FindObjectsByType<ArenaUniversalTile>(FindObjectsSortMode.None);
+        Assert.Equal(4, tiles.Count(t => t.GetCustomRule() == "corner"));
+        Assert.All(tiles, t => Assert.Equal(t.GetCustomRule() == "corner" ? ArenaUniversalTile.TILE_SHAPE.RAISED_GROUND : ArenaUniversalTile.TILE_SHAPE.GROUND, t.currentTileShape));
+
+        // Killing its enemies ends the wave, with two kills.
+        PlayerLoopRunner.RunFrames(30); // a spawned enemy takes no hits for its first 0.375 s
+        foreach (var enemy in enemies) enemy.DoHit(null, -1, DamageType.BASE_DEFAULT, enemy.transform.position);
+        Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentWave == 1, 600), "the wave did not end");
+        Assert.Equal(2, arena.networkedCurrentKills);
+    }
+
+    [Fact]
+    public void HitEnemyShowsItsDamageAndAlertedEnemyItsMark()
+    {
+        var gh = GameBoot.Boot();
+        var prefab = gh.enemyRegistry.GetEntryFromId("enemy_og_wight").possibilities[0].objToSpawn;
+        var enemy = gh.QueueInstantiate(prefab, new Vector3(0, 0, 3), Quaternion.identity).GetComponent<EnemyBase>();
+        PlayerLoopRunner.RunFrames(30); // a spawned enemy takes no hits for its first 0.375 s
+
+        enemy.DoHit(null, 3, DamageType.BASE_DEFAULT, enemy.transform.position);
+        enemy.GetComponent<AI>().networkedHasSeenTarget = true;
+        PlayerLoopRunner.Frame();
+
+        Assert.Equal(new[] { "!", "3" }, Object.FindObjectsByType<HitSplash>(FindObjectsSortMode.None).Select(s => s.textMeshPro.text).OrderBy(t => t));
+    }
+}
