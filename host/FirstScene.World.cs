@@ -31,7 +31,7 @@ public static partial class FirstScene
         details.endRoomType = RoomTypes.BOSS;
         typeof(WorldGeneratorEvolved.GenerationDetails).GetField("_generateTransitions", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(details, true);
         var blocks = New("BaseGeneratorObjects", parent).AddComponent<BaseGeneratorObjects>();
-        blocks.groundMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.GroundMapping { identifier = "ground", gameObject4x4 = New("ground", blocks.transform) } };
+        blocks.groundMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.GroundMapping { identifier = "ground", gameObject4x4 = Ground(New("ground", blocks.transform), 4) } };
         blocks.ceilingMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.CeilingMapping { identifier = "stone", gameObject = New("stone", blocks.transform) } };
         var bossDoor = New("door_boss", blocks.transform);
         bossDoor.AddComponent<NetworkObject>();

@@ -89,6 +89,7 @@ public static partial class FirstScene
         mappings.Clear();
         Map("look_at_hint", New("LookAtHint", prefabs.transform)).AddComponent<TMPro.TextMeshPro>();
         CreateDungeonObjects(gh, prefabs.transform);
+        CreateWeapons(prefabs.transform);
         gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);
         gh.weaponTutorialUIPrefab.AddComponent<WeaponTutorialsUI>();
         gh.hitSplash = CreateHitSplash("HitSplash", prefabs.transform);
@@ -154,6 +155,7 @@ public static partial class FirstScene
         New("PauseScreen", scene.transform).AddComponent<PauseScreen>();
         New("HomebaseNetworkedObjects", scene.transform).AddComponent<HomebaseNetworkedObjects>();
         New("SpawnOnStartup", scene.transform);
+        Ground(New("Floor", scene.transform), 60);
         New("HomeBaseObject", scene.transform);
         var prefabs = New("Prefabs", scene.transform);
         prefabs.SetActive(false);
@@ -185,6 +187,7 @@ public static partial class FirstScene
         player.AddComponent<NetworkObject>();
         player.AddComponent<PlayerController>();
         player.AddComponent<PlayerNetworkHelper>();
+        player.AddComponent<CharacterController>().center = Vector3.up; // the rig's origin is at the feet
         var vrRoot = New("VRRoot", player.transform);
         var head = New("Headset", vrRoot.transform);
         head.tag = "MainCamera";
@@ -193,17 +196,22 @@ public static partial class FirstScene
         head.AddComponent<NetworkObject>();
         foreach (var side in new[] { PlayerHand.HandType.Left, PlayerHand.HandType.Right })
         {
-            New("Hand" + side, vrRoot.transform).AddComponent<PlayerHand>().handType = side;
+            var hand = New("Hand" + side, vrRoot.transform);
+            hand.tag = "PlayerHands"; // what the hand touches finds it by its tag and trigger collider
+            hand.AddComponent<VelocityEstimator>();
+            hand.AddComponent<SphereCollider>().isTrigger = true;
+            hand.AddComponent<PlayerHand>().handType = side;
             New("ItemHighlightInfo" + side, vrRoot.transform).AddComponent<ItemHightlightInfo>();
             var slot = New("Slot" + side, player.transform);
             New("Sprite", slot.transform).AddComponent<SpriteRenderer>();
             slot.AddComponent<Slot>().slotID = side == PlayerHand.HandType.Left ? Slot.SLOT_ID.LEFT_HAND : Slot.SLOT_ID.RIGHT_HAND;
         }
-        var living = New("PlayerLiving", player.transform).AddComponent<PlayerLiving>();
+        var livingObject = New("PlayerLiving", player.transform);
+        livingObject.tag = "PlayerCollisionObject"; // what touches the player finds it by this tag and trigger
+        var living = livingObject.AddComponent<PlayerLiving>();
+        living.livingTrigger = livingObject.AddComponent<CapsuleCollider>();
+        living.livingTrigger.isTrigger = true;
         living.destroyOnDeath = false; // the rig stays when the player dies: the game-over screen follows
-        var body = New("PlayerCollisionObject", player.transform); // the body that triggers (speakers, doors) see entering
-        body.tag = "PlayerCollisionObject";
-        body.AddComponent<CapsuleCollider>();
         var gameOver = New("GameOverUI", parent);
         gameOver.AddComponent<NetworkObject>();
         gameOver.AddComponent<Animator>();
@@ -212,6 +220,7 @@ public static partial class FirstScene
             foreach (var c in gameOver.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         living.gameOverUI = gameOver;
         var controller = player.GetComponent<PlayerController>();
+        controller.playerHeadset = head.transform; // the tracked headset is the rig's camera
         controller.playerMockController = New("MockController", player.transform).AddComponent<PlayerMockController>();
         controller.minimap = New("Minimap", player.transform).AddComponent<Minimap>();
         controller.minimap.minimapTile = New("MinimapTile", parent);

@@ -126,12 +126,27 @@ namespace UnityEngine
 
     public class CharacterController : Collider
     {
-        // Nothing stands in the way: a move goes its full length. velocity is that of the last move.
+        // A move goes its full length, except that the capsule's foot stops on top of a solid collider below it that
+        // is not part of the mover's own rig (nothing else stands in the way). velocity is that of the last move.
         public CollisionFlags Move(Vector3 motion)
         {
-            transform.position += motion;
-            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
-            return CollisionFlags.None;
+            Vector3 from = transform.position, to = from + motion;
+            float foot = bounds.min.y - from.y;
+            var flags = CollisionFlags.None;
+            if (motion.y < 0f)
+                foreach (var go in PlayerLoopRunner.s_GameObjects.ToArray())
+                    if (!go.m_Destroyed && go.activeInHierarchy)
+                        foreach (var c in go.GetComponents<Collider>())
+                        {
+                            Bounds b = c.bounds;
+                            if (c.transform.IsChildOf(transform) || !c.enabled || c.isTrigger || to.x < b.min.x || to.x > b.max.x || to.z < b.min.z || to.z > b.max.z
+                                || from.y + foot < b.max.y - 0.01f || to.y + foot > b.max.y) continue;
+                            to.y = b.max.y - foot;
+                            flags = CollisionFlags.Below;
+                        }
+            transform.position = to;
+            velocity = Time.deltaTime > 0f ? (to - from) / Time.deltaTime : Vector3.zero;
+            return flags;
         }
         public Vector3 velocity { get; private set; }
         public Vector3 center { get; set; }
