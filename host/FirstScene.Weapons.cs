@@ -20,7 +20,7 @@ public static partial class FirstScene
         // The crossbow: the other hand pulls its string back to load it; its bolt explodes where it lands.
         var crossbow = Weapon<CrossbowBase>(Objects.WEAPON_PLAYER_CROSSBOW, parent);
         crossbow.gameObject.AddComponent<Animator>();
-        var crossbowString = Part<CrossbowPullbackMechanism>("String", crossbow.transform);
+        var crossbowString = WeaponPart<CrossbowPullbackMechanism>("String", crossbow.transform);
         crossbowString.weaponCrossbow = crossbow;
         crossbowString.isUsable = true;
         crossbowString.gameObject.AddComponent<BoxCollider>().isTrigger = true; // where a hand touches the string
@@ -30,7 +30,7 @@ public static partial class FirstScene
         // The flail: its head hangs from the chain, which leaves the handle when spawned; the other hand forms its bomb.
         var flail = Weapon<FlailBase>(Objects.WEAPON_PLAYER_FLAIL, parent);
         flail.handleCollider = flail.gameObject.AddComponent<BoxCollider>();
-        var head = Part<FlailBase_Head>("Head", flail.chainToUnparent.transform);
+        var head = WeaponPart<FlailBase_Head>("Head", flail.chainToUnparent.transform);
         head.flail = flail;
         head.rigidb = head.gameObject.AddComponent<Rigidbody>();
         head.joint = head.gameObject.AddComponent<ConfigurableJoint>();
@@ -43,7 +43,7 @@ public static partial class FirstScene
 
         // The knuckles, one on each hand: a punch flies out their extension.
         var knuckles = Weapon<KnuckleBase>("weapon_player_knuckles", parent);
-        var extension = Part<KnuckleBase_PunchExtension>("PunchExtension", knuckles.transform);
+        var extension = WeaponPart<KnuckleBase_PunchExtension>("PunchExtension", knuckles.transform);
         extension.belongsToWeapon = knuckles;
         knuckles.punchExtension = extension.gameObject.AddComponent<Rigidbody>();
         extension.gameObject.AddComponent<SphereCollider>();
@@ -59,9 +59,9 @@ public static partial class FirstScene
         book.gameObject.AddComponent<Animator>();
         book.bookChargedAudioSource.clip = new AudioClip();
         book.glowRenderers = new[] { book.bladeMaterial };
-        book.chargeBalls = new[] { Part<ParticleSystem>("ChargeBall0", book.transform), Part<ParticleSystem>("ChargeBall1", book.transform), Part<ParticleSystem>("ChargeBall2", book.transform) };
+        book.chargeBalls = new[] { WeaponPart<ParticleSystem>("ChargeBall0", book.transform), WeaponPart<ParticleSystem>("ChargeBall1", book.transform), WeaponPart<ParticleSystem>("ChargeBall2", book.transform) };
         book.chargeBallsSpecial = new[] { book.specialChargeBallPoison, book.specialChargeBallFire, book.specialChargeBallLightning }
-            .Select(ball => Part<ParticleSystem>(ball.name, ball)).ToArray();
+            .Select(ball => WeaponPart<ParticleSystem>(ball.name, ball)).ToArray();
     }
 
     /// <summary>A networked weapon prefab held by its joint, with its authored parts, listed in the mapper.</summary>
@@ -84,7 +84,7 @@ public static partial class FirstScene
     }
 
     /// <summary>A child part of a prefab carrying one of the game's components, with its own authored parts.</summary>
-    static T Part<T>(string name, Transform parent) where T : Component
+    static T WeaponPart<T>(string name, Transform parent) where T : Component
     {
         var part = New(name, parent).AddComponent<T>();
         if (part is ParticleSystem particles) Particles(particles);

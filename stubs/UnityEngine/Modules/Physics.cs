@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine (Unity engine): the physics module (queries, colliders, rigidbodies, joints).
-// No physics world is simulated here: queries find nothing, no collision messages are sent, bodies keep what is set.
+// No physics world is simulated here: queries find nothing, no collision messages are sent, bodies keep what is set;
+// only a CharacterController stops on the colliders below it.
 using System;
 
 namespace UnityEngine
