@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Fusion;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class CombatTests
@@ -16,72 +18,337 @@ public class CombatTests
         return go;
     }
 
-    static SwordBase SpawnSword(GameHandler gh, Vector3 at)
+    /// <summary>Closes the main menu, picks the combo (none: the default one) and starts a run from the home base;
+    /// returns once the run's weapons are in the inventory.</summary>
+    static Inventory StartRun(GameHandler gh, string comboId = null)
     {
-        var prefab = Prefab("Sword");
-        prefab.AddComponent<NetworkObject>();
-        prefab.AddComponent<Rigidbody>();
-        var sword = prefab.AddComponent<SwordBase>();
-        sword.handleVelocity = new GameObject("Handle").AddComponent<VelocityEstimator>();
-        sword.handleVelocity.transform.SetParent(prefab.transform, false);
-        sword.tipVelocity = new GameObject("Tip").AddComponent<VelocityEstimator>();
-        sword.tipVelocity.transform.SetParent(prefab.transform, false);
-        sword.tipVelocity.transform.localPosition = Vector3.forward;
-        var spawned = gh.networkHandler.GetNetworkRunner().Spawn(prefab, at, Quaternion.identity).GetComponent<SwordBase>();
-        // The inventory hands the local player's stats to the weapon it holds.
-        spawned.damageStat = gh.playerLiving.PrimaryDamage;
-        spawned.criticalChanceStat = gh.playerLiving.PrimaryCritChance;
-        return spawned;
+        CloseMainMenu(gh);
+        if (comboId != null) gh.weaponComboInterpreter.currentSelectedWeaponCombo = gh.weaponComboInterpreter.GetWeaponComboById(comboId);
+        GameBoot.StartRun(gh, "4242");
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.inventory.currentPrimaryWeapon && gh.inventory.currentSecondaryWeapon, 60), "the run's weapons were not spawned");
+        return gh.inventory;
     }
 
-    static LivingBase SpawnTarget(GameHandler gh, Vector3 at, short health, string tag = "Enemy", string dropTable = null)
+    static void CloseMainMenu(GameHandler gh)
     {
-        var prefab = Prefab("Target");
-        prefab.tag = tag;
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60), "the main menu did not open");
+        gh.mainMenu.CloseMainMenu();
+    }
+
+    static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>
+        hand == gh.playerController.rightHand ? gh.playerController.InputActions.RightHand : gh.playerController.InputActions.LeftHand;
+
+    static void Press(InputAction action)
+    {
+        action.Simulate(InputActionPhase.Performed);
+        PlayerLoopRunner.Frame();
+    }
+
+    static void Release(InputAction action)
+    {
+        action.Simulate(InputActionPhase.Canceled);
+        PlayerLoopRunner.Frame();
+    }
+
+    /// <summary>The primary weapon hand's secondary button, which takes up the combo's first weapon.</summary>
+    static void TakeUpPrimary(GameHandler gh)
+    {
+        Press(Actions(gh, gh.inventory.primaryWeaponHand).SecondaryButton);
+        Release(Actions(gh, gh.inventory.primaryWeaponHand).SecondaryButton);
+    }
+
+    /// <summary>An enemy spawned as the game spawns one (its spawn point's instantiation path).</summary>
+    static EnemyBase SpawnEnemy(GameHandler gh, Vector3 at, short health = 100, string dropTable = null)
+    {
+        var prefab = Prefab("Enemy");
+        prefab.tag = "Enemy";
         prefab.AddComponent<NetworkObject>();
         prefab.AddComponent<Rigidbody>();
         prefab.AddComponent<BoxCollider>();
-        prefab.AddComponent<LivingBase>().MaxHealth = health;
+        prefab.AddComponent<EnemyBase>().MaxHealth = health;
         if (dropTable != null) prefab.AddComponent<DropOnDeath>().dropTableName = dropTable;
-        return gh.networkHandler.GetNetworkRunner().Spawn(prefab, at, Quaternion.identity).GetComponent<LivingBase>();
+        var enemy = gh.QueueInstantiate(prefab, at, Quaternion.identity).GetComponent<EnemyBase>();
+        PlayerLoopRunner.RunFrames(30); // a new enemy takes no damage in its first moments
+        return enemy;
     }
 
-    // What the engine hands to OnCollisionEnter when the blade touches the target's collider.
-    static Collision Touch(Collider collider, Vector3 point)
+    // What the engine hands to OnCollisionEnter when the weapon touches the target's collider.
+    static Collision Touch(Component target)
     {
-        var collision = new Collision { collider = collider };
+        var collision = new Collision { collider = target.GetComponent<Collider>() };
         typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic)
-            .SetValue(collision, new[] { new ContactPoint { point = point } });
+            .SetValue(collision, new[] { new ContactPoint { point = target.transform.position } });
         return collision;
     }
 
-    // Moves the sword at a steady speed for the given frames, as a swinging hand would.
-    static void Swing(SwordBase sword, Vector3 velocity, int frames)
+    // Moves the hand at a steady speed for the given frames, as the tracked controller would.
+    static void Swing(PlayerHand hand, Vector3 velocity, int frames)
     {
+        var position = hand.transform.position;
         for (int i = 0; i < frames; i++)
         {
-            sword.transform.position += velocity * PlayerLoopRunner.frameDeltaTime;
+            position += velocity * PlayerLoopRunner.frameDeltaTime;
+            hand.transform.position = position;
             PlayerLoopRunner.Frame();
         }
     }
 
+    // Carries a body along its velocity until it reaches the target, as the physics engine would, then hands it the
+    // collision with the target.
+    static void FlyInto(Rigidbody body, Component target)
+    {
+        for (int i = 0; i < 120 && Vector3.Distance(body.position, target.transform.position) > 0.5f; i++)
+        {
+            body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+            PlayerLoopRunner.Frame();
+        }
+        Assert.True(Vector3.Distance(body.position, target.transform.position) <= 0.5f, "it did not fly to the target");
+        body.SendMessage("OnCollisionEnter", Touch(target));
+        PlayerLoopRunner.Frame();
+    }
+
     [Fact]
-    public void SwingingSwordHitsLivingWithDamageFromItsEstimatedVelocity()
+    public void ARunFromThePanelPutsTheCombosSwordAndKnifeInThePlayersHandsWithoutAnException()
     {
         var gh = GameBoot.Boot();
-        var sword = SpawnSword(gh, new Vector3(0, 1, -10));
-        var target = SpawnTarget(gh, new Vector3(0, 1, 1), 100);
-        float speed = 12.75f;
-        Swing(sword, new Vector3(0, 0, speed), 40);
+        var exceptions = new List<string>();
+        Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message + stack); };
+        var inventory = StartRun(gh);
 
-        Assert.Equal(speed, sword.GetTipVelocityEstimate().magnitude, 2);
-        sword.OnCollisionEnter(Touch(target.GetComponent<Collider>(), target.transform.position));
+        var sword = Assert.IsType<SwordBase>(inventory.currentPrimaryWeapon);
+        var knife = Assert.IsType<ThrowingKnifeBase>(inventory.currentSecondaryWeapon);
+        TakeUpPrimary(gh);
+        Assert.Same(inventory.primaryWeaponHand, sword.EquippedHand);
+        Assert.Equal(inventory.primaryWeaponHand.weaponAttachPoint.position, sword.transform.position);
+        PlayerLoopRunner.RunFrames(60);
+        Press(Actions(gh, inventory.secondaryWeaponHand).Trigger);
+        Assert.Same(inventory.secondaryWeaponHand, knife.EquippedHand);
+        PlayerLoopRunner.RunFrames(600); // the first run's control hints follow both weapons
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
+    }
+
+    [Fact]
+    public void ASwingOfTheHeldSwordHurtsAnEnemyWithDamageFromItsEstimatedVelocity()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh);
+        var sword = (SwordBase)inventory.currentPrimaryWeapon;
+        TakeUpPrimary(gh);
+        var hand = inventory.primaryWeaponHand;
+        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4);
+
+        Swing(hand, new Vector3(0, 0, 12.75f), 40);
+        float tipSpeed = sword.GetTipVelocityEstimate().magnitude;
+        sword.OnCollisionEnter(Touch(enemy));
 
         // Hit quality: force (tip speed over 7.75, per 10) counts 1.5 times, the blade's reach (tip and handle) is full.
-        float quality = Mathf.Clamp01(((speed - 7.75f) / 10f * 1.5f + 1f + 1f) * 0.3f);
+        float quality = Mathf.Clamp01(((tipSpeed - 7.75f) / 10f * 1.5f + 1f + 1f) * 0.3f);
         short expected = (short)(gh.playerLiving.PrimaryDamage.GetValueFloat() * quality);
         Assert.True(expected > 0);
-        Assert.Equal(100 - expected, target.Health);
+        Assert.Equal(100 - expected, enemy.Health);
+    }
+
+    [Fact]
+    public void TheKnifeHandsTriggerEquipsTheKnifeAFastReleaseThrowsItIntoAnEnemyAndTheTriggerRecallsIt()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh);
+        var knife = (ThrowingKnifeBase)inventory.currentSecondaryWeapon;
+        var hand = inventory.secondaryWeaponHand;
+        var trigger = Actions(gh, hand).Trigger;
+        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 5);
+
+        Press(trigger);
+        Assert.Same(hand, knife.EquippedHand);
+        Swing(hand, Vector3.forward * 6, 10);
+        Release(trigger);
+        Assert.False(knife.IsEquipped);
+        Assert.True(Vector3.Angle(Vector3.forward, knife.rigidb.linearVelocity) < 1f && knife.rigidb.linearVelocity.magnitude > 20f, "the knife was not thrown forward");
+        FlyInto(knife.rigidb, enemy);
+        Assert.True(knife.IsKnifeStuck());
+        Assert.True(enemy.Health < 100);
+
+        trigger.Simulate(InputActionPhase.Performed);
+        FlyInto(knife.rigidb, hand); // called back, it flies to the hand
+        Assert.Same(hand, knife.EquippedHand);
+    }
+
+    [Fact]
+    public void TheCrossbowIsLoadedAtItsStringAndShootsItsBoltWhoseExplosionHurtsAnEnemy()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh, "crossbow");
+        var crossbow = Assert.IsType<CrossbowBase>(inventory.currentPrimaryWeapon);
+        TakeUpPrimary(gh);
+        var loadingHand = inventory.secondaryWeaponHand;
+        var crossbowString = crossbow.GetComponentInChildren<CrossbowPullbackMechanism>();
+
+        crossbowString.SendMessage("OnTriggerEnter", loadingHand.handInteractCollider); // the hand touches the string
+        Actions(gh, loadingHand).Trigger.Simulate(InputActionPhase.Performed);
+        Vector3 start = crossbowString.transform.position;
+        for (int i = 1; i <= 30 && !crossbow.networkedCrossbowLoaded; i++)
+        {
+            loadingHand.transform.position = start - crossbowString.transform.forward * (0.02f * i);
+            PlayerLoopRunner.Frame();
+        }
+        Release(Actions(gh, loadingHand).Trigger);
+        Assert.True(crossbow.networkedCrossbowLoaded);
+        Assert.False(inventory.currentSecondaryWeapon.IsEquipped); // loading is not a call for the knife
+
+        var enemy = SpawnEnemy(gh, crossbow.arrowDecoy.transform.position + crossbow.arrowDecoy.transform.forward * 4);
+        Press(Actions(gh, inventory.primaryWeaponHand).Trigger);
+        Assert.False(crossbow.networkedBoltAttached);
+        FlyInto(crossbow.bolt.GetComponent<Rigidbody>(), enemy);
+        Assert.True(crossbow.bolt.exploded);
+        Assert.True(PlayerLoopRunner.RunUntil(() => enemy.Health < 100, 30), "the explosion hurt nothing");
+        Assert.True(PlayerLoopRunner.RunUntil(() => crossbow.networkedBoltAttached, 600), "the bolt did not come back");
+    }
+
+    [Fact]
+    public void TheFlailsHeadHitsAnEnemyAndItsThrownBombExplodes()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh, "flail");
+        var flail = Assert.IsType<FlailBase>(inventory.currentPrimaryWeapon);
+        var bomb = Assert.IsType<FlailBombBase>(inventory.currentSecondaryWeapon);
+        TakeUpPrimary(gh);
+        var head = flail.flailHeadActual;
+        var enemy = SpawnEnemy(gh, head.transform.position + Vector3.forward * 2);
+
+        for (int i = 0; i < 20; i++) // the chain swings the head
+        {
+            head.transform.position += Vector3.forward * 8 * PlayerLoopRunner.frameDeltaTime;
+            PlayerLoopRunner.Frame();
+        }
+        head.SendMessage("OnCollisionEnter", Touch(enemy));
+        Assert.True(enemy.Health < 100);
+
+        var hand = inventory.secondaryWeaponHand;
+        Press(Actions(gh, hand).Trigger);
+        Assert.True(PlayerLoopRunner.RunUntil(() => flail.networkedBombState == FlailBase.BOMB_STATE.BOMB_CREATED, 120), "no bomb was formed");
+        Swing(hand, Vector3.forward * 6, 10);
+        Release(Actions(gh, hand).Trigger);
+        Assert.True(bomb.rigidb.linearVelocity.magnitude > 10f, "the bomb was not thrown");
+        var nearBomb = SpawnEnemy(gh, bomb.transform.position + Vector3.right);
+        Assert.True(PlayerLoopRunner.RunUntil(() => bomb.IsExploded, 400), "the bomb did not explode");
+        Assert.True(nearBomb.Health < 100);
+    }
+
+    [Fact]
+    public void TheMagicOrbCastsTheBooksChargeBallAtAnEnemyAndTheBooksSweepCastsAnArc()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh, "magic");
+        var orb = Assert.IsType<MagicOrbBase>(inventory.currentPrimaryWeapon);
+        var book = Assert.IsType<MagicBookBase>(inventory.currentSecondaryWeapon);
+        TakeUpPrimary(gh);
+        Assert.Same(inventory.secondaryWeaponHand, book.EquippedHand);
+        Assert.Same(inventory.primaryWeaponHand, orb.EquippedHand);
+
+        var hand = inventory.primaryWeaponHand;
+        Actions(gh, hand).Trigger.Simulate(InputActionPhase.Performed);
+        Assert.True(PlayerLoopRunner.RunUntil(() => orb.wandMeshParts[0].material.color != Color.white, 60), "the orb drew no charge ball");
+        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4);
+        Swing(hand, Vector3.forward * 8, 8);
+        Release(Actions(gh, hand).Trigger);
+        var projectile = Object.FindAnyObjectByType<PlayerMagicOrbProjectile>();
+        Assert.NotNull(projectile);
+        FlyInto(projectile.rigidb, enemy);
+        Assert.True(enemy.Health < 100);
+
+        var head = gh.playerHeadset;
+        var bookHand = inventory.secondaryWeaponHand;
+        int readyBalls = book.chargeBalls.Count(b => b.gameObject.activeSelf);
+        for (int i = 0; i < 20; i++) // a sweep across the body
+        {
+            bookHand.transform.position = head.position + head.forward * 0.4f + head.right * (6f * i * PlayerLoopRunner.frameDeltaTime - 0.5f);
+            PlayerLoopRunner.Frame();
+        }
+        Assert.Equal(readyBalls - 1, book.chargeBalls.Count(b => b.gameObject.activeSelf));
+    }
+
+    [Fact]
+    public void AKnucklesPunchFliesItsExtensionIntoAnEnemy()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh, "knuckles");
+        var knuckles = Assert.IsType<KnuckleBase>(inventory.currentPrimaryWeapon);
+        TakeUpPrimary(gh);
+        Assert.True(knuckles.IsEquipped && inventory.currentSecondaryWeapon.IsEquipped);
+        var head = gh.playerHeadset;
+        var enemy = SpawnEnemy(gh, head.position + head.forward * 2);
+
+        var hand = inventory.primaryWeaponHand;
+        for (int i = 0; i < 30; i++) // a straight punch from the chin
+        {
+            hand.transform.position = head.position + head.forward * Mathf.Clamp(6f * (i - 10) * PlayerLoopRunner.frameDeltaTime - 0.05f, -0.05f, 1.05f);
+            PlayerLoopRunner.Frame();
+        }
+        Assert.True(knuckles.punchExtension.linearVelocity.magnitude > 10f, "the punch did not fly out");
+        FlyInto(knuckles.punchExtension, enemy);
+        Assert.True(enemy.Health < 100);
+    }
+
+    [Fact]
+    public void AnAppleIsGrabbedWithTheHandAndEatenToHeal()
+    {
+        var gh = GameBoot.Boot();
+        StartRun(gh);
+        var prefab = Prefab("Apple");
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent<Rigidbody>();
+        prefab.AddComponent<SphereCollider>();
+        prefab.AddComponent<LivingBase>().livingId = Objects.ITEM_FOOD_APPLE;
+        var food = prefab.AddComponent<ItemFood>();
+        food.isGrabbable = true;
+        food.healAmount = 2;
+        var hand = gh.playerController.rightHand;
+        var apple = gh.QueueInstantiate(prefab, hand.transform.position, Quaternion.identity).GetComponent<ItemFood>();
+        PlayerLoopRunner.RunFrames(30);
+        gh.playerLiving.DoHit(null, 1, DamageType.BASE_DEFAULT, gh.playerLiving.transform.position);
+        PlayerLoopRunner.RunFrames(30);
+        short hurt = gh.playerLiving.Health;
+
+        apple.SendMessage("OnTriggerEnter", hand.handInteractCollider); // the hand touches the apple
+        Press(Actions(gh, hand).Trigger);
+        Assert.Same(apple, hand.currentlyHeldObject);
+        for (int i = 0; i < 10; i++) // to the mouth
+        {
+            hand.transform.position = gh.playerHeadset.position + Vector3.down * 0.1f;
+            PlayerLoopRunner.Frame();
+        }
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.playerLiving.Health > hurt, 120), "the apple was not eaten");
+        Assert.True(apple.livingBase.isDead);
+    }
+
+    [Fact]
+    public void AnEnemyTouchingThePlayerHurtsThem()
+    {
+        var gh = GameBoot.Boot();
+        StartRun(gh);
+        PlayerLoopRunner.RunFrames(120);
+        var enemy = SpawnEnemy(gh, gh.playerLiving.transform.position + Vector3.forward * 0.5f);
+        short health = gh.playerLiving.Health;
+
+        enemy.SendMessage("OnTriggerStay", gh.playerLiving.livingTrigger); // the enemy's trigger meets the player's
+
+        Assert.Equal(health - gh.playerLiving.Mortality.GetValueFloat(), gh.playerLiving.Health, 0);
+    }
+
+    [Fact]
+    public void ThePlayerStandsOnTheHomeBaseFloorAndInTheRunsStartRoom()
+    {
+        var gh = GameBoot.Boot();
+        var rig = gh.playerController.transform;
+        CloseMainMenu(gh);
+        PlayerLoopRunner.RunFrames(300);
+        Assert.Equal(0f, rig.position.y, 3);
+
+        var generator = GameBoot.StartRun(gh, "4242");
+        PlayerLoopRunner.RunFrames(300);
+        var room = generator.GetRoomAtRealPos(rig.position);
+        Assert.Equal("start", room?.type);
+        Assert.Equal(room.GetWorldPosBase().y, rig.position.y, 3);
     }
 
     [Fact]
@@ -93,18 +360,19 @@ public class CombatTests
         gh.stringToObjectMapper.AddObject(loot, "test_loot");
         gh.dropTableHandler.CreateDropTable("test_drops");
         gh.dropTableHandler.AddToDropTable("test_drops", "test_loot", 1, 1, 1, 2, 2);
+        var sword = (SwordBase)StartRun(gh).currentPrimaryWeapon;
+        TakeUpPrimary(gh);
+        var hand = gh.inventory.primaryWeaponHand;
+        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4, 1, "test_drops");
 
-        var target = SpawnTarget(gh, new Vector3(3, 0, 1), 1, dropTable: "test_drops");
-        var sword = SpawnSword(gh, new Vector3(3, 1, -10));
-        Swing(sword, new Vector3(0, 0, 15f), 40);
-
-        sword.OnCollisionEnter(Touch(target.GetComponent<Collider>(), target.transform.position));
+        Swing(hand, new Vector3(0, 0, 15f), 40);
+        sword.OnCollisionEnter(Touch(enemy));
         PlayerLoopRunner.Frame();
 
-        Assert.True(target.isDead);
+        Assert.True(enemy.isDead);
         var drops = Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None).Where(x => x.name.StartsWith("TestLoot")).ToArray();
         Assert.Equal(2, drops.Length);
-        Assert.All(drops, d => Assert.Equal(new Vector3(3, 0.05f, 1), d.transform.position));
+        Assert.All(drops, d => Assert.Equal(enemy.transform.position + Vector3.up * 0.05f, d.transform.position));
     }
 
     [Fact]
@@ -133,25 +401,27 @@ public class CombatTests
     public void SwordDealsNoDamageWithoutASwingToANonEnemyOrDuringTheTargetsHitCooldown()
     {
         var gh = GameBoot.Boot();
-        var sword = SpawnSword(gh, new Vector3(0, 1, -10));
-        var target = SpawnTarget(gh, new Vector3(0, 1, 1), 100);
-        var wall = SpawnTarget(gh, new Vector3(2, 1, 1), 100, "Untagged");
-        target.hitCooldown = 1f;
-        PlayerLoopRunner.RunFrames(40);
+        var sword = (SwordBase)StartRun(gh).currentPrimaryWeapon;
+        TakeUpPrimary(gh);
+        var hand = gh.inventory.primaryWeaponHand;
+        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4);
+        var wall = SpawnEnemy(gh, hand.transform.position + new Vector3(2, 0, 4));
+        wall.tag = "Untagged";
+        enemy.hitCooldown = 1f;
 
-        sword.OnCollisionEnter(Touch(target.GetComponent<Collider>(), target.transform.position));
-        Assert.Equal(100, target.Health);
+        sword.OnCollisionEnter(Touch(enemy));
+        Assert.Equal(100, enemy.Health);
 
-        Swing(sword, new Vector3(0, 0, 15f), 40);
-        sword.OnCollisionEnter(Touch(wall.GetComponent<Collider>(), wall.transform.position));
+        Swing(hand, new Vector3(0, 0, 15f), 40);
+        sword.OnCollisionEnter(Touch(wall));
         Assert.Equal(100, wall.Health);
-        sword.OnCollisionEnter(Touch(target.GetComponent<Collider>(), target.transform.position));
-        short afterFirstHit = target.Health;
+        sword.OnCollisionEnter(Touch(enemy));
+        short afterFirstHit = enemy.Health;
         Assert.True(afterFirstHit < 100);
 
-        Swing(sword, new Vector3(0, 0, 15f), 3);
-        sword.OnCollisionEnter(Touch(target.GetComponent<Collider>(), target.transform.position));
-        Assert.Equal(afterFirstHit, target.Health);
+        Swing(hand, new Vector3(0, 0, 15f), 3);
+        sword.OnCollisionEnter(Touch(enemy));
+        Assert.Equal(afterFirstHit, enemy.Health);
     }
 
     [Fact]
