@@ -61,7 +61,7 @@ public static partial class FirstScene
         book.glowRenderers = new[] { book.bladeMaterial };
         book.chargeBalls = new[] { WeaponPart<ParticleSystem>("ChargeBall0", book.transform), WeaponPart<ParticleSystem>("ChargeBall1", book.transform), WeaponPart<ParticleSystem>("ChargeBall2", book.transform) };
         book.chargeBallsSpecial = new[] { book.specialChargeBallPoison, book.specialChargeBallFire, book.specialChargeBallLightning }
-            .Select(ball => WeaponPart<ParticleSystem>(ball.name, ball)).ToArray();
+            .Select(ball => Particles(ball.gameObject.AddComponent<ParticleSystem>())).ToArray();
     }
 
     /// <summary>A networked weapon prefab held by its joint, with its authored parts, listed in the mapper.</summary>
@@ -102,10 +102,11 @@ public static partial class FirstScene
         return component;
     }
 
-    static void Particles(ParticleSystem particles)
+    static ParticleSystem Particles(ParticleSystem particles)
     {
         var renderer = particles.gameObject.AddComponent<ParticleSystemRenderer>();
         renderer.material = renderer.trailMaterial = new Material((Shader)null);
+        return particles;
     }
 
     /// <summary>A weapon part whose mesh is built from its shape (a blank one-pixel image).</summary>
