@@ -290,7 +290,7 @@ public class CombatTests
     }
 
     [Fact]
-    public void AnAppleIsGrabbedWithTheHandAndEatenToHeal()
+    public void AnAppleIsGrabbedWithTheHandThrownAndEatenToHeal()
     {
         var gh = GameBoot.Boot();
         StartRun(gh);
@@ -310,6 +310,12 @@ public class CombatTests
         short hurt = gh.playerLiving.Health;
 
         apple.SendMessage("OnTriggerEnter", hand.handInteractCollider); // the hand touches the apple
+        Press(Actions(gh, hand).Trigger);
+        Assert.Same(apple, hand.currentlyHeldObject);
+        Swing(hand, Vector3.forward * 3, 10);
+        Release(Actions(gh, hand).Trigger);
+        Assert.Null(hand.currentlyHeldObject);
+        Assert.Equal(3f, apple.rigidb.linearVelocity.z, 1); // thrown with the hand's speed
         Press(Actions(gh, hand).Trigger);
         Assert.Same(apple, hand.currentlyHeldObject);
         for (int i = 0; i < 10; i++) // to the mouth
