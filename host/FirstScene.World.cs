@@ -84,7 +84,9 @@ public static partial class FirstScene
             var food = Item(id, id, parent);
             food.AddComponent<LivingBase>().MaxHealth = 1;
             New("Model", food.transform);
+            food.AddComponent<SphereCollider>();
             var item = food.AddComponent<ItemFood>();
+            item.isGrabbable = true;
             item.type = type;
             item.healAmount = 1;
         }
