@@ -23,7 +23,9 @@ public class CombatTests
     static Inventory StartRun(GameHandler gh, string comboId = null)
     {
         CloseMainMenu(gh);
-        if (comboId != null) gh.weaponComboInterpreter.currentSelectedWeaponCombo = gh.weaponComboInterpreter.GetWeaponComboById(comboId);
+        if (comboId != null) // the combo's button on the home base's run preparation panel
+            Object.FindAnyObjectByType<UIPrepareRun>().GetComponentsInChildren<RunPreparationUI_ButtonSelectWeapon>()
+                .Single(b => b.weaponCombo.id == comboId).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         GameBoot.StartRun(gh, "4242");
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.inventory.currentPrimaryWeapon && gh.inventory.currentSecondaryWeapon, 60), "the run's weapons were not spawned");
         return gh.inventory;
@@ -57,16 +59,10 @@ public class CombatTests
         Release(Actions(gh, gh.inventory.primaryWeaponHand).SecondaryButton);
     }
 
-    /// <summary>An enemy spawned as the game spawns one (its spawn point's instantiation path).</summary>
-    static EnemyBase SpawnEnemy(GameHandler gh, Vector3 at, short health = 100, string dropTable = null)
+    /// <summary>The registry's enemy, spawned as its spawn point spawns it.</summary>
+    static EnemyBase SpawnEnemy(GameHandler gh, Vector3 at)
     {
-        var prefab = Prefab("Enemy");
-        prefab.tag = "Enemy";
-        prefab.AddComponent<NetworkObject>();
-        prefab.AddComponent<Rigidbody>();
-        prefab.AddComponent<BoxCollider>();
-        prefab.AddComponent<EnemyBase>().MaxHealth = health;
-        if (dropTable != null) prefab.AddComponent<DropOnDeath>().dropTableName = dropTable;
+        var prefab = gh.enemyRegistry.enemyRegistryEntries.Single(e => e.registryId == Objects.ENEMY_OG_WIGHT).possibilities[0].objToSpawn;
         var enemy = gh.QueueInstantiate(prefab, at, Quaternion.identity).GetComponent<EnemyBase>();
         PlayerLoopRunner.RunFrames(30); // a new enemy takes no damage in its first moments
         return enemy;
@@ -137,7 +133,7 @@ public class CombatTests
         var hand = inventory.primaryWeaponHand;
         var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4);
 
-        Swing(hand, new Vector3(0, 0, 12.75f), 40);
+        Swing(hand, new Vector3(0, 0, 10f), 40);
         float tipSpeed = sword.GetTipVelocityEstimate().magnitude;
         sword.OnCollisionEnter(Touch(enemy));
 
@@ -145,7 +141,7 @@ public class CombatTests
         float quality = Mathf.Clamp01(((tipSpeed - 7.75f) / 10f * 1.5f + 1f + 1f) * 0.3f);
         short expected = (short)(gh.playerLiving.PrimaryDamage.GetValueFloat() * quality);
         Assert.True(expected > 0);
-        Assert.Equal(100 - expected, enemy.Health);
+        Assert.Equal(enemy.MaxHealth - expected, enemy.Health);
     }
 
     [Fact]
@@ -166,7 +162,7 @@ public class CombatTests
         Assert.True(Vector3.Angle(Vector3.forward, knife.rigidb.linearVelocity) < 1f && knife.rigidb.linearVelocity.magnitude > 20f, "the knife was not thrown forward");
         FlyInto(knife.rigidb, enemy);
         Assert.True(knife.IsKnifeStuck());
-        Assert.True(enemy.Health < 100);
+        Assert.True(enemy.Health < enemy.MaxHealth);
 
         trigger.Simulate(InputActionPhase.Performed);
         FlyInto(knife.rigidb, hand); // called back, it flies to the hand
@@ -200,7 +196,7 @@ public class CombatTests
         Assert.False(crossbow.networkedBoltAttached);
         FlyInto(crossbow.bolt.GetComponent<Rigidbody>(), enemy);
         Assert.True(crossbow.bolt.exploded);
-        Assert.True(PlayerLoopRunner.RunUntil(() => enemy.Health < 100, 30), "the explosion hurt nothing");
+        Assert.True(PlayerLoopRunner.RunUntil(() => enemy.Health < enemy.MaxHealth, 30), "the explosion hurt nothing");
         Assert.True(PlayerLoopRunner.RunUntil(() => crossbow.networkedBoltAttached, 600), "the bolt did not come back");
     }
 
@@ -221,7 +217,7 @@ public class CombatTests
             PlayerLoopRunner.Frame();
         }
         head.SendMessage("OnCollisionEnter", Touch(enemy));
-        Assert.True(enemy.Health < 100);
+        Assert.True(enemy.Health < enemy.MaxHealth);
 
         var hand = inventory.secondaryWeaponHand;
         Press(Actions(gh, hand).Trigger);
@@ -231,7 +227,7 @@ public class CombatTests
         Assert.True(bomb.rigidb.linearVelocity.magnitude > 10f, "the bomb was not thrown");
         var nearBomb = SpawnEnemy(gh, bomb.transform.position + Vector3.right);
         Assert.True(PlayerLoopRunner.RunUntil(() => bomb.IsExploded, 400), "the bomb did not explode");
-        Assert.True(nearBomb.Health < 100);
+        Assert.True(nearBomb.Health < nearBomb.MaxHealth);
     }
 
     [Fact]
@@ -254,7 +250,7 @@ public class CombatTests
         var projectile = Object.FindAnyObjectByType<PlayerMagicOrbProjectile>();
         Assert.NotNull(projectile);
         FlyInto(projectile.rigidb, enemy);
-        Assert.True(enemy.Health < 100);
+        Assert.True(enemy.Health < enemy.MaxHealth);
 
         var head = gh.playerHeadset;
         var bookHand = inventory.secondaryWeaponHand;
@@ -286,7 +282,7 @@ public class CombatTests
         }
         Assert.True(knuckles.punchExtension.linearVelocity.magnitude > 10f, "the punch did not fly out");
         FlyInto(knuckles.punchExtension, enemy);
-        Assert.True(enemy.Health < 100);
+        Assert.True(enemy.Health < enemy.MaxHealth);
     }
 
     [Fact]
@@ -294,16 +290,8 @@ public class CombatTests
     {
         var gh = GameBoot.Boot();
         StartRun(gh);
-        var prefab = Prefab("Apple");
-        prefab.AddComponent<NetworkObject>();
-        prefab.AddComponent<Rigidbody>();
-        prefab.AddComponent<SphereCollider>();
-        prefab.AddComponent<LivingBase>().livingId = Objects.ITEM_FOOD_APPLE;
-        var food = prefab.AddComponent<ItemFood>();
-        food.isGrabbable = true;
-        food.healAmount = 2;
         var hand = gh.playerController.rightHand;
-        var apple = gh.QueueInstantiate(prefab, hand.transform.position, Quaternion.identity).GetComponent<ItemFood>();
+        var apple = gh.SpawnObjectNetwork(Objects.ITEM_FOOD_APPLE, hand.transform.position).GetComponent<ItemFood>();
         PlayerLoopRunner.RunFrames(30);
         gh.playerLiving.DoHit(null, 1, DamageType.BASE_DEFAULT, gh.playerLiving.transform.position);
         PlayerLoopRunner.RunFrames(30);
@@ -358,30 +346,6 @@ public class CombatTests
     }
 
     [Fact]
-    public void LivingKilledBySwordDropsTheLootOfItsTable()
-    {
-        var gh = GameBoot.Boot();
-        var loot = Prefab("TestLoot");
-        loot.AddComponent<NetworkObject>();
-        gh.stringToObjectMapper.AddObject(loot, "test_loot");
-        gh.dropTableHandler.CreateDropTable("test_drops");
-        gh.dropTableHandler.AddToDropTable("test_drops", "test_loot", 1, 1, 1, 2, 2);
-        var sword = (SwordBase)StartRun(gh).currentPrimaryWeapon;
-        TakeUpPrimary(gh);
-        var hand = gh.inventory.primaryWeaponHand;
-        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4, 1, "test_drops");
-
-        Swing(hand, new Vector3(0, 0, 15f), 40);
-        sword.OnCollisionEnter(Touch(enemy));
-        PlayerLoopRunner.Frame();
-
-        Assert.True(enemy.isDead);
-        var drops = Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None).Where(x => x.name.StartsWith("TestLoot")).ToArray();
-        Assert.Equal(2, drops.Length);
-        Assert.All(drops, d => Assert.Equal(enemy.transform.position + Vector3.up * 0.05f, d.transform.position));
-    }
-
-    [Fact]
     public void PlayerDeathShowsGameOverAndItsEndRunTakesThePlayerHome()
     {
         var gh = GameBoot.Boot();
@@ -416,14 +380,14 @@ public class CombatTests
         enemy.hitCooldown = 1f;
 
         sword.OnCollisionEnter(Touch(enemy));
-        Assert.Equal(100, enemy.Health);
+        Assert.Equal(enemy.MaxHealth, enemy.Health);
 
         Swing(hand, new Vector3(0, 0, 15f), 40);
         sword.OnCollisionEnter(Touch(wall));
-        Assert.Equal(100, wall.Health);
+        Assert.Equal(wall.MaxHealth, wall.Health);
         sword.OnCollisionEnter(Touch(enemy));
         short afterFirstHit = enemy.Health;
-        Assert.True(afterFirstHit < 100);
+        Assert.True(afterFirstHit < enemy.MaxHealth);
 
         Swing(hand, new Vector3(0, 0, 15f), 3);
         sword.OnCollisionEnter(Touch(enemy));

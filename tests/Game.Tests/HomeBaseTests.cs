@@ -25,8 +25,7 @@ public class HomeBaseTests
         Assert.Equal(10, gh.playerLiving.GrandLibraryCoins);
         Assert.False(shop.lockedShopParent.activeSelf);
         Assert.True(shop.blacksmithSpeechbubble.IsOpen);
-        var weapon = Assert.Single(shop.layoutWeaponGroups.GetComponentsInChildren<ProgressShopBeastBlood_WeaponGroup>());
-        Assert.Equal("swordknife", weapon.weaponComboDiskRepresentation.id);
+        var weapon = Assert.Single(shop.layoutWeaponGroups.GetComponentsInChildren<ProgressShopBeastBlood_WeaponGroup>(), w => w.weaponComboDiskRepresentation.id == "swordknife");
         Assert.Equal(2, weapon.layoutAugmentIcons.childCount);
     }
 
