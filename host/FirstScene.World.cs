@@ -82,7 +82,9 @@ public static partial class FirstScene
         foreach (var (id, type) in new[] { (Objects.ITEM_FOOD_APPLE, ItemFood.FOOD_TYPE.APPLE), (Objects.ITEM_FOOD_PEAR, ItemFood.FOOD_TYPE.PEAR) })
         {
             var food = Item(id, id, parent);
-            food.AddComponent<LivingBase>().MaxHealth = 1;
+            var living = food.AddComponent<LivingBase>();
+            living.MaxHealth = 1;
+            living.livingId = id; // its eat sound and statistic go by it
             New("Model", food.transform);
             food.AddComponent<SphereCollider>();
             var item = food.AddComponent<ItemFood>();

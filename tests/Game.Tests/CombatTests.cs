@@ -306,6 +306,7 @@ public class CombatTests
         Assert.Equal(3f, apple.rigidb.linearVelocity.z, 1); // thrown with the hand's speed
         Press(Actions(gh, hand).Trigger);
         Assert.Same(apple, hand.currentlyHeldObject);
+        int apples = gh.playerStatistics.GetValue<int>(PlayerStatistics.STATISTIC.TOTAL_APPLES_CONSUMED);
         for (int i = 0; i < 10; i++) // to the mouth
         {
             hand.transform.position = gh.playerHeadset.position + Vector3.down * 0.1f;
@@ -313,6 +314,7 @@ public class CombatTests
         }
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.playerLiving.Health > hurt, 120), "the apple was not eaten");
         Assert.True(apple.livingBase.isDead);
+        Assert.Equal(apples + 1, gh.playerStatistics.GetValue<int>(PlayerStatistics.STATISTIC.TOTAL_APPLES_CONSUMED));
     }
 
     [Fact]
