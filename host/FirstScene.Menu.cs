@@ -81,6 +81,7 @@ public static partial class FirstScene
         // templates of a mod's settings (header, slider, button group, button).
         menu.modPanel = New("ModPanel", menu.transform);
         var mods = menu.modPanel.AddComponent<SettingsMod>();
+        UnityEventTools.AddBoolPersistentListener(NewButton("ButtonMods", menu.transform).onClick, menu.modPanel.SetActive, true);
         mods.modButton = New("ModRow", prefabs);
         var toggle = Fill(NewButton("Toggle", mods.modButton.transform).gameObject.AddComponent<SettingsModButton>());
         Click(toggle.GetComponent<Button>(), toggle.OnClick);

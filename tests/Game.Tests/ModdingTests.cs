@@ -48,10 +48,10 @@ public class ModdingTests
         Assert.Equal(1, script.Globals.Get("reloads").Number);
     }
 
-    /// <summary>The main menu's mods page, opened: a row per mod.</summary>
+    /// <summary>The main menu's mods page, opened by its button: a row per mod.</summary>
     static SettingsMod OpenModsPage(GameHandler gh)
     {
-        gh.mainMenu.modPanel.SetActive(true);
+        gh.mainMenu.transform.Find("ButtonMods").GetComponent<Button>().onClick.Invoke();
         return gh.mainMenu.modPanel.GetComponent<SettingsMod>();
     }
 
