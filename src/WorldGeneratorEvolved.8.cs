@@ -470,8 +470,9 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             var tempRoom = _extraObjectsToSpawn[i].Item2;
 
             // Enemy spawn markers in the extra-object list are dropped here. Enemies come from
-            // enemiesToSpawn in the next loop instead.
-            if (tempExtraObject.identifier.Contains("enemy_spawn"))
+            // enemiesToSpawn in the next loop instead. The room editor's forced spawn places them
+            // as the objects it edits.
+            if (tempExtraObject.identifier.Contains("enemy_spawn") && !FORCE_SPAWN_MODE)
             {
                 _extraObjectsToSpawn.RemoveAt(i);
                 continue;
@@ -510,8 +511,9 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             }
 
             var onBeforeSpawned = DestroyOnHostMigration.OnBeforeSpawned(nextObject, isNetworked);
+            // The room editor's objects stay outside the generator, which each regeneration clears.
             var spawnedObject = GI.QueueInstantiate(nextObject, tempExtraObject.pos + tempRoom.GetWorldPosBase(),
-                Quaternion.Euler(tempExtraObject.rot), _clusterParent.transform, onBeforeSpawned, isNetworked);
+                Quaternion.Euler(tempExtraObject.rot), FORCE_SPAWN_MODE ? null : _clusterParent.transform, onBeforeSpawned, isNetworked);
 
             if (spawnedObject != null)
             {
@@ -526,6 +528,18 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                 // The material comes from the tile under the object's final position, not from the
                 // room record.
                 UpdateMat(spawnedObject, GetTGAtRealPos(spawnedObject.transform.position));
+                // In the room editor each object carries its entry, which saving reads back
+                // (SyncExtraObjects), and a spawn shows the enemies its entry holds.
+                if (FORCE_SPAWN_MODE)
+                {
+                    spawnedObject.AddComponent<ExtraObject>().extraObject = tempExtraObject;
+                    var lEnemies = tempRoom.enemiesToSpawn.FirstOrDefault(x => x.Item2 == tempExtraObject).Item1;
+                    if (lEnemies != null && spawnedObject.TryGetComponent(out EnemySpawnPosition lSpawn))
+                    {
+                        lSpawn.enemyEntries = GI.enemyRegistry.GetEntriesFromStringList(lEnemies.possibleEnemies);
+                        lSpawn.spawnOption = lEnemies.spawnOption;
+                    }
+                }
             }
 
             _extraObjectsToSpawn.RemoveAt(i);
@@ -538,10 +552,10 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             stepIndex++;
             var randomTuple = spawnedRoomsCopy[i];
             // The room is removed from _tmpSpawnedRooms on every client. Only the master client
-            // creates enemy spawn points.
+            // creates enemy spawn points (the room editor's come from the object pass).
             _tmpSpawnedRooms.Remove(randomTuple);
 
-            if (GI.IsMasterClient())
+            if (GI.IsMasterClient() && !FORCE_SPAWN_MODE)
             {
                 if (randomTuple.Item1.enemiesToSpawn != null && randomTuple.Item1.enemiesToSpawn.Count > 0)
                     foreach (var pair in randomTuple.Item1.enemiesToSpawn)
