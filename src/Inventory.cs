@@ -702,7 +702,8 @@ public class Inventory : ADVRNetworkBehaviourSimple
 
         var localGenerator = WorldGeneratorEvolved.GetGeneratorAtRealPos(GI.playerLiving.transform.position);
 
-        if (localGenerator)
+        // A room the room editor spawned has no run config.
+        if (localGenerator && localGenerator.worldGenConfig != null)
         {
             WorldGenConfig config = localGenerator.worldGenConfig;
             var test = config.Encode();
