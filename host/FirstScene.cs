@@ -90,6 +90,7 @@ public static partial class FirstScene
         Map("look_at_hint", New("LookAtHint", prefabs.transform)).AddComponent<TMPro.TextMeshPro>();
         CreateDungeonObjects(gh, prefabs.transform);
         CreateWeapons(prefabs.transform);
+        MapRoomEditorObjects(prefabs.transform);
         gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);
         gh.weaponTutorialUIPrefab.AddComponent<WeaponTutorialsUI>();
         gh.hitSplash = CreateHitSplash("HitSplash", prefabs.transform);
