@@ -135,10 +135,12 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         // Only the requested room file is made available, so ForceSpawn places exactly this room.
         roomFiles = new List<RoomCreator.RoomFile> { _file };
 
-        // GI may be absent here; the floor is only recorded when it exists.
+        // GI may be absent here; the floor and this generator (whose seed the room's hashes read)
+        // are only recorded when it exists.
         if (GI)
         {
             GI.currentFloor = worldGeneratorFloor;
+            GI.currentWorldGenerator = this;
         }
 
         return ForceSpawn(forceSeed, forceGroup);
