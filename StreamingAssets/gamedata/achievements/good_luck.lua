@@ -10,3 +10,7 @@ end
 function GetProgressInfo()
     return 0, 1
 end
+
+function onRunStart(isLoadedRun)
+    achievement.Unlock()
+end

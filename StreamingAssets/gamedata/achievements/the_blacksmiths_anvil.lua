@@ -1,7 +1,7 @@
--- Unlocked when the blacksmith's augment shop is first used; gates the augment crystals.
+-- The blacksmith's shop completes it when the anvil is repaired (ProgressShopBeastBlood.RepairAnvilForCoins); it gates the augment crystals.
 function onLoad()
     achievement.name = "The Blacksmith's Anvil"
-    achievement.desc = "Buy your first augment slot."
+    achievement.desc = "Repair the blacksmith's anvil."
     achievement.category = "general"
 end
 

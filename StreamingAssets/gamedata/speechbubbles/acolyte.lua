@@ -4,3 +4,7 @@ function onLoad()
     bubble.AddChoice("ask", "Farewell.", "")
     bubble.AddDialog("dungeon", "Its halls shift with every descent.", "")
 end
+
+-- The game runs this after each dialog page the player continues past.
+function onDialogFinished(id)
+end
