@@ -258,3 +258,66 @@ public class DataTests
         Assert.Equal(insight, gh.playerLiving.Insight);
     }
 }
+
+public class ShippedDataTests
+{
+    /// <summary>What the game logs as an exception or a script error while an action runs.</summary>
+    static System.Collections.Generic.List<string> CaptureErrors()
+    {
+        var errors = new System.Collections.Generic.List<string>();
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception || text.Contains("[ADVR Modding]")) errors.Add(text); };
+        return errors;
+    }
+
+    [Fact]
+    public void MenuScreensReadTheirTextsFromTheLanguageFile()
+    {
+        var gh = GameBoot.Boot();
+        gh.mainMenu.OpenMainMenu();
+        Assert.Equal("Start New Run", gh.mainMenu.startRunButtonText.text);
+
+        gh.mainMenu.howToPlay.RefreshTextsBasedOnSettings();
+        Assert.Equal("Equip sword", gh.mainMenu.howToPlay.txtRightMenu.text);
+        Assert.Equal("Stats", gh.mainMenu.howToPlay.txtLeftMenu.text);
+    }
+
+    [Fact]
+    public void CoinSpawnsAndIsPickedUpFartherAwayOnceMagneticAestheticIsBought()
+    {
+        var gh = GameBoot.Boot();
+        var errors = CaptureErrors();
+        gh.progressHandler.GetProgressById("magnetic_aesthetic").OnBuy();
+        var assets = new GameObject("Prefabs");
+        assets.SetActive(false);
+        var prefab = new GameObject("item_coin");
+        prefab.transform.SetParent(assets.transform, false);
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent<Rigidbody>();
+        var coinTemplate = prefab.AddComponent<Coin>();
+        coinTemplate.coinAmount = 3;
+        coinTemplate.pickupTrigger = prefab.AddComponent<SphereCollider>();
+        int cash = gh.playerLiving.CurrentCash;
+
+        var coin = gh.networkHandler.GetNetworkRunner().Spawn(prefab, gh.playerLiving.GetCenterInWorld()).GetComponent<Coin>();
+        Assert.Equal(6, coin.pickupTrigger.radius);
+        coin.StartCoroutine(coin.MoveTowardsPlayer(gh.networkHandler.GetNetworkRunner().LocalPlayer));
+        PlayerLoopRunner.RunFrames(5);
+
+        Assert.True(coin == null);
+        Assert.Equal(cash + 3, gh.playerLiving.CurrentCash);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void StartingTheFirstRunCompletesGoodLuck()
+    {
+        var gh = GameBoot.Boot();
+        var goodLuck = gh.achievementInterpreter.GetAchievementById("good_luck");
+        Assert.False(goodLuck.IsCompleted());
+
+        GameBoot.StartRun(gh, "");
+
+        Assert.True(goodLuck.IsCompleted());
+        Assert.DoesNotContain("coins:10", gh.lockedItems);
+    }
+}
