@@ -273,12 +273,19 @@ public class ShippedDataTests
     public void MenuScreensReadTheirTextsFromTheLanguageFile()
     {
         var gh = GameBoot.Boot();
-        gh.mainMenu.OpenMainMenu();
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
         Assert.Equal("Start New Run", gh.mainMenu.startRunButtonText.text);
 
         gh.mainMenu.howToPlay.RefreshTextsBasedOnSettings();
         Assert.Equal("Equip sword", gh.mainMenu.howToPlay.txtRightMenu.text);
         Assert.Equal("Stats", gh.mainMenu.howToPlay.txtLeftMenu.text);
+
+        gh.mainMenu.multiplayerCanvas.SetActive(true);
+        PlayerLoopRunner.RunFrames(2);
+        var dialog = Object.FindObjectOfType<UIMultiplayerConnectDialog>();
+        dialog.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == "ButtonPublicRooms").onClick.Invoke();
+        PlayerLoopRunner.RunFrames(5);
+        Assert.Equal("No public rooms found.", dialog.txtPublicRoomErrorMessage.text);
     }
 
     [Fact]
