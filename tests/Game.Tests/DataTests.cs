@@ -276,7 +276,6 @@ public class ShippedDataTests
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
         Assert.Equal("Start New Run", gh.mainMenu.startRunButtonText.text);
 
-        gh.mainMenu.howToPlay.RefreshTextsBasedOnSettings();
         Assert.Equal("Equip sword", gh.mainMenu.howToPlay.txtRightMenu.text);
         Assert.Equal("Stats", gh.mainMenu.howToPlay.txtLeftMenu.text);
 
