@@ -278,13 +278,45 @@ public class ShippedDataTests
 
         Assert.Equal("Equip sword", gh.mainMenu.howToPlay.txtRightMenu.text);
         Assert.Equal("Stats", gh.mainMenu.howToPlay.txtLeftMenu.text);
+        Assert.Equal("Sword and Knife", Object.FindAnyObjectByType<UIPrepareRun>().GetComponentInChildren<RunPreparationUI_ButtonSelectWeapon>().weaponComboName.text);
+
+        var shop = Object.FindAnyObjectByType<ProgressShopInsight>();
+        var tile = shop.GetComponentsInChildren<ProgressItemUI>().Single(t => t.progressRepresentation.id == "swift_feet");
+        Assert.True(PlayerLoopRunner.RunUntil(() => tile.insightShop != null, 300));
+        tile.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.Equal("Can't afford (0/5)", shop.buyButtonText.text);
 
         gh.mainMenu.multiplayerCanvas.SetActive(true);
         PlayerLoopRunner.RunFrames(2);
         var dialog = Object.FindObjectOfType<UIMultiplayerConnectDialog>();
-        dialog.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == "ButtonPublicRooms").onClick.Invoke();
+        GameBoot.Button(dialog, "ButtonPublicRooms").onClick.Invoke();
         PlayerLoopRunner.RunFrames(5);
         Assert.Equal("No public rooms found.", dialog.txtPublicRoomErrorMessage.text);
+    }
+
+    [Fact]
+    public void TalkingToTheAcolyteThroughItsPagesLogsNoScriptError()
+    {
+        var gh = GameBoot.Boot();
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
+        gh.mainMenu.CloseMainMenu();
+        var acolyte = gh.homeBaseStoryHandler.npcAcolyte.GetComponent<SpeechbubbleNew>();
+        var errors = CaptureErrors();
+        void PressTrigger()
+        {
+            Assert.True(PlayerLoopRunner.RunUntil(() => acolyte.canContinue, 600));
+            gh.playerController.InputActions.RightHand.Trigger.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+        }
+
+        acolyte.OpenBubble();
+        acolyte.buttonTalk.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        PressTrigger();
+        Assert.True(PlayerLoopRunner.RunUntil(() => acolyte.canContinue, 60));
+        acolyte.buttonChoices.GetComponentsInChildren<UnityEngine.UI.Button>()[0].onClick.Invoke();
+        PressTrigger();
+
+        Assert.Equal("Its halls shift with every descent.", acolyte.txtText.text);
+        Assert.Empty(errors);
     }
 
     [Fact]
@@ -325,5 +357,18 @@ public class ShippedDataTests
 
         Assert.True(goodLuck.IsCompleted());
         Assert.DoesNotContain("coins:10", gh.lockedItems);
+    }
+
+    [Fact]
+    public void TheGlassCannonChallengeRunStartsWithOneHeart()
+    {
+        var gh = GameBoot.Boot();
+        Assert.Equal(6, gh.playerLiving.MaxHealth);
+        gh.seerUI.layoutGroup.GetComponentsInChildren<ChallengeUIEntry>().Single(e => e.repre.id == "glass_cannon").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameBoot.Button(gh.seerUI, "ButtonStart").onClick.Invoke();
+
+        var generator = gh.worldGeneratorList.Single(g => g.worldGeneratorFloor == DUNGEON_FLOOR.OVERGROWN_GATEHOUSE);
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration && !generator._generationRoutineRunning, 3000), "the run did not start");
+        Assert.Equal((2, 2), (gh.playerLiving.MaxHealth, gh.playerLiving.Health));
     }
 }

@@ -68,7 +68,7 @@ public class HomeBaseTests
         var statistics = Object.FindAnyObjectByType<StatisticsUI>();
         Assert.False(statistics.noDataYet.activeSelf);
         var rows = statistics.layoutGroup.GetComponentsInChildren<StatisticsEntry>();
-        Assert.Equal(("run_performance_metrics", "longest_run_length"), (rows[0].textName.text, rows[1].textName.text));
+        Assert.Equal(("Run Performance", "Longest run"), (rows[0].textName.text, rows[1].textName.text));
         var journals = Object.FindAnyObjectByType<UIJournalPages>();
         var acolyte = Assert.Single(journals.journalSelectionButtons);
         Assert.Equal("1/1", acolyte.txtAmountFound.text);
