@@ -1,5 +1,5 @@
-// The first scene's items that the game spawns by id: the potion orb ("item_orb", "item_orb:<potion>") and the start
-// room's Save and Quit ("save_run_object"), blank placeholders carrying the game's item components.
+// The first scene's items that the game spawns by id: the potion orb ("item_orb", "item_orb:<potion>"), the start
+// room's Save and Quit ("save_run_object") and the coin ("item_coin"), blank placeholders carrying the game's item components.
 using Fusion;
 using UnityEngine;
 
@@ -23,6 +23,9 @@ public static partial class FirstScene
         var item = saveAndQuit.AddComponent<SaveAndQuit>();
         item.meshCreator = mesh;
         item.isUsable = true;
+
+        var coin = Item(Objects.ITEM_COIN, "Coin", prefabs).AddComponent<Coin>();
+        (coin.coinAmount, coin.pickupSound, coin.pickupTrigger) = (1, Sounds.PICKUP_COIN, coin.gameObject.AddComponent<SphereCollider>());
     }
 
     static GameObject Item(string id, string name, Transform prefabs)

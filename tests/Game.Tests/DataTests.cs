@@ -325,24 +325,16 @@ public class ShippedDataTests
         var gh = GameBoot.Boot();
         var errors = CaptureErrors();
         gh.progressHandler.GetProgressById("magnetic_aesthetic").OnBuy();
-        var assets = new GameObject("Prefabs");
-        assets.SetActive(false);
-        var prefab = new GameObject("item_coin");
-        prefab.transform.SetParent(assets.transform, false);
-        prefab.AddComponent<NetworkObject>();
-        prefab.AddComponent<Rigidbody>();
-        var coinTemplate = prefab.AddComponent<Coin>();
-        coinTemplate.coinAmount = 3;
-        coinTemplate.pickupTrigger = prefab.AddComponent<SphereCollider>();
         int cash = gh.playerLiving.CurrentCash;
 
-        var coin = gh.networkHandler.GetNetworkRunner().Spawn(prefab, gh.playerLiving.GetCenterInWorld()).GetComponent<Coin>();
+        var coin = gh.SpawnObjectNetwork(Objects.ITEM_COIN, gh.playerLiving.GetCenterInWorld()).GetComponent<Coin>();
+        PlayerLoopRunner.RunFrames(1);
         Assert.Equal(6, coin.pickupTrigger.radius);
         coin.StartCoroutine(coin.MoveTowardsPlayer(gh.networkHandler.GetNetworkRunner().LocalPlayer));
         PlayerLoopRunner.RunFrames(5);
 
         Assert.True(coin == null);
-        Assert.Equal(cash + 3, gh.playerLiving.CurrentCash);
+        Assert.Equal(cash + 1, gh.playerLiving.CurrentCash);
         Assert.Empty(errors);
     }
 
