@@ -18,6 +18,11 @@ end
 function onRunStart()
 end
 
+function CreateAugmentView()
+    augmentShop.DefineAugmentUIButton(combo, true, 0, -1, 0)
+    augmentShop.DefineAugmentUIButton(combo, false, 1, 1, 0)
+end
+
 -- The crossbow shoots on its own trigger; the other hand loads it at the string, or calls the knife and throws it.
 function onTriggerPressed(weapon, hand, hasSomethingInHand)
     if weapon == game.inventory.currentSecondaryWeapon and hand == game.inventory.secondaryWeaponHand and not hasSomethingInHand then

@@ -18,6 +18,11 @@ end
 function onRunStart()
 end
 
+function CreateAugmentView()
+    augmentShop.DefineAugmentUIButton(combo, true, 0, -1, 0)
+    augmentShop.DefineAugmentUIButton(combo, false, 1, 1, 0)
+end
+
 -- A knuckle's trigger aims its blink attack (held) or dashes (pressed twice).
 function onTriggerPressed(weapon, hand, hasSomethingInHand)
     if weapon.EquippedHand == hand then

@@ -18,6 +18,11 @@ end
 function onRunStart()
 end
 
+function CreateAugmentView()
+    augmentShop.DefineAugmentUIButton(combo, true, 0, -1, 0)
+    augmentShop.DefineAugmentUIButton(combo, false, 1, 1, 0)
+end
+
 -- The orb's trigger draws a charge ball from the book, letting go casts it; the book's trigger opens its special charge.
 function onTriggerPressed(weapon, hand, hasSomethingInHand)
     if weapon.EquippedHand ~= hand then

@@ -20,6 +20,12 @@ end
 function onRunStart()
 end
 
+-- The beast blood shop builds the combo's augment slots through this: the primary weapon's slot and the secondary's.
+function CreateAugmentView()
+    augmentShop.DefineAugmentUIButton(combo, true, 0, -1, 0)
+    augmentShop.DefineAugmentUIButton(combo, false, 1, 1, 0)
+end
+
 -- The knife hand's trigger calls the knife into the hand; letting go throws it.
 function onTriggerPressed(weapon, hand, hasSomethingInHand)
     if weapon == game.inventory.currentSecondaryWeapon and hand == game.inventory.secondaryWeaponHand and not hasSomethingInHand then
