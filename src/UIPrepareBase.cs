@@ -263,6 +263,7 @@ public abstract class UIPrepareBase : NetworkBehaviour
         gi.playerController.networkedPlayerCurrentScreen = PlayerController.PLAYER_CURRENT_SCREEN.IN_DUNGEON;
 
         WorldGeneratorEvolved.GLOBAL_TILE_GRID.Clear();
+        combo?.Execute("onRunStart");
         gi.StartCoroutine(gi.StartFirstTimeHints(generator, encodedConfig));
         gi.InvokeRunStarted();
 
