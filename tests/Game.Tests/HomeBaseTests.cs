@@ -30,6 +30,50 @@ public class HomeBaseTests
     }
 
     [Fact]
+    public void AnAugmentBoughtAndSlottedAtTheBeastBloodShopChangesTheNextRun()
+    {
+        var gh = GameBoot.Boot();
+        var shop = Object.FindAnyObjectByType<ProgressShopBeastBlood>();
+        var errors = new List<string>();
+        Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Error) errors.Add(text); };
+        Application.logMessageReceived += onLog;
+        try
+        {
+            gh.playerLiving.GrandLibraryCoins = 90;
+            GameBoot.Button(shop, "ButtonRepairAnvil").onClick.Invoke();
+            Assert.True(PlayerLoopRunner.RunUntil(() => shop.unlockedShopParent.activeSelf, 60), "the shop did not open");
+            // Each combo's blueprint: its two augment slots.
+            foreach (var group in shop.layoutWeaponGroups.GetComponentsInChildren<ProgressShopBeastBlood_WeaponGroup>())
+            {
+                group.GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(2, shop.layoutBlueprint.GetComponentsInChildren<ProgressShopBeastBlood_ButtonAugmentSlot>().Length);
+            }
+        }
+        finally { Application.logMessageReceived -= onLog; }
+        Assert.Empty(errors);
+
+        var swordknife = shop.layoutWeaponGroups.GetComponentsInChildren<ProgressShopBeastBlood_WeaponGroup>().Single(g => g.weaponComboDiskRepresentation.id == "swordknife");
+        swordknife.GetComponent<Button>().onClick.Invoke();
+        Button PrimarySlot() => shop.layoutBlueprint.GetComponentsInChildren<ProgressShopBeastBlood_ButtonAugmentSlot>()[0].GetComponent<Button>();
+        Button Augment() => shop.layoutAugmentSelection.GetComponentsInChildren<ProgressShopBeastBlood_ButtonEquipAugment>().Single(a => a._progressDiskRepresentation?.id == "honed_edge").GetComponent<Button>();
+        gh.playerLiving.AugmentCrystals = 3;
+        PrimarySlot().onClick.Invoke();
+        shop.buyButton.onClick.Invoke();
+        Assert.Equal(0, gh.playerLiving.AugmentCrystals);
+        gh.playerLiving.BeastBlood = 5;
+        PrimarySlot().onClick.Invoke();
+        Augment().onClick.Invoke();
+        shop.buyButton.onClick.Invoke();
+        Assert.Equal(0, gh.playerLiving.BeastBlood);
+        Augment().onClick.Invoke();
+        Assert.True(swordknife.weaponComboDiskRepresentation.IsAugmentEquipped("honed_edge"));
+
+        float damage = gh.playerLiving.PrimaryDamage.GetValueFloat();
+        GameBoot.StartRun(gh, "4242");
+        Assert.Equal(damage + 1, gh.playerLiving.PrimaryDamage.GetValueFloat());
+    }
+
+    [Fact]
     public void TheSeerStartsTheChosenChallengeAsAChallengeRun()
     {
         var gh = GameBoot.Boot();
