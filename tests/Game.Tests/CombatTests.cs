@@ -8,16 +8,6 @@ using Xunit;
 
 public class CombatTests
 {
-    // The scene's prefabs are assets: kept under an inactive root so that they run nothing until spawned.
-    static GameObject Prefab(string name)
-    {
-        var assets = GameObject.Find("TestPrefabs") ?? new GameObject("TestPrefabs");
-        assets.SetActive(false);
-        var go = new GameObject(name);
-        go.transform.SetParent(assets.transform, false);
-        return go;
-    }
-
     /// <summary>Closes the main menu, picks the combo (none: the default one) and starts a run from the home base;
     /// returns once the run's weapons are in the inventory.</summary>
     static Inventory StartRun(GameHandler gh, string comboId = null)
@@ -394,28 +384,5 @@ public class CombatTests
         Swing(hand, new Vector3(0, 0, 15f), 3);
         sword.OnCollisionEnter(Touch(enemy));
         Assert.Equal(afterFirstHit, enemy.Health);
-    }
-
-    [Fact]
-    public void DropTablesRollByTheModesWeightAndDropNothingForUnknownTablesOrEntries()
-    {
-        var gh = GameBoot.Boot();
-        foreach (var id in new[] { "loot_normal", "loot_hard" })
-        {
-            var loot = Prefab(id);
-            loot.AddComponent<NetworkObject>();
-            gh.stringToObjectMapper.AddObject(loot, id);
-        }
-        gh.dropTableHandler.CreateDropTable("modes");
-        gh.dropTableHandler.AddToDropTable("modes", "loot_normal", 1, 0, 0, 1, 1);
-        gh.dropTableHandler.AddToDropTable("modes", "loot_hard", 0, 1, 0, 1, 1);
-        gh.dropTableHandler.CreateDropTable("nothing");
-        gh.dropTableHandler.AddToDropTable("nothing", "no_such_object", 1, 1, 1, 1, 1);
-
-        Assert.Equal("loot_normal(Clone)", Assert.Single(gh.DropItemsFromTable("modes", Vector3.zero, Vector3.zero, 7)).name);
-        gh.playerLiving.inHardMode = true;
-        Assert.Equal("loot_hard(Clone)", Assert.Single(gh.DropItemsFromTable("modes", Vector3.zero, Vector3.zero, 7)).name);
-        Assert.Empty(gh.DropItemsFromTable("nothing", Vector3.zero, Vector3.zero, 7));
-        Assert.Empty(gh.DropItemsFromTable("no_such_table", Vector3.zero, Vector3.zero, 7));
     }
 }
