@@ -1,5 +1,6 @@
 // The first scene's items that the game spawns by id: the potion orb ("item_orb", "item_orb:<potion>"), the start
-// room's Save and Quit ("save_run_object") and the coin ("item_coin"), blank placeholders carrying the game's item components.
+// room's Save and Quit ("save_run_object") and fishing rod ("PlayerFishingRod") and the coin ("item_coin"), blank
+// placeholders carrying the game's item components.
 using Fusion;
 using UnityEngine;
 
@@ -26,6 +27,18 @@ public static partial class FirstScene
 
         var coin = Item(Objects.ITEM_COIN, "Coin", prefabs).AddComponent<Coin>();
         (coin.coinAmount, coin.pickupSound, coin.pickupTrigger) = (1, Sounds.PICKUP_COIN, coin.gameObject.AddComponent<SphereCollider>());
+
+        // The fishing rod: its line runs from the tip to the float (the swimmer), which hangs on the rod's spring joint.
+        var rod = Item(Objects.PLAYERFISHINGROD, "FishingRod", prefabs).AddComponent<FishingRod>();
+        rod.isGrabbable = true;
+        rod.gameObject.AddComponent<BoxCollider>();
+        rod.lineAttachPos = New("LineAttachPos", rod.transform).transform;
+        rod.lineRenderer = rod.gameObject.AddComponent<LineRenderer>();
+        rod.swimmer = New("Swimmer", rod.transform).transform;
+        rod.swimmer.gameObject.AddComponent<SphereCollider>();
+        rod.swimmer.gameObject.AddComponent<FishingRod_Swimmer>().fishingRod = rod;
+        rod.springJoint = rod.gameObject.AddComponent<SpringJoint>();
+        rod.springJoint.connectedBody = rod.swimmer.gameObject.AddComponent<Rigidbody>();
     }
 
     static GameObject Item(string id, string name, Transform prefabs)

@@ -48,7 +48,7 @@ public class FishingRod : ItemBase
     {
         // Trigger events from both hands arrive here. Only the hand currently holding the rod
         // counts.
-        if (GetCurrentGrabbedHand().handType != PlayerHand.HandType.Left)
+        if (GetCurrentGrabbedHand()?.handType != PlayerHand.HandType.Left)
             return;
         StartReeling();
     }
@@ -57,7 +57,7 @@ public class FishingRod : ItemBase
     }
     private void TriggerPerformedRight(InputAction.CallbackContext obj)
     {
-        if (GetCurrentGrabbedHand().handType != PlayerHand.HandType.Right)
+        if (GetCurrentGrabbedHand()?.handType != PlayerHand.HandType.Right)
             return;
         StartReeling();
     }
@@ -75,14 +75,14 @@ public class FishingRod : ItemBase
     }
     private void TriggerCanceledLeft(InputAction.CallbackContext obj)
     {
-        if (GetCurrentGrabbedHand().handType != PlayerHand.HandType.Left)
+        if (GetCurrentGrabbedHand()?.handType != PlayerHand.HandType.Left)
             return;
         _isPressed = false;
     }
     
     private void TriggerCanceledRight(InputAction.CallbackContext obj)
     {
-        if (GetCurrentGrabbedHand().handType != PlayerHand.HandType.Right)
+        if (GetCurrentGrabbedHand()?.handType != PlayerHand.HandType.Right)
             return;
         _isPressed = false;
     }

@@ -308,6 +308,43 @@ public class CombatTests
     }
 
     [Fact]
+    public void TheStartRoomsFishingRodIsGrabbedReeledByTheTriggerAndCatchesFromItsTableInFishableWater()
+    {
+        var gh = GameBoot.Boot(preset: "rift"); // the grip holds the rod, leaving the trigger to reel
+        StartRun(gh);
+        var rod = Assert.Single(Object.FindObjectsByType<FishingRod>(FindObjectsSortMode.None));
+        Assert.StartsWith(Objects.PLAYERFISHINGROD + "type:start", rod.name); // the start room's object, spawned by its generator
+        var hand = gh.playerController.rightHand;
+        rod.SendMessage("OnTriggerEnter", hand.handInteractCollider); // the hand touches the rod
+        Press(Actions(gh, hand).Grip);
+        Assert.Same(rod, hand.currentlyHeldObject);
+
+        // The float lies 3 m out: the trigger reels the line in from there; released, the line pays out to its full length.
+        rod.swimmer.position = rod.springJoint.transform.position + Vector3.forward * 3;
+        Press(Actions(gh, hand).Trigger);
+        Assert.InRange(rod.springJoint.maxDistance, 2.9f, 2.99f);
+        Release(Actions(gh, hand).Trigger);
+        Assert.True(PlayerLoopRunner.RunUntil(() => rod.springJoint.maxDistance == rod.unpressedRodDist, 60), "the line did not pay out");
+
+        // The float sinks into fishable water (no such water in the shipped rooms; the engine would send OnTriggerStay);
+        // a catch bites between the rod's least and most waiting time, and hangs on the float.
+        var water = new GameObject("Water") { tag = "FishableWater" }.AddComponent<BoxCollider>();
+        water.isTrigger = true;
+        water.transform.position = rod.swimmer.position + Vector3.up;
+        rod.swimmer.GetComponent<Rigidbody>().linearVelocity = Vector3.down;
+        var food = Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None);
+        rod.swimmer.SendMessage("OnTriggerStay", water);
+        PlayerLoopRunner.RunFrames((int)(rod.minTimeUntilCatch / PlayerLoopRunner.frameDeltaTime) - 2);
+        Assert.Equal(food.Length, Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Length);
+        Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Length > food.Length,
+            (int)((rod.maxTimeUntilCatch - rod.minTimeUntilCatch) / PlayerLoopRunner.frameDeltaTime) + 4), "nothing was caught");
+        var caught = Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Except(food).Single();
+        Assert.Equal(ItemFood.FOOD_TYPE.APPLE, caught.type); // the fishing rod's table
+        PlayerLoopRunner.Frame();
+        Assert.Equal(rod.swimmer.position, caught.transform.position);
+    }
+
+    [Fact]
     public void AnEnemyTouchingThePlayerHurtsThem()
     {
         var gh = GameBoot.Boot();
