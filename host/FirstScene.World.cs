@@ -102,7 +102,7 @@ public static partial class FirstScene
         var glass = glassObject.AddComponent<PropDungeonItemScryingGlass>();
         glass.saveKeyId = 1; // the augment crystal's story
         glass.model = New("Model", glassObject.transform).transform;
-        glass.speechbubble = New("Speechbubble", glassObject.transform).AddComponent<SpeechbubbleNew>();
+        glass.speechbubble = Speaker("Speechbubble", "scrying_glass_augment_crystals", glassObject.transform, parent); // its story
         glass.poofAwayParticles = New("Poof", glassObject.transform).AddComponent<ParticleSystem>();
         glass.models = Array.Empty<MeshRenderer>();
         glass.particles = Array.Empty<ParticleSystem>();

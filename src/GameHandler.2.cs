@@ -443,6 +443,7 @@ public partial class GameHandler : MonoBehaviour
     public static byte LoadByte(string key, byte defaultValue) => ES3.Load(key, defaultValue, INSTANCE.e3Settings);
     public static void SaveInt(string key, int value) => ES3.Save(key, value, INSTANCE.e3Settings);
     public static void SaveByte(string key, byte value) => ES3.Save(key, value, INSTANCE.e3Settings);
+    public static void SaveBool(string key, bool value) => ES3.Save(key, value, INSTANCE.e3Settings);
 
     /// <summary>
     /// Ends a multiplayer run for the player

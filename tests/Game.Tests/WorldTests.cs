@@ -106,10 +106,9 @@ public class WorldTests
     }
 
     [Fact]
-    public void AfterTheAnvilACrystalAppearsOnTheFloorAndPickingItUpAddsAndSavesThePlayersCrystal()
+    public void AfterTheAnvilACrystalAppearsOnTheFloorAndPickingItUpOnceItsScryingGlassToldItsStoryAddsAndSavesThePlayersCrystal()
     {
         var gh = GameBoot.Boot();
-        ES3.Save("first_augment_crystal_story", true, gh.e3Settings); // the scrying glass told its story
         var generator = StartRun(gh, "");
         var at = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.START).GetWorldPosBase() + new Vector3(4, 1, 4);
         Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
@@ -118,13 +117,29 @@ public class WorldTests
         Assert.True(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
         PlayerLoopRunner.Frame();
         var crystal = Assert.Single(Spawned<AugmentCrystalItem>());
-        Assert.Single(Spawned<PropDungeonItemScryingGlass>());
+        var glass = Assert.Single(Spawned<PropDungeonItemScryingGlass>());
         int crystals = gh.playerLiving.AugmentCrystals;
+        void PickUp()
+        {
+            crystal.OnUseStart(new UnityEngine.InputSystem.InputAction.CallbackContext()); // the hand's use button on it
+            PlayerLoopRunner.Frame();
+        }
+        PickUp();
+        Assert.Equal(crystals, gh.playerLiving.AugmentCrystals); // not before the glass told its story
 
-        crystal.OnUseStart(new UnityEngine.InputSystem.InputAction.CallbackContext()); // the hand's use button on it
-        PlayerLoopRunner.Frame();
+        // The player walks up to the glass: its bubble opens, the talk button tells the story, the trigger ends it.
+        var bubble = glass.speechbubble;
+        gh.TeleportTo(bubble.transform.position);
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.IsLoaded, 60));
+        bubble.SendMessage("OnTriggerEnter", gh.playerController.GetComponentsInChildren<Collider>().Single(c => c.CompareTag("PlayerCollisionObject")));
+        bubble.buttonTalk.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.canContinue, 600), "the glass told no story");
+        gh.playerController.InputActions.RightHand.Trigger.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+        Assert.False(bubble.IsOpen);
+        PickUp();
 
         Assert.Equal(crystals + 1, gh.playerLiving.AugmentCrystals);
+        Assert.True(GameHandler.LoadBool(SaveKeys.SCRYING_GLASS_FIRST_AUGMENT_CRYSTAL_STORY));
         Assert.Contains(AugmentCrystalId.OvergrownGatehouse1, ES3.Load("crystal_augments_found", new HashSet<AugmentCrystalId>(), gh.e3Settings));
     }
 
