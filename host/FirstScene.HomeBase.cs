@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Fusion;
 using TMPro;
-using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -204,21 +203,15 @@ public static partial class FirstScene
     {
         var part = New(name, parent).AddComponent<T>();
         setup?.Invoke(part);
-        for (int depth = 0; depth < 2; depth++)
-            foreach (var c in part.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
-        return part;
+        return Fill(part);
     }
 
     /// <summary>A button on the object whose click the inspector wires to the handler.</summary>
     static void Wire(GameObject go, UnityAction handler)
-        => UnityEventTools.AddPersistentListener((go.TryGetComponent(out Button b) ? b : (Button)Control(go, typeof(Button))).onClick, handler);
+        => Click(go.TryGetComponent(out Button b) ? b : (Button)Control(go, typeof(Button)), handler);
 
     /// <summary>The object with the label its code finds among its children.</summary>
-    static GameObject Text(Component owner)
-    {
-        New("Text", owner.transform).AddComponent<TextMeshProUGUI>();
-        return owner.gameObject;
-    }
+    static GameObject Text(Component owner) => Labelled(owner.gameObject);
 
     /// <summary>A home base object: a part under the prefabs root, copied into each home base scene.</summary>
     static T Board<T>(string name, Transform prefabs, System.Action<T> setup) where T : Component

@@ -134,10 +134,10 @@ public static partial class FirstScene
         return slider;
     }
 
-    /// <summary>A screen's authored parts (see FillSceneReferences), down to the parts of its parts.</summary>
-    static T Fill<T>(T screen) where T : Component
+    /// <summary>A screen's authored parts (see FillSceneReferences), down to the parts of its parts (depth levels).</summary>
+    static T Fill<T>(T screen, int depth = 2) where T : Component
     {
-        for (int depth = 0; depth < 2; depth++)
+        for (int level = 0; level < depth; level++)
             foreach (var c in screen.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
         return screen;
     }

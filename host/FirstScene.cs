@@ -47,6 +47,7 @@ public static partial class FirstScene
 
     static GameHandler BuildFirstScene()
     {
+        mappings.Clear();
         // Prefabs are assets: they sit under an inactive root so that they run no callbacks until instantiated.
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
@@ -76,7 +77,7 @@ public static partial class FirstScene
             ghObject.AddComponent(t);
         gh.networkHandlerPrefab = networkHandlerPrefab;
         gh.allWorldGenerators = new[] { CreateWorldGenerator(prefabs.transform, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, "overgrown_gatehouse"),
-            CreateWorldGenerator(prefabs.transform, DUNGEON_FLOOR.INFESTED_DUNGEON, "infested_dungeon") };
+            CreateWorldGenerator(prefabs.transform, DUNGEON_FLOOR.INFESTED_DUNGEON, "infested_dungeon"), CreateArenaGenerator(prefabs.transform) };
         gh.debugSettings.debugVersionCode = "";
         gh.currentFloor = DUNGEON_FLOOR.HOME_BASE;
         gh.impactHandler = CreateImpactHandler(ghObject);
@@ -86,7 +87,6 @@ public static partial class FirstScene
         gh.helperMethods = ghObject.AddComponent<HelperMethods>();
         gh.stringToObjectMapper = ghObject.AddComponent<StringToObjectMapper>();
         // Art the game shows but that is not here, as blank placeholders: the first run's control hints, the weapon tutorial.
-        mappings.Clear();
         Map("look_at_hint", New("LookAtHint", prefabs.transform)).AddComponent<TMPro.TextMeshPro>();
         CreateDungeonObjects(gh, prefabs.transform);
         CreateWeapons(prefabs.transform);
@@ -112,7 +112,6 @@ public static partial class FirstScene
             .onClick.AddListener(() => { promptSettings.SetControllerPresetTo(presetChoice); gh.selectPresetPrompt.SetActive(false); });
         gh.selectPresetPrompt.SetActive(false);
 
-        gh.allWorldGenerators = gh.allWorldGenerators.Append(CreateArenaGenerator(prefabs.transform)).ToArray();
         CreateHomeBase(prefabs.transform, scene.transform, gh.GetComponent<HomeBaseStoryHandler>());
         gh.stringToObjectMapper.mappingsAsset = ScriptableObject.CreateInstance<StringToObjectMappingsAsset>();
         gh.stringToObjectMapper.mappingsAsset.mappings = mappings.ToArray();
@@ -161,8 +160,7 @@ public static partial class FirstScene
         var prefabs = New("Prefabs", scene.transform);
         prefabs.SetActive(false);
         BuildMainMenuScreens(mainMenu, prefabs.transform);
-        for (int depth = 0; depth < 2; depth++)
-            foreach (var c in scene.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        Fill(scene.transform);
         LoadHomeBaseObjects(scene.transform);
         scene.SetActive(true);
     }
@@ -217,8 +215,7 @@ public static partial class FirstScene
         gameOver.AddComponent<NetworkObject>();
         gameOver.AddComponent<Animator>();
         gameOver.AddComponent<GameOverUI>();
-        for (int depth = 0; depth < 2; depth++) // the screen's table entries, then their texts
-            foreach (var c in gameOver.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        Fill(gameOver.transform); // the screen's table entries, then their texts
         living.gameOverUI = gameOver;
         var controller = player.GetComponent<PlayerController>();
         controller.playerHeadset = head.transform; // the tracked headset is the rig's camera
@@ -235,8 +232,7 @@ public static partial class FirstScene
         inventory.uiParentOfPickupPlayers = Enumerable.Range(0, 4).Select(i => New("PickupsOfPlayer" + i, wrist.transform).AddComponent<GridLayoutGroup>().transform).ToArray();
         inventory.uiParentOfPickupPlayerNameAndSettings = Enumerable.Range(0, 4).Select(i => New("PlayerSettings" + i, wrist.transform).AddComponent<StatScreen_PlayerSettings>()).ToArray();
         inventory.networkedPlayerStats = Enumerable.Range(0, 4).Select(i => New("PlayerStats" + i, wrist.transform).AddComponent<NetworkedPlayerStatUI>()).ToArray();
-        for (int depth = 0; depth < 3; depth++)
-            foreach (var c in player.GetComponentsInChildren<MonoBehaviour>(true)) FillSceneReferences(c, true);
+        Fill(player.transform, 3);
         player.GetComponentInChildren<ComfortVignette>(true).gameObject.AddComponent<MeshRenderer>();
         inventory.pickupInfosObj.AddComponent<Image>(); // the relic icon the wrist inventory lists
         inventory.pickupInfosObj.AddComponent<UIPickupImage>();

@@ -135,7 +135,7 @@ namespace UnityEngine
             float foot = bounds.min.y - from.y;
             var flags = CollisionFlags.None;
             if (motion.y < 0f)
-                foreach (var go in PlayerLoopRunner.s_GameObjects.ToArray())
+                foreach (var go in PlayerLoopRunner.s_GameObjects)
                     if (!go.m_Destroyed && go.activeInHierarchy)
                         foreach (var c in go.GetComponents<Collider>())
                         {
