@@ -103,6 +103,7 @@ public static partial class FirstScene
         statPopup.statNameText = New("StatName", statPopup.transform).AddComponent<TMPro.TextMeshPro>();
         FillSceneReferences(statPopup, false);
         CreateItems(prefabs.transform);
+        CreateProps(prefabs.transform);
 
         // The controller-preset prompt: its button applies the player's choice through the prompt's own Settings
         // (whose preset buttons are unassigned in this scene), as the click would.

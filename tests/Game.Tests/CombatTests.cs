@@ -326,11 +326,10 @@ public class CombatTests
         Release(Actions(gh, hand).Trigger);
         Assert.True(PlayerLoopRunner.RunUntil(() => rod.springJoint.maxDistance == rod.unpressedRodDist, 60), "the line did not pay out");
 
-        // The float sinks into fishable water (no such water in the shipped rooms; the engine would send OnTriggerStay);
+        // The float is cast into the start room's fishable water (the engine would send OnTriggerStay);
         // a catch bites between the rod's least and most waiting time, and hangs on the float.
-        var water = new GameObject("Water") { tag = "FishableWater" }.AddComponent<BoxCollider>();
-        water.isTrigger = true;
-        water.transform.position = rod.swimmer.position + Vector3.up;
+        var water = Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None).Single(c => c.CompareTag("FishableWater"));
+        rod.swimmer.position = water.transform.position + Vector3.down * 0.5f;
         rod.swimmer.GetComponent<Rigidbody>().linearVelocity = Vector3.down;
         var food = Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None);
         rod.swimmer.SendMessage("OnTriggerStay", water);

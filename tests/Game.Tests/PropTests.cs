@@ -1,0 +1,199 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>The props of the first floor's shipped rooms, met by the player in a run from the home base's panel.</summary>
+public class PropTests
+{
+    /// <summary>A run with seed 23757, whose floor holds an enemy room and a corridor (WorldTests), until its objects are built.</summary>
+    static WorldGeneratorEvolved StartRun(GameHandler gh)
+    {
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
+        gh.mainMenu.CloseMainMenu();
+        var generator = GameBoot.StartRun(gh, "23757");
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
+        PlayerLoopRunner.RunFrames(60);
+        return generator;
+    }
+
+    /// <summary>The first of the spawned props of that type in a room of that type.</summary>
+    static T In<T>(WorldGeneratorEvolved generator, string roomType) where T : Component =>
+        Object.FindObjectsByType<T>(FindObjectsSortMode.None).First(p => generator.GetRoomAtRealPos(p.transform.position)?.type == roomType);
+
+    static Collider Body(GameHandler gh) => gh.playerLiving.livingTrigger;
+
+    /// <summary>The player walks into the trap (the engine reports the body entering the given trigger) and is hurt.</summary>
+    static void Hurts(GameHandler gh, Component trigger, Action meet = null)
+    {
+        PlayerLoopRunner.RunFrames(120); // past the last hit's grace
+        gh.playerLiving.Heal(gh.playerLiving.MaxHealth);
+        short health = gh.playerLiving.Health;
+        gh.TeleportTo(trigger.transform.position);
+        if (meet != null) meet();
+        else trigger.SendMessage("OnTriggerEnter", Body(gh));
+        Assert.True(gh.playerLiving.Health < health, trigger.name + " did not hurt the player");
+    }
+
+    [Fact]
+    public void EachTrapOfTheCorridorHurtsThePlayerWhoMeetsIt()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh);
+
+        var spikes = In<Spikes>(generator, RoomTypes.CORRIDOR);
+        Assert.True(PlayerLoopRunner.RunUntil(() => spikes.dmgCollider.enabled, 600), "the spikes did not rise");
+        Hurts(gh, spikes);
+        var singleSpike = In<SingleSpikeTrap>(generator, RoomTypes.CORRIDOR);
+        Hurts(gh, singleSpike);
+        Assert.True(singleSpike.GetComponent<Animator>().GetBool("up"));
+
+        // The arrow trap shoots along its facing at the player in front of it; the arrow hits them.
+        var arrowTrap = In<PropShootTrap>(generator, RoomTypes.CORRIDOR);
+        Hurts(gh, arrowTrap, () =>
+        {
+            gh.TeleportTo(arrowTrap.transform.position + arrowTrap.transform.forward * 3);
+            arrowTrap.SendMessage("OnTriggerEnter", Body(gh));
+            var arrow = Assert.Single(Object.FindObjectsByType<Arrow>(FindObjectsSortMode.None));
+            var body = arrow.GetComponent<Rigidbody>();
+            Assert.True(Vector3.Angle(arrowTrap.transform.forward, body.linearVelocity) < 1f);
+            for (int i = 0; i < 60 && Vector3.Distance(body.position, gh.playerLiving.transform.position) > 0.5f; i++)
+            {
+                body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+                PlayerLoopRunner.Frame();
+            }
+            arrow.SendMessage("OnTriggerEnter", Body(gh));
+        });
+
+        var shooter = In<FireShootingTrap>(generator, RoomTypes.CORRIDOR);
+        Assert.True(PlayerLoopRunner.RunUntil(() => shooter.damageCollider.enabled, 600), "the shooter did not fire");
+        Hurts(gh, shooter.damageCollider);
+
+        // The grass (its own trigger first, then its damage area's) hurts while it stands uncut.
+        var grass = In<DamagingGrass>(generator, RoomTypes.CORRIDOR);
+        Hurts(gh, grass, () =>
+        {
+            grass.SendMessage("OnTriggerEnter", Body(gh));
+            grass.GetComponentInChildren<DamageArea>().SendMessage("OnTriggerEnter", Body(gh));
+        });
+
+        // Falling into the mud pit costs a hit and puts the player back on a tile's ground.
+        var pit = In<DamageAreaPit>(generator, RoomTypes.CORRIDOR);
+        Hurts(gh, pit);
+        Assert.NotEqual(pit.transform.position, gh.playerLiving.transform.position);
+    }
+
+    [Fact]
+    public void TheFloatingPlatformCarriesThePlayerAndDropsWhenSteppedOn()
+    {
+        var gh = GameBoot.Boot();
+        var platform = In<FloatingPlatform>(StartRun(gh), RoomTypes.CORRIDOR);
+        var rig = gh.playerController.transform;
+
+        gh.TeleportTo(platform.transform.position + Vector3.up);
+        PlayerLoopRunner.RunFrames(120);
+        Assert.Equal(platform.GetComponents<BoxCollider>().Single(b => !b.isTrigger).bounds.max.y, rig.position.y, 3);
+        Assert.True(rig.position.y > platform.transform.position.y);
+
+        platform.SendMessage("OnTriggerEnter", Body(gh));
+        Assert.True(platform.GetComponent<Animator>().GetBool("drop"));
+    }
+
+    static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>
+        hand == gh.playerController.rightHand ? gh.playerController.InputActions.RightHand : gh.playerController.InputActions.LeftHand;
+
+    [Fact]
+    public void APotAndACrateOfTheEnemyRoomBreakUnderTheSwordAndDropTheirTables()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh);
+        var inventory = gh.inventory;
+        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
+        var sword = (SwordBase)inventory.currentPrimaryWeapon;
+        var hand = inventory.primaryWeaponHand;
+        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
+        PlayerLoopRunner.Frame();
+        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
+        PlayerLoopRunner.Frame();
+        Assert.Same(hand, sword.EquippedHand);
+
+        // gamedata/droptables.json: the pot's table drops a coin, the crate's a pear.
+        foreach (var (id, drop) in new[] { (Objects.PROP_POT, typeof(Coin)), (Objects.PROP_CRATE, typeof(ItemFood)) })
+        {
+            var prop = Object.FindObjectsByType<LivingBase>(FindObjectsSortMode.None).First(l => l.livingId == id && generator.GetRoomAtRealPos(l.transform.position)?.type == RoomTypes.ENEMY);
+            var at = prop.transform.position;
+            int drops = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Length;
+            gh.TeleportTo(at - Vector3.forward * 2);
+            var swing = hand.transform.position;
+            for (int i = 0; i < 40; i++) // a swing at the prop, as the tracked controller moves the hand
+            {
+                swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
+                hand.transform.position = swing;
+                PlayerLoopRunner.Frame();
+            }
+            var collision = new Collision { collider = prop.GetComponent<Collider>() };
+            typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = at } });
+            sword.OnCollisionEnter(collision);
+
+            Assert.True(PlayerLoopRunner.RunUntil(() => prop.isDead, 60), id + " did not break");
+            var dropped = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Cast<Component>().ToList();
+            Assert.Equal(drops + 1, dropped.Count);
+            Assert.Contains(dropped, d => Vector3.Distance(d.transform.position, at) < 0.5f);
+        }
+        Assert.Equal(ItemFood.FOOD_TYPE.PEAR, Object.FindAnyObjectByType<ItemFood>().type);
+    }
+
+    [Fact]
+    public void TheHandsGripOnTheEnemyRoomsLadderClimbsThePlayerUpItUntilLetGo()
+    {
+        var gh = GameBoot.Boot();
+        var ladder = In<Ladder>(StartRun(gh), RoomTypes.ENEMY);
+        var rig = gh.playerController.transform;
+        var hand = gh.playerController.rightHand;
+        gh.TeleportTo(ladder.transform.position - Vector3.forward * 0.5f);
+        PlayerLoopRunner.RunFrames(60);
+        float floor = rig.position.y;
+
+        hand.SendMessage("OnTriggerStay", ladder.GetComponent<Collider>()); // the hand touches the ladder
+        Actions(gh, hand).Grip.Simulate(InputActionPhase.Performed);
+        var tracking = gh.playerController.playerMockController; // no headset: it holds the hands where the player has them
+        for (int i = 0; i < 20; i++) // the gripping hand pulls down, the body goes up
+        {
+            tracking.handOffset += Vector3.down * 0.1f;
+            PlayerLoopRunner.Frame();
+        }
+        PlayerLoopRunner.Frame();
+        Assert.Equal(floor + 2f, rig.position.y, 2);
+        PlayerLoopRunner.RunFrames(30);
+        Assert.Equal(floor + 2f, rig.position.y, 2); // held on the ladder
+
+        Actions(gh, hand).Grip.Simulate(InputActionPhase.Canceled);
+        PlayerLoopRunner.RunFrames(120);
+        Assert.Equal(floor, rig.position.y, 2);
+    }
+
+    [Fact]
+    public void ATeleporterOfTheEnemyRoomTakesThePlayerToItsPairWhichDoesNotSendThemStraightBack()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh);
+        var from = In<Teleporter>(generator, RoomTypes.ENEMY);
+        var room = generator.GetRoomAtRealPos(from.transform.position);
+        var to = Object.FindObjectsByType<Teleporter>(FindObjectsSortMode.None).Single(t => t != from && generator.GetRoomAtRealPos(t.transform.position) == room);
+        Assert.Equal(from.finalGoalId, to.finalId);
+        var player = gh.playerLiving.transform;
+
+        gh.TeleportTo(from.transform.position);
+        from.SendMessage("OnTriggerEnter", Body(gh)); // the player steps in
+        from.SendMessage("OnTriggerStay", Body(gh));
+        Assert.Equal(to.transform.position.x, player.position.x, 3);
+        Assert.Equal(to.transform.position.z, player.position.z, 3);
+
+        to.SendMessage("OnTriggerEnter", Body(gh)); // arriving in the pair
+        to.SendMessage("OnTriggerStay", Body(gh));
+        Assert.Equal(to.transform.position.z, player.position.z, 3);
+    }
+}
