@@ -121,6 +121,8 @@ public static partial class FirstScene
         Wire(look.buttonChangeColor.gameObject, look.OpenChangeColorWindow);
 
         var weaponButton = Part<RunPreparationUI_ButtonSelectWeapon>("WeaponComboButton", prefabs);
+        // After its name and image: a name label per player (at most four) who chose the combo.
+        weaponButton.playersThatSelectedWeapon = Enumerable.Range(0, 4).Select(i => New("PlayerName" + i, weaponButton.transform).AddComponent<TextMeshProUGUI>()).ToArray();
         Wire(weaponButton.gameObject, weaponButton.OnButtonPress);
         Station<UIPrepareRun>("UIPrepareRun", SavedGameMode.RegularDungeon, weaponButton, prefabs);
         Station<UIPrepareArena>("UIPrepareArena", SavedGameMode.Arena, weaponButton, prefabs);
@@ -142,17 +144,18 @@ public static partial class FirstScene
         networked.objectsToNetwork = networked.GetComponentsInChildren<NetworkObject>(true);
     }
 
-    /// <summary>A networked run panel with its weapon combo buttons and start button; the saved-run rows are not built here.</summary>
+    /// <summary>A networked run panel with its weapon combo buttons, its saved-run row template and start button.</summary>
     static void Station<T>(string name, SavedGameMode mode, RunPreparationUI_ButtonSelectWeapon weaponButton, Transform prefabs, System.Action<T> setup = null) where T : UIPrepareBase
     {
         var panel = Part<T>(name, prefabs, p =>
         {
             p.gameObject.AddComponent<NetworkObject>();
-            (p.associatedGameMode, p.prefabWeaponComboButton) = (mode, weaponButton.gameObject);
-            Wire(New("ButtonStart", p.transform), p.OnStartClick);
+            (p.associatedGameMode, p.prefabWeaponComboButton, p.prefabContinueSavedRun) = (mode, weaponButton.gameObject, SavedRunTemplate(prefabs));
+            var start = New("ButtonStart", p.transform);
+            Wire(start, p.OnStartClick);
+            start.AddComponent<ContinueSavedRunStartNewRunButton>().prepareBase = p;
             setup?.Invoke(p);
         });
-        UnityEngine.Object.DestroyImmediate(panel.prefabContinueSavedRun);
         homeBaseStations.Add(Map(name, panel.gameObject));
     }
 

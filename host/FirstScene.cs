@@ -236,6 +236,7 @@ public static partial class FirstScene
         player.GetComponentInChildren<ComfortVignette>(true).gameObject.AddComponent<MeshRenderer>();
         inventory.pickupInfosObj.AddComponent<Image>(); // the relic icon the wrist inventory lists
         inventory.pickupInfosObj.AddComponent<UIPickupImage>();
+        RunEndAndRevive(living, gameOver.GetComponent<GameOverUI>(), inventory);
         return player;
     }
 

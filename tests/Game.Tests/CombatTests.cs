@@ -378,6 +378,7 @@ public class CombatTests
     public void PlayerDeathShowsGameOverAndItsEndRunTakesThePlayerHome()
     {
         var gh = GameBoot.Boot();
+        GameBoot.StartRun(gh, "4242");
         var player = gh.playerLiving;
         for (int i = 0; i < 100 && player.RealHealth > 0; i++)
         {
@@ -390,7 +391,8 @@ public class CombatTests
         Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<GameOverUI>() != null, 600), "no game-over screen");
         var gameOver = Object.FindAnyObjectByType<GameOverUI>();
         Assert.Equal(PlayerController.PLAYER_CURRENT_SCREEN.IN_DEATH_SCREEN, gh.playerController.networkedPlayerCurrentScreen);
-        gameOver.EndRun();
+        Assert.False(player.GetComponent<PlayerLivingReviveInMP>().isUsable); // the player's own body is no revive target
+        gameOver.endRunButton.onClick.Invoke();
         Assert.True(PlayerLoopRunner.RunUntil(() => !player.isDead, 600), "the run did not end");
         Assert.Equal(PlayerController.PLAYER_CURRENT_SCREEN.IN_HOME_BASE, gh.playerController.networkedPlayerCurrentScreen);
         Assert.True(player.RealHealth > 0);

@@ -48,4 +48,75 @@ public class RunTests
         Assert.Equal(37, gh.playerLiving.CurrentCash);
         Assert.NotNull(gh.currentWorldGenerator.GetRoomAtRealPos(gh.playerController.transform.position));
     }
+
+    /// <summary>Saves the run at its Save and Quit, back to the home base, whose run panel is spawned again.</summary>
+    static UIPrepareRun SaveAndQuit(GameHandler gh)
+    {
+        Object.FindObjectOfType<SaveAndQuit>().OnUseStartRight(default);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE && Object.FindAnyObjectByType<UIPrepareRun>() != null, 3000), "Save and Quit did not end the run");
+        PlayerLoopRunner.RunFrames(5);
+        return Object.FindAnyObjectByType<UIPrepareRun>();
+    }
+
+    [Fact]
+    public void ASavedRunShowsOnTheRunPanelAndItsContinueButtonContinuesIt()
+    {
+        var gh = GameBoot.Boot();
+        GameBoot.StartRun(gh, "4242");
+        var row = Assert.Single(SaveAndQuit(gh).GetComponentsInChildren<ContinueSavedRunUI>());
+        Assert.Equal("Saved Run 1", row.txtSaveName.text);
+        Assert.True(row.btnContinueSavedGame.interactable);
+
+        bool loaded = false;
+        gh.runSaveManager.RunLoaded += () => loaded = true;
+        row.btnContinueSavedGame.onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => loaded, 3000), "the saved run was not continued");
+        Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
+        Assert.Equal(4242, gh.currentWorldGenerator.seed);
+    }
+
+    [Fact]
+    public void ASavedRunIsReplacedByANewRunFromTheStartButtonAndDeletedByItsRowsDeleteButton()
+    {
+        var gh = GameBoot.Boot();
+        GameBoot.StartRun(gh, "4242");
+        SaveAndQuit(gh);
+        GameBoot.StartRun(gh, "77"); // one slot in single player: the new run takes the saved run's place
+        var panel = SaveAndQuit(gh);
+        Assert.Equal(77, WorldGenConfig.Decode(RunSaveManager.GetSavedRun(SavedGameMode.RegularDungeon, 0).GlobalData.WorldGenConfig).seed);
+
+        Assert.Single(panel.GetComponentsInChildren<ContinueSavedRunUI>()).btnDeleteSavedGame.onClick.Invoke();
+        PlayerLoopRunner.Frame();
+        Assert.Empty(panel.GetComponentsInChildren<ContinueSavedRunUI>());
+        Assert.False(RunSaveManager.DoesSavedRunExist(SavedGameMode.RegularDungeon, 0));
+    }
+
+    [Fact]
+    public void TheWristInventorysEndRunButtonGivesUpTheRunAndTheGameOverScreensButtonTakesThePlayerHome()
+    {
+        var gh = GameBoot.Boot();
+        GameBoot.StartRun(gh, "4242");
+        GameBoot.Button(gh.inventory, "buttonEndRun").onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<GameOverUI>() != null, 600), "no game-over screen");
+        Assert.Equal("gave_up", gh.playerLiving.CauseOfDeath);
+
+        var gameOver = Object.FindAnyObjectByType<GameOverUI>();
+        Assert.Equal("End Run", gameOver.endRunButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        gameOver.endRunButton.onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.currentFloor == DUNGEON_FLOOR.HOME_BASE && !gh.playerLiving.isDead, 600), "the run did not end");
+        Assert.Equal(PlayerController.PLAYER_CURRENT_SCREEN.IN_HOME_BASE, gh.playerController.networkedPlayerCurrentScreen);
+    }
+
+    [Fact]
+    public void TheChosenCombosButtonShowsThePlayersName()
+    {
+        var gh = GameBoot.Boot();
+        var buttons = Object.FindAnyObjectByType<UIPrepareRun>().GetComponentsInChildren<RunPreparationUI_ButtonSelectWeapon>();
+        var chosen = buttons.First(b => b.GetComponent<UnityEngine.UI.Button>().interactable);
+        chosen.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+
+        Assert.Equal(gh.playerController.GetPlayerDisplayName(), chosen.playersThatSelectedWeapon[0].text);
+        Assert.Equal(new[] { true, false, false, false }, chosen.playersThatSelectedWeapon.Select(l => l.gameObject.activeSelf));
+        Assert.All(buttons.Where(b => b != chosen), b => Assert.DoesNotContain(b.playersThatSelectedWeapon, l => l.gameObject.activeSelf));
+    }
 }
