@@ -1,7 +1,9 @@
 // The arena's part of the first scene: its world generator, whose ground is the arena's shape-shifting tile, and the
 // arena manager that its room places (gamedata/world/arena), with the wave graph asset read from gamedata/world/arena.
 using System.IO;
+using System.Linq;
 using Fusion;
+using UnityEditor.Events;
 using UnityEngine;
 
 public static partial class FirstScene
@@ -22,8 +24,21 @@ public static partial class FirstScene
         JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "gamedata", "world", "arena", "wave_graph.json")), arena.waveGraph);
         arena.regionChanges = new[] { new ArenaManager.RegionChange { floor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE } };
         arena.enemySpawnObject = generator.enemySpawnPositionPrefab;
+        arena.podestGroupArenas = CreatePodestGroup(manager.transform);
         FillSceneReferences(arena, false);
         return go;
+    }
+
+    /// <summary>The arena's relic podests: a small podest per player (at most four) that rises with an item, and the
+    /// reroll podest, a button that rerolls the items.</summary>
+    static PodestGroupArenaMode CreatePodestGroup(Transform arena)
+    {
+        var group = New("PodestGroupArenaMode", arena).AddComponent<PodestGroupArenaMode>();
+        group.tinyPodests = Enumerable.Range(0, 4).Select(i => New("TinyPodest" + i, group.transform)).ToArray();
+        group.rerollPodest = New("RerollPodest", group.transform);
+        UnityEventTools.AddPersistentListener(group.rerollPodest.AddComponent<PropButtonObject>().OnClickedEvent, group.RerollChoices);
+        FillSceneReferences(group, false);
+        return group;
     }
 
     /// <summary>The arena's floor tile: its ground, wall, pit, raised-ground and spike pieces, each a blank placeholder

@@ -24,6 +24,9 @@ public static partial class FirstScene
         var item = saveAndQuit.AddComponent<SaveAndQuit>();
         item.meshCreator = mesh;
         item.isUsable = true;
+        var arena = prefabs.GetComponentInChildren<ArenaManager>(true); // the arena offers the same item between its waves
+        UnityEngine.Object.DestroyImmediate(arena.saveAndQuitPrefab);
+        arena.saveAndQuitPrefab = saveAndQuit;
 
         var coin = Item(Objects.ITEM_COIN, "Coin", prefabs).AddComponent<Coin>();
         (coin.coinAmount, coin.pickupSound, coin.pickupTrigger) = (1, Sounds.PICKUP_COIN, coin.gameObject.AddComponent<SphereCollider>());

@@ -29,6 +29,10 @@ public class ArenaTests
         foreach (var enemy in enemies) enemy.DoHit(null, -1, DamageType.BASE_DEFAULT, enemy.transform.position);
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentWave == 1, 600), "the wave did not end");
         Assert.Equal(2, arena.networkedCurrentKills);
+
+        // The graph's next step: a relic to take from the podests, with the arena's Save and Quit beside them.
+        Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.networkedStuffLeftToPickUp == 1 && Object.FindAnyObjectByType<SaveAndQuit>() != null, 600), "no relic step");
+        Assert.Equal("relics_1", arena.networkedCurrentGuid.Value);
     }
 
     [Fact]
