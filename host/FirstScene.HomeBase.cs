@@ -142,6 +142,7 @@ public static partial class FirstScene
         var networked = scene.GetComponentInChildren<HomebaseNetworkedObjects>(true);
         foreach (var prefab in homeBaseStations) UnityEngine.Object.Instantiate(prefab, networked.transform).name = prefab.name;
         networked.objectsToNetwork = networked.GetComponentsInChildren<NetworkObject>(true);
+        CreateWorldMap(scene);
     }
 
     /// <summary>A networked run panel with its weapon combo buttons, its saved-run row template and start button.</summary>

@@ -27,4 +27,27 @@ public static partial class FirstScene
         Click(row.btnDeleteSavedGame, delete.DeleteSavedRun);
         return row.gameObject;
     }
+
+    /// <summary>Called in LoadHomeBaseObjects, when the game has read its POIs: the world map board with its hover text,
+    /// a button for each dungeon floor the generators make (found with its page of the cartographer's journal, special
+    /// events 3000 and on) and one for each POI.</summary>
+    static void CreateWorldMap(Transform scene)
+    {
+        var map = New("WorldMap", scene).AddComponent<WorldMapUI>();
+        map.hoverInformation = New("HoverInformation", map.transform).AddComponent<TextMeshProUGUI>();
+        foreach (var (floor, page) in new[] { (DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, 3000), (DUNGEON_FLOOR.INFESTED_DUNGEON, 3001) })
+        {
+            var button = New("Floor_" + floor, map.transform);
+            button.AddComponent<Image>();
+            var floorButton = button.AddComponent<ButtonWorldmapFloor>();
+            (floorButton.worldmapUI, floorButton.dFloor, floorButton.lockedBehindEvent, floorButton.customPrompt) = (map, floor, page, "");
+        }
+        foreach (var poi in GameHandler.INSTANCE.poiInterpreter.poisOnDisk)
+        {
+            var button = New("POI_" + poi.id, map.transform);
+            button.AddComponent<Image>();
+            var poiButton = button.AddComponent<ButtonPOI>();
+            (poiButton.worldMapUI, poiButton.poiDiskRepresentation) = (map, poi);
+        }
+    }
 }

@@ -120,4 +120,29 @@ public class HomeBaseTests
         var page = Assert.Single(journals.journalDetails.layoutCollectedPages.GetComponentsInChildren<UIButtonJournalPageDetal>());
         Assert.Equal("A First Note", page.txtTitle.text);
     }
+
+    [Fact]
+    public void TheWorldMapNamesTheFloorsAndPOIsFoundAndHidesTheOthers()
+    {
+        var gh = GameBoot.Boot();
+        var map = Object.FindAnyObjectByType<WorldMapUI>();
+        string Hover(Component button)
+        {
+            ((UnityEngine.EventSystems.IPointerEnterHandler)button).OnPointerEnter(null);
+            return map.hoverInformation.text;
+        }
+        var poi = Assert.Single(map.GetComponentsInChildren<ButtonPOI>());
+        var floors = map.GetComponentsInChildren<ButtonWorldmapFloor>();
+        Assert.Equal("???", Hover(poi));
+
+        GameBoot.StartRun(gh, "4242");
+        gh.specialEventsGraph.CollectedSpecialEvent(3000, gh.currentFloor); // the cartographer's page of the first floor
+        poi.poiDiskRepresentation.HasFound = true; // as entering its room does
+        gh.EndRun(false);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE, 600), "the run did not end");
+        PlayerLoopRunner.RunFrames(10);
+
+        Assert.Equal("Mossy Shrine", Hover(poi));
+        Assert.Equal(new[] { "Overgrown Gatehouse", "???" }, floors.Select(Hover));
+    }
 }
