@@ -5,7 +5,7 @@ using Xunit;
 public class ArenaTests
 {
     [Fact]
-    public void ArenaRunFromTheHomeBasePanelShapesTheArenaAndRunsItsFirstWave()
+    public void ArenaRunFromTheHomeBasePanelShapesTheArenaRunsItsFirstWaveAndGoesOnToItsRelicStep()
     {
         var gh = GameBoot.Boot();
         GameBoot.Button(Object.FindAnyObjectByType<UIPrepareArena>(), "ButtonStart").onClick.Invoke();
