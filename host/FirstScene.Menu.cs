@@ -16,6 +16,31 @@ public static partial class FirstScene
 
     static void BuildMainMenuScreens(UIMainMenu menu, Transform prefabs)
     {
+        // The menu's way out: the start button (its label the menu writes) saves the settings and leaves the menu; the
+        // continue buttons load the saved dungeon or arena run; quit; the credits with their pages.
+        var start = NewButton("ButtonStartRun", menu.transform);
+        menu.startRunButtonText = New("Label", start.transform).AddComponent<TextMeshProUGUI>();
+        Click(Click(start, menu.settingsObject.SaveSettings), menu.CloseMainMenu);
+        menu.continueRunsLayout = New("ContinueRuns", menu.transform);
+        menu.continueLastRunButtonDungeon = Labelled(NewButton("ButtonContinueDungeon", menu.continueRunsLayout.transform).gameObject);
+        menu.continueLastRunButtonArena = Labelled(NewButton("ButtonContinueArena", menu.continueRunsLayout.transform).gameObject);
+        UnityEventTools.AddBoolPersistentListener(menu.continueLastRunButtonDungeon.GetComponent<Button>().onClick, menu.ContinueLastRun, false);
+        UnityEventTools.AddBoolPersistentListener(menu.continueLastRunButtonArena.GetComponent<Button>().onClick, menu.ContinueLastRun, true);
+        menu.btnQuit = Click(NewButton("ButtonQuit", menu.transform), menu.QuitGame);
+        Click(NewButton("ButtonCredits", menu.transform), menu.OpenCreditsClicked);
+        menu.creditsPanel = New("Credits", menu.transform);
+        var credits = New("Text", menu.creditsPanel.transform);
+        credits.AddComponent<TextMeshProUGUI>().text = "Credits";
+        var scroll = credits.AddComponent<CreditsScroll>();
+        scroll.pageNumberText = New("PageNumber", menu.creditsPanel.transform).AddComponent<TextMeshProUGUI>();
+        Click(NewButton("ButtonNextPage", menu.creditsPanel.transform), scroll.IncreasePage);
+        Click(NewButton("ButtonPreviousPage", menu.creditsPanel.transform), scroll.DecreasePage);
+        Click(NewButton("ButtonClose", menu.creditsPanel.transform), menu.CloseCreditsClicked);
+        menu.creditsPanel.SetActive(false);
+        // The introduction shown after the first start: its bubble's text, written out letter by letter.
+        menu.introductionScreen = Fill(New("IntroductionScreen", prefabs).AddComponent<IntroductionScreenUI>()).gameObject;
+        menu.introductionScreen.GetComponent<IntroductionScreenUI>().pressTriggerToContinue.SetActive(false);
+
         // The save-slot button carries its own label: the menu writes it while the menu is closed (inactive).
         menu.buttonSaveSlot = New("ButtonSaveSlot", menu.transform);
         menu.buttonSaveSlot.AddComponent<TextMeshProUGUI>();
@@ -118,7 +143,55 @@ public static partial class FirstScene
         settings.sliderSmoothTurnSpeed = SettingsSliderFor(New("Slider", New("SmoothTurnSpeed", settings.transform).transform), settings, "smooth_turn_speed", 1, 10);
         settings.sliderSeatedModeOffset = SettingsSliderFor(New("Slider", New("SeatedModeOffset", settings.transform).transform), settings, "seated_mode_offset", 0, 100);
         settings.sliderDeadzoneMin = SettingsSliderFor(New("Slider", New("DeadzoneMin", settings.transform).transform), settings, "deadzone_min", 0, 1, false);
-        settings.btnSnapTurn20 = NewButton("SnapTurn20", New("Angles", New("SnapTurn", settings.transform).transform).transform);
+        var angles = New("Angles", New("SnapTurn", settings.transform).transform).transform;
+        (settings.btnSnapTurn20, settings.btnSnapTurn30, settings.btnSnapTurn45, settings.btnSnapTurn60, settings.btnSnapTurn90) =
+            (NewButton("SnapTurn20", angles), NewButton("SnapTurn30", angles), NewButton("SnapTurn45", angles), NewButton("SnapTurn60", angles), NewButton("SnapTurn90", angles));
+        // The audio tab's volumes, each moving its own setting (in dB; the master's offset is the code's).
+        settings.sliderMasterVolume = SettingsSliderFor(New("MasterVolume", settings.transform), settings, "master_volume", -22, 4).GetComponent<Slider>();
+        settings.sliderMusicVolume = SettingsSliderFor(New("MusicVolume", settings.transform), settings, "music_volume", -25, 5).GetComponent<Slider>();
+        settings.sliderSFXVolume = SettingsSliderFor(New("SFXVolume", settings.transform), settings, "sfx_volume", -25, 5).GetComponent<Slider>();
+        settings.sliderVoiceChatVolume = SettingsSliderFor(New("VoiceChatVolume", settings.transform), settings, "voice_chat_volume", -25, 25).GetComponent<Slider>();
+    }
+
+    /// <summary>The settings' buttons, each applying its own value (tabs, presets and the console have their own
+    /// calls); the hold-angle fields are the rows' templates, whose copies the code names; the PSVR2 buttons are
+    /// hidden on this platform; the how-to-play hints that the code does not reset start hidden.</summary>
+    static void WireSettings(Settings s, HowToPlay howToPlay)
+    {
+        foreach (var (button, setting) in new[] {
+                     (s.btnSmoothMovement, "movement_type:smooth"), (s.btnTeleportMovement, "movement_type:teleport"), (s.btnMonkeMovement, "movement_type:monke"),
+                     (s.btnMoveLeftController, "movement_controller:left"), (s.btnMoveRightController, "movement_controller:right"),
+                     (s.btnTurningModeOff, "turning_mode:off"), (s.btnTurningModeSnapTurn, "turning_mode:snap"), (s.btnTurningModeSmoothTurn, "turning_mode:smooth"),
+                     (s.btnMovementHeadsetDirection, "movement_direction:headset"), (s.btnMovementControllerDirection, "movement_direction:controller"),
+                     (s.btnSnapTurn20, "snap_turn_angle:20"), (s.btnSnapTurn30, "snap_turn_angle:30"), (s.btnSnapTurn45, "snap_turn_angle:45"),
+                     (s.btnSnapTurn60, "snap_turn_angle:60"), (s.btnSnapTurn90, "snap_turn_angle:90"),
+                     (s.btnComfortVignetteEnabled, "comfort_vignette:enabled"), (s.btnComfortVignetteDisabled, "comfort_vignette:disabled"),
+                     (s.btnNormalizeJoystickInputEnabled, "normalized_joystick_input:enabled"), (s.btnNormalizeJoystickInputDisabled, "normalized_joystick_input:disabled"),
+                     (s.btnDominantHandLeft, "dominant_hand_swordknife:left"), (s.btnDominantHandRight, "dominant_hand_swordknife:right"),
+                     (s.btnShadowsDisabled, "graphics_shadows:disabled"), (s.btnShadowsEnabled, "graphics_shadows:enabled_normal"),
+                     (s.btnVisibleBodyEnabled, "graphics_visible_body:enabled"), (s.btnVisibleBodyDisabled, "graphics_visible_body:disabled"),
+                     (s.btnExtendedViewEnabled, "graphics_extended_view:enabled"), (s.btnExtendedViewDisabled, "graphics_extended_view:disabled"),
+                     (s.btnAmbientOcclusionEnabled, "graphics_ambient_occlusion:enabled"), (s.btnAmbientOcclusionDisabled, "graphics_ambient_occlusion:disabled"),
+                     (s.btnSpectatorCamOff, "spectator_cam:off"), (s.btnSpectatorCamOn, "spectator_cam:on"),
+                     (s.btnPlayModeStanding, "play_mode:standing"), (s.btnPlayModeSeated, "play_mode:seated"),
+                     (s.buttonControllerVibroEnabled, "controller_vibration:enabled"), (s.buttonControllerVibroDisabled, "controller_vibration:disabled"),
+                     (s.buttonHeartbeatEnabled, "heartbeat_sound:enabled"), (s.buttonHeartbeatDisabled, "heartbeat_sound:disabled"),
+                     (s.speedrunTimerEnabled, "speedrun_timer:enabled"), (s.speedrunTimerDisabled, "speedrun_timer:disabled"),
+                     (s.fastRespawnEnabled, "fast_respawn:enabled"), (s.fastRespawnDisabled, "fast_respawn:disabled"),
+                     (s.buttonHighPerformanceModeEnabled, "high_performance_mode:enabled"), (s.buttonHighPerformanceModeDisabled, "high_performance_mode:disabled"),
+                     (s.btnKickstarterNPCOff, "kickstarter_npc:off"), (s.btnKickstarterNPCColt, "kickstarter_npc:colt"), (s.btnKickstarterNPCMorrigan, "kickstarter_npc:morrigan"),
+                     (s.btnKickstarterNPCBaisley, "kickstarter_npc:baisley"), (s.btnKickstarterNPCCat, "kickstarter_npc:cat") })
+            UnityEventTools.AddStringPersistentListener(button.onClick, s.ApplySetting, setting);
+        foreach (var (button, preset) in new[] { (s.buttonPresetRift, "rift"), (s.buttonPresetVive, "vive"), (s.buttonPresetIndex, "index"), (s.buttonPresetWMR, "wmr") })
+            UnityEventTools.AddStringPersistentListener(button.onClick, s.SetControllerPresetTo, preset);
+        for (int i = 0; i < s.buttonTabs.Length; i++) UnityEventTools.AddIntPersistentListener(s.buttonTabs[i].onClick, s.SelectTab, i);
+        Click(NewButton("ButtonToggleConsole", s.groupIngameConsole.transform), s.ToggleConsole);
+        s.sliderPrimaryHoldAngle = s.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
+        s.sliderSecondaryHoldAngle = s.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
+        s.nonPsvr2HideObjects = new[] { s.btnPSVR2ComfortVignetteEnabled, s.btnPSVR2ComfortVignetteDisabled, s.btnPSVR2ComfortVignetteFreefall,
+            s.btnPSVR2FirstTimeComfortVignetteEnabled, s.btnPSVR2FirstTimeComfortVignetteDisabled, s.btnPSVR2FirstTimeComfortVignetteFreefall }.Select(b => b.gameObject).ToArray();
+        howToPlay.wmrHints.SetActive(false);
+        howToPlay.psvr2Hints.SetActive(false);
     }
 
     /// <summary>A settings slider over its range (whole steps unless wholeNumbers is false) that moves settingName

@@ -161,6 +161,7 @@ public static partial class FirstScene
         prefabs.SetActive(false);
         BuildMainMenuScreens(mainMenu, prefabs.transform);
         Fill(scene.transform);
+        WireSettings(settings, mainMenu.howToPlay);
         LoadHomeBaseObjects(scene.transform);
         scene.SetActive(true);
     }
@@ -232,6 +233,7 @@ public static partial class FirstScene
         inventory.uiParentOfPickupPlayers = Enumerable.Range(0, 4).Select(i => New("PickupsOfPlayer" + i, wrist.transform).AddComponent<GridLayoutGroup>().transform).ToArray();
         inventory.uiParentOfPickupPlayerNameAndSettings = Enumerable.Range(0, 4).Select(i => New("PlayerSettings" + i, wrist.transform).AddComponent<StatScreen_PlayerSettings>()).ToArray();
         inventory.networkedPlayerStats = Enumerable.Range(0, 4).Select(i => New("PlayerStats" + i, wrist.transform).AddComponent<NetworkedPlayerStatUI>()).ToArray();
+        BuildPlayerScreens(controller, inventory);
         Fill(player.transform, 3);
         player.GetComponentInChildren<ComfortVignette>(true).gameObject.AddComponent<MeshRenderer>();
         inventory.pickupInfosObj.AddComponent<Image>(); // the relic icon the wrist inventory lists

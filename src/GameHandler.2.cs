@@ -432,9 +432,9 @@ public partial class GameHandler : MonoBehaviour
             return;
         }
 
-        // The summary reads the loaded catalogues and the local player, so before startup has
-        // finished only the file is written.
-        if (gh.initialized && gh.playerLiving)
+        // The summary reads the loaded catalogues and the local player, so before the player is
+        // found only the file is written.
+        if (gh.playerLiving)
             SaveGameHandler.UpdateSlotMetadata(SaveGameHandler.GetLastUsedSlotIndex(), gh.CalculateTotalGameProgress(), gh.playerLiving.Insight, gh.playerLiving.BeastBlood, gh.playerLiving.GrandLibraryCoins);
     }
 
@@ -1032,9 +1032,9 @@ public partial class GameHandler : MonoBehaviour
     }
 
     /// <summary>
-    /// The network handler's own list of spawned players, not a copy.
+    /// The network handler's own list of spawned players, not a copy; none before startup has found the handler.
     /// </summary>
-    public List<NetworkHandler.SpawnedPlayerInfo> GetAllPlayers() => networkHandler.spawnedPlayers;
+    public List<NetworkHandler.SpawnedPlayerInfo> GetAllPlayers() => networkHandler ? networkHandler.spawnedPlayers : new();
 
     public List<NetworkHandler.SpawnedPlayerInfo> GetAllAlivePlayers() => networkHandler.spawnedPlayers.FindAll(x => x.playerLiving != null && !x.playerLiving.isDead);
 

@@ -11,7 +11,7 @@ public class AudioTests
     {
         var gh = GameBoot.Boot();
         var audio = AudioManager.INSTANCE;
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
         Assert.True(PlayerLoopRunner.RunUntil(() => audio.musicSource.clip == audio.homebaseMusic && audio.musicSource.isPlaying, 300), "no home base music");
         Assert.NotNull(audio.musicSource.clip);
 

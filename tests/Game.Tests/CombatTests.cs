@@ -23,8 +23,7 @@ public class CombatTests
 
     static void CloseMainMenu(GameHandler gh)
     {
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60), "the main menu did not open");
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
     }
 
     static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>

@@ -298,8 +298,7 @@ public class ShippedDataTests
     public void TalkingToTheAcolyteThroughItsPagesLogsNoScriptError()
     {
         var gh = GameBoot.Boot();
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
         var acolyte = gh.homeBaseStoryHandler.npcAcolyte.GetComponent<SpeechbubbleNew>();
         var errors = CaptureErrors();
         void PressTrigger()

@@ -44,6 +44,20 @@ public static class GameBoot
         return generator;
     }
 
+    /// <summary>Leaves the main menu by its start button; on a first start the introduction follows, read to its end
+    /// with a trigger press, as the player does.</summary>
+    public static void LeaveMainMenu(GameHandler gh)
+    {
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60), "the main menu did not open");
+        Button(gh.mainMenu, "ButtonStartRun").onClick.Invoke();
+        PlayerLoopRunner.RunFrames(1);
+        var intro = UnityEngine.Object.FindAnyObjectByType<IntroductionScreenUI>();
+        if (intro == null) return;
+        Assert.True(PlayerLoopRunner.RunUntil(() => intro.pressTriggerToContinue.activeSelf, 600), "the introduction did not finish");
+        gh.playerController.InputActions.RightHand.Trigger.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+        Assert.True(PlayerLoopRunner.RunUntil(() => intro == null, 600), "the introduction did not close");
+    }
+
     /// <summary>The object's button of that name, as the player points at it.</summary>
     public static UnityEngine.UI.Button Button(Component owner, string name) => owner.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == name);
 }
