@@ -39,7 +39,7 @@ public class RunTests
 
         bool loaded = false;
         gh.runSaveManager.RunLoaded += () => loaded = true;
-        gh.mainMenu.ContinueLastRun(false);
+        gh.mainMenu.continueLastRunButtonDungeon.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.True(PlayerLoopRunner.RunUntil(() => loaded, 3000), "the saved run was not continued");
 
         Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);

@@ -50,6 +50,7 @@ public class SaveTests
         Assert.Equal(Current, gh.currentlyCachedSaveFileName);
         Assert.Equal(5, gh.playerLiving.GrandLibraryCoins);
         Assert.Equal(GameHandler.GetGameVersion(), ES3.Load("version_id_of_save", 0, new ES3Settings { path = Current }));
+        Assert.Contains("5<sprite=2>", OpenSaveSlots(gh)[0].txtSaveSlotInfos.text); // the upgrade's save wrote the slot summary
     }
 
     [Fact]
@@ -93,14 +94,17 @@ public class SaveTests
     {
         var gh = GameBoot.Boot(FolderWith());
         gh.playerLiving.GrandLibraryCoins = 5;
+        var exceptions = new List<string>();
+        Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception && message.StartsWith("NullReference")) exceptions.Add(message + stack); };
         OpenSaveSlots(gh)[1].GetComponent<Button>().onClick.Invoke();
 
         gh = Reloaded(gh);
+        Assert.Empty(exceptions);
         Assert.Equal(("Slot_1/AncientSave_4.0.6.es3", 0), (gh.currentlyCachedSaveFileName, gh.playerLiving.GrandLibraryCoins));
         // The menu opens again after it was closed, its save-slot button naming the slot.
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
-        gh.mainMenu.CloseMainMenu();
-        gh.inventory.OpenMainMenu();
+        GameBoot.LeaveMainMenu(gh);
+        GameBoot.Button(gh.inventory, "ButtonMainMenu").onClick.Invoke(); // the wrist inventory's button
         Assert.True(gh.mainMenu.gameObject.activeSelf);
         Assert.StartsWith("Save Slot 2", gh.mainMenu.buttonSaveSlot.GetComponent<TextMeshProUGUI>().text);
         var slots = OpenSaveSlots(gh);
