@@ -1,4 +1,5 @@
-// The main menu's screens and dialogs in the "HomeBase" scene: the save-slot window, the settings' slider rows, the
+// The main menu's screens and dialogs in the "HomeBase" scene: its start, continue, quit and credits buttons, the
+// introduction screen, the settings' buttons and sliders, the save-slot window, the settings' slider rows, the
 // broken-mods notice, the multiplayer dialog, the mods page and the bug report screen, each with the parts its code fills. Row templates sit
 // under the scene's inactive prefab root; buttons and sliders call the game's own handlers as the inspector wires them
 // (persistent calls, which a copy of a template keeps).
@@ -143,6 +144,9 @@ public static partial class FirstScene
         settings.sliderSmoothTurnSpeed = SettingsSliderFor(New("Slider", New("SmoothTurnSpeed", settings.transform).transform), settings, "smooth_turn_speed", 1, 10);
         settings.sliderSeatedModeOffset = SettingsSliderFor(New("Slider", New("SeatedModeOffset", settings.transform).transform), settings, "seated_mode_offset", 0, 100);
         settings.sliderDeadzoneMin = SettingsSliderFor(New("Slider", New("DeadzoneMin", settings.transform).transform), settings, "deadzone_min", 0, 1, false);
+        // The hold-angle sliders are the rows' templates, whose copies the code names after their weapons.
+        settings.sliderPrimaryHoldAngle = settings.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
+        settings.sliderSecondaryHoldAngle = settings.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
         var angles = New("Angles", New("SnapTurn", settings.transform).transform).transform;
         (settings.btnSnapTurn20, settings.btnSnapTurn30, settings.btnSnapTurn45, settings.btnSnapTurn60, settings.btnSnapTurn90) =
             (NewButton("SnapTurn20", angles), NewButton("SnapTurn30", angles), NewButton("SnapTurn45", angles), NewButton("SnapTurn60", angles), NewButton("SnapTurn90", angles));
@@ -154,8 +158,8 @@ public static partial class FirstScene
     }
 
     /// <summary>The settings' buttons, each applying its own value (tabs, presets and the console have their own
-    /// calls); the hold-angle fields are the rows' templates, whose copies the code names; the PSVR2 buttons are
-    /// hidden on this platform; the how-to-play hints that the code does not reset start hidden.</summary>
+    /// calls); the PSVR2 buttons are hidden on this platform; the how-to-play hints that the code does not reset
+    /// start hidden.</summary>
     static void WireSettings(Settings s, HowToPlay howToPlay)
     {
         foreach (var (button, setting) in new[] {
@@ -186,8 +190,6 @@ public static partial class FirstScene
             UnityEventTools.AddStringPersistentListener(button.onClick, s.SetControllerPresetTo, preset);
         for (int i = 0; i < s.buttonTabs.Length; i++) UnityEventTools.AddIntPersistentListener(s.buttonTabs[i].onClick, s.SelectTab, i);
         Click(NewButton("ButtonToggleConsole", s.groupIngameConsole.transform), s.ToggleConsole);
-        s.sliderPrimaryHoldAngle = s.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
-        s.sliderSecondaryHoldAngle = s.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
         s.nonPsvr2HideObjects = new[] { s.btnPSVR2ComfortVignetteEnabled, s.btnPSVR2ComfortVignetteDisabled, s.btnPSVR2ComfortVignetteFreefall,
             s.btnPSVR2FirstTimeComfortVignetteEnabled, s.btnPSVR2FirstTimeComfortVignetteDisabled, s.btnPSVR2FirstTimeComfortVignetteFreefall }.Select(b => b.gameObject).ToArray();
         howToPlay.wmrHints.SetActive(false);

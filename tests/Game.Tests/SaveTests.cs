@@ -135,7 +135,7 @@ public class SaveTests
         settings.sliderSmoothTurnSpeed.GetComponent<Slider>().value = 7;
         HoldAngle(settings).value = 30;
         Assert.Equal(("7", "30"), (settings.settings["smooth_turn_speed"], settings.settings["primary_hold_angle_swordknife"]));
-        settings.SaveSettings();
+        GameBoot.LeaveMainMenu(gh); // the start button saves the settings
 
         settings = GameBoot.Restart(folder).mainMenu.settingsObject;
         Assert.Equal(("7", "30"), (settings.settings["smooth_turn_speed"], settings.settings["primary_hold_angle_swordknife"]));
