@@ -432,8 +432,8 @@ public partial class GameHandler : MonoBehaviour
             return;
         }
 
-        // The summary reads the loaded catalogues and the local player, so before the player is
-        // found only the file is written.
+        // The summary reads the catalogues and the local player; before startup has found the player
+        // only the file is written (an old save's upgrade saves after that, before initialized).
         if (gh.playerLiving)
             SaveGameHandler.UpdateSlotMetadata(SaveGameHandler.GetLastUsedSlotIndex(), gh.CalculateTotalGameProgress(), gh.playerLiving.Insight, gh.playerLiving.BeastBlood, gh.playerLiving.GrandLibraryCoins);
     }
