@@ -13,7 +13,7 @@ public class PropTests
     static WorldGeneratorEvolved StartRun(GameHandler gh)
     {
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
         var generator = GameBoot.StartRun(gh, "23757");
         Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
         PlayerLoopRunner.RunFrames(60);

@@ -117,7 +117,7 @@ public class ScreenTests
         var gh = GameBoot.Boot();
         // The game starts in the main menu, high above the home base; leaving it puts the player back down.
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60));
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
         PlayerLoopRunner.RunFrames(2);
         // A new player's introduction is due, so the acolyte's force-dialogue collider is there to walk into.
         var dialogue = gh.homeBaseStoryHandler.acolyteForceDialogueCollider;
