@@ -24,7 +24,7 @@ public static partial class FirstScene
     }
 
     /// <summary>The objects the room editor places, in the game's StringToObjectMapper: the three enemy spawn
-    /// markers (the spawn holds the enemies the editor picks for it) and the hanging ring.</summary>
+    /// markers (the spawn holds the enemies the editor picks for it), the hanging ring and the start room's player spawn points.</summary>
     static void MapRoomEditorObjects(Transform prefabs)
     {
         foreach (var id in new[] { Objects.ENEMY_SPAWN, Objects.ENEMY_SPAWN_O2, Objects.ENEMY_SPAWN_O3 })
@@ -33,6 +33,7 @@ public static partial class FirstScene
             spawn.modderInfoText = New("Info", spawn.transform).AddComponent<TMPro.TextMeshPro>();
         }
         Map(Objects.PROP_HANGING_RING, New(Objects.PROP_HANGING_RING, prefabs));
+        Map(Objects.SPECIAL_SPAWN_ENTRANCE_DUNGEON, New(Objects.SPECIAL_SPAWN_ENTRANCE_DUNGEON, prefabs));
     }
 
     static void LoadRoomEditorScene(GameHandler gh)

@@ -59,6 +59,7 @@ public static partial class FirstScene
         book.gameObject.AddComponent<Animator>();
         book.bookChargedAudioSource.clip = new AudioClip();
         book.glowRenderers = new[] { book.bladeMaterial };
+        book.magicArcAttack.gameObject.AddComponent<MagicBookBase_ParticleDamage>(); // what the arc's particles touch is hurt
         book.chargeBalls = new[] { WeaponPart<ParticleSystem>("ChargeBall0", book.transform), WeaponPart<ParticleSystem>("ChargeBall1", book.transform), WeaponPart<ParticleSystem>("ChargeBall2", book.transform) };
         book.chargeBallsSpecial = new[] { book.specialChargeBallPoison, book.specialChargeBallFire, book.specialChargeBallLightning }
             .Select(ball => Particles(ball.gameObject.AddComponent<ParticleSystem>())).ToArray();

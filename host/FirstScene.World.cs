@@ -36,8 +36,9 @@ public static partial class FirstScene
         var bossDoor = New("door_boss", blocks.transform);
         bossDoor.AddComponent<NetworkObject>();
         bossDoor.AddComponent<DestroyOnHostMigration>();
-        bossDoor.AddComponent<Animator>();
+        bossDoor.AddComponent<Animator>().SetBool("playerInside", false); // its controller's parameter
         bossDoor.AddComponent<ADVRNetworkAnimator>();
+        bossDoor.AddComponent<BoxCollider>().isTrigger = true; // where the player's body walks in
         bossDoor.AddComponent<BossDoor>();
         blocks.doorMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = "door", possibleObjects = new[] { New("door", blocks.transform) } },
             new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.BOSS, possibleObjects = new[] { bossDoor } } };
@@ -76,7 +77,8 @@ public static partial class FirstScene
         var trigger = bossRoom.AddComponent<BoxCollider>();
         trigger.isTrigger = true;
         trigger.size = new Vector3(12, 6, 12); // the 3x3 tiles of the boss room
-        bossRoom.AddComponent<BossRoom>().bossSpawnInfos = new[] { new BossRoom.BossSpawnInfo { bossObjsToSpawn = new[] { boss }, dForFloor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE } };
+        bossRoom.AddComponent<BossRoom>().bossSpawnInfos = new[] { DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, DUNGEON_FLOOR.INFESTED_DUNGEON }
+            .Select(floor => new BossRoom.BossSpawnInfo { bossObjsToSpawn = new[] { boss }, dForFloor = floor }).ToArray();
         Map(Objects.MONOLITH_DOOR, New("MonolithDoor", parent)).AddComponent<Animator>().gameObject.AddComponent<MonolithDoor>();
 
         foreach (var (id, type) in new[] { (Objects.ITEM_FOOD_APPLE, ItemFood.FOOD_TYPE.APPLE), (Objects.ITEM_FOOD_PEAR, ItemFood.FOOD_TYPE.PEAR) })
@@ -119,8 +121,23 @@ public static partial class FirstScene
         living.livingId = id;
         living.MaxHealth = 10;
         living.showHitSplashs = true; // the hit numbers over an enemy
+        living.hitCooldown = 0.25f;
         if (living is EnemyBat bat) bat.collisionSphere = enemy.AddComponent<SphereCollider>();
-        enemy.AddComponent(aiType);
+        if (aiType == typeof(AISkeletonDefault))
+        {
+            var animator = enemy.AddComponent<Animator>(); // its controller's parameters
+            animator.SetBool("seesTarget", false);
+            animator.ResetTrigger("running_jump_attack");
+            enemy.AddComponent<ADVRNetworkAnimator>();
+        }
+        var ai = (AI)enemy.AddComponent(aiType);
+        ai.recognitionDistance = 12;
+        ai.looseDistance = 16;
+        var head = New("Head", enemy.transform); // its weak spot
+        head.tag = "Enemy";
+        head.transform.localPosition = Vector3.up * 1.6f;
+        head.AddComponent<SphereCollider>().radius = 0.25f;
+        head.AddComponent<DamageMultiplier>().multiplier = 2;
         enemy.AddComponent<DropOnDeath>().dropTableName = "enemy";
         return enemy;
     }

@@ -211,6 +211,7 @@ public static partial class FirstScene
         living.livingTrigger = livingObject.AddComponent<CapsuleCollider>();
         living.livingTrigger.isTrigger = true;
         living.destroyOnDeath = false; // the rig stays when the player dies: the game-over screen follows
+        living.hitCooldown = 1; // a touch costs one heart, not one each frame
         var gameOver = New("GameOverUI", parent);
         gameOver.AddComponent<NetworkObject>();
         gameOver.AddComponent<Animator>();

@@ -3,7 +3,8 @@
 // pointer rests at (0,0). No XR controller is connected: InputSystem.GetDevice<XRController>(...) is null.
 //
 // Test/driver hook (not Unity API): ButtonControl.Simulate(pressed) presses or releases a key or button as the
-// device would; wasPressedThisFrame/wasReleasedThisFrame compare with Time.frameCount.
+// device would; as the Input System reads a device's events at the start of the next frame, wasPressedThisFrame/
+// wasReleasedThisFrame hold in the frame after the one counted when it was simulated.
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
@@ -21,7 +22,7 @@ namespace UnityEngine.InputSystem.Controls
         {
             if (pressed == isPressed) return;
             isPressed = pressed;
-            if (pressed) m_PressedFrame = Time.frameCount; else m_ReleasedFrame = Time.frameCount;
+            if (pressed) m_PressedFrame = Time.frameCount + 1; else m_ReleasedFrame = Time.frameCount + 1;
         }
     }
 

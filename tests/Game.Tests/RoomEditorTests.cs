@@ -85,8 +85,8 @@ public class RoomEditorTests
             // The saved room opened and saved again keeps its enemy spawns and objects.
             ClickWithFile(editor, "ButtonOpen", edited);
             ClickWithFile(editor, "ButtonSave", again);
-            Assert.Equal(saved.baseExtraObjects.OrderBy(o => o.identifier).Select(o => (o.identifier, o.pos, o.customData)),
-                JsonUtility.FromJson<RoomCreator.RoomFile>(File.ReadAllText(again)).baseExtraObjects.OrderBy(o => o.identifier).Select(o => (o.identifier, o.pos, o.customData)));
+            Assert.Equal(saved.baseExtraObjects.OrderBy(o => (o.identifier, o.pos.x, o.pos.z)).Select(o => (o.identifier, o.pos, o.customData)),
+                JsonUtility.FromJson<RoomCreator.RoomFile>(File.ReadAllText(again)).baseExtraObjects.OrderBy(o => (o.identifier, o.pos.x, o.pos.z)).Select(o => (o.identifier, o.pos, o.customData)));
             Assert.Empty(exceptions);
         }
         finally { Environment.SetEnvironmentVariable("SFB_PATH", null); }
