@@ -251,6 +251,9 @@ public class CombatTests
             PlayerLoopRunner.Frame();
         }
         Assert.Equal(readyBalls - 1, book.chargeBalls.Count(b => b.gameObject.activeSelf));
+        short beforeArc = enemy.Health;
+        book.magicArcAttack.SendMessage("OnParticleCollision", enemy.gameObject); // the arc's particles reach the enemy
+        Assert.True(enemy.Health < beforeArc);
     }
 
     [Fact]
@@ -356,6 +359,45 @@ public class CombatTests
         enemy.SendMessage("OnTriggerStay", gh.playerLiving.livingTrigger); // the enemy's trigger meets the player's
 
         Assert.Equal(health - gh.playerLiving.Mortality.GetValueFloat(), gh.playerLiving.Health, 0);
+    }
+
+    [Fact]
+    public void AWightSeesThePlayerWithItsAlertTargetsThemHurtsThemOncePerCooldownAndTakesDoubleOnItsHead()
+    {
+        var gh = GameBoot.Boot();
+        var exceptions = new List<string>();
+        Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message + stack); };
+        var sword = (SwordBase)StartRun(gh).currentPrimaryWeapon;
+        TakeUpPrimary(gh);
+        var player = gh.playerLiving;
+        Assert.Equal(player.MaxHealth, player.Health); // the run starts at full health
+
+        var hand = gh.inventory.primaryWeaponHand;
+        var enemy = SpawnEnemy(gh, hand.transform.position + Vector3.forward * 4);
+        var ai = enemy.GetComponent<AI>();
+        Assert.True(PlayerLoopRunner.RunUntil(() => ai.networkedHasSeenTarget, 120), "the wight did not see the player");
+        Assert.Same(gh.playerController.GetComponent<NetworkObject>(), ai.networkedCustomTarget);
+        PlayerLoopRunner.Frame();
+        Assert.Contains(Object.FindObjectsByType<HitSplash>(FindObjectsSortMode.None), h => h.name.StartsWith("ExclamationMark"));
+
+        short health = player.Health;
+        for (int i = 0; i < 30; i++) // the wight's trigger stays on the player's for half a second
+        {
+            enemy.SendMessage("OnTriggerStay", player.livingTrigger);
+            PlayerLoopRunner.Frame();
+        }
+        Assert.Equal(health - player.Mortality.GetValueFloat(), player.Health, 0);
+        PlayerLoopRunner.RunFrames((int)(player.hitCooldown / PlayerLoopRunner.frameDeltaTime));
+        enemy.SendMessage("OnTriggerStay", player.livingTrigger);
+        Assert.Equal(health - 2 * player.Mortality.GetValueFloat(), player.Health, 0);
+
+        var other = SpawnEnemy(gh, hand.transform.position + new Vector3(1, 0, 4));
+        Swing(hand, new Vector3(0, 0, 15f), 40);
+        sword.OnCollisionEnter(Touch(enemy));
+        sword.OnCollisionEnter(Touch(other.GetComponentInChildren<DamageMultiplier>()));
+        int body = enemy.MaxHealth - enemy.Health, head = other.MaxHealth - other.Health;
+        Assert.True(body > 0 && System.Math.Abs(head - 2 * body) <= 1, $"body {body}, head {head}");
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
     }
 
     [Fact]

@@ -38,6 +38,12 @@ public class RoomEditorTests
     {
         var editor = Boot();
         var exceptions = new List<string>();
+        // F1, pressed between two frames, shows or hides the editor's hints in the next.
+        bool hints = editor.hintsObject.activeSelf;
+        UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.F1].Simulate(true);
+        PlayerLoopRunner.Frame();
+        UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.F1].Simulate(false);
+        Assert.NotEqual(hints, editor.hintsObject.activeSelf);
         Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message + stack); };
         string folder = Application.persistentDataPath, original = Path.Combine(folder, "gatehouse_start.room");
         string edited = Path.Combine(folder, "edited.room"), again = Path.Combine(folder, "again.room");

@@ -174,6 +174,38 @@ public class WorldTests
     }
 
     [Fact]
+    public void TheBossDoorOpensForThePlayerAndAfterTheBossTheTransitionLeadsIntoTheNextFloorsStartRoomWhoseBossRoomSpawnsItsBoss()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh, "23757");
+        var body = GameObject.FindGameObjectWithTag("PlayerCollisionObject").GetComponent<Collider>();
+        var door = Assert.Single(Spawned<BossDoor>());
+        door.SendMessage("OnTriggerEnter", body); // the engine reports the player's body in the door's trigger
+        Assert.True(door.GetComponent<Animator>().GetBool("playerInside"));
+
+        var activator = Assert.Single(Spawned<BossRoom>());
+        gh.TeleportTo(activator.transform.position);
+        activator.SendMessage("OnTriggerEnter", body);
+        Assert.True(PlayerLoopRunner.RunUntil(() => activator.spawnedBoss != null, 600), "the boss did not spawn");
+        PlayerLoopRunner.RunFrames(60);
+        activator.spawnedBoss.GetComponent<EnemyBase>().DoHit(null, 1000, DamageType.BASE_DEFAULT, activator.transform.position);
+        var next = gh.worldGeneratorList.Single(g => g.worldGeneratorFloor == DUNGEON_FLOOR.INFESTED_DUNGEON);
+        Assert.True(PlayerLoopRunner.RunUntil(() => next.hasFinishedGeneration && next._canGenerateWorldObjects, 3000), "the next floor was not generated");
+
+        // The tile beside the transition's exit door is the next floor's start room's entrance, on the same ground.
+        var transition = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.AFTERBOSS_TRANSITION);
+        var exit = transition.globalPos + transition.baseTiles.Single(t => t.doorType == "dont_generate").pos;
+        var start = next.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.START);
+        Assert.Equal(exit + Vector2Int.right, start.globalPos + start.baseTiles.Single(t => t.doorType == "dont_generate").pos);
+        Assert.Equal(transition.GetWorldPosBase().y, start.GetWorldPosBase().y);
+
+        var nextActivator = Spawned<BossRoom>().Single(b => next.GetRoomAtRealPos(b.transform.position)?.type == RoomTypes.BOSS);
+        gh.TeleportTo(nextActivator.transform.position);
+        nextActivator.SendMessage("OnTriggerEnter", body);
+        Assert.True(PlayerLoopRunner.RunUntil(() => nextActivator.spawnedBoss != null, 600), "the second floor's boss did not spawn");
+    }
+
+    [Fact]
     public void PointsOfInterestAreDistributedTheSameWayForASeed()
     {
         var gh = GameBoot.Boot();
