@@ -29,7 +29,9 @@ public class PropTests
     /// <summary>The player walks into the trap (the engine reports the body entering the given trigger) and is hurt.</summary>
     static void Hurts(GameHandler gh, Component trigger, Action meet = null)
     {
-        PlayerLoopRunner.RunFrames(120); // past the last hit's grace
+        // The player has left the last trap's area (the engine reports the body leaving it), and its grace is past.
+        foreach (var area in Object.FindObjectsByType<DamageArea>(FindObjectsSortMode.None)) area.SendMessage("OnTriggerExit", Body(gh));
+        PlayerLoopRunner.RunFrames(120);
         gh.playerLiving.Heal(gh.playerLiving.MaxHealth);
         short health = gh.playerLiving.Health;
         gh.TeleportTo(trigger.transform.position);
