@@ -51,6 +51,7 @@ public static partial class FirstScene
         details.specialRoomsForDeepnesses = Enumerable.Range(0, details.deepnessForEndRoom + 1)
             .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>(),
                 deadends = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>() }).ToArray();
+        if (floor == DUNGEON_FLOOR.OVERGROWN_GATEHOUSE) AddChallengeRooms(details, parent);
         return go;
     }
 

@@ -35,7 +35,7 @@ public class WorldTests
     public void FirstFloorIsGeneratedFromTheShippedRoomsFromTheStartToTheBossRoomTheSameForTheSameSeed()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "23757");
+        var generator = StartRun(gh, "2"); // a floor whose path to the boss runs through a corridor
         var first = Grid();
 
         var rooms = generator.GetAllRoomsInWorld();
@@ -50,7 +50,7 @@ public class WorldTests
 
         int generatedEvents = 0;
         generator.DungeonGenerated += () => generatedEvents++;
-        Assert.Equal(first, Generate(gh, generator, 23757));
+        Assert.Equal(first, Generate(gh, generator, 2));
         Assert.Equal(1, generatedEvents);
         Assert.NotEqual(first, Generate(gh, generator, 1234));
     }

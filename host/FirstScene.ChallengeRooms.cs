@@ -1,0 +1,62 @@
+// The first floor's challenge rooms and what they hold: the sacrifice room's statue, the sealed room's magic
+// barrier (its door), the lore room's event with the journal page it lays out, and the ghost room's challenge
+// ghost; each a blank placeholder with the game's own components and the parts its code looks up.
+using System.Linq;
+using Fusion;
+using UnityEngine;
+using SpecialRoom = WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry;
+
+public static partial class FirstScene
+{
+    /// <summary>The generator grows a sacrifice or sealed room in a cluster's special slots, and a lore or ghost room
+    /// where the floor's special event falls; a sealed room's doors are its magic barriers.</summary>
+    static void AddChallengeRooms(WorldGeneratorEvolved.GenerationDetails details, Transform parent)
+    {
+        details.roomMappingsPrefab.roomMappingEntries = details.roomMappingsPrefab.roomMappingEntries.Append(Mapping(RoomTypes.SACRIFICE, "normal"))
+            .Append(Mapping(RoomTypes.SEALED, "normal")).Append(Mapping(RoomTypes.LORE, "lore")).Append(Mapping(RoomTypes.GHOST, "id_1000")).ToArray();
+        foreach (var forDeepness in details.specialRoomsForDeepnesses)
+            forDeepness.rooms = forDeepness.rooms.Append(new SpecialRoom { name = RoomTypes.SACRIFICE }).Append(new SpecialRoom { name = RoomTypes.SEALED }).ToArray();
+
+        var barrier = New("MagicBarrier", parent);
+        barrier.AddComponent<NetworkObject>();
+        barrier.AddComponent<DestroyOnHostMigration>();
+        barrier.AddComponent<Animator>();
+        FillSceneReferences(barrier.AddComponent<MagicBarrier>(), false); // its wall and the blockade that holds the player
+        var blocks = details.baseGeneratorObjects;
+        blocks.doorMappings = blocks.doorMappings.Append(new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.SEALED, possibleObjects = new[] { barrier } }).ToArray();
+        CreateChallengeRoomObjects(parent);
+    }
+
+    static void CreateChallengeRoomObjects(Transform parent)
+    {
+        var statue = Map(Objects.SACRIFICE_STATUE, New("SacrificeStatue", parent));
+        statue.AddComponent<NetworkObject>();
+        statue.AddComponent<DestroyOnHostMigration>();
+        statue.AddComponent<LivingBase>().MaxHealth = 1;
+        statue.AddComponent<BoxCollider>().isTrigger = true; // where the player steps up to it
+        FillSceneReferences(statue.AddComponent<SacrificeStatue>(), false);
+
+        Map(Objects.LORE_EVENT, New("LoreEvent", parent)).AddComponent<LoreEvent>().journalPagePrefab = MapJournalPageFor38(parent);
+    }
+
+    /// <summary>The journal page the lore event lays out (its prefab field): an item whose use opens its page.</summary>
+    static GameObject MapJournalPageFor38(Transform parent)
+    {
+        var page = New("JournalPage", parent);
+        page.AddComponent<NetworkObject>();
+        page.AddComponent<DestroyOnHostMigration>();
+        page.AddComponent<Rigidbody>();
+        page.AddComponent<BoxCollider>();
+        page.AddComponent<MeshFilter>();
+        page.AddComponent<MeshRenderer>();
+        var mesh = page.AddComponent<ItemCreator>();
+        mesh.sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+        mesh.sourceMaterial = mesh.sourceMaterialTransparent = new Material(default(Shader));
+        var item = page.AddComponent<JournalPageItem>();
+        item.isUsable = true;
+        item.journalPageUI = New("JournalPageUI", parent);
+        Fill(item.journalPageUI.AddComponent<JournalPageUI>());
+        item.journalModelRenderer = page.GetComponent<MeshRenderer>();
+        return page;
+    }
+}

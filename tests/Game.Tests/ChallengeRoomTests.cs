@@ -1,0 +1,109 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+public class ChallengeRoomTests
+{
+    /// <summary>A run from the home base's panel, until the floor's objects are built.</summary>
+    static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
+    {
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
+        gh.mainMenu.CloseMainMenu();
+        var generator = GameBoot.StartRun(gh, seed);
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
+        return generator;
+    }
+
+    /// <summary>A rolled run (the only kind that meets special events), whose floor is then made again from a seed.</summary>
+    static WorldGeneratorEvolved StartRunWithEvents(GameHandler gh, int seed)
+    {
+        var generator = StartRun(gh, "");
+        gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(seed, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
+        return generator;
+    }
+
+    static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+
+    static Collider PlayerCollider(GameHandler gh) => gh.playerController.GetComponentsInChildren<Collider>().Single(c => c.CompareTag("PlayerCollisionObject"));
+
+    static void WalkInto(GameHandler gh, RoomCreator.RoomFile room) => gh.TeleportTo(room.GetWorldPosBase() + new Vector3(4, 0, 4));
+
+    [Fact]
+    public void WithDevilishDealsTheSacrificeRoomsHealthStatueTakesAHealthForBothTriggersAndDropsItsTable()
+    {
+        var gh = GameBoot.Boot();
+        gh.progressHandler.GetProgressById(Progresses.DEVILISH_DEALS).OnBuy();
+        StartRun(gh, "2"); // a floor with a sacrifice room whose hash makes its statue one of health
+        var statue = Assert.Single(Spawned<SacrificeStatue>());
+        PlayerLoopRunner.RunFrames(90); // the statue reads its room after a second
+        Assert.Equal("sacrifice_statue_health", statue.dropId);
+        int health = gh.playerLiving.Health;
+
+        gh.TeleportTo(statue.transform.position);
+        statue.SendMessage("OnTriggerEnter", PlayerCollider(gh));
+        gh.playerController.InputActions.LeftHand.Trigger.Simulate(InputActionPhase.Performed);
+        Assert.Equal(health, gh.playerLiving.Health); // one trigger alone does nothing
+        gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Performed);
+        PlayerLoopRunner.Frame();
+
+        Assert.Equal(health - 1, gh.playerLiving.Health);
+        Assert.Equal(1, statue.timesSacrificed);
+        Assert.Single(Spawned<ItemFood>()); // the "sacrifice_statue_health_1" table of gamedata/droptables.json: an apple
+    }
+
+    [Fact]
+    public void WithoutDevilishDealsNoStatueStandsInTheSacrificeRoom()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh, "2");
+        Assert.Contains(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.SACRIFICE);
+        Assert.Empty(Spawned<SacrificeStatue>());
+    }
+
+    [Fact]
+    public void TheSealedRoomsBarriersCloseWhenThePlayerEntersAndOpenOnceItsEnemiesAreDead()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh, "2"); // a floor with a sealed room
+        var room = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.SEALED);
+        PlayerLoopRunner.RunFrames(90); // a barrier looks at its rooms a second after the floor is built
+        var barriers = Spawned<MagicBarrier>().Where(b => b.GetSealedRoom() == room).ToArray();
+        Assert.NotEmpty(barriers);
+        Assert.All(barriers, b => Assert.False(b.instantBlockade.activeSelf));
+
+        WalkInto(gh, room);
+        EnemyBase[] InRoom() => Spawned<EnemyBase>().Where(e => generator.GetRoomAtRealPos(e.transform.position) == room && !e.isDead).ToArray();
+        Assert.True(PlayerLoopRunner.RunUntil(() => InRoom().Length == 2, 600), "the room's wave did not come");
+        Assert.True(gh.playerLiving.SealedRoomStarted);
+        Assert.All(barriers, b => Assert.True(b.instantBlockade.activeSelf));
+
+        PlayerLoopRunner.RunFrames(30); // a new enemy takes no damage in its first moments
+        foreach (var enemy in InRoom()) enemy.DoHit(null, 100, DamageType.BASE_DEFAULT, enemy.transform.position);
+        Assert.True(PlayerLoopRunner.RunUntil(() => barriers.All(b => !b.instantBlockade.activeSelf), 300), "the barriers stayed up");
+        Assert.False(gh.playerLiving.SealedRoomStarted);
+        Assert.Equal(MagicBarrier.COMPLETED_SEALED_ROOM_IDENTIFIER, room.customData);
+    }
+
+    [Fact]
+    public void TheLoreRoomOfTheFloorsSpecialEventLaysOutItsJournalPageWhoseUseCollectsIt()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRunWithEvents(gh, 1); // the first journal page's event falls on this floor
+        var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.LORE);
+        Assert.Equal("lore_page_id:1", room.customData);
+        WalkInto(gh, room);
+        Assert.True(PlayerLoopRunner.RunUntil(() => Spawned<JournalPageItem>().Length == 1, 600), "no page was laid out");
+        var page = Spawned<JournalPageItem>().Single();
+        Assert.Equal(1, page.networkedJournalId);
+        Assert.False(gh.specialEventsGraph.HasFoundSpecialEvent(1));
+
+        page.OnUseStart(new InputAction.CallbackContext()); // the hand's use button on it
+        PlayerLoopRunner.RunFrames(3);
+
+        Assert.True(gh.specialEventsGraph.HasFoundSpecialEvent(1));
+        Assert.Equal(1, gh.specialEventsGraph.JournalPagesFoundThisRun);
+        Assert.Equal(PlayerController.PLAYER_CURRENT_SCREEN.IN_JOURNAL_PAGE_SCREEN, gh.playerController.networkedPlayerCurrentScreen);
+    }
+}
