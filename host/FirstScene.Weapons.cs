@@ -10,6 +10,7 @@ public static partial class FirstScene
     {
         var sword = Weapon<SwordBase>(Objects.WEAPON_PLAYER_SWORD, parent);
         sword.gameObject.AddComponent<BoxCollider>();
+        sword.gameObject.tag = "PlayerWeapon"; // what the blade strikes knows it as a player's weapon
         sword.tipVelocity.transform.localPosition = Vector3.forward; // the blade's tip, a metre from the handle
 
         var knife = Weapon<ThrowingKnifeBase>(Objects.WEAPON_PLAYER_THROWING_KNIFE, parent);

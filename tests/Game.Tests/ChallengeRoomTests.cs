@@ -15,10 +15,9 @@ public class ChallengeRoomTests
         return generator;
     }
 
-    /// <summary>A rolled run (the only kind that meets special events), whose floor is then made again from a seed.</summary>
-    static WorldGeneratorEvolved StartRunWithEvents(GameHandler gh, int seed)
+    /// <summary>The floor of a rolled run (the only kind that meets special events), made again from a seed.</summary>
+    static WorldGeneratorEvolved Regenerate(GameHandler gh, WorldGeneratorEvolved generator, int seed)
     {
-        var generator = StartRun(gh, "");
         gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(seed, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
         Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
         return generator;
@@ -90,7 +89,7 @@ public class ChallengeRoomTests
     public void TheLoreRoomOfTheFloorsSpecialEventLaysOutItsJournalPageWhoseUseCollectsIt()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRunWithEvents(gh, 1); // the first journal page's event falls on this floor
+        var generator = Regenerate(gh, StartRun(gh, ""), 1); // the first journal page's event falls on this floor
         var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.LORE);
         Assert.Equal("lore_page_id:1", room.customData);
         WalkInto(gh, room);
@@ -105,5 +104,39 @@ public class ChallengeRoomTests
         Assert.True(gh.specialEventsGraph.HasFoundSpecialEvent(1));
         Assert.Equal(1, gh.specialEventsGraph.JournalPagesFoundThisRun);
         Assert.Equal(PlayerController.PLAYER_CURRENT_SCREEN.IN_JOURNAL_PAGE_SCREEN, gh.playerController.networkedPlayerCurrentScreen);
+    }
+
+    [Fact]
+    public void TheGhostRoomsGhostIsWonByParryingItsSwordsAndBeatingItsAdventurerWhoLeavesTheFreedGhost()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh, "");
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.inventory.currentPrimaryWeapon, 60), "the run's weapons were not spawned");
+        gh.specialEventsGraph.CollectedSpecialEvent(12, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE); // the page the first ghost waits for
+        Regenerate(gh, generator, 1); // a floor where the first ghost's room is placed
+        var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.GHOST);
+        Assert.Equal("id_1000", room.customData);
+        Assert.True(PlayerLoopRunner.RunUntil(() => Spawned<AIChallengeGhost>().Length == 1, 600), "the ghost was not placed");
+        var ghost = Spawned<AIChallengeGhost>().Single();
+        var adventurer = ghost.fallenAdventurerAnimator.GetComponent<HumanBase>();
+        WalkInto(gh, room);
+
+        // After its first attacks the ghost sends its swords; the player's sword strikes each one.
+        var strike = new Collision { collider = gh.inventory.currentPrimaryWeapon.GetComponent<Collider>() };
+        var parried = new System.Collections.Generic.HashSet<ChallengeGhostSword>();
+        Assert.True(PlayerLoopRunner.RunUntil(() =>
+        {
+            foreach (var sword in Spawned<ChallengeGhostSword>().Where(parried.Add)) sword.SendMessage("OnCollisionEnter", strike);
+            return parried.Count == ghost.amountSwordsToSpawn;
+        }, 6000), "the ghost sent no swords");
+        Assert.True(adventurer.IsInvincible);
+        Assert.True(PlayerLoopRunner.RunUntil(() => !adventurer.IsInvincible, 600), "its adventurer did not stand up");
+
+        adventurer.DoHit(null, 100, DamageType.BASE_DEFAULT, adventurer.transform.position);
+        PlayerLoopRunner.Frame();
+
+        Assert.True(adventurer.isDead);
+        var freed = Assert.Single(Spawned<SpeechbubbleNew>(), b => b.fileName == "speechbubble_ghost_id_1000");
+        Assert.Equal("GhostFreed(Clone)", freed.transform.root.name);
     }
 }

@@ -1,0 +1,3 @@
+function onLoad()
+    bubble.AddDialog("start", "You freed me. My thanks, adventurer.", "")
+end
