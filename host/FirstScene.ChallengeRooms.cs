@@ -79,7 +79,7 @@ public static partial class FirstScene
 
     const string GhostId = "enemy_challenge_ghost";
 
-    /// <summary>The journal page the lore event lays out (its prefab field): an item whose use opens its page.</summary>
+    /// <summary>The journal page the lore event lays out (by its prefab field, not by id): an item whose use opens its page.</summary>
     static GameObject MapJournalPageFor38(Transform parent)
     {
         var page = New("JournalPage", parent);
