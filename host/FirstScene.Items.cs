@@ -1,6 +1,7 @@
 // The first scene's items that the game spawns by id: the potion orb ("item_orb", "item_orb:<potion>"), the start
-// room's Save and Quit ("save_run_object") and fishing rod ("PlayerFishingRod") and the coin ("item_coin"), blank
-// placeholders carrying the game's item components.
+// room's Save and Quit ("save_run_object") and fishing rod ("PlayerFishingRod"), the coin ("item_coin"), the relics
+// ("item_upgrade_*"), weapon parts, key and journal page, and the item room's podests, blank placeholders carrying
+// the game's item components.
 using Fusion;
 using UnityEngine;
 
@@ -8,12 +9,16 @@ public static partial class FirstScene
 {
     static void CreateItems(Transform prefabs)
     {
+        // The bottle breaks (dies) when it hits something hard enough or a weapon's hit finds its prop tag.
         var orb = Item(Objects.ITEM_ORB, "ItemOrb", prefabs);
+        orb.tag = "DestroyProp";
         orb.AddComponent<MeshCollider>();
         orb.AddComponent<ADVRNetworkRigidbody>();
-        orb.AddComponent<LivingBase>();
-        orb.AddComponent<CollisionEnhancer>();
-        FillSceneReferences(orb.AddComponent<ItemPotion>(), false);
+        orb.AddComponent<LivingBase>().MaxHealth = 1;
+        orb.AddComponent<CollisionEnhancer>().minVelocityMagnitudeToKill = 4;
+        var potion = orb.AddComponent<ItemPotion>();
+        FillSceneReferences(potion, false);
+        potion.potionCloudParticles.AddComponent<ParticleSystem>();
 
         var saveAndQuit = Item(Objects.SAVE_RUN_OBJECT, "SaveAndQuit", prefabs);
         saveAndQuit.AddComponent<MeshFilter>();
@@ -39,6 +44,67 @@ public static partial class FirstScene
         rod.swimmer.gameObject.AddComponent<FishingRod_Swimmer>().fishingRod = rod;
         rod.springJoint = rod.gameObject.AddComponent<SpringJoint>();
         rod.springJoint.connectedBody = rod.swimmer.gameObject.AddComponent<Rigidbody>();
+
+        CreateItemRoomObjects(prefabs);
+    }
+
+    /// <summary>The relics (by the pool each rolls from), the weapon parts, the key, the journal page and what the item
+    /// room holds: the podests, the item spawn and the augment crystal's spawner.</summary>
+    static void CreateItemRoomObjects(Transform prefabs)
+    {
+        foreach (var (id, pool) in new[] { (Objects.ITEM_UPGRADE_ALL, ""), (Objects.ITEM_UPGRADE_PODEST, "podest"), (Objects.ITEM_UPGRADE_CHEST, "chest"),
+                     (Objects.ITEM_UPGRADE_SHOP, "shop"), (Objects.ITEM_UPGRADE_BOSS, "boss"), (Objects.ITEM_UPGRADE_CURSES, "arenaCurse") })
+            Relic(id, prefabs).spawnPool = pool;
+        // A weapon part is the relic of its own name, forced.
+        foreach (var id in new[] { "upg_crossbow_pickup", "upg_tome_pickup", "upg_hammer_head_pickup" })
+        {
+            var part = Relic(id, prefabs);
+            part.forceSpawn = id;
+            part.gameObject.AddComponent<WeaponUnlockItem>();
+        }
+
+        var key = Item(Objects.ITEM_KEY, "Key", prefabs).AddComponent<Coin>();
+        (key.keyAmount, key.pickupSound, key.pickupTrigger) = (1, Sounds.PICKUP_COIN, key.gameObject.AddComponent<SphereCollider>());
+
+        var page = ItemWithMesh(Objects.ITEM_JOURNAL_PAGE, "JournalPage", prefabs).AddComponent<JournalPageItem>();
+        page.isGrabbable = true;
+        page.journalPageUI = New("JournalPageUI", prefabs);
+        FillSceneReferences(page.journalPageUI.AddComponent<JournalPageUI>(), false);
+
+        Map(Objects.ITEM_PODEST, New("Podest", prefabs)).AddComponent<Podest>();
+        var chooseOne = Map(Objects.ITEM_PODEST_CHOOSE_ONE, New("PodestChooseOne", prefabs));
+        chooseOne.AddComponent<NetworkObject>();
+        chooseOne.AddComponent<DestroyOnHostMigration>();
+        FillSceneReferences(chooseOne.AddComponent<PodestChooseOne>(), false);
+        var forEveryPlayer = Map(Objects.ITEM_PODEST_CHOOSE_ONE_FOR_EVERY_PLAYER, New("PodestChooseOneForEveryPlayer", prefabs));
+        forEveryPlayer.AddComponent<NetworkObject>();
+        forEveryPlayer.AddComponent<DestroyOnHostMigration>();
+        FillSceneReferences(forEveryPlayer.AddComponent<PodestChooseOneForEveryPlayer>(), false);
+        Map(Objects.ITEM_SPAWN, New("ItemSpawn", prefabs)).AddComponent<ItemSpawn>();
+        Map("spawn_augment_crystal_overgrown_gatehouse_1", New("SpawnAugmentCrystal", prefabs)).AddComponent<SpawnAugmentCrystal>().crystalIds = new[] { AugmentCrystalId.OvergrownGatehouse1 };
+    }
+
+    static ItemUpgrade Relic(string id, Transform prefabs)
+    {
+        var relic = ItemWithMesh(id, "Relic_" + id, prefabs);
+        relic.AddComponent<ADVRDynamicNetworkTransform>();
+        var upgrade = relic.AddComponent<ItemUpgrade>();
+        (upgrade.isGrabbable, upgrade.isUsable, upgrade.pickupSound, upgrade.forceSpawn) = (true, true, Sounds.ITEM_UPGRADE_PICKUP, "");
+        return upgrade;
+    }
+
+    /// <summary>An item whose model the game builds from its sprite (ItemCreator).</summary>
+    static GameObject ItemWithMesh(string id, string name, Transform prefabs)
+    {
+        var item = Item(id, name, prefabs);
+        item.AddComponent<SphereCollider>();
+        var model = New("Model", item.transform);
+        model.AddComponent<MeshFilter>();
+        model.AddComponent<MeshRenderer>();
+        var mesh = model.AddComponent<ItemCreator>();
+        mesh.sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+        mesh.sourceMaterial = mesh.sourceMaterialTransparent = new Material(default(Shader));
+        return item;
     }
 
     static GameObject Item(string id, string name, Transform prefabs)

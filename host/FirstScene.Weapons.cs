@@ -114,6 +114,7 @@ public static partial class FirstScene
     {
         blade.shape = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
         blade.sourceMaterial = blade.sourceMaterialTransparent = new Material((Shader)null);
+        blade.generateOnStart = true; // the weapon shows its blade from the start, so a relic's colours can be laid on it
         blade.gameObject.AddComponent<MeshFilter>();
         blade.gameObject.AddComponent<MeshRenderer>();
     }

@@ -46,10 +46,11 @@ public static partial class FirstScene
         details.baseGeneratorObjects = blocks;
         details.roomMappingsPrefab = New("RoomMappings", parent).AddComponent<RoomMapping>();
         details.roomMappingsPrefab.roomMappingEntries = new[] { "start", "enemy", "corridor", "transition", "deadend", "poi", "boss" }.Select(t => Mapping(t, "normal"))
-            .Append(Mapping(RoomTypes.AFTERBOSS_START, "1_path", "2_path")).Append(Mapping(RoomTypes.AFTERBOSS_TRANSITION, "default_path", "alt_path")).ToArray();
+            .Append(Mapping(RoomTypes.AFTERBOSS_START, "1_path", "2_path")).Append(Mapping(RoomTypes.AFTERBOSS_TRANSITION, "default_path", "alt_path")).Append(Mapping(RoomTypes.ITEM, "normal")).ToArray();
         details.wallspaceMappingsPrefab = New("WallspaceMappings", parent).AddComponent<RoomMapping>();
         details.specialRoomsForDeepnesses = Enumerable.Range(0, details.deepnessForEndRoom + 1)
-            .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>(),
+            .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = d > 0 || floor != DUNGEON_FLOOR.OVERGROWN_GATEHOUSE ? Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>()
+                : new[] { new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry { name = RoomTypes.ITEM } }, // the first floor's item room, in the start's cluster
                 deadends = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>() }).ToArray();
         return go;
     }

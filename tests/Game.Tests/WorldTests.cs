@@ -209,11 +209,11 @@ public class WorldTests
         var gh = GameBoot.Boot();
         var drops = Enumerable.Range(0, 400).Select(h => gh.DropItemsFromTable(DropTables.PODEST, Vector3.up, Vector3.forward, h)).ToList();
 
-        // podest in gamedata/droptables.json: apple weight 3 (one), pear weight 1 (one or two).
+        // podest in gamedata/droptables.json: apple weight 3 (one), pear weight 1 (one or two), relic weight 4.
         Assert.All(drops, d => Assert.NotEmpty(d));
         Assert.All(drops.SelectMany(d => d), d => Assert.Equal(Vector3.up + Vector3.forward, d.transform.position));
         int apples = drops.Count(d => d[0].name.StartsWith("item_food_apple"));
-        Assert.InRange(apples, 260, 340);
+        Assert.InRange(apples, 120, 180);
         Assert.All(drops.Where(d => d[0].name.StartsWith("item_food_apple")), d => Assert.Single(d));
         Assert.Contains(drops, d => d.Length == 2);
         Assert.Equal(drops[5].Select(d => d.name), gh.DropItemsFromTable(DropTables.PODEST, Vector3.up, Vector3.forward, 5).Select(d => d.name));

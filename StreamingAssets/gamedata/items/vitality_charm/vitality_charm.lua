@@ -6,7 +6,7 @@ function onLoad()
     pickup.weight = 10
     pickup.maxAmount = 3
     pickup.price = 15
-    pickup.spawnsIn = { "chest", "shop" }
+    pickup.spawnsIn = { "chest", "shop", "podest" }
     pickup.supportedInMultiplayer = true
 end
 

@@ -1,0 +1,74 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The item room a run's first floor holds and what its podests, item spawn and crystal spawner give.</summary>
+public class ItemTests
+{
+    static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+
+    /// <summary>A run from the home base's panel whose floor holds the item room (seed 23757 places it in the start's
+    /// cluster: its podest rolls the vitality charm, its choose-one podest the war horn and the vitality charm);
+    /// the player walks into it and its objects are built.</summary>
+    static RoomCreator.RoomFile StartRunInItemRoom(GameHandler gh)
+    {
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
+        gh.mainMenu.CloseMainMenu();
+        var generator = GameBoot.StartRun(gh, "23757");
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
+        var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.ITEM);
+        gh.TeleportTo(room.GetWorldPosBase() + new Vector3(6, 0, 6));
+        PlayerLoopRunner.RunFrames(30);
+        return room;
+    }
+
+    static ItemUpgrade[] Relics(GameHandler gh, RoomCreator.RoomFile room) =>
+        Spawned<ItemUpgrade>().Where(r => gh.currentWorldGenerator.GetRoomAtRealPos(r.transform.position) == room).OrderBy(r => r.transform.position.x).ToArray();
+
+    [Fact]
+    public void TheItemRoomsPodestRelicRaisesItsStatAndIsListedInTheWristInventory()
+    {
+        var gh = GameBoot.Boot();
+        var room = StartRunInItemRoom(gh);
+        var relic = Relics(gh, room)[0]; // the podest's, at the room's west side
+        Assert.IsType<Podest>(relic.transform.parent.GetComponent<Podest>());
+        Assert.Equal("vitality_charm", relic.rolledItem.id);
+        int maxHealth = gh.playerLiving.MaxHealth;
+
+        relic.OnUseStartRight(default); // the hand's use button on it
+        PlayerLoopRunner.RunFrames(5);
+
+        Assert.Equal(maxHealth + 2, gh.playerLiving.MaxHealth);
+        Assert.Contains(gh.inventory.pickupsInInventory, p => p.correspondingUpgrade.id == "vitality_charm");
+    }
+
+    [Fact]
+    public void TakingOneOfTheChooseOnePodestsRelicsWithersTheOtherAndAnActivatableOneTakesTheActiveSlot()
+    {
+        var gh = GameBoot.Boot();
+        var room = StartRunInItemRoom(gh);
+        var offered = Relics(gh, room).Skip(1).ToArray(); // the choose-one podest's two, at the room's east side
+        Assert.All(offered, r => Assert.NotNull(r.GetComponentInParent<PodestChooseOne>()));
+        var horn = offered.Single(r => r.rolledItem.id == "war_horn");
+        var other = offered.Single(r => r != horn);
+
+        horn.OnUseStartRight(default); // the hand's use button on it
+        PlayerLoopRunner.RunFrames(90);
+
+        Assert.True(other == null, "the other relic did not wither away");
+        Assert.Equal("war_horn", gh.itemInterpreter.currentUsable.id);
+        Assert.Equal("war_horn", gh.activePickupSlot.activePickup.id);
+    }
+
+    [Fact]
+    public void TheItemRoomsKeyPickedUpCountsInTheKeysTheHudShows()
+    {
+        var gh = GameBoot.Boot();
+        StartRunInItemRoom(gh);
+        var key = Assert.Single(Spawned<Coin>(), c => c.keyAmount == 1);
+        gh.TeleportTo(key.transform.position + gh.playerController.transform.position - gh.playerLiving.GetCenterInWorld()); // the player's body at the key
+        key.StartCoroutine(key.MoveTowardsPlayer(gh.networkHandler.GetNetworkRunner().LocalPlayer)); // the player came within its trigger
+        Assert.True(PlayerLoopRunner.RunUntil(() => key == null, 600), "the key was not picked up");
+        Assert.Equal(1, gh.playerLiving.SharedKeyPool); // the keys the HUD shows
+    }
+}
