@@ -101,7 +101,7 @@ public class DataTests
     }
 
     [Fact]
-    public void ADroppedPotionShowsItsScriptsValuesAndItsEffectStartsOnBreakAndEndsWhenItsTimeRunsOut()
+    public void ADroppedPotionShowsItsScriptsValuesAndHitHardItBreaksAndItsEffectStartsAndEndsWhenItsTimeRunsOut()
     {
         var gh = GameBoot.Boot();
         var draught = gh.potionInterpreter.GetPotionByName("healing_draught");
@@ -113,7 +113,11 @@ public class DataTests
         Assert.Equal(10, bottle.PriceInShop);
         gh.playerLiving.Health = 1;
 
-        draught.OnPotionBreak(bottle, true);
+        PlayerLoopRunner.RunFrames(120); // past the bottle's first moments, in which it does not break
+        var hit = new Collision { collider = new GameObject("Ground").AddComponent<BoxCollider>(), relativeVelocity = Vector3.down * 6 };
+        bottle.SendMessage("OnCollisionEnter", hit); // the engine's message: it hit the ground hard
+        PlayerLoopRunner.RunFrames(2);
+        Assert.True(bottle.livingBase.isDead);
         Assert.Contains(draught, gh.potionInterpreter.activePotions);
         Assert.True(PlayerLoopRunner.RunUntil(() => !gh.potionInterpreter.activePotions.Contains(draught), 600));
         Assert.True(gh.playerLiving.Health > 1);
