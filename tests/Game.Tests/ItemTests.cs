@@ -9,12 +9,18 @@ public class ItemTests
 
     /// <summary>A run from the home base's panel whose floor holds the item room (seed 23757 places it in the start's
     /// cluster: its podest rolls the vitality charm, its choose-one podest the war horn and the vitality charm);
-    /// the player walks into it and its objects are built.</summary>
-    static RoomCreator.RoomFile StartRunInItemRoom(GameHandler gh)
+    /// the player walks into it and its objects are built.
+    /// A run without a seed (whose finds are recorded) rolls its own; its floor is then generated again from 23757.</summary>
+    static RoomCreator.RoomFile StartRunInItemRoom(GameHandler gh, bool seeded = true)
     {
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
         gh.mainMenu.CloseMainMenu();
-        var generator = GameBoot.StartRun(gh, "23757");
+        var generator = GameBoot.StartRun(gh, seeded ? "23757" : "");
+        if (!seeded)
+        {
+            gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(23757, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
+            Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
+        }
         Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
         var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.ITEM);
         gh.TeleportTo(room.GetWorldPosBase() + new Vector3(6, 0, 6));
@@ -26,10 +32,10 @@ public class ItemTests
         Spawned<ItemUpgrade>().Where(r => gh.currentWorldGenerator.GetRoomAtRealPos(r.transform.position) == room).OrderBy(r => r.transform.position.x).ToArray();
 
     [Fact]
-    public void TheItemRoomsPodestRelicRaisesItsStatAndIsListedInTheWristInventory()
+    public void TheItemRoomsPodestRelicRaisesItsStatIsListedInTheWristInventoryAndShowsInTheCompendium()
     {
         var gh = GameBoot.Boot();
-        var room = StartRunInItemRoom(gh);
+        var room = StartRunInItemRoom(gh, false);
         var relic = Relics(gh, room)[0]; // the podest's, at the room's west side
         Assert.IsType<Podest>(relic.transform.parent.GetComponent<Podest>());
         Assert.Equal("vitality_charm", relic.rolledItem.id);
@@ -40,6 +46,11 @@ public class ItemTests
 
         Assert.Equal(maxHealth + 2, gh.playerLiving.MaxHealth);
         Assert.Contains(gh.inventory.pickupsInInventory, p => p.correspondingUpgrade.id == "vitality_charm");
+        gh.EndRun(false); // the run ends, the player goes home
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE, 3000), "the run did not end");
+        PlayerLoopRunner.RunFrames(30);
+        var compendium = Assert.Single(Spawned<UnlockCompendium>());
+        Assert.Contains(compendium.itemLayout.GetComponentsInChildren<UIPickupImage>(), e => e.correspondingUpgrade?.id == "vitality_charm");
     }
 
     [Fact]

@@ -106,17 +106,17 @@ public class WorldTests
     }
 
     [Fact]
-    public void AfterTheAnvilACrystalAppearsOnTheFloorAndPickingItUpOnceItsScryingGlassToldItsStoryAddsAndSavesThePlayersCrystal()
+    public void AfterTheAnvilACrystalAppearsInTheItemRoomAndPickingItUpOnceItsScryingGlassToldItsStoryAddsAndSavesThePlayersCrystal()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "");
-        var at = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.START).GetWorldPosBase() + new Vector3(4, 1, 4);
-        Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
+        Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, Vector3.zero));
 
         gh.achievementInterpreter.GetAchievementById("the_blacksmiths_anvil").Unlock();
-        Assert.True(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
-        PlayerLoopRunner.Frame();
+        var generator = StartRun(gh, ""); // a rolled seed: a seeded run finds no crystal
+        Generate(gh, generator, 23757); // the floor again, from a seed whose start cluster holds the item room
+        Assert.True(PlayerLoopRunner.RunUntil(() => Spawned<AugmentCrystalItem>().Length > 0, 600), "no crystal appeared");
         var crystal = Assert.Single(Spawned<AugmentCrystalItem>());
+        Assert.Equal(RoomTypes.ITEM, generator.GetRoomAtRealPos(crystal.transform.position).type); // its spawner's room
         var glass = Assert.Single(Spawned<PropDungeonItemScryingGlass>());
         int crystals = gh.playerLiving.AugmentCrystals;
         void PickUp()
