@@ -67,7 +67,7 @@ public static partial class FirstScene
         (key.keyAmount, key.pickupSound, key.pickupTrigger) = (1, Sounds.PICKUP_COIN, key.gameObject.AddComponent<SphereCollider>());
 
         var page = ItemWithMesh(Objects.ITEM_JOURNAL_PAGE, "JournalPage", prefabs).AddComponent<JournalPageItem>();
-        page.isGrabbable = true;
+        (page.isGrabbable, page.isUsable) = (true, true);
         page.journalPageUI = New("JournalPageUI", prefabs);
         FillSceneReferences(page.journalPageUI.AddComponent<JournalPageUI>(), false);
 

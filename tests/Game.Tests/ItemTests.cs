@@ -82,4 +82,23 @@ public class ItemTests
         Assert.True(PlayerLoopRunner.RunUntil(() => key == null, 600), "the key was not picked up");
         Assert.Equal(1, gh.playerLiving.SharedKeyPool); // the keys the HUD shows
     }
+
+    [Fact]
+    public void AJournalPagePickedUpInTheRunShowsOnTheJournalBoardOnceHome()
+    {
+        var gh = GameBoot.Boot();
+        var room = StartRunInItemRoom(gh, false);
+        // Spawned by its id with the page's id, as a lore event places it.
+        var page = gh.QueueInstantiate(gh.GetObjectMapping(Objects.ITEM_JOURNAL_PAGE), room.GetWorldPosBase() + new Vector3(6, 1, 2), Quaternion.identity,
+            (_, no) => no.GetComponent<JournalPageItem>().networkedJournalId = 1).GetComponent<JournalPageItem>();
+        PlayerLoopRunner.RunFrames(5);
+
+        page.OnUseStartRight(default); // the hand's use button on it
+        Assert.True(PlayerLoopRunner.RunUntil(() => page == null, 120), "the page was not taken");
+        gh.EndRun(false);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE, 3000), "the run did not end");
+        PlayerLoopRunner.RunFrames(30);
+
+        Assert.Equal("1/1", Assert.Single(Object.FindAnyObjectByType<UIJournalPages>().journalSelectionButtons).txtAmountFound.text);
+    }
 }
