@@ -101,4 +101,27 @@ public class ItemTests
 
         Assert.Equal("1/1", Assert.Single(Object.FindAnyObjectByType<UIJournalPages>().journalSelectionButtons).txtAmountFound.text);
     }
+
+    [Fact]
+    public void TheLastCrossbowPartTakenFromTheItemRoomsPodestUnlocksItsComboOnTheRunPanel()
+    {
+        var gh = GameBoot.Boot();
+        RunPreparationUI_ButtonSelectWeapon Crossbow() => Object.FindAnyObjectByType<UIPrepareRun>().GetComponentsInChildren<RunPreparationUI_ButtonSelectWeapon>().Single(b => b.weaponCombo.id == "crossbow");
+        Assert.False(Crossbow().GetComponent<UnityEngine.UI.Button>().interactable);
+        GameHandler.SaveInt(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_CROSSBOW_PARTS - 1);
+        GameHandler.SaveBool("talked_to_scrying_glass", true); // podests offer weapon parts once the glass was talked to
+        Random.InitState(PartSeed);
+        var room = StartRunInItemRoom(gh, false);
+        var part = Assert.Single(Spawned<WeaponUnlockItem>()).GetComponent<ItemUpgrade>();
+        Assert.Equal("upg_crossbow_pickup", part.rolledItem.id);
+
+        part.OnUseStart(); // the hand's use button on it
+        gh.EndRun(false);
+        Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE && Object.FindAnyObjectByType<UIPrepareRun>() != null, 3000), "the run did not end");
+
+        Assert.Equal(SaveKeys.MAXIMUM_CROSSBOW_PARTS, GameHandler.LoadInt(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, 0));
+        Assert.True(Crossbow().GetComponent<UnityEngine.UI.Button>().interactable);
+    }
+
+    const int PartSeed = 1;
 }

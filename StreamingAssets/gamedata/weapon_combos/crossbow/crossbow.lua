@@ -8,8 +8,9 @@ function onLoad()
     combo.augmentSlotPrices = { 3, 6 }
 end
 
+-- Unlocked once all its parts were found.
 function isUnlocked()
-    return true
+    return game.LoadInt(saveKeys.CROSSBOW_PARTS_PICKUP_COUNT, 0) >= saveKeys.MAXIMUM_CROSSBOW_PARTS
 end
 
 function onWeaponComboSelected()
