@@ -37,7 +37,7 @@ public class ItemTests
         var gh = GameBoot.Boot();
         var room = StartRunInItemRoom(gh, false);
         var relic = Relics(gh, room)[0]; // the podest's, at the room's west side
-        Assert.IsType<Podest>(relic.transform.parent.GetComponent<Podest>());
+        Assert.NotNull(relic.GetComponentInParent<Podest>());
         Assert.Equal("vitality_charm", relic.rolledItem.id);
         int maxHealth = gh.playerLiving.MaxHealth;
 
@@ -110,7 +110,7 @@ public class ItemTests
         Assert.False(Crossbow().GetComponent<UnityEngine.UI.Button>().interactable);
         GameHandler.SaveInt(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_CROSSBOW_PARTS - 1);
         GameHandler.SaveBool("talked_to_scrying_glass", true); // podests offer weapon parts once the glass was talked to
-        Random.InitState(PartSeed);
+        Random.InitState(1); // the podest's roll for a weapon part (one in two) comes up
         var room = StartRunInItemRoom(gh, false);
         var part = Assert.Single(Spawned<WeaponUnlockItem>()).GetComponent<ItemUpgrade>();
         Assert.Equal("upg_crossbow_pickup", part.rolledItem.id);
@@ -122,6 +122,4 @@ public class ItemTests
         Assert.Equal(SaveKeys.MAXIMUM_CROSSBOW_PARTS, GameHandler.LoadInt(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, 0));
         Assert.True(Crossbow().GetComponent<UnityEngine.UI.Button>().interactable);
     }
-
-    const int PartSeed = 1;
 }
