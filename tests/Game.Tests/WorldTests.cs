@@ -106,17 +106,17 @@ public class WorldTests
     }
 
     [Fact]
-    public void AfterTheAnvilACrystalAppearsOnTheFloorAndPickingItUpOnceItsScryingGlassToldItsStoryAddsAndSavesThePlayersCrystal()
+    public void AfterTheAnvilACrystalAppearsInTheItemRoomAndPickingItUpOnceItsScryingGlassToldItsStoryAddsAndSavesThePlayersCrystal()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "");
-        var at = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.START).GetWorldPosBase() + new Vector3(4, 1, 4);
-        Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
+        Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, Vector3.zero));
 
         gh.achievementInterpreter.GetAchievementById("the_blacksmiths_anvil").Unlock();
-        Assert.True(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, at));
-        PlayerLoopRunner.Frame();
+        var generator = StartRun(gh, ""); // a rolled seed: a seeded run finds no crystal
+        Generate(gh, generator, 23757); // the floor again, from a seed whose start cluster holds the item room
+        Assert.True(PlayerLoopRunner.RunUntil(() => Spawned<AugmentCrystalItem>().Length > 0, 600), "no crystal appeared");
         var crystal = Assert.Single(Spawned<AugmentCrystalItem>());
+        Assert.Equal(RoomTypes.ITEM, generator.GetRoomAtRealPos(crystal.transform.position).type); // its spawner's room
         var glass = Assert.Single(Spawned<PropDungeonItemScryingGlass>());
         int crystals = gh.playerLiving.AugmentCrystals;
         void PickUp()
@@ -241,11 +241,11 @@ public class WorldTests
         var gh = GameBoot.Boot();
         var drops = Enumerable.Range(0, 400).Select(h => gh.DropItemsFromTable(DropTables.PODEST, Vector3.up, Vector3.forward, h)).ToList();
 
-        // podest in gamedata/droptables.json: apple weight 3 (one), pear weight 1 (one or two).
+        // podest in gamedata/droptables.json: apple weight 3 (one), pear weight 1 (one or two), relic weight 4.
         Assert.All(drops, d => Assert.NotEmpty(d));
         Assert.All(drops.SelectMany(d => d), d => Assert.Equal(Vector3.up + Vector3.forward, d.transform.position));
         int apples = drops.Count(d => d[0].name.StartsWith("item_food_apple"));
-        Assert.InRange(apples, 260, 340);
+        Assert.InRange(apples, 120, 180);
         Assert.All(drops.Where(d => d[0].name.StartsWith("item_food_apple")), d => Assert.Single(d));
         Assert.Contains(drops, d => d.Length == 2);
         Assert.Equal(drops[5].Select(d => d.name), gh.DropItemsFromTable(DropTables.PODEST, Vector3.up, Vector3.forward, 5).Select(d => d.name));
