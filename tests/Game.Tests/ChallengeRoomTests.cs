@@ -8,8 +8,7 @@ public class ChallengeRoomTests
     /// <summary>A run from the home base's panel, until the floor's objects are built.</summary>
     static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
     {
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
         var generator = GameBoot.StartRun(gh, seed);
         Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
         return generator;

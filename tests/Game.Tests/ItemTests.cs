@@ -13,8 +13,7 @@ public class ItemTests
     /// A run without a seed (whose finds are recorded) rolls its own; its floor is then generated again from 23757.</summary>
     static RoomCreator.RoomFile StartRunInItemRoom(GameHandler gh, bool seeded = true)
     {
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
-        gh.mainMenu.CloseMainMenu();
+        GameBoot.LeaveMainMenu(gh);
         var generator = GameBoot.StartRun(gh, seeded ? "23757" : "");
         if (!seeded)
         {
