@@ -40,17 +40,21 @@ public static partial class FirstScene
         bossDoor.AddComponent<ADVRNetworkAnimator>();
         bossDoor.AddComponent<BossDoor>();
         blocks.doorMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = "door", possibleObjects = new[] { New("door", blocks.transform) } },
-            new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.BOSS, possibleObjects = new[] { bossDoor } } };
+            new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.BOSS, possibleObjects = new[] { bossDoor } },
+            new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.LOCKED_LOOT, possibleObjects = new[] { LockedDoor(blocks.transform) } } };
         blocks.wallMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.WallMapping { wallType = "wall", wallHeights = new[] {
             new WorldGeneratorEvolved.GenerationDetails.WallMapping.WallHeightDifferenceObject { height = 0, wallObject = New("wall", blocks.transform) } } } };
         details.baseGeneratorObjects = blocks;
         details.roomMappingsPrefab = New("RoomMappings", parent).AddComponent<RoomMapping>();
         details.roomMappingsPrefab.roomMappingEntries = new[] { "start", "enemy", "corridor", "transition", "deadend", "poi", "boss" }.Select(t => Mapping(t, "normal"))
-            .Append(Mapping(RoomTypes.AFTERBOSS_START, "1_path", "2_path")).Append(Mapping(RoomTypes.AFTERBOSS_TRANSITION, "default_path", "alt_path")).ToArray();
+            .Append(Mapping(RoomTypes.AFTERBOSS_START, "1_path", "2_path")).Append(Mapping(RoomTypes.AFTERBOSS_TRANSITION, "default_path", "alt_path"))
+            .Append(Mapping(RoomTypes.SHOP, "normal")).Append(Mapping(RoomTypes.LOCKED_LOOT, "normal")).Append(Mapping(RoomTypes.CHALLENGE_CHEST, "normal")).ToArray();
+        details.roomMappingsPrefab.roomMappingEntries.Single(m => m.identifier == RoomTypes.CORRIDOR).spawnShop = true; // the shop grows from a corridor of the boss's depth
         details.wallspaceMappingsPrefab = New("WallspaceMappings", parent).AddComponent<RoomMapping>();
         details.specialRoomsForDeepnesses = Enumerable.Range(0, details.deepnessForEndRoom + 1)
             .Select(d => new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness { deepnessToSpawnAt = d, rooms = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>(),
-                deadends = Array.Empty<WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry>() }).ToArray();
+                deadends = new[] { new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry { name = RoomTypes.LOCKED_LOOT, probability = 0.5f },
+                    new WorldGeneratorEvolved.GenerationDetails.SpecialRoomsForDeepness.RoomEntry { name = RoomTypes.CHALLENGE_CHEST, probability = 0.5f } } }).ToArray();
         return go;
     }
 

@@ -89,6 +89,7 @@ public static partial class FirstScene
         // Art the game shows but that is not here, as blank placeholders: the first run's control hints, the weapon tutorial.
         Map("look_at_hint", New("LookAtHint", prefabs.transform)).AddComponent<TMPro.TextMeshPro>();
         CreateDungeonObjects(gh, prefabs.transform);
+        CreateSpecialRoomObjects(gh, prefabs.transform);
         CreateWeapons(prefabs.transform);
         MapRoomEditorObjects(prefabs.transform);
         gh.weaponTutorialUIPrefab = New("WeaponTutorial", prefabs.transform);

@@ -1,0 +1,78 @@
+// The first floor's special rooms' objects, spawned by id from their room files: the shop's keeper (who turns into the
+// corrupted shopkeeper when attacked) and its buy area, the locked loot room's chest and locked door, the challenge
+// chest; blank placeholders carrying the game's own components.
+using System;
+using Fusion;
+using UnityEngine;
+
+public static partial class FirstScene
+{
+    static void CreateSpecialRoomObjects(GameHandler gh, Transform parent)
+    {
+        var corrupted = Map(Objects.ENEMY_CORRUPTED_SHOPKEEPER, Enemy(Objects.ENEMY_CORRUPTED_SHOPKEEPER, parent, typeof(EnemyBase), typeof(AICorruptedShopkeeper)));
+        var ai = corrupted.GetComponent<AICorruptedShopkeeper>();
+        FillSceneReferences(ai, false);
+        (ai.armorParts, ai.nonArmorColliders) = (Array.Empty<GameObject>(), Array.Empty<Collider>());
+
+        var keeper = Map(Objects.NPC_SHOPKEEPER, New("Shopkeeper", parent));
+        keeper.AddComponent<NetworkObject>();
+        keeper.AddComponent<DestroyOnHostMigration>();
+        keeper.AddComponent<CapsuleCollider>();
+        var keeperLiving = keeper.AddComponent<LivingBase>();
+        keeperLiving.livingId = Objects.NPC_SHOPKEEPER;
+        keeperLiving.MaxHealth = 1;
+        var shopkeeper = keeper.AddComponent<Shopkeeper>();
+        shopkeeper.bossToSpawn = corrupted;
+        shopkeeper.bossSpawnParticlesCharge = New("BossSpawnParticlesCharge", keeper.transform);
+
+        var buyArea = Map(Objects.SHOP_BUY_AREA, New("BuyArea", parent));
+        buyArea.AddComponent<NetworkObject>();
+        buyArea.AddComponent<DestroyOnHostMigration>();
+        buyArea.AddComponent<BoxCollider>().isTrigger = true;
+        buyArea.AddComponent<BuyItem>().dropTable = "shop";
+
+        Chest(Objects.PROP_CHEST_DEFAULT, "chest_default", Minimap.MinimapIconType.NORMAL_CHEST, parent);
+        var challenge = Chest(Objects.PROP_CHEST_CHALLENGE, "challenge_chest", Minimap.MinimapIconType.CHALLENGE_CHEST, parent).AddComponent<ChallengeChest>();
+        challenge.challengeSpawns = new[] { new ChallengeChest.ChallengeSpawn { dFloorToSpawn = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE,
+            enemiesToSpawn = new[] { gh.GetComponent<EnemyRegistry>().enemyRegistryEntries[0].possibilities[0].objToSpawn } } };
+    }
+
+    static GameObject Chest(string id, string dropTable, Minimap.MinimapIconType icon, Transform parent)
+    {
+        var go = Map(id, New(id, parent));
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<DestroyOnHostMigration>();
+        go.AddComponent<Animator>();
+        go.AddComponent<BoxCollider>();
+        var chest = go.AddComponent<Chest>();
+        chest.livingId = id;
+        chest.MaxHealth = 10;
+        chest.dropTable = dropTable;
+        chest.iconType = icon;
+        chest.spawnParent = New("SpawnParent", go.transform).transform;
+        chest.newItemParticles = New("NewItemParticles", go.transform).AddComponent<ParticleSystem>();
+        return go;
+    }
+
+    /// <summary>The locked loot room's door: its bars (PrisonDoor, moved by the door's animator) open when the lock,
+    /// opened with a key, breaks.</summary>
+    static GameObject LockedDoor(Transform parent)
+    {
+        var door = New(Objects.DOOR_DUNGEON_4_LOCKED, parent);
+        door.AddComponent<NetworkObject>();
+        door.AddComponent<DestroyOnHostMigration>();
+        door.AddComponent<Animator>();
+        var lockObject = New("Lock", door.transform);
+        lockObject.AddComponent<BoxCollider>();
+        lockObject.AddComponent<LivingBase>().MaxHealth = 1;
+        var doorLock = lockObject.AddComponent<Lock>();
+        doorLock.destroyParticles = New("DestroyParticles", lockObject.transform);
+        var bars = New("Bars", door.transform);
+        bars.AddComponent<BoxCollider>();
+        var prisonDoor = bars.AddComponent<PrisonDoor>();
+        prisonDoor.correspondingLock = doorLock;
+        prisonDoor.closedCollider = New("ClosedCollider", bars.transform);
+        prisonDoor.closedCollider.AddComponent<BoxCollider>();
+        return door;
+    }
+}
