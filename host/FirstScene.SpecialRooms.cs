@@ -63,9 +63,11 @@ public static partial class FirstScene
         door.AddComponent<DestroyOnHostMigration>();
         door.AddComponent<Animator>();
         var lockObject = New("Lock", door.transform);
+        lockObject.AddComponent<NetworkObject>(); // a networked object of its own inside the door
         lockObject.AddComponent<BoxCollider>();
         lockObject.AddComponent<LivingBase>().MaxHealth = 1;
         var doorLock = lockObject.AddComponent<Lock>();
+        doorLock.isUsable = true; // the hand on the lock and the trigger open it
         doorLock.destroyParticles = New("DestroyParticles", lockObject.transform);
         var bars = New("Bars", door.transform);
         bars.AddComponent<BoxCollider>();

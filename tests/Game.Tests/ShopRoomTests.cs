@@ -52,4 +52,62 @@ public class ShopRoomTests
         Hit(keeper.LivingBase);
         Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<AICorruptedShopkeeper>() != null, 20 * 60), "the keeper's fight did not start");
     }
+
+    [Fact]
+    public void TheLockedLootRoomsDoorOpensWithAKeyNotWithoutAndItsChestDropsItsTable()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh);
+        var room = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.LOCKED_LOOT);
+        gh.TeleportTo(room.GetWorldPosBase() + new Vector3(4, 0, 4), false);
+        PlayerLoopRunner.RunFrames(60);
+        var door = Object.FindObjectsByType<PrisonDoor>(FindObjectsSortMode.None).OrderBy(d => Vector3.Distance(d.transform.position, room.GetWorldPosBase())).First();
+        var doorLock = door.correspondingLock;
+        var hand = gh.playerController.rightHand;
+        void UseLock()
+        {
+            doorLock.SendMessage("OnTriggerEnter", hand.handInteractCollider); // the hand touches the lock
+            gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Performed);
+            PlayerLoopRunner.Frame();
+            gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Canceled);
+            PlayerLoopRunner.RunFrames(30);
+        }
+
+        UseLock();
+        Assert.True(door.closedCollider != null, "the door opened without a key");
+        gh.playerLiving.CurrentKeys += 1; // as a picked up key adds to it
+        UseLock();
+        Assert.True(door.closedCollider == null, "the key did not open the door");
+        Assert.Equal(0, gh.playerLiving.CurrentKeys);
+
+        var chest = InRoom<Chest>(generator, RoomTypes.LOCKED_LOOT);
+        gh.TeleportTo(chest.transform.position + Vector3.back * 2, false);
+        PlayerLoopRunner.RunFrames(60);
+        var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
+        Hit(chest);
+        PlayerLoopRunner.RunFrames(10);
+        Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 3, 5); // the chest_default table's coins
+    }
+
+    [Fact]
+    public void TheChallengeChestsWaveIsSurvivedAndItDropsItsLoot()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh);
+        var chest = InRoom<Chest>(generator, RoomTypes.CHALLENGE_CHEST);
+        gh.TeleportTo(chest.transform.position + Vector3.back * 2, false);
+        PlayerLoopRunner.RunFrames(60);
+        var enemies = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None);
+        Hit(chest);
+        PlayerLoopRunner.RunFrames(5 * 60); // the wave comes out one enemy a second
+        var wave = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Except(enemies).ToArray();
+        Assert.NotEmpty(wave);
+        var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
+        foreach (var enemy in wave.Skip(1)) enemy.DoHit(null, 100, DamageType.PLAYER_PRIMARY_KNOCKBACK, enemy.transform.position);
+        PlayerLoopRunner.RunFrames(10);
+        Assert.Equal(coins, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
+        wave[0].DoHit(null, 100, DamageType.PLAYER_PRIMARY_KNOCKBACK, wave[0].transform.position);
+        PlayerLoopRunner.RunFrames(10);
+        Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 5, 8); // the challenge_chest table's coins
+    }
 }
