@@ -1,6 +1,6 @@
 // The first floor's special rooms' objects, spawned by id from their room files: the shop's keeper (who turns into the
 // corrupted shopkeeper when attacked) and its buy area, the locked loot room's chest and locked door, the challenge
-// chest; blank placeholders carrying the game's own components.
+// chest, the shop's slot machine; blank placeholders carrying the game's own components.
 using System;
 using Fusion;
 using UnityEngine;
@@ -30,6 +30,21 @@ public static partial class FirstScene
         buyArea.AddComponent<DestroyOnHostMigration>();
         buyArea.AddComponent<BoxCollider>().isTrigger = true;
         buyArea.AddComponent<BuyItem>().dropTable = "shop";
+
+        // The slot machine that trades a key for 5 coins; it shows once the acolyte's Jackpot Junction is bought.
+        var gimmickObject = Map(Objects.PROP_SHOPGIMMICK_5COINSFORKEY, New(Objects.PROP_SHOPGIMMICK_5COINSFORKEY, parent));
+        gimmickObject.AddComponent<NetworkObject>();
+        gimmickObject.AddComponent<DestroyOnHostMigration>();
+        gimmickObject.AddComponent<BoxCollider>();
+        gimmickObject.AddComponent<Animator>();
+        gimmickObject.AddComponent<ADVRNetworkAnimator>();
+        var gimmickLiving = gimmickObject.AddComponent<LivingBase>();
+        gimmickLiving.livingId = Objects.PROP_SHOPGIMMICK_5COINSFORKEY;
+        gimmickLiving.MaxHealth = 10;
+        var gimmick = gimmickObject.AddComponent<ShopGimmick>();
+        gimmick.gimmickType = ShopGimmick.GIMMICK_TYPE.COINS_5_FOR_1_KEY;
+        gimmick.spitOutPos = New("SpitOutPos", gimmickObject.transform).transform;
+        FillSceneReferences(gimmick, false);
 
         Chest(Objects.PROP_CHEST_DEFAULT, "chest_default", Minimap.MinimapIconType.NORMAL_CHEST, parent);
         var challenge = Chest(Objects.PROP_CHEST_CHALLENGE, "challenge_chest", Minimap.MinimapIconType.CHALLENGE_CHEST, parent).AddComponent<ChallengeChest>();

@@ -110,4 +110,23 @@ public class ShopRoomTests
         PlayerLoopRunner.RunFrames(10);
         Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 5, 8); // the challenge_chest table's coins
     }
+
+    [Fact]
+    public void TheShopsSlotMachineTradesAKeyForCoinsOnceJackpotJunctionIsBought()
+    {
+        var gh = GameBoot.Boot();
+        gh.progressHandler.GetProgressById("jackpot_junction").OnBuy(); // bought as the insight shop's buy button records it
+        var generator = StartRun(gh);
+        var gimmick = InRoom<ShopGimmick>(generator, RoomTypes.SHOP);
+        gh.TeleportTo(gimmick.transform.position + Vector3.back * 2, false);
+        PlayerLoopRunner.RunFrames(60);
+        Assert.True(gimmick.gameObject.activeSelf);
+
+        gh.playerLiving.CurrentKeys += 1; // as a picked up key adds to it
+        var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
+        Hit(gimmick.GetComponent<LivingBase>());
+        PlayerLoopRunner.RunFrames(90); // the machine works for 1.3 s
+        Assert.Equal(0, gh.playerLiving.CurrentKeys);
+        Assert.Equal(coins + 5, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
+    }
 }
