@@ -1,6 +1,6 @@
 // The first floor's special rooms' objects, spawned by id from their room files: the shop's keeper (who turns into the
 // corrupted shopkeeper when attacked) and its buy area, the locked loot room's chest and locked door, the challenge
-// chest, the shop's slot machine; blank placeholders carrying the game's own components.
+// chest, the shop's slot machine and donating scrying glass; blank placeholders carrying the game's own components.
 using System;
 using Fusion;
 using UnityEngine;
@@ -45,6 +45,14 @@ public static partial class FirstScene
         gimmick.gimmickType = ShopGimmick.GIMMICK_TYPE.COINS_5_FOR_1_KEY;
         gimmick.spitOutPos = New("SpitOutPos", gimmickObject.transform).transform;
         FillSceneReferences(gimmick, false);
+
+        // The scrying glass in the shop that passes the player's coins on to the Grand Library once it has told its story.
+        var glassObject = Map(Objects.PROP_SCRYING_GLASS_DONATING, New("ScryingGlassDonating", parent));
+        glassObject.AddComponent<BoxCollider>().isTrigger = true;
+        var glass = glassObject.AddComponent<PropDonationScryingGlass>();
+        glass.model = New("Model", glassObject.transform).transform;
+        glass.speechbubbleAcolyte = Speaker("Speechbubble", "scrying_glass_donating", glassObject.transform, parent).gameObject;
+        FillSceneReferences(glass, false);
 
         Chest(Objects.PROP_CHEST_DEFAULT, "chest_default", Minimap.MinimapIconType.NORMAL_CHEST, parent);
         var challenge = Chest(Objects.PROP_CHEST_CHALLENGE, "challenge_chest", Minimap.MinimapIconType.CHALLENGE_CHEST, parent).AddComponent<ChallengeChest>();

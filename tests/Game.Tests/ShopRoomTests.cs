@@ -129,4 +129,45 @@ public class ShopRoomTests
         Assert.Equal(0, gh.playerLiving.CurrentKeys);
         Assert.Equal(coins + 5, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
     }
+
+    [Fact]
+    public void TheShopsScryingGlassTakesCoinsForTheGrandLibraryOnceItToldItsStory()
+    {
+        var gh = GameBoot.Boot();
+        var generator = StartRun(gh);
+        var glass = InRoom<PropDonationScryingGlass>(generator, RoomTypes.SHOP);
+        var player = gh.playerController.GetComponentsInChildren<Collider>().Single(c => c.CompareTag("PlayerCollisionObject"));
+        var bubble = glass.speechbubbleAcolyte.GetComponent<SpeechbubbleNew>();
+        gh.TeleportTo(bubble.transform.position);
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.IsLoaded, 60));
+        gh.playerLiving.CurrentCash = 2; // as coins picked up add to it
+        int libraryCoins = gh.playerLiving.GrandLibraryCoins;
+        var trigger = gh.playerController.InputActions.RightHand.Trigger;
+        void PressTrigger()
+        {
+            trigger.Simulate(InputActionPhase.Performed);
+            PlayerLoopRunner.Frame();
+            trigger.Simulate(InputActionPhase.Canceled);
+            PlayerLoopRunner.RunFrames(60); // a coin's flight
+        }
+
+        glass.SendMessage("OnTriggerEnter", player);
+        PressTrigger();
+        Assert.Equal(2, gh.playerLiving.CurrentCash); // not before its story
+
+        // Its bubble's talk button tells the story, the trigger ends it; the player steps in again and gives two coins.
+        bubble.SendMessage("OnTriggerEnter", player);
+        bubble.buttonTalk.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(PlayerLoopRunner.RunUntil(() => bubble.canContinue, 600), "the glass told no story");
+        trigger.Simulate(InputActionPhase.Performed);
+        Assert.False(bubble.IsOpen);
+        trigger.Simulate(InputActionPhase.Canceled);
+        glass.SendMessage("OnTriggerExit", player);
+        glass.SendMessage("OnTriggerEnter", player);
+        PressTrigger();
+        PressTrigger();
+        PressTrigger();
+        Assert.Equal(0, gh.playerLiving.CurrentCash);
+        Assert.Equal(libraryCoins + 2, gh.playerLiving.GrandLibraryCoins);
+    }
 }
