@@ -33,7 +33,7 @@ public class ChallengeRoomTests
     {
         var gh = GameBoot.Boot();
         gh.progressHandler.GetProgressById(Progresses.DEVILISH_DEALS).OnBuy();
-        StartRun(gh, "2"); // a floor with a sacrifice room whose hash makes its statue one of health
+        StartRun(gh, "5"); // a floor with a sacrifice room whose hash makes its statue one of health
         var statue = Assert.Single(Spawned<SacrificeStatue>());
         PlayerLoopRunner.RunFrames(90); // the statue reads its room after a second
         Assert.Equal("sacrifice_statue_health", statue.dropId);

@@ -7,17 +7,17 @@ public class ItemTests
 {
     static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
-    /// <summary>A run from the home base's panel whose floor holds the item room (seed 23757 places it in the start's
+    /// <summary>A run from the home base's panel whose floor holds the item room (seed 17 places it in the start's
     /// cluster: its podest rolls the vitality charm, its choose-one podest the war horn and the vitality charm);
     /// the player walks into it and its objects are built.
-    /// A run without a seed (whose finds are recorded) rolls its own; its floor is then generated again from 23757.</summary>
+    /// A run without a seed (whose finds are recorded) rolls its own; its floor is then generated again from 17.</summary>
     static RoomCreator.RoomFile StartRunInItemRoom(GameHandler gh, bool seeded = true)
     {
         GameBoot.LeaveMainMenu(gh);
-        var generator = GameBoot.StartRun(gh, seeded ? "23757" : "");
+        var generator = GameBoot.StartRun(gh, seeded ? "17" : "");
         if (!seeded)
         {
-            gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(23757, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
+            gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(17, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
             Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
         }
         Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
@@ -109,7 +109,7 @@ public class ItemTests
         Assert.False(Crossbow().GetComponent<UnityEngine.UI.Button>().interactable);
         GameHandler.SaveInt(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_CROSSBOW_PARTS - 1);
         GameHandler.SaveBool("talked_to_scrying_glass", true); // podests offer weapon parts once the glass was talked to
-        Random.InitState(1); // the podest's roll for a weapon part (one in two) comes up
+        Random.InitState(2); // the podest's roll for a weapon part (one in two) comes up
         var room = StartRunInItemRoom(gh, false);
         var part = Assert.Single(Spawned<WeaponUnlockItem>()).GetComponent<ItemUpgrade>();
         Assert.Equal("upg_crossbow_pickup", part.rolledItem.id);

@@ -9,12 +9,12 @@ using Object = UnityEngine.Object;
 /// <summary>The props of the first floor's shipped rooms, met by the player in a run from the home base's panel.</summary>
 public class PropTests
 {
-    /// <summary>A run with seed 23757, whose floor holds an enemy room and a corridor (WorldTests), until its objects are built.</summary>
+    /// <summary>A run with seed 17, whose floor holds an enemy room and a corridor (WorldTests), until its objects are built.</summary>
     static WorldGeneratorEvolved StartRun(GameHandler gh)
     {
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
         GameBoot.LeaveMainMenu(gh);
-        var generator = GameBoot.StartRun(gh, "23757");
+        var generator = GameBoot.StartRun(gh, "17");
         Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
         PlayerLoopRunner.RunFrames(60);
         return generator;

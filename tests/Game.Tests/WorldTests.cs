@@ -113,7 +113,7 @@ public class WorldTests
 
         gh.achievementInterpreter.GetAchievementById("the_blacksmiths_anvil").Unlock();
         var generator = StartRun(gh, ""); // a rolled seed: a seeded run finds no crystal
-        Generate(gh, generator, 23757); // the floor again, from a seed whose start cluster holds the item room
+        Generate(gh, generator, 17); // the floor again, from a seed whose start cluster holds the item room
         Assert.True(PlayerLoopRunner.RunUntil(() => Spawned<AugmentCrystalItem>().Length > 0, 600), "no crystal appeared");
         var crystal = Assert.Single(Spawned<AugmentCrystalItem>());
         Assert.Equal(RoomTypes.ITEM, generator.GetRoomAtRealPos(crystal.transform.position).type); // its spawner's room
