@@ -87,7 +87,8 @@ public static partial class FirstScene
             .Select(floor => new BossRoom.BossSpawnInfo { bossObjsToSpawn = new[] { boss }, dForFloor = floor }).ToArray();
         Map(Objects.MONOLITH_DOOR, New("MonolithDoor", parent)).AddComponent<Animator>().gameObject.AddComponent<MonolithDoor>();
 
-        foreach (var (id, type) in new[] { (Objects.ITEM_FOOD_APPLE, ItemFood.FOOD_TYPE.APPLE), (Objects.ITEM_FOOD_PEAR, ItemFood.FOOD_TYPE.PEAR) })
+        foreach (var (id, type) in new[] { (Objects.ITEM_FOOD_APPLE, ItemFood.FOOD_TYPE.APPLE), (Objects.ITEM_FOOD_PEAR, ItemFood.FOOD_TYPE.PEAR),
+                     (Objects.ITEM_FOOD_POTATO, ItemFood.FOOD_TYPE.POTATO), (Objects.ITEM_FOOD_STEAK, ItemFood.FOOD_TYPE.STEAK), (Objects.ITEM_FOOD_DRAGONFRUIT, ItemFood.FOOD_TYPE.DRAGONFRUIT) }) // the arena's loot too
         {
             var food = Item(id, id, parent);
             var living = food.AddComponent<LivingBase>();

@@ -16,7 +16,7 @@ public partial class PodestGroupArenaMode : ADVRNetworkBehaviourSimple
     public GameObject rerollPodest;
     public GameObject[] tinyPodests;
     
-    [Networked, Capacity(10)]
+    [Networked, Capacity(10), OnChangedRender(nameof(OnPodestObjectsChanged))]
     public NetworkArray<NetworkObject> PodestObjects { get; }
     
     [Networked, OnChangedRender(nameof(OnNetworkedStuffLeftToPickUpChanged))]
