@@ -14,11 +14,25 @@ public class CombatTests
     {
         CloseMainMenu(gh);
         if (comboId != null) // the combo's button on the home base's run preparation panel
-            Object.FindAnyObjectByType<UIPrepareRun>().GetComponentsInChildren<RunPreparationUI_ButtonSelectWeapon>()
-                .Single(b => b.weaponCombo.id == comboId).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        {
+            var button = Object.FindAnyObjectByType<UIPrepareRun>().GetComponentsInChildren<RunPreparationUI_ButtonSelectWeapon>()
+                .Single(b => b.weaponCombo.id == comboId).GetComponent<UnityEngine.UI.Button>();
+            Assert.True(button.interactable, comboId + " is locked");
+            button.onClick.Invoke();
+        }
         GameBoot.StartRun(gh, "4242");
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.inventory.currentPrimaryWeapon && gh.inventory.currentSecondaryWeapon, 60), "the run's weapons were not spawned");
         return gh.inventory;
+    }
+
+    /// <summary>A save whose player found every part of a combo (the weapon parts of the item room's podests), started again.</summary>
+    static GameHandler BootWithAllPartsFound(string countKey, int parts)
+    {
+        string data = GameBoot.NewDataFolder();
+        GameBoot.Boot(data);
+        GameHandler.SaveInt(countKey, parts);
+        GameHandler.SaveAllValuesToFile(false); // a save point
+        return GameBoot.Restart(data);
     }
 
     static void CloseMainMenu(GameHandler gh)
@@ -161,7 +175,7 @@ public class CombatTests
     [Fact]
     public void TheCrossbowIsLoadedAtItsStringAndShootsItsBoltWhoseExplosionHurtsAnEnemy()
     {
-        var gh = GameBoot.Boot();
+        var gh = BootWithAllPartsFound(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_CROSSBOW_PARTS);
         var inventory = StartRun(gh, "crossbow");
         var crossbow = Assert.IsType<CrossbowBase>(inventory.currentPrimaryWeapon);
         TakeUpPrimary(gh);
@@ -192,7 +206,7 @@ public class CombatTests
     [Fact]
     public void TheFlailsHeadHitsAnEnemyAndItsThrownBombExplodes()
     {
-        var gh = GameBoot.Boot();
+        var gh = BootWithAllPartsFound(SaveKeys.FLAIL_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_FLAIL_PARTS);
         var inventory = StartRun(gh, "flail");
         var flail = Assert.IsType<FlailBase>(inventory.currentPrimaryWeapon);
         var bomb = Assert.IsType<FlailBombBase>(inventory.currentSecondaryWeapon);
@@ -222,7 +236,7 @@ public class CombatTests
     [Fact]
     public void TheMagicOrbCastsTheBooksChargeBallAtAnEnemyAndTheBooksSweepCastsAnArc()
     {
-        var gh = GameBoot.Boot();
+        var gh = BootWithAllPartsFound(SaveKeys.TOME_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_TOME_PARTS);
         var inventory = StartRun(gh, "magic");
         var orb = Assert.IsType<MagicOrbBase>(inventory.currentPrimaryWeapon);
         var book = Assert.IsType<MagicBookBase>(inventory.currentSecondaryWeapon);
