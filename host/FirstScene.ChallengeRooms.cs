@@ -37,7 +37,7 @@ public static partial class FirstScene
         statue.AddComponent<BoxCollider>().isTrigger = true; // where the player steps up to it
         FillSceneReferences(statue.AddComponent<SacrificeStatue>(), false);
 
-        Map(Objects.LORE_EVENT, New("LoreEvent", parent)).AddComponent<LoreEvent>().journalPagePrefab = MapJournalPageFor38(parent);
+        Map(Objects.LORE_EVENT, New("LoreEvent", parent)).AddComponent<LoreEvent>(); // its page is the mapper's journal page (FirstScene.Items.cs)
 
         // The challenge ghost: bullets or wisps, then the swords the player parries, then its fallen adventurer
         // (a body of its own) to beat; the beaten adventurer leaves the freed ghost, who talks.
@@ -78,25 +78,4 @@ public static partial class FirstScene
     }
 
     const string GhostId = "enemy_challenge_ghost";
-
-    /// <summary>The journal page the lore event lays out (by its prefab field, not by id): an item whose use opens its page.</summary>
-    static GameObject MapJournalPageFor38(Transform parent)
-    {
-        var page = New("JournalPage", parent);
-        page.AddComponent<NetworkObject>();
-        page.AddComponent<DestroyOnHostMigration>();
-        page.AddComponent<Rigidbody>();
-        page.AddComponent<BoxCollider>();
-        page.AddComponent<MeshFilter>();
-        page.AddComponent<MeshRenderer>();
-        var mesh = page.AddComponent<ItemCreator>();
-        mesh.sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
-        mesh.sourceMaterial = mesh.sourceMaterialTransparent = new Material(default(Shader));
-        var item = page.AddComponent<JournalPageItem>();
-        item.isUsable = true;
-        item.journalPageUI = New("JournalPageUI", parent);
-        Fill(item.journalPageUI.AddComponent<JournalPageUI>());
-        item.journalModelRenderer = page.GetComponent<MeshRenderer>();
-        return page;
-    }
 }

@@ -73,6 +73,7 @@ public static partial class FirstScene
         (page.isGrabbable, page.isUsable) = (true, true);
         page.journalPageUI = New("JournalPageUI", prefabs);
         FillSceneReferences(page.journalPageUI.AddComponent<JournalPageUI>(), false);
+        mappings.Find(m => m.id == Objects.LORE_EVENT).obj.GetComponent<LoreEvent>().journalPagePrefab = page.gameObject; // the page a lore event lays out
 
         Map(Objects.ITEM_PODEST, New("Podest", prefabs)).AddComponent<Podest>();
         var chooseOne = Map(Objects.ITEM_PODEST_CHOOSE_ONE, New("PodestChooseOne", prefabs));
