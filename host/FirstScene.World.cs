@@ -75,6 +75,10 @@ public static partial class FirstScene
 
         var boss = Enemy(Objects.BOSS_STONE_SKELETON, parent, typeof(EnemyBase), typeof(AISkeletonBoss));
         boss.AddComponent<BossInfo>().bossName = Objects.BOSS_STONE_SKELETON;
+        var bossAnimator = boss.AddComponent<Animator>(); // its controller's attack triggers
+        foreach (var attack in new[] { "summonStones", "shootBullet", "teleport" }) bossAnimator.ResetTrigger(attack);
+        boss.AddComponent<ADVRNetworkAnimator>();
+        FillSceneReferences(boss.GetComponent<AISkeletonBoss>(), false); // its attacks' parts and particles
         var bossRoom = Map("boss_room", New("BossRoom", parent));
         bossRoom.tag = "BossActivator";
         bossRoom.AddComponent<NetworkObject>();

@@ -144,7 +144,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void KillingTheFirstFloorsBossInItsBossRoomLeadsOnToTheNextFloorWhichIsGenerated()
+    public void TheFirstFloorsBossAttacksThePlayerInItsBossRoomAndKillingItLeadsOnToTheNextFloorWhichIsGenerated()
     {
         var gh = GameBoot.Boot();
         var generator = StartRun(gh, "23757");
@@ -159,6 +159,9 @@ public class WorldTests
         var boss = activator.spawnedBoss.GetComponent<EnemyBase>();
         Assert.True(boss.IsBoss());
         Assert.NotNull(boss.GetComponent<AISkeletonBoss>());
+        // The boss sees the player in its room and starts one of its attacks.
+        var bossAnimator = boss.GetComponent<Animator>();
+        Assert.True(PlayerLoopRunner.RunUntil(() => new[] { "summonStones", "shootBullet", "teleport" }.Any(bossAnimator.GetBool), 600), "the boss did not attack");
         PlayerLoopRunner.RunFrames(60); // past the hit grace of a just spawned living
 
         boss.DoHit(null, 1000, DamageType.BASE_DEFAULT, boss.transform.position);
