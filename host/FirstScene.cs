@@ -218,6 +218,7 @@ public static partial class FirstScene
         living.hitCooldown = 1; // a touch costs one heart, not one each frame
         var gameOver = New("GameOverUI", parent);
         gameOver.AddComponent<NetworkObject>();
+        gameOver.AddComponent<DestroyOnHostMigration>();
         gameOver.AddComponent<Animator>();
         gameOver.AddComponent<GameOverUI>();
         Fill(gameOver.transform); // the screen's table entries, then their texts
