@@ -2,29 +2,11 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static GameBoot;
 
 public class ChallengeRoomTests
 {
-    /// <summary>A run from the home base's panel, until the floor's objects are built.</summary>
-    static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
-    {
-        GameBoot.LeaveMainMenu(gh);
-        var generator = GameBoot.StartRun(gh, seed);
-        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
-        return generator;
-    }
-
-    /// <summary>The floor of a rolled run (the only kind that meets special events), made again from a seed.</summary>
-    static WorldGeneratorEvolved Regenerate(GameHandler gh, WorldGeneratorEvolved generator, int seed)
-    {
-        gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(seed, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
-        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
-        return generator;
-    }
-
-    static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
-
-    static Collider PlayerCollider(GameHandler gh) => gh.playerController.GetComponentsInChildren<Collider>().Single(c => c.CompareTag("PlayerCollisionObject"));
+    static Collider PlayerCollider(GameHandler gh) => gh.playerLiving.livingTrigger; // the body, tagged PlayerCollisionObject
 
     static void WalkInto(GameHandler gh, RoomCreator.RoomFile room) => gh.TeleportTo(room.GetWorldPosBase() + new Vector3(4, 0, 4));
 
@@ -33,7 +15,7 @@ public class ChallengeRoomTests
     {
         var gh = GameBoot.Boot();
         gh.progressHandler.GetProgressById(Progresses.DEVILISH_DEALS).OnBuy();
-        StartRun(gh, "5"); // a floor with a sacrifice room whose hash makes its statue one of health
+        StartRunFromMenu(gh, "5"); // a floor with a sacrifice room whose hash makes its statue one of health
         var statue = Assert.Single(Spawned<SacrificeStatue>());
         PlayerLoopRunner.RunFrames(90); // the statue reads its room after a second
         Assert.Equal("sacrifice_statue_health", statue.dropId);
@@ -55,7 +37,7 @@ public class ChallengeRoomTests
     public void WithoutDevilishDealsNoStatueStandsInTheSacrificeRoom()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "2");
+        var generator = StartRunFromMenu(gh, "2");
         Assert.Contains(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.SACRIFICE);
         Assert.Empty(Spawned<SacrificeStatue>());
     }
@@ -64,7 +46,7 @@ public class ChallengeRoomTests
     public void TheSealedRoomsBarriersCloseWhenThePlayerEntersAndOpenOnceItsEnemiesAreDead()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "2"); // a floor with a sealed room
+        var generator = StartRunFromMenu(gh, "2"); // a floor with a sealed room
         var room = generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.SEALED);
         PlayerLoopRunner.RunFrames(90); // a barrier looks at its rooms a second after the floor is built
         var barriers = Spawned<MagicBarrier>().Where(b => b.GetSealedRoom() == room).ToArray();
@@ -88,7 +70,7 @@ public class ChallengeRoomTests
     public void TheLoreRoomOfTheFloorsSpecialEventLaysOutItsJournalPageWhoseUseCollectsIt()
     {
         var gh = GameBoot.Boot();
-        var generator = Regenerate(gh, StartRun(gh, ""), 1); // the first journal page's event falls on this floor
+        var generator = Regenerate(gh, StartRunFromMenu(gh, ""), 1); // the first journal page's event falls on this floor
         var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.LORE);
         Assert.Equal("lore_page_id:1", room.customData);
         WalkInto(gh, room);
@@ -109,7 +91,7 @@ public class ChallengeRoomTests
     public void TheGhostRoomsGhostIsWonByParryingItsSwordsAndBeatingItsAdventurerWhoLeavesTheFreedGhost()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "");
+        var generator = StartRunFromMenu(gh, "");
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.inventory.currentPrimaryWeapon, 60), "the run's weapons were not spawned");
         gh.specialEventsGraph.CollectedSpecialEvent(12, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE); // the page the first ghost waits for
         Regenerate(gh, generator, 1); // a floor where the first ghost's room is placed

@@ -12,7 +12,7 @@ public class CombatTests
     /// returns once the run's weapons are in the inventory.</summary>
     static Inventory StartRun(GameHandler gh, string comboId = null)
     {
-        CloseMainMenu(gh);
+        GameBoot.LeaveMainMenu(gh);
         if (comboId != null) // the combo's button on the home base's run preparation panel
         {
             var button = Object.FindAnyObjectByType<UIPrepareRun>().GetComponentsInChildren<RunPreparationUI_ButtonSelectWeapon>()
@@ -33,11 +33,6 @@ public class CombatTests
         GameHandler.SaveInt(countKey, parts);
         GameHandler.SaveAllValuesToFile(false); // a save point
         return GameBoot.Restart(data);
-    }
-
-    static void CloseMainMenu(GameHandler gh)
-    {
-        GameBoot.LeaveMainMenu(gh);
     }
 
     static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>
@@ -417,7 +412,7 @@ public class CombatTests
     {
         var gh = GameBoot.Boot();
         var rig = gh.playerController.transform;
-        CloseMainMenu(gh);
+        GameBoot.LeaveMainMenu(gh);
         PlayerLoopRunner.RunFrames(300);
         Assert.Equal(0f, rig.position.y, 3);
 

@@ -58,6 +58,28 @@ public static class GameBoot
         Assert.True(PlayerLoopRunner.RunUntil(() => intro == null, 600), "the introduction did not close");
     }
 
+    /// <summary>Leaves the main menu by its start button, starts a run with the seed from the run panel (an empty seed
+    /// rolls one) and runs frames until the generator has built the floor's objects.</summary>
+    public static WorldGeneratorEvolved StartRunFromMenu(GameHandler gh, string seed)
+    {
+        LeaveMainMenu(gh);
+        var generator = StartRun(gh, seed);
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
+        return generator;
+    }
+
+    /// <summary>The first floor generated again through GameHandler from a seed (a rolled run, the only kind that meets
+    /// special events and records its finds, keeps its state).</summary>
+    public static WorldGeneratorEvolved Regenerate(GameHandler gh, WorldGeneratorEvolved generator, int seed)
+    {
+        gh.currentWorldGenerator = generator;
+        gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(seed, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
+        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
+        return generator;
+    }
+
+    public static T[] Spawned<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+
     /// <summary>The object's button of that name, as the player points at it.</summary>
     public static UnityEngine.UI.Button Button(Component owner, string name) => owner.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.name == name);
 }

@@ -1,25 +1,20 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static GameBoot;
 
 /// <summary>The item room a run's first floor holds and what its podests, item spawn and crystal spawner give.</summary>
 public class ItemTests
 {
-    static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
-
     /// <summary>A run from the home base's panel whose floor holds the item room (seed 17 places it in the start's
     /// cluster: its podest rolls the vitality charm, its choose-one podest the war horn and the vitality charm);
     /// the player walks into it and its objects are built.
     /// A run without a seed (whose finds are recorded) rolls its own; its floor is then generated again from 17.</summary>
     static RoomCreator.RoomFile StartRunInItemRoom(GameHandler gh, bool seeded = true)
     {
-        GameBoot.LeaveMainMenu(gh);
-        var generator = GameBoot.StartRun(gh, seeded ? "17" : "");
-        if (!seeded)
-        {
-            gh.GenerateNewDungeon(true, generator, WorldGenConfig.CreateFromCurrentState(17, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode());
-            Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
-        }
+        LeaveMainMenu(gh);
+        var generator = StartRun(gh, seeded ? "17" : "");
+        if (!seeded) Regenerate(gh, generator, 17);
         Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
         var room = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.ITEM);
         gh.TeleportTo(room.GetWorldPosBase() + new Vector3(6, 0, 6));

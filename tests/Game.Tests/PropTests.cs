@@ -12,10 +12,7 @@ public class PropTests
     /// <summary>A run with seed 17, whose floor holds an enemy room and a corridor (WorldTests), until its objects are built.</summary>
     static WorldGeneratorEvolved StartRun(GameHandler gh)
     {
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
-        GameBoot.LeaveMainMenu(gh);
-        var generator = GameBoot.StartRun(gh, "17");
-        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
+        var generator = GameBoot.StartRunFromMenu(gh, "17");
         PlayerLoopRunner.RunFrames(60);
         return generator;
     }

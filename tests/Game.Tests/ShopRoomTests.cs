@@ -8,9 +8,7 @@ public class ShopRoomTests
     // Seed 4 places the shop, a locked loot room and a challenge chest room on the first floor.
     static WorldGeneratorEvolved StartRun(GameHandler gh)
     {
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 60), "the main menu did not open");
-        gh.mainMenu.CloseMainMenu();
-        var generator = GameBoot.StartRun(gh, "4");
+        var generator = GameBoot.StartRunFromMenu(gh, "4");
         PlayerLoopRunner.RunFrames(120);
         return generator;
     }

@@ -2,40 +2,24 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static GameBoot;
 
 public class WorldTests
 {
-    static string Config(int seed) => WorldGenConfig.CreateFromCurrentState(seed, DUNGEON_FLOOR.OVERGROWN_GATEHOUSE).Encode();
-
     /// <summary>Generates the first floor through GameHandler and returns its tile grid (position -> room file).</summary>
     static Dictionary<Vector2Int, string> Generate(GameHandler gh, WorldGeneratorEvolved generator, int seed)
     {
-        gh.currentWorldGenerator = generator;
-        gh.GenerateNewDungeon(true, generator, Config(seed));
-        Assert.True(PlayerLoopRunner.RunUntil(() => generator.hasFinishedGeneration, 3000), "generation did not finish");
+        Regenerate(gh, generator, seed);
         return Grid();
     }
 
     static Dictionary<Vector2Int, string> Grid() => WorldGeneratorEvolved.GLOBAL_TILE_GRID.ToDictionary(t => t.Key, t => t.Value.room.fileName + ":" + t.Value.tile.tileId);
 
-    /// <summary>A run started from the preparation panel after the main menu's play button (an empty seed rolls one),
-    /// until the generator has built the floor's objects.</summary>
-    static WorldGeneratorEvolved StartRun(GameHandler gh, string seed)
-    {
-        Assert.True(PlayerLoopRunner.RunUntil(() => gh.mainMenu.inMainMenu, 600), "the main menu did not open");
-        GameBoot.LeaveMainMenu(gh);
-        var generator = GameBoot.StartRun(gh, seed);
-        Assert.True(PlayerLoopRunner.RunUntil(() => generator._canGenerateWorldObjects, 600), "the floor's objects were not built");
-        return generator;
-    }
-
-    static T[] Spawned<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
-
     [Fact]
     public void FirstFloorIsGeneratedFromTheShippedRoomsFromTheStartToTheBossRoomTheSameForTheSameSeed()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "2"); // a floor whose path to the boss runs through a corridor
+        var generator = StartRunFromMenu(gh, "2"); // a floor whose path to the boss runs through a corridor
         var first = Grid();
 
         var rooms = generator.GetAllRoomsInWorld();
@@ -59,7 +43,7 @@ public class WorldTests
     public void EnemyRoomSpawnsItsEnemiesFromTheRegistryWhenThePlayerComesNearAndAKilledOneDropsItsTable()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "23757");
+        var generator = StartRunFromMenu(gh, "23757");
         var room = generator.GetAllRoomsInWorld().First(r => r.type == RoomTypes.ENEMY);
         EnemyBase[] InRoom() => Spawned<EnemyBase>().Where(e => generator.GetRoomAtRealPos(e.transform.position) == room).ToArray();
         Assert.Empty(InRoom());
@@ -88,7 +72,7 @@ public class WorldTests
     {
         var gh = GameBoot.Boot();
         gh.progressHandler.GetProgressById(Progresses.A_POINT_OF_INTEREST).OnBuy();
-        var generator = StartRun(gh, ""); // a rolled seed: a seeded run finds no POI
+        var generator = StartRunFromMenu(gh, ""); // a rolled seed: a seeded run finds no POI
         Generate(gh, generator, 7919); // the floor again, from a seed whose floor has a dead end for the POI
 
         var shrine = Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.POI);
@@ -112,7 +96,7 @@ public class WorldTests
         Assert.False(gh.specialEventsGraph.TrySpawnCrystal(AugmentCrystalId.OvergrownGatehouse1, Vector3.zero));
 
         gh.achievementInterpreter.GetAchievementById("the_blacksmiths_anvil").Unlock();
-        var generator = StartRun(gh, ""); // a rolled seed: a seeded run finds no crystal
+        var generator = StartRunFromMenu(gh, ""); // a rolled seed: a seeded run finds no crystal
         Generate(gh, generator, 17); // the floor again, from a seed whose start cluster holds the item room
         Assert.True(PlayerLoopRunner.RunUntil(() => Spawned<AugmentCrystalItem>().Length > 0, 600), "no crystal appeared");
         var crystal = Assert.Single(Spawned<AugmentCrystalItem>());
@@ -147,7 +131,7 @@ public class WorldTests
     public void TheFirstFloorsBossAttacksThePlayerInItsBossRoomAndKillingItLeadsOnToTheNextFloorWhichIsGenerated()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "23757");
+        var generator = StartRunFromMenu(gh, "23757");
         var activator = Assert.Single(Spawned<BossRoom>());
         Assert.Equal(RoomTypes.BOSS, generator.GetRoomAtRealPos(activator.transform.position).type);
         Assert.Single(Spawned<MonolithDoor>());
@@ -180,7 +164,7 @@ public class WorldTests
     public void TheBossDoorOpensForThePlayerAndAfterTheBossTheTransitionLeadsIntoTheNextFloorsStartRoomWhoseBossRoomSpawnsItsBoss()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRun(gh, "23757");
+        var generator = StartRunFromMenu(gh, "23757");
         var body = GameObject.FindGameObjectWithTag("PlayerCollisionObject").GetComponent<Collider>();
         var door = Assert.Single(Spawned<BossDoor>());
         door.SendMessage("OnTriggerEnter", body); // the engine reports the player's body in the door's trigger
