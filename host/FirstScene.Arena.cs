@@ -2,7 +2,6 @@
 // arena manager that its room places (gamedata/world/arena), with the wave graph asset read from gamedata/world/arena.
 using System.IO;
 using System.Linq;
-using Fusion;
 using UnityEditor.Events;
 using UnityEngine;
 
@@ -16,9 +15,7 @@ public static partial class FirstScene
         var generator = go.GetComponent<WorldGeneratorEvolved>();
         generator.generationDetails.baseGeneratorObjects.groundMappings[0] = new WorldGeneratorEvolved.GenerationDetails.GroundMapping { identifier = "arena", gameObject4x4 = CreateArenaTile(parent) };
 
-        var manager = Map("arena_manager", New("ArenaManager", parent));
-        manager.AddComponent<NetworkObject>();
-        manager.AddComponent<DestroyOnHostMigration>();
+        var manager = Networked("arena_manager", "ArenaManager", parent);
         var arena = manager.AddComponent<ArenaManager>();
         arena.waveGraph = ScriptableObject.CreateInstance<ArenaWaveGraph>();
         JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "gamedata", "world", "arena", "wave_graph.json")), arena.waveGraph);

@@ -30,9 +30,7 @@ public static partial class FirstScene
     /// <summary>The rooms' objects; the ghost's wisps and its adventurer's minions are the registry's enemies.</summary>
     static void CreateChallengeRoomObjects(GameHandler gh, Transform parent)
     {
-        var statue = Map(Objects.SACRIFICE_STATUE, New("SacrificeStatue", parent));
-        statue.AddComponent<NetworkObject>();
-        statue.AddComponent<DestroyOnHostMigration>();
+        var statue = Networked(Objects.SACRIFICE_STATUE, "SacrificeStatue", parent);
         statue.AddComponent<LivingBase>().MaxHealth = 1;
         statue.AddComponent<BoxCollider>().isTrigger = true; // where the player steps up to it
         FillSceneReferences(statue.AddComponent<SacrificeStatue>(), false);

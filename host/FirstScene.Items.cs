@@ -2,7 +2,6 @@
 // room's Save and Quit ("save_run_object") and fishing rod ("PlayerFishingRod"), the coin ("item_coin"), the relics
 // ("item_upgrade_*"), weapon parts, key and journal page, and the item room's podests, blank placeholders carrying
 // the game's item components.
-using Fusion;
 using UnityEngine;
 
 public static partial class FirstScene
@@ -76,13 +75,9 @@ public static partial class FirstScene
         mappings.Find(m => m.id == Objects.LORE_EVENT).obj.GetComponent<LoreEvent>().journalPagePrefab = page.gameObject; // the page a lore event lays out
 
         Map(Objects.ITEM_PODEST, New("Podest", prefabs)).AddComponent<Podest>();
-        var chooseOne = Map(Objects.ITEM_PODEST_CHOOSE_ONE, New("PodestChooseOne", prefabs));
-        chooseOne.AddComponent<NetworkObject>();
-        chooseOne.AddComponent<DestroyOnHostMigration>();
+        var chooseOne = Networked(Objects.ITEM_PODEST_CHOOSE_ONE, "PodestChooseOne", prefabs);
         FillSceneReferences(chooseOne.AddComponent<PodestChooseOne>(), false);
-        var forEveryPlayer = Map(Objects.ITEM_PODEST_CHOOSE_ONE_FOR_EVERY_PLAYER, New("PodestChooseOneForEveryPlayer", prefabs));
-        forEveryPlayer.AddComponent<NetworkObject>();
-        forEveryPlayer.AddComponent<DestroyOnHostMigration>();
+        var forEveryPlayer = Networked(Objects.ITEM_PODEST_CHOOSE_ONE_FOR_EVERY_PLAYER, "PodestChooseOneForEveryPlayer", prefabs);
         FillSceneReferences(forEveryPlayer.AddComponent<PodestChooseOneForEveryPlayer>(), false);
         Map(Objects.ITEM_SPAWN, New("ItemSpawn", prefabs)).AddComponent<ItemSpawn>();
         Map("spawn_augment_crystal_overgrown_gatehouse_1", New("SpawnAugmentCrystal", prefabs)).AddComponent<SpawnAugmentCrystal>().crystalIds = new[] { AugmentCrystalId.OvergrownGatehouse1 };
@@ -113,9 +108,7 @@ public static partial class FirstScene
 
     static GameObject Item(string id, string name, Transform prefabs)
     {
-        var item = Map(id, New(name, prefabs));
-        item.AddComponent<NetworkObject>();
-        item.AddComponent<DestroyOnHostMigration>();
+        var item = Networked(id, name, prefabs);
         item.AddComponent<Rigidbody>();
         return item;
     }

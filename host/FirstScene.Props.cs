@@ -1,7 +1,6 @@
 // The rooms' props that the generator spawns by id: the traps (spikes, the arrow trap, the library's fire shooter,
 // the mud pit, the damaging grass, the floating platform), the breakables (pot, crate, chandelier, minecart), the
 // ladders, the teleporter and the start room's fishable water, each a blank placeholder with the game's components.
-using Fusion;
 using UnityEngine;
 
 public static partial class FirstScene
@@ -107,14 +106,6 @@ public static partial class FirstScene
         var water = Map(Objects.CLEAR_WATER, New("ClearWater", prefabs));
         water.tag = "FishableWater";
         Trigger(water, new Vector3(4, 1, 4)).center = Vector3.down * 0.5f;
-    }
-
-    static GameObject Networked(string id, string name, Transform prefabs)
-    {
-        var prop = Map(id, New(name, prefabs));
-        prop.AddComponent<NetworkObject>();
-        prop.AddComponent<DestroyOnHostMigration>();
-        return prop;
     }
 
     static BoxCollider Trigger(GameObject go, Vector3 size)

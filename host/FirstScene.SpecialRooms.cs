@@ -14,9 +14,7 @@ public static partial class FirstScene
         FillSceneReferences(ai, false);
         (ai.armorParts, ai.nonArmorColliders) = (Array.Empty<GameObject>(), Array.Empty<Collider>());
 
-        var keeper = Map(Objects.NPC_SHOPKEEPER, New("Shopkeeper", parent));
-        keeper.AddComponent<NetworkObject>();
-        keeper.AddComponent<DestroyOnHostMigration>();
+        var keeper = Networked(Objects.NPC_SHOPKEEPER, "Shopkeeper", parent);
         keeper.AddComponent<CapsuleCollider>();
         var keeperLiving = keeper.AddComponent<LivingBase>();
         keeperLiving.livingId = Objects.NPC_SHOPKEEPER;
@@ -25,16 +23,12 @@ public static partial class FirstScene
         shopkeeper.bossToSpawn = corrupted;
         shopkeeper.bossSpawnParticlesCharge = New("BossSpawnParticlesCharge", keeper.transform);
 
-        var buyArea = Map(Objects.SHOP_BUY_AREA, New("BuyArea", parent));
-        buyArea.AddComponent<NetworkObject>();
-        buyArea.AddComponent<DestroyOnHostMigration>();
+        var buyArea = Networked(Objects.SHOP_BUY_AREA, "BuyArea", parent);
         buyArea.AddComponent<BoxCollider>().isTrigger = true;
         buyArea.AddComponent<BuyItem>().dropTable = "shop";
 
         // The slot machine that trades a key for 5 coins; it shows once the acolyte's Jackpot Junction is bought.
-        var gimmickObject = Map(Objects.PROP_SHOPGIMMICK_5COINSFORKEY, New(Objects.PROP_SHOPGIMMICK_5COINSFORKEY, parent));
-        gimmickObject.AddComponent<NetworkObject>();
-        gimmickObject.AddComponent<DestroyOnHostMigration>();
+        var gimmickObject = Networked(Objects.PROP_SHOPGIMMICK_5COINSFORKEY, Objects.PROP_SHOPGIMMICK_5COINSFORKEY, parent);
         gimmickObject.AddComponent<BoxCollider>();
         gimmickObject.AddComponent<Animator>();
         gimmickObject.AddComponent<ADVRNetworkAnimator>();
@@ -62,9 +56,7 @@ public static partial class FirstScene
 
     static GameObject Chest(string id, string dropTable, Minimap.MinimapIconType icon, Transform parent)
     {
-        var go = Map(id, New(id, parent));
-        go.AddComponent<NetworkObject>();
-        go.AddComponent<DestroyOnHostMigration>();
+        var go = Networked(id, id, parent);
         go.AddComponent<Animator>();
         go.AddComponent<BoxCollider>();
         var chest = go.AddComponent<Chest>();

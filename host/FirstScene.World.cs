@@ -79,10 +79,8 @@ public static partial class FirstScene
         foreach (var attack in new[] { "summonStones", "shootBullet", "teleport" }) bossAnimator.ResetTrigger(attack);
         boss.AddComponent<ADVRNetworkAnimator>();
         FillSceneReferences(boss.GetComponent<AISkeletonBoss>(), false); // its attacks' parts and particles
-        var bossRoom = Map("boss_room", New("BossRoom", parent));
+        var bossRoom = Networked("boss_room", "BossRoom", parent);
         bossRoom.tag = "BossActivator";
-        bossRoom.AddComponent<NetworkObject>();
-        bossRoom.AddComponent<DestroyOnHostMigration>();
         bossRoom.AddComponent<MeshRenderer>();
         var trigger = bossRoom.AddComponent<BoxCollider>();
         trigger.isTrigger = true;
@@ -109,9 +107,7 @@ public static partial class FirstScene
         var crystal = Item(Objects.AUGMENT_CRYSTAL, "AugmentCrystal", parent);
         crystal.AddComponent<ADVRInitialNetworkPosition>();
         crystal.AddComponent<AugmentCrystalItem>().models = new[] { New("Model", crystal.transform) };
-        var glassObject = Map(Objects.PROP_SCRYING_GLASS_AUGMENT_CRYSTALS, New("ScryingGlassAugmentCrystals", parent));
-        glassObject.AddComponent<NetworkObject>();
-        glassObject.AddComponent<DestroyOnHostMigration>();
+        var glassObject = Networked(Objects.PROP_SCRYING_GLASS_AUGMENT_CRYSTALS, "ScryingGlassAugmentCrystals", parent);
         var glass = glassObject.AddComponent<PropDungeonItemScryingGlass>();
         glass.saveKeyId = 1; // the augment crystal's story
         glass.model = New("Model", glassObject.transform).transform;

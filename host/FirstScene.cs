@@ -254,6 +254,16 @@ public static partial class FirstScene
         return prefab;
     }
 
+    /// <summary>A prefab the game spawns over the network by an id: mapped, with its NetworkObject, and destroyed on a
+    /// host migration.</summary>
+    static GameObject Networked(string id, string name, Transform prefabs)
+    {
+        var prefab = Map(id, New(name, prefabs));
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent<DestroyOnHostMigration>();
+        return prefab;
+    }
+
     static GameObject New(string name, Transform parent)
     {
         var go = new GameObject(name);
