@@ -16,6 +16,7 @@ public static partial class FirstScene
         orb.AddComponent<LivingBase>().MaxHealth = 1;
         orb.AddComponent<CollisionEnhancer>().minVelocityMagnitudeToKill = 4;
         var potion = orb.AddComponent<ItemPotion>();
+        potion.isGrabbable = true; // the player picks the bottle up to throw it
         FillSceneReferences(potion, false);
         potion.potionCloudParticles.AddComponent<ParticleSystem>();
 
