@@ -813,6 +813,7 @@ public partial class GameHandler : MonoBehaviour
     {
         if (afterLoadBehavior == LOAD_BEHAVIOR.SHOW_MAIN_MENU)
         {
+            mainMenu.ResetEnteredOnceThisSession();
             mainMenu.OpenMainMenu();
             return;
         }

@@ -59,6 +59,17 @@ public class RunTests
     }
 
     [Fact]
+    public void AfterSaveAndQuitTheMainMenusStartButtonPutsThePlayerAtTheHomeBasesSpawn()
+    {
+        var gh = GameBoot.Boot();
+        GameBoot.StartRunFromMenu(gh, "4242");
+        SaveAndQuit(gh);
+        GameBoot.LeaveMainMenu(gh);
+        PlayerLoopRunner.RunFrames(120); // two seconds: a player put in the void has fallen far by then
+        Assert.True(Vector3.Distance(gh.GetPreferredSpawnLocation(), gh.cameraRig.position) < 0.5f, $"the player is at {gh.cameraRig.position}");
+    }
+
+    [Fact]
     public void ASavedRunShowsOnTheRunPanelAndItsContinueButtonContinuesIt()
     {
         var gh = GameBoot.Boot();
