@@ -577,6 +577,7 @@ public partial class GameHandler : MonoBehaviour
 
         // For all participating players, do:
         playerStatistics.SetHighLowScore(PlayerStatistics.STATISTIC.LONGEST_RUN_LENGTH, playerLiving.runPlayTime, true);
+        playerStatistics.SaveStatistics();
 
         // Update this on an attempt to end run as well
         if (IsMasterClient() && !IsOnePlayerMultiPlayer())

@@ -25,12 +25,13 @@ public class QuestUI : MonoBehaviour {
     public GameObject moreQuestsHint;
     public GameObject hoverInfos;
 
-    List<QuestEntry> _questEntries;
+    List<QuestEntry> _questEntries = new List<QuestEntry>();
 
     void Start() {
         // Loading waits until GameHandler is ready, because the quest list comes from its
-        // achievement interpreter.
-        GI.EnsureGameHandlerInitialized(InitializeQuests);
+        // achievement interpreter; the listener runs again at each run's end, so the board is
+        // rebuilt rather than added to.
+        GI.EnsureGameHandlerInitialized(RefreshQuests);
     }
 
     void InitializeQuests() {

@@ -16,6 +16,11 @@ public class UnlockCompendium : MonoBehaviour
     public Sprite spriteUnknown;
     public TextMeshProUGUI txtAmountFound;
 
+    private void Start()
+    {
+        GameHandler.INSTANCE.EnsureGameHandlerInitialized(RefreshItems);
+    }
+
     public void RefreshItems()
     {
         var pickups = GameHandler.INSTANCE.itemInterpreter.pickupsOnDisk;

@@ -94,14 +94,16 @@ public class HomeBaseTests
     [Fact]
     public void AfterARunsEndTheBoardsAreRefreshedAndListTheStatisticsAndFoundJournalPages()
     {
-        var gh = GameBoot.Boot();
+        string folder = GameBoot.NewDataFolder();
+        var gh = GameBoot.Boot(folder);
         var errors = new List<string>();
         Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Error) errors.Add(text); };
         Application.logMessageReceived += onLog;
         try
         {
-            GameBoot.StartRun(gh, "4242");
+            GameBoot.StartRunFromMenu(gh, ""); // a rolled run records the relics found
             gh.journalInterpreter.GetPagesFrom("acolyte").Single().CollectPage(gh.currentFloor);
+            gh.itemInterpreter.pickupsOnDisk.Single(p => p.id == "vitality_charm").RegisterItem();
             gh.EndRun(false);
             Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<UIPrepareRun>() != null, 600), "the run preparation panel was not spawned again");
             PlayerLoopRunner.RunFrames(10);
@@ -119,6 +121,19 @@ public class HomeBaseTests
         acolyte.GetComponent<Button>().onClick.Invoke();
         var page = Assert.Single(journals.journalDetails.layoutCollectedPages.GetComponentsInChildren<UIButtonJournalPageDetal>());
         Assert.Equal("A First Note", page.txtTitle.text);
+        var quests = Object.FindAnyObjectByType<QuestUI>().GetComponentsInChildren<QuestEntry>(true);
+        Assert.NotEmpty(quests);
+        Assert.Equal(quests.Length, quests.Select(q => q.questRepresentation).Distinct().Count());
+        string longestRun = rows[1].textValue.text;
+        Assert.NotEqual("-", longestRun);
+
+        // The next start of the program shows the same from the save.
+        gh = GameBoot.Restart(folder);
+        PlayerLoopRunner.RunFrames(10);
+        rows = Object.FindAnyObjectByType<StatisticsUI>().layoutGroup.GetComponentsInChildren<StatisticsEntry>();
+        Assert.Equal(("Longest run", longestRun), (rows[1].textName.text, rows[1].textValue.text));
+        var compendium = Object.FindAnyObjectByType<UnlockCompendium>();
+        Assert.Contains(compendium.itemLayout.GetComponentsInChildren<UIPickupImage>(), e => e.correspondingUpgrade?.id == "vitality_charm");
     }
 
     [Fact]
