@@ -577,6 +577,7 @@ public partial class GameHandler : MonoBehaviour
 
         // For all participating players, do:
         playerStatistics.SetHighLowScore(PlayerStatistics.STATISTIC.LONGEST_RUN_LENGTH, playerLiving.runPlayTime, true);
+        playerStatistics.SaveStatistics();
 
         // Update this on an attempt to end run as well
         if (IsMasterClient() && !IsOnePlayerMultiPlayer())
@@ -813,6 +814,7 @@ public partial class GameHandler : MonoBehaviour
     {
         if (afterLoadBehavior == LOAD_BEHAVIOR.SHOW_MAIN_MENU)
         {
+            mainMenu.ResetEnteredOnceThisSession();
             mainMenu.OpenMainMenu();
             return;
         }
