@@ -145,8 +145,8 @@ public static partial class FirstScene
         settings.sliderSeatedModeOffset = SettingsSliderFor(New("Slider", New("SeatedModeOffset", settings.transform).transform), settings, "seated_mode_offset", 0, 100);
         settings.sliderDeadzoneMin = SettingsSliderFor(New("Slider", New("DeadzoneMin", settings.transform).transform), settings, "deadzone_min", 0, 1, false);
         // The hold-angle sliders are the rows' templates, whose copies the code names after their weapons.
-        settings.sliderPrimaryHoldAngle = settings.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
-        settings.sliderSecondaryHoldAngle = settings.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
+        settings.sliderPrimaryHoldAngle = settings.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>(true);
+        settings.sliderSecondaryHoldAngle = settings.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>(true);
         var angles = New("Angles", New("SnapTurn", settings.transform).transform).transform;
         (settings.btnSnapTurn20, settings.btnSnapTurn30, settings.btnSnapTurn45, settings.btnSnapTurn60, settings.btnSnapTurn90) =
             (NewButton("SnapTurn20", angles), NewButton("SnapTurn30", angles), NewButton("SnapTurn45", angles), NewButton("SnapTurn60", angles), NewButton("SnapTurn90", angles));

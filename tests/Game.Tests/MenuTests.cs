@@ -50,6 +50,14 @@ public class MenuTests
         var s = gh.mainMenu.settingsObject;
         Press(s.buttonTabs[1]);
         Assert.Equal(new[] { false, true, false }, s.tabs.Select(t => t.activeSelf));
+        // Every slider the settings show moves its own setting, the weapons' hold angles among them.
+        foreach (var slider in s.GetComponentsInChildren<SettingsSlider>())
+        {
+            slider.GetComponent<Slider>().value = 1;
+            Assert.True(s.settings.TryGetValue(slider.settingName ?? "", out var value) && value == "1", slider.name);
+        }
+        Slider HoldAngle(Settings settings) => settings.settingsCombatGroup.Find("secondary_hold_angle_settings_swordknife").GetComponentInChildren<Slider>();
+        HoldAngle(s).value = -30;
         Press(s.btnSnapTurn90);
         Press(s.btnPlayModeSeated);
         s.sliderMasterVolume.value = -10;
@@ -62,9 +70,9 @@ public class MenuTests
 
         GameBoot.LeaveMainMenu(gh); // the start button saves the settings
         s = GameBoot.Restart(folder).mainMenu.settingsObject;
-        Assert.Equal(("90", "seated", "-10", "-5", "-25"), (s.settings["snap_turn_angle"], s.settings["play_mode"],
-            s.settings["master_volume"], s.settings["music_volume"], s.settings["sfx_volume"]));
-        Assert.Equal(-10f, s.sliderMasterVolume.value);
+        Assert.Equal(("90", "seated", "-10", "-5", "-25", "-30"), (s.settings["snap_turn_angle"], s.settings["play_mode"],
+            s.settings["master_volume"], s.settings["music_volume"], s.settings["sfx_volume"], s.settings["secondary_hold_angle_swordknife"]));
+        Assert.Equal((-10f, -30f), (s.sliderMasterVolume.value, HoldAngle(s).value));
     }
 
     [Fact]
