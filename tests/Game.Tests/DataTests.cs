@@ -101,25 +101,32 @@ public class DataTests
     }
 
     [Fact]
-    public void ADroppedPotionShowsItsScriptsValuesAndHitHardItBreaksAndItsEffectStartsAndEndsWhenItsTimeRunsOut()
+    public void ADroppedPotionShowsItsScriptsValuesAndHitHardItBreaksAndItsEffectHealsWithinItsReachUntilItsTimeRunsOut()
     {
         var gh = GameBoot.Boot();
         var draught = gh.potionInterpreter.GetPotionByName("healing_draught");
-        var bottle = gh.DropItem(Objects.ITEM_ORB + ":healing_draught", gh.playerLiving.GetCenterInWorld()).GetComponent<ItemPotion>();
+        ItemPotion Drop(Vector3 at) => gh.DropItem(Objects.ITEM_ORB + ":healing_draught", at).GetComponent<ItemPotion>();
+        void BreakAndRunOut(ItemPotion bottle)
+        {
+            PlayerLoopRunner.RunFrames(120); // past the bottle's first moments, in which it does not break
+            var hit = new Collision { collider = new GameObject("Ground").AddComponent<BoxCollider>(), relativeVelocity = Vector3.down * 6 };
+            bottle.SendMessage("OnCollisionEnter", hit); // the engine's message: it hit the ground hard
+            PlayerLoopRunner.RunFrames(2);
+            Assert.True(bottle.livingBase.isDead);
+            Assert.Contains(draught, gh.potionInterpreter.activePotions);
+            Assert.True(PlayerLoopRunner.RunUntil(() => !gh.potionInterpreter.activePotions.Contains(draught), 600));
+        }
+        gh.playerLiving.Health = 1;
+        BreakAndRunOut(Drop(gh.playerLiving.GetCenterInWorld() + Vector3.forward * 4)); // out of its 2 m reach
+        Assert.Equal(1, gh.playerLiving.Health);
+
+        var bottle = Drop(gh.playerLiving.GetCenterInWorld());
         PlayerLoopRunner.RunFrames(1);
         Assert.Same(draught, bottle.potionRepresentation);
         Assert.Equal("healing_draught", bottle.displayId);
         Assert.Equal("5s", bottle.potionValue);
         Assert.Equal(10, bottle.PriceInShop);
-        gh.playerLiving.Health = 1;
-
-        PlayerLoopRunner.RunFrames(120); // past the bottle's first moments, in which it does not break
-        var hit = new Collision { collider = new GameObject("Ground").AddComponent<BoxCollider>(), relativeVelocity = Vector3.down * 6 };
-        bottle.SendMessage("OnCollisionEnter", hit); // the engine's message: it hit the ground hard
-        PlayerLoopRunner.RunFrames(2);
-        Assert.True(bottle.livingBase.isDead);
-        Assert.Contains(draught, gh.potionInterpreter.activePotions);
-        Assert.True(PlayerLoopRunner.RunUntil(() => !gh.potionInterpreter.activePotions.Contains(draught), 600));
+        BreakAndRunOut(bottle);
         Assert.True(gh.playerLiving.Health > 1);
 
         gh.playerLiving.Health = 1;

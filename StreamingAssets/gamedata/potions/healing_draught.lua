@@ -20,7 +20,9 @@ end
 function onPotionRunOut(effectInstance)
 end
 
--- While the draught works, it mends one health every global tick.
+-- While the draught works on the player (broken within its reach), it mends one health every global tick.
 function onGlobalTick()
-    player.Heal(1)
+    if potion.GetTimesPlayerAffected() > 0 then
+        player.Heal(1)
+    end
 end
