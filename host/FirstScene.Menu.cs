@@ -39,8 +39,10 @@ public static partial class FirstScene
         Click(NewButton("ButtonClose", menu.creditsPanel.transform), menu.CloseCreditsClicked);
         menu.creditsPanel.SetActive(false);
         // The introduction shown after the first start: its bubble's text, written out letter by letter.
-        menu.introductionScreen = Fill(New("IntroductionScreen", prefabs).AddComponent<IntroductionScreenUI>()).gameObject;
-        menu.introductionScreen.GetComponent<IntroductionScreenUI>().pressTriggerToContinue.SetActive(false);
+        var intro = Fill(New("IntroductionScreen", prefabs).AddComponent<IntroductionScreenUI>());
+        menu.introductionScreen = intro.gameObject;
+        intro.txtText.text = "Introduction.";
+        intro.pressTriggerToContinue.SetActive(false);
 
         // The save-slot button carries its own label: the menu writes it while the menu is closed (inactive).
         menu.buttonSaveSlot = New("ButtonSaveSlot", menu.transform);

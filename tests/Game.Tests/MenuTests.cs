@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -19,7 +21,23 @@ public class MenuTests
         Press(GameBoot.Button(menu, "ButtonClose"));
         Assert.False(menu.creditsPanel.activeSelf);
 
+        // The introduction writes out its text letter by letter, to its end.
+        string text = null;
+        var shown = new List<int>();
+        IEnumerator WatchIntroduction()
+        {
+            for (;;)
+            {
+                var intro = Object.FindAnyObjectByType<IntroductionScreenUI>();
+                if (intro != null) { text = intro.txtText.text; shown.Add(intro.txtText.maxVisibleCharacters); }
+                yield return null;
+            }
+        }
+        gh.StartCoroutine(WatchIntroduction());
         GameBoot.LeaveMainMenu(gh);
+        Assert.Equal(shown.Order(), shown);
+        Assert.Contains(shown, n => n > 0 && n < text.Length);
+        Assert.Equal(text.Length, shown.Last());
         PlayerLoopRunner.RunFrames(120); // past the menu's pull back to its platform
         Assert.False(menu.inMainMenu);
         Assert.True(ES3.Load("has_seen_intro_sequence", false, gh.e3Settings));
