@@ -39,8 +39,10 @@ public static partial class FirstScene
         Click(NewButton("ButtonClose", menu.creditsPanel.transform), menu.CloseCreditsClicked);
         menu.creditsPanel.SetActive(false);
         // The introduction shown after the first start: its bubble's text, written out letter by letter.
-        menu.introductionScreen = Fill(New("IntroductionScreen", prefabs).AddComponent<IntroductionScreenUI>()).gameObject;
-        menu.introductionScreen.GetComponent<IntroductionScreenUI>().pressTriggerToContinue.SetActive(false);
+        var intro = Fill(New("IntroductionScreen", prefabs).AddComponent<IntroductionScreenUI>());
+        menu.introductionScreen = intro.gameObject;
+        intro.txtText.text = "Introduction.";
+        intro.pressTriggerToContinue.SetActive(false);
 
         // The save-slot button carries its own label: the menu writes it while the menu is closed (inactive).
         menu.buttonSaveSlot = New("ButtonSaveSlot", menu.transform);
@@ -145,8 +147,8 @@ public static partial class FirstScene
         settings.sliderSeatedModeOffset = SettingsSliderFor(New("Slider", New("SeatedModeOffset", settings.transform).transform), settings, "seated_mode_offset", 0, 100);
         settings.sliderDeadzoneMin = SettingsSliderFor(New("Slider", New("DeadzoneMin", settings.transform).transform), settings, "deadzone_min", 0, 1, false);
         // The hold-angle sliders are the rows' templates, whose copies the code names after their weapons.
-        settings.sliderPrimaryHoldAngle = settings.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
-        settings.sliderSecondaryHoldAngle = settings.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>();
+        settings.sliderPrimaryHoldAngle = settings.primaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>(true);
+        settings.sliderSecondaryHoldAngle = settings.secondaryHoldAngleSettingsGroup.GetComponentInChildren<SettingsSlider>(true);
         var angles = New("Angles", New("SnapTurn", settings.transform).transform).transform;
         (settings.btnSnapTurn20, settings.btnSnapTurn30, settings.btnSnapTurn45, settings.btnSnapTurn60, settings.btnSnapTurn90) =
             (NewButton("SnapTurn20", angles), NewButton("SnapTurn30", angles), NewButton("SnapTurn45", angles), NewButton("SnapTurn60", angles), NewButton("SnapTurn90", angles));

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -19,7 +21,23 @@ public class MenuTests
         Press(GameBoot.Button(menu, "ButtonClose"));
         Assert.False(menu.creditsPanel.activeSelf);
 
+        // The introduction writes out its text letter by letter, to its end.
+        string text = null;
+        var shown = new List<int>();
+        IEnumerator WatchIntroduction()
+        {
+            for (;;)
+            {
+                var intro = Object.FindAnyObjectByType<IntroductionScreenUI>();
+                if (intro != null) { text = intro.txtText.text; shown.Add(intro.txtText.maxVisibleCharacters); }
+                yield return null;
+            }
+        }
+        gh.StartCoroutine(WatchIntroduction());
         GameBoot.LeaveMainMenu(gh);
+        Assert.Equal(shown.Order(), shown);
+        Assert.Contains(shown, n => n > 0 && n < text.Length);
+        Assert.Equal(text.Length, shown.Last());
         PlayerLoopRunner.RunFrames(120); // past the menu's pull back to its platform
         Assert.False(menu.inMainMenu);
         Assert.True(ES3.Load("has_seen_intro_sequence", false, gh.e3Settings));
@@ -50,6 +68,14 @@ public class MenuTests
         var s = gh.mainMenu.settingsObject;
         Press(s.buttonTabs[1]);
         Assert.Equal(new[] { false, true, false }, s.tabs.Select(t => t.activeSelf));
+        // Every slider the settings show moves its own setting, the weapons' hold angles among them.
+        foreach (var slider in s.GetComponentsInChildren<SettingsSlider>())
+        {
+            slider.GetComponent<Slider>().value = 1;
+            Assert.True(s.settings.TryGetValue(slider.settingName ?? "", out var value) && value == "1", slider.name);
+        }
+        Slider HoldAngle(Settings settings) => settings.settingsCombatGroup.Find("secondary_hold_angle_settings_swordknife").GetComponentInChildren<Slider>();
+        HoldAngle(s).value = -30;
         Press(s.btnSnapTurn90);
         Press(s.btnPlayModeSeated);
         s.sliderMasterVolume.value = -10;
@@ -62,9 +88,9 @@ public class MenuTests
 
         GameBoot.LeaveMainMenu(gh); // the start button saves the settings
         s = GameBoot.Restart(folder).mainMenu.settingsObject;
-        Assert.Equal(("90", "seated", "-10", "-5", "-25"), (s.settings["snap_turn_angle"], s.settings["play_mode"],
-            s.settings["master_volume"], s.settings["music_volume"], s.settings["sfx_volume"]));
-        Assert.Equal(-10f, s.sliderMasterVolume.value);
+        Assert.Equal(("90", "seated", "-10", "-5", "-25", "-30"), (s.settings["snap_turn_angle"], s.settings["play_mode"],
+            s.settings["master_volume"], s.settings["music_volume"], s.settings["sfx_volume"], s.settings["secondary_hold_angle_swordknife"]));
+        Assert.Equal((-10f, -30f), (s.sliderMasterVolume.value, HoldAngle(s).value));
     }
 
     [Fact]
