@@ -89,7 +89,9 @@ public static partial class FirstScene
         var relic = ItemWithMesh(id, "Relic_" + id, prefabs);
         relic.AddComponent<ADVRDynamicNetworkTransform>();
         var upgrade = relic.AddComponent<ItemUpgrade>();
-        (upgrade.isGrabbable, upgrade.isUsable, upgrade.pickupSound, upgrade.forceSpawn) = (true, true, Sounds.ITEM_UPGRADE_PICKUP, "");
+        // Taken with the hand's use (the trigger), not held: a grab would drop it from the hand's highlight first, and its
+        // use takes only the hand's closest highlighted item.
+        (upgrade.isUsable, upgrade.pickupSound, upgrade.forceSpawn) = (true, Sounds.ITEM_UPGRADE_PICKUP, "");
         return upgrade;
     }
 

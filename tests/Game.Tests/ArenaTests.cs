@@ -34,9 +34,10 @@ public class ArenaTests
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.networkedStuffLeftToPickUp == 1 && Object.FindAnyObjectByType<SaveAndQuit>() != null, 600), "no relic step");
         Assert.Equal("relics_1", arena.networkedCurrentGuid.Value);
 
-        // Taking one of the podests' items (the hand's grip on it: food, bottles and relics alike) ends the step: the graph's second wave spawns.
+        // Taking one of the podests' items with the hand (the trigger grabs food and bottles and takes a relic) ends the
+        // step: the graph's second wave spawns.
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.PodestObjects.Count(o => o != null) == 2, 600), "the podests hold no items");
-        arena.podestGroupArenas.PodestObjects.First(o => o != null).GetComponent<BaseInteract>().OnGripStartRight(new UnityEngine.InputSystem.InputAction.CallbackContext());
+        ItemTests.TouchAndPressTrigger(gh, arena.podestGroupArenas.PodestObjects.First(o => o != null));
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentGuid.Value == "wave_2" && Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the second wave did not start");
     }
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using static GameBoot;
 
@@ -22,6 +23,14 @@ public class ItemTests
         return room;
     }
 
+    /// <summary>The player's right hand touches the object (the engine's trigger message for the hand's interact
+    /// collider) and its trigger is pressed: on the default index preset the trigger both grabs and uses.</summary>
+    internal static void TouchAndPressTrigger(GameHandler gh, Component touched)
+    {
+        touched.SendMessage("OnTriggerEnter", gh.playerController.rightHand.handInteractCollider);
+        gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Performed);
+    }
+
     static ItemUpgrade[] Relics(GameHandler gh, RoomCreator.RoomFile room) =>
         Spawned<ItemUpgrade>().Where(r => gh.currentWorldGenerator.GetRoomAtRealPos(r.transform.position) == room).OrderBy(r => r.transform.position.x).ToArray();
 
@@ -35,7 +44,7 @@ public class ItemTests
         Assert.Equal("vitality_charm", relic.rolledItem.id);
         int maxHealth = gh.playerLiving.MaxHealth;
 
-        relic.OnUseStartRight(default); // the hand's use button on it
+        TouchAndPressTrigger(gh, relic);
         PlayerLoopRunner.RunFrames(5);
 
         Assert.Equal(maxHealth + 2, gh.playerLiving.MaxHealth);
@@ -57,7 +66,7 @@ public class ItemTests
         var horn = offered.Single(r => r.rolledItem.id == "war_horn");
         var other = offered.Single(r => r != horn);
 
-        horn.OnUseStartRight(default); // the hand's use button on it
+        TouchAndPressTrigger(gh, horn);
         PlayerLoopRunner.RunFrames(90);
 
         Assert.True(other == null, "the other relic did not wither away");
@@ -87,7 +96,7 @@ public class ItemTests
             (_, no) => no.GetComponent<JournalPageItem>().networkedJournalId = 1).GetComponent<JournalPageItem>();
         PlayerLoopRunner.RunFrames(5);
 
-        page.OnUseStartRight(default); // the hand's use button on it
+        TouchAndPressTrigger(gh, page);
         Assert.True(PlayerLoopRunner.RunUntil(() => page == null, 120), "the page was not taken");
         gh.EndRun(false);
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE, 3000), "the run did not end");
@@ -109,7 +118,7 @@ public class ItemTests
         var part = Assert.Single(Spawned<WeaponUnlockItem>()).GetComponent<ItemUpgrade>();
         Assert.Equal("upg_crossbow_pickup", part.rolledItem.id);
 
-        part.OnUseStart(); // the hand's use button on it
+        TouchAndPressTrigger(gh, part);
         gh.EndRun(false);
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE && Object.FindAnyObjectByType<UIPrepareRun>() != null, 3000), "the run did not end");
 
