@@ -39,12 +39,14 @@ public static partial class FirstScene
     }
 
     /// <summary>The arena's floor tile: its ground, wall, pit, raised-ground and spike pieces, each a blank placeholder
-    /// (the animated ones with their Animator, the ground with its collider).</summary>
+    /// (the animated ones with their Animator; the ground and the raised ground each a floor over the whole tile, its top
+    /// at the tile's origin).</summary>
     static GameObject CreateArenaTile(Transform parent)
     {
         var tile = New("ArenaUniversalTile", parent).AddComponent<ArenaUniversalTile>();
         FillSceneReferences(tile, false);
-        tile.groundShape.AddComponent<BoxCollider>();
+        Ground(tile.groundShape, 4);
+        Ground(tile.raisedGroundShape, 4);
         foreach (var shape in new[] { tile.groundShape, tile.spikesShape, tile.raisedGroundShape }) shape.AddComponent<Animator>();
         return tile.gameObject;
     }

@@ -8,6 +8,7 @@ public class ArenaTests
     public void ArenaRunFromTheHomeBasePanelShapesTheArenaRunsItsFirstWaveAndGoesOnToItsRelicStepAndItsSecondWave()
     {
         var gh = GameBoot.Boot();
+        GameBoot.LeaveMainMenu(gh);
         GameBoot.Button(Object.FindAnyObjectByType<UIPrepareArena>(), "ButtonStart").onClick.Invoke();
 
         Assert.True(PlayerLoopRunner.RunUntil(() => ArenaManager.INSTANCE != null, 3000), "the arena was not generated");
@@ -21,6 +22,8 @@ public class ArenaTests
         var enemies = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None);
         Assert.Equal(new[] { "enemy_og_bat", "enemy_og_wight" }, enemies.Select(e => e.livingId).OrderBy(id => id));
         var tiles = Object.FindObjectsByType<ArenaUniversalTile>(FindObjectsSortMode.None);
+        void OnTheFloor() => Assert.Equal(tiles[0].transform.position.y, gh.playerController.transform.position.y, 2); // the player stands on the tiles' ground
+        OnTheFloor();
         Assert.Equal(4, tiles.Count(t => t.GetCustomRule() == "corner"));
         Assert.All(tiles, t => Assert.Equal(t.GetCustomRule() == "corner" ? ArenaUniversalTile.TILE_SHAPE.RAISED_GROUND : ArenaUniversalTile.TILE_SHAPE.GROUND, t.currentTileShape));
 
@@ -29,6 +32,7 @@ public class ArenaTests
         foreach (var enemy in enemies) enemy.DoHit(null, -1, DamageType.BASE_DEFAULT, enemy.transform.position);
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentWave == 1, 600), "the wave did not end");
         Assert.Equal(2, arena.networkedCurrentKills);
+        OnTheFloor();
 
         // The graph's next step: a relic to take from the podests, with the arena's Save and Quit beside them.
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.networkedStuffLeftToPickUp == 1 && Object.FindAnyObjectByType<SaveAndQuit>() != null, 600), "no relic step");
@@ -39,6 +43,7 @@ public class ArenaTests
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.PodestObjects.Count(o => o != null) == 2, 600), "the podests hold no items");
         ItemTests.TouchAndPressTrigger(gh, arena.podestGroupArenas.PodestObjects.First(o => o != null));
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentGuid.Value == "wave_2" && Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the second wave did not start");
+        OnTheFloor();
     }
 
     [Fact]
