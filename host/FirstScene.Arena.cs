@@ -21,6 +21,7 @@ public static partial class FirstScene
         JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "gamedata", "world", "arena", "wave_graph.json")), arena.waveGraph);
         arena.regionChanges = new[] { new ArenaManager.RegionChange { floor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE } };
         arena.enemySpawnObject = generator.enemySpawnPositionPrefab;
+        arena.soundSpawnWave = Sounds.MONSTER_SPAWN; // a wave's start: its monsters come
         arena.podestGroupArenas = CreatePodestGroup(manager.transform);
         FillSceneReferences(arena, false);
         return go;

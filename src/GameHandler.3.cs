@@ -359,7 +359,7 @@ public partial class GameHandler : MonoBehaviour
     /// Places the instance at the parent's position and rotation, under the parent. Every spawn
     /// here is immediate, so prewarm has nothing left to do.
     /// </summary>
-    public GameObject QueueInstantiate(GameObject prefab, Transform parent, bool networked = false, NetworkRunner.OnBeforeSpawned beforeSpawned = null, bool prewarm = false)
+    public GameObject QueueInstantiate(GameObject prefab, Transform parent, bool networked = true, NetworkRunner.OnBeforeSpawned beforeSpawned = null, bool prewarm = false)
     {
         return InstantiateObject(prefab, parent.position, parent.rotation, parent, beforeSpawned, networked);
     }

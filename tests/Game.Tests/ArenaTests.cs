@@ -17,7 +17,9 @@ public class ArenaTests
         Assert.Equal(DUNGEON_FLOOR.ARENA, generator.worldGeneratorFloor);
         Assert.Same(generator.GetRoomAtRealPos(arena.transform.position), generator.GetRoomAtRealPos(gh.playerController.transform.position));
 
-        // The first wave of gamedata/world/arena/wave_graph.json raises the arena room's corner tiles and spawns a wight and a bat.
+        // The first wave of gamedata/world/arena/wave_graph.json starts with its sound, raises the arena room's corner tiles and spawns a wight and a bat.
+        var waveSound = AudioManager.INSTANCE.soundDict[arena.soundSpawnWave].sounds[0];
+        Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Any(s => s.isPlaying && s.clip == waveSound), 3000), "the first wave did not sound");
         Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the first wave did not spawn");
         var enemies = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None);
         Assert.Equal(new[] { "enemy_og_bat", "enemy_og_wight" }, enemies.Select(e => e.livingId).OrderBy(id => id));
@@ -39,10 +41,11 @@ public class ArenaTests
         Assert.Equal("relics_1", arena.networkedCurrentGuid.Value);
 
         // Taking one of the podests' items with the hand (the trigger grabs food and bottles and takes a relic) ends the
-        // step: the graph's second wave spawns.
+        // step: the graph's second wave spawns, and the Save and Quit is gone while it runs.
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.PodestObjects.Count(o => o != null) == 2, 600), "the podests hold no items");
         ItemTests.TouchAndPressTrigger(gh, arena.podestGroupArenas.PodestObjects.First(o => o != null));
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentGuid.Value == "wave_2" && Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the second wave did not start");
+        Assert.Null(Object.FindAnyObjectByType<SaveAndQuit>());
         OnTheFloor();
     }
 
