@@ -28,7 +28,7 @@ public static partial class FirstScene
         mesh.sourceMaterial = mesh.sourceMaterialTransparent = new Material(default(Shader));
         var item = saveAndQuit.AddComponent<SaveAndQuit>();
         item.meshCreator = mesh;
-        item.isUsable = true;
+        (item.isUsable, item.saveAndQuitDisabledTranslationId, item.saveAndQuitDisabledEasterEggTranslationId) = (true, "save_and_quit_disabled", "save_and_quit_disabled_easter_egg");
         var arena = prefabs.GetComponentInChildren<ArenaManager>(true); // the arena offers the same item between its waves
         UnityEngine.Object.DestroyImmediate(arena.saveAndQuitPrefab);
         arena.saveAndQuitPrefab = saveAndQuit;

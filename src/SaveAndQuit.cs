@@ -38,7 +38,7 @@ public class SaveAndQuit : ItemBase, IAfterSpawned
     public string saveAndQuitDisabledEasterEggTranslationId;
     public string onePlayerMultiplayerSavingDisabledTranslationId;
     public string noSaveSlotAvailableTranslationId;
-    [Networked]
+    [Networked, OnChangedRender(nameof(OnDisabledStateChanged))]
     public bool Disabled { get; set; }
     public override void Spawned()
     {

@@ -108,6 +108,25 @@ public class RunTests
     }
 
     [Fact]
+    public void SaveAndQuitUsedAfterThePlayerLeftTheStartRoomOnlySaysThatItIsDisabled()
+    {
+        var gh = GameBoot.Boot();
+        var generator = GameBoot.StartRunFromMenu(gh, "17");
+        var saveAndQuit = Object.FindAnyObjectByType<SaveAndQuit>();
+        gh.TeleportTo(generator.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.ITEM).GetWorldPosBase() + new Vector3(6, 0, 6)); // on into the item room
+        PlayerLoopRunner.RunFrames(60);
+        gh.TeleportTo(saveAndQuit.transform.position); // and back to the start room's Save and Quit
+
+        ItemTests.TouchAndPressTrigger(gh, saveAndQuit);
+        PlayerLoopRunner.RunFrames(120);
+
+        Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
+        Assert.False(gh.runSaveManager.IsSaving);
+        Assert.False(RunSaveManager.DoesSavedRunExist(SavedGameMode.RegularDungeon, 0));
+        Assert.Contains(gh.itemHighlightInfoRight.itemHighlightInfoBasic.itemName.text, new[] { "Saving is only possible at the start of the dungeon.", "Too late to save now." });
+    }
+
+    [Fact]
     public void TheChosenCombosButtonShowsThePlayersName()
     {
         var gh = GameBoot.Boot();
