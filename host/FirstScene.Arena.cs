@@ -21,6 +21,7 @@ public static partial class FirstScene
         JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "gamedata", "world", "arena", "wave_graph.json")), arena.waveGraph);
         arena.regionChanges = new[] { new ArenaManager.RegionChange { floor = DUNGEON_FLOOR.OVERGROWN_GATEHOUSE } };
         arena.enemySpawnObject = generator.enemySpawnPositionPrefab;
+        arena.soundSpawnWave = Sounds.MONSTER_SPAWN; // a wave's start: its monsters come
         arena.podestGroupArenas = CreatePodestGroup(manager.transform);
         FillSceneReferences(arena, false);
         return go;
@@ -39,12 +40,14 @@ public static partial class FirstScene
     }
 
     /// <summary>The arena's floor tile: its ground, wall, pit, raised-ground and spike pieces, each a blank placeholder
-    /// (the animated ones with their Animator, the ground with its collider).</summary>
+    /// (the animated ones with their Animator; the ground and the raised ground each a floor over the whole tile, its top
+    /// at the tile's origin).</summary>
     static GameObject CreateArenaTile(Transform parent)
     {
         var tile = New("ArenaUniversalTile", parent).AddComponent<ArenaUniversalTile>();
         FillSceneReferences(tile, false);
-        tile.groundShape.AddComponent<BoxCollider>();
+        Ground(tile.groundShape, 4);
+        Ground(tile.raisedGroundShape, 4);
         foreach (var shape in new[] { tile.groundShape, tile.spikesShape, tile.raisedGroundShape }) shape.AddComponent<Animator>();
         return tile.gameObject;
     }

@@ -28,7 +28,7 @@ public static partial class FirstScene
         mesh.sourceMaterial = mesh.sourceMaterialTransparent = new Material(default(Shader));
         var item = saveAndQuit.AddComponent<SaveAndQuit>();
         item.meshCreator = mesh;
-        item.isUsable = true;
+        (item.isUsable, item.saveAndQuitDisabledTranslationId, item.saveAndQuitDisabledEasterEggTranslationId) = (true, "save_and_quit_disabled", "save_and_quit_disabled_easter_egg");
         var arena = prefabs.GetComponentInChildren<ArenaManager>(true); // the arena offers the same item between its waves
         UnityEngine.Object.DestroyImmediate(arena.saveAndQuitPrefab);
         arena.saveAndQuitPrefab = saveAndQuit;
@@ -89,7 +89,9 @@ public static partial class FirstScene
         var relic = ItemWithMesh(id, "Relic_" + id, prefabs);
         relic.AddComponent<ADVRDynamicNetworkTransform>();
         var upgrade = relic.AddComponent<ItemUpgrade>();
-        (upgrade.isGrabbable, upgrade.isUsable, upgrade.pickupSound, upgrade.forceSpawn) = (true, true, Sounds.ITEM_UPGRADE_PICKUP, "");
+        // Taken with the hand's use (the trigger), not held: a grab would drop it from the hand's highlight first, and its
+        // use takes only the hand's closest highlighted item.
+        (upgrade.isUsable, upgrade.pickupSound, upgrade.forceSpawn) = (true, Sounds.ITEM_UPGRADE_PICKUP, "");
         return upgrade;
     }
 
