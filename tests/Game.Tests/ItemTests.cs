@@ -113,7 +113,7 @@ public class ItemTests
         Assert.False(Crossbow().GetComponent<UnityEngine.UI.Button>().interactable);
         GameHandler.SaveInt(SaveKeys.CROSSBOW_PARTS_PICKUP_COUNT, SaveKeys.MAXIMUM_CROSSBOW_PARTS - 1);
         GameHandler.SaveBool("talked_to_scrying_glass", true); // podests offer weapon parts once the glass was talked to
-        Random.InitState(2); // the podest's roll for a weapon part (one in two) comes up
+        Random.InitState(1); // the podest's roll for a weapon part (one in two) comes up
         var room = StartRunInItemRoom(gh, false);
         var part = Assert.Single(Spawned<WeaponUnlockItem>()).GetComponent<ItemUpgrade>();
         Assert.Equal("upg_crossbow_pickup", part.rolledItem.id);
