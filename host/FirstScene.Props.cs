@@ -7,8 +7,9 @@ public static partial class FirstScene
 {
     static void CreateProps(Transform prefabs)
     {
-        // The moving spikes rise and sink on their own timer; their collider hurts while they are up.
-        var moving = Networked(Objects.SPIKES_MOVING, "SpikesMoving", prefabs);
+        // The moving spikes rise and sink on their own timer, a part that moves under the placed object; their collider
+        // hurts while they are up.
+        var moving = New("Spikes", Networked(Objects.SPIKES_MOVING, "SpikesMoving", prefabs).transform);
         var spikes = moving.AddComponent<Spikes>();
         spikes.dmgCollider = Trigger(moving, Vector3.one);
         moving.AddComponent<DamageArea>();

@@ -43,9 +43,16 @@ public class PropTests
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
 
+        // The player stands on the corridor's floor where the spikes are; risen, they reach into the player's body.
         var spikes = In<Spikes>(generator, RoomTypes.CORRIDOR);
-        Assert.True(PlayerLoopRunner.RunUntil(() => spikes.dmgCollider.enabled, 600), "the spikes did not rise");
-        Hurts(gh, spikes);
+        Hurts(gh, spikes, () =>
+        {
+            PlayerLoopRunner.RunFrames(30);
+            Assert.True(PlayerLoopRunner.RunUntil(() => spikes.dmgCollider.enabled && spikes.transform.localPosition.y == 0, 600), "the spikes did not rise");
+            Assert.Equal(gh.playerController.transform.position.y, spikes.transform.position.y, 3);
+            Assert.True(spikes.dmgCollider.bounds.Intersects(Body(gh).bounds));
+            spikes.SendMessage("OnTriggerEnter", Body(gh));
+        });
         var singleSpike = In<SingleSpikeTrap>(generator, RoomTypes.CORRIDOR);
         Hurts(gh, singleSpike);
         Assert.True(singleSpike.GetComponent<Animator>().GetBool("up"));
