@@ -67,16 +67,17 @@ public static partial class FirstScene
         Breakable(Objects.PROP_POT, "Pot", prefabs, "pot");
         Breakable(Objects.PROP_CRATE, "Crate", prefabs, "crate").AddComponent<ChanceToDestroyOnSpawn>().probabilityToStay = 1;
 
-        // The chandelier hangs on its top chain; killed, the chain lets go and it falls.
+        // The chandelier's body hangs on its chain, whose top link is held; killed, the chain lets go and the body falls.
         var chandelierObject = Networked(Objects.PROP_CHANDELIER, "Chandelier", prefabs);
-        chandelierObject.AddComponent<Rigidbody>().isKinematic = true;
+        chandelierObject.AddComponent<Rigidbody>();
         chandelierObject.AddComponent<BoxCollider>();
         chandelierObject.tag = "DestroyProp";
         var chandelier = chandelierObject.AddComponent<Chandelier>();
         (chandelier.livingId, chandelier.MaxHealth) = (Objects.PROP_CHANDELIER, 1);
         chandelier.destroyOnDeath = false; // it falls, and goes when it lands
-        chandelier.topChain = New("TopChain", chandelierObject.transform).AddComponent<Rigidbody>();
+        chandelier.topChain = New("chain_top", chandelierObject.transform).AddComponent<Rigidbody>();
         chandelier.topChain.isKinematic = true;
+        chandelierObject.AddComponent<FixedJoint>().connectedBody = chandelier.topChain;
         chandelier.onGroundCollisionParticles = New("ChandelierImpact", prefabs);
         chandelier.chandelierLight = chandelierObject.AddComponent<Light>();
         chandelier.candleParticles = New("Candles", chandelierObject.transform).AddComponent<ParticleSystem>();

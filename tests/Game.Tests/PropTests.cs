@@ -111,20 +111,40 @@ public class PropTests
     static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>
         hand == gh.playerController.rightHand ? gh.playerController.InputActions.RightHand : gh.playerController.InputActions.LeftHand;
 
+    /// <summary>The player, standing at the given place, swings the run's sword (taken up with its hand's secondary button)
+    /// at the prop, as the tracked controller moves the hand; the engine reports the blade meeting the prop.</summary>
+    static void SwingSwordAt(GameHandler gh, LivingBase prop, Vector3 standAt)
+    {
+        var inventory = gh.inventory;
+        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
+        var sword = (SwordBase)inventory.currentPrimaryWeapon;
+        var hand = inventory.primaryWeaponHand;
+        if (!sword.IsEquipped)
+        {
+            Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
+            PlayerLoopRunner.Frame();
+            Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
+            PlayerLoopRunner.Frame();
+            Assert.Same(hand, sword.EquippedHand);
+        }
+        gh.TeleportTo(standAt);
+        var swing = hand.transform.position;
+        for (int i = 0; i < 40; i++)
+        {
+            swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
+            hand.transform.position = swing;
+            PlayerLoopRunner.Frame();
+        }
+        var collision = new Collision { collider = prop.GetComponent<Collider>() };
+        typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = prop.transform.position } });
+        sword.OnCollisionEnter(collision);
+    }
+
     [Fact]
     public void APotAndACrateOfTheEnemyRoomBreakUnderTheSwordAndDropTheirTables()
     {
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
-        var inventory = gh.inventory;
-        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
-        var sword = (SwordBase)inventory.currentPrimaryWeapon;
-        var hand = inventory.primaryWeaponHand;
-        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
-        PlayerLoopRunner.Frame();
-        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
-        PlayerLoopRunner.Frame();
-        Assert.Same(hand, sword.EquippedHand);
 
         // gamedata/droptables.json: the pot's table drops a coin, the crate's a pear.
         foreach (var (id, drop) in new[] { (Objects.PROP_POT, typeof(Coin)), (Objects.PROP_CRATE, typeof(ItemFood)) })
@@ -132,17 +152,7 @@ public class PropTests
             var prop = Object.FindObjectsByType<LivingBase>(FindObjectsSortMode.None).First(l => l.livingId == id && generator.GetRoomAtRealPos(l.transform.position)?.type == RoomTypes.ENEMY);
             var at = prop.transform.position;
             int drops = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Length;
-            gh.TeleportTo(at - Vector3.forward * 2);
-            var swing = hand.transform.position;
-            for (int i = 0; i < 40; i++) // a swing at the prop, as the tracked controller moves the hand
-            {
-                swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
-                hand.transform.position = swing;
-                PlayerLoopRunner.Frame();
-            }
-            var collision = new Collision { collider = prop.GetComponent<Collider>() };
-            typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = at } });
-            sword.OnCollisionEnter(collision);
+            SwingSwordAt(gh, prop, at - Vector3.forward * 2);
 
             Assert.True(PlayerLoopRunner.RunUntil(() => prop.isDead, 60), id + " did not break");
             var dropped = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Cast<Component>().ToList();
@@ -150,6 +160,33 @@ public class PropTests
             Assert.Contains(dropped, d => Vector3.Distance(d.transform.position, at) < 0.5f);
         }
         Assert.Equal(ItemFood.FOOD_TYPE.PEAR, Object.FindAnyObjectByType<ItemFood>().type);
+    }
+
+    [Fact]
+    public void TheCorridorsChandelierStruckByTheSwordFallsAndHurtsThePlayerWhereItLands()
+    {
+        var gh = GameBoot.Boot();
+        var chandelier = In<Chandelier>(StartRun(gh), RoomTypes.CORRIDOR);
+        var at = chandelier.transform.position;
+        var floor = GameBoot.Spawned<BoxCollider>().Single(c => c.name.StartsWith("ground") && c.bounds.Contains(new Vector3(at.x, c.bounds.center.y, at.z)));
+        SwingSwordAt(gh, chandelier, new Vector3(at.x, floor.bounds.max.y, at.z - 1)); // reaching up from under it
+        Assert.True(PlayerLoopRunner.RunUntil(() => chandelier.isDead, 60), "the chandelier was not struck down");
+        short health = gh.playerLiving.Health;
+
+        // Its chain has let go: nothing holds the body, which falls (as the engine's gravity moves it) onto the floor.
+        var body = chandelier.GetComponent<Rigidbody>();
+        Assert.False(chandelier.topChain.isKinematic || body.isKinematic || !body.useGravity);
+        while (chandelier.GetComponent<Collider>().bounds.min.y > floor.bounds.max.y)
+        {
+            body.linearVelocity += Vector3.down * 9.81f * PlayerLoopRunner.frameDeltaTime;
+            body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+            PlayerLoopRunner.Frame();
+        }
+        chandelier.SendMessage("OnCollisionEnter", new Collision { collider = floor });
+
+        Assert.True(gh.playerLiving.Health < health, "the landing chandelier did not hurt the player");
+        PlayerLoopRunner.Frame();
+        Assert.True(chandelier == null);
     }
 
     [Fact]

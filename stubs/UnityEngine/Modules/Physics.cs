@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine (Unity engine): the physics module (queries, colliders, rigidbodies, joints).
-// No physics world is simulated here: queries find nothing, no collision messages are sent, bodies keep what is set;
-// only a CharacterController stops on the colliders below it.
+// No physics world is simulated here: casts find nothing, no collision messages are sent, bodies keep what is set;
+// only a CharacterController stops on the colliders below it, and an overlap sphere finds the colliders whose bounds it meets.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -35,8 +36,25 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        // The enabled colliders of active objects on the mask's layers whose bounds meet the sphere; triggers too, unless
+        // told to ignore them (the project's queries hit triggers, Unity's default).
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = new List<Collider>();
+            foreach (var go in PlayerLoopRunner.s_GameObjects)
+                if (!go.m_Destroyed && go.activeInHierarchy && (layerMask & (1 << go.layer)) != 0)
+                    foreach (var c in go.GetComponents<Collider>())
+                        if (c.enabled && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) && c.bounds.SqrDistance(position) <= radius * radius)
+                            found.Add(c);
+            return found.ToArray();
+        }
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
+            int count = Math.Min(found.Length, results.Length);
+            Array.Copy(found, results, count);
+            return count;
+        }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
         public static void Simulate(float step) { }
     }
