@@ -121,6 +121,7 @@ public static partial class FirstScene
     {
         var enemy = New(id, parent);
         enemy.tag = "Enemy";
+        enemy.layer = LayerMask.NameToLayer(Layers.ENEMY); // what aims at enemies looks on their layer
         enemy.AddComponent<NetworkObject>();
         enemy.AddComponent<Rigidbody>();
         enemy.AddComponent<CapsuleCollider>();
@@ -141,7 +142,7 @@ public static partial class FirstScene
         ai.recognitionDistance = 12;
         ai.looseDistance = 16;
         var head = New("Head", enemy.transform); // its weak spot
-        head.tag = "Enemy";
+        (head.tag, head.layer) = ("Enemy", enemy.layer);
         head.transform.localPosition = Vector3.up * 1.6f;
         head.AddComponent<SphereCollider>().radius = 0.25f;
         head.AddComponent<DamageMultiplier>().multiplier = 2;

@@ -287,6 +287,25 @@ public class CombatTests
     }
 
     [Fact]
+    public void AKnucklesHeldTriggerAimsAtAnEnemyAheadAndOnReleaseBlinksThePlayerToItAndHitsIt()
+    {
+        var gh = GameBoot.Boot();
+        var inventory = StartRun(gh, "knuckles");
+        TakeUpPrimary(gh);
+        var head = gh.playerHeadset;
+        var enemy = SpawnEnemy(gh, head.position + head.forward * 6);
+
+        var trigger = Actions(gh, inventory.primaryWeaponHand).Trigger;
+        Press(trigger);
+        PlayerLoopRunner.RunFrames(40); // held past the aiming's build-up
+        var at = enemy.GetCenterInWorld();
+        Release(trigger);
+        PlayerLoopRunner.RunFrames(30);
+        Assert.Equal(1f, Vector3.Distance(head.position, at), 2); // the lunge stops 1 m short of it
+        Assert.True(enemy.Health < enemy.MaxHealth);
+    }
+
+    [Fact]
     public void AnAppleIsGrabbedWithTheHandThrownAndEatenToHeal()
     {
         var gh = GameBoot.Boot();
