@@ -43,8 +43,12 @@ public static partial class FirstScene
         blocks.doorMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = "door", possibleObjects = new[] { New("door", blocks.transform) } },
             new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.BOSS, possibleObjects = new[] { bossDoor } },
             new WorldGeneratorEvolved.GenerationDetails.DoorMapping { doorType = RoomTypes.LOCKED_LOOT, possibleObjects = new[] { LockedDoor(blocks.transform) } } };
+        var wall = New("wall", blocks.transform); // a tile's edge, facing into the tile: solid, static geometry
+        wall.layer = LayerMask.NameToLayer(Layers.STATIC);
+        var wallCollider = wall.AddComponent<BoxCollider>();
+        (wallCollider.size, wallCollider.center) = (new Vector3(4, 4, 0.2f), new Vector3(0, 2, -0.1f));
         blocks.wallMappings = new[] { new WorldGeneratorEvolved.GenerationDetails.WallMapping { wallType = "wall", wallHeights = new[] {
-            new WorldGeneratorEvolved.GenerationDetails.WallMapping.WallHeightDifferenceObject { height = 0, wallObject = New("wall", blocks.transform) } } } };
+            new WorldGeneratorEvolved.GenerationDetails.WallMapping.WallHeightDifferenceObject { height = 0, wallObject = wall } } } };
         details.baseGeneratorObjects = blocks;
         details.roomMappingsPrefab = New("RoomMappings", parent).AddComponent<RoomMapping>();
         details.roomMappingsPrefab.roomMappingEntries = new[] { "start", "enemy", "corridor", "transition", "deadend", "poi", "boss" }.Select(t => Mapping(t, "normal"))

@@ -112,7 +112,7 @@ public class PropTests
         hand == gh.playerController.rightHand ? gh.playerController.InputActions.RightHand : gh.playerController.InputActions.LeftHand;
 
     /// <summary>The player, standing at the given place, swings the run's sword (taken up with its hand's secondary button)
-    /// at the prop, as the tracked controller moves the hand; the engine reports the blade meeting the prop.</summary>
+    /// at the prop, as the tracked controller moves the hand; the engine reports the blade and the prop meeting, to each.</summary>
     static void SwingSwordAt(GameHandler gh, LivingBase prop, Vector3 standAt)
     {
         var inventory = gh.inventory;
@@ -138,6 +138,7 @@ public class PropTests
         var collision = new Collision { collider = prop.GetComponent<Collider>() };
         typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = prop.transform.position } });
         sword.OnCollisionEnter(collision);
+        prop.SendMessage("OnCollisionEnter", new Collision { collider = sword.GetComponent<Collider>() }, SendMessageOptions.DontRequireReceiver);
     }
 
     [Fact]
@@ -160,6 +161,29 @@ public class PropTests
             Assert.Contains(dropped, d => Vector3.Distance(d.transform.position, at) < 0.5f);
         }
         Assert.Equal(ItemFood.FOOD_TYPE.PEAR, Object.FindAnyObjectByType<ItemFood>().type);
+    }
+
+    [Fact]
+    public void TheEnemyRoomsMinecartStruckByTheSwordRollsOffAndBreaksOnTheWallItMeets()
+    {
+        var gh = GameBoot.Boot();
+        var minecart = In<Minecart>(StartRun(gh), RoomTypes.ENEMY);
+        var body = minecart.GetComponent<Rigidbody>();
+        SwingSwordAt(gh, minecart.GetComponent<LivingBase>(), minecart.transform.position - Vector3.forward * 2);
+        Assert.True(body.linearVelocity.magnitude > 5f, "the minecart was not launched");
+
+        // It rolls (as the engine moves it) until it meets a wall of the room.
+        var walls = GameBoot.Spawned<BoxCollider>().Where(c => c.name.StartsWith("wall")).ToArray();
+        Collider wall = null;
+        for (int i = 0; i < 120 && wall == null; i++)
+        {
+            body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+            PlayerLoopRunner.Frame();
+            wall = walls.FirstOrDefault(c => c.bounds.Intersects(minecart.GetComponent<Collider>().bounds));
+        }
+        Assert.NotNull(wall);
+        minecart.SendMessage("OnCollisionEnter", new Collision { collider = wall, relativeVelocity = body.linearVelocity });
+        Assert.True(PlayerLoopRunner.RunUntil(() => minecart == null || minecart.GetComponent<LivingBase>().isDead, 60), "the minecart did not break");
     }
 
     [Fact]

@@ -110,13 +110,22 @@ namespace UnityEngine
             Vector3 s = transform.lossyScale;
             return new Bounds(transform.TransformPoint(localCenter), new Vector3(Mathf.Abs(localSize.x * s.x), Mathf.Abs(localSize.y * s.y), Mathf.Abs(localSize.z * s.z)));
         }
+        // The world box that holds the shape's box turned with the object (a box or mesh turns; round shapes need not).
+        protected Bounds TurnedWorldBox(Vector3 localCenter, Vector3 localSize)
+        {
+            Bounds b = WorldBox(localCenter, localSize);
+            Quaternion r = transform.rotation;
+            Vector3 x = r * new Vector3(b.extents.x, 0f, 0f), y = r * new Vector3(0f, b.extents.y, 0f), z = r * new Vector3(0f, 0f, b.extents.z);
+            b.extents = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
+            return b;
+        }
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => WorldBox(center, size);
+        public override Bounds bounds => TurnedWorldBox(center, size);
     }
 
     public class SphereCollider : Collider
@@ -138,7 +147,7 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh != null ? WorldBox(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
+        public override Bounds bounds => sharedMesh != null ? TurnedWorldBox(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
     }
 
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
