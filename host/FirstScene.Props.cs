@@ -105,7 +105,9 @@ public static partial class FirstScene
         teleporter.AddComponent<SphereCollider>().isTrigger = true;
         teleporter.AddComponent<Teleporter>();
 
-        var water = Map(Objects.CLEAR_WATER, New("ClearWater", prefabs));
+        // The water's surface lies a metre above the floor where it is placed, its water under it down to the floor.
+        var water = New("Water", Map(Objects.CLEAR_WATER, New("ClearWater", prefabs)).transform);
+        water.transform.localPosition = Vector3.up;
         water.tag = "FishableWater";
         Trigger(water, new Vector3(4, 1, 4)).center = Vector3.down * 0.5f;
     }

@@ -356,18 +356,28 @@ public class CombatTests
         Release(Actions(gh, hand).Trigger);
         Assert.True(PlayerLoopRunner.RunUntil(() => rod.springJoint.maxDistance == rod.unpressedRodDist, 60), "the line did not pay out");
 
-        // The float is cast into the start room's fishable water (the engine would send OnTriggerStay);
-        // a catch bites between the rod's least and most waiting time, and hangs on the float.
+        // Standing at the start room's water, the player casts the float over it; it falls in as the engine's gravity
+        // moves it, the floor under the water holds it up, and the engine reports it in the water while they meet.
         var water = Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None).Single(c => c.CompareTag("FishableWater"));
-        rod.swimmer.position = water.transform.position + Vector3.down * 0.5f;
-        rod.swimmer.GetComponent<Rigidbody>().linearVelocity = Vector3.down;
+        float floor = gh.playerController.transform.position.y; // the start room's floor, where the player stands
+        gh.TeleportTo(new Vector3(water.bounds.center.x, floor, water.bounds.center.z - 3));
+        var body = rod.swimmer.GetComponent<Rigidbody>();
+        var ball = rod.swimmer.GetComponent<Collider>();
+        (body.position, body.linearVelocity) = (water.bounds.center + Vector3.up * 2, Vector3.zero);
         var food = Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None);
-        rod.swimmer.SendMessage("OnTriggerStay", water);
-        PlayerLoopRunner.RunFrames((int)(rod.minTimeUntilCatch / PlayerLoopRunner.frameDeltaTime) - 2);
-        Assert.Equal(food.Length, Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Length);
-        Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Length > food.Length,
-            (int)((rod.maxTimeUntilCatch - rod.minTimeUntilCatch) / PlayerLoopRunner.frameDeltaTime) + 4), "nothing was caught");
-        var caught = Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Except(food).Single();
+        float sunk = float.MaxValue;
+        for (int i = 0; i < (rod.maxTimeUntilCatch + 2) / PlayerLoopRunner.frameDeltaTime && Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Length == food.Length; i++)
+        {
+            body.linearVelocity += Vector3.down * 9.81f * PlayerLoopRunner.frameDeltaTime;
+            body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+            if (ball.bounds.min.y < floor) (body.position, body.linearVelocity) = (body.position + Vector3.up * (floor - ball.bounds.min.y), Vector3.zero);
+            if (body.position.y < water.transform.position.y) sunk = Mathf.Min(sunk, Time.time);
+            if (ball.bounds.Intersects(water.bounds)) rod.swimmer.SendMessage("OnTriggerStay", water);
+            PlayerLoopRunner.Frame();
+        }
+        // A catch bites between the rod's least and most waiting time after the float sank, and hangs on the float.
+        var caught = Assert.Single(Object.FindObjectsByType<ItemFood>(FindObjectsSortMode.None).Except(food));
+        Assert.InRange(Time.time - sunk, rod.minTimeUntilCatch, rod.maxTimeUntilCatch + 0.1f);
         Assert.Equal(ItemFood.FOOD_TYPE.APPLE, caught.type); // the fishing rod's table
         PlayerLoopRunner.Frame();
         Assert.Equal(rod.swimmer.position, caught.transform.position);
