@@ -7,8 +7,9 @@ public static partial class FirstScene
 {
     static void CreateProps(Transform prefabs)
     {
-        // The moving spikes rise and sink on their own timer; their collider hurts while they are up.
-        var moving = Networked(Objects.SPIKES_MOVING, "SpikesMoving", prefabs);
+        // The moving spikes rise and sink on their own timer, a part that moves under the placed object; their collider
+        // hurts while they are up.
+        var moving = New("Spikes", Networked(Objects.SPIKES_MOVING, "SpikesMoving", prefabs).transform);
         var spikes = moving.AddComponent<Spikes>();
         spikes.dmgCollider = Trigger(moving, Vector3.one);
         moving.AddComponent<DamageArea>();
@@ -66,16 +67,17 @@ public static partial class FirstScene
         Breakable(Objects.PROP_POT, "Pot", prefabs, "pot");
         Breakable(Objects.PROP_CRATE, "Crate", prefabs, "crate").AddComponent<ChanceToDestroyOnSpawn>().probabilityToStay = 1;
 
-        // The chandelier hangs on its top chain; killed, the chain lets go and it falls.
+        // The chandelier's body hangs on its chain, whose top link is held; killed, the chain lets go and the body falls.
         var chandelierObject = Networked(Objects.PROP_CHANDELIER, "Chandelier", prefabs);
-        chandelierObject.AddComponent<Rigidbody>().isKinematic = true;
+        chandelierObject.AddComponent<Rigidbody>();
         chandelierObject.AddComponent<BoxCollider>();
         chandelierObject.tag = "DestroyProp";
         var chandelier = chandelierObject.AddComponent<Chandelier>();
         (chandelier.livingId, chandelier.MaxHealth) = (Objects.PROP_CHANDELIER, 1);
         chandelier.destroyOnDeath = false; // it falls, and goes when it lands
-        chandelier.topChain = New("TopChain", chandelierObject.transform).AddComponent<Rigidbody>();
+        chandelier.topChain = New("chain_top", chandelierObject.transform).AddComponent<Rigidbody>();
         chandelier.topChain.isKinematic = true;
+        chandelierObject.AddComponent<FixedJoint>().connectedBody = chandelier.topChain;
         chandelier.onGroundCollisionParticles = New("ChandelierImpact", prefabs);
         chandelier.chandelierLight = chandelierObject.AddComponent<Light>();
         chandelier.candleParticles = New("Candles", chandelierObject.transform).AddComponent<ParticleSystem>();
@@ -103,7 +105,9 @@ public static partial class FirstScene
         teleporter.AddComponent<SphereCollider>().isTrigger = true;
         teleporter.AddComponent<Teleporter>();
 
-        var water = Map(Objects.CLEAR_WATER, New("ClearWater", prefabs));
+        // The water's surface lies a metre above the floor where it is placed, its water under it down to the floor.
+        var water = New("Water", Map(Objects.CLEAR_WATER, New("ClearWater", prefabs)).transform);
+        water.transform.localPosition = Vector3.up;
         water.tag = "FishableWater";
         Trigger(water, new Vector3(4, 1, 4)).center = Vector3.down * 0.5f;
     }

@@ -43,9 +43,16 @@ public class PropTests
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
 
+        // The player stands on the corridor's floor where the spikes are; risen, they reach into the player's body.
         var spikes = In<Spikes>(generator, RoomTypes.CORRIDOR);
-        Assert.True(PlayerLoopRunner.RunUntil(() => spikes.dmgCollider.enabled, 600), "the spikes did not rise");
-        Hurts(gh, spikes);
+        Hurts(gh, spikes, () =>
+        {
+            PlayerLoopRunner.RunFrames(30);
+            Assert.True(PlayerLoopRunner.RunUntil(() => spikes.dmgCollider.enabled && spikes.transform.localPosition.y == 0, 600), "the spikes did not rise");
+            Assert.Equal(gh.playerController.transform.position.y, spikes.transform.position.y, 3);
+            Assert.True(spikes.dmgCollider.bounds.Intersects(Body(gh).bounds));
+            spikes.SendMessage("OnTriggerEnter", Body(gh));
+        });
         var singleSpike = In<SingleSpikeTrap>(generator, RoomTypes.CORRIDOR);
         Hurts(gh, singleSpike);
         Assert.True(singleSpike.GetComponent<Animator>().GetBool("up"));
@@ -104,20 +111,41 @@ public class PropTests
     static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>
         hand == gh.playerController.rightHand ? gh.playerController.InputActions.RightHand : gh.playerController.InputActions.LeftHand;
 
+    /// <summary>The player, standing at the given place, swings the run's sword (taken up with its hand's secondary button)
+    /// at the prop, as the tracked controller moves the hand; the engine reports the blade and the prop meeting, to each.</summary>
+    static void SwingSwordAt(GameHandler gh, LivingBase prop, Vector3 standAt)
+    {
+        var inventory = gh.inventory;
+        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
+        var sword = (SwordBase)inventory.currentPrimaryWeapon;
+        var hand = inventory.primaryWeaponHand;
+        if (!sword.IsEquipped)
+        {
+            Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
+            PlayerLoopRunner.Frame();
+            Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
+            PlayerLoopRunner.Frame();
+            Assert.Same(hand, sword.EquippedHand);
+        }
+        gh.TeleportTo(standAt);
+        var swing = hand.transform.position;
+        for (int i = 0; i < 40; i++)
+        {
+            swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
+            hand.transform.position = swing;
+            PlayerLoopRunner.Frame();
+        }
+        var collision = new Collision { collider = prop.GetComponent<Collider>() };
+        typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = prop.transform.position } });
+        sword.OnCollisionEnter(collision);
+        prop.SendMessage("OnCollisionEnter", new Collision { collider = sword.GetComponent<Collider>() }, SendMessageOptions.DontRequireReceiver);
+    }
+
     [Fact]
     public void APotAndACrateOfTheEnemyRoomBreakUnderTheSwordAndDropTheirTables()
     {
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
-        var inventory = gh.inventory;
-        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
-        var sword = (SwordBase)inventory.currentPrimaryWeapon;
-        var hand = inventory.primaryWeaponHand;
-        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
-        PlayerLoopRunner.Frame();
-        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
-        PlayerLoopRunner.Frame();
-        Assert.Same(hand, sword.EquippedHand);
 
         // gamedata/droptables.json: the pot's table drops a coin, the crate's a pear.
         foreach (var (id, drop) in new[] { (Objects.PROP_POT, typeof(Coin)), (Objects.PROP_CRATE, typeof(ItemFood)) })
@@ -125,17 +153,7 @@ public class PropTests
             var prop = Object.FindObjectsByType<LivingBase>(FindObjectsSortMode.None).First(l => l.livingId == id && generator.GetRoomAtRealPos(l.transform.position)?.type == RoomTypes.ENEMY);
             var at = prop.transform.position;
             int drops = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Length;
-            gh.TeleportTo(at - Vector3.forward * 2);
-            var swing = hand.transform.position;
-            for (int i = 0; i < 40; i++) // a swing at the prop, as the tracked controller moves the hand
-            {
-                swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
-                hand.transform.position = swing;
-                PlayerLoopRunner.Frame();
-            }
-            var collision = new Collision { collider = prop.GetComponent<Collider>() };
-            typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = at } });
-            sword.OnCollisionEnter(collision);
+            SwingSwordAt(gh, prop, at - Vector3.forward * 2);
 
             Assert.True(PlayerLoopRunner.RunUntil(() => prop.isDead, 60), id + " did not break");
             var dropped = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Cast<Component>().ToList();
@@ -143,6 +161,56 @@ public class PropTests
             Assert.Contains(dropped, d => Vector3.Distance(d.transform.position, at) < 0.5f);
         }
         Assert.Equal(ItemFood.FOOD_TYPE.PEAR, Object.FindAnyObjectByType<ItemFood>().type);
+    }
+
+    [Fact]
+    public void TheEnemyRoomsMinecartStruckByTheSwordRollsOffAndBreaksOnTheWallItMeets()
+    {
+        var gh = GameBoot.Boot();
+        var minecart = In<Minecart>(StartRun(gh), RoomTypes.ENEMY);
+        var body = minecart.GetComponent<Rigidbody>();
+        SwingSwordAt(gh, minecart.GetComponent<LivingBase>(), minecart.transform.position - Vector3.forward * 2);
+        Assert.True(body.linearVelocity.magnitude > 5f, "the minecart was not launched");
+
+        // It rolls (as the engine moves it) until it meets a wall of the room.
+        var walls = GameBoot.Spawned<BoxCollider>().Where(c => c.name.StartsWith("wall")).ToArray();
+        Collider wall = null;
+        for (int i = 0; i < 120 && wall == null; i++)
+        {
+            body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+            PlayerLoopRunner.Frame();
+            wall = walls.FirstOrDefault(c => c.bounds.Intersects(minecart.GetComponent<Collider>().bounds));
+        }
+        Assert.NotNull(wall);
+        minecart.SendMessage("OnCollisionEnter", new Collision { collider = wall, relativeVelocity = body.linearVelocity });
+        Assert.True(PlayerLoopRunner.RunUntil(() => minecart == null || minecart.GetComponent<LivingBase>().isDead, 60), "the minecart did not break");
+    }
+
+    [Fact]
+    public void TheCorridorsChandelierStruckByTheSwordFallsAndHurtsThePlayerWhereItLands()
+    {
+        var gh = GameBoot.Boot();
+        var chandelier = In<Chandelier>(StartRun(gh), RoomTypes.CORRIDOR);
+        var at = chandelier.transform.position;
+        var floor = GameBoot.Spawned<BoxCollider>().Single(c => c.name.StartsWith("ground") && c.bounds.Contains(new Vector3(at.x, c.bounds.center.y, at.z)));
+        SwingSwordAt(gh, chandelier, new Vector3(at.x, floor.bounds.max.y, at.z - 1)); // reaching up from under it
+        Assert.True(PlayerLoopRunner.RunUntil(() => chandelier.isDead, 60), "the chandelier was not struck down");
+        short health = gh.playerLiving.Health;
+
+        // Its chain has let go: nothing holds the body, which falls (as the engine's gravity moves it) onto the floor.
+        var body = chandelier.GetComponent<Rigidbody>();
+        Assert.False(chandelier.topChain.isKinematic || body.isKinematic || !body.useGravity);
+        while (chandelier.GetComponent<Collider>().bounds.min.y > floor.bounds.max.y)
+        {
+            body.linearVelocity += Vector3.down * 9.81f * PlayerLoopRunner.frameDeltaTime;
+            body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime;
+            PlayerLoopRunner.Frame();
+        }
+        chandelier.SendMessage("OnCollisionEnter", new Collision { collider = floor });
+
+        Assert.True(gh.playerLiving.Health < health, "the landing chandelier did not hurt the player");
+        PlayerLoopRunner.Frame();
+        Assert.True(chandelier == null);
     }
 
     [Fact]
