@@ -64,6 +64,7 @@ public static partial class FirstScene
         ghost.enemySpawnPosition = New("EnemySpawnPosition", parent);
         ghost.enemySpawnPosition.AddComponent<EnemySpawnPosition>();
         var adventurer = New("FallenAdventurer", ghostObject.transform);
+        adventurer.tag = "Enemy"; // weapons hit it
         adventurer.AddComponent<NetworkObject>(); // a networked body of its own inside the ghost
         ghost.fallenAdventurerAnimator = adventurer.AddComponent<Animator>();
         adventurer.AddComponent<Rigidbody>();

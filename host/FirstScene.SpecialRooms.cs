@@ -15,6 +15,8 @@ public static partial class FirstScene
         (ai.armorParts, ai.nonArmorColliders) = (Array.Empty<GameObject>(), Array.Empty<Collider>());
 
         var keeper = Networked(Objects.NPC_SHOPKEEPER, "Shopkeeper", parent);
+        keeper.tag = "DestroyProp"; // weapons hit it
+        keeper.AddComponent<Rigidbody>().isKinematic = true;
         keeper.AddComponent<CapsuleCollider>();
         var keeperLiving = keeper.AddComponent<LivingBase>();
         keeperLiving.livingId = Objects.NPC_SHOPKEEPER;
@@ -29,6 +31,8 @@ public static partial class FirstScene
 
         // The slot machine that trades a key for 5 coins; it shows once the acolyte's Jackpot Junction is bought.
         var gimmickObject = Networked(Objects.PROP_SHOPGIMMICK_5COINSFORKEY, Objects.PROP_SHOPGIMMICK_5COINSFORKEY, parent);
+        gimmickObject.tag = "DestroyProp"; // weapons hit it
+        gimmickObject.AddComponent<Rigidbody>().isKinematic = true;
         gimmickObject.AddComponent<BoxCollider>();
         gimmickObject.AddComponent<Animator>();
         gimmickObject.AddComponent<ADVRNetworkAnimator>();
@@ -57,6 +61,8 @@ public static partial class FirstScene
     static GameObject Chest(string id, string dropTable, Minimap.MinimapIconType icon, Transform parent)
     {
         var go = Networked(id, id, parent);
+        go.tag = "DestroyProp"; // weapons hit it open
+        go.AddComponent<Rigidbody>().isKinematic = true;
         go.AddComponent<Animator>();
         go.AddComponent<BoxCollider>();
         var chest = go.AddComponent<Chest>();
@@ -79,6 +85,7 @@ public static partial class FirstScene
         door.AddComponent<Animator>();
         var lockObject = New("Lock", door.transform);
         lockObject.AddComponent<NetworkObject>(); // a networked object of its own inside the door
+        lockObject.AddComponent<Rigidbody>().isKinematic = true; // an item's body, whose speed its bubble reads
         lockObject.AddComponent<BoxCollider>();
         lockObject.AddComponent<LivingBase>().MaxHealth = 1;
         var doorLock = lockObject.AddComponent<Lock>();

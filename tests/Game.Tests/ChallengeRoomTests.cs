@@ -113,7 +113,7 @@ public class ChallengeRoomTests
         Assert.True(adventurer.IsInvincible);
         Assert.True(PlayerLoopRunner.RunUntil(() => !adventurer.IsInvincible, 600), "its adventurer did not stand up");
 
-        adventurer.DoHit(null, 100, DamageType.BASE_DEFAULT, adventurer.transform.position);
+        for (int i = 0; i < 5 && !adventurer.isDead; i++) Strike(gh, adventurer); // the player's sword strikes it until it falls
         PlayerLoopRunner.Frame();
 
         Assert.True(adventurer.isDead);

@@ -78,6 +78,39 @@ public static class GameBoot
         return generator;
     }
 
+    /// <summary>The player strikes the target with the run's sword: takes it up with its hand's button (once), swings
+    /// that hand at the target from two steps before it, as the tracked controller moves the hand, and the engine reports
+    /// the blade meeting the target's collider.</summary>
+    public static void Strike(GameHandler gh, Component target)
+    {
+        var inventory = gh.inventory;
+        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
+        var sword = (SwordBase)inventory.currentPrimaryWeapon;
+        var hand = inventory.primaryWeaponHand;
+        if (sword.EquippedHand != hand)
+        {
+            var actions = gh.playerController.InputActions;
+            var button = (hand == gh.playerController.rightHand ? actions.RightHand : actions.LeftHand).SecondaryButton;
+            button.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+            PlayerLoopRunner.Frame();
+            button.Simulate(UnityEngine.InputSystem.InputActionPhase.Canceled);
+            PlayerLoopRunner.Frame();
+            Assert.Same(hand, sword.EquippedHand);
+        }
+        var at = target.transform.position;
+        gh.TeleportTo(at - Vector3.forward * 2);
+        var swing = hand.transform.position;
+        for (int i = 0; i < 40; i++)
+        {
+            swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
+            hand.transform.position = swing;
+            PlayerLoopRunner.Frame();
+        }
+        var collision = new Collision { collider = target.GetComponent<Collider>() };
+        typeof(Collision).GetField("contacts", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = at } });
+        sword.OnCollisionEnter(collision);
+    }
+
     public static T[] Spawned<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
     /// <summary>The object's button of that name, as the player points at it.</summary>

@@ -16,9 +16,6 @@ public class ShopRoomTests
     static T InRoom<T>(WorldGeneratorEvolved generator, string type) where T : Component =>
         Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(x => generator.GetRoomAtRealPos(x.transform.position)?.type == type);
 
-    // The player's weapon hit, as a swing delivers it.
-    static void Hit(LivingBase target) => target.DoHit(null, 5, DamageType.PLAYER_PRIMARY_KNOCKBACK, target.transform.position);
-
     [Fact]
     public void TheShopSellsItsItemForCoinsRefusingTooFewAndItsKeeperFightsWhenHit()
     {
@@ -47,7 +44,7 @@ public class ShopRoomTests
         Assert.Equal(0, gh.playerLiving.CurrentCash);
 
         var keeper = Object.FindAnyObjectByType<Shopkeeper>();
-        Hit(keeper.LivingBase);
+        GameBoot.Strike(gh, keeper);
         Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<AICorruptedShopkeeper>() != null, 20 * 60), "the keeper's fight did not start");
     }
 
@@ -62,12 +59,15 @@ public class ShopRoomTests
         var door = Object.FindObjectsByType<PrisonDoor>(FindObjectsSortMode.None).OrderBy(d => Vector3.Distance(d.transform.position, room.GetWorldPosBase())).First();
         var doorLock = door.correspondingLock;
         var hand = gh.playerController.rightHand;
+        var exceptions = new System.Collections.Generic.List<string>();
+        Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message + stack); };
         void UseLock()
         {
             doorLock.SendMessage("OnTriggerEnter", hand.handInteractCollider); // the hand touches the lock
             gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Performed);
             PlayerLoopRunner.Frame();
             gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Canceled);
+            doorLock.SendMessage("OnTriggerExit", hand.handInteractCollider); // and draws back
             PlayerLoopRunner.RunFrames(30);
         }
 
@@ -77,12 +77,11 @@ public class ShopRoomTests
         UseLock();
         Assert.True(door.closedCollider == null, "the key did not open the door");
         Assert.Equal(0, gh.playerLiving.CurrentKeys);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions)); // the lock's name bubble over the hand touching it again
 
         var chest = InRoom<Chest>(generator, RoomTypes.LOCKED_LOOT);
-        gh.TeleportTo(chest.transform.position + Vector3.back * 2, false);
-        PlayerLoopRunner.RunFrames(60);
         var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
-        Hit(chest);
+        GameBoot.Strike(gh, chest);
         PlayerLoopRunner.RunFrames(10);
         Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 3, 5); // the chest_default table's coins
     }
@@ -93,10 +92,8 @@ public class ShopRoomTests
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
         var chest = InRoom<Chest>(generator, RoomTypes.CHALLENGE_CHEST);
-        gh.TeleportTo(chest.transform.position + Vector3.back * 2, false);
-        PlayerLoopRunner.RunFrames(60);
         var enemies = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None);
-        Hit(chest);
+        GameBoot.Strike(gh, chest);
         PlayerLoopRunner.RunFrames(5 * 60); // the wave comes out one enemy a second
         var wave = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Except(enemies).ToArray();
         Assert.NotEmpty(wave);
@@ -116,13 +113,11 @@ public class ShopRoomTests
         gh.progressHandler.GetProgressById("jackpot_junction").OnBuy(); // bought as the insight shop's buy button records it
         var generator = StartRun(gh);
         var gimmick = InRoom<ShopGimmick>(generator, RoomTypes.SHOP);
-        gh.TeleportTo(gimmick.transform.position + Vector3.back * 2, false);
-        PlayerLoopRunner.RunFrames(60);
         Assert.True(gimmick.gameObject.activeSelf);
 
         gh.playerLiving.CurrentKeys += 1; // as a picked up key adds to it
         var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
-        Hit(gimmick.GetComponent<LivingBase>());
+        GameBoot.Strike(gh, gimmick);
         PlayerLoopRunner.RunFrames(90); // the machine works for 1.3 s
         Assert.Equal(0, gh.playerLiving.CurrentKeys);
         Assert.Equal(coins + 5, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
