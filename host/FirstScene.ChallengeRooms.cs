@@ -16,7 +16,10 @@ public static partial class FirstScene
         details.roomMappingsPrefab.roomMappingEntries = details.roomMappingsPrefab.roomMappingEntries.Append(Mapping(RoomTypes.SACRIFICE, "normal"))
             .Append(Mapping(RoomTypes.SEALED, "normal")).Append(Mapping(RoomTypes.LORE, "lore")).Append(Mapping(RoomTypes.GHOST, "id_1000")).ToArray();
         foreach (var forDeepness in details.specialRoomsForDeepnesses)
-            forDeepness.rooms = forDeepness.rooms.Append(new SpecialRoom { name = RoomTypes.SACRIFICE }).Append(new SpecialRoom { name = RoomTypes.SEALED }).ToArray();
+            forDeepness.rooms = forDeepness.rooms.Append(new SpecialRoom { name = RoomTypes.SACRIFICE }).ToArray();
+        // One sealed room a floor (every barrier answers any sealed room's start): in the boss's depth, whose one cluster holds it once.
+        var bossDepth = details.GetSpecialRoomsForDeepness(details.deepnessForEndRoom);
+        bossDepth.rooms = bossDepth.rooms.Append(new SpecialRoom { name = RoomTypes.SEALED }).ToArray();
 
         var barrier = New("MagicBarrier", parent);
         barrier.AddComponent<NetworkObject>();

@@ -34,12 +34,14 @@ public class ChallengeRoomTests
     }
 
     [Fact]
-    public void WithoutDevilishDealsNoStatueStandsInTheSacrificeRoom()
+    public void WithoutDevilishDealsNoStatueStandsInTheSacrificeRoomAndAFloorHoldsOneSealedRoom()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRunFromMenu(gh, "2");
+        var generator = StartRunFromMenu(gh, "23757");
         Assert.Contains(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.SACRIFICE);
         Assert.Empty(Spawned<SacrificeStatue>());
+        // This floor grew one in each depth, and every barrier closes for any sealed room's start.
+        Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.SEALED);
     }
 
     [Fact]
