@@ -115,10 +115,9 @@ public class ChallengeRoomTests
         Assert.True(adventurer.IsInvincible);
         Assert.True(PlayerLoopRunner.RunUntil(() => !adventurer.IsInvincible, 600), "its adventurer did not stand up");
 
-        for (int i = 0; i < 5 && !adventurer.isDead; i++) Strike(gh, adventurer); // the player's sword strikes it until it falls
+        StrikeDown(gh, adventurer); // the player's sword
         PlayerLoopRunner.Frame();
 
-        Assert.True(adventurer.isDead);
         var freed = Assert.Single(Spawned<SpeechbubbleNew>(), b => b.fileName == "speechbubble_ghost_id_1000");
         Assert.Equal("GhostFreed(Clone)", freed.transform.root.name);
     }

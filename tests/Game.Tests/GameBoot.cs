@@ -111,6 +111,13 @@ public static class GameBoot
         sword.OnCollisionEnter(collision);
     }
 
+    /// <summary>The player strikes the living with the sword until it falls.</summary>
+    public static void StrikeDown(GameHandler gh, LivingBase target)
+    {
+        for (int i = 0; i < 5 && !target.isDead; i++) Strike(gh, target);
+        Assert.True(target.isDead, target.name + " did not fall to the sword");
+    }
+
     public static T[] Spawned<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
     /// <summary>The object's button of that name, as the player points at it.</summary>

@@ -17,7 +17,7 @@ public class ShopRoomTests
         Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(x => generator.GetRoomAtRealPos(x.transform.position)?.type == type);
 
     [Fact]
-    public void TheShopSellsItsItemForCoinsRefusingTooFewAndItsKeeperFightsWhenHit()
+    public void TheShopSellsItsItemForTheCoinsOfTheClearedFloorRefusingTooFewAndItsKeeperFightsWhenHit()
     {
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
@@ -35,13 +35,33 @@ public class ShopRoomTests
             PlayerLoopRunner.Frame();
         }
 
-        gh.playerLiving.CurrentCash = item.PriceInShop - 1; // as coins picked up add to it
         TouchAndPress();
-        Assert.True(item.currentlyInShop);
-        gh.playerLiving.CurrentCash += 1;
+        Assert.True(item.currentlyInShop); // no coins yet
+
+        // The player clears the floor with the sword: each enemy room's pots and its enemies, who come when the player
+        // walks in; then walks over their drops, whose coins fly to the player's body (the engine moving them).
+        foreach (var room in generator.GetAllRoomsInWorld().Where(r => r.type == RoomTypes.ENEMY))
+        {
+            gh.TeleportTo(room.GetWorldPosBase() + new Vector3(4, 0, 4));
+            PlayerLoopRunner.RunFrames(120);
+            foreach (var living in GameBoot.Spawned<LivingBase>().Where(l => (l is EnemyBase || l.livingId == Objects.PROP_POT) && generator.GetRoomAtRealPos(l.transform.position) == room))
+                GameBoot.StrikeDown(gh, living);
+        }
+        PlayerLoopRunner.RunFrames(30);
+        foreach (var coin in GameBoot.Spawned<Coin>())
+        {
+            var body = coin.GetComponent<Rigidbody>();
+            gh.TeleportTo(coin.transform.position);
+            coin.SendMessage("OnTriggerStay", gh.playerLiving.livingTrigger);
+            Assert.True(PlayerLoopRunner.RunUntil(() => { if (coin) body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime; return coin == null; }, 300), "a coin was not picked up");
+        }
+        int cash = gh.playerLiving.CurrentCash;
+        Assert.True(cash >= item.PriceInShop, cash + " coins from the floor"); // gamedata/droptables.json: a pot's coin, an enemy's two
+
+        gh.TeleportTo(buyArea.transform.position + Vector3.back * 2, false);
         TouchAndPress();
         Assert.False(item.currentlyInShop);
-        Assert.Equal(0, gh.playerLiving.CurrentCash);
+        Assert.Equal(cash - item.PriceInShop, gh.playerLiving.CurrentCash);
 
         var keeper = Object.FindAnyObjectByType<Shopkeeper>();
         GameBoot.Strike(gh, keeper);
@@ -97,13 +117,13 @@ public class ShopRoomTests
         PlayerLoopRunner.RunFrames(5 * 60); // the wave comes out one enemy a second
         var wave = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Except(enemies).ToArray();
         Assert.NotEmpty(wave);
-        var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
-        foreach (var enemy in wave.Skip(1)) enemy.DoHit(null, 100, DamageType.PLAYER_PRIMARY_KNOCKBACK, enemy.transform.position);
+        int Loot() => Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Count(c => c.transform.position == chest.transform.position + Vector3.up * 0.5f); // where the wave's loot drops
+        foreach (var enemy in wave.Skip(1)) GameBoot.StrikeDown(gh, enemy);
         PlayerLoopRunner.RunFrames(10);
-        Assert.Equal(coins, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
-        wave[0].DoHit(null, 100, DamageType.PLAYER_PRIMARY_KNOCKBACK, wave[0].transform.position);
+        Assert.Equal(0, Loot());
+        GameBoot.StrikeDown(gh, wave[0]);
         PlayerLoopRunner.RunFrames(10);
-        Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 5, 8); // the challenge_chest table's coins
+        Assert.InRange(Loot(), 5, 8); // the challenge_chest table's coins
     }
 
     [Fact]

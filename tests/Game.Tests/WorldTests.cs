@@ -62,9 +62,9 @@ public class WorldTests
         PlayerLoopRunner.Frame();
 
         Assert.True(killed.isDead);
-        var drop = Assert.Single(Spawned<ItemFood>()); // the "enemy" table of gamedata/droptables.json: an apple
-        Assert.Equal(ItemFood.FOOD_TYPE.APPLE, drop.type);
-        Assert.Equal(killed.transform.position + Vector3.up * 0.05f, drop.transform.position);
+        var drops = Spawned<Coin>(); // the "enemy" table of gamedata/droptables.json: two coins
+        Assert.Equal(2, drops.Length);
+        Assert.All(drops, d => Assert.Equal(killed.transform.position + Vector3.up * 0.05f, d.transform.position));
     }
 
     [Fact]
