@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -109,15 +108,6 @@ public class PropTests
     {
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
-        var inventory = gh.inventory;
-        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
-        var sword = (SwordBase)inventory.currentPrimaryWeapon;
-        var hand = inventory.primaryWeaponHand;
-        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
-        PlayerLoopRunner.Frame();
-        Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
-        PlayerLoopRunner.Frame();
-        Assert.Same(hand, sword.EquippedHand);
 
         // gamedata/droptables.json: the pot's table drops a coin, the crate's a pear.
         foreach (var (id, drop) in new[] { (Objects.PROP_POT, typeof(Coin)), (Objects.PROP_CRATE, typeof(ItemFood)) })
@@ -125,17 +115,7 @@ public class PropTests
             var prop = Object.FindObjectsByType<LivingBase>(FindObjectsSortMode.None).First(l => l.livingId == id && generator.GetRoomAtRealPos(l.transform.position)?.type == RoomTypes.ENEMY);
             var at = prop.transform.position;
             int drops = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Length;
-            gh.TeleportTo(at - Vector3.forward * 2);
-            var swing = hand.transform.position;
-            for (int i = 0; i < 40; i++) // a swing at the prop, as the tracked controller moves the hand
-            {
-                swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
-                hand.transform.position = swing;
-                PlayerLoopRunner.Frame();
-            }
-            var collision = new Collision { collider = prop.GetComponent<Collider>() };
-            typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = at } });
-            sword.OnCollisionEnter(collision);
+            GameBoot.Strike(gh, prop); // a swing of the sword at the prop
 
             Assert.True(PlayerLoopRunner.RunUntil(() => prop.isDead, 60), id + " did not break");
             var dropped = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Cast<Component>().ToList();
