@@ -34,12 +34,14 @@ public class ChallengeRoomTests
     }
 
     [Fact]
-    public void WithoutDevilishDealsNoStatueStandsInTheSacrificeRoom()
+    public void WithoutDevilishDealsNoStatueStandsInTheSacrificeRoomAndAFloorHoldsOneSealedRoom()
     {
         var gh = GameBoot.Boot();
-        var generator = StartRunFromMenu(gh, "2");
+        var generator = StartRunFromMenu(gh, "23757");
         Assert.Contains(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.SACRIFICE);
         Assert.Empty(Spawned<SacrificeStatue>());
+        // This floor grew one in each depth, and every barrier closes for any sealed room's start.
+        Assert.Single(generator.GetAllRoomsInWorld(), r => r.type == RoomTypes.SEALED);
     }
 
     [Fact]
@@ -113,10 +115,9 @@ public class ChallengeRoomTests
         Assert.True(adventurer.IsInvincible);
         Assert.True(PlayerLoopRunner.RunUntil(() => !adventurer.IsInvincible, 600), "its adventurer did not stand up");
 
-        adventurer.DoHit(null, 100, DamageType.BASE_DEFAULT, adventurer.transform.position);
+        StrikeDown(gh, adventurer); // the player's sword
         PlayerLoopRunner.Frame();
 
-        Assert.True(adventurer.isDead);
         var freed = Assert.Single(Spawned<SpeechbubbleNew>(), b => b.fileName == "speechbubble_ghost_id_1000");
         Assert.Equal("GhostFreed(Clone)", freed.transform.root.name);
     }

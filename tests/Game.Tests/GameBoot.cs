@@ -78,6 +78,47 @@ public static class GameBoot
         return generator;
     }
 
+    /// <summary>The player strikes the target with the run's sword: takes it up with its hand's button (once), swings
+    /// that hand at the target from where the player stands (two steps before it, unless given), as the tracked
+    /// controller moves the hand, and the engine reports the blade and the target's collider meeting, to each.</summary>
+    public static void Strike(GameHandler gh, Component target, Vector3? standAt = null)
+    {
+        var inventory = gh.inventory;
+        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
+        var sword = (SwordBase)inventory.currentPrimaryWeapon;
+        var hand = inventory.primaryWeaponHand;
+        if (sword.EquippedHand != hand)
+        {
+            var actions = gh.playerController.InputActions;
+            var button = (hand == gh.playerController.rightHand ? actions.RightHand : actions.LeftHand).SecondaryButton;
+            button.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+            PlayerLoopRunner.Frame();
+            button.Simulate(UnityEngine.InputSystem.InputActionPhase.Canceled);
+            PlayerLoopRunner.Frame();
+            Assert.Same(hand, sword.EquippedHand);
+        }
+        var at = target.transform.position;
+        gh.TeleportTo(standAt ?? at - Vector3.forward * 2);
+        var swing = hand.transform.position;
+        for (int i = 0; i < 40; i++)
+        {
+            swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
+            hand.transform.position = swing;
+            PlayerLoopRunner.Frame();
+        }
+        var collision = new Collision { collider = target.GetComponent<Collider>() };
+        typeof(Collision).GetField("contacts", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = at } });
+        sword.OnCollisionEnter(collision);
+        target.SendMessage("OnCollisionEnter", new Collision { collider = sword.GetComponent<Collider>() }, SendMessageOptions.DontRequireReceiver);
+    }
+
+    /// <summary>The player strikes the living with the sword until it falls.</summary>
+    public static void StrikeDown(GameHandler gh, LivingBase target)
+    {
+        for (int i = 0; i < 5 && !target.isDead; i++) Strike(gh, target);
+        Assert.True(target.isDead, target.name + " did not fall to the sword");
+    }
+
     public static T[] Spawned<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
     /// <summary>The object's button of that name, as the player points at it.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -111,36 +110,6 @@ public class PropTests
     static PlayerInputAction.HandActions Actions(GameHandler gh, PlayerHand hand) =>
         hand == gh.playerController.rightHand ? gh.playerController.InputActions.RightHand : gh.playerController.InputActions.LeftHand;
 
-    /// <summary>The player, standing at the given place, swings the run's sword (taken up with its hand's secondary button)
-    /// at the prop, as the tracked controller moves the hand; the engine reports the blade and the prop meeting, to each.</summary>
-    static void SwingSwordAt(GameHandler gh, LivingBase prop, Vector3 standAt)
-    {
-        var inventory = gh.inventory;
-        Assert.True(PlayerLoopRunner.RunUntil(() => inventory.currentPrimaryWeapon, 60), "the run's sword was not spawned");
-        var sword = (SwordBase)inventory.currentPrimaryWeapon;
-        var hand = inventory.primaryWeaponHand;
-        if (!sword.IsEquipped)
-        {
-            Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Performed); // takes up the sword
-            PlayerLoopRunner.Frame();
-            Actions(gh, hand).SecondaryButton.Simulate(InputActionPhase.Canceled);
-            PlayerLoopRunner.Frame();
-            Assert.Same(hand, sword.EquippedHand);
-        }
-        gh.TeleportTo(standAt);
-        var swing = hand.transform.position;
-        for (int i = 0; i < 40; i++)
-        {
-            swing += Vector3.forward * 10 * PlayerLoopRunner.frameDeltaTime;
-            hand.transform.position = swing;
-            PlayerLoopRunner.Frame();
-        }
-        var collision = new Collision { collider = prop.GetComponent<Collider>() };
-        typeof(Collision).GetField("contacts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(collision, new[] { new ContactPoint { point = prop.transform.position } });
-        sword.OnCollisionEnter(collision);
-        prop.SendMessage("OnCollisionEnter", new Collision { collider = sword.GetComponent<Collider>() }, SendMessageOptions.DontRequireReceiver);
-    }
-
     [Fact]
     public void APotAndACrateOfTheEnemyRoomBreakUnderTheSwordAndDropTheirTables()
     {
@@ -153,7 +122,7 @@ public class PropTests
             var prop = Object.FindObjectsByType<LivingBase>(FindObjectsSortMode.None).First(l => l.livingId == id && generator.GetRoomAtRealPos(l.transform.position)?.type == RoomTypes.ENEMY);
             var at = prop.transform.position;
             int drops = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Length;
-            SwingSwordAt(gh, prop, at - Vector3.forward * 2);
+            GameBoot.Strike(gh, prop);
 
             Assert.True(PlayerLoopRunner.RunUntil(() => prop.isDead, 60), id + " did not break");
             var dropped = Object.FindObjectsByType(drop, FindObjectsSortMode.None).Cast<Component>().ToList();
@@ -169,7 +138,7 @@ public class PropTests
         var gh = GameBoot.Boot();
         var minecart = In<Minecart>(StartRun(gh), RoomTypes.ENEMY);
         var body = minecart.GetComponent<Rigidbody>();
-        SwingSwordAt(gh, minecart.GetComponent<LivingBase>(), minecart.transform.position - Vector3.forward * 2);
+        GameBoot.Strike(gh, minecart);
         Assert.True(body.linearVelocity.magnitude > 5f, "the minecart was not launched");
 
         // It rolls (as the engine moves it) until it meets a wall of the room.
@@ -193,7 +162,7 @@ public class PropTests
         var chandelier = In<Chandelier>(StartRun(gh), RoomTypes.CORRIDOR);
         var at = chandelier.transform.position;
         var floor = GameBoot.Spawned<BoxCollider>().Single(c => c.name.StartsWith("ground") && c.bounds.Contains(new Vector3(at.x, c.bounds.center.y, at.z)));
-        SwingSwordAt(gh, chandelier, new Vector3(at.x, floor.bounds.max.y, at.z - 1)); // reaching up from under it
+        GameBoot.Strike(gh, chandelier, new Vector3(at.x, floor.bounds.max.y, at.z - 1)); // reaching up from under it
         Assert.True(PlayerLoopRunner.RunUntil(() => chandelier.isDead, 60), "the chandelier was not struck down");
         short health = gh.playerLiving.Health;
 

@@ -16,11 +16,8 @@ public class ShopRoomTests
     static T InRoom<T>(WorldGeneratorEvolved generator, string type) where T : Component =>
         Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(x => generator.GetRoomAtRealPos(x.transform.position)?.type == type);
 
-    // The player's weapon hit, as a swing delivers it.
-    static void Hit(LivingBase target) => target.DoHit(null, 5, DamageType.PLAYER_PRIMARY_KNOCKBACK, target.transform.position);
-
     [Fact]
-    public void TheShopSellsItsItemForCoinsRefusingTooFewAndItsKeeperFightsWhenHit()
+    public void TheShopSellsItsItemForTheCoinsOfTheClearedFloorRefusingTooFewAndItsKeeperFightsWhenHit()
     {
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
@@ -38,16 +35,36 @@ public class ShopRoomTests
             PlayerLoopRunner.Frame();
         }
 
-        gh.playerLiving.CurrentCash = item.PriceInShop - 1; // as coins picked up add to it
         TouchAndPress();
-        Assert.True(item.currentlyInShop);
-        gh.playerLiving.CurrentCash += 1;
+        Assert.True(item.currentlyInShop); // no coins yet
+
+        // The player clears the floor with the sword: each enemy room's pots and its enemies, who come when the player
+        // walks in; then walks over their drops, whose coins fly to the player's body (the engine moving them).
+        foreach (var room in generator.GetAllRoomsInWorld().Where(r => r.type == RoomTypes.ENEMY))
+        {
+            gh.TeleportTo(room.GetWorldPosBase() + new Vector3(4, 0, 4));
+            PlayerLoopRunner.RunFrames(120);
+            foreach (var living in GameBoot.Spawned<LivingBase>().Where(l => (l is EnemyBase || l.livingId == Objects.PROP_POT) && generator.GetRoomAtRealPos(l.transform.position) == room))
+                GameBoot.StrikeDown(gh, living);
+        }
+        PlayerLoopRunner.RunFrames(30);
+        foreach (var coin in GameBoot.Spawned<Coin>())
+        {
+            var body = coin.GetComponent<Rigidbody>();
+            gh.TeleportTo(coin.transform.position);
+            coin.SendMessage("OnTriggerStay", gh.playerLiving.livingTrigger);
+            Assert.True(PlayerLoopRunner.RunUntil(() => { if (coin) body.position += body.linearVelocity * PlayerLoopRunner.frameDeltaTime; return coin == null; }, 300), "a coin was not picked up");
+        }
+        int cash = gh.playerLiving.CurrentCash;
+        Assert.True(cash >= item.PriceInShop, cash + " coins from the floor"); // gamedata/droptables.json: a pot's coin, an enemy's two
+
+        gh.TeleportTo(buyArea.transform.position + Vector3.back * 2, false);
         TouchAndPress();
         Assert.False(item.currentlyInShop);
-        Assert.Equal(0, gh.playerLiving.CurrentCash);
+        Assert.Equal(cash - item.PriceInShop, gh.playerLiving.CurrentCash);
 
         var keeper = Object.FindAnyObjectByType<Shopkeeper>();
-        Hit(keeper.LivingBase);
+        GameBoot.Strike(gh, keeper);
         Assert.True(PlayerLoopRunner.RunUntil(() => Object.FindAnyObjectByType<AICorruptedShopkeeper>() != null, 20 * 60), "the keeper's fight did not start");
     }
 
@@ -62,12 +79,15 @@ public class ShopRoomTests
         var door = Object.FindObjectsByType<PrisonDoor>(FindObjectsSortMode.None).OrderBy(d => Vector3.Distance(d.transform.position, room.GetWorldPosBase())).First();
         var doorLock = door.correspondingLock;
         var hand = gh.playerController.rightHand;
+        var exceptions = new System.Collections.Generic.List<string>();
+        Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message + stack); };
         void UseLock()
         {
             doorLock.SendMessage("OnTriggerEnter", hand.handInteractCollider); // the hand touches the lock
             gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Performed);
             PlayerLoopRunner.Frame();
             gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Canceled);
+            doorLock.SendMessage("OnTriggerExit", hand.handInteractCollider); // and draws back
             PlayerLoopRunner.RunFrames(30);
         }
 
@@ -77,12 +97,11 @@ public class ShopRoomTests
         UseLock();
         Assert.True(door.closedCollider == null, "the key did not open the door");
         Assert.Equal(0, gh.playerLiving.CurrentKeys);
+        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions)); // the lock's name bubble over the hand touching it again
 
         var chest = InRoom<Chest>(generator, RoomTypes.LOCKED_LOOT);
-        gh.TeleportTo(chest.transform.position + Vector3.back * 2, false);
-        PlayerLoopRunner.RunFrames(60);
         var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
-        Hit(chest);
+        GameBoot.Strike(gh, chest);
         PlayerLoopRunner.RunFrames(10);
         Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 3, 5); // the chest_default table's coins
     }
@@ -93,20 +112,18 @@ public class ShopRoomTests
         var gh = GameBoot.Boot();
         var generator = StartRun(gh);
         var chest = InRoom<Chest>(generator, RoomTypes.CHALLENGE_CHEST);
-        gh.TeleportTo(chest.transform.position + Vector3.back * 2, false);
-        PlayerLoopRunner.RunFrames(60);
         var enemies = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None);
-        Hit(chest);
+        GameBoot.Strike(gh, chest);
         PlayerLoopRunner.RunFrames(5 * 60); // the wave comes out one enemy a second
         var wave = Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Except(enemies).ToArray();
         Assert.NotEmpty(wave);
-        var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
-        foreach (var enemy in wave.Skip(1)) enemy.DoHit(null, 100, DamageType.PLAYER_PRIMARY_KNOCKBACK, enemy.transform.position);
+        int Loot() => Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Count(c => c.transform.position == chest.transform.position + Vector3.up * 0.5f); // where the wave's loot drops
+        foreach (var enemy in wave.Skip(1)) GameBoot.StrikeDown(gh, enemy);
         PlayerLoopRunner.RunFrames(10);
-        Assert.Equal(coins, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
-        wave[0].DoHit(null, 100, DamageType.PLAYER_PRIMARY_KNOCKBACK, wave[0].transform.position);
+        Assert.Equal(0, Loot());
+        GameBoot.StrikeDown(gh, wave[0]);
         PlayerLoopRunner.RunFrames(10);
-        Assert.InRange(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length - coins, 5, 8); // the challenge_chest table's coins
+        Assert.InRange(Loot(), 5, 8); // the challenge_chest table's coins
     }
 
     [Fact]
@@ -116,13 +133,11 @@ public class ShopRoomTests
         gh.progressHandler.GetProgressById("jackpot_junction").OnBuy(); // bought as the insight shop's buy button records it
         var generator = StartRun(gh);
         var gimmick = InRoom<ShopGimmick>(generator, RoomTypes.SHOP);
-        gh.TeleportTo(gimmick.transform.position + Vector3.back * 2, false);
-        PlayerLoopRunner.RunFrames(60);
         Assert.True(gimmick.gameObject.activeSelf);
 
         gh.playerLiving.CurrentKeys += 1; // as a picked up key adds to it
         var coins = Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length;
-        Hit(gimmick.GetComponent<LivingBase>());
+        GameBoot.Strike(gh, gimmick);
         PlayerLoopRunner.RunFrames(90); // the machine works for 1.3 s
         Assert.Equal(0, gh.playerLiving.CurrentKeys);
         Assert.Equal(coins + 5, Object.FindObjectsByType<Coin>(FindObjectsSortMode.None).Length);
