@@ -31,7 +31,7 @@ public class ArenaTests
 
         // Killing its enemies ends the wave, with two kills.
         PlayerLoopRunner.RunFrames(30); // a spawned enemy takes no hits for its first 0.375 s
-        foreach (var enemy in enemies) enemy.DoHit(null, -1, DamageType.BASE_DEFAULT, enemy.transform.position);
+        foreach (var enemy in enemies) GameBoot.StrikeDown(gh, enemy); // the player's sword
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentWave == 1, 600), "the wave did not end");
         Assert.Equal(2, arena.networkedCurrentKills);
         OnTheFloor();
@@ -43,7 +43,7 @@ public class ArenaTests
         // Taking one of the podests' items with the hand (the trigger grabs food and bottles and takes a relic) ends the
         // step: the graph's second wave spawns, and the Save and Quit is gone while it runs.
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.PodestObjects.Count(o => o != null) == 2, 600), "the podests hold no items");
-        ItemTests.TouchAndPressTrigger(gh, arena.podestGroupArenas.PodestObjects.First(o => o != null));
+        GameBoot.TouchAndPressTrigger(gh, arena.podestGroupArenas.PodestObjects.First(o => o != null));
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentGuid.Value == "wave_2" && Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the second wave did not start");
         Assert.Null(Object.FindAnyObjectByType<SaveAndQuit>());
         OnTheFloor();

@@ -62,7 +62,7 @@ public class ChallengeRoomTests
         Assert.All(barriers, b => Assert.True(b.instantBlockade.activeSelf));
 
         PlayerLoopRunner.RunFrames(30); // a new enemy takes no damage in its first moments
-        foreach (var enemy in InRoom()) enemy.DoHit(null, 100, DamageType.BASE_DEFAULT, enemy.transform.position);
+        foreach (var enemy in InRoom()) StrikeDown(gh, enemy); // the player's sword
         Assert.True(PlayerLoopRunner.RunUntil(() => barriers.All(b => !b.instantBlockade.activeSelf), 300), "the barriers stayed up");
         Assert.False(gh.playerLiving.SealedRoomStarted);
         Assert.Equal(MagicBarrier.COMPLETED_SEALED_ROOM_IDENTIFIER, room.customData);

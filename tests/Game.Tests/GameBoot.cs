@@ -119,6 +119,14 @@ public static class GameBoot
         Assert.True(target.isDead, target.name + " did not fall to the sword");
     }
 
+    /// <summary>The player's right hand touches the object (the engine's trigger message for the hand's interact
+    /// collider) and its trigger is pressed: on the default index preset the trigger both grabs and uses.</summary>
+    public static void TouchAndPressTrigger(GameHandler gh, Component touched)
+    {
+        touched.SendMessage("OnTriggerEnter", gh.playerController.rightHand.handInteractCollider);
+        gh.playerController.InputActions.RightHand.Trigger.Simulate(UnityEngine.InputSystem.InputActionPhase.Performed);
+    }
+
     public static T[] Spawned<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
     /// <summary>The object's button of that name, as the player points at it.</summary>

@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using static GameBoot;
 
@@ -21,14 +20,6 @@ public class ItemTests
         gh.TeleportTo(room.GetWorldPosBase() + new Vector3(6, 0, 6));
         PlayerLoopRunner.RunFrames(30);
         return room;
-    }
-
-    /// <summary>The player's right hand touches the object (the engine's trigger message for the hand's interact
-    /// collider) and its trigger is pressed: on the default index preset the trigger both grabs and uses.</summary>
-    internal static void TouchAndPressTrigger(GameHandler gh, Component touched)
-    {
-        touched.SendMessage("OnTriggerEnter", gh.playerController.rightHand.handInteractCollider);
-        gh.playerController.InputActions.RightHand.Trigger.Simulate(InputActionPhase.Performed);
     }
 
     static ItemUpgrade[] Relics(GameHandler gh, RoomCreator.RoomFile room) =>

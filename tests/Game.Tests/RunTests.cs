@@ -28,7 +28,7 @@ public class RunTests
         GameBoot.StartRun(gh, "4242");
         gh.playerLiving.CurrentCash = 37;
         string worldGenConfig = gh.currentWorldGenerator.worldGenConfig.Encode();
-        Object.FindObjectOfType<SaveAndQuit>().OnUseStartRight(default);
+        GameBoot.TouchAndPressTrigger(gh, Object.FindObjectOfType<SaveAndQuit>());
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE, 3000), "Save and Quit did not end the run");
         Assert.False(gh.runSaveManager.IsSaving);
 
@@ -52,7 +52,7 @@ public class RunTests
     /// <summary>Saves the run at its Save and Quit, back to the home base, whose run panel is spawned again.</summary>
     static UIPrepareRun SaveAndQuit(GameHandler gh)
     {
-        Object.FindObjectOfType<SaveAndQuit>().OnUseStartRight(default);
+        GameBoot.TouchAndPressTrigger(gh, Object.FindObjectOfType<SaveAndQuit>());
         Assert.True(PlayerLoopRunner.RunUntil(() => gh.initialized && gh.currentFloor == DUNGEON_FLOOR.HOME_BASE && Object.FindAnyObjectByType<UIPrepareRun>() != null, 3000), "Save and Quit did not end the run");
         PlayerLoopRunner.RunFrames(5);
         return Object.FindAnyObjectByType<UIPrepareRun>();
@@ -128,7 +128,7 @@ public class RunTests
         PlayerLoopRunner.RunFrames(60);
         gh.TeleportTo(saveAndQuit.transform.position); // and back to the start room's Save and Quit
 
-        ItemTests.TouchAndPressTrigger(gh, saveAndQuit);
+        GameBoot.TouchAndPressTrigger(gh, saveAndQuit);
         PlayerLoopRunner.RunFrames(120);
 
         Assert.Equal(DUNGEON_FLOOR.OVERGROWN_GATEHOUSE, gh.currentFloor);
