@@ -31,7 +31,7 @@ public class ArenaTests
 
         // Killing its enemies ends the wave, with two kills.
         PlayerLoopRunner.RunFrames(30); // a spawned enemy takes no hits for its first 0.375 s
-        foreach (var enemy in enemies) GameBoot.StrikeDown(gh, enemy); // the player's sword
+        foreach (var enemy in enemies) enemy.DoHit(null, -1, DamageType.BASE_DEFAULT, enemy.transform.position);
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentWave == 1, 600), "the wave did not end");
         Assert.Equal(2, arena.networkedCurrentKills);
         OnTheFloor();
