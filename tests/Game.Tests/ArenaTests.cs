@@ -9,6 +9,7 @@ public class ArenaTests
     {
         var gh = GameBoot.Boot();
         GameBoot.LeaveMainMenu(gh);
+        Random.InitState(2); // the panel rolls the arena's seed: this one gives the relic step a war horn and a vitality charm
         GameBoot.Button(Object.FindAnyObjectByType<UIPrepareArena>(), "ButtonStart").onClick.Invoke();
 
         Assert.True(PlayerLoopRunner.RunUntil(() => ArenaManager.INSTANCE != null, 3000), "the arena was not generated");
@@ -40,11 +41,14 @@ public class ArenaTests
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.networkedStuffLeftToPickUp == 1 && Object.FindAnyObjectByType<SaveAndQuit>() != null, 600), "no relic step");
         Assert.Equal("relics_1", arena.networkedCurrentGuid.Value);
 
-        // Taking one of the podests' items with the hand (the trigger grabs food and bottles and takes a relic) ends the
-        // step: the graph's second wave spawns, and the Save and Quit is gone while it runs.
-        Assert.True(PlayerLoopRunner.RunUntil(() => arena.podestGroupArenas.PodestObjects.Count(o => o != null) == 2, 600), "the podests hold no items");
-        GameBoot.TouchAndPressTrigger(gh, arena.podestGroupArenas.PodestObjects.First(o => o != null));
+        // The hand's trigger takes the vitality charm from its podest: the player's max health rises and the step ends.
+        // The graph's second wave spawns, and the Save and Quit is gone while it runs.
+        ItemUpgrade Charm() => arena.podestGroupArenas.PodestObjects.Select(o => o == null ? null : o.GetComponent<ItemUpgrade>()).FirstOrDefault(r => r != null && r.rolledItem?.id == "vitality_charm");
+        Assert.True(PlayerLoopRunner.RunUntil(() => Charm() != null, 600), "the podests hold no vitality charm");
+        int maxHealth = gh.playerLiving.MaxHealth;
+        GameBoot.TouchAndPressTrigger(gh, Charm());
         Assert.True(PlayerLoopRunner.RunUntil(() => arena.networkedCurrentGuid.Value == "wave_2" && Object.FindObjectsByType<EnemyBase>(FindObjectsSortMode.None).Length == 2, 3000), "the second wave did not start");
+        Assert.Equal(maxHealth + 2, gh.playerLiving.MaxHealth);
         Assert.Null(Object.FindAnyObjectByType<SaveAndQuit>());
         OnTheFloor();
     }
