@@ -40,11 +40,11 @@ public class ADSoundEffect
                 // Volume is halved before it reaches the manager, so the default 1.0 arrives as
                 // 0.5. Both pitch bounds scale together: 0.95–1.05 with multiplier 2 becomes
                 // 1.9–2.1.
-                AudioManager.INSTANCE.PlayRandomSoundLocal(position, volume_ * 0.5f, minPitch * pitchMultiplier, maxPitch * pitchMultiplier, sounds, priority, range, mono, spatialize, disableAcoustics, goalMixerGroup, checkOcclusion, spread, followObject);
+                AudioManager.INSTANCE.PlayRandomSoundLocal(position, volume_ * volume * 0.5f, minPitch * pitchMultiplier, maxPitch * pitchMultiplier, sounds, priority, range, mono, spatialize, disableAcoustics, goalMixerGroup, checkOcclusion, spread, followObject);
             }
             else
             {
-                AudioManager.INSTANCE.PlayCombinedSoundLocal(position, volume_ * 0.5f, minPitch * pitchMultiplier, maxPitch * pitchMultiplier, sounds, priority, range, mono, spatialize, disableAcoustics, goalMixerGroup, checkOcclusion, spread, followObject);
+                AudioManager.INSTANCE.PlayCombinedSoundLocal(position, volume_ * volume * 0.5f, minPitch * pitchMultiplier, maxPitch * pitchMultiplier, sounds, priority, range, mono, spatialize, disableAcoustics, goalMixerGroup, checkOcclusion, spread, followObject);
             }
         }
     }
