@@ -200,21 +200,22 @@ public class ADVRNetworkTransformSpecial : ADVRNetworkBehaviourSimple, IAfterAll
         // Waits only for reports made after the local one it compares against, so all values come
         // from about the same time.
         var lTickToBeat = pInfo.tick + 1;
-        var lCurrentPositionWish = new Vector3[_allPlayers.Count];
+        var lPlayers = _allPlayers;
+        var lCurrentPositionWish = new Vector3[lPlayers.Count];
 
         bool hasPositionWishesFromEveryone = false;
         float initTimer = 2f;
         while (!hasPositionWishesFromEveryone)
         {
-            for (int i = 0; i < _allPlayers.Count; i++)
+            for (int i = 0; i < lPlayers.Count; i++)
             {
-                if (!_allPlayers[i].networkObject.IsValid)
+                if (!lPlayers[i].networkObject.IsValid)
                 {
                     lCurrentPositionWish[i] = transform.position;
                     continue;
                 }
 
-                _allPlayers[i].networkedSpecialEnemyInfos.TryGet(networkObject.Id, out var pInfo2);
+                lPlayers[i].networkedSpecialEnemyInfos.TryGet(networkObject.Id, out var pInfo2);
                 // Each slot is filled once with the first fresh value; zero means not yet
                 // received, so a real position at the origin would never count.
                 if (pInfo2.tick >= lTickToBeat && lCurrentPositionWish[i] == Vector3.zero)
