@@ -405,6 +405,7 @@ public abstract class AI : ADVRNetworkBehaviour
                         networkedHasSeenTarget = false;
                         _lastTimeFocusedOnPlayer = 0; //WE CAN START FOCUSING ON ANOTHER PLAYER
                         EventLoosePlayer?.Invoke();
+                        OnLoosesTarget?.Invoke();
                         OnLooseTarget();
                     }
                 }
