@@ -100,12 +100,10 @@ public class AICorruptedShopkeeper : AI
     {
         // The boss is removed whenever the player dies; the player is only moved out if someone is
         // still alive.
+        if (GI.GetAllAlivePlayers().Count > 0)
+            GameHandler.INSTANCE.StartCoroutine(PlayerDiedRoutine());
+
         Runner.Despawn(networkObject);
-
-        if (GI.GetAllAlivePlayers().Count == 0)
-            return;
-
-        StartCoroutine(PlayerDiedRoutine());
     }
 
     IEnumerator PlayerDiedRoutine()
