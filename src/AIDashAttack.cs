@@ -60,6 +60,7 @@ public class AIDashAttack : ADVRNetworkBehaviour
         _lastDashTime = Time.time;
         _aiWalkToEnemy.enabled = true;
         _currentlyDashing = false;
+        _animator.SetBool("inDashAttack", false);
         if(dashParticles)
             dashParticles.Stop();
         
