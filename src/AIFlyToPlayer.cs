@@ -67,6 +67,9 @@ public class AIFlyToPlayer : AI {
     }
 
     private void EnemyBase_HitEventPredicted(HitEventInfosNetwork infos) {
+        if (infos.damage < enemyBase.Health && !HasStateAuthority) {
+            rigidb.isKinematic = false;
+        }
         if (infos.damageType.doKnockbackAnimations) {
             //guessy knockback
             var closestSword = GI.inventory.TryGetComponentFromWeapons<SwordBase>();
