@@ -33,6 +33,7 @@ public class AIRandDirectionBud : AI
     private LivingBase _living;
     
     private List<GameObject> _projectiles;
+    private bool _isShooting;
 
     public override void Update()
     {
@@ -43,11 +44,12 @@ public class AIRandDirectionBud : AI
             // The timer only advances while a target has been seen, so pauses in sight delay the
             // next volley rather than resetting it.
             _shootTimer = _shootTimer + GameHandler.DELTA_TIME;
-            if (_shootTimer >= shootInterval)
+            if (_shootTimer >= shootInterval && !_isShooting)
             {
                 _shootTimer = 0;
-                // A new routine starts even if the previous one is still running; both would add
-                // to the same _projectiles list.
+                // A new routine starts only once the previous one has finished, since both would
+                // use the same _projectiles list.
+                _isShooting = true;
                 StartCoroutine(ShootRoutine());
             }
         }
@@ -143,6 +145,7 @@ public class AIRandDirectionBud : AI
         yield return new WaitForSeconds(0.25f);
         
         chargeParticles.Play();
+        _isShooting = false;
     }
 
     public override void Spawned()
