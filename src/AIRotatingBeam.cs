@@ -14,7 +14,7 @@ public class AIRotatingBeam : AI
     public float targetPlayerSpeed = 1f;
     public Transform rotatePart;
 
-    [Networked]
+    [Networked, OnChangedRender(nameof(OnIsTargetingChanged))]
     private NetworkBool _isTargeting { get; set; } = false;
 
     public override void Spawned()
