@@ -96,7 +96,8 @@ public class AISkeletonBoss : AI
     {
         teleportParticles.Stop();
         
-        Runner.Spawn(spawnOnTeleport, transform.position, Quaternion.identity);
+        if (HasStateAuthority)
+            Runner.Spawn(spawnOnTeleport, transform.position, Quaternion.identity);
         Destroy(Instantiate(teleportImplode, _lb.GetCenterInWorld(), Quaternion.identity), 3f);
 
         yield return null;
@@ -138,6 +139,9 @@ public class AISkeletonBoss : AI
     /// </summary>
     public void SummonStones()
     {
+        if (!HasStateAuthority)
+            return;
+
         NetworkObject inst = Runner.Spawn(stoneAttack, transform.position, Quaternion.identity);
 
         NetworkHandler.SpawnedPlayerInfo pInfo = GI.GetClosestPlayerFrom(transform.position);
