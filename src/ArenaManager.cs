@@ -549,11 +549,11 @@ public partial class ArenaManager : ADVRNetworkBehaviourSimple
                 ai.recognitionDistance = 999;
             }
 
-            // Health is scaled after a 0.25s delay and then refilled to the new maximum. The cast
-            // back to short limits the result to 32767.
+            // Health is scaled after a 0.25s delay and then refilled to the new maximum. The value
+            // is clamped to 32767 before the cast back to short.
             RunInSeconds(() =>
             {
-                livingBase.MaxHealth = (short)(livingBase.MaxHealth * runtimeValues.enemyHealthMultiplier);
+                livingBase.MaxHealth = (short)Mathf.Min(livingBase.MaxHealth * runtimeValues.enemyHealthMultiplier, short.MaxValue);
                 livingBase.Health = livingBase.MaxHealth;
             }, 0.25f);
         });
@@ -1034,10 +1034,11 @@ public partial class ArenaManager : ADVRNetworkBehaviourSimple
                     }
 
                     // Extra enemies copy non-boss ids only. If the set holds nothing but bosses,
-                    // Random.Range(0, 0) returns 0 and indexing the empty list throws.
+                    // no extra enemies are added.
                     for (var i = 0; i < (int)extraEnemies; i++)
                     {
                         var nonBossEnemies = selected.Where(x => x.Contains("boss") == false).ToList();
+                        if (nonBossEnemies.Count == 0) break;
                         selected.Add(nonBossEnemies[UnityEngine.Random.Range(0, nonBossEnemies.Count)]);
                     }
 
