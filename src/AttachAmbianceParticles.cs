@@ -19,7 +19,7 @@ public class AttachAmbianceParticles : MonoBehaviour
         // Moved far out of view while waiting for its floor.
         transform.position = new Vector3(0, 10000, 0);
 
-        while (GameHandler.INSTANCE.currentWorldGenerator.worldGeneratorFloor != floorToAttach)
+        while (GameHandler.INSTANCE.currentWorldGenerator == null || GameHandler.INSTANCE.currentWorldGenerator.worldGeneratorFloor != floorToAttach)
         {
             yield return new WaitForSeconds(.5f);
         }
