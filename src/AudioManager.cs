@@ -459,14 +459,14 @@ public class AudioManager : MonoBehaviour
             }
         }
         // When every source is busy, a caller priority of 0 or less gets nothing. Otherwise the
-        // first pooled source whose priority value is at most the given one is taken over.
+        // first pooled source playing at the same or a lower caller priority is taken over.
         if (priority <= 0)
         {
             return null;
         }
         foreach (var source in audioPool)
         {
-            if (source.audioSource.priority <= priority)
+            if (source.audioSource.priority >= 255 - priority)
             {
                 return source.audioSource;
             }
@@ -490,7 +490,7 @@ public class AudioManager : MonoBehaviour
             return null;
         }
 
-        return audioPoolMono.FirstOrDefault(x => x.priority <= priority);
+        return audioPoolMono.FirstOrDefault(x => x.priority >= 255 - priority);
     }
 
     public void UpdateMusic(DUNGEON_FLOOR floor)
