@@ -351,6 +351,14 @@ public class BELLEMEXDebugTestUI : MonoBehaviour
 
      
 
+        // Rows and spacers from an earlier behaviour are removed so that the list below is built
+        // once for all entries.
+        foreach (UIEntry entry in uiEntries)
+        {
+            if (entry.textToUpdate != null) Destroy(entry.textToUpdate.gameObject);
+        }
+        uiEntries.RemoveAll(x => x.labelOverride.Length > 0);
+
         // Sorting by type name puts members of the same type next to each other, which the spacer
         // loop below relies on.
         uiEntries = uiEntries.OrderBy(x => x.GetTypeString()).ToList();
