@@ -117,7 +117,8 @@ public class BaseInteract : ADVRNetworkBehaviour
             case STATE_IN_INVENTORY_LEFT:
             case STATE_IN_INVENTORY_RIGHT:
                 StartCoroutine(ScaleToSize(.2f, .125f));
-                _networkRigidbody.enabled = false;
+                if (_networkRigidbody != null)
+                    _networkRigidbody.enabled = false;
 
                 Inventory inventory;
                 // In multiplayer the slot is looked up on the inventory of the player who has
@@ -399,7 +400,7 @@ public class BaseInteract : ADVRNetworkBehaviour
         }
         else
         {
-            transform.localPosition = transform.InverseTransformPoint(grabAttachPoint.transform.position);
+            transform.localPosition = -transform.InverseTransformPoint(grabAttachPoint.transform.position);
             transform.localRotation = Quaternion.identity;
         }
     }
@@ -594,8 +595,8 @@ public class BaseInteract : ADVRNetworkBehaviour
     {
         _gripPressed = false;
         if (!isGrabbable) return;
-        //empty hand
-        if (pPlayerHand.currentlyHeldObject == null) return;
+        //empty hand or holding another object
+        if (pPlayerHand.currentlyHeldObject != this) return;
 
         GripEnd?.Invoke(this);
 
