@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -14,6 +15,7 @@ public class BossDoor : ADVRNetworkBehaviour
 	private bool _closed;
 	private bool _playedTension;
 	private int _playersInside;
+	private readonly HashSet<Collider> _countedColliders = new HashSet<Collider>();
 
 	private void Start()
 	{
@@ -68,6 +70,7 @@ public class BossDoor : ADVRNetworkBehaviour
 			bossRoom.GetComponent<BossRoom>().OnBossStart += FightStarted;
 		}
 
+		_countedColliders.Add(pOther);
 		_playersInside++;
 		_networkAnimator.SetBool("playerInside", true);
 	}
@@ -96,8 +99,12 @@ public class BossDoor : ADVRNetworkBehaviour
 			return;
 		}
 
-		// Exits are not gated by _closed or the sealed-room checks, so a counted exit can follow
-		// an entry that was never counted.
+		// Exits are not gated by _closed or the sealed-room checks, so only exits that follow
+		// a counted entry are counted.
+		if (!_countedColliders.Remove(other))
+		{
+			return;
+		}
 		_playersInside--;
 		if (_playersInside <= 0)
 		{
