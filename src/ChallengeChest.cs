@@ -51,6 +51,9 @@ public class ChallengeChest : ADVRNetworkBehaviourSimple
 		// capped by the room's spawn positions.
 		int enemiesToSpawn = Mathf.Min(UnityEngine.Random.Range(2, 4) + GI.playerLiving.newGamePlusLevel + (GI.GetAllPlayers().Count * 2), spawnPositionsInRoom.Length);
 
+		// Counted up front, before any spawn callback subscribes to an enemy's death.
+		_enemiesAlive += enemiesToSpawn;
+
 		for (var i = 0; i < enemiesToSpawn; i++)
 		{
 			EnemySpawnPosition device = spawnPositionsInRoom[i];
@@ -62,8 +65,6 @@ public class ChallengeChest : ADVRNetworkBehaviourSimple
 				liv.DeathEventNetwork += ChallengeChest_DeathEvent;
 				liv.LivingBaseTransformed += SpawnedEnemyTransformed;
 			});
-			// Counted at request time, before the spawn callback subscribes to the enemy's death.
-			_enemiesAlive++;
 			yield return new WaitForSeconds(1.0f);
 		}
 	}
