@@ -24,6 +24,7 @@ public class Chandelier : LivingBase
     protected override void OnDeathNetwork()
     {
         base.OnDeathNetwork();
+        _isDead = true;
         // Releasing the top chain lets the body swing and fall under physics.
         topChain.isKinematic = false;
         rigidb.linearVelocity = Vector3.zero;
@@ -44,7 +45,7 @@ public class Chandelier : LivingBase
 
         // Only the state authority applies damage and despawns, and only on the first valid
         // contact.
-        if (!_hasExploded && HasStateAuthority)
+        if (_isDead && !_hasExploded && HasStateAuthority)
         {
             _hasExploded = true;
 
