@@ -47,6 +47,7 @@ public class CosmeticColorGroup
     
     public void SetOffset(byte paletteIndex, Vector4 offset)
     {
+        int oldLength = paletteHsvOffsets == null ? 0 : paletteHsvOffsets.Length;
         if (paletteHsvOffsets == null)
         {
             // The array is sized to fit exactly up to the given index; for example index 5 on a
@@ -55,11 +56,12 @@ public class CosmeticColorGroup
         }
         if (paletteIndex >= paletteHsvOffsets.Length)
         {
-            // When the array grows, the new slots in between are zero vectors, not the identity
-            // offset that GetOffset returns for out-of-range indices, so they scale saturation and
-            // value to 0.
+            // When the array grows, the new slots in between are filled with the identity
+            // offset that GetOffset returns for out-of-range indices.
             Array.Resize(ref paletteHsvOffsets, paletteIndex + 1);
         }
+        for (int i = oldLength; i < paletteIndex; i++)
+            paletteHsvOffsets[i] = new Vector4(0, 1, 1, 1);
         paletteHsvOffsets[paletteIndex] = offset;
     }
 }
