@@ -136,7 +136,7 @@ public class CrossbowBase : WeaponBase
             networkedBoltAttached = false;
             animo.Play("CrossbowLoading", -1, 0);
             arrowDecoy.SetActive(false);
-            rigidb.useGravity = bolt.hasGravity;
+            _boltRb.useGravity = bolt.hasGravity;
             // Position and direction come from the decoy, so the real bolt leaves from where the
             // visible bolt sat, pointing along its forward axis.
             crossbowBolt.transform.position = arrowDecoy.transform.position;
