@@ -68,6 +68,7 @@ public class DoorPropRoomActivator : MonoBehaviour
 
         _playerInside = false;
         StopAllCoroutines();
+        _isWaitingForChallengeToEnd = false;
         StartCoroutine(CloseDoor());
     }
 
@@ -140,6 +141,7 @@ public class DoorPropRoomActivator : MonoBehaviour
         IEnumerator WaitForChallengeToEnd()
         {
             yield return new WaitUntil(() => lPlayerLiving == null || lPlayerLiving.SealedRoomStarted == false);
+            _isWaitingForChallengeToEnd = false;
             _openLeft = Vector3.Dot(Vector3.right, transform.InverseTransformPoint(other.transform.position)) > 0;
             StopAllCoroutines();
             StartCoroutine(OpenDoor());
