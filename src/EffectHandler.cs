@@ -208,7 +208,7 @@ public class EffectHandler : ADVRNetworkBehaviourSimple
             var damageType = DamageType.GetDamageTypeById(NetworkedActiveEffect);
             // Spread copies pass canEffectSpread as false, so spreading only goes one level deep.
             // A remaining total below 3 does not spread.
-            if (_canEffectSpread && _totalDamage >= 3 && damageType.TryGetEffectData(out var effectData))
+            if (HasStateAuthority && _canEffectSpread && _totalDamage >= 3 && damageType.TryGetEffectData(out var effectData))
             {
                 foreach (var livingBase in GameHandler.INSTANCE.GetEnemiesInRadius(effectData.SpreadRadius, transform.position))
                 {
