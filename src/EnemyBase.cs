@@ -230,7 +230,7 @@ public class EnemyBase : LivingBase
                     {
                         if (rigidb.linearVelocity.magnitude < pSpeed)
                         {
-                            rigidb.linearVelocity += lMovement;
+                            rigidb.linearVelocity -= lMovement;
                         }
 
                     }
