@@ -8,7 +8,7 @@ public class EnemyExplodingGoo : ADVRNetworkBehaviourSimple
     [Sound]
     public string growSound;
 
-    [Networked]
+    [Networked, OnChangedRender(nameof(OnGrowingChanged))]
     public NetworkBool _growing { get; set; }
 
     public override void Spawned()
