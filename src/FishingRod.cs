@@ -44,6 +44,16 @@ public class FishingRod : ItemBase
         GI.playerController.InputActions.RightHand.Trigger.canceled += TriggerCanceledRight;
     }
 
+    private void OnDestroy()
+    {
+        if (GI.playerController == null)
+            return;
+        GI.playerController.InputActions.LeftHand.Trigger.performed -= TriggerPerformedLeft;
+        GI.playerController.InputActions.RightHand.Trigger.performed -= TriggerPerformedRight;
+        GI.playerController.InputActions.LeftHand.Trigger.canceled -= TriggerCanceledLeft;
+        GI.playerController.InputActions.RightHand.Trigger.canceled -= TriggerCanceledRight;
+    }
+
     private void TriggerPerformedLeft(InputAction.CallbackContext obj)
     {
         // Trigger events from both hands arrive here. Only the hand currently holding the rod
