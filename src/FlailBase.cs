@@ -236,7 +236,7 @@ public partial class FlailBase : WeaponBase
     {
         if (networkedBombState == BOMB_STATE.BOMB_CREATION)
         {
-            StartCoroutine(CreateBombRoutine());
+            _createBombCoroutine = StartCoroutine(CreateBombRoutine());
         }
     }
     /// <summary>
@@ -656,7 +656,7 @@ public partial class FlailBase : WeaponBase
 
         var d = hitInfos.damage;
         //if instakill do damage greater than health to instakill
-        entity.DoHit(networkObject, instaKill ? (short)Mathf.Max(entity.Health + 1, d) : (short)d, DamageType.PLAYER_PRIMARY_KNOCKBACK, hitInfos.hitPosition, false, impactType, 8, volume, ImpactHandler.IMPACT_TYPE.FLAME);
+        entity.DoHit(networkObject, instaKill ? (short)Mathf.Max(entity.Health + 1, d) : (short)d, DamageType.PLAYER_PRIMARY_KNOCKBACK, hitInfos.hitPosition, false, impactType, 8, volume, ImpactHandler.IMPACT_TYPE.FLAIL);
         GameHandler.INSTANCE.DoHapticPulse(EquippedHand.handType, 1f, .07f, .01f);
         if (EquippedHand != null && EquippedHand.handType == PlayerHand.HandType.Left)
             Bhaptics.SDK2.BhapticsLibrary.Play("recoilnormal_left");
