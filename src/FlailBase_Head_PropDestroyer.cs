@@ -65,7 +65,10 @@ public class FlailBase_Head_PropDestroyer : MonoBehaviour {
     }
 
     private void OnTriggerExit(Collider other) {
-        if (_ignoredColliders.Contains(other)) _ignoredColliders.Remove(other);
+        if (_ignoredColliders.Contains(other)) {
+            Physics.IgnoreCollision(flailHead.sphereCollider, other, false);
+            _ignoredColliders.Remove(other);
+        }
     }
 
     
