@@ -393,6 +393,7 @@ public partial class GameHandler : MonoBehaviour
         }
         if ((flags & HomeBaseUIFlags.BeastBlood) != 0 && EnsureUINotNull(_cachedProgressShopBeastBlood, "beastblood"))
         {
+            _cachedProgressShopBeastBlood.SetupShop(true);
             yield return null;
         }
         if ((flags & HomeBaseUIFlags.Challenges) != 0 && EnsureUINotNull(seerUI, nameof(seerUI)))
