@@ -451,6 +451,7 @@ public class GenericRepresentation
         RegisterStaticModType<Type>(out UD_TYPE);
         RegisterStaticModType<Layers>(out UD_LAYERS);
         RegisterStaticModType<ADVRLogger>(out UD_ADVR_LOGGER);
+        RegisterStaticModType<Debug>(out UD_DEBUG);
         RegisterStaticModType<Bestiary>(out UD_BESTIARY);
         RegisterStaticModType<SaveKeys>(out UD_SAVE_KEYS);
         RegisterStaticModType<SpecialEventGraph>(out UD_SPECIAL_EVENT_GRAPH);
