@@ -41,9 +41,9 @@ public class IntelligentPath : MonoBehaviour
         bool nbr2 = groundsToCheckFor.Contains(_t[2].ground) && _t[2].GetGroundOffset() == h;
         bool nbr3 = groundsToCheckFor.Contains(_t[3].ground) && _t[3].GetGroundOffset() == h;
 
-        // This count ignores ground offset while the nbr flags require it, so the count and flags
-        // can disagree at height changes.
-        int _numOfPathTiles = _t.Where(x => groundsToCheckFor.Contains(x.ground)).Count();
+        // This count uses the same ground offset rule as the nbr flags, so the count and flags
+        // always agree.
+        int _numOfPathTiles = new[] { nbr0, nbr1, nbr2, nbr3 }.Count(b => b);
 
         int _rotY = 0;
         

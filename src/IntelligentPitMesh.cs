@@ -62,7 +62,7 @@ public class IntelligentPitMesh : MonoBehaviour
             nbr3 = false;
         }
         
-        // Unlike IntelligentPath, the count comes from the flags themselves, so height mismatches
+        // As in IntelligentPath, the count comes from the flags themselves, so height mismatches
         // reduce it too.
         int _numOfPathTiles = new bool[] {nbr0, nbr1, nbr2, nbr3}.Count(x => x);
 
