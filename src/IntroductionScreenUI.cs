@@ -61,12 +61,12 @@ public class IntroductionScreenUI : MonoBehaviour
         {
             return;
         }
-        if (Mouse.current.rightButton.wasPressedThisFrame)
+        if (Mouse.current != null && Mouse.current.rightButton.wasPressedThisFrame)
         {
             // The right mouse button works as a trigger for testing without VR.
             TriggerPressed(default(InputAction.CallbackContext));
         }
-        if (Mouse.current.rightButton.wasReleasedThisFrame)
+        if (Mouse.current != null && Mouse.current.rightButton.wasReleasedThisFrame)
         {
             TriggerReleased(default(InputAction.CallbackContext));
         }
@@ -148,6 +148,7 @@ public class IntroductionScreenUI : MonoBehaviour
                 AudioManager.INSTANCE.PlaySoundLocal("speechbubble_clack", ((Component)this).transform.position, 1f, 1f, null);
             }
         }
+        ((TMP_Text)txtText).maxVisibleCharacters = text.Length;
         _canContinue = true;
         pressTriggerToContinue.SetActive(true);
     }
