@@ -232,8 +232,8 @@ public class Inventory : ADVRNetworkBehaviourSimple
     }
 
     /// <summary>
-    /// Despawned must remove the same handlers Spawned added. The controller input handlers are not
-    /// removed here.
+    /// Despawned must remove the same handlers Spawned added, including the controller input
+    /// handlers.
     /// </summary>
     public override void Despawned(NetworkRunner runner, bool hasState)
     {
@@ -246,6 +246,12 @@ public class Inventory : ADVRNetworkBehaviourSimple
         
         GI.AfterPlayerJoined -= GI_AfterPlayerJoined;
         GI.PlayerLeft -= GI_PlayerLeft;
+        GI.playerController.InputActions.LeftHand.SecondaryButton.performed -= LeftControllerSecondaryButtonPressed;
+        GI.playerController.InputActions.RightHand.SecondaryButton.performed -= RightControllerSecondaryButtonPressed;
+        GI.playerController.InputActions.LeftHand.Trigger.performed -= LeftControllerTriggerPressed;
+        GI.playerController.InputActions.RightHand.Trigger.performed -= RightControllerTriggerPressed;
+        GI.playerController.InputActions.LeftHand.Trigger.canceled -= LeftControllerTriggerReleased;
+        GI.playerController.InputActions.RightHand.Trigger.canceled -= RightControllerTriggerReleased;
         // The UI pointer is released only if the inventory was open, since it was registered only
         // when opening.
         DisableUiPointerIfInventoryOpen();
@@ -525,12 +531,19 @@ public class Inventory : ADVRNetworkBehaviourSimple
 
             if (pickup.correspondingUpgrade == pUpgrade)
             {
-                // Entries are removed only when the player's count reaches zero; otherwise only
-                // the shown number is updated. The loop returns after the first match.
-                if (GameHandler.INSTANCE.itemInterpreter.GetUpgradeAmountFromPlayer(pPlayer, pUpgrade) <= 0)
+                // Entries are removed only when the player's count (for shared entries, the
+                // all-players total) reaches zero; otherwise only the shown number is updated.
+                // The loop returns after the first match.
+                if (isReallySharedPickup
+                        ? GI.itemInterpreter.GetUpgradeAmountAllPlayers(pUpgrade) <= 0
+                        : GameHandler.INSTANCE.itemInterpreter.GetUpgradeAmountFromPlayer(pPlayer, pUpgrade) <= 0)
                 {
                     currentPickupList.Remove(pickup);
                     Destroy(pickup.gameObject);
+                }
+                else if (isReallySharedPickup)
+                {
+                    pickup.SetAmount(GI.itemInterpreter.GetUpgradeAmountAllPlayers(pUpgrade));
                 }
                 else
                 {
