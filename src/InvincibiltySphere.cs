@@ -13,6 +13,7 @@ public class InvincibiltySphere : MonoBehaviour
 
     public LivingBase livingToCheck;
     private HashSet<EnemyBase> _enemiesInside;
+    private bool _livingDead;
 
     private void Start()
     {
@@ -30,6 +31,7 @@ public class InvincibiltySphere : MonoBehaviour
     {
         // On the checked living's death every enemy inside loses this protection, but they stay in
         // the set.
+        _livingDead = true;
         foreach (var e in _enemiesInside)
         {
             if (e.HasStateAuthority)
@@ -88,7 +90,7 @@ public class InvincibiltySphere : MonoBehaviour
 
             // Only the enemy's state authority changes its invincibility; others just track
             // membership.
-            if (enemyBase.HasStateAuthority)
+            if (enemyBase.HasStateAuthority && !_livingDead)
             {
                 if (!enemyBase.HasInvincibilityRegistered(_invincibilityId))
                 {
