@@ -175,14 +175,16 @@ public class ItemCreator : MonoBehaviour {
         // height. This matches GenerateMesh, where x counts rows and y counts columns.
         float py = pos.y / width + 1f / width + uvOffset.y / width;
         float px = pos.x / height + 1f / height + uvOffset.x / height;
-        // Each corner is inset by 0.01 in UV space so the quad samples only from inside its own
-        // texel.
+        // Each corner is inset by 0.01 of a texel in UV space so the quad samples only from inside
+        // its own texel.
         float offsetPx = 0.01f;
+        float offsetU = offsetPx * wx;
+        float offsetV = offsetPx * wy;
 
-        _uvs.Add(new Vector2(py - wx + offsetPx, px - offsetPx));
-        _uvs.Add(new Vector2(py - wx + offsetPx, px - wy + offsetPx));
-        _uvs.Add(new Vector2(py - offsetPx, px - wy + offsetPx));
-        _uvs.Add(new Vector2(py - offsetPx, px - offsetPx));
+        _uvs.Add(new Vector2(py - wx + offsetU, px - offsetV));
+        _uvs.Add(new Vector2(py - wx + offsetU, px - wy + offsetV));
+        _uvs.Add(new Vector2(py - offsetU, px - wy + offsetV));
+        _uvs.Add(new Vector2(py - offsetU, px - offsetV));
 
         _tris.Add(x + 1);
         _tris.Add(x + 2);
@@ -300,6 +302,7 @@ public class ItemCreator : MonoBehaviour {
         }
 
         Mesh mesh = new Mesh {
+            indexFormat = _verts.Count > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
             vertices = _verts.ToArray(),
             triangles = _tris.ToArray(),
             uv = _uvs.ToArray()

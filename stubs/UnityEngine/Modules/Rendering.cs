@@ -89,8 +89,9 @@ namespace UnityEngine
         int[] tris = Array.Empty<int>();
         internal MeshFilter owner;
         public Mesh() { }
-        internal Mesh(Mesh m) { name = m.name; verts = m.verts; norms = m.norms; uvs = m.uvs; tris = m.tris; bounds = m.bounds; }
+        internal Mesh(Mesh m) { name = m.name; indexFormat = m.indexFormat; verts = m.verts; norms = m.norms; uvs = m.uvs; tris = m.tris; bounds = m.bounds; }
         public Bounds bounds { get; set; }
+        public IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Color32[] colors32 { get; set; } = Array.Empty<Color32>();
