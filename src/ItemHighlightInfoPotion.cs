@@ -41,8 +41,5 @@ public class ItemHighlightInfoPotion : MonoBehaviour
 			}
 			bgPotionDuration.SetActive(value: false);
 		}
-		// Runs for potions and food alike and hides the duration box again, overriding the visible
-		// state set above.
-		bgPotionDuration.SetActive(value: false);
 	}
 }
