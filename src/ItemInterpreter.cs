@@ -204,9 +204,8 @@ public class ItemInterpreter : MonoBehaviour
             if (lItemInterpreter.activePickupsFromPlayers[localPlayerRef][this] <= 0)
             {
                 lItemInterpreter.activePickupsFromPlayers[localPlayerRef].Remove(this);
+                UnregisterEvents();
             }
-
-            UnregisterEvents();
 
             if (GI.IsMultiPlayer())
             {
@@ -320,11 +319,12 @@ public class ItemInterpreter : MonoBehaviour
                 lItemInterpreter.usableSavedCharges[ lItemInterpreter.currentUsable.id] = lItemInterpreter.currentUsable.currentCharge;
 
                 //spawns small upgrade on the individual items
+                var previousUsableId = lItemInterpreter.currentUsable.id;
                 GI.QueueInstantiate(GI.GetObjectMapping("item_upgrade_all"),
                     GI.playerController.rightHand.transform.position, Quaternion.identity,
                     (NetworkRunner _, NetworkObject no) =>
                     {
-                        no.GetComponent<ItemUpgrade>().forceSpawn = lItemInterpreter.currentUsable.id;
+                        no.GetComponent<ItemUpgrade>().forceSpawn = previousUsableId;
                     });
             }
 
@@ -715,6 +715,8 @@ public class ItemInterpreter : MonoBehaviour
             List<PickupDiskRepresentation> candidates)
         {
             var totalWeight = candidates.Sum(x => Mathf.Max(0, x.weight));
+            if (totalWeight <= 0)
+                return null;
             // Picks an index in [0, totalWeight) and walks the candidates, subtracting each weight
             // until it falls inside one. For weights 3, 0, 5 the total is 8: a roll of 4 skips the
             // first (4 >= 3 leaves 1), skips the zero-weight one, and lands in the third. Negative
@@ -827,8 +829,8 @@ public class ItemInterpreter : MonoBehaviour
             var x = lPath.Split('/');
 
             // The id is the file name without its extension. For "gamedata/items/foo.lua" there
-            // are two slashes, so the index is 1, which is wrong; the last segment is index 2.
-            var foldNumber = lPath.Count(x => x == '/') - 1;
+            // are two slashes, so the last segment is index 2.
+            var foldNumber = x.Length - 1;
             var id = x[foldNumber].Split('.')[0];
             PickupDiskRepresentation pickup = new PickupDiskRepresentation(result.Item1, lPath, id, result.Item2);
 

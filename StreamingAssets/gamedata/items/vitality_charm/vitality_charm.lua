@@ -1,4 +1,4 @@
--- A relic; the folder name is its id.
+-- A relic; the file name is its id.
 function onLoad()
     pickup.name = "Vitality Charm"
     pickup.desc = "A small charm that hums with life."
