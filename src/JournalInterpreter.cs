@@ -51,17 +51,18 @@ public class JournalInterpreter : MonoBehaviour
         List<JournalPage> journal = new List<JournalPage>();
         // Paths are normalised to forward slashes and sorted ordinally, so pages load in a stable
         // order whatever order the files came in.
-        foreach (string key in luaFilesRoutine.result.Keys.Select(p => p.Replace("\\", "/")).OrderBy(x => x, StringComparer.Ordinal).ToList())
+        foreach (string key in luaFilesRoutine.result.Keys.OrderBy(p => p.Replace("\\", "/"), StringComparer.Ordinal).ToList())
         {
             (string content, ModLoader.Mod parentMod) element = luaFilesRoutine.result[key];
             // The file name without extension becomes fileID, and the parent folder becomes
             // belongsTo, for example ".../journalpages/npcname/page1.lua" gives "page1" and
             // "npcname".
-            string[] splitPath = key.Split('/');
+            string path = key.Replace("\\", "/");
+            string[] splitPath = path.Split('/');
             JournalPage journalPage = new JournalPage()
             {
                 fileID = splitPath[splitPath.Length - 1].Split('.')[0],
-                journalPageRepresentation = new GenericRepresentation(element.content, key, element.parentMod),
+                journalPageRepresentation = new GenericRepresentation(element.content, path, element.parentMod),
                 belongsTo = splitPath[splitPath.Length - 2],
             };
             journalPage.journalPageRepresentation.modFileReference = element.parentMod;
