@@ -556,11 +556,11 @@ public partial class KnuckleBase : WeaponBase
             if (Physics.Raycast(GI.playerHeadset.transform.position, Vector3.down, out RaycastHit hitInfo2, 2.2f,
                     LayerMask.GetMask("Static", "Ground")))
             {
-                // This compares with the hit object's transform position, not the hit point. It
-                // moves the player to that object's origin if the player ended up below it.
-                if (GI.playerController.transform.position.y < hitInfo2.transform.position.y)
+                // This compares with the ground point hit below the head. It moves the player
+                // onto that point if the player ended up below it.
+                if (GI.playerController.transform.position.y < hitInfo2.point.y)
                 {
-                    GI.TeleportTo(hitInfo2.transform.position);
+                    GI.TeleportTo(hitInfo2.point);
                 }
             }
             AudioManager.INSTANCE.PlaySoundNetwork("explosion_small", GI.playerController.transform.position, 1f,  1f, GI.playerController.networkObject);
