@@ -119,8 +119,8 @@ public class LivingBaseProcedures : MonoBehaviour
     // Used for animations...
     public void SpawnObject(GameObject obj)
     {
-        // Quaternion.Euler reads the forward vector as Euler angles in degrees.
-        GameHandler.INSTANCE.QueueInstantiate(obj, transform.position, Quaternion.Euler(transform.forward));
+        // The spawned object takes this transform's rotation, so it faces forward.
+        GameHandler.INSTANCE.QueueInstantiate(obj, transform.position, transform.rotation);
     }
  
     private void _lb_DeathEvent(LivingBase l)
