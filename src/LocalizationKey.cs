@@ -18,8 +18,8 @@ public class LocalizationKey : MonoBehaviour
             if (textMesh != null)
             {
                 string translation = LocalizationInterpreter.GetTranslation(localizationId);
-                // A null translation leaves the text set in the editor in place.
-                if (translation != null)
+                // A null or empty translation leaves the text set in the editor in place.
+                if (!string.IsNullOrEmpty(translation))
                 {
                     textMesh.text = translation;
                 }
