@@ -14,7 +14,7 @@ public class LocalizationKeyFallback : MonoBehaviour
         if(GameHandler.INSTANCE.localizationInterpreter.currentlySelectedLanguage != null){
             string text = LocalizationInterpreter.GetTranslation(localizationId); 
             // A missing translation keeps whatever text the components already show.
-            if (text == null) { return; }
+            if (string.IsNullOrEmpty(text)) { return; }
             // check for TMP
             TextMeshProUGUI textMesh = GetComponent<TextMeshProUGUI>();
             if (textMesh != null)
