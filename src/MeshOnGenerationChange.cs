@@ -13,7 +13,7 @@ public class MeshOnGenerationChange : MonoBehaviour
     public void ChangeMesh(WorldGeneratorEvolved wge) {
         // Swaps only on the chosen floor; sharedMesh replaces the asset for this filter without
         // making a copy.
-        if(wge.worldGeneratorFloor == dFloorToChangeOn) {
+        if(wge != null && wge.worldGeneratorFloor == dFloorToChangeOn) {
             gameObject.GetComponent<MeshFilter>().sharedMesh = mesh;
         }
     }
