@@ -1878,7 +1878,17 @@ public class ModdingHandlerRooms : MonoBehaviour
     {
         // currentGroupId is 1-based and groups is 0-based. The delete button is disabled while the
         // base group (0) is selected.
+        var deletedGroupId = currentGroupId;
         _loadedRoomFile.groups.RemoveAt(currentGroupId - 1);
+        foreach (var eo in FindObjectsOfType<ExtraObject>())
+        {
+            if (eo.extraObject.groupID == deletedGroupId)
+                DestroyImmediate(eo.gameObject);
+            else if (eo.extraObject.groupID > deletedGroupId)
+                eo.extraObject.groupID--;
+        }
+        currentSubgroupIdIndex = -1;
+        SetCurrentGroupID(0);
     }
 
     public void DuplicateCurrentSelectedGroup()
@@ -1918,6 +1928,12 @@ public class ModdingHandlerRooms : MonoBehaviour
             _openedFileName = "";
         
         var path = StandaloneFileBrowser.SaveFilePanel("Save Room File", "", _openedFileName, "room");
+        if (string.IsNullOrEmpty(path))
+        {
+            _loadedRoomFile.groups.Remove(copyGroup);
+            VoidExtraObjects();
+            return;
+        }
         _loadedRoomFile.theme = _currentSelectedWorldGenEntry.id;
         _loadedRoomFile.ClearEmptyTiles();
         
@@ -2310,12 +2326,40 @@ public class ModdingHandlerRooms : MonoBehaviour
     {
         // This removes the variant being edited. If that leaves the subgroup with no variants, the
         // subgroup itself is removed and no subgroup stays selected.
+        var removedSubgroupId = currentSubgroupId;
+        var removedIndex = currentSubgroupIdIndex;
+        var subgroupRemoved = false;
         _loadedRoomFile.groups[currentGroupId - 1].subgroups[currentSubgroupId].list.RemoveAt(currentSubgroupIdIndex);
 
         if (_loadedRoomFile.groups[currentGroupId - 1].subgroups[currentSubgroupId].list.Count == 0)
         {
             _loadedRoomFile.groups[currentGroupId - 1].subgroups.RemoveAt(currentSubgroupId);
             currentSubgroupId = -1;
+            subgroupRemoved = true;
+        }
+
+        foreach (var eo in FindObjectsOfType<ExtraObject>())
+        {
+            var data = eo.extraObject;
+            if (data.groupID != currentGroupId || data.subgroupID < 0)
+                continue;
+            if (data.subgroupID == removedSubgroupId)
+            {
+                if (data.subgroupIDIndex == removedIndex)
+                {
+                    DestroyImmediate(eo.gameObject);
+                    continue;
+                }
+                if (data.subgroupIDIndex > removedIndex)
+                    data.subgroupIDIndex--;
+            }
+            else if (subgroupRemoved && data.subgroupID > removedSubgroupId)
+            {
+                data.subgroupID--;
+                var belongs = eo.GetComponent<ModdingBelongsToSubgroup>();
+                if (belongs != null)
+                    belongs.belongToSubgroup = data.subgroupID;
+            }
         }
 
         currentSubgroupIdIndex = -1;
