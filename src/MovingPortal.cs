@@ -154,8 +154,8 @@ public partial class MovingPortal : MonoBehaviour
         {
             // Each active movement mode overwrites the position, so when several distances are
             // set, the later block wins (circle over up-down over left-right).
-            transform.localPosition =  transform.InverseTransformPoint(_startPosition)
-                                       + new Vector3(Mathf.Sin(Time.time * speed) * leftRightMovementDist, 0, 0);
+            transform.position = _startPosition
+                                 + transform.right * (Mathf.Sin(Time.time * speed) * leftRightMovementDist);
         }
 
         if (upDownMovementDist > 0)
