@@ -164,7 +164,7 @@ public partial class OverlayStat : MonoBehaviour, IPointerEnterHandler, IPointer
             float previousMultipliers = 1;
             if(i > 0){
                 // Multiply all elements between 0 and previous one
-                previousMultipliers = playerStat.statMultipliers.Take(i).Select(x => x.Value.Aggregate((a, b) => a * b)).Aggregate(1f, (p, q) => p * q);
+                previousMultipliers = playerStat.statMultipliers.Take(i).Select(x => x.Value.Aggregate(1f, (a, b) => a * b)).Aggregate(1f, (p, q) => p * q);
             }
 
             float totalAddends = playerStat.statAddends.Sum(x => x.Value.Sum()) * previousMultipliers;
