@@ -151,8 +151,7 @@ public partial class PlayerHand : NetworkBehaviour
         var inventory = GameHandler.INSTANCE.inventory;
         if (inventory == null) return false;
 
-        if (inventory.currentPrimaryWeapon == null) return true;
-        if (inventory.currentPrimaryWeapon.EquippedHand == this) return false;
+        if (inventory.currentPrimaryWeapon != null && inventory.currentPrimaryWeapon.EquippedHand == this) return false;
         if (inventory.IsInventoryOpen()) return false; //do not delay inventory use
         if (currentlyHeldObject != null) return false;
         if (hoversOverObject != null && hoversOverObject.CompareTag("HandNotEmpty")) return false;
