@@ -55,6 +55,7 @@ public class PlayerHitEffect : MonoBehaviour
         float accumulatedTime = 0;
 
         MeshRenderer hitPlaneRenderer = GameHandler.INSTANCE.playerController.hitPlaneRenderer;
+        Material lPulseMat = null;
 
         while (Time.time - startTime < pDuration)
         {
@@ -67,8 +68,12 @@ public class PlayerHitEffect : MonoBehaviour
                 continue;
             }
 
-            hitPlaneRenderer.material = baseHitMaterial;
-            _matOnHit = hitPlaneRenderer.material;
+            if (lPulseMat == null || hitPlaneRenderer.sharedMaterial != lPulseMat)
+            {
+                hitPlaneRenderer.material = baseHitMaterial;
+                lPulseMat = hitPlaneRenderer.material;
+            }
+            _matOnHit = lPulseMat;
             hitPlaneRenderer.enabled = true;
 
             if (pPulaste)
@@ -87,7 +92,7 @@ public class PlayerHitEffect : MonoBehaviour
             _matOnHit.SetColor(_color, pCol);
         }
         // An infinite duration never leaves the loop, so this only runs for finite ones.
-        if (!float.IsInfinity(pDuration))
+        if (!float.IsInfinity(pDuration) && !_red && !_isFadingOut)
         {
             hitPlaneRenderer.enabled = false;
         }
@@ -203,16 +208,20 @@ public class PlayerHitEffect : MonoBehaviour
     {
         //If there is a HitAnim and it is different from red
         if (updateVisibilityStates)
+        {
             StopAllCoroutines();
+            _flashRoutine = null;
+        }
         _doesHitAnim = false;
         MeshRenderer hitPlaneRenderer = GameHandler.INSTANCE.playerController.hitPlaneRenderer;
-        // The colour is set on the current material before baseSolidMaterial replaces it.
+        // The colour is set on the material instance after baseSolidMaterial replaces the current one.
         _matOnHit = hitPlaneRenderer.material;
         _red = _val;
         if (_val)
         {
-            _matOnHit.SetColor(_color, new Color(1, 0, 0, 0.5f));
             hitPlaneRenderer.material = baseSolidMaterial;
+            _matOnHit = hitPlaneRenderer.material;
+            _matOnHit.SetColor(_color, new Color(1, 0, 0, 0.5f));
         }
 
         //fix bug where game gets stuck on black/red/etc UI after missing, removing, or turning off the pistol.
