@@ -2084,7 +2084,11 @@ public class PlayerLiving : LivingBase
 	private TObject LoadSavedRunValueInternal<TObject>(string key, TObject defaultValue)
 	{
 		AssertValidSavedRunKey(key);
-		if (_savedRunValues.GetValueOrDefault(key, (object)defaultValue) is TObject result)
+		if (!_savedRunValues.TryGetValue(key, out object storedValue))
+		{
+			return defaultValue;
+		}
+		if (storedValue is TObject result)
 		{
 			return result;
 		}
