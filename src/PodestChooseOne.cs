@@ -126,11 +126,14 @@ public class PodestChooseOne: ADVRNetworkBehaviour
     void ObjectPickedUp(BaseInteract b)
     {
         // Whichever item was grabbed, the other one withers; use and grip both call this.
-        if (Object1.gameObject == b.gameObject)
+        b.UseStart -= ObjectPickedUp;
+        b.GripStart -= ObjectPickedUp;
+        if (Object1 != null && Object1.gameObject == b.gameObject)
         {
-            RpcWitherAway(Object2);
+            if (Object2 != null)
+                RpcWitherAway(Object2);
         }
-        else
+        else if (Object1 != null)
         {
             RpcWitherAway(Object1);
         }
