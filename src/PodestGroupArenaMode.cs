@@ -279,9 +279,10 @@ public partial class PodestGroupArenaMode : ADVRNetworkBehaviourSimple
 
     void Update()
     {
-        if (Keyboard.current.bKey.isPressed)
+        if (Keyboard.current != null && Keyboard.current.bKey.isPressed)
         {
-            PodestObjects.ElementAt(0).transform.position += Vector3.up * 0.01f;
+            var firstPodestObject = PodestObjects.ElementAt(0);
+            if (firstPodestObject != null) firstPodestObject.transform.position += Vector3.up * 0.01f;
         }
     }
 
