@@ -249,7 +249,7 @@ public static class PsdTextureLoader
 		int pixelCount = width * height;
 		// The row-length table holds one 16-bit entry per row of each channel, ordered channel by
 		// channel.
-		int[] rowLengths = new int[channelCount * height];
+		int[] rowLengths = new int[Math.Max(channels, channelCount) * height];
 
 		// Read row lengths
 		for (int i = 0; i < rowLengths.Length; i++)
