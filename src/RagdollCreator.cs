@@ -69,7 +69,7 @@ public class RagdollCreator : MonoBehaviour
             foreach (ConnectorInfo con in connectors)
             {
                 // Connectors that are already root objects are left unparented.
-                if (con != null && con.connector.transform.parent != null)
+                if (con != null && con.connector != null && con.connector.transform.parent != null)
                 {
                     con.connector.transform.parent = _ragdollBaseObject.transform;
                 }
@@ -195,7 +195,11 @@ public class RagdollCreator : MonoBehaviour
 
         foreach (ConnectorInfo con in connectors)
         {
-            // Unlike the loop above, this assumes every connector entry and its Rigidbody exist.
+            // As in the loop above, entries without a connector are skipped; every connector is
+            // assumed to have a Rigidbody.
+            if (con == null || con.connector == null)
+                continue;
+
             Rigidbody rb = con.connector.GetComponent<Rigidbody>();
             rb.linearVelocity = knockbackForce * 0.33f;
             rb.linearDamping = rb.angularDamping = 0.15f;
