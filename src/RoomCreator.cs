@@ -1107,7 +1107,10 @@ public partial class RoomCreator : MonoBehaviour
 					num = Util.Hash(num);
 					// TryAdd keeps an existing roll, so calling this again does not re-roll a
 					// slot.
-					this.rolledSubgroups.TryAdd(i, num % this.subgroups[i].list.Count);
+					if (this.subgroups[i].list.Count > 0)
+					{
+						this.rolledSubgroups.TryAdd(i, num % this.subgroups[i].list.Count);
+					}
 				}
 			}
 
