@@ -621,7 +621,7 @@ public partial class RunSaveManager : MonoBehaviour
             }
             else
             {
-                _awaitingNetworkedSaveFile.Add(spawnedPlayerInfo.spawnedPlayerId, null);
+                _awaitingNetworkedSaveFile[spawnedPlayerInfo.spawnedPlayerId] = null;
                 spawnedPlayerInfo.playerController.RpcRequestSaveGameAndSaveLocalState();
             }
         }
@@ -1304,7 +1304,10 @@ public partial class RunSaveManager : MonoBehaviour
 
                 if (charges == 0)
                 {
-                    GI.networkHandler.GetNetworkRunner().Despawn(door.correspondingLock.networkObject);
+                    if (door.correspondingLock)
+                    {
+                        GI.networkHandler.GetNetworkRunner().Despawn(door.correspondingLock.networkObject);
+                    }
                     continue;
                 }
                     
