@@ -97,6 +97,17 @@ public static class SaveGameHandler
             {
                 _cachedMetadata = new SaveMetadata();
             }
+            else
+            {
+                // Empty slots are read back as default SlotInfo objects; a used slot always has a save date.
+                for (int i = 0; i < _cachedMetadata.slots.Length; i++)
+                {
+                    if (string.IsNullOrEmpty(_cachedMetadata.slots[i]?.lastSaveDate))
+                    {
+                        _cachedMetadata.slots[i] = null;
+                    }
+                }
+            }
 
             return _cachedMetadata;
         }
