@@ -609,7 +609,7 @@ public class Settings : MonoBehaviour
 
         // Dominant-hand keys are matched with Contains, so "dominant_hand_swordknife" also reaches
         // this branch. The hands are swapped only when the key belongs to the weapon currently
-        // selected.
+        // selected or, with no weapon selected, when it is the swordknife's key.
         if (settingName.Contains("dominant_hand"))
         {
             // just a guard case that probably isnt necessary anymore
@@ -633,7 +633,7 @@ public class Settings : MonoBehaviour
                         GameHandler.INSTANCE.StartCoroutine(ReequipWeaponDelayed());
                 }
             }
-            else if (settingName.Contains("dominant_hand_swordknife"))
+            else if (w == null && settingName.Contains("dominant_hand_swordknife"))
             {
                 GameHandler.INSTANCE.inventory.SetWeaponHands(value == "left");
             }
