@@ -118,7 +118,7 @@ public class SettingsMod : MonoBehaviour {
                         _reference.image.color = selectedButtonColor;
                         _mod.SetModSettingValue(modSettingData.identifier, modSettingData.callbackFunction, _value, firstSetup);
 
-                        if (previousButtonHighlight != null) {
+                        if (previousButtonHighlight != null && previousButtonHighlight != _reference) {
                             previousButtonHighlight.image.color = unselectedButtonColor;
                         }
 
