@@ -60,6 +60,7 @@ public partial class SpeechbubbleNew : MonoBehaviour
 
     private void OnGameReloaded()
     {
+        if (IsOpen) CloseSpeechbubble(false);
         _hasDialogueForPlayer = true;
         _hasBeenOpenedThisRun = false;
         IsOpen = false;
@@ -303,6 +304,12 @@ public partial class SpeechbubbleNew : MonoBehaviour
             return;
         }
         _currentPage = GetPageById(_id);
+        if (_currentPage == null)
+        {
+            GameHandler.INSTANCE.RotateTowardsClosestSnapTurnAngle(4f);
+            CloseSpeechbubble(true);
+            return;
+        }
 
         PageChoice _choice = _currentPage as PageChoice;
         if (_choice != null)
