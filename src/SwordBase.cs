@@ -140,7 +140,7 @@ public class SwordBase : WeaponBase
 
     public override void EquipWeapon(PlayerHand _hand)
     {
-        trail.Clear();
+        if (trail != null) trail.Clear();
         base.EquipWeapon(_hand);
         AudioManager.INSTANCE.PlaySoundLocal(equipSound, transform.position, 1, 1, _hand.transform);
     }
@@ -379,15 +379,6 @@ public class SwordBase : WeaponBase
         lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0.0f, short.MaxValue);
 
         bool instaKill = lEntity is EnemyBase lEnemy && lEnemy.instakillOnMeeleDamage;
-        // The death animation is predicted locally only when this hit would empty the networked
-        // health or is an instant kill, and the damage type is accepted, so it starts before the
-        // authority confirms.
-        if (lEntity.predictDestroyAnimation &&
-            (lEntity.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0f || instaKill) &&
-            lEntity.IsDoHitValid(DamageType.GetDamageTypeById(damageType)))
-        {
-            lEntity.OnPredictDeathLocal();
-        }
 
         var lArmor = pCollision.collider.GetComponent<ArmorPiece>();
         if (lArmor != null)
@@ -406,6 +397,16 @@ public class SwordBase : WeaponBase
         {
             SpawnHitImpactParticles(pCollision.GetContact(0).point);
             return;
+        }
+
+        // The death animation is predicted locally only when this hit would empty the networked
+        // health or is an instant kill, and the damage type is accepted, so it starts before the
+        // authority confirms.
+        if (lEntity.predictDestroyAnimation &&
+            (lEntity.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0f || instaKill) &&
+            lEntity.IsDoHitValid(DamageType.GetDamageTypeById(damageType)))
+        {
+            lEntity.OnPredictDeathLocal();
         }
 
         byte lHitEffectId =
