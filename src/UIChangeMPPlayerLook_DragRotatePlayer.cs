@@ -85,7 +85,7 @@ public class UIChangeMPPlayerLook_DragRotatePlayer : MonoBehaviour, IPointerEnte
         
         // On release the preview snaps back, since extraMirrorRotation is reset to zero rather
         // than kept.
-        if (inputActions.LeftHand.Trigger.WasReleasedThisFrame())
+        if (inputActions.LeftHand.Trigger.WasReleasedThisFrame() && _draggingLeft)
         {
             _draggingLeft = false;
             _yawVelocity = 0f;
@@ -96,7 +96,7 @@ public class UIChangeMPPlayerLook_DragRotatePlayer : MonoBehaviour, IPointerEnte
             _pointerNotOverButStillDragging = false;
             _changeLookUI.extraMirrorRotation = 0;
         }
-        else if (inputActions.RightHand.Trigger.WasReleasedThisFrame())
+        else if (inputActions.RightHand.Trigger.WasReleasedThisFrame() && _draggingRight)
         {
             _draggingRight = false;
             _yawVelocity = 0f;
@@ -110,9 +110,9 @@ public class UIChangeMPPlayerLook_DragRotatePlayer : MonoBehaviour, IPointerEnte
 
         if (_draggingLeft)
         {
-            // Raw difference of euler yaw in degrees, so crossing 0/360 jumps by 360 (start 350,
-            // now 10 gives -340).
-            float deltaRot = _startDragRotation.eulerAngles.y - GI.playerController.leftHand.transform.rotation.eulerAngles.y;
+            // Shortest signed difference of euler yaw in degrees, so crossing 0/360 stays continuous
+            // (start 350, now 10 gives -20).
+            float deltaRot = Mathf.DeltaAngle(GI.playerController.leftHand.transform.rotation.eulerAngles.y, _startDragRotation.eulerAngles.y);
             // Hand yaw is amplified fourfold: a 15 degree wrist turn gives 60 degrees of preview
             // rotation.
             float targetRot = deltaRot * 4f;
@@ -122,7 +122,7 @@ public class UIChangeMPPlayerLook_DragRotatePlayer : MonoBehaviour, IPointerEnte
         }
         else if (_draggingRight)
         {
-            float deltaRot = _startDragRotation.eulerAngles.y - GI.playerController.rightHand.transform.rotation.eulerAngles.y;
+            float deltaRot = Mathf.DeltaAngle(GI.playerController.rightHand.transform.rotation.eulerAngles.y, _startDragRotation.eulerAngles.y);
             float targetRot = deltaRot * 4f;
             _changeLookUI.extraMirrorRotation = Mathf.SmoothDamp(_changeLookUI.extraMirrorRotation, targetRot , ref _yawVelocity, _rotationSmoothTime);
         }
