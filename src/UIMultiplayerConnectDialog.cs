@@ -339,7 +339,7 @@ public class UIMultiplayerConnectDialog : MonoBehaviour
             }
             else {
                 //joining -> find selected room and check its allow mods flag
-                var session = _sessionList.FirstOrDefault(x => x.Name == pRoomCode);
+                var session = _sessionList?.FirstOrDefault(x => x.Name == pRoomCode);
                 if (session == null) {
                     Debug.LogError("Session not found in session list!");
                     return;
