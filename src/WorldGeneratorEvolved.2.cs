@@ -320,7 +320,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                     roomsConsidered.Add(lConsiderRoom);
 
                     //Spawn weapon master item room for arena
-                    if (worldGeneratorFloor == DUNGEON_FLOOR.ARENA)
+                    if (worldGeneratorFloor == DUNGEON_FLOOR.ARENA && endRoom != null)
                     {
                         // In the Arena, two item rooms are attached to the room before the end
                         // room.
