@@ -108,9 +108,12 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 					{
 						tile.tileId = "blocked";
 						tile.possibleTiles = new List<string> { "blocked" };
-						// Dictionary.Add throws if gridPos is already a key. The global grid is
-						// checked first, because another generator may already own that cell.
-						_tileGrid.Add(gridPos, (tile, pBossRoom));
+						// Dictionary.Add throws if gridPos is already a key. Both grids are
+						// checked first, because another room or generator may already own that cell.
+						if (!_tileGrid.ContainsKey(gridPos))
+						{
+							_tileGrid.Add(gridPos, (tile, pBossRoom));
+						}
 						if (!GLOBAL_TILE_GRID.ContainsKey(gridPos))
 						{
 							GLOBAL_TILE_GRID.Add(gridPos, (tile, pBossRoom, this));
