@@ -515,6 +515,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                     generationDetails.wallspaceMappings[seedForWallspaceRoot % generationDetails.wallspaceMappings.Length];
                 var randRoom = GetRandRoomFileOfType(finalSelectedRoom.identifier, "normal",
                     0, false, Util.Hash(pFromRoom.GetConsistentHashCode() + GetAmountOfRoomsHash()));
+                if (randRoom == null) continue;
 
                 randRoom.RollTilesAndEnemyOption(seedForWallspaceRoot);
 
