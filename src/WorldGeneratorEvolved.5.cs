@@ -637,7 +637,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         //Static Batch World Generator
         yield return new WaitForSeconds(0.5f);
 
-        if (_objsToStaticBatch.Count == 0)
+        if (_objsToStaticBatch.Count == 0 && worldGeneratorFloor != DUNGEON_FLOOR.THE_CRADLE)
         {
             yield break;
         }
