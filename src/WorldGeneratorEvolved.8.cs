@@ -95,14 +95,13 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                     var pos3 = new Vector3(pos.x * 4f, tile.GetGroundOffset(), pos.y * 4f);
                     var rot3 = Quaternion.Euler(0f, tile.rot, 0f);
                     var t3 = GI.QueueInstantiate(prefabG, pos3, rot3, _clusterParent.transform);
-                    // Tiles whose customRule is "nextdungeon" are never vegetated. baseRoom is
-                    // dereferenced without a null check in this block, even though line 65 allows
-                    // baseRoom to be null.
-                    if (ground.shouldVegetate && tile.customRule != "nextdungeon")
+                    // Tiles whose customRule is "nextdungeon" are never vegetated. Tiles with no
+                    // owning room get no vegetation and no cluster parent.
+                    if (baseRoom != null && ground.shouldVegetate && tile.customRule != "nextdungeon")
                         _groundsToVegetate.Add((t3.transform, baseRoom.clusterID, tile.belongsToSubgroup,
                             ground.doVegetateRaycast));
 
-                    AddClusterParentTo(t3, baseRoom.clusterID);
+                    if (baseRoom != null) AddClusterParentTo(t3, baseRoom.clusterID);
                     TryQueueForStaticBatching(t3);
                     UpdateMat(t3, (tile, baseRoom));
                     t3.name = t3.name + "#" + string.Join("#", roomFlagCode);
@@ -115,10 +114,10 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                 var rot2 = Quaternion.Euler(0f, tile.rot, 0f);
                 var ceiling = generationDetails.GetCeiling(tile.ceiling);
                 var t2 = GI.QueueInstantiate(ceiling.gameObject, pos2, rot2, _clusterParent.transform);
-                if (ceiling.shouldVegetate && tile.customRule != "nextdungeon")
+                if (baseRoom != null && ceiling.shouldVegetate && tile.customRule != "nextdungeon")
                     _ceilingsToVegetate.Add((t2.transform, baseRoom.clusterID, tile.belongsToSubgroup));
 
-                AddClusterParentTo(t2, baseRoom.clusterID);
+                if (baseRoom != null) AddClusterParentTo(t2, baseRoom.clusterID);
                 t2.name = t2.name + tile.tileId + "#" + string.Join("#", roomFlagCode);
                 TryQueueForStaticBatching(t2);
                 UpdateMat(t2, (tile, baseRoom));
@@ -721,7 +720,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         // having no ceiling.
         foreach (var item in _subTileGrid)
         {
-            if (IsEmptyOrBlocked(item.Value.Item1.tileId) || item.Value.Item2.type == "afterboss_transition") continue;
+            if (IsEmptyOrBlocked(item.Value.Item1.tileId) || item.Value.Item2 == null || item.Value.Item2.type == "afterboss_transition") continue;
 
             var index = item.Key.x;
             var index2 = item.Key.y;
@@ -802,7 +801,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         // floor.
         foreach (var item in _subTileGrid)
         {
-            if (IsEmptyOrBlocked(item.Value.Item1.tileId) || item.Value.Item2.type == "afterboss_transition") continue;
+            if (IsEmptyOrBlocked(item.Value.Item1.tileId) || item.Value.Item2 == null || item.Value.Item2.type == "afterboss_transition") continue;
 
             stepIndex++;
 
@@ -968,7 +967,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
         // Deduplication. Objects closer together than 0.05 units are treated as overlapping. The
         // entry at the outer index is always destroyed. The inner entry is also destroyed when
         // their y rotations differ by more than 10 degrees. Destroy takes effect at the end of the
-        // frame, so a destroyed entry can still be compared again before then.
+        // frame, so the destroyed outer entry is removed from the list at once.
         for (var index = samePositionCheckerList.Count - 1; index >= 0; index--)
         {
             stepIndex++;
@@ -993,6 +992,8 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                               samePositionCheckerList[currentIndex].transform.eulerAngles.y) > 10)
                     Destroy(samePositionCheckerList[currentIndex].gameObject);
                 Destroy(samePositionCheckerList[index].gameObject);
+                samePositionCheckerList.RemoveAt(index);
+                break;
             }
         }
 
