@@ -139,7 +139,7 @@ public partial class BuyItem : ADVRNetworkBehaviour
                     {
                         // A right mouse click also counts as a press for either hand.
                         if (GI.playerController.InputActions.LeftHand.Trigger.WasPressedThisFrame()
-                            || UnityEngine.InputSystem.Mouse.current.rightButton.wasPressedThisFrame)
+                            || (UnityEngine.InputSystem.Mouse.current != null && UnityEngine.InputSystem.Mouse.current.rightButton.wasPressedThisFrame))
                         {
                             RunActionAsAuthorityOrRequestSwitch(TriggerPressed_BuyItem);
                         }
@@ -148,7 +148,7 @@ public partial class BuyItem : ADVRNetworkBehaviour
                     if (playerHand.handType == PlayerHand.HandType.Right)
                     {
                         if (GI.playerController.InputActions.RightHand.Trigger.WasPressedThisFrame()
-                            || UnityEngine.InputSystem.Mouse.current.rightButton.wasPressedThisFrame)
+                            || (UnityEngine.InputSystem.Mouse.current != null && UnityEngine.InputSystem.Mouse.current.rightButton.wasPressedThisFrame))
                         {
                             RunActionAsAuthorityOrRequestSwitch(TriggerPressed_BuyItem);
                         }

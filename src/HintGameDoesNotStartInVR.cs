@@ -6,7 +6,7 @@ public class HintGameDoesNotStartInVR : MonoBehaviour
     private void Update()
     {
         // Pressing H on the keyboard hides this hint.
-        if (Keyboard.current[Key.H].wasPressedThisFrame)
+        if (Keyboard.current != null && Keyboard.current[Key.H].wasPressedThisFrame)
         {
             ((Component)this).gameObject.SetActive(false);
         }
