@@ -627,14 +627,6 @@ public partial class FlailBase : WeaponBase
 
         EnemyBase _enemy = entity as EnemyBase;
         bool instaKill = _enemy != null && _enemy.instakillOnMeeleDamage;
-        // The condition mixes && and the non-short-circuit |, which C# binds tighter than &&, so
-        // it groups as predictDestroyAnimation && (lethal | instaKill) && IsDoHitValid. A local
-        // death prediction is only played for entities that opt in with predictDestroyAnimation.
-        if (entity.predictDestroyAnimation && entity.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0 | instaKill && entity.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
-        {
-            entity.OnPredictDeathLocal();
-        }
-
         var hitArmorPiece = collision.collider.GetComponent<ArmorPiece>();
         // Armor pieces absorb the hit using the full damage stat as a short, not the reduced
         // hitInfos.damage, and the body behind them takes no damage.
@@ -648,6 +640,14 @@ public partial class FlailBase : WeaponBase
         // Armored parts that cannot currently be hit stop the whole hit, including dismemberment.
         if (hitArmorPart != null && !hitArmorPart.CanHitPart())
             return;
+
+        // The condition mixes && and the non-short-circuit |, which C# binds tighter than &&, so
+        // it groups as predictDestroyAnimation && (lethal | instaKill) && IsDoHitValid. A local
+        // death prediction is only played for entities that opt in with predictDestroyAnimation.
+        if (entity.predictDestroyAnimation && entity.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0 | instaKill && entity.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
+        {
+            entity.OnPredictDeathLocal();
+        }
 
         byte impactType = GI.impactHandler.GetIndexFromPhysicsMaterial(collision.collider.sharedMaterial);
         var dismemberComp = collision.collider.GetComponent<DismemberObject>();

@@ -319,15 +319,6 @@ public partial class FlailBase_Head : ADVRNetworkBehaviourSimple {
         EnemyBase enemyBase = col as EnemyBase;
         var oneShot = enemyBase != null && enemyBase.instakillOnMeeleDamage;
         
-        // Death is predicted locally when this hit would bring the networked health to zero or
-        // below, or on a one-shot. This uses the damage after crit, part multiplier and modding
-        // events.
-        if (col.predictDestroyAnimation && (col.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0 || oneShot) && 
-            col.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK)) {
-            
-            col.OnPredictDeathLocal();
-        }
-        
         //knockback
         if (enemyBase != null && _currentHitQuality > 0.2f && flail.networkedFlailState == FlailBase.FLAIL_STATE.UNWAVERING_NORMAL) {
             var mult = flail.networkedBombState == FlailBase.BOMB_STATE.NONE ? 1f : 0.5f;
@@ -351,6 +342,15 @@ public partial class FlailBase_Head : ADVRNetworkBehaviourSimple {
             }
         }
 
+        // Death is predicted locally when this hit would bring the networked health to zero or
+        // below, or on a one-shot. This uses the damage after crit, part multiplier and modding
+        // events.
+        if (col.predictDestroyAnimation && (col.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0 || oneShot) && 
+            col.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK)) {
+            
+            col.OnPredictDeathLocal();
+        }
+        
         var metalId = GI.impactHandler.GetIndexFromPhysicsMaterial(collision.collider.sharedMaterial);
         
         var dismemberObject = collision.collider.GetComponent<DismemberObject>();

@@ -759,15 +759,6 @@ public class MagicBookBase : WeaponBase
             // one hit always kills them.
             bool suicideKills = livingBase is EnemyBase enemyBase && enemyBase.instakillOnMeeleDamage;
             
-            // The death animation starts before the server confirms the hit only when this hit
-            // would bring the networked health to zero and the hit is valid.
-            if (livingBase.predictDestroyAnimation &&
-                (livingBase.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0 || suicideKills)
-                && livingBase.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
-            {
-                livingBase.OnPredictDeathLocal();
-            }
-            
             ArmorPiece armorPiece = pCollision.collider.GetComponent<ArmorPiece>();
             if (armorPiece != null)
             {
@@ -783,6 +774,15 @@ public class MagicBookBase : WeaponBase
                 {
                     SpawnHitImpactParticles(pCollision.GetContact(0).point);
                     return;
+                }
+
+                // The death animation starts before the server confirms the hit only when this hit
+                // would bring the networked health to zero and the hit is valid.
+                if (livingBase.predictDestroyAnimation &&
+                    (livingBase.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0 || suicideKills)
+                    && livingBase.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
+                {
+                    livingBase.OnPredictDeathLocal();
                 }
 
                 byte physicsMaterialIndex = GI.impactHandler.GetIndexFromPhysicsMaterial(pCollision.collider.sharedMaterial);
