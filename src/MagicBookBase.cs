@@ -367,7 +367,7 @@ public class MagicBookBase : WeaponBase
 
         // A negative X scale mirrors the model for the right hand.
         transform.localScale = _hand.handType == PlayerHand.HandType.Right ? new Vector3(-1, 1, 1) : new Vector3(1, 1, 1);
-        trail.Clear();
+        if (trail != null) trail.Clear();
         base.EquipWeapon(_hand);
         AudioManager.INSTANCE.PlaySoundLocal(equipSound, transform.position);
     }
