@@ -706,7 +706,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
 
         // In wall_space rooms the solid doors keep their placed rotation. In other rooms they are
         // turned 180 degrees.
-        var toggleDoorRotation = _doorP.correspondingRoom.type == "wall_space";
+        var toggleDoorRotation = _doorP.correspondingRoom?.type == "wall_space";
 
         //add doors back in
         var doors = CheckDoorPlacing(_doorP.x, _doorP.y, _doorP.wallHeightObj, 0, false);

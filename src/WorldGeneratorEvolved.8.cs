@@ -697,7 +697,7 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
             addDoorScript.x = x;
             addDoorScript.y = y;
             _placedDoorParents.Add(addDoorScript);
-            AddClusterParentTo(doorObject, tileGridItem.Item2.clusterID);
+            if (tileGridItem.Item2 != null) AddClusterParentTo(doorObject, tileGridItem.Item2.clusterID);
             // Each door refreshes in its own coroutine, which runs alongside the rest of this
             // generation.
             StartCoroutine(RefreshDoor(addDoorScript));
