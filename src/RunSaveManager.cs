@@ -98,6 +98,7 @@ public partial class RunSaveManager : MonoBehaviour
     bool _skipNextAutoSave;
     NetworkHandler _networkHandler;
     Coroutine _saveRoutine;
+    bool _saveFinished;
     SavedRun _cachedSavedRun;
 
     public bool wasRunLoaded = false;
@@ -601,7 +602,14 @@ public partial class RunSaveManager : MonoBehaviour
         globalSaveData.WorldGenConfig = GI.currentWorldGenerator.worldGenConfig.Encode();
         globalSaveData.SaveDate = DateTime.Now;
         
-        _saveRoutine = StartCoroutine(SaveRunRoutine(runInfo, allPlayersSave, finishedCallback));
+        // With no other player to wait for, the routine ends inside StartCoroutine, so its handle
+        // is kept only while it still runs.
+        _saveFinished = false;
+        var routine = StartCoroutine(SaveRunRoutine(runInfo, allPlayersSave, finishedCallback));
+        if (!_saveFinished)
+        {
+            _saveRoutine = routine;
+        }
     }
 
     IEnumerator SaveRunRoutine(SavedRun runInfo, bool allPlayersSave, Action<SavedRun> finishedCallback)
@@ -682,6 +690,7 @@ public partial class RunSaveManager : MonoBehaviour
             SendSavedRunToAllPlayers(runInfo);
         }
 
+        _saveFinished = true;
         _saveRoutine = null;
 
         finishedCallback?.Invoke(runInfo);

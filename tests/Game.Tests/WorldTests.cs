@@ -185,6 +185,10 @@ public class WorldTests
         var start = next.GetAllRoomsInWorld().Single(r => r.type == RoomTypes.START);
         Assert.Equal(exit + Vector2Int.right, start.globalPos + start.baseTiles.Single(t => t.doorType == "dont_generate").pos);
         Assert.Equal(transition.GetWorldPosBase().y, start.GetWorldPosBase().y);
+        // Entering that start room saves the run on the next floor, and that save ends, so the next one (a Save and Quit's) isn't refused.
+        gh.TeleportTo(start.GetWorldPosBase() + new Vector3(4, 0, 4));
+        Assert.True(PlayerLoopRunner.RunUntil(() => RunSaveManager.GetSavedRun(SavedGameMode.RegularDungeon, 0)?.GlobalData.DungeonFloor == DUNGEON_FLOOR.INFESTED_DUNGEON, 600), "the run was not saved on the next floor");
+        Assert.False(gh.runSaveManager.IsSaving);
 
         var nextActivator = Spawned<BossRoom>().Single(b => next.GetRoomAtRealPos(b.transform.position)?.type == RoomTypes.BOSS);
         gh.TeleportTo(nextActivator.transform.position);
