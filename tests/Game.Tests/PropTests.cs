@@ -162,9 +162,14 @@ public class PropTests
         var chandelier = In<Chandelier>(StartRun(gh), RoomTypes.CORRIDOR);
         var at = chandelier.transform.position;
         var floor = GameBoot.Spawned<BoxCollider>().Single(c => c.name.StartsWith("ground") && c.bounds.Contains(new Vector3(at.x, c.bounds.center.y, at.z)));
+        // A creature that bumps into it while it hangs (here the player's body) leaves it hanging, whole.
+        short health = gh.playerLiving.Health;
+        chandelier.SendMessage("OnCollisionEnter", new Collision { collider = GameObject.FindGameObjectWithTag("PlayerCollisionObject").GetComponent<Collider>() });
+        PlayerLoopRunner.Frame();
+        Assert.True(chandelier != null && !chandelier.isDead && gh.playerLiving.Health == health, "the hanging chandelier went off when touched");
         GameBoot.Strike(gh, chandelier, new Vector3(at.x, floor.bounds.max.y, at.z - 1)); // reaching up from under it
         Assert.True(PlayerLoopRunner.RunUntil(() => chandelier.isDead, 60), "the chandelier was not struck down");
-        short health = gh.playerLiving.Health;
+        health = gh.playerLiving.Health;
 
         // Its chain has let go: nothing holds the body, which falls (as the engine's gravity moves it) onto the floor.
         var body = chandelier.GetComponent<Rigidbody>();
