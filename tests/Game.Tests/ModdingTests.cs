@@ -8,7 +8,7 @@ using Xunit;
 public class ModdingTests
 {
     const string Relic = "function onLoad()\n    pickup.name = \"Lucky Coin\"\n    pickup.tier = 2\n    pickup.weight = 5\n    pickup.maxAmount = 1\n    pickup.spawnsIn = { \"chest\" }\nend\n";
-    const string Base = "ticks = 0\nfunction onGameInitialized()\n    level = base.GetModSettingValueAsInt(\"level\", 1)\nend\n" +
+    const string Base = "ticks = 0\nfunction onGameInitialized()\n    debug.Log(\"Lucky Mod is here\")\n    level = base.GetModSettingValueAsInt(\"level\", 1)\nend\n" +
                         "function onGlobalTick()\n    ticks = ticks + 1\nend\nfunction onLevelChanged(value)\n    level = value\nend\n" +
                         "reloads = 0\nfunction onPostGameReload()\n    reloads = reloads + 1\nend\n" +
                         "function onModSettingsInit(settings)\n    settings.Header(\"Luck\")\n    settings.Slider(\"level\", \"onLevelChanged\", 1, 5, 1)\nend\n";
