@@ -236,7 +236,7 @@ public partial class FlailBase : WeaponBase
     {
         if (networkedBombState == BOMB_STATE.BOMB_CREATION)
         {
-            StartCoroutine(CreateBombRoutine());
+            _createBombCoroutine = StartCoroutine(CreateBombRoutine());
         }
     }
     /// <summary>
@@ -627,14 +627,6 @@ public partial class FlailBase : WeaponBase
 
         EnemyBase _enemy = entity as EnemyBase;
         bool instaKill = _enemy != null && _enemy.instakillOnMeeleDamage;
-        // The condition mixes && and the non-short-circuit |, which C# binds tighter than &&, so
-        // it groups as predictDestroyAnimation && (lethal | instaKill) && IsDoHitValid. A local
-        // death prediction is only played for entities that opt in with predictDestroyAnimation.
-        if (entity.predictDestroyAnimation && entity.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0 | instaKill && entity.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
-        {
-            entity.OnPredictDeathLocal();
-        }
-
         var hitArmorPiece = collision.collider.GetComponent<ArmorPiece>();
         // Armor pieces absorb the hit using the full damage stat as a short, not the reduced
         // hitInfos.damage, and the body behind them takes no damage.
@@ -649,6 +641,14 @@ public partial class FlailBase : WeaponBase
         if (hitArmorPart != null && !hitArmorPart.CanHitPart())
             return;
 
+        // The condition mixes && and the non-short-circuit |, which C# binds tighter than &&, so
+        // it groups as predictDestroyAnimation && (lethal | instaKill) && IsDoHitValid. A local
+        // death prediction is only played for entities that opt in with predictDestroyAnimation.
+        if (entity.predictDestroyAnimation && entity.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0 | instaKill && entity.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
+        {
+            entity.OnPredictDeathLocal();
+        }
+
         byte impactType = GI.impactHandler.GetIndexFromPhysicsMaterial(collision.collider.sharedMaterial);
         var dismemberComp = collision.collider.GetComponent<DismemberObject>();
         if (dismemberComp)
@@ -656,7 +656,7 @@ public partial class FlailBase : WeaponBase
 
         var d = hitInfos.damage;
         //if instakill do damage greater than health to instakill
-        entity.DoHit(networkObject, instaKill ? (short)Mathf.Max(entity.Health + 1, d) : (short)d, DamageType.PLAYER_PRIMARY_KNOCKBACK, hitInfos.hitPosition, false, impactType, 8, volume, ImpactHandler.IMPACT_TYPE.FLAME);
+        entity.DoHit(networkObject, instaKill ? (short)Mathf.Max(entity.Health + 1, d) : (short)d, DamageType.PLAYER_PRIMARY_KNOCKBACK, hitInfos.hitPosition, false, impactType, 8, volume, ImpactHandler.IMPACT_TYPE.FLAIL);
         GameHandler.INSTANCE.DoHapticPulse(EquippedHand.handType, 1f, .07f, .01f);
         if (EquippedHand != null && EquippedHand.handType == PlayerHand.HandType.Left)
             Bhaptics.SDK2.BhapticsLibrary.Play("recoilnormal_left");

@@ -367,7 +367,7 @@ public class MagicBookBase : WeaponBase
 
         // A negative X scale mirrors the model for the right hand.
         transform.localScale = _hand.handType == PlayerHand.HandType.Right ? new Vector3(-1, 1, 1) : new Vector3(1, 1, 1);
-        trail.Clear();
+        if (trail != null) trail.Clear();
         base.EquipWeapon(_hand);
         AudioManager.INSTANCE.PlaySoundLocal(equipSound, transform.position);
     }
@@ -759,15 +759,6 @@ public class MagicBookBase : WeaponBase
             // one hit always kills them.
             bool suicideKills = livingBase is EnemyBase enemyBase && enemyBase.instakillOnMeeleDamage;
             
-            // The death animation starts before the server confirms the hit only when this hit
-            // would bring the networked health to zero and the hit is valid.
-            if (livingBase.predictDestroyAnimation &&
-                (livingBase.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0 || suicideKills)
-                && livingBase.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
-            {
-                livingBase.OnPredictDeathLocal();
-            }
-            
             ArmorPiece armorPiece = pCollision.collider.GetComponent<ArmorPiece>();
             if (armorPiece != null)
             {
@@ -783,6 +774,15 @@ public class MagicBookBase : WeaponBase
                 {
                     SpawnHitImpactParticles(pCollision.GetContact(0).point);
                     return;
+                }
+
+                // The death animation starts before the server confirms the hit only when this hit
+                // would bring the networked health to zero and the hit is valid.
+                if (livingBase.predictDestroyAnimation &&
+                    (livingBase.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0 || suicideKills)
+                    && livingBase.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
+                {
+                    livingBase.OnPredictDeathLocal();
                 }
 
                 byte physicsMaterialIndex = GI.impactHandler.GetIndexFromPhysicsMaterial(pCollision.collider.sharedMaterial);
