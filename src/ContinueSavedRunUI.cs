@@ -1,186 +1,201 @@
+using System.Collections.Generic;
+using System.Text;
+using Fusion;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// Hover hint on the continue button, showing why the saved run cannot be continued.
+/// Panel for one saved run slot; GameMode, SaveSlotIndex and RunPrepareScreen must be set before it
+/// is enabled or refreshed.
 /// </summary>
-public class ContinueSavedRunButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+public class ContinueSavedRunUI : MonoBehaviour
 {
-    public ContinueSavedRunUI savedRunUi;
-
-    public void OnPointerEnter(PointerEventData eventData)
+    public enum CANT_CONTINUE_REASON
     {
-        // Each reason maps to this prefix plus a suffix, e.g.
-        // "saved_runs_cant_continue_incompatible_players". Incompatible players is shown in red;
-        // readiness and joining problems in yellow.
-        var translationPrefix = "saved_runs_cant_continue_";
-        var red = "<color=red>";
-        var yellow = "<color=yellow>";
-
-
-        // Holds the final rich-text string, such as "<color=yellow>" followed by the translated
-        // text, not an id.
-        var translationId = savedRunUi.GetCantContinueReason() switch
-        {
-            ContinueSavedRunUI.CANT_CONTINUE_REASON.INCOMPATIBLE_PLAYERS => red + LocalizationInterpreter.GetTranslation(translationPrefix + "incompatible_players"),
-            ContinueSavedRunUI.CANT_CONTINUE_REASON.NOT_ALL_PLAYERS_READY => yellow + LocalizationInterpreter.GetTranslation(translationPrefix + "not_all_players_ready"),
-            ContinueSavedRunUI.CANT_CONTINUE_REASON.NOT_ALL_PLAYERS_JOINED => yellow + LocalizationInterpreter.GetTranslation(translationPrefix + "not_all_players_joined"),
-            ContinueSavedRunUI.CANT_CONTINUE_REASON.NONE => "",
-            _ => ""
-        };
-
-        // NONE and unlisted reasons give an empty string, so the hint is cleared instead of shown.
-        if (translationId != "")
-        {
-            // Each supported screen type gets its own ShowHoverInfo call. Screens of any other
-            // type get no hint.
-            switch (savedRunUi.RunPrepareScreen)
-            {
-                case UIPrepareRun:
-                    (savedRunUi.RunPrepareScreen as UIPrepareRun).ShowHoverInfo(transform.position, translationId);
-                    break;
-                case UIPrepareArena:
-                    (savedRunUi.RunPrepareScreen as UIPrepareArena).ShowHoverInfo(transform.position, translationId);
-                    break;
-                case SeerUI:
-                    (savedRunUi.RunPrepareScreen as SeerUI).ShowHoverInfo(transform.position, translationId);
-                    break;
-                default: break;
-            }
-        }
-        else
-        {
-            switch (savedRunUi.RunPrepareScreen)
-            {
-                // Zero position with null text is the same pair passed on pointer exit.
-                case UIPrepareRun:
-                    (savedRunUi.RunPrepareScreen as UIPrepareRun).ShowHoverInfo(Vector3.zero, null);
-                    break;
-                case UIPrepareArena:
-                    (savedRunUi.RunPrepareScreen as UIPrepareArena).ShowHoverInfo(Vector3.zero, null);
-                    break;
-                case SeerUI:
-                    (savedRunUi.RunPrepareScreen as SeerUI).ShowHoverInfo(Vector3.zero, null);
-                    break;
-                default: break;
-            }
-        }
+        NOT_ALL_PLAYERS_READY,
+        INCOMPATIBLE_PLAYERS,
+        NOT_ALL_PLAYERS_JOINED,
+        NONE
     }
 
-    public void OnPointerExit(PointerEventData eventData)
-    {
-        switch (savedRunUi.RunPrepareScreen)
-        {
-            case UIPrepareRun:
-                (savedRunUi.RunPrepareScreen as UIPrepareRun).ShowHoverInfo(Vector3.zero, null);
-                break;
-            case UIPrepareArena:
-                (savedRunUi.RunPrepareScreen as UIPrepareArena).ShowHoverInfo(Vector3.zero, null);
-                break;
-            case SeerUI:
-                (savedRunUi.RunPrepareScreen as SeerUI).ShowHoverInfo(Vector3.zero, null);
-                break;
-            default: break;
-        }
-    }
-}
+    [Header("Settings")]
+    public Button[] buttons;
+    public TextMeshProUGUI txtSaveName;
+    public TextMeshProUGUI txtSaveDate;
+    public TextMeshProUGUI txtSaveGameMode;
+    public TextMeshProUGUI txtSavePlayerList;
+    public TextMeshProUGUI txtSaveDungeonFloor;
+    public TextMeshProUGUI txtArenaScore;
+    public TextMeshProUGUI txtSeerRunName;
+    public Button btnDeleteSavedGame;
+    public Button btnContinueSavedGame;
 
-/// <summary>
-/// Hover hint and click target for deleting the saved run. The deletion itself is done by
-/// ContinueSavedRunUI.
-/// </summary>
-public class ContinueSavedRunDeleteButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
-{
-    public ContinueSavedRunUI savedRunUi;
+    private int _amountPlayersInSaveFile;
+
+    public SavedGameMode GameMode { get; set; }
+
+    public int SaveSlotIndex { get; set; }
+
+    public UIPrepareBase RunPrepareScreen { get; set; }
+
+    private void OnEnable()
+    {
+        // Subscribed only while enabled so a hidden panel does not refresh on joins and leaves;
+        // OnDisable removes the same handlers.
+        GameHandler.INSTANCE.AfterPlayerJoined += OnPlayerCountChanged;
+        GameHandler.INSTANCE.PlayerLeft += OnPlayerCountChanged;
+    }
+
+    private void OnDisable()
+    {
+        GameHandler.INSTANCE.AfterPlayerJoined -= OnPlayerCountChanged;
+        GameHandler.INSTANCE.PlayerLeft -= OnPlayerCountChanged;
+    }
 
     public void DeleteSavedRun()
     {
-        savedRunUi.DeleteSavedRun();
+        RunSaveManager.RemoveSavedRun(GameMode, SaveSlotIndex);
+        RunPrepareScreen.RefreshContinueSavedRunButtons();
     }
 
-    public void OnPointerEnter(PointerEventData eventData)
+    private void OnPlayerCountChanged(PlayerRef a)
     {
-        // This is translated text, not an id. No colour tag is added.
-        var translationId = LocalizationInterpreter.GetTranslation("delete_saved_run");
-
-        switch (savedRunUi.RunPrepareScreen)
-        {
-            case UIPrepareRun:
-                (savedRunUi.RunPrepareScreen as UIPrepareRun).ShowHoverInfo(transform.position, translationId);
-                break;
-            case UIPrepareArena:
-                (savedRunUi.RunPrepareScreen as UIPrepareArena).ShowHoverInfo(transform.position, translationId);
-                break;
-            case SeerUI:
-                (savedRunUi.RunPrepareScreen as SeerUI).ShowHoverInfo(transform.position, translationId);
-                break;
-            default: break;
-        }
-    }
-
-    public void OnPointerExit(PointerEventData eventData)
-    {
-        switch (savedRunUi.RunPrepareScreen)
-        {
-            case UIPrepareRun:
-                (savedRunUi.RunPrepareScreen as UIPrepareRun).ShowHoverInfo(Vector3.zero, null);
-                break;
-            case UIPrepareArena:
-                (savedRunUi.RunPrepareScreen as UIPrepareArena).ShowHoverInfo(Vector3.zero, null);
-                break;
-            case SeerUI:
-                (savedRunUi.RunPrepareScreen as SeerUI).ShowHoverInfo(Vector3.zero, null);
-                break;
-            default: break;
-        }
-    }
-}
-
-/// <summary>
-/// Hover hint explaining why a new run cannot be started from this screen.
-/// </summary>
-public class ContinueSavedRunStartNewRunButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
-{
-    public UIPrepareBase prepareBase;
-
-    public void OnPointerEnter(PointerEventData eventData)
-    {
-        // If CanStartRun returns false, any reason it gives is shown in yellow and the slot check
-        // below is skipped.
-        var cantStartRun = prepareBase.CanStartRun(out string reason);
-
-        if (!cantStartRun)
-        {
-            if (!string.IsNullOrEmpty(reason))
-            {
-                var yellow = "<color=yellow>";
-                prepareBase.ShowHoverInfo(transform.position, yellow + reason);
-            }
-
-            return;
-        }
-
-        // With exactly one slot in total, this warning is never shown.
-        if (RunSaveManager.GetTotalSlotCount() != 1 && !RunSaveManager.HasSlotAvailable(prepareBase.associatedGameMode))
-        {
-            var translationId = LocalizationInterpreter.GetTranslation("saved_runs_cant_start_mp_all_slots_occupied");
-            var yellow = "<color=yellow>";
-            prepareBase.ShowHoverInfo(transform.position, yellow + translationId);
-        }
-    }
-
-    public void OnPointerExit(PointerEventData eventData)
-    {
-        prepareBase.DisableHoverInfo();
+        UpdateAvailableState();
     }
 
     /// <summary>
-    /// Lets other code hide the hint the same way pointer exit does.
+    /// Checks run in priority order, so incompatible players are reported even when nobody is
+    /// ready. The incompatible list is only as fresh as the last UpdateAvailableState call.
     /// </summary>
-    public void DisableHoverInfo()
+    public CANT_CONTINUE_REASON GetCantContinueReason()
     {
-        prepareBase.DisableHoverInfo();
+        if (_incompatiblePlayers.Count > 0)
+            return CANT_CONTINUE_REASON.INCOMPATIBLE_PLAYERS;
+        if (!RunPrepareScreen.AllPlayersReady)
+            return CANT_CONTINUE_REASON.NOT_ALL_PLAYERS_READY;
+        if (_amountPlayersInSaveFile != GameHandler.INSTANCE.GetAllPlayers().Count)
+            return CANT_CONTINUE_REASON.NOT_ALL_PLAYERS_JOINED;
+        return CANT_CONTINUE_REASON.NONE;
+    }
+
+    public void OnPressedContinue()
+    {
+        // Another panel already started a run, so this one locks its buttons instead of starting a
+        // second load.
+        if (UIPrepareBase.HasAnyPanelPressedStart())
+        {
+            ToggleInteractable(false);
+            return;
+        }
+
+        string errorMessage;
+        if (!RunPrepareScreen.CanStartRun(out errorMessage))
+        {
+            if (!string.IsNullOrEmpty(errorMessage))
+                GameHandler.INSTANCE.ShowMessageInWorld(errorMessage);
+            return;
+        }
+
+        // PressedStart is set before loading so that HasAnyPanelPressedStart blocks other panels
+        // from starting too.
+        RunPrepareScreen.PressedStart = true;
+        ToggleInteractable(false);
+        RunSaveManager runSaveManager = GameHandler.INSTANCE.runSaveManager;
+        // A default game mode means the slot was never assigned; the buttons stay locked in that
+        // case.
+        if (GameMode == default(SavedGameMode))
+        {
+            ADVRLogger.LogError("Unable to load an unknown game mode!");
+            return;
+        }
+        runSaveManager.LoadRun(GameMode, SaveSlotIndex);
+    }
+
+    private void ToggleInteractable(bool enable)
+    {
+        foreach (var btn in buttons)
+        {
+            btn.interactable = enable;
+        }
+    }
+
+    public void UpdateAvailableState()
+    {
+        _incompatiblePlayers.Clear();
+        _validPlayers.Clear();
+        // In single player the save is not checked against players, only readiness.
+        // IsValidMultiplayerSave fills both lists, which is why they are cleared first.
+        var interactable = (!GameHandler.INSTANCE.IsMultiPlayer() ||
+                            RunSaveManager.IsValidMultiplayerSave(GameMode, SaveSlotIndex, _incompatiblePlayers,
+                                _validPlayers)) && RunPrepareScreen.AllPlayersReady;
+        RefreshTextFields();
+        ToggleInteractable(interactable);
+    }
+
+    private readonly List<PlayerRef> _incompatiblePlayers = new List<PlayerRef>();
+    private readonly List<PlayerRef> _validPlayers = new List<PlayerRef>();
+
+    private void RefreshTextFields()
+    {
+        // An empty slot leaves every text field as it was.
+        RunSaveManager.SavedRun run = RunSaveManager.GetSavedRun(GameMode, SaveSlotIndex);
+        if (run == null)
+            return;
+
+        // Hide all mode-specific fields, then show only the one matching the run's data type.
+        txtArenaScore.gameObject.SetActive(false);
+        txtSeerRunName.gameObject.SetActive(false);
+        txtSaveDungeonFloor.gameObject.SetActive(false);
+        switch (run.GlobalData)
+        {
+            case RunSaveManager.SavedRun.ChallengeRunData cData:
+                txtSeerRunName.gameObject.SetActive(true);
+                txtSeerRunName.text = LocalizationInterpreter.GetTranslation(cData.ChallengeIdentifier + "_name", "");
+                break;
+            case RunSaveManager.SavedRun.ArenaRunData arenaData:
+                txtArenaScore.gameObject.SetActive(true);
+                txtArenaScore.text = "Arena Score: " + arenaData.ArenaTotalKills;
+                break;
+            case RunSaveManager.SavedRun.RegularRunData:
+                txtSaveDungeonFloor.gameObject.SetActive(true);
+                break;
+        }
+        // Stored for the NOT_ALL_PLAYERS_JOINED check, which compares it with the current player
+        // count.
+        _amountPlayersInSaveFile = run.SavedPlayers.Count;
+        // Slots are zero-based, so slot 0 is shown as "Saved Run 1".
+        txtSaveName.text = string.Format("Saved Run {0}", SaveSlotIndex + 1);
+        txtSaveGameMode.text = GameHandler.INSTANCE.IsMultiPlayer() ? "Multiplayer" : "Singleplayer";
+        txtSaveDate.text = run.GlobalData.SaveDate != default ? run.GlobalData.SaveDate.ToString("MMM dd, yyyy - HH:mm") : "";
+        txtSaveDungeonFloor.text = Util.GetDungeonTitle(run.GlobalData.DungeonFloor);
+        // Reads the first saved player, so a save with no players would throw here.
+        int ngPlusLevel = run.SavedPlayers[0].newGamePlusLevel;
+        if (ngPlusLevel > 0)
+            txtSaveDungeonFloor.text = string.Format("(NG+ {0})", ngPlusLevel);
+
+        StringBuilder sb = new StringBuilder();
+        // Account ids of everyone currently connected, used to mark which saved players are
+        // present.
+        HashSet<string> allPlayerIds = new HashSet<string>();
+        foreach (var player in GameHandler.INSTANCE.GetAllPlayers())
+        {
+            string accountId = GameHandler.INSTANCE.GetPlayerAccountId(player.spawnedPlayerId);
+            allPlayerIds.Add(accountId);
+        }
+
+        for (int i = 0; i < run.SavedPlayers.Count; i++)
+        {
+            RunSaveManager.SavedPlayerInformation prevPlayerInfo = run.SavedPlayers[i];
+            // Saved players who are in the session now are shown green, the rest white.
+            string color = allPlayerIds.Contains(prevPlayerInfo.PlayerAccountId) ? "green" : "white";
+            sb.Append("<color=" + color + ">" + prevPlayerInfo.playerDisplayName + "</color>");
+            if (i < run.SavedPlayers.Count - 1)
+            {
+                sb.Append(", ");
+            }
+        }
+
+        txtSavePlayerList.text = sb.ToString();
     }
 }
