@@ -187,7 +187,7 @@ public partial class UIMainMenu : MonoBehaviour
 		{
 			windowSaveSlots.SetActive(!windowSaveSlots.activeSelf);
 		});
-		((Component)btnRateUsQuest).gameObject.SetActive(value: false);
+		btnRateUsQuest.gameObject.SetActive(value: false);
 		// Services still starting show the connection panel without the error; Update later hides
 		// it or reveals the error.
 		if (!AuthenticationHandler.IsInitialized)
@@ -242,16 +242,16 @@ public partial class UIMainMenu : MonoBehaviour
 				firstTimeSetup.SetActive(value: false);
 			}
 			Button saveSlotButton = buttonSaveSlot.GetComponent<Button>();
-			((Selectable)saveSlotButton).interactable = GI.IsSinglePlayer() && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE;
-			((TMP_Text)((Component)saveSlotButton).GetComponentInChildren<TextMeshProUGUI>()).text = "Save Slot " + (SaveGameHandler.GetLastUsedSlotIndex() + 1) + "\n<size=80%>(" + GameHandler.INSTANCE.GetFormattedTotalGameProgress() + ")";
+			saveSlotButton.interactable = GI.IsSinglePlayer() && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE;
+			saveSlotButton.GetComponentInChildren<TextMeshProUGUI>().text = "Save Slot " + (SaveGameHandler.GetLastUsedSlotIndex() + 1) + "\n<size=80%>(" + GameHandler.INSTANCE.GetFormattedTotalGameProgress() + ")";
 			// Slot indices are zero-based and shown one-based, so index 0 reads "Save Slot 1".
 			if (GI.debugSettings.debugVersionCode.Length > 0)
 			{
-				((TMP_Text)versionCode).text = GameHandler.GetGameVersionString() + " " + GameHandler.INSTANCE.debugSettings.debugVersionCode + " (dev build)";
+				versionCode.text = GameHandler.GetGameVersionString() + " " + GameHandler.INSTANCE.debugSettings.debugVersionCode + " (dev build)";
 			}
 			else
 			{
-				((TMP_Text)versionCode).text = GameHandler.GetGameVersionString();
+				versionCode.text = GameHandler.GetGameVersionString();
 			}
 			// The previous screen is kept so CloseMainMenu can restore it.
 			_lastUsedScreen = GI.playerController.networkedPlayerCurrentScreen;
@@ -264,11 +264,11 @@ public partial class UIMainMenu : MonoBehaviour
 			// entry shows "continue".
 			if (GI.currentFloor == DUNGEON_FLOOR.HOME_BASE && !_enteredOnceThisSession)
 			{
-				((TMP_Text)startRunButtonText).text = LocalizationInterpreter.GetTranslation("start_new_run");
+				startRunButtonText.text = LocalizationInterpreter.GetTranslation("start_new_run");
 			}
 			else
 			{
-				((TMP_Text)startRunButtonText).text = LocalizationInterpreter.GetTranslation("continue");
+				startRunButtonText.text = LocalizationInterpreter.GetTranslation("continue");
 			}
 			inMainMenu = true;
 			// On the first entry there is no real position yet, so the preferred spawn point and
@@ -486,11 +486,11 @@ public partial class UIMainMenu : MonoBehaviour
 				unityServiceConnectionError.SetActive(value: true);
 				if (AuthenticationHandler.InitializationErrorMessage != null)
 				{
-					((TMP_Text)unityServiceConnectionErrorText).text = AuthenticationHandler.InitializationErrorMessage;
+					unityServiceConnectionErrorText.text = AuthenticationHandler.InitializationErrorMessage;
 				}
 			}
 		}
-		((Selectable)btnPlayMultiplayer).interactable = AuthenticationHandler.IsInitialized && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE;
+		btnPlayMultiplayer.interactable = AuthenticationHandler.IsInitialized && GI.currentFloor == DUNGEON_FLOOR.HOME_BASE;
 		// While the menu is open the player is pulled back to the platform every 50 frames if more
 		// than 1.5 units away.
 		if (GI.initialized && (bool)GI.playerController)

@@ -54,6 +54,6 @@ public class UIMainMenuFirstTimeSetup : MonoBehaviour
 
 	private void HighlightBtn(Button b, bool v)
 	{
-		((Graphic)((Component)b).GetComponent<Image>()).color = ((!v) ? _btnWhite : _btnGreen);
+		b.GetComponent<Image>().color = ((!v) ? _btnWhite : _btnGreen);
 	}
 }

@@ -14,7 +14,7 @@ public class UIMainMenu_ButtonDeleteSaveSlot : MonoBehaviour
 	public void SetSaveSlotId(int id)
 	{
 		saveSlotId = id;
-		((TMP_Text)txtInfoText).text = $"Are you sure you want to delete Save Slot {id + 1}? This operation cannot be undone.";
+		txtInfoText.text = $"Are you sure you want to delete Save Slot {id + 1}? This operation cannot be undone.";
 	}
 
 	/// <summary>

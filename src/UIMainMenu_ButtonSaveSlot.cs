@@ -34,22 +34,22 @@ public class UIMainMenu_ButtonSaveSlot : MonoBehaviour
 		if (_bgButton == null)
 		{
 			_bgButton = GetComponent<Image>();
-			_bgColorNormal = ((Graphic)_bgButton).color;
+			_bgColorNormal = _bgButton.color;
 		}
 		bool isCurrentSlot = SaveGameHandler.GetLastUsedSlotIndex() == saveSlotId;
 		// Non-current slots are darkened to 80 percent with alpha forced back to 1, since
 		// multiplying also scales alpha.
 		Color color = (isCurrentSlot ? _bgColorNormal : (_bgColorNormal * 0.8f));
 		color.a = 1f;
-		((Graphic)_bgButton).color = color;
-		((Component)btnDeleteSaveSlot).gameObject.SetActive(DoesSaveExist() && !isCurrentSlot);
-		((TMP_Text)txtSaveSlotTitle).text = "Slot " + (saveSlotId + 1);
+		_bgButton.color = color;
+		btnDeleteSaveSlot.gameObject.SetActive(DoesSaveExist() && !isCurrentSlot);
+		txtSaveSlotTitle.text = "Slot " + (saveSlotId + 1);
 		if (isCurrentSlot)
 		{
 			TextMeshProUGUI titleText = txtSaveSlotTitle;
-			((TMP_Text)titleText).text = ((TMP_Text)titleText).text + "<size=50%>\n(Current)";
+			titleText.text = titleText.text + "<size=50%>\n(Current)";
 		}
-		((TMP_Text)txtSaveSlotInfos).text = ((!DoesSaveExist()) ? "Empty\n<size=80%>Create New" : CreateSaveInfoText());
+		txtSaveSlotInfos.text = ((!DoesSaveExist()) ? "Empty\n<size=80%>Create New" : CreateSaveInfoText());
 	}
 
 	/// <summary>
