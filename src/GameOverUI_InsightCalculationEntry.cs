@@ -22,27 +22,27 @@ public class GameOverUI_InsightCalculationEntry : MonoBehaviour
 
     public void SetIndividualPlayerAmountsVisible(bool pValue)
     {
-        ((Component)((TMP_Text)txtIndividualPlayerAmounts[0]).transform.parent).gameObject.SetActive(pValue);
+        txtIndividualPlayerAmounts[0].transform.parent.gameObject.SetActive(pValue);
     }
 
     public void UpdateGainedInsight(int value)
     {
-        ((TMP_Text)txtGainedInsight).text = "+" + value;
+        txtGainedInsight.text = "+" + value;
     }
 
     public void UpdateGainedInsight(string value)
     {
-        ((TMP_Text)txtGainedInsight).text = value.ToString();
+        txtGainedInsight.text = value.ToString();
     }
 
     public void UpdateTotalAmount(int value)
     {
-        ((TMP_Text)txtEntryAmount).text = value.ToString();
+        txtEntryAmount.text = value.ToString();
     }
 
     public void UpdateTotalAmount(string value)
     {
-        ((TMP_Text)txtEntryAmount).text = value;
+        txtEntryAmount.text = value;
     }
 
     /// <summary>
@@ -50,11 +50,11 @@ public class GameOverUI_InsightCalculationEntry : MonoBehaviour
     /// </summary>
     public void UpdateIndividualAmount(int pIndex, string pText)
     {
-        ((TMP_Text)txtIndividualPlayerAmounts[pIndex]).text = pText;
+        txtIndividualPlayerAmounts[pIndex].text = pText;
     }
 
     public void UpdateIndividualAmount(int pIndex, int pText)
     {
-        ((TMP_Text)txtIndividualPlayerAmounts[pIndex]).text = pText.ToString();
+        txtIndividualPlayerAmounts[pIndex].text = pText.ToString();
     }
 }

@@ -19,12 +19,12 @@ public class GameOverUI_ListEntry : MonoBehaviour, IPointerEnterHandler, IEventS
     /// </summary>
     public void Initialize(GameObject pHoverInfos, GenericRepresentation pRepre, Color pTextColor)
     {
-        _text = ((Component)this).GetComponentInChildren<TextMeshProUGUI>();
+        _text = GetComponentInChildren<TextMeshProUGUI>();
         ItemInterpreter.PickupDiskRepresentation pickupDiskRepresentation = pRepre as ItemInterpreter.PickupDiskRepresentation;
         if (pickupDiskRepresentation != null)
         {
             relicRepre = pickupDiskRepresentation;
-            ((TMP_Text)_text).text = relicRepre.GetLocalizedName();
+            _text.text = relicRepre.GetLocalizedName();
         }
         else
         {
@@ -32,10 +32,10 @@ public class GameOverUI_ListEntry : MonoBehaviour, IPointerEnterHandler, IEventS
             if (achievementDiskRepresentation != null)
             {
                 achievementRepre = achievementDiskRepresentation;
-                ((TMP_Text)_text).text = achievementRepre.GetLocalizedName();
+                _text.text = achievementRepre.GetLocalizedName();
             }
         }
-        ((Graphic)_text).color = pTextColor;
+        _text.color = pTextColor;
         _hoverInfos = pHoverInfos;
     }
 
@@ -45,15 +45,15 @@ public class GameOverUI_ListEntry : MonoBehaviour, IPointerEnterHandler, IEventS
         // filled in.
         GameHandler.INSTANCE.DoHapticPulseWithMainUIHand(0.25f, 0.07f, 0.01f);
         _hoverInfos.SetActive(true);
-        _hoverInfos.transform.position = ((Component)this).transform.position;
+        _hoverInfos.transform.position = transform.position;
         // Only the Y rotation is copied, so the shared panel faces the same way as this row but
         // keeps its own tilt.
-        _hoverInfos.transform.eulerAngles = new Vector3(_hoverInfos.transform.eulerAngles.x, ((Component)this).transform.eulerAngles.y, _hoverInfos.transform.eulerAngles.z);
+        _hoverInfos.transform.eulerAngles = new Vector3(_hoverInfos.transform.eulerAngles.x, transform.eulerAngles.y, _hoverInfos.transform.eulerAngles.z);
         AudioManager.INSTANCE.PlaySoundLocal("ui_button_hover", GameHandler.INSTANCE.playerHeadset.position, 1f, 1f, null);
         // If relicRepre is null this falls back to achievementRepre, which is also null when
         // Initialize got neither type.
         string text = ((relicRepre != null) ? relicRepre.GetLocalizedDesc() : achievementRepre.GetLocalizedDesc());
-        ((TMP_Text)_hoverInfos.GetComponentInChildren<TextMeshProUGUI>()).text = text;
+        _hoverInfos.GetComponentInChildren<TextMeshProUGUI>().text = text;
     }
 
     public void OnPointerExit(PointerEventData eventData)

@@ -14,12 +14,12 @@ public class GameOverUI_TableEntry : MonoBehaviour, IPointerEnterHandler, IEvent
 
     public void SetAmount(int amount)
     {
-        ((TMP_Text)txtEntryAmount).text = amount.ToString();
+        txtEntryAmount.text = amount.ToString();
     }
 
     public void SetAmountText(string text)
     {
-        ((TMP_Text)txtEntryAmount).text = text;
+        txtEntryAmount.text = text;
     }
 
     public void SetHoverInfo(string text)
@@ -43,7 +43,7 @@ public class GameOverUI_TableEntry : MonoBehaviour, IPointerEnterHandler, IEvent
                 // check.
                 hoverInfoText = "???";
             }
-            ((Component)this).GetComponentInParent<GameOverUI>().ShowHoverInfo(hoverInfoText, ((Component)this).transform.position);
+            GetComponentInParent<GameOverUI>().ShowHoverInfo(hoverInfoText, transform.position);
         }
     }
 
@@ -51,7 +51,7 @@ public class GameOverUI_TableEntry : MonoBehaviour, IPointerEnterHandler, IEvent
     {
         if (!_disabledHover)
         {
-            ((Component)this).GetComponentInParent<GameOverUI>().HideHoverInfo();
+            GetComponentInParent<GameOverUI>().HideHoverInfo();
         }
     }
 }
