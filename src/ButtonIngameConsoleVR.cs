@@ -13,14 +13,14 @@ public class ButtonIngameConsoleVR : MonoBehaviour
     {
         command = _command;
         isPreviousCommand = _isPreviousCommand;
-        ((TMP_Text)_text).text = _command;
+        _text.text = _command;
     }
 
     public void Setup(string _command, string txt, bool _isPreviousCommand = false)
     {
         command = _command;
         isPreviousCommand = _isPreviousCommand;
-        ((TMP_Text)_text).text = txt;
+        _text.text = txt;
     }
 
     /// <summary>

@@ -28,8 +28,8 @@ public class ComfortVignette : MonoBehaviour
 
     private void Start()
     {
-        _meshRend = ((Component)this).GetComponent<MeshRenderer>();
-        _comfortVignetteMat = ((Renderer)_meshRend).material;
+        _meshRend = GetComponent<MeshRenderer>();
+        _comfortVignetteMat = _meshRend.material;
     }
 
     private void Update()
@@ -39,11 +39,11 @@ public class ComfortVignette : MonoBehaviour
         // until the current one sets the next state.
         if (magnitude > 0.5f && _status == STATUS.SCALED_UP)
         {
-            ((Renderer)_meshRend).enabled = true;
+            _meshRend.enabled = true;
             // The hold timer only counts down while nearly still (below 0.1) after shrinking;
             // speeds between 0.1 and 0.5 pause it.
             _enabledTimer = timeToStayEnabled;
-            ((MonoBehaviour)this).StartCoroutine(ScaleDown());
+            StartCoroutine(ScaleDown());
             _status = STATUS.IN_ROUTINE;
         }
         else if (magnitude < 0.1f && _status == STATUS.SCALED_DOWN)
@@ -51,7 +51,7 @@ public class ComfortVignette : MonoBehaviour
             _enabledTimer -= Time.deltaTime;
             if (_enabledTimer < 0f)
             {
-                ((MonoBehaviour)this).StartCoroutine(ScaleUp());
+                StartCoroutine(ScaleUp());
                 _status = STATUS.IN_ROUTINE;
             }
         }
@@ -62,12 +62,12 @@ public class ComfortVignette : MonoBehaviour
         float timer = 0f;
         while (timer < 1f)
         {
-            ((Component)this).transform.localScale = Mathf.Lerp(startScale, endScale, timer) * Vector3.one;
+            transform.localScale = Mathf.Lerp(startScale, endScale, timer) * Vector3.one;
             // With fadeInTime 0.5, timer reaches 1 after about 0.5 seconds of frames.
             timer += GameHandler.DELTA_TIME / fadeInTime;
             yield return null;
         }
-        ((Component)this).transform.localScale = Vector3.one * endScale;
+        transform.localScale = Vector3.one * endScale;
         _status = STATUS.SCALED_DOWN;
     }
 
@@ -76,12 +76,12 @@ public class ComfortVignette : MonoBehaviour
         float timer = 0f;
         while (timer < 1f)
         {
-            ((Component)this).transform.localScale = Mathf.Lerp(endScale, startScale, timer) * Vector3.one;
+            transform.localScale = Mathf.Lerp(endScale, startScale, timer) * Vector3.one;
             timer += GameHandler.DELTA_TIME / fadeInTime;
             yield return null;
         }
-        ((Component)this).transform.localScale = Vector3.one * startScale;
-        ((Renderer)_meshRend).enabled = false;
+        transform.localScale = Vector3.one * startScale;
+        _meshRend.enabled = false;
         _status = STATUS.SCALED_UP;
     }
 }

@@ -25,6 +25,6 @@ public class ExclamationMarkNPC : MonoBehaviour
         bool flag = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventAcolyte != "none" && acolyte;
         bool flag2 = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventBlacksmith != "none" && blacksmith;
         bool flag3 = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventSeer != "none" && seer;
-        ((Component)this).gameObject.SetActive(flag || flag2 || flag3);
+        gameObject.SetActive(flag || flag2 || flag3);
     }
 }

@@ -8,7 +8,7 @@ public class HintGameDoesNotStartInVR : MonoBehaviour
         // Pressing H on the keyboard hides this hint.
         if (Keyboard.current != null && Keyboard.current[Key.H].wasPressedThisFrame)
         {
-            ((Component)this).gameObject.SetActive(false);
+            gameObject.SetActive(false);
         }
     }
 }

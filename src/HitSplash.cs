@@ -18,7 +18,7 @@ public class HitSplash : MonoBehaviour
 
     private void Start()
     {
-        _initialScale = ((Component)this).transform.localScale.x;
+        _initialScale = transform.localScale.x;
     }
 
     public void SetHitSplash(string hit)
@@ -32,19 +32,19 @@ public class HitSplash : MonoBehaviour
     {
         _doAnimation = doAnimation;
         _timeToStay = timeToStay;
-        ((Component)this).transform.LookAt(GameHandler.INSTANCE.playerHeadset);
-        ((Component)this).transform.eulerAngles = new Vector3(0f, ((Component)this).transform.eulerAngles.y + 180f, 0f);
+        transform.LookAt(GameHandler.INSTANCE.playerHeadset);
+        transform.eulerAngles = new Vector3(0f, transform.eulerAngles.y + 180f, 0f);
         // The object is destroyed after timeToStay no matter whether it animates.
-        Object.Destroy((Object)(object)((Component)this).gameObject, timeToStay);
-        if ((Object)(object)textMeshPro != (Object)null)
+        Object.Destroy(gameObject, timeToStay);
+        if (textMeshPro != null)
         {
-            ((TMP_Text)textMeshPro).text = hit;
-            ((Graphic)textMeshPro).color = ((damageType.hitSplashColor.a == 0f) ? Color.red : damageType.hitSplashColor);
-            ((TMP_Text)textMeshPro).fontSize = 7.22f;
+            textMeshPro.text = hit;
+            textMeshPro.color = ((damageType.hitSplashColor.a == 0f) ? Color.red : damageType.hitSplashColor);
+            textMeshPro.fontSize = 7.22f;
             if (crit)
             {
-                ((Graphic)textMeshPro).color = Color.white;
-                ((TMP_Text)textMeshPro).fontSize = 12f;
+                textMeshPro.color = Color.white;
+                textMeshPro.fontSize = 12f;
             }
         }
     }
@@ -65,10 +65,10 @@ public class HitSplash : MonoBehaviour
             }
             // Clamped to 0..1 so the final scale stays between 0 and the initial scale.
             _scaleTimer = Mathf.Max(0f, Mathf.Min(1f, _scaleTimer));
-            ((Component)this).transform.localScale = Vector3.one * (_scaleTimer * _initialScale);
+            transform.localScale = Vector3.one * (_scaleTimer * _initialScale);
             // The text rises 1.5 units over its whole life, whatever timeToStay is.
             _timeAlive += GameHandler.DELTA_TIME;
-            ((Component)this).transform.position += new Vector3(0f, 1.5f * GameHandler.DELTA_TIME * (1f / _timeToStay), 0f);
+            transform.position += new Vector3(0f, 1.5f * GameHandler.DELTA_TIME * (1f / _timeToStay), 0f);
         }
     }
 }

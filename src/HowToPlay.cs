@@ -29,8 +29,8 @@ public class HowToPlay : MonoBehaviour
         // The dominant hand's menu button shows the sword-equip hint and the other hand's shows
         // stats.
         bool num = settingsObject.GetDominantHand() == "right";
-        ((TMP_Text)txtRightMenu).text = (num ? translation : translation2);
-        ((TMP_Text)txtLeftMenu).text = (num ? translation2 : translation);
+        txtRightMenu.text = (num ? translation : translation2);
+        txtLeftMenu.text = (num ? translation2 : translation);
         string text = "Walk";
         string arg = settingsObject.settings["turning_mode"];
         string text2;
@@ -52,8 +52,8 @@ public class HowToPlay : MonoBehaviour
         }
         // The movement stick shows "Walk" and the other stick shows the turning label.
         num = settingsObject.settings["movement_controller"] == "right";
-        ((TMP_Text)txtLeftJoystick).text = (num ? text2 : text);
-        ((TMP_Text)txtRightJoystick).text = (num ? text : text2);
+        txtLeftJoystick.text = (num ? text2 : text);
+        txtRightJoystick.text = (num ? text : text2);
         string a = ES3.Load<string>("settings_controller_preset", "none", GameHandler.INSTANCE.e3Settings);
         // wmrHints and psvr2Hints are not reset here, so an earlier wmr choice stays visible.
         oculusHints.SetActive(false);

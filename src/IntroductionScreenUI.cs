@@ -23,17 +23,17 @@ public class IntroductionScreenUI : MonoBehaviour
 
     public void Start()
     {
-        ((TMP_Text)txtText).maxVisibleCharacters = 0;
+        txtText.maxVisibleCharacters = 0;
         // The player is teleported and frozen with noclip on and movement speed 0 while the intro
         // plays; BackToHomeBase undoes this.
-        GameHandler.INSTANCE.TeleportTo(((Component)this).transform.position, true);
+        GameHandler.INSTANCE.TeleportTo(transform.position, true);
         GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeout: false, 0.9f);
         GameHandler.INSTANCE.ChangePlayerMoveSpeed(0f);
         GameHandler.INSTANCE.playerLiving.Noclip = true;
         Vector3 vector = GameHandler.INSTANCE.playerHeadset.forward;
         vector.y = 0f;
-        ((Component)this).transform.forward = -vector.normalized;
-        ((Component)this).transform.position = ((Component)GameHandler.INSTANCE.cameraRig).transform.position;
+        transform.forward = -vector.normalized;
+        transform.position = GameHandler.INSTANCE.cameraRig.transform.position;
         GameHandler.INSTANCE.playerLiving.inMenu = true;
         // Both hands' triggers count presses and releases; the handlers are removed on the first
         // press once text is done.
@@ -41,8 +41,8 @@ public class IntroductionScreenUI : MonoBehaviour
         GameHandler.INSTANCE.playerController.InputActions.RightHand.Trigger.performed += TriggerPressed;
         GameHandler.INSTANCE.playerController.InputActions.LeftHand.Trigger.canceled += TriggerReleased;
         GameHandler.INSTANCE.playerController.InputActions.RightHand.Trigger.canceled += TriggerReleased;
-        ((MonoBehaviour)this).StopAllCoroutines();
-        ((MonoBehaviour)this).StartCoroutine(PrintText());
+        StopAllCoroutines();
+        StartCoroutine(PrintText());
     }
 
     private void TriggerReleased(InputAction.CallbackContext context)
@@ -57,7 +57,7 @@ public class IntroductionScreenUI : MonoBehaviour
 
     private void Update()
     {
-        if ((Object)(object)GameHandler.INSTANCE.playerHeadset == (Object)null)
+        if (GameHandler.INSTANCE.playerHeadset == null)
         {
             return;
         }
@@ -70,13 +70,13 @@ public class IntroductionScreenUI : MonoBehaviour
         {
             TriggerReleased(default(InputAction.CallbackContext));
         }
-        ((Component)this).transform.position = Vector3.Lerp(((Component)this).transform.position, GameHandler.INSTANCE.playerHeadset.position, 1f * GameHandler.DELTA_TIME);
-        Vector3 vector = ((Component)GameHandler.INSTANCE.playerHeadset).transform.forward;
+        transform.position = Vector3.Lerp(transform.position, GameHandler.INSTANCE.playerHeadset.position, 1f * GameHandler.DELTA_TIME);
+        Vector3 vector = GameHandler.INSTANCE.playerHeadset.transform.forward;
         vector.y = 0f;
         // The panel only turns once the view is more than 30 degrees off, then eases back slowly.
-        if (Vector3.Angle(((Component)this).transform.forward, -vector.normalized) > 30f)
+        if (Vector3.Angle(transform.forward, -vector.normalized) > 30f)
         {
-            ((Component)this).transform.forward = Vector3.Lerp(((Component)this).transform.forward, -vector.normalized, 0.5f * GameHandler.DELTA_TIME);
+            transform.forward = Vector3.Lerp(transform.forward, -vector.normalized, 0.5f * GameHandler.DELTA_TIME);
         }
     }
 
@@ -87,14 +87,14 @@ public class IntroductionScreenUI : MonoBehaviour
         if (_canContinue && !_backToHomeBase)
         {
             _backToHomeBase = true;
-            AudioManager.INSTANCE.PlaySoundLocal("journal_page_unlock", ((Component)this).transform.position, 1f, 1f, null);
+            AudioManager.INSTANCE.PlaySoundLocal("journal_page_unlock", transform.position, 1f, 1f, null);
             GameHandler.INSTANCE.playerLiving.inMenu = false;
             GameHandler.INSTANCE.playerController.InputActions.LeftHand.Trigger.performed -= TriggerPressed;
             GameHandler.INSTANCE.playerController.InputActions.RightHand.Trigger.performed -= TriggerPressed;
             GameHandler.INSTANCE.playerController.InputActions.LeftHand.Trigger.canceled -= TriggerReleased;
             GameHandler.INSTANCE.playerController.InputActions.RightHand.Trigger.canceled -= TriggerReleased;
-            ((MonoBehaviour)this).StopAllCoroutines();
-            ((MonoBehaviour)this).StartCoroutine(BackToHomeBase());
+            StopAllCoroutines();
+            StartCoroutine(BackToHomeBase());
         }
     }
 
@@ -107,7 +107,7 @@ public class IntroductionScreenUI : MonoBehaviour
         GameHandler.INSTANCE.playerLiving.playerHitEffect.FadeScreen(fadeout: false, 0.9f);
         GameHandler.INSTANCE.playerLiving.Noclip = false;
         GameHandler.INSTANCE.playerLiving.MoveSpeed.ChangeAddend("defaultValue", 3.33f);
-        Object.Destroy((Object)(object)((Component)this).gameObject);
+        Object.Destroy(gameObject);
     }
 
     private IEnumerator PrintText()
@@ -115,8 +115,8 @@ public class IntroductionScreenUI : MonoBehaviour
         // The 2.5 second wait uses scaled time, but the gaps between letters use real time.
         yield return new WaitForSeconds(2.5f);
         _canContinue = false;
-        string text = ((TMP_Text)txtText).text;
-        ((TMP_Text)txtText).maxVisibleCharacters = 0;
+        string text = txtText.text;
+        txtText.maxVisibleCharacters = 0;
         yield return new WaitForSecondsRealtime(0.15f);
         for (int i = 0; i < text.Length; i++)
         {
@@ -132,7 +132,7 @@ public class IntroductionScreenUI : MonoBehaviour
             // Full stops are always shown at once so the text matches the pause.
             if (i % ((_triggersPressed > 0) ? 6 : 2) == 0 || text[i] == '.')
             {
-                ((TMP_Text)txtText).maxVisibleCharacters = i + 1;
+                txtText.maxVisibleCharacters = i + 1;
                 if (_triggersPressed > 0)
                 {
                     yield return null;
@@ -145,10 +145,10 @@ public class IntroductionScreenUI : MonoBehaviour
             // The clack sound plays every 2nd letter normally and every 4th while skipping.
             if (i % ((_triggersPressed != 0) ? 4 : 2) == 0)
             {
-                AudioManager.INSTANCE.PlaySoundLocal("speechbubble_clack", ((Component)this).transform.position, 1f, 1f, null);
+                AudioManager.INSTANCE.PlaySoundLocal("speechbubble_clack", transform.position, 1f, 1f, null);
             }
         }
-        ((TMP_Text)txtText).maxVisibleCharacters = text.Length;
+        txtText.maxVisibleCharacters = text.Length;
         _canContinue = true;
         pressTriggerToContinue.SetActive(true);
     }

@@ -23,8 +23,8 @@ public class ItemHighlightInfoBasic : MonoBehaviour
 
     public void UpdateBasicInfos(ItemBase itemBase, ItemHightlightInfo highlightInfo)
     {
-        ((TMP_Text)itemName).text = itemBase.GetLocalizedName();
-        ((TMP_Text)itemDesc).text = itemBase.GetLocalizedDesc();
+        itemName.text = itemBase.GetLocalizedName();
+        itemDesc.text = itemBase.GetLocalizedDesc();
         // All tag icons are reset first so nothing carries over from the previously shown item.
         activeItemInfo.SetActive(false);
         vanishItemInfo.SetActive(false);
@@ -59,6 +59,6 @@ public class ItemHighlightInfoBasic : MonoBehaviour
             loreItemInfo.SetActive(true);
         }
         // The layout is rebuilt now so the panel sizes to the new texts and icons in this frame.
-        LayoutRebuilder.ForceRebuildLayoutImmediate(((Component)this).GetComponent<RectTransform>());
+        LayoutRebuilder.ForceRebuildLayoutImmediate(GetComponent<RectTransform>());
     }
 }
