@@ -72,9 +72,9 @@ public class PlayerLiving : LivingBase
 			Texture2D tex = null;
 			if (PsdTextureLoader.LoadImageAutoDetect(array, ref tex))
 			{
-				((Texture)tex).filterMode = FilterMode.Point;
-				((Texture)tex).wrapMode = TextureWrapMode.Clamp;
-				return Sprite.Create(tex, new Rect(0f, 0f, ((Texture)tex).width, ((Texture)tex).height), new Vector2(0.5f, 0.5f));
+				tex.filterMode = FilterMode.Point;
+				tex.wrapMode = TextureWrapMode.Clamp;
+				return Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
 			}
 			return null;
 		}
@@ -1884,13 +1884,13 @@ public class PlayerLiving : LivingBase
 				pickupId = ""
 			});
 		}
-		NetworkRunner runner = ((NetworkBehaviour)this).Runner;
-		if (runner == null || ((NetworkBehaviour)this).HasStateAuthority)
+		NetworkRunner runner = Runner;
+		if (runner == null || HasStateAuthority)
 		{
 			climbWallHelper.gameObject.SetActive(false);
 			fadeHelper.gameObject.SetActive(false);
 			Time.timeScale = 1f;
-			((MonoBehaviour)this).InvokeRepeating("CheckEnterRoom", 0f, 0.75f);
+			InvokeRepeating("CheckEnterRoom", 0f, 0.75f);
 		}
 		PrimaryDamage = new PlayerStat("swordDamage", 6f, 1f, 32767f, isPercentageStat: false);
 		PrimaryCritChance = new PlayerStat("swordCritChance", 0.05f, 0f, 1f, isPercentageStat: true, displayPercentage: true);
@@ -1899,7 +1899,7 @@ public class PlayerLiving : LivingBase
 		CritDamage = new PlayerStat("critDamage", 1f, 0.5f, 10f, isPercentageStat: false);
 		EvasionChance = new PlayerStatEvasion("evasionChance", 0f, 0f, 0.95f);
 		Mortality = new PlayerStatMortality("mortality", 0f, 999f);
-		if (runner == null || ((NetworkBehaviour)this).HasStateAuthority)
+		if (runner == null || HasStateAuthority)
 		{
 			Luck = new PlayerStat("luck", 0f, -1f, 1f, isPercentageStat: true);
 			Luck.ValueChanged += Luck_ValueChanged;
@@ -1963,7 +1963,7 @@ public class PlayerLiving : LivingBase
 		{
 			return null;
 		}
-		Image component = ((Component)overlayStat).GetComponent<Image>();
+		Image component = overlayStat.GetComponent<Image>();
 		if (!(component != null))
 		{
 			return null;
@@ -2289,7 +2289,7 @@ public class PlayerLiving : LivingBase
 		ClearStatsFrom(CritDamage);
 	}
 
-	public PlayerRef LocalPlayerRef => ((NetworkBehaviour)this).Runner.LocalPlayer;
+	public PlayerRef LocalPlayerRef => Runner.LocalPlayer;
 
 	/// <summary>
 	/// A transformed enemy replaces the old one in tracking, so the room is not cleared early and
@@ -2443,7 +2443,7 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	private void FixedUpdate()
 	{
-		if (((NetworkBehaviour)this).HasStateAuthority)
+		if (HasStateAuthority)
 		{
 			if ((bool)characterController)
 			{
@@ -2605,7 +2605,7 @@ public class PlayerLiving : LivingBase
 				HitEventInfosNetwork hitInfos = new HitEventInfosNetwork(DamageType.GetDamageTypeById(livingInfo.lastHitDamageType), lastHitPosition, livingInfo.lastHitDamage, (bool)livingInfo.lastHitCritical);
 				OnHitNetwork(hitInfos);
 				InvokeHitEventNetwork(hitInfos);
-				if (!((NetworkBehaviour)this).HasStateAuthority)
+				if (!HasStateAuthority)
 				{
 					StartCoroutine(HandleHitFlashOfProxyPlayer());
 				}
@@ -2621,7 +2621,7 @@ public class PlayerLiving : LivingBase
 		}
 		// Everything below runs only on the owning client: head rotation, climbing helpers, play
 		// time, heartbeat and steps.
-		if (!((NetworkBehaviour)this).HasStateAuthority)
+		if (!HasStateAuthority)
 		{
 			return;
 		}
@@ -2706,7 +2706,7 @@ public class PlayerLiving : LivingBase
 		base.OnDeathNetwork();
 		playerController.SetMultiplayerModelState(PlayerController.MULTIPLAYER_MODEL_STATE.DEAD);
 		GI.playerStatistics.SaveStatistics();
-		if (!((NetworkBehaviour)this).HasStateAuthority || GI.runSaveManager.isInLoadRoutine)
+		if (!HasStateAuthority || GI.runSaveManager.isInLoadRoutine)
 		{
 			return;
 		}
@@ -2894,18 +2894,18 @@ public class PlayerLiving : LivingBase
 	{
 		playerController.SetMultiplayerModelState(PlayerController.MULTIPLAYER_MODEL_STATE.DEFAULT);
 		AudioManager.INSTANCE.PlaySoundLocal("item_etherealheart_pickup", base.transform.position);
-		if (!((NetworkBehaviour)this).HasStateAuthority && !ES3.Load("has_seen_multiplayer_revive_hint", false, GI.e3Settings))
+		if (!HasStateAuthority && !ES3.Load("has_seen_multiplayer_revive_hint", false, GI.e3Settings))
 		{
 			foreach (PlayerMPTag tag in playerController.nameTags)
 			{
-				if (((TMP_Text)tag.textPlayerName).text != playerController.GetPlayerDisplayName())
+				if (tag.textPlayerName.text != playerController.GetPlayerDisplayName())
 				{
 					tag.UpdatePlayerNameTag();
 				}
 			}
 			ES3.Save("has_seen_multiplayer_revive_hint", true, GI.e3Settings);
 		}
-		if (((NetworkBehaviour)this).HasStateAuthority)
+		if (HasStateAuthority)
 		{
 			inMenu = false;
 			Health = pHealthAmount;
@@ -2934,9 +2934,9 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	public override void ScaleTo(float goalScale, float time = 1f)
 	{
-		if (((NetworkBehaviour)this).HasStateAuthority)
+		if (HasStateAuthority)
 		{
-			float x = ((Component)GameHandler.INSTANCE.playerController).transform.localScale.x;
+			float x = GameHandler.INSTANCE.playerController.transform.localScale.x;
 			MoveSpeed.ChangeMultiplier("scale", goalScale);
 			if (!Mathf.Approximately(x, goalScale))
 			{
@@ -2946,7 +2946,7 @@ public class PlayerLiving : LivingBase
 			this.StartCoroutine(ScaleOverTime());
 			IEnumerator ScaleOverTime()
 			{
-				Transform playerTra = ((Component)GameHandler.INSTANCE.playerController).transform;
+				Transform playerTra = GameHandler.INSTANCE.playerController.transform;
 				while (Mathf.Abs(playerTra.localScale.x - goalScale) > 0.075f)
 				{
 					playerTra.localScale = Vector3.one * Mathf.SmoothDamp(playerTra.localScale.x, goalScale, ref velocity, time);
@@ -2959,7 +2959,7 @@ public class PlayerLiving : LivingBase
 
 	public float GetPlayerScale()
 	{
-		return ((Component)GameHandler.INSTANCE.playerController).transform.localScale.x;
+		return GameHandler.INSTANCE.playerController.transform.localScale.x;
 	}
 
 	public override float DoHit(NetworkObject source, short damage)
@@ -2994,8 +2994,8 @@ public class PlayerLiving : LivingBase
 		float col = 0.9f;
 		foreach (MeshRenderer item in lMeshRends.Where((MeshRenderer meshRenderer) => meshRenderer))
 		{
-			((Renderer)item).material.EnableKeyword("_EMISSION");
-			((Renderer)item).material.SetColor(_emissionColor, new Color(col, 0f, 0f));
+			item.material.EnableKeyword("_EMISSION");
+			item.material.SetColor(_emissionColor, new Color(col, 0f, 0f));
 		}
 		yield return new WaitForSeconds(0.35f);
 		while (col > 0f)
@@ -3003,7 +3003,7 @@ public class PlayerLiving : LivingBase
 			col -= GameHandler.DELTA_TIME * 1.75f;
 			foreach (MeshRenderer item2 in lMeshRends.Where((MeshRenderer meshRenderer) => meshRenderer))
 			{
-				((Renderer)item2).material.SetColor(_emissionColor, new Color(Mathf.Max(0f, col), 0f, 0f));
+				item2.material.SetColor(_emissionColor, new Color(Mathf.Max(0f, col), 0f, 0f));
 			}
 			yield return null;
 		}
@@ -3105,7 +3105,7 @@ public class PlayerLiving : LivingBase
 		duplicateEnemyMultiplier = 0f;
 		_savedRunValues.Clear();
 		ClearEnemiesLeftInRoom();
-		((Component)playerController.playerStatsUI.playerHP).gameObject.SetActive(true);
+		playerController.playerStatsUI.playerHP.gameObject.SetActive(true);
 		playerController.CurrentRunLoadStage = default(PlayerController.RunLoadStage);
 		currentKills = 0;
 		newGamePlusLevel = GameHandler.INSTANCE.debugSettings.NewGamePlusLevel;
