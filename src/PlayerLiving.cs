@@ -55,22 +55,22 @@ public class PlayerLiving : LivingBase
 		/// </summary>
 		private Sprite LoadSpriteIcon(string baseFilePath)
 		{
-			byte[] array = null;
+			byte[] fileBytes = null;
 			if (BetterStreamingAssets.FileExists(baseFilePath + ".png"))
 			{
-				array = BetterStreamingAssets.ReadAllBytes(baseFilePath + ".png");
+				fileBytes = BetterStreamingAssets.ReadAllBytes(baseFilePath + ".png");
 			}
 			else if (BetterStreamingAssets.FileExists(baseFilePath + ".psd"))
 			{
-				array = BetterStreamingAssets.ReadAllBytes(baseFilePath + ".psd");
+				fileBytes = BetterStreamingAssets.ReadAllBytes(baseFilePath + ".psd");
 			}
-			if (array == null)
+			if (fileBytes == null)
 			{
 				Debug.LogError("Could not find image file: " + baseFilePath + ".png or .psd");
 				return null;
 			}
 			Texture2D tex = null;
-			if (PsdTextureLoader.LoadImageAutoDetect(array, ref tex))
+			if (PsdTextureLoader.LoadImageAutoDetect(fileBytes, ref tex))
 			{
 				tex.filterMode = FilterMode.Point;
 				tex.wrapMode = TextureWrapMode.Clamp;
@@ -483,20 +483,20 @@ public class PlayerLiving : LivingBase
 		/// </summary>
 		public virtual float GetGroupValueFloat(bool normalizeForPercentageStat = false)
 		{
-			float num = 0f;
+			float groupSum = 0f;
 			foreach (NetworkHandler.SpawnedPlayerInfo allPlayer in GameHandler.INSTANCE.GetAllPlayers())
 			{
 				switch (statId)
 				{
 				case "luck":
-					num += allPlayer.playerLiving.luckNetworked;
+					groupSum += allPlayer.playerLiving.luckNetworked;
 					break;
 				case "shopDiscount":
-					num += allPlayer.playerLiving.shopDiscountNetworked;
+					groupSum += allPlayer.playerLiving.shopDiscountNetworked;
 					break;
 				}
 			}
-			float result = Mathf.Clamp(num, minValue, maxValue);
+			float result = Mathf.Clamp(groupSum, minValue, maxValue);
 			return NormalizeForPercentageStat(normalizeForPercentageStat, result);
 		}
 
@@ -507,7 +507,7 @@ public class PlayerLiving : LivingBase
 		/// </summary>
 		public virtual float GetValueFloat(bool normalizeForPercentageStat = false, params string[] ignoredIdentifiers)
 		{
-			float num = 0f;
+			float total = 0f;
 			foreach (KeyValuePair<string, List<float>> statAddend in statAddends)
 			{
 				string key = statAddend.Key;
@@ -516,7 +516,7 @@ public class PlayerLiving : LivingBase
 				{
 					foreach (float item in value)
 					{
-						num += item;
+						total += item;
 					}
 				}
 			}
@@ -530,15 +530,15 @@ public class PlayerLiving : LivingBase
 				{
 					continue;
 				}
-				float num2 = 1f;
-				foreach (float item2 in value2)
+				float keyMultiplier = 1f;
+				foreach (float factor in value2)
 				{
-					num2 *= item2;
+					keyMultiplier *= factor;
 				}
-				num *= num2;
+				total *= keyMultiplier;
 			}
-			num = ClampValue(num);
-			return NormalizeForPercentageStat(normalizeForPercentageStat, num);
+			total = ClampValue(total);
+			return NormalizeForPercentageStat(normalizeForPercentageStat, total);
 		}
 
 		/// <summary>
@@ -593,44 +593,44 @@ public class PlayerLiving : LivingBase
 		/// </summary>
 		private static float IncreaseEvasionByRule(float currentEvasion, float increase)
 		{
-			float num = 0f;
+			float totalChange = 0f;
 			// Negative increases use the same bands, so losing evasion from a high value also
 			// removes it slowly.
-			float num2 = (float.IsNegative(increase) ? (-1f) : 1f);
+			float sign = (float.IsNegative(increase) ? (-1f) : 1f);
 			// The 0.001 margin absorbs float drift in the step counter. Without it, 0.7 could run
 			// one extra step.
-			for (float num3 = 0f; num3 < Mathf.Abs(increase) - 0.001f; num3 += 0.01f)
+			for (float walked = 0f; walked < Mathf.Abs(increase) - 0.001f; walked += 0.01f)
 			{
-				float num4 = currentEvasion + num;
-				float num5 = 0.01f * num2;
-				if (num4 < 0.9f)
+				float runningTotal = currentEvasion + totalChange;
+				float step = 0.01f * sign;
+				if (runningTotal < 0.9f)
 				{
-					if (num4 < 0.7f)
+					if (runningTotal < 0.7f)
 					{
-						if (num4 < 0.6f)
+						if (runningTotal < 0.6f)
 						{
-							num += num5;
+							totalChange += step;
 						}
 						else
 						{
-							num += num5 * 0.75f;
+							totalChange += step * 0.75f;
 						}
 					}
-					else if (num4 < 0.8f)
+					else if (runningTotal < 0.8f)
 					{
-						num += num5 * 0.3f;
+						totalChange += step * 0.3f;
 					}
 					else
 					{
-						num += num5 * 0.1f;
+						totalChange += step * 0.1f;
 					}
 				}
-				else if (num4 < 0.95f)
+				else if (runningTotal < 0.95f)
 				{
-					num += num5 * 0.05f;
+					totalChange += step * 0.05f;
 				}
 			}
-			return currentEvasion + num;
+			return currentEvasion + totalChange;
 		}
 
 		/// <summary>
@@ -640,23 +640,23 @@ public class PlayerLiving : LivingBase
 		/// </summary>
 		public override float GetValueFloat(bool normalizeForPercentageStat = false, params string[] ignoredIdentifiers)
 		{
-			float num = 0f;
+			float evasion = 0f;
 			foreach (KeyValuePair<string, List<float>> statAddend in statAddends)
 			{
 				string key = statAddend.Key;
 				List<float> value = statAddend.Value;
 				if (!ignoredIdentifiers.Contains(key))
 				{
-					float num2 = 0f;
+					float keySum = 0f;
 					foreach (float item in value)
 					{
-						num2 += item;
+						keySum += item;
 					}
-					num = IncreaseEvasionByRule(num, num2);
+					evasion = IncreaseEvasionByRule(evasion, keySum);
 				}
 			}
-			num = ClampValue(num);
-			return NormalizeForPercentageStat(normalizeForPercentageStat, num);
+			evasion = ClampValue(evasion);
+			return NormalizeForPercentageStat(normalizeForPercentageStat, evasion);
 		}
 	}
 
@@ -1002,29 +1002,29 @@ public class PlayerLiving : LivingBase
 	{
 		get
 		{
-			int num = 4;
-			int num2 = 7;
-			int num3 = GI.journalInterpreter.journalPagesOnDisk.Count((JournalInterpreter.JournalPage x) => x.Unlocked) * num;
-			int num4 = GI.itemInterpreter.pickupsOnDisk.Where((ItemInterpreter.PickupDiskRepresentation x) => x.HasFoundItem()).Sum((ItemInterpreter.PickupDiskRepresentation x) => x.tier);
-			int num5 = GI.enemyRegistry.enemyRegistryEntries.Where((EnemyRegistry.EnemyRegistryEntry x) => Bestiary.GetKillCount(x.registryId) > 0).Sum((EnemyRegistry.EnemyRegistryEntry x) => x.insightOnFind);
-			int num6 = GI.poiInterpreter.poisOnDisk.Count((POIInterpreter.POIDiskRepresentation x) => x.HasFound) * num2;
-			int num7 = GetWeaponPartsInsight();
-			int num8 = GI.achievementInterpreter.achievementsOnDisk.Where((AchievementInterpreter.AchievementDiskRepresentation x) => x.GetRewardType() == AchievementInterpreter.AchievementDiskRepresentation.RewardType.Insight && x.IsCompleted()).Sum((AchievementInterpreter.AchievementDiskRepresentation x) => x.GetRewardAmount());
-			int num9 = GI.challengeInterpreter.challengesOnDisk.Where((ChallengeInterpreter.ChallengeDiskRepresentation x) => x.Completed).Sum((ChallengeInterpreter.ChallengeDiskRepresentation x) => x.insightReward);
-			int num10 = GI.progressHandler.GetProgressesByNpc("acolyte").Where((ProgressHandler.ProgressDiskRepresentation x) => x.IsBought()).Sum((ProgressHandler.ProgressDiskRepresentation x) => x.price);
-			return num3 + num4 + num5 + num6 + num7 + num8 + num9 - num10;
+			int insightPerPage = 4;
+			int insightPerPoi = 7;
+			int pageInsight = GI.journalInterpreter.journalPagesOnDisk.Count((JournalInterpreter.JournalPage x) => x.Unlocked) * insightPerPage;
+			int itemInsight = GI.itemInterpreter.pickupsOnDisk.Where((ItemInterpreter.PickupDiskRepresentation x) => x.HasFoundItem()).Sum((ItemInterpreter.PickupDiskRepresentation x) => x.tier);
+			int enemyInsight = GI.enemyRegistry.enemyRegistryEntries.Where((EnemyRegistry.EnemyRegistryEntry x) => Bestiary.GetKillCount(x.registryId) > 0).Sum((EnemyRegistry.EnemyRegistryEntry x) => x.insightOnFind);
+			int poiInsight = GI.poiInterpreter.poisOnDisk.Count((POIInterpreter.POIDiskRepresentation x) => x.HasFound) * insightPerPoi;
+			int weaponPartsInsight = GetWeaponPartsInsight();
+			int achievementInsight = GI.achievementInterpreter.achievementsOnDisk.Where((AchievementInterpreter.AchievementDiskRepresentation x) => x.GetRewardType() == AchievementInterpreter.AchievementDiskRepresentation.RewardType.Insight && x.IsCompleted()).Sum((AchievementInterpreter.AchievementDiskRepresentation x) => x.GetRewardAmount());
+			int challengeInsight = GI.challengeInterpreter.challengesOnDisk.Where((ChallengeInterpreter.ChallengeDiskRepresentation x) => x.Completed).Sum((ChallengeInterpreter.ChallengeDiskRepresentation x) => x.insightReward);
+			int spentInsight = GI.progressHandler.GetProgressesByNpc("acolyte").Where((ProgressHandler.ProgressDiskRepresentation x) => x.IsBought()).Sum((ProgressHandler.ProgressDiskRepresentation x) => x.price);
+			return pageInsight + itemInsight + enemyInsight + poiInsight + weaponPartsInsight + achievementInsight + challengeInsight - spentInsight;
 		}
 	}
 
 	private static int GetWeaponPartsInsight()
 	{
-		int num = 0;
-		string[] array = _insightRelevantWeaponParts;
-		foreach (string key in array)
+		int insight = 0;
+		string[] weaponPartKeys = _insightRelevantWeaponParts;
+		foreach (string key in weaponPartKeys)
 		{
-			num += ES3.Load(key, 0, GameHandler.INSTANCE.e3Settings) * 4;
+			insight += ES3.Load(key, 0, GameHandler.INSTANCE.e3Settings) * 4;
 		}
-		return num;
+		return insight;
 	}
 
 	public int TotalDeaths => ES3.Load("player_amount_deaths", 0, GameHandler.INSTANCE.e3Settings);
@@ -1071,12 +1071,12 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	private short GetWeaponDamageWithPickupModifiers(PlayerStat weaponStat, WeaponBase relevantWeapon, string weaponEvent, List<GenericRepresentation> weaponEventListeners)
 	{
-		float num = weaponStat.GetValueFloat();
+		float baseDamage = weaponStat.GetValueFloat();
 		ItemInterpreter.HitInfos args = new ItemInterpreter.HitInfos
 		{
 			entity = null,
 			hitPosition = Vector3.zero,
-			damage = num,
+			damage = baseDamage,
 			usedWeapon = relevantWeapon
 		};
 		int count = weaponEventListeners.Count;
@@ -1095,21 +1095,21 @@ public class PlayerLiving : LivingBase
 		if (relevantWeapon != null)
 		{
 			string funcName;
-			List<GenericRepresentation> list;
+			List<GenericRepresentation> typeEventListeners;
 			if (relevantWeapon.weaponType == WeaponBase.WEAPON_TYPE.MELEE)
 			{
 				funcName = "onMeleeHitEntity";
-				list = GI.e_onMeleeHitEntity;
+				typeEventListeners = GI.e_onMeleeHitEntity;
 			}
 			else
 			{
 				funcName = "onRangedHitEntity";
-				list = GI.e_onRangedHitEntity;
+				typeEventListeners = GI.e_onRangedHitEntity;
 			}
-			int count3 = list.Count;
-			for (int k = 0; k < count3 && k < list.Count; k++)
+			int count3 = typeEventListeners.Count;
+			for (int k = 0; k < count3 && k < typeEventListeners.Count; k++)
 			{
-				args.damage = (float)list[k].Execute(funcName, args).CastToNumber().Value;
+				args.damage = (float)typeEventListeners[k].Execute(funcName, args).CastToNumber().Value;
 			}
 		}
 		return PlayerStat.ValueToShort(args.damage);
@@ -1132,8 +1132,8 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	public List<(string, float)> GetMortalityWithPickupModifiersAsList()
 	{
-		short num = Mortality.GetValueShort();
-		short num2 = num;
+		short mortality = Mortality.GetValueShort();
+		short previousMortality = mortality;
 		List<(string, float)> returnList = new List<(string, float)>();
 		// Pickups, potions and progress entries are named by id. Any other script source is named
 		// by its file path.
@@ -1161,9 +1161,9 @@ public class PlayerLiving : LivingBase
 		{
 			GenericRepresentation genericRepresentation = GI.e_onPlayerHit[i];
 			// Unlike DoHit, a nil return here is not skipped. The cast result is used directly.
-			num = (short)genericRepresentation.Execute("onPlayerHit", num, null, DamageType.BASE_DEFAULT, Vector3.zero, true).CastToNumber().Value;
-			short value2 = (short)(num - num2);
-			num2 = num;
+			mortality = (short)genericRepresentation.Execute("onPlayerHit", mortality, null, DamageType.BASE_DEFAULT, Vector3.zero, true).CastToNumber().Value;
+			short value2 = (short)(mortality - previousMortality);
+			previousMortality = mortality;
 			AddToList(genericRepresentation, value2);
 		}
 		return returnList;
@@ -1176,15 +1176,15 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	public List<(string, float)> GetSecondaryDamageWithPickupModifiersAsList()
 	{
-		float num = SecondaryDamage.GetValueFloat();
+		float baseDamage = SecondaryDamage.GetValueFloat();
 		ItemInterpreter.HitInfos hitInfos = new ItemInterpreter.HitInfos
 		{
 			entity = null,
 			hitPosition = Vector3.zero,
-			damage = num,
+			damage = baseDamage,
 			usedWeapon = GameHandler.INSTANCE.inventory.currentSecondaryWeapon
 		};
-		float num2 = num;
+		float previousDamage = baseDamage;
 		List<(string, float)> returnList = new List<(string, float)>();
 		void AddToList(GenericRepresentation lGenRep, float lValue)
 		{
@@ -1210,18 +1210,18 @@ public class PlayerLiving : LivingBase
 		{
 			GenericRepresentation genericRepresentation = GameHandler.INSTANCE.e_onSecondaryHitEntity[i];
 			hitInfos.damage = (float)genericRepresentation.Execute("onSecondaryHitEntity", hitInfos).CastToNumber().Value;
-			float num3 = hitInfos.damage - num2;
-			num2 = hitInfos.damage;
-			AddToList(genericRepresentation, num3);
+			float damageChange = hitInfos.damage - previousDamage;
+			previousDamage = hitInfos.damage;
+			AddToList(genericRepresentation, damageChange);
 		}
 		int count2 = GI.e_onWeaponHitEntity.Count;
 		for (int j = 0; j < count2 && j < GI.e_onWeaponHitEntity.Count; j++)
 		{
 			GenericRepresentation genericRepresentation2 = GI.e_onWeaponHitEntity[j];
 			hitInfos.damage = (float)genericRepresentation2.Execute("onWeaponHitEntity", hitInfos).CastToNumber().Value;
-			float num4 = hitInfos.damage - num2;
-			num2 = hitInfos.damage;
-			AddToList(genericRepresentation2, num4);
+			float damageChange = hitInfos.damage - previousDamage;
+			previousDamage = hitInfos.damage;
+			AddToList(genericRepresentation2, damageChange);
 		}
 		if (GI.inventory.currentSecondaryWeapon != null)
 		{
@@ -1232,9 +1232,9 @@ public class PlayerLiving : LivingBase
 				{
 					GenericRepresentation genericRepresentation3 = GI.e_onMeleeHitEntity[k];
 					hitInfos.damage = (float)genericRepresentation3.Execute("onMeleeHitEntity", hitInfos).CastToNumber().Value;
-					float num5 = hitInfos.damage - num2;
-					num2 = hitInfos.damage;
-					AddToList(genericRepresentation3, num5);
+					float damageChange = hitInfos.damage - previousDamage;
+					previousDamage = hitInfos.damage;
+					AddToList(genericRepresentation3, damageChange);
 				}
 			}
 			else
@@ -1244,9 +1244,9 @@ public class PlayerLiving : LivingBase
 				{
 					GenericRepresentation genericRepresentation4 = GI.e_onRangedHitEntity[l];
 					hitInfos.damage = (float)genericRepresentation4.Execute("onRangedHitEntity", hitInfos).CastToNumber().Value;
-					float num6 = hitInfos.damage - num2;
-					num2 = hitInfos.damage;
-					AddToList(genericRepresentation4, num6);
+					float damageChange = hitInfos.damage - previousDamage;
+					previousDamage = hitInfos.damage;
+					AddToList(genericRepresentation4, damageChange);
 				}
 			}
 		}
@@ -1259,15 +1259,15 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	public List<(string, float)> GetPrimaryDamageWithPickupModifiersAsList()
 	{
-		float num = PrimaryDamage.GetValueFloat();
+		float baseDamage = PrimaryDamage.GetValueFloat();
 		ItemInterpreter.HitInfos hitInfos = new ItemInterpreter.HitInfos
 		{
 			entity = null,
 			hitPosition = Vector3.zero,
-			damage = num,
+			damage = baseDamage,
 			usedWeapon = GI.inventory.currentPrimaryWeapon
 		};
-		float num2 = num;
+		float previousDamage = baseDamage;
 		List<(string, float)> lReturnList = new List<(string, float)>();
 		void AddToList(GenericRepresentation lGenRep, float lValue)
 		{
@@ -1293,18 +1293,18 @@ public class PlayerLiving : LivingBase
 		{
 			GenericRepresentation genericRepresentation = GI.e_onPrimaryHitEntity[i];
 			hitInfos.damage = (float)genericRepresentation.Execute("onPrimaryHitEntity", hitInfos).CastToNumber().Value;
-			float num3 = hitInfos.damage - num2;
-			num2 = hitInfos.damage;
-			AddToList(genericRepresentation, num3);
+			float damageChange = hitInfos.damage - previousDamage;
+			previousDamage = hitInfos.damage;
+			AddToList(genericRepresentation, damageChange);
 		}
 		int count2 = GI.e_onWeaponHitEntity.Count;
 		for (int j = 0; j < count2 && j < GI.e_onWeaponHitEntity.Count; j++)
 		{
 			GenericRepresentation genericRepresentation2 = GI.e_onWeaponHitEntity[j];
 			hitInfos.damage = (float)genericRepresentation2.Execute("onWeaponHitEntity", hitInfos).CastToNumber().Value;
-			float num4 = hitInfos.damage - num2;
-			num2 = hitInfos.damage;
-			AddToList(genericRepresentation2, num4);
+			float damageChange = hitInfos.damage - previousDamage;
+			previousDamage = hitInfos.damage;
+			AddToList(genericRepresentation2, damageChange);
 		}
 		if (GI.inventory.currentPrimaryWeapon != null)
 		{
@@ -1315,9 +1315,9 @@ public class PlayerLiving : LivingBase
 				{
 					GenericRepresentation genericRepresentation3 = GI.e_onMeleeHitEntity[k];
 					hitInfos.damage = (float)genericRepresentation3.Execute("onMeleeHitEntity", hitInfos).CastToNumber().Value;
-					float num5 = hitInfos.damage - num2;
-					num2 = hitInfos.damage;
-					AddToList(genericRepresentation3, num5);
+					float damageChange = hitInfos.damage - previousDamage;
+					previousDamage = hitInfos.damage;
+					AddToList(genericRepresentation3, damageChange);
 				}
 			}
 			else
@@ -1327,9 +1327,9 @@ public class PlayerLiving : LivingBase
 				{
 					GenericRepresentation genericRepresentation4 = GI.e_onRangedHitEntity[l];
 					hitInfos.damage = (float)genericRepresentation4.Execute("onRangedHitEntity", hitInfos).CastToNumber().Value;
-					float num6 = hitInfos.damage - num2;
-					num2 = hitInfos.damage;
-					AddToList(genericRepresentation4, num6);
+					float damageChange = hitInfos.damage - previousDamage;
+					previousDamage = hitInfos.damage;
+					AddToList(genericRepresentation4, damageChange);
 				}
 			}
 		}
@@ -1438,12 +1438,12 @@ public class PlayerLiving : LivingBase
 	{
 		get
 		{
-			short num = 0;
+			short totalHealth = 0;
 			for (int i = 0; i < _etherealHearts.Length; i++)
 			{
-				num += _etherealHearts[i].hp;
+				totalHealth += _etherealHearts[i].hp;
 			}
-			return num;
+			return totalHealth;
 		}
 	}
 
@@ -1646,12 +1646,12 @@ public class PlayerLiving : LivingBase
 			{
 				// The copy is changed and then written back with Set. Changing the struct returned
 				// by Get on its own would not persist.
-				short num = (short)Mathf.Min(health, 2 - _etherealHearts.Get(i).hp);
-				if (num > 0)
+				short fillAmount = (short)Mathf.Min(health, 2 - _etherealHearts.Get(i).hp);
+				if (fillAmount > 0)
 				{
-					health -= num;
+					health -= fillAmount;
 					EtherealHeart value = _etherealHearts.Get(i);
-					value.OnHeartChanged(num);
+					value.OnHeartChanged(fillAmount);
 					_etherealHearts.Set(i, value);
 				}
 			}
@@ -1666,22 +1666,22 @@ public class PlayerLiving : LivingBase
 	/// </summary>
 	public void RemoveEtherealHealth(short health, bool notifyModding = true)
 	{
-		for (int num = _etherealHearts.Length - 1; num >= 0; num--)
+		for (int i = _etherealHearts.Length - 1; i >= 0; i--)
 		{
 			if (health <= 0)
 			{
 				continue;
 			}
-			if (_etherealHearts.Get(num).GetHeartType() != null)
+			if (_etherealHearts.Get(i).GetHeartType() != null)
 			{
-				EtherealHeart value = _etherealHearts.Get(num);
-				short num2 = Math.Min(health, value.hp);
-				health -= num2;
-				value.OnHeartChanged((short)(-num2), notifyModding);
-				_etherealHearts.Set(num, value);
+				EtherealHeart value = _etherealHearts.Get(i);
+				short drained = Math.Min(health, value.hp);
+				health -= drained;
+				value.OnHeartChanged((short)(-drained), notifyModding);
+				_etherealHearts.Set(i, value);
 				if (value.hp <= 0)
 				{
-					_etherealHearts.Set(num, new EtherealHeart
+					_etherealHearts.Set(i, new EtherealHeart
 					{
 						hp = 0,
 						pickupId = ""
@@ -1995,8 +1995,8 @@ public class PlayerLiving : LivingBase
 				allRoomsInWorld.customData = "sealed_room_complete";
 			}
 		}
-		MagicBarrier[] array = UnityEngine.Object.FindObjectsByType<MagicBarrier>(FindObjectsSortMode.None);
-		foreach (MagicBarrier obj in array)
+		MagicBarrier[] barriers = UnityEngine.Object.FindObjectsByType<MagicBarrier>(FindObjectsSortMode.None);
+		foreach (MagicBarrier obj in barriers)
 		{
 			obj.EnsureOpenBarrier();
 		}
@@ -2004,29 +2004,29 @@ public class PlayerLiving : LivingBase
 
 	public int GetTotalStackedCompanionWispsHealth(bool includeEtherealWisp)
 	{
-		int num = 0;
+		int stackedHealth = 0;
 		AICompanionWisp[] allCompanionWisps = GetAllCompanionWisps(includeEtherealWisp);
 		foreach (AICompanionWisp aICompanionWisp in allCompanionWisps)
 		{
-			num += aICompanionWisp.MergedWispCount;
+			stackedHealth += aICompanionWisp.MergedWispCount;
 		}
-		return num;
+		return stackedHealth;
 	}
 
 	public AICompanionWisp[] GetAllCompanionWisps(bool includeEtherealWisp)
 	{
-		List<AICompanionWisp> list = new List<AICompanionWisp>();
-		AICompanionWisp[] array = UnityEngine.Object.FindObjectsByType<AICompanionWisp>(FindObjectsSortMode.None);
-		foreach (AICompanionWisp aICompanionWisp in array)
+		List<AICompanionWisp> ownWisps = new List<AICompanionWisp>();
+		AICompanionWisp[] allWisps = UnityEngine.Object.FindObjectsByType<AICompanionWisp>(FindObjectsSortMode.None);
+		foreach (AICompanionWisp aICompanionWisp in allWisps)
 		{
 			// Keeps wisps with the same state authority as this player. Only wisps with
 			// killOnCollide count unless includeEtherealWisp is set.
 			if (aICompanionWisp.networkObject.StateAuthority.Equals(networkObject.StateAuthority) && (includeEtherealWisp || aICompanionWisp.killOnCollide))
 			{
-				list.Add(aICompanionWisp);
+				ownWisps.Add(aICompanionWisp);
 			}
 		}
-		return list.ToArray();
+		return ownWisps.ToArray();
 	}
 
 	/// <summary>
@@ -2201,10 +2201,10 @@ public class PlayerLiving : LivingBase
 				{
 					// Points are drawn without replacement, so no position is used twice in one
 					// wave.
-					int num2 = UnityEngine.Random.Range(0, lList.Count);
-					EnemySpawnPosition randomSpawnPos = lList[num2];
+					int spawnIndex = UnityEngine.Random.Range(0, lList.Count);
+					EnemySpawnPosition randomSpawnPos = lList[spawnIndex];
 					SpawnEnemy(randomSpawnPos);
-					lList.RemoveAt(num2);
+					lList.RemoveAt(spawnIndex);
 				}
 				catch (Exception ex)
 				{
@@ -2369,10 +2369,10 @@ public class PlayerLiving : LivingBase
 		}
 		RoomCreator.RoomFile roomAtRealPos = generatorAtRealPos.GetRoomAtRealPos(base.transform.position);
 		Dictionary<Vector2Int, (RoomCreator.RoomFile.TileInRoom, RoomCreator.RoomFile)> world = generatorAtRealPos.GetWorld();
-		float num = float.MaxValue;
+		float nearestDistance = float.MaxValue;
 		Vector3 pPosition = base.transform.position;
-		bool flag = false;
-		float num2 = 0f;
+		bool foundTile = false;
+		float stepHeight = 0f;
 		if (world != null)
 		{
 			foreach (KeyValuePair<Vector2Int, (RoomCreator.RoomFile.TileInRoom, RoomCreator.RoomFile)> item in world)
@@ -2381,27 +2381,27 @@ public class PlayerLiving : LivingBase
 				var value2 = value;
 				Vector2Int lPos = key;
 				RoomCreator.RoomFile.TileInRoom tile = value2.Item1;
-				RoomCreator.RoomFile item2 = value2.Item2;
-				if ((item2 != null && roomAtRealPos != null && roomAtRealPos.type == "boss" && item2.type != "boss") || tile.tileId == "empty" || tile.tileId == "blocked" || tile.isFillerTile || (onlyVisited && !tile.visited) || tile.ground == "none" || !generatorAtRealPos.generationDetails.GetGround(tile.ground).isSolid)
+				RoomCreator.RoomFile tileRoom = value2.Item2;
+				if ((tileRoom != null && roomAtRealPos != null && roomAtRealPos.type == "boss" && tileRoom.type != "boss") || tile.tileId == "empty" || tile.tileId == "blocked" || tile.isFillerTile || (onlyVisited && !tile.visited) || tile.ground == "none" || !generatorAtRealPos.generationDetails.GetGround(tile.ground).isSolid)
 				{
 					continue;
 				}
 				if (tile.ground == "step")
 				{
-					num2 = 1f;
+					stepHeight = 1f;
 				}
 				// Example: tile (2, 3) sits at world x 8, z 12.
-				float num3 = Vector3.Distance(new Vector3(base.transform.position.x, 0f, base.transform.position.z), new Vector3((float)lPos.x * 4f, 0f, (float)lPos.y * 4f));
-				if (num3 < num)
+				float distance = Vector3.Distance(new Vector3(base.transform.position.x, 0f, base.transform.position.z), new Vector3((float)lPos.x * 4f, 0f, (float)lPos.y * 4f));
+				if (distance < nearestDistance)
 				{
-					num = num3;
-					pPosition = new Vector3((float)lPos.x * 4f, 0.125f + tile.GetGroundOffset() + num2, (float)lPos.y * 4f);
-					flag = true;
+					nearestDistance = distance;
+					pPosition = new Vector3((float)lPos.x * 4f, 0.125f + tile.GetGroundOffset() + stepHeight, (float)lPos.y * 4f);
+					foundTile = true;
 				}
 			}
 			// If onlyVisited finds nothing, it retries once with all tiles, and that retry always
 			// deals hit damage.
-			if (flag || !onlyVisited)
+			if (foundTile || !onlyVisited)
 			{
 				if (dealHitDamage)
 				{
@@ -2488,15 +2488,15 @@ public class PlayerLiving : LivingBase
 		{
 			ignoredIdentifiers = _ignoreNewGamePlusStat;
 		}
-		short num = PlayerStat.ValueToShort(Mortality.GetValueFloat(normalizeForPercentageStat: false, ignoredIdentifiers));
-		float num2 = DoHit(source, num, damageType, hitPosition, false, 255, 0, 0f, default(ImpactHandler.IMPACT_TYPE));
-		if (num2 > 0f)
+		short damage = PlayerStat.ValueToShort(Mortality.GetValueFloat(normalizeForPercentageStat: false, ignoredIdentifiers));
+		float dealtDamage = DoHit(source, damage, damageType, hitPosition, false, 255, 0, 0f, default(ImpactHandler.IMPACT_TYPE));
+		if (dealtDamage > 0f)
 		{
 			hitCooldownTimerPrimary = hitCooldown;
 			float signedHapticAngle = Util.GetSignedHapticAngle(base.transform.forward, hitPosition - base.transform.position);
 			BhapticsLibrary.PlayAngle("impactstrong_body", signedHapticAngle);
 		}
-		return num2;
+		return dealtDamage;
 	}
 
 	/// <summary>
@@ -2532,12 +2532,12 @@ public class PlayerLiving : LivingBase
 		}
 		NetworkLivingInfoRef.lastHitDamageType = damageType.id;
 		// Example: 3 bonus and 5 damage removes 3 bonus hp, and networkHealth loses 2.
-		short num = Math.Min(EtherealHealth, damage);
-		if (num > 0)
+		short etherealDamage = Math.Min(EtherealHealth, damage);
+		if (etherealDamage > 0)
 		{
-			RemoveEtherealHealth(num);
+			RemoveEtherealHealth(etherealDamage);
 		}
-		damage -= num;
+		damage -= etherealDamage;
 		NetworkLivingInfoRef.networkHealth -= damage;
 		NetworkLivingInfoRef.lastHitPosition = hitPosition;
 		NetworkLivingInfoRef.impactAmountParticles = pImpactAmountParticles;
@@ -2862,12 +2862,12 @@ public class PlayerLiving : LivingBase
 		{
 			return 1f;
 		}
-		float num = 1f;
+		float multiplier = 1f;
 		foreach (RunModifierInterpreter.RunModifierDiskRepresentation item in GameHandler.INSTANCE.runModifierInterpreter.runModifiersOnDisk)
 		{
-			num += (float)item.CurrentLevel * item.difficultyPerLevel;
+			multiplier += (float)item.CurrentLevel * item.difficultyPerLevel;
 		}
-		return num + 0.001f;
+		return multiplier + 0.001f;
 	}
 
 	/// <summary>
@@ -3001,9 +3001,9 @@ public class PlayerLiving : LivingBase
 		while (col > 0f)
 		{
 			col -= GameHandler.DELTA_TIME * 1.75f;
-			foreach (MeshRenderer item2 in lMeshRends.Where((MeshRenderer meshRenderer) => meshRenderer))
+			foreach (MeshRenderer meshRend in lMeshRends.Where((MeshRenderer meshRenderer) => meshRenderer))
 			{
-				item2.material.SetColor(_emissionColor, new Color(Mathf.Max(0f, col), 0f, 0f));
+				meshRend.material.SetColor(_emissionColor, new Color(Mathf.Max(0f, col), 0f, 0f));
 			}
 			yield return null;
 		}
@@ -3114,11 +3114,11 @@ public class PlayerLiving : LivingBase
 		{
 			GameHandler.INSTANCE.inventory.ClearInventory();
 		}
-		foreach (ProgressHandler.ProgressDiskRepresentation item2 in GameHandler.INSTANCE.progressHandler.progressesOnDisk)
+		foreach (ProgressHandler.ProgressDiskRepresentation progress in GameHandler.INSTANCE.progressHandler.progressesOnDisk)
 		{
-			if (item2.npcId.Contains("blacksmith"))
+			if (progress.npcId.Contains("blacksmith"))
 			{
-				item2.UnregisterEvents();
+				progress.UnregisterEvents();
 			}
 		}
 	}
