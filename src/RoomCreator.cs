@@ -198,8 +198,8 @@ public partial class RoomCreator : MonoBehaviour
 		public string GetShortenedFileName()
 		{
 			// Expects '/' separators, as produced by ReadAllRoomFilesFromDisk.
-			string[] array = this.fileName.Split('/', StringSplitOptions.None);
-			return array[array.Length - 1];
+			string[] pathParts = this.fileName.Split('/', StringSplitOptions.None);
+			return pathParts[pathParts.Length - 1];
 		}
 
 		public int GetGenerationStep()
@@ -219,54 +219,54 @@ public partial class RoomCreator : MonoBehaviour
 
 		public Vector2Int[] GetDoorPositions()
 		{
-			List<Vector2Int> list = new List<Vector2Int>();
+			List<Vector2Int> doorPositions = new List<Vector2Int>();
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in this.baseTiles)
 			{
 				if (tileInRoom.isDoor)
 				{
-					list.Add(tileInRoom.pos);
+					doorPositions.Add(tileInRoom.pos);
 				}
 			}
-			return list.ToArray();
+			return doorPositions.ToArray();
 		}
 
 		public float GetRoomYPos()
 		{
 			// Returns float.MaxValue when the room has no door tiles.
-			float num = 3.4028235E+38f;
+			float roomYPos = 3.4028235E+38f;
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in this.baseTiles)
 			{
 				if (tileInRoom.isDoor)
 				{
-					num = Mathf.Min(num, tileInRoom.GetGroundOffset());
+					roomYPos = Mathf.Min(roomYPos, tileInRoom.GetGroundOffset());
 				}
 			}
-			return num;
+			return roomYPos;
 		}
 
 		public float GetRoomYBase()
 		{
-			float num = 3.4028235E+38f;
+			float roomYBase = 3.4028235E+38f;
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in this.baseTiles)
 			{
 				if (tileInRoom.isDoor)
 				{
-					num = Mathf.Min(num, tileInRoom.yOffset);
+					roomYBase = Mathf.Min(roomYBase, tileInRoom.yOffset);
 				}
 			}
 			// With no doors, the first tile's ground offset is used instead. This needs at least
 			// one base tile.
-			if (num == 3.4028235E+38f)
+			if (roomYBase == 3.4028235E+38f)
 			{
-				num = this.baseTiles.First<RoomCreator.RoomFile.TileInRoom>().GetGroundOffset();
+				roomYBase = this.baseTiles.First<RoomCreator.RoomFile.TileInRoom>().GetGroundOffset();
 			}
-			return num;
+			return roomYBase;
 		}
 
 		public Vector2Int[] GetDoorsAtDirection(RoomCreator.RoomFile.DOORDIRECTION dir)
 		{
 			Vector2Int roomDims = this.GetRoomDims();
-			List<Vector2Int> list = new List<Vector2Int>();
+			List<Vector2Int> doorPositions = new List<Vector2Int>();
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in (from tile in this.baseTiles
 			orderby tile.pos.x
 			select tile).ThenBy((RoomCreator.RoomFile.TileInRoom tile) => tile.pos.y).ToArray<RoomCreator.RoomFile.TileInRoom>())
@@ -277,23 +277,23 @@ public partial class RoomCreator : MonoBehaviour
 					// directions.
 					if (tileInRoom.pos.x == 0 && dir == RoomCreator.RoomFile.DOORDIRECTION.WEST)
 					{
-						list.Add(tileInRoom.pos);
+						doorPositions.Add(tileInRoom.pos);
 					}
 					if (tileInRoom.pos.y == 0 && dir == RoomCreator.RoomFile.DOORDIRECTION.NORTH)
 					{
-						list.Add(tileInRoom.pos);
+						doorPositions.Add(tileInRoom.pos);
 					}
 					if (tileInRoom.pos.x == roomDims.x - 1 && dir == RoomCreator.RoomFile.DOORDIRECTION.EAST)
 					{
-						list.Add(tileInRoom.pos);
+						doorPositions.Add(tileInRoom.pos);
 					}
 					if (tileInRoom.pos.y == roomDims.y - 1 && dir == RoomCreator.RoomFile.DOORDIRECTION.SOUTH)
 					{
-						list.Add(tileInRoom.pos);
+						doorPositions.Add(tileInRoom.pos);
 					}
 				}
 			}
-			return list.ToArray();
+			return doorPositions.ToArray();
 		}
 
 		public int GetAmountOfDoors()
@@ -408,8 +408,8 @@ public partial class RoomCreator : MonoBehaviour
 			IEnumerable<ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>> source = from x in this.enemiesToSpawn
 			where x.Item1.spawnOption == this.rolledSpawnOption
 			select x;
-			List<string> list = new List<string>();
-			int num = source.Count<ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>>();
+			List<string> lPossibleEnemies = new List<string>();
+			int lSpawnCount = source.Count<ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>>();
 			using (IEnumerator<ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>> enumerator = source.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -417,35 +417,35 @@ public partial class RoomCreator : MonoBehaviour
 					ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom> valueTuple = enumerator.Current;
 					foreach (string item in valueTuple.Item1.possibleEnemies)
 					{
-						if (!list.Contains(item))
+						if (!lPossibleEnemies.Contains(item))
 						{
-							list.Add(item);
+							lPossibleEnemies.Add(item);
 						}
 					}
 				}
 			}
-			float num2 = 0f;
+			float lExtraSpawnBudget = 0f;
 			if (this.GI.IsMultiPlayer() && this.GI.currentWorldGenerator.worldGeneratorFloor != DUNGEON_FLOOR.ARENA)
 			{
 				// Extra spawns scale with player count and with the spawns already in the rolled
 				// option. Example: 2 players, 3 spawns, multiplier 0.5 gives 2 * (3 * 0.5) + 0.25
 				// = 3.25. Arena floors and single player add nothing here.
-				num2 = (float)this.GI.GetAllPlayers().Count * ((float)num * lWorldGenerator.generationDetails.additionalMultiplayerEnemiesMultiplier) + 0.25f;
+				lExtraSpawnBudget = (float)this.GI.GetAllPlayers().Count * ((float)lSpawnCount * lWorldGenerator.generationDetails.additionalMultiplayerEnemiesMultiplier) + 0.25f;
 			}
 			// The player's duplicate multiplier adds to the budget in every mode. Example: 3
 			// spawns with multiplier 1 adds 3.
-			num2 += (float)num * this.GI.playerLiving.duplicateEnemyMultiplier;
-			List<RoomCreator.RoomFile.TileInRoom> list2 = new List<RoomCreator.RoomFile.TileInRoom>(this.baseTiles);
+			lExtraSpawnBudget += (float)lSpawnCount * this.GI.playerLiving.duplicateEnemyMultiplier;
+			List<RoomCreator.RoomFile.TileInRoom> lShuffledTiles = new List<RoomCreator.RoomFile.TileInRoom>(this.baseTiles);
 			// The shuffle is seeded from the room's consistent hash, so the same seed and room
 			// position choose the same tiles every run.
-			list2.Shuffle(new System.Random(this.GetConsistentHashCode()));
-			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in list2)
+			lShuffledTiles.Shuffle(new System.Random(this.GetConsistentHashCode()));
+			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in lShuffledTiles)
 			{
-				if (num2 <= 0f)
+				if (lExtraSpawnBudget <= 0f)
 				{
 					break;
 				}
-				if (num2 < 1f && !Util.IsValid(num2))
+				if (lExtraSpawnBudget < 1f && !Util.IsValid(lExtraSpawnBudget))
 				{
 					return;
 				}
@@ -473,20 +473,20 @@ public partial class RoomCreator : MonoBehaviour
 					where Vector3.Distance(x.Item2.pos, lTilePos) < lMinDistFromOtherSpawnPosition
 					select x).Any<ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>>())
 					{
-						RoomCreator.RoomFile.EnemiesInRoom item2 = new RoomCreator.RoomFile.EnemiesInRoom();
-						item2.possibleEnemies = list;
-						item2.spawnOption = this.rolledSpawnOption;
-						RoomCreator.RoomFile.ExtraObjectsInRoom item3 = new RoomCreator.RoomFile.ExtraObjectsInRoom();
-						item3.pos = lTilePos;
-						item3.identifier = "enemy_spawn_mp_extra";
+						RoomCreator.RoomFile.EnemiesInRoom lExtraEnemies = new RoomCreator.RoomFile.EnemiesInRoom();
+						lExtraEnemies.possibleEnemies = lPossibleEnemies;
+						lExtraEnemies.spawnOption = this.rolledSpawnOption;
+						RoomCreator.RoomFile.ExtraObjectsInRoom lExtraSpawnPoint = new RoomCreator.RoomFile.ExtraObjectsInRoom();
+						lExtraSpawnPoint.pos = lTilePos;
+						lExtraSpawnPoint.identifier = "enemy_spawn_mp_extra";
 						// The budget is reduced before the teleporter check, so a tile within 3
 						// units of a teleporter still uses one spawn from the budget.
-						num2 -= 1f;
+						lExtraSpawnBudget -= 1f;
 						if (!(from x in this.baseExtraObjects
 						where x.identifier == "teleporter"
 						select x).Any((RoomCreator.RoomFile.ExtraObjectsInRoom x) => Vector3.Distance(x.pos, lTilePos) < 3f))
 						{
-							this.enemiesToSpawn.Add(new ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>(item2, item3));
+							this.enemiesToSpawn.Add(new ValueTuple<RoomCreator.RoomFile.EnemiesInRoom, RoomCreator.RoomFile.ExtraObjectsInRoom>(lExtraEnemies, lExtraSpawnPoint));
 						}
 					}
 				}
@@ -500,9 +500,9 @@ public partial class RoomCreator : MonoBehaviour
 				// Dimensions are read again on every quarter turn because width and height swap
 				// after each one.
 				Vector2Int roomDims = this.GetRoomDims();
-				List<RoomCreator.RoomFile.TileInRoom> list = new List<RoomCreator.RoomFile.TileInRoom>();
-				list.AddRange(this.baseTiles);
-				foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in list)
+				List<RoomCreator.RoomFile.TileInRoom> tiles = new List<RoomCreator.RoomFile.TileInRoom>();
+				tiles.AddRange(this.baseTiles);
+				foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in tiles)
 				{
 					int oldX = tileInRoom.pos.x;
 					tileInRoom.pos.x = tileInRoom.pos.y;
@@ -513,9 +513,9 @@ public partial class RoomCreator : MonoBehaviour
 					tileInRoom.pos.x = roomDims.y - 1 - tileInRoom.pos.x;
 					tileInRoom.rot -= 90;
 				}
-				List<RoomCreator.RoomFile.ExtraObjectsInRoom> list2 = new List<RoomCreator.RoomFile.ExtraObjectsInRoom>();
-				list2.AddRange(this.baseExtraObjects);
-				foreach (RoomCreator.RoomFile.ExtraObjectsInRoom extraObjectsInRoom in list2)
+				List<RoomCreator.RoomFile.ExtraObjectsInRoom> extraObjects = new List<RoomCreator.RoomFile.ExtraObjectsInRoom>();
+				extraObjects.AddRange(this.baseExtraObjects);
+				foreach (RoomCreator.RoomFile.ExtraObjectsInRoom extraObjectsInRoom in extraObjects)
 				{
 					float oldPosX = extraObjectsInRoom.pos.x;
 					extraObjectsInRoom.pos.x = extraObjectsInRoom.pos.z;
@@ -629,30 +629,30 @@ public partial class RoomCreator : MonoBehaviour
 				// Group numbers are 1-based so that rolledGroup 0 can mean "no group rolled".
 				// Example: hash 10 with 3 groups gives 10 % 3 + 1 = 2, which reads groups[1]. A
 				// non-zero forceGroup replaces the roll and must be in 1..groups.Count.
-				int num = pParentHash % this.groups.Count + 1;
+				int groupNumber = pParentHash % this.groups.Count + 1;
 				if (forceGroup != 0)
 				{
-					num = forceGroup;
+					groupNumber = forceGroup;
 				}
-				this.rolledGroup = num;
+				this.rolledGroup = groupNumber;
 				// The chosen group's tiles replace the base tiles completely. Each tile is
 				// deep-copied so later rolls and rotations leave the group template untouched.
 				this.baseTiles.Clear();
-				for (int i = 0; i < this.groups[num - 1].groupTiles.Count; i++)
+				for (int i = 0; i < this.groups[groupNumber - 1].groupTiles.Count; i++)
 				{
-					this.baseTiles.Add(this.groups[num - 1].groupTiles[i].DeepCopy());
+					this.baseTiles.Add(this.groups[groupNumber - 1].groupTiles[i].DeepCopy());
 				}
 				// RollSubgroups must run before rolledSubgroups is read below, because the
 				// dictionary is empty until then.
-				this.groups[num - 1].RollSubgroups(pParentHash);
-				using (Dictionary<int, int>.Enumerator enumerator2 = this.groups[num - 1].rolledSubgroups.GetEnumerator())
+				this.groups[groupNumber - 1].RollSubgroups(pParentHash);
+				using (Dictionary<int, int>.Enumerator enumerator2 = this.groups[groupNumber - 1].rolledSubgroups.GetEnumerator())
 				{
 					while (enumerator2.MoveNext())
 					{
 						KeyValuePair<int, int> rSub = enumerator2.Current;
-						for (int j = 0; j < this.groups[num - 1].subgroups[rSub.Key].list[rSub.Value].subgroupTiles.Count; j++)
+						for (int j = 0; j < this.groups[groupNumber - 1].subgroups[rSub.Key].list[rSub.Value].subgroupTiles.Count; j++)
 						{
-							RoomCreator.RoomFile.TileInRoom item = this.groups[num - 1].subgroups[rSub.Key].list[rSub.Value].subgroupTiles[j].DeepCopy();
+							RoomCreator.RoomFile.TileInRoom item = this.groups[groupNumber - 1].subgroups[rSub.Key].list[rSub.Value].subgroupTiles[j].DeepCopy();
 							// Tags each copied tile with the subgroup slot it came from; the
 							// group's own tiles keep -1.
 							item.belongsToSubgroup = rSub.Key;
@@ -662,27 +662,27 @@ public partial class RoomCreator : MonoBehaviour
 				}
 				// These extra objects are added by reference, not copied, so setting groupID here
 				// also changes the object held by the group.
-				foreach (RoomCreator.RoomFile.ExtraObjectsInRoom extraObjectsInRoom2 in this.groups[num - 1].groupExtraObjects)
+				foreach (RoomCreator.RoomFile.ExtraObjectsInRoom extraObjectsInRoom2 in this.groups[groupNumber - 1].groupExtraObjects)
 				{
-					extraObjectsInRoom2.groupID = num;
+					extraObjectsInRoom2.groupID = groupNumber;
 					this.baseExtraObjects.Add(extraObjectsInRoom2);
 				}
-				foreach (KeyValuePair<int, int> keyValuePair in this.groups[num - 1].rolledSubgroups)
+				foreach (KeyValuePair<int, int> keyValuePair in this.groups[groupNumber - 1].rolledSubgroups)
 				{
-					foreach (RoomCreator.RoomFile.ExtraObjectsInRoom item2 in this.groups[num - 1].subgroups[keyValuePair.Key].list[keyValuePair.Value].subgroupExtraObjects)
+					foreach (RoomCreator.RoomFile.ExtraObjectsInRoom subgroupExtraObject in this.groups[groupNumber - 1].subgroups[keyValuePair.Key].list[keyValuePair.Value].subgroupExtraObjects)
 					{
-						this.baseExtraObjects.Add(item2);
+						this.baseExtraObjects.Add(subgroupExtraObject);
 					}
 				}
 				// Enemy spawns from the group are parsed only after the base objects were parsed
 				// above. This keeps base spawns first in enemiesToSpawn.
-				foreach (RoomCreator.RoomFile.ExtraObjectsInRoom extraObjectsInRoom3 in this.groups[num - 1].groupExtraObjects)
+				foreach (RoomCreator.RoomFile.ExtraObjectsInRoom extraObjectsInRoom3 in this.groups[groupNumber - 1].groupExtraObjects)
 				{
 					TryLoadEnemy(extraObjectsInRoom3);
 				}
-				foreach (KeyValuePair<int, int> keyValuePair2 in this.groups[num - 1].rolledSubgroups)
+				foreach (KeyValuePair<int, int> keyValuePair2 in this.groups[groupNumber - 1].rolledSubgroups)
 				{
-					foreach (RoomCreator.RoomFile.ExtraObjectsInRoom pExtra in this.groups[num - 1].subgroups[keyValuePair2.Key].list[keyValuePair2.Value].subgroupExtraObjects)
+					foreach (RoomCreator.RoomFile.ExtraObjectsInRoom pExtra in this.groups[groupNumber - 1].subgroups[keyValuePair2.Key].list[keyValuePair2.Value].subgroupExtraObjects)
 					{
 						TryLoadEnemy(pExtra);
 					}
@@ -1038,25 +1038,25 @@ public partial class RoomCreator : MonoBehaviour
 
 			public override string ToString()
 			{
-				string[] array = new string[15];
-				array[0] = this.identifier;
-				array[1] = ", ";
+				string[] parts = new string[15];
+				parts[0] = this.identifier;
+				parts[1] = ", ";
 				Vector3 vector = this.pos;
-				array[2] = vector.ToString();
-				array[3] = ", ";
+				parts[2] = vector.ToString();
+				parts[3] = ", ";
 				vector = this.rot;
-				array[4] = vector.ToString();
-				array[5] = ", ";
-				array[6] = this.groupID.ToString();
-				array[7] = ", , ";
-				array[8] = this.subgroupID.ToString();
-				array[9] = ":";
-				array[10] = this.subgroupIDIndex.ToString();
-				array[11] = ", ";
-				array[12] = this.restrictToFloor.ToString();
-				array[13] = ", ";
-				array[14] = this.customData;
-				return string.Concat(array);
+				parts[4] = vector.ToString();
+				parts[5] = ", ";
+				parts[6] = this.groupID.ToString();
+				parts[7] = ", , ";
+				parts[8] = this.subgroupID.ToString();
+				parts[9] = ":";
+				parts[10] = this.subgroupIDIndex.ToString();
+				parts[11] = ", ";
+				parts[12] = this.restrictToFloor.ToString();
+				parts[13] = ", ";
+				parts[14] = this.customData;
+				return string.Concat(parts);
 			}
 
 			public string identifier;
@@ -1101,15 +1101,15 @@ public partial class RoomCreator : MonoBehaviour
 
 			public void RollSubgroups(int pHash)
 			{
-				int num = pHash;
+				int hash = pHash;
 				for (int i = 0; i < this.subgroups.Count; i++)
 				{
-					num = Util.Hash(num);
+					hash = Util.Hash(hash);
 					// TryAdd keeps an existing roll, so calling this again does not re-roll a
 					// slot.
 					if (this.subgroups[i].list.Count > 0)
 					{
-						this.rolledSubgroups.TryAdd(i, num % this.subgroups[i].list.Count);
+						this.rolledSubgroups.TryAdd(i, hash % this.subgroups[i].list.Count);
 					}
 				}
 			}
