@@ -82,8 +82,8 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 
 	private void ColorParticles(MagicOrbBase magicOrbBase)
 	{
-		ParticleSystem[] array = flyParticles;
-		foreach (ParticleSystem particleSystem in array)
+		ParticleSystem[] flyParticleSystems = flyParticles;
+		foreach (ParticleSystem particleSystem in flyParticleSystems)
 		{
 			ParticleSystem.MainModule main = particleSystem.main;
 			main.startColor = magicOrbBase.orbLoadedParticles.main.startColor;
@@ -179,8 +179,8 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 		_isDead = true;
 		destroyParticles.gameObject.SetActive(true);
 		destroyParticles.Play(true);
-		ParticleSystem[] array = flyParticles;
-		foreach (ParticleSystem particleSystem in array)
+		ParticleSystem[] flyParticleSystems = flyParticles;
+		foreach (ParticleSystem particleSystem in flyParticleSystems)
 		{
 			particleSystem.Stop(true, ParticleSystemStopBehavior.StopEmitting);
 		}
@@ -210,9 +210,9 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 				}
 				// Special orbs use secondary damage and normal orbs use primary damage, matching
 				// the direct-hit path.
-				float num = ((!IsSpecialOrb()) ? GI.playerLiving.PrimaryDamage.GetValueFloat(false) : GI.playerLiving.SecondaryDamage.GetValueFloat(false));
-				num *= GetDamageMultiplierValue(num);
-				DoOrbExplosion(item, _magicOrbBase.explosionRadius, Mathf.RoundToInt(num * explosionDamageMultiplier));
+				float orbDamage = ((!IsSpecialOrb()) ? GI.playerLiving.PrimaryDamage.GetValueFloat(false) : GI.playerLiving.SecondaryDamage.GetValueFloat(false));
+				orbDamage *= GetDamageMultiplierValue(orbDamage);
+				DoOrbExplosion(item, _magicOrbBase.explosionRadius, Mathf.RoundToInt(orbDamage * explosionDamageMultiplier));
 			}
 		}
 		if (isSpecialOrbPoison)
@@ -295,14 +295,14 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 			hitInfos.damage = v;
 		}, hitInfos);
 		// Clamped to the short range that DoHit accepts.
-		float num = Mathf.Clamp(hitInfos.damage, 0f, 32767f);
+		float clampedDamage = Mathf.Clamp(hitInfos.damage, 0f, 32767f);
 		// Plays the death animation at once when this hit is predicted to be lethal, rather than
 		// waiting for the networked health.
 		if (living.predictDestroyAnimation && (float)living.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0f && living.IsDoHitValid(DamageType.PLAYER_PRIMARY_NO_KNOCKBACK))
 		{
 			living.OnPredictDeathLocal();
 		}
-		living.DoHit(networkObject, (short)num, DamageType.PLAYER_PRIMARY_NO_KNOCKBACK, base.transform.position, hitInfos.isCritical);
+		living.DoHit(networkObject, (short)clampedDamage, DamageType.PLAYER_PRIMARY_NO_KNOCKBACK, base.transform.position, hitInfos.isCritical);
 	}
 
 	private bool IsSpecialOrb()
@@ -346,13 +346,13 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 				RpcSetDead();
 				return;
 			}
-			float num = ((!IsSpecialOrb()) ? GI.playerLiving.PrimaryDamage.GetValueFloat(false) : GI.playerLiving.SecondaryDamage.GetValueFloat(false));
-			num *= GetDamageMultiplierValue(num);
+			float orbDamage = ((!IsSpecialOrb()) ? GI.playerLiving.PrimaryDamage.GetValueFloat(false) : GI.playerLiving.SecondaryDamage.GetValueFloat(false));
+			orbDamage *= GetDamageMultiplierValue(orbDamage);
 			ArmorPiece component = collision.collider.GetComponent<ArmorPiece>();
 			if (component != null)
 			{
 				// Armor takes the hit in place of the entity.
-				component.DoEffectHit((short)Mathf.RoundToInt(num), DamageType.PLAYER_PRIMARY_KNOCKBACK);
+				component.DoEffectHit((short)Mathf.RoundToInt(orbDamage), DamageType.PLAYER_PRIMARY_KNOCKBACK);
 				RpcSetDead();
 			}
 			else
@@ -367,7 +367,7 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 				{
 					entity = living,
 					hitPosition = collision.GetContact(0).point,
-					damage = num,
+					damage = orbDamage,
 					usedWeapon = ((!IsSpecialOrb()) ? GI.inventory.currentPrimaryWeapon : GI.inventory.currentSecondaryWeapon)
 				};
 				DamageMultiplier component3 = collision.collider.GetComponent<DamageMultiplier>();

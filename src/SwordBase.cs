@@ -301,12 +301,12 @@ public class SwordBase : WeaponBase
 
         var pos = GameHandler.INSTANCE.playerLiving.GetCenterInWorld();
 
-        foreach ((Vector3 item1, Vector3 item2) in _localPreviousSwordPositions)
+        foreach ((Vector3 previousTipPos, Vector3 previousHandlePos) in _localPreviousSwordPositions)
         {
             maxTipVelocity = Mathf.Max(maxTipVelocity,
-                Vector3.Distance(item1, (tipVelocity.transform.position - pos)));
+                Vector3.Distance(previousTipPos, (tipVelocity.transform.position - pos)));
             maxHandleVelocity = Mathf.Max(maxHandleVelocity,
-                Vector3.Distance(item2, (handleVelocity.transform.position - pos)));
+                Vector3.Distance(previousHandlePos, (handleVelocity.transform.position - pos)));
         }
 
         var lDamageMultiplier = 1f;

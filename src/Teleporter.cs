@@ -70,11 +70,11 @@ public class Teleporter : MonoBehaviour
 		}
 		
 		// Excludes itself by id, so a pair whose id equals goalId never matches.
-		List<Teleporter> list = Object.FindObjectsByType<Teleporter>(FindObjectsSortMode.None).Where((Teleporter x) => x.finalId != finalId).ToList();
-		int num = list.FindIndex((Teleporter x) => x.finalId == finalGoalId);
-		if (num >= 0)
+		List<Teleporter> otherTeleporters = Object.FindObjectsByType<Teleporter>(FindObjectsSortMode.None).Where((Teleporter x) => x.finalId != finalId).ToList();
+		int goalIndex = otherTeleporters.FindIndex((Teleporter x) => x.finalId == finalGoalId);
+		if (goalIndex >= 0)
 		{
-			_goalTeleporter = list[num];
+			_goalTeleporter = otherTeleporters[goalIndex];
 		}
 		else
 		{

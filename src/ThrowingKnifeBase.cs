@@ -415,13 +415,13 @@ public partial class ThrowingKnifeBase : WeaponBase
 		Transform transform = pCollision.transform;
 		this.networkedKnifeSoundState = 0;
 		// Impact volume scales with relative speed and reaches 1 at 5 m/s.
-		float num = Mathf.Min(1f, pCollision.relativeVelocity.magnitude / 5f);
+		float impactVolume = Mathf.Min(1f, pCollision.relativeVelocity.magnitude / 5f);
 		// Only the state authority fills the networked impact info; other peers replay it through
 		// OnNetworkedEncodedImpactChanged.
 		if (base.HasStateAuthority && pCollision.collider.sharedMaterial != null)
 		{
 			this.NetworkImpactInfo.amountParticles = 8;
-			this.NetworkImpactInfo.volume = num;
+			this.NetworkImpactInfo.volume = impactVolume;
 			this.NetworkImpactInfo.impactType = ImpactHandler.IMPACT_TYPE.KNIFE;
 			this.NetworkImpactInfo.position = pCollision.GetContact(0).point;
 			this.NetworkImpactInfo.physicsMaterialId = GI.impactHandler.GetIndexFromPhysicsMaterial(pCollision.collider.sharedMaterial);
@@ -540,8 +540,8 @@ public partial class ThrowingKnifeBase : WeaponBase
 			component3.DoHitReaction(pCollision.collider, pCollision.GetContact(0).normal, pCollision.GetContact(0).point);
 		}
 		// Damage is rounded after clamping, so the cast to short cannot overflow.
-		short num2 = (short)Mathf.RoundToInt(lHitInfos.damage);
-		livingBase.DoHit(this.networkObject, num2, DamageType.PLAYER_SECONDARY_NO_KNOCKBACK, pCollision.GetContact(0).point, lHitInfos.isCritical);
+		short roundedDamage = (short)Mathf.RoundToInt(lHitInfos.damage);
+		livingBase.DoHit(this.networkObject, roundedDamage, DamageType.PLAYER_SECONDARY_NO_KNOCKBACK, pCollision.GetContact(0).point, lHitInfos.isCritical);
 	}
 
 	public override void UpdateWeaponColors(Color region0, Color region1, Color region2, Color region3, Color region4, Color region5, Color region6, bool history = true)
@@ -569,18 +569,18 @@ public partial class ThrowingKnifeBase : WeaponBase
 		Quaternion rotation = base.transform.rotation;
 		this.configurableJoint.connectedBody = null;
 		this.ActivateJointLock(false);
-		bool flag = _hand.handType == PlayerHand.HandType.Right;
+		bool isRightHand = _hand.handType == PlayerHand.HandType.Right;
 		// With time paused the joint is already released but no velocity is applied, so the knife
 		// stays where it was.
 		if (Time.timeScale == 0f)
 		{
 			return;
 		}
-		if (flag && this._velocityHistoryRight.Count <= 0)
+		if (isRightHand && this._velocityHistoryRight.Count <= 0)
 		{
 			return;
 		}
-		if (!flag && this._velocityHistoryLeft.Count <= 0)
+		if (!isRightHand && this._velocityHistoryLeft.Count <= 0)
 		{
 			return;
 		}
@@ -588,8 +588,8 @@ public partial class ThrowingKnifeBase : WeaponBase
 		Vector3 normalized = GameHandler.INSTANCE.playerHeadset.transform.forward;
 		// Peek returns the oldest queued sample, about velocityHistoryDelay frames old, which
 		// avoids the direction jitter of the release frame itself.
-		Vector3 vector = (flag ? this._velocityHistoryRight.Peek() : this._velocityHistoryLeft.Peek()).normalized;
-		Vector3 velocityEstimate = flag ? this.velocityEstimatorRight.GetVelocityEstimate() : this.velocityEstimatorLeft.GetVelocityEstimate();
+		Vector3 vector = (isRightHand ? this._velocityHistoryRight.Peek() : this._velocityHistoryLeft.Peek()).normalized;
+		Vector3 velocityEstimate = isRightHand ? this.velocityEstimatorRight.GetVelocityEstimate() : this.velocityEstimatorLeft.GetVelocityEstimate();
 		float magnitude = velocityEstimate.magnitude;
 		// Direction blends the delayed hand direction with headset forward by aimAssistFactor (0
 		// keeps pure hand direction, 1 aims along the view); speed is the current hand speed times
@@ -613,7 +613,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 		// the spin is set, so the spin is unaffected.
 		this.rigidb.linearVelocity = Quaternion.AngleAxis(Settings.THROWING_KNIFE_ANGLE, base.transform.right) * this.rigidb.linearVelocity;
 		GI.InvokeModdingEvent(GI.e_onKnifeThrow, Array.Empty<object>());
-		BhapticsLibrary.Play(flag ? "grabobject_right" : "grabobject_left", 0, 1f, 1f, 0f, 0f);
+		BhapticsLibrary.Play(isRightHand ? "grabobject_right" : "grabobject_left", 0, 1f, 1f, 0f, 0f);
 		GI.playerStatistics.IncreasePlayerStatistic(PlayerStatistics.STATISTIC.TOTAL_AMOUNT_OF_KNIFE_THROWN, 1);
 	}
 
@@ -663,13 +663,13 @@ public partial class ThrowingKnifeBase : WeaponBase
 			// physical.
 			this.rigidb.linearVelocity = (goalPos - base.transform.position).normalized * this.pullbackSpeed;
 		}
-		float num = Vector3.Distance(base.transform.position, goalPos);
+		float distanceToHand = Vector3.Distance(base.transform.position, goalPos);
 		// Haptic strength is capped at 1 by Mathf.Min.
-		GameHandler.INSTANCE.DoHapticPulse(this._wantsToEquip.handType, Mathf.Min(1f, 15f - num / 15f), 0.1f, 0.01f);
+		GameHandler.INSTANCE.DoHapticPulse(this._wantsToEquip.handType, Mathf.Min(1f, 15f - distanceToHand / 15f), 0.1f, 0.01f);
 		// Snaps to the hand when farther than 20 units or close enough that one more step at the
 		// current speed would overshoot: at 24 u/s and a 0.02 s step the threshold is 0.15 + 0.48
 		// = 0.63.
-		if (num > 20f || num < 0.15f + this.rigidb.linearVelocity.magnitude * GameHandler.DELTA_TIME)
+		if (distanceToHand > 20f || distanceToHand < 0.15f + this.rigidb.linearVelocity.magnitude * GameHandler.DELTA_TIME)
 		{
 			this.RefreshKnife(this._wantsToEquip.transform.rotation);
 			this.networkedKnifeSoundState = 1;
