@@ -69,9 +69,9 @@ public class ADVRNetworkBehaviour : NetworkBehaviour, IStateAuthorityChanged
 
         // With the default 0.33 s, a request at 10.0 s blocks the next one until just after 10.33
         // s.
-        var flag = Time.time - _lastTimeStateAuthoritySwitch > timeBetweenStateAuthoritySwitch || ignoreTime;
+        var canRequest = Time.time - _lastTimeStateAuthoritySwitch > timeBetweenStateAuthoritySwitch || ignoreTime;
 
-        if (!HasStateAuthority && flag)
+        if (!HasStateAuthority && canRequest)
         {
             // The cooldown restarts on every request sent, whether or not authority is granted.
             _lastTimeStateAuthoritySwitch = Time.time;

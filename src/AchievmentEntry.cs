@@ -33,8 +33,8 @@ public class AchievmentEntry : MonoBehaviour, IPointerEnterHandler, IPointerExit
             // in the id. All other ids are pickup ids.
             if (_repre.unlocksItem.Contains("cosmetic"))
             {
-                var num = Util.ExtractNumber(_repre.unlocksItem);
-                var cosmetic = VoxelCosmeticsDatabase.INSTANCE.GetById(num);
+                var cosmeticId = Util.ExtractNumber(_repre.unlocksItem);
+                var cosmetic = VoxelCosmeticsDatabase.INSTANCE.GetById(cosmeticId);
 
                 // If no cosmetic is found, the image keeps its current sprite and stays enabled.
                 if (cosmetic != null)

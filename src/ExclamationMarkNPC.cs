@@ -22,9 +22,9 @@ public class ExclamationMarkNPC : MonoBehaviour
     private void RefreshState(bool a)
     {
         // A marker shows if any role it is flagged for has a current event other than "none".
-        bool flag = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventAcolyte != "none" && acolyte;
-        bool flag2 = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventBlacksmith != "none" && blacksmith;
-        bool flag3 = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventSeer != "none" && seer;
-        gameObject.SetActive(flag || flag2 || flag3);
+        bool acolyteHasEvent = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventAcolyte != "none" && acolyte;
+        bool blacksmithHasEvent = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventBlacksmith != "none" && blacksmith;
+        bool seerHasEvent = GameHandler.INSTANCE.homeBaseStoryHandler.currentEventSeer != "none" && seer;
+        gameObject.SetActive(acolyteHasEvent || blacksmithHasEvent || seerHasEvent);
     }
 }

@@ -13,8 +13,8 @@ public class GameOverUI_InsightCalculationEntry : MonoBehaviour
 
     public void ClearIndividualAmounts()
     {
-        TextMeshProUGUI[] array = txtIndividualPlayerAmounts;
-        foreach (TextMeshProUGUI textMeshProUGUI in array)
+        TextMeshProUGUI[] amountTexts = txtIndividualPlayerAmounts;
+        foreach (TextMeshProUGUI textMeshProUGUI in amountTexts)
         {
             textMeshProUGUI.text = "";
         }

@@ -28,32 +28,32 @@ public class HowToPlay : MonoBehaviour
         string translation2 = LocalizationInterpreter.GetTranslation("how_to_play_stats", "");
         // The dominant hand's menu button shows the sword-equip hint and the other hand's shows
         // stats.
-        bool num = settingsObject.GetDominantHand() == "right";
-        txtRightMenu.text = (num ? translation : translation2);
-        txtLeftMenu.text = (num ? translation2 : translation);
+        bool isRightHand = settingsObject.GetDominantHand() == "right";
+        txtRightMenu.text = (isRightHand ? translation : translation2);
+        txtLeftMenu.text = (isRightHand ? translation2 : translation);
         string text = "Walk";
         string arg = settingsObject.settings["turning_mode"];
-        string text2;
+        string turningLabel;
         // Turning modes other than snap or smooth leave the turning label empty.
         if (!(arg == "snap"))
         {
             if (!(arg == "smooth"))
             {
-                text2 = "";
+                turningLabel = "";
             }
             else
             {
-                text2 = LocalizationInterpreter.GetTranslation("settings_movement_smooth_turn", "");
+                turningLabel = LocalizationInterpreter.GetTranslation("settings_movement_smooth_turn", "");
             }
         }
         else
         {
-            text2 = LocalizationInterpreter.GetTranslation("settings_movement_snap_turn", "");
+            turningLabel = LocalizationInterpreter.GetTranslation("settings_movement_snap_turn", "");
         }
         // The movement stick shows "Walk" and the other stick shows the turning label.
-        num = settingsObject.settings["movement_controller"] == "right";
-        txtLeftJoystick.text = (num ? text2 : text);
-        txtRightJoystick.text = (num ? text : text2);
+        isRightHand = settingsObject.settings["movement_controller"] == "right";
+        txtLeftJoystick.text = (isRightHand ? turningLabel : text);
+        txtRightJoystick.text = (isRightHand ? text : turningLabel);
         string a = ES3.Load<string>("settings_controller_preset", "none", GameHandler.INSTANCE.e3Settings);
         // wmrHints and psvr2Hints are not reset here, so an earlier wmr choice stays visible.
         oculusHints.SetActive(false);

@@ -122,12 +122,12 @@ public class IntroductionScreenUI : MonoBehaviour
         {
             // Holding a trigger drops the per-letter delay to 0 and reveals text in steps of 6
             // letters, one frame each.
-            float num = ((_triggersPressed <= 0) ? timeBetweenLetters : 0f);
+            float letterDelay = ((_triggersPressed <= 0) ? timeBetweenLetters : 0f);
             if (text[i] == '.')
             {
                 // A full stop adds a pause of 12 letter delays, about 0.117 seconds at the default
                 // speed.
-                yield return new WaitForSecondsRealtime(num * 12f);
+                yield return new WaitForSecondsRealtime(letterDelay * 12f);
             }
             // Full stops are always shown at once so the text matches the pause.
             if (i % ((_triggersPressed > 0) ? 6 : 2) == 0 || text[i] == '.')
@@ -140,7 +140,7 @@ public class IntroductionScreenUI : MonoBehaviour
             }
             if (_triggersPressed == 0)
             {
-                yield return new WaitForSecondsRealtime(num);
+                yield return new WaitForSecondsRealtime(letterDelay);
             }
             // The clack sound plays every 2nd letter normally and every 4th while skipping.
             if (i % ((_triggersPressed != 0) ? 4 : 2) == 0)

@@ -158,9 +158,9 @@ public class ItemHightlightInfo : UtilBehavior
 				UpdateItemName(_lastTouchingObject);
 				// Items flagged SHOW_ONLY_WHEN_LOW_VELOCITY open the bubble only when slower than
 				// 2 units/s and not held.
-				bool flag = _lastTouchingObject.highlightInfoBehaviour == ItemBase.HIGHLIGHT_INFO_BEHAVIOUR.SHOW_ONLY_WHEN_LOW_VELOCITY;
-				bool flag2 = _lastTouchingObject.rigidb.linearVelocity.magnitude < 2f && _lastTouchingObject.GetCurrentGrabbedHand() == null;
-				if (!flag || (flag && flag2))
+				bool showOnlyWhenSlow = _lastTouchingObject.highlightInfoBehaviour == ItemBase.HIGHLIGHT_INFO_BEHAVIOUR.SHOW_ONLY_WHEN_LOW_VELOCITY;
+				bool isSlowAndNotHeld = _lastTouchingObject.rigidb.linearVelocity.magnitude < 2f && _lastTouchingObject.GetCurrentGrabbedHand() == null;
+				if (!showOnlyWhenSlow || (showOnlyWhenSlow && isSlowAndNotHeld))
 				{
 					Show(skipAnimation);
 				}

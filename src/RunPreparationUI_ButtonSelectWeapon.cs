@@ -64,9 +64,9 @@ public class RunPreparationUI_ButtonSelectWeapon : MonoBehaviour {
                 var player = orderedPlayerThatSelected[i].playerController;
                 // Copy of the index for the async callback, so it writes to this label even after
                 // the loop has moved on.
-                int num = i;
+                int labelIndex = i;
                 player.EnsurePlayerServerInfosLoadedAsync(() => {
-                    playersThatSelectedWeapon[num].text = player.GetPlayerDisplayName();
+                    playersThatSelectedWeapon[labelIndex].text = player.GetPlayerDisplayName();
                 });
             } else {
                 playersThatSelectedWeapon[i].gameObject.SetActive(false);
