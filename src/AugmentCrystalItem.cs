@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Fusion;
 using UnityEngine;
-using Logic = NetworkHandler;
 
 public class AugmentCrystalItem : ScryingGlassItem {
 	[Networked] public AugmentCrystalId CrystalId { get; set; }
@@ -30,7 +29,7 @@ public class AugmentCrystalItem : ScryingGlassItem {
 	/// Returns false without spawning when a crystal with this id already exists in the scene or
 	/// when no player qualifies, so callers can treat false as nothing handed out.
 	/// </summary>
-	public static bool SpawnCrystals(AugmentCrystalId id, Vector3 position, Transform parent, Func<Logic.SpawnedPlayerInfo, bool> perPlayerCondition) {
+	public static bool SpawnCrystals(AugmentCrystalId id, Vector3 position, Transform parent, Func<NetworkHandler.SpawnedPlayerInfo, bool> perPlayerCondition) {
 		var gh = GameHandler.INSTANCE;
 		
 		// Check if the crystal has been spawned before already this session
@@ -41,7 +40,7 @@ public class AugmentCrystalItem : ScryingGlassItem {
 		var crystalPrefab = gh.GetObjectMapping("augment_crystal");
 
 		// Don't report completion if no one needs the crystal.
-		var requestedPlayers = new List<(GameObject, Logic.SpawnedPlayerInfo)>();
+		var requestedPlayers = new List<(GameObject, NetworkHandler.SpawnedPlayerInfo)>();
 		foreach (var playerInfo in gh.GetAllPlayers()) {
 			if (playerInfo.playerController.FoundCrystals.Contains(id)) continue;
 			// Players who already found three crystals this run are skipped unless the id is in

@@ -36,10 +36,10 @@ public class ChallengeChest : ADVRNetworkBehaviourSimple
 			return;
 		}
 
-		StartCoroutine(SpawnStuff());
+		StartCoroutine(SpawnChallengeEnemies());
 	}
 
-	private IEnumerator SpawnStuff()
+	private IEnumerator SpawnChallengeEnemies()
 	{
 		// Throws if no entry matches the current floor.
 		ChallengeSpawn spawnForCurrentFloor = challengeSpawns.First(x => x.dFloorToSpawn == GameHandler.INSTANCE.currentFloor);

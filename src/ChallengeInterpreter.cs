@@ -128,7 +128,7 @@ public class ChallengeInterpreter : MonoBehaviour
         System.Collections.IEnumerator PlaceGhostCoroutine()
         {
             yield return new WaitForSeconds(1f);
-            Dictionary<Vector2Int, (RoomFile.TileInRoom tile, RoomFile theActualRoomItselfFunnyHaha)> world = worldGenerator.GetWorld();
+            Dictionary<Vector2Int, (RoomFile.TileInRoom tile, RoomFile room)> world = worldGenerator.GetWorld();
 
             float lowestDist = float.MaxValue;
             Vector3 newPos = GameHandler.INSTANCE.playerLiving.transform.position;
@@ -136,10 +136,10 @@ public class ChallengeInterpreter : MonoBehaviour
             // Tiles more than 0.05 above this level are rejected, so the ghost is not placed on a
             // raised floor.
             float playerFloorLevel = GameHandler.INSTANCE.currentWorldGenerator.GetTileAtRealPos(GameHandler.INSTANCE.playerLiving.transform.position).GetGroundOffset();
-            foreach (KeyValuePair<Vector2Int, (RoomFile.TileInRoom tile, RoomFile theActualRoomItselfFunnyHaha)> pair in world)
+            foreach (KeyValuePair<Vector2Int, (RoomFile.TileInRoom tile, RoomFile room)> pair in world)
             {
                 RoomFile.TileInRoom tileInRoom = pair.Value.tile;
-                RoomFile room = pair.Value.theActualRoomItselfFunnyHaha;
+                RoomFile room = pair.Value.room;
 
                 if (room.type == "filler")
                     continue;

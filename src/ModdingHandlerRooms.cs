@@ -367,7 +367,7 @@ public class ModdingHandlerRooms : MonoBehaviour
         
     }
 
-    private IEnumerator Co_shitIsaidiSubscribedToOnrestartgamehappily()
+    private IEnumerator ReadPOIsAndRefreshDropdownRoutine()
     {
         UnityEngine.Coroutine coroutine3 = StartCoroutine(_poiInterpreter.ReadPOISFromDisk());
         yield return coroutine3;
@@ -408,7 +408,7 @@ public class ModdingHandlerRooms : MonoBehaviour
 
         _poiInterpreter = GetComponent<POIInterpreter>();
      
-        StartCoroutine(Co_shitIsaidiSubscribedToOnrestartgamehappily());
+        StartCoroutine(ReadPOIsAndRefreshDropdownRoutine());
     }
 
     private void RefreshPOIDropdown()
@@ -440,10 +440,10 @@ public class ModdingHandlerRooms : MonoBehaviour
 
     private void Get_Deleted()
     {
-        Get_Changed_Extraobj_applicator();
+        UpdateHierarchyDelayed();
     }
 
-    private async void Get_Changed_Extraobj_applicator()
+    private async void UpdateHierarchyDelayed()
     {
         // The delay gives deleted objects time to be destroyed so they drop out of the hierarchy.
         await Task.Delay(100);

@@ -109,10 +109,10 @@ public class PodestChooseOneForEveryPlayer : ADVRNetworkBehaviourSimple
         // full player count, so the gap stays visible.
         if (lDrops[0] != null && lCount >= 1)
         {
-            var roh = DestroyOnHostMigration.OnBeforeSpawned(lDrops[0].gameObject, true);
+            var onBeforeSpawned = DestroyOnHostMigration.OnBeforeSpawned(lDrops[0].gameObject, true);
             GameObject lItem1 = GI.QueueInstantiate(lDrops[0].gameObject,
                 transform.position + CalculatePositionOffset(0, lCount) + Vector3.up * 1.1f,
-                Quaternion.identity, roh);
+                Quaternion.identity, onBeforeSpawned);
             // Passing true keeps the world position that was computed above while the item is
             // moved under the center.
             lItem1.transform.SetParent(center, true);
@@ -121,30 +121,30 @@ public class PodestChooseOneForEveryPlayer : ADVRNetworkBehaviourSimple
 
         if (lDrops[1] != null && lCount >= 2)
         {
-            var roh = DestroyOnHostMigration.OnBeforeSpawned(lDrops[1].gameObject, true);
+            var onBeforeSpawned = DestroyOnHostMigration.OnBeforeSpawned(lDrops[1].gameObject, true);
             GameObject lItem2 = GI.QueueInstantiate(lDrops[1].gameObject,
                 transform.position + CalculatePositionOffset(1, lCount) + Vector3.up * 1.1f,
-                Quaternion.identity, roh);
+                Quaternion.identity, onBeforeSpawned);
             lItem2.transform.SetParent(center, true);
             Object2 = lItem2.GetComponent<NetworkObject>();
         }
 
         if (lDrops[2] != null && lCount >= 3)
         {
-            var roh = DestroyOnHostMigration.OnBeforeSpawned(lDrops[2].gameObject, true);
+            var onBeforeSpawned = DestroyOnHostMigration.OnBeforeSpawned(lDrops[2].gameObject, true);
             GameObject lItem3 = GI.QueueInstantiate(lDrops[2].gameObject,
                 transform.position + CalculatePositionOffset(2, lCount) + Vector3.up * 1.1f,
-                Quaternion.identity, roh);
+                Quaternion.identity, onBeforeSpawned);
             lItem3.transform.SetParent(center, true);
             Object3 = lItem3.GetComponent<NetworkObject>();
         }
 
         if (lDrops[3] != null && lCount >= 4)
         {
-            var roh = DestroyOnHostMigration.OnBeforeSpawned(lDrops[3].gameObject, true);
+            var onBeforeSpawned = DestroyOnHostMigration.OnBeforeSpawned(lDrops[3].gameObject, true);
             GameObject lItem4 = GI.QueueInstantiate(lDrops[3].gameObject,
                 transform.position + CalculatePositionOffset(3, lCount) + Vector3.up * 1.1f,
-                Quaternion.identity, roh);
+                Quaternion.identity, onBeforeSpawned);
             lItem4.transform.SetParent(center, true);
             Object4 = lItem4.GetComponent<NetworkObject>();
         }

@@ -126,7 +126,7 @@ public class ProgressShopBeastBlood : MonoBehaviour
 
             GI.homeBaseStoryHandler.currentEventBlacksmith = "anvilunlock";
 
-            StartCoroutine(FinallyBaby());
+            StartCoroutine(AnvilUnlockDialogueRoutine());
         }
         else
         {
@@ -138,7 +138,7 @@ public class ProgressShopBeastBlood : MonoBehaviour
     /// Each step waits a frame so the speech bubble can finish reinitializing and opening before
     /// the next call. The shop is rebuilt last, after the blacksmith starts talking.
     /// </summary>
-    IEnumerator FinallyBaby()
+    IEnumerator AnvilUnlockDialogueRoutine()
     {
         blacksmithSpeechbubble.ReinitializeBubble();
         yield return null;

@@ -46,13 +46,13 @@ public class ReportIssueScreen : MonoBehaviour
         buttonSendReport.GetComponentInChildren<TextMeshProUGUI>().text = "Send Report";
 
         bugReportMetadata.text = debugJson;
-        WeirdUIUpdate();
+        ForceMetadataTextRefreshDelayed();
     }
 
     /// <summary>
     /// async void: exceptions after the delay are not observed by any caller.
     /// </summary>
-    private async void WeirdUIUpdate()
+    private async void ForceMetadataTextRefreshDelayed()
     {
         await Task.Delay(100);
         bugReportMetadata.text += " "; // hack to force UI refresh

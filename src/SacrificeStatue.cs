@@ -61,23 +61,23 @@ public class SacrificeStatue : ADVRNetworkBehaviour
             {
                 case 0:
                     dropId = "sacrifice_statue_health";
-                    ApplyRendis(colorHealth);
+                    ApplyParticleColor(colorHealth);
                     hintText.text = LocalizationInterpreter.GetTranslation("sacrifice_statue_hint_health", "");
                     break;
                 case 1:
                     dropId = "sacrifice_statue_coins";
                     hintText.text = LocalizationInterpreter.GetTranslation("sacrifice_statue_hint_coins", "");
-                    ApplyRendis(colorCash);
+                    ApplyParticleColor(colorCash);
                     break;
                 case 2:
                     dropId = "sacrifice_statue_keys";
                     hintText.text = LocalizationInterpreter.GetTranslation("sacrifice_statue_hint_keys", "");
-                    ApplyRendis(colorKeys);
+                    ApplyParticleColor(colorKeys);
                     break;
                 case 3:
                     dropId = "sacrifice_statue_hpcontainers";
                     hintText.text = LocalizationInterpreter.GetTranslation("sacrifice_statue_hint_hpcontainers", "");
-                    ApplyRendis(colorHPContainer);
+                    ApplyParticleColor(colorHPContainer);
                     break;
             }
         });
@@ -103,12 +103,12 @@ public class SacrificeStatue : ADVRNetworkBehaviour
     /// <summary>
     /// Every child particle system takes the colour of the statue kind.
     /// </summary>
-    private void ApplyRendis(Color c)
+    private void ApplyParticleColor(Color c)
     {
-        var rends = GetComponentsInChildren<ParticleSystem>();
-        foreach (var rend in rends)
+        var statueParticles = GetComponentsInChildren<ParticleSystem>();
+        foreach (var particles in statueParticles)
         {
-            var main = rend.GetComponent<ParticleSystem>().main;
+            var main = particles.GetComponent<ParticleSystem>().main;
             main.startColor = c;
         }
     }

@@ -184,17 +184,17 @@ public class Shopkeeper : ADVRNetworkBehaviour
         if (lBossFightStarter)
             yield return new WaitForSeconds(4.5f);
 
-        WorldGeneratorEvolved lcgwg = WorldGeneratorEvolved.GetGeneratorAtRealPos(transform.position);
+        WorldGeneratorEvolved lGenerator = WorldGeneratorEvolved.GetGeneratorAtRealPos(transform.position);
 
         if (!lBossFightStarter)
         {
-            RoomCreator.RoomFile lReferencePrevious = lcgwg.GetRoomAtRealPos(transform.position)?.predecessor;
-            RoomCreator.RoomFile lCurrentPlayerRoom = lcgwg.GetRoomAtRealPos(GI.playerLiving.transform.position);
+            RoomCreator.RoomFile lReferencePrevious = lGenerator.GetRoomAtRealPos(transform.position)?.predecessor;
+            RoomCreator.RoomFile lCurrentPlayerRoom = lGenerator.GetRoomAtRealPos(GI.playerLiving.transform.position);
             // Looks for a door that has the previous room 2 units along its right side and the
             // player's room on the opposite side.
-            IEnumerable<DoorPropRoomActivator> linkingDechi = FindObjectsByType<DoorPropRoomActivator>(FindObjectsSortMode.None).Where(x =>
-                lcgwg.GetRoomAtRealPos(x.transform.position + x.transform.right * 2) == lReferencePrevious && lcgwg.GetRoomAtRealPos(x.transform.position - x.transform.right * 2) == lCurrentPlayerRoom);
-            DoorPropRoomActivator[] lDoorPropRoomActivators = linkingDechi as DoorPropRoomActivator[] ?? linkingDechi.ToArray();
+            IEnumerable<DoorPropRoomActivator> lLinkingDoors = FindObjectsByType<DoorPropRoomActivator>(FindObjectsSortMode.None).Where(x =>
+                lGenerator.GetRoomAtRealPos(x.transform.position + x.transform.right * 2) == lReferencePrevious && lGenerator.GetRoomAtRealPos(x.transform.position - x.transform.right * 2) == lCurrentPlayerRoom);
+            DoorPropRoomActivator[] lDoorPropRoomActivators = lLinkingDoors as DoorPropRoomActivator[] ?? lLinkingDoors.ToArray();
 
             if (lDoorPropRoomActivators.Any())
             {
@@ -214,10 +214,10 @@ public class Shopkeeper : ADVRNetworkBehaviour
         {
             _playerThatAttacked = GI.GetPlayerById(_lb.NetworkLivingInfoRef.lastPlayerThatHit).playerLiving;
             _playerThatAttacked.DeathEventNetwork += PlayerThatAttackedDied;
-            float yOffset = lcgwg.GetTileAtRealPos(transform.position).yOffset;
+            float yOffset = lGenerator.GetTileAtRealPos(transform.position).yOffset;
             GameHandler.INSTANCE.QueueInstantiate(bossToSpawn,
                 new Vector3(transform.position.x, yOffset, transform.position.z) + Vector3.up * 0.5f,
-                Quaternion.identity, lcgwg.transform);
+                Quaternion.identity, lGenerator.transform);
             lam.CrossFadeMusicTo(lam.shopkeeperFightMusic, 1.25f);
         }
         else

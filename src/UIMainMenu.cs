@@ -423,7 +423,7 @@ public partial class UIMainMenu : MonoBehaviour
 		if (!_enteredOnceThisSession)
 		{
 			GI.playerLiving.playerHitEffect.FadeScreen(true, 9999f);
-			GI.StartCoroutine(fos());
+			GI.StartCoroutine(FadeScreenBackInDelayed());
 		}
 		_enteredOnceThisSession = true;
 		CheckUnlockMessages();
@@ -465,7 +465,7 @@ public partial class UIMainMenu : MonoBehaviour
 		Application.OpenURL("https://discord.gg/exampleinvite");
 	}
 
-	private IEnumerator fos()
+	private IEnumerator FadeScreenBackInDelayed()
 	{
 		// The 9999 fade from CloseMainMenu is reversed here after half a second.
 		yield return new WaitForSeconds(0.5f);

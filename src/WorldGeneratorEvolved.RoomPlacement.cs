@@ -340,33 +340,33 @@ public partial class WorldGeneratorEvolved : MonoBehaviour
                 var wallHeight = Mathf.Abs(northHeight - ceilOffset);
                 // The wall height is the ceiling difference. The UV size scales it by 16 per unit,
                 // so a 2-unit gap gives (64, 32).
-                var walllie = PlaceWall(posOfFiller.x, posOfFiller.y - 0.5f, 180, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
-                pFromRoom.AssignWorldObject(walllie, randRoomFile.clusterID);
-                UpdateMat(walllie, (tileFiller, null), false);
+                var wall = PlaceWall(posOfFiller.x, posOfFiller.y - 0.5f, 180, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
+                pFromRoom.AssignWorldObject(wall, randRoomFile.clusterID);
+                UpdateMat(wall, (tileFiller, null), false);
             }
             
             if (southHeight > float.MinValue && southHeight > ceilOffset)
             {
                 var wallHeight = Mathf.Abs(southHeight - ceilOffset);
-                var walllie = PlaceWall(posOfFiller.x, posOfFiller.y + 0.5f, 0, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
-                pFromRoom.AssignWorldObject(walllie, randRoomFile.clusterID);
-                UpdateMat(walllie, (tileFiller, null), false);
+                var wall = PlaceWall(posOfFiller.x, posOfFiller.y + 0.5f, 0, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
+                pFromRoom.AssignWorldObject(wall, randRoomFile.clusterID);
+                UpdateMat(wall, (tileFiller, null), false);
             }
 
             if (westHeight > float.MinValue && westHeight > ceilOffset)
             {
                 var wallHeight = Mathf.Abs(westHeight - ceilOffset);
-                var walllie = PlaceWall(posOfFiller.x - 0.5f, posOfFiller.y, 270, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
-                pFromRoom.AssignWorldObject(walllie, randRoomFile.clusterID);
-                UpdateMat(walllie, (tileFiller, null), false);
+                var wall = PlaceWall(posOfFiller.x - 0.5f, posOfFiller.y, 270, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
+                pFromRoom.AssignWorldObject(wall, randRoomFile.clusterID);
+                UpdateMat(wall, (tileFiller, null), false);
             }
 
             if (eastHeight > float.MinValue && eastHeight > ceilOffset)
             {
                 var wallHeight = Mathf.Abs(eastHeight - ceilOffset);
-                var walllie = PlaceWall(posOfFiller.x + 0.5f, posOfFiller.y, 90, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
-                pFromRoom.AssignWorldObject(walllie, randRoomFile.clusterID);
-                UpdateMat(walllie, (tileFiller, null), false);
+                var wall = PlaceWall(posOfFiller.x + 0.5f, posOfFiller.y, 90, GetWallOfHeight(wallHeight, cw), null, ceilOffset, new Vector2(64f, wallHeight * 16f), false);
+                pFromRoom.AssignWorldObject(wall, randRoomFile.clusterID);
+                UpdateMat(wall, (tileFiller, null), false);
             }
         }
 
