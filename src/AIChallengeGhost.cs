@@ -162,7 +162,7 @@ public class AIChallengeGhost : AI
     public bool IsEndlessGhost()
     {
         // This throws if the room's customData is null, because it is only read in GetReferences.
-        return _speechbubbleToSpawn.EndsWith(1100 + ""); //Note - 1100 is floor ID of Limbo, so this final part checks the speechbubble ends with 1100.
+        return _speechbubbleToSpawn.EndsWith(SpecialEventGraph.ENDLESS_GHOST_FIGHT_ID.ToString()); // the room's customData is "id_" and its special event's id
     }
 
     private IEnumerator SpawnWispsRoutine()

@@ -45,7 +45,7 @@ public class AugmentCrystalItem : ScryingGlassItem {
 			if (playerInfo.playerController.FoundCrystals.Contains(id)) continue;
 			// Players who already found three crystals this run are skipped unless the id is in
 			// the always-spawn set.
-			if (!SpecialEventGraph.AlwaysSpawnCrystals.Contains(id) && playerInfo.playerLiving.FoundCrystalsThisRun >= 3) continue;
+			if (!SpecialEventGraph.AlwaysSpawnCrystals.Contains(id) && playerInfo.playerLiving.FoundCrystalsThisRun >= SpecialEventGraph.MAXIMUM_CRYSTALS_PER_RUN) continue;
 			// A null condition accepts every player that passed the checks above.
 			if (perPlayerCondition != null && !perPlayerCondition(playerInfo)) continue;
 			requestedPlayers.Add((crystalPrefab, playerInfo));

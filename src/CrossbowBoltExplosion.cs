@@ -86,7 +86,7 @@ public class CrossbowBoltExplosion : ADVRNetworkBehaviourSimple
 
             // The clamp keeps the value within short range for DoHit, e.g. 40000 becomes 32767 and
             // a negative becomes 0.
-            float damage = Mathf.Clamp(lHitInfos.damage, 0, 32767);
+            float damage = Mathf.Clamp(lHitInfos.damage, 0, short.MaxValue);
 
             // Death is predicted locally from the unclamped damage, so the animation starts before
             // the networked health update.

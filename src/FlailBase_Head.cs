@@ -446,7 +446,7 @@ public partial class FlailBase_Head : ADVRNetworkBehaviourSimple {
 
             // The result is clamped to 0..32767 so the cast to short below cannot wrap to a
             // negative value.
-            explosionDamage = Mathf.Clamp(explosionHitInfos.damage, 0f, 32767f);
+            explosionDamage = Mathf.Clamp(explosionHitInfos.damage, 0f, short.MaxValue);
 
             if (proximityObj.predictDestroyAnimation && proximityObj.NetworkLivingInfoRef.networkHealth - explosionHitInfos.damage <= 0 && proximityObj.IsDoHitValid(DamageType.PLAYER_PRIMARY_NO_KNOCKBACK)) {
                 proximityObj.OnPredictDeathLocal();

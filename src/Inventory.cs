@@ -24,7 +24,7 @@ public class Inventory : ADVRNetworkBehaviourSimple
     public WeaponBase currentSecondaryWeapon;
     public PlayerHand primaryWeaponHand;
     public PlayerHand secondaryWeaponHand;
-    [Networked, Capacity(7)] public NetworkArray<short> MostRecentStatValues { get; }
+    [Networked, Capacity(PlayerLiving.NETWORKED_STATS_LENGTH)] public NetworkArray<short> MostRecentStatValues { get; }
     [Networked, OnChangedRender(nameof(CurrentNetworkedWeaponInfoChanged))] public ref InventoryWeaponInfo CurrentNetworkedWeaponInfo => ref MakeRef<InventoryWeaponInfo>();
     private void CurrentNetworkedWeaponInfoChanged()
     {

@@ -302,7 +302,7 @@ public class ItemCreator : MonoBehaviour {
         }
 
         Mesh mesh = new Mesh {
-            indexFormat = _verts.Count > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
+            indexFormat = _verts.Count > ushort.MaxValue ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
             vertices = _verts.ToArray(),
             triangles = _tris.ToArray(),
             uv = _uvs.ToArray()

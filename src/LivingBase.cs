@@ -253,7 +253,7 @@ public partial class LivingBase : ADVRNetworkBehaviour
     
     public virtual float DoHit(NetworkObject source, short damage, DamageType damageType, Vector3 hitPosition, bool isCritical = false)
     {
-        return DoHit(source, damage, damageType, hitPosition, isCritical,  impactMaterialId: 255, impactAmountParticles: 0, impactVolume: 0, impactType: 0);
+        return DoHit(source, damage, damageType, hitPosition, isCritical,  impactMaterialId: ImpactHandler.NONE_IMPACT_ID, impactAmountParticles: 0, impactVolume: 0, impactType: 0);
     }
 
     public virtual bool IsDoHitValid(DamageType damageType)
@@ -498,7 +498,7 @@ public partial class LivingBase : ADVRNetworkBehaviour
 
     public virtual void ShowVisualHitIndicators(Vector3 localHitPos, DamageType damageType, bool isCritical, short damage) //Called both locally when hit on state authority and on other clients
     {
-        if (!HasStateAuthority && NetworkLivingInfoRef.impactMaterialId != 255)
+        if (!HasStateAuthority && NetworkLivingInfoRef.impactMaterialId != ImpactHandler.NONE_IMPACT_ID)
         {
             GI.impactHandler.CreateImpactAt(NetworkLivingInfoRef.impactMaterialId, localHitPos, NetworkLivingInfoRef.impactAmountParticles, false, 
                 NetworkLivingInfoRef.impactVolume,

@@ -125,7 +125,7 @@ public class MagicBookBase_ParticleDamage : ADVRNetworkBehaviour
                 v => lHitInfos.damage = v, lHitInfos);
             // Keeps the hook result inside the positive short range, since damage is passed around
             // as a short.
-            lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0, 32767);
+            lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0, short.MaxValue);
         }
         else
         {
@@ -145,7 +145,7 @@ public class MagicBookBase_ParticleDamage : ADVRNetworkBehaviour
                 v => lHitInfos.damage = v, lHitInfos);
             lHitInfos.damage = GI.InvokeModdingEventFloat(GI.e_onRangedHitEntity, lHitInfos.damage,
                 v => lHitInfos.damage = v, lHitInfos);
-            lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0, 32767);
+            lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0, short.MaxValue);
 
             //AUGMENT DUPING RITUAL OF BLOOD
             if (useRitualOfBlood && GI.weaponComboInterpreter.currentSelectedWeaponCombo.IsAugmentEquipped("cutting_winds"))

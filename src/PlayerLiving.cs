@@ -625,7 +625,7 @@ public class PlayerLiving : LivingBase
 						totalChange += step * 0.1f;
 					}
 				}
-				else if (runningTotal < 0.95f)
+				else if (runningTotal < MAXIMUM_EVASION_VALUE)
 				{
 					totalChange += step * 0.05f;
 				}
@@ -1892,12 +1892,12 @@ public class PlayerLiving : LivingBase
 			Time.timeScale = 1f;
 			InvokeRepeating("CheckEnterRoom", 0f, 0.75f);
 		}
-		PrimaryDamage = new PlayerStat("swordDamage", 6f, 1f, 32767f, isPercentageStat: false);
+		PrimaryDamage = new PlayerStat("swordDamage", 6f, 1f, short.MaxValue, isPercentageStat: false);
 		PrimaryCritChance = new PlayerStat("swordCritChance", 0.05f, 0f, 1f, isPercentageStat: true, displayPercentage: true);
-		SecondaryDamage = new PlayerStat("knifeDamage", 3f, 1f, 32767f, isPercentageStat: false);
+		SecondaryDamage = new PlayerStat("knifeDamage", 3f, 1f, short.MaxValue, isPercentageStat: false);
 		SecondaryCritChance = new PlayerStat("knifeCritChance", 0.05f, 0f, 1f, isPercentageStat: true, displayPercentage: true);
 		CritDamage = new PlayerStat("critDamage", 1f, 0.5f, 10f, isPercentageStat: false);
-		EvasionChance = new PlayerStatEvasion("evasionChance", 0f, 0f, 0.95f);
+		EvasionChance = new PlayerStatEvasion("evasionChance", 0f, 0f, PlayerStatEvasion.MAXIMUM_EVASION_VALUE);
 		Mortality = new PlayerStatMortality("mortality", 0f, 999f);
 		if (runner == null || HasStateAuthority)
 		{
@@ -1910,7 +1910,7 @@ public class PlayerLiving : LivingBase
 		}
 		// The order here defines the indices used by GetNetworkedStatByIndex and
 		// NETWORKED_STATS_LENGTH.
-		NetworkedStats = new PlayerStat[7] { PrimaryDamage, PrimaryCritChance, SecondaryDamage, SecondaryCritChance, EvasionChance, Mortality, CritDamage };
+		NetworkedStats = new PlayerStat[NETWORKED_STATS_LENGTH] { PrimaryDamage, PrimaryCritChance, SecondaryDamage, SecondaryCritChance, EvasionChance, Mortality, CritDamage };
 		WireStatPopupProviders();
 	}
 
@@ -2489,7 +2489,7 @@ public class PlayerLiving : LivingBase
 			ignoredIdentifiers = _ignoreNewGamePlusStat;
 		}
 		short damage = PlayerStat.ValueToShort(Mortality.GetValueFloat(normalizeForPercentageStat: false, ignoredIdentifiers));
-		float dealtDamage = DoHit(source, damage, damageType, hitPosition, false, 255, 0, 0f, default(ImpactHandler.IMPACT_TYPE));
+		float dealtDamage = DoHit(source, damage, damageType, hitPosition, false, ImpactHandler.NONE_IMPACT_ID, 0, 0f, default(ImpactHandler.IMPACT_TYPE));
 		if (dealtDamage > 0f)
 		{
 			hitCooldownTimerPrimary = hitCooldown;
@@ -3057,7 +3057,7 @@ public class PlayerLiving : LivingBase
 		MaxHealth = 6;
 		// Health is set after MaxHealth so the max-health setter cannot cut it back down.
 		Health = (short)((!GI.debugSettings.StartRunAsNearlyDeadPerson) ? MaxHealth : 1);
-		RemoveEtherealHealth(32767);
+		RemoveEtherealHealth(short.MaxValue);
 		PrimaryDamage.ClearAllCustomAddendsAndMultipliers();
 		SecondaryDamage.ClearAllCustomAddendsAndMultipliers();
 		PrimaryCritChance.ClearAllCustomAddendsAndMultipliers();

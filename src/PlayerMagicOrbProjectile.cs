@@ -295,7 +295,7 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 			hitInfos.damage = v;
 		}, hitInfos);
 		// Clamped to the short range that DoHit accepts.
-		float clampedDamage = Mathf.Clamp(hitInfos.damage, 0f, 32767f);
+		float clampedDamage = Mathf.Clamp(hitInfos.damage, 0f, short.MaxValue);
 		// Plays the death animation at once when this hit is predicted to be lethal, rather than
 		// waiting for the networked health.
 		if (living.predictDestroyAnimation && (float)living.NetworkLivingInfoRef.networkHealth - hitInfos.damage <= 0f && living.IsDoHitValid(DamageType.PLAYER_PRIMARY_NO_KNOCKBACK))
@@ -408,7 +408,7 @@ public class PlayerMagicOrbProjectile : ADVRNetworkBehaviourSimple
 					lHitInfos.damage = v;
 				}, lHitInfos);
 				// The cast to short below needs damage within 0 to 32767.
-				lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0f, 32767f);
+				lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0f, short.MaxValue);
 				if (living.predictDestroyAnimation && (float)living.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0f && living.IsDoHitValid(DamageType.PLAYER_PRIMARY_KNOCKBACK))
 				{
 					living.OnPredictDeathLocal();

@@ -60,7 +60,7 @@ public class Podest : MonoBehaviour
 
         // A separate 33% roll; each crystal for this floor is tried in order and is gated on a
         // player's kill statistic meeting its requirement.
-        if (weaponUnlockItem == null && Util.IsValid(0.33f))
+        if (weaponUnlockItem == null && Util.IsValid(SpecialEventGraph.PODEST_CRYSTAL_SPAWN_CHANCE))
         {
             if (shouldConsiderNpcSpawns && generator != null &&
                 SpecialEventGraph.FloorToCrystalMappings.TryGetValue(generator.worldGeneratorFloor, out var crystalFloorData))

@@ -233,7 +233,7 @@ public partial class RoomCreator : MonoBehaviour
 		public float GetRoomYPos()
 		{
 			// Returns float.MaxValue when the room has no door tiles.
-			float roomYPos = 3.4028235E+38f;
+			float roomYPos = float.MaxValue;
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in this.baseTiles)
 			{
 				if (tileInRoom.isDoor)
@@ -246,7 +246,7 @@ public partial class RoomCreator : MonoBehaviour
 
 		public float GetRoomYBase()
 		{
-			float roomYBase = 3.4028235E+38f;
+			float roomYBase = float.MaxValue;
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in this.baseTiles)
 			{
 				if (tileInRoom.isDoor)
@@ -256,7 +256,7 @@ public partial class RoomCreator : MonoBehaviour
 			}
 			// With no doors, the first tile's ground offset is used instead. This needs at least
 			// one base tile.
-			if (roomYBase == 3.4028235E+38f)
+			if (roomYBase == float.MaxValue)
 			{
 				roomYBase = this.baseTiles.First<RoomCreator.RoomFile.TileInRoom>().GetGroundOffset();
 			}
@@ -743,7 +743,7 @@ public partial class RoomCreator : MonoBehaviour
 		{
 			// The new origin is the smallest position among non-empty tiles. If every tile is
 			// empty, the shift uses int.MaxValue.
-			Vector2Int v = new Vector2Int(2147483647, 2147483647);
+			Vector2Int v = new Vector2Int(int.MaxValue, int.MaxValue);
 			foreach (RoomCreator.RoomFile.TileInRoom tileInRoom in this.baseTiles)
 			{
 				if (tileInRoom.possibleTiles.Count != 1 || !tileInRoom.possibleTiles.Contains("empty"))

@@ -75,9 +75,9 @@ public class RunModifierInterpreter : MonoBehaviour
 
         foreach (RunModifierDiskRepresentation runModifier in data.result)
         {
-            // 0 is INVALID_SAVE_FILE_ID, so a modifier whose script never set its ID cannot be
-            // matched back to a saved run and is dropped.
-            if (runModifier.UniqueSaveFileId == 0)
+            // A modifier whose script never set its ID cannot be matched back to a saved run and is
+            // dropped.
+            if (runModifier.UniqueSaveFileId == RunModifierDiskRepresentation.INVALID_SAVE_FILE_ID)
             {
                 ADVRLogger.LogError("RunModifier '" + runModifier.id + "' didn't set a unique save file ID! This is a problem. Skipping modifier.");
                 continue;

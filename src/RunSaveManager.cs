@@ -257,7 +257,7 @@ public partial class RunSaveManager : MonoBehaviour
     {
         SavedPlayerInformation savedPlayer = new SavedPlayerInformation
         {
-            version = 1,
+            version = SavedPlayerInformation.CURRENT_VERSION,
             playerDisplayName = playerController.GetPlayerDisplayName(),
             PlayerAccountId = userId,
             currentCash = playerLiving.CurrentCash,

@@ -79,13 +79,13 @@ public partial class ThrowingKnifeBase : WeaponBase
 			this.ActivateJointLock(true);
 			this.RefreshKnife(pHand.transform.rotation);
 			base.EquipWeapon(pHand);
-			this.networkedKnifeSoundState = 1;
+			this.networkedKnifeSoundState = SOUND_STATE_EQUIP;
 			return;
 		}
 		// A disabled knife appears in hand at once; otherwise it is recalled over frames in Update
 		// until MoveTowardsHand equips it.
 		this._wantsToEquip = pHand;
-		this.networkedKnifeSoundState = 2;
+		this.networkedKnifeSoundState = SOUND_STATE_PULLBACK;
 	}
 
 	private void ActivateJointLock(bool activate)
@@ -144,7 +144,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 		this._knifeDisabled = true;
 		this.rigidb.useGravity = false;
 		this.rigidb.constraints = (RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionY | RigidbodyConstraints.FreezePositionZ | RigidbodyConstraints.FreezeRotation);
-		this.networkedKnifeSoundState = 0;
+		this.networkedKnifeSoundState = SOUND_STATE_NONE;
 	}
 
 	public void EnableKnife()
@@ -163,17 +163,17 @@ public partial class ThrowingKnifeBase : WeaponBase
 		{
 			switch (this.networkedKnifeSoundState)
 			{
-			case 0:
+			case SOUND_STATE_NONE:
 				this.spinAudioSource.Stop();
 				break;
-			case 1:
+			case SOUND_STATE_EQUIP:
 				this.spinAudioSource.Stop();
 				AudioManager.INSTANCE.PlaySoundLocal(this.equipSound, base.transform.position, 1f, 1f, base.transform);
 				break;
-			case 2:
+			case SOUND_STATE_PULLBACK:
 				AudioManager.INSTANCE.PlaySoundLocal(this.pullbackSound, base.transform.position, 1f, 1f, null);
 				break;
-			case 3:
+			case SOUND_STATE_THROW:
 				this.spinAudioSource.Play();
 				AudioManager.INSTANCE.PlaySoundLocal(this.throwSound, base.transform.position, 1f, 1f, null);
 				break;
@@ -385,7 +385,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 				lHitInfos.damage = v;
 			}, lHitInfos);
 			// Upper bound is the short range, so damage stays inside the networked health type.
-			lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0f, 32767f);
+			lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0f, short.MaxValue);
 			// Plays the death animation locally ahead of the networked health change when this hit
 			// is going to kill.
 			if (livingBase.predictDestroyAnimation && livingBase.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0f && livingBase.IsDoHitValid(DamageType.PLAYER_SECONDARY_NO_KNOCKBACK))
@@ -413,7 +413,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 			return;
 		}
 		Transform transform = pCollision.transform;
-		this.networkedKnifeSoundState = 0;
+		this.networkedKnifeSoundState = SOUND_STATE_NONE;
 		// Impact volume scales with relative speed and reaches 1 at 5 m/s.
 		float impactVolume = Mathf.Min(1f, pCollision.relativeVelocity.magnitude / 5f);
 		// Only the state authority fills the networked impact info; other peers replay it through
@@ -529,7 +529,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 		{
 			lHitInfos.damage = v;
 		}, lHitInfos);
-		lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0f, 32767f);
+		lHitInfos.damage = Mathf.Clamp(lHitInfos.damage, 0f, short.MaxValue);
 		if (livingBase.predictDestroyAnimation && livingBase.NetworkLivingInfoRef.networkHealth - lHitInfos.damage <= 0f && livingBase.IsDoHitValid(DamageType.PLAYER_SECONDARY_NO_KNOCKBACK))
 		{
 			livingBase.OnPredictDeathLocal();
@@ -608,7 +608,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 		base.transform.forward = this.rigidb.linearVelocity.normalized;
 		base.transform.rotation = rotation;
 		this.rigidb.angularVelocity = base.transform.TransformDirection(new Vector3(1f, 0f, 0f)) * 300f;
-		this.networkedKnifeSoundState = 3;
+		this.networkedKnifeSoundState = SOUND_STATE_THROW;
 		// Tilts the launch velocity by the configured angle around the knife's right axis after
 		// the spin is set, so the spin is unaffected.
 		this.rigidb.linearVelocity = Quaternion.AngleAxis(Settings.THROWING_KNIFE_ANGLE, base.transform.right) * this.rigidb.linearVelocity;
@@ -624,7 +624,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 	public void RefreshKnife(Quaternion goalRot)
 	{
 		this._stuckTo = new ValueTuple<Transform, LivingBase>(null, null);
-		this.networkedKnifeSoundState = 0;
+		this.networkedKnifeSoundState = SOUND_STATE_NONE;
 		this.coll.isTrigger = true;
 		this._gettingPulledBack = false;
 		this.rigidb.linearVelocity = Vector3.zero;
@@ -672,7 +672,7 @@ public partial class ThrowingKnifeBase : WeaponBase
 		if (distanceToHand > 20f || distanceToHand < 0.15f + this.rigidb.linearVelocity.magnitude * GameHandler.DELTA_TIME)
 		{
 			this.RefreshKnife(this._wantsToEquip.transform.rotation);
-			this.networkedKnifeSoundState = 1;
+			this.networkedKnifeSoundState = SOUND_STATE_EQUIP;
 			GameHandler.INSTANCE.DoHapticPulse(this._wantsToEquip.handType, 1f, 0.07f, 0.01f);
 			base.EquipWeapon(this._wantsToEquip);
 			this._wantsToEquip = null;
