@@ -67,6 +67,8 @@ public class AIFlyToPlayer : AI {
     }
 
     private void EnemyBase_HitEventPredicted(HitEventInfosNetwork infos) {
+        // A client that predicts a non-lethal hit makes the body dynamic before the knockback
+        // velocity is set, since a kinematic body ignores it.
         if (infos.damage < enemyBase.Health && !HasStateAuthority) {
             rigidb.isKinematic = false;
         }
@@ -84,7 +86,6 @@ public class AIFlyToPlayer : AI {
         // A client that predicts a non-lethal hit briefly simulates the body itself and pushes the
         // new position and velocity so the authority does not snap it back.
         if (infos.damage < enemyBase.Health && !HasStateAuthority) {
-            rigidb.isKinematic = false;
             networkRigidbody.StopSyncingFor(0.66f);
             networkRigidbody.RpcForceValueUpdatePosVel(rigidb.position, rigidb.linearVelocity);
         }
