@@ -49,24 +49,24 @@ public class PlayerRPCHelper : ADVRNetworkBehaviourSimple {
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority | RpcTargets.InputAuthority | RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToAll_Simple(int pId, PlayerRef pSource)
+    public void RpcSendModEvent_ToAll_Simple(int pId, PlayerRef pSource, RpcInfo info = default)
     {
         if(RpcDoPreCheck())
-            RpcReceivedModEvent_Simple(pId, pSource);
+            RpcReceivedModEvent_Simple(pId, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToProxies_Simple(int pId, PlayerRef pSource)
+    public void RpcSendModEvent_ToProxies_Simple(int pId, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_Simple(pId, pSource);
+            RpcReceivedModEvent_Simple(pId, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority)]
-    public void RpcSendModEvent_ToAuthority_Simple(int pId, PlayerRef pSource)
+    public void RpcSendModEvent_ToAuthority_Simple(int pId, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_Simple(pId, pSource);
+            RpcReceivedModEvent_Simple(pId, info.Source);
     }
 
     public void RpcReceivedModEvent_Simple(int pId, PlayerRef pSourcePlayer)
@@ -78,24 +78,24 @@ public class PlayerRPCHelper : ADVRNetworkBehaviourSimple {
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority | RpcTargets.InputAuthority | RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToAll_WithId(int pId, byte pEventId, PlayerRef pSource)
+    public void RpcSendModEvent_ToAll_WithId(int pId, byte pEventId, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithId(pId, pEventId, pSource);
+            RpcReceivedModEvent_WithId(pId, pEventId, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToProxies_WithId(int pId, byte pEventId, PlayerRef pSource)
+    public void RpcSendModEvent_ToProxies_WithId(int pId, byte pEventId, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithId(pId, pEventId, pSource);
+            RpcReceivedModEvent_WithId(pId, pEventId, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority)]
-    public void RpcSendModEvent_ToAuthority_WithId(int pId, byte pEventId, PlayerRef pSource)
+    public void RpcSendModEvent_ToAuthority_WithId(int pId, byte pEventId, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithId(pId, pEventId, pSource);
+            RpcReceivedModEvent_WithId(pId, pEventId, info.Source);
     }
 
     public void RpcReceivedModEvent_WithId(int pId, byte pEventId, PlayerRef pSourcePlayer)
@@ -107,24 +107,24 @@ public class PlayerRPCHelper : ADVRNetworkBehaviourSimple {
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority | RpcTargets.InputAuthority | RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToAll_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSource)
+    public void RpcSendModEvent_ToAll_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdAndPos(pId, pEventId, pPosition, pSource);
+            RpcReceivedModEvent_WithIdAndPos(pId, pEventId, pPosition, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToProxies_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSource)
+    public void RpcSendModEvent_ToProxies_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdAndPos(pId, pEventId, pPosition, pSource);
+            RpcReceivedModEvent_WithIdAndPos(pId, pEventId, pPosition, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority)]
-    public void RpcSendModEvent_ToAuthority_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSource)
+    public void RpcSendModEvent_ToAuthority_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdAndPos(pId, pEventId, pPosition, pSource);
+            RpcReceivedModEvent_WithIdAndPos(pId, pEventId, pPosition, info.Source);
     }
 
     public void RpcReceivedModEvent_WithIdAndPos(int pId, byte pEventId, Vector3 pPosition, PlayerRef pSourcePlayer)
@@ -136,24 +136,24 @@ public class PlayerRPCHelper : ADVRNetworkBehaviourSimple {
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority | RpcTargets.InputAuthority | RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToAll_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSource)
+    public void RpcSendModEvent_ToAll_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdAndNetObj(pId, pEventId, pNetObj, pSource);
+            RpcReceivedModEvent_WithIdAndNetObj(pId, pEventId, pNetObj, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToProxies_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSource)
+    public void RpcSendModEvent_ToProxies_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdAndNetObj(pId, pEventId, pNetObj, pSource);
+            RpcReceivedModEvent_WithIdAndNetObj(pId, pEventId, pNetObj, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority)]
-    public void RpcSendModEvent_ToAuthority_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSource)
+    public void RpcSendModEvent_ToAuthority_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdAndNetObj(pId, pEventId, pNetObj, pSource);
+            RpcReceivedModEvent_WithIdAndNetObj(pId, pEventId, pNetObj, info.Source);
     }
 
     public void RpcReceivedModEvent_WithIdAndNetObj(int pId, byte pEventId, NetworkObject pNetObj, PlayerRef pSourcePlayer)
@@ -165,24 +165,24 @@ public class PlayerRPCHelper : ADVRNetworkBehaviourSimple {
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority | RpcTargets.InputAuthority | RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToAll_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSource)
+    public void RpcSendModEvent_ToAll_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdPosAndNetObj(pId, pEventId, pPosition, pNetObj, pSource);
+            RpcReceivedModEvent_WithIdPosAndNetObj(pId, pEventId, pPosition, pNetObj, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.Proxies)]
-    public void RpcSendModEvent_ToProxies_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSource)
+    public void RpcSendModEvent_ToProxies_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdPosAndNetObj(pId, pEventId, pPosition, pNetObj, pSource);
+            RpcReceivedModEvent_WithIdPosAndNetObj(pId, pEventId, pPosition, pNetObj, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority)]
-    public void RpcSendModEvent_ToAuthority_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSource)
+    public void RpcSendModEvent_ToAuthority_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdPosAndNetObj(pId, pEventId, pPosition, pNetObj, pSource);
+            RpcReceivedModEvent_WithIdPosAndNetObj(pId, pEventId, pPosition, pNetObj, info.Source);
     }
 
     public void RpcReceivedModEvent_WithIdPosAndNetObj(int pId, byte pEventId, Vector3 pPosition, NetworkObject pNetObj, PlayerRef pSourcePlayer)
@@ -194,24 +194,24 @@ public class PlayerRPCHelper : ADVRNetworkBehaviourSimple {
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority | RpcTargets.InputAuthority | RpcTargets.Proxies)]
-    internal void RpcSendModEvent_ToAll_WithIdAndString(int pId, byte pEventId, string pString, PlayerRef pSource)
+    internal void RpcSendModEvent_ToAll_WithIdAndString(int pId, byte pEventId, string pString, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdString(pId, pEventId, pString, pSource);
+            RpcReceivedModEvent_WithIdString(pId, pEventId, pString, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.StateAuthority)]
-    internal void RpcSendModEvent_ToAuthority_WithIdAndString(int pId, byte pEventId, string pString, PlayerRef pSource)
+    internal void RpcSendModEvent_ToAuthority_WithIdAndString(int pId, byte pEventId, string pString, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdString(pId, pEventId, pString, pSource);
+            RpcReceivedModEvent_WithIdString(pId, pEventId, pString, info.Source);
     }
 
     [Rpc(RpcSources.StateAuthority | RpcSources.InputAuthority | RpcSources.Proxies, RpcTargets.Proxies)]
-    internal void RpcSendModEvent_ToProxies_WithIdAndString(int pId, byte pEventId, string pString, PlayerRef pSource)
+    internal void RpcSendModEvent_ToProxies_WithIdAndString(int pId, byte pEventId, string pString, PlayerRef pSource, RpcInfo info = default)
     {
         if (RpcDoPreCheck())
-            RpcReceivedModEvent_WithIdString(pId, pEventId, pString, pSource);
+            RpcReceivedModEvent_WithIdString(pId, pEventId, pString, info.Source);
     }
 
     public void RpcReceivedModEvent_WithIdString(int pId, byte pEventId, string pString, PlayerRef pSourcePlayer)

@@ -146,9 +146,11 @@ namespace Fusion
         public override int GetHashCode() => HashCode.Combine(_a, _b);
     }
 
+    /// <summary>Every RPC here is invoked on the one local peer, so its info names that peer's player as the source, as
+    /// Fusion's info for a locally invoked RPC does.</summary>
     public struct RpcInfo
     {
-        public PlayerRef Source;
+        public PlayerRef Source => NetworkRunner.LocalPeerPlayer;
     }
 
     [Flags] public enum RpcSources { StateAuthority = 1, InputAuthority = 2, Proxies = 4, All = 7 }

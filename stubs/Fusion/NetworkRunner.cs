@@ -29,6 +29,8 @@ namespace Fusion
         /// <summary>In a shared session the only peer is its master client.</summary>
         public bool IsSharedModeMasterClient => IsRunning && _gameMode == GameMode.Shared;
         public PlayerRef LocalPlayer { get; private set; }
+        /// <summary>The player of the one local peer, once its runner has started.</summary>
+        internal static PlayerRef LocalPeerPlayer => new PlayerRef(1);
         public SessionInfo SessionInfo { get; private set; } = new SessionInfo();
         public Tick Tick => _tick;
         /// <summary>One tick per Unity fixed step.</summary>
@@ -51,7 +53,7 @@ namespace Fusion
             if (IsRunning || _isShutdown)
                 return Task.FromResult(new StartGameResult { ShutdownReason = ShutdownReason.AlreadyRunning, ErrorMessage = "runner already used" });
             _gameMode = args.GameMode;
-            LocalPlayer = new PlayerRef(1);
+            LocalPlayer = LocalPeerPlayer;
             SessionInfo = new SessionInfo
             {
                 Runner = this, Name = args.SessionName ?? Guid.NewGuid().ToString(), MaxPlayers = args.PlayerCount ?? 1,
