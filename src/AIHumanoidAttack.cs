@@ -85,10 +85,10 @@ public partial class AIHumanoidAttack : AIWalkToEnemyExtended {
 
             if (parryDoesBulletTime) {
                 GameHandler.INSTANCE.playerLiving.ActivateBulletTime(1.5f, 0.75f);
-                // Opens a one-second window in which onlyDamageWhenParried enemies can be hurt
-                // before Update makes them invincible again.
-                _canDamageCounter = 1;
             }
+            // Opens a one-second window in which onlyDamageWhenParried enemies can be hurt
+            // before Update makes them invincible again.
+            _canDamageCounter = 1;
 
             if (_livingBase.HasInvincibilityRegistered(_invincibilityId)) {
                 _livingBase.UnregisterInvincibility(_invincibilityId);
