@@ -26,6 +26,7 @@ public class AIPhaseJumpToEnemy : ADVRNetworkBehaviourSimple
 
         _rb = GetComponent<Rigidbody>();
         _aiJumpToEnemy = GetComponent<AIJumpToEnemy>();
+        _aiJumpToEnemy.JumpEvent += AIPhaseJumpToEnemy_JumpEvent;
         _advrNetTransformSpecial = GetComponent<ADVRNetworkTransformSpecial>();
     }
 
