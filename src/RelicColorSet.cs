@@ -25,10 +25,15 @@ public class RelicColorSet
         weaponColorsPrimary != null && weaponColorsPrimary.Length > 0;
     public bool HasSecondaryWeaponColors =>
         weaponColorsSecondary != null && weaponColorsSecondary.Length > 0;
-    public bool HasPrimaryTrailColor => trailColorPrimary != null;
-    public bool HasSecondaryTrailColor => trailColorSecondary != null;
-    public bool HasPrimaryTrailEmission => trailEmissionPrimary != null;
-    public bool HasSecondaryTrailEmission => trailEmissionSecondary != null;
+    // Unity's JsonUtility fills an omitted part with a default object, not null, so an all-zero
+    // part counts as empty too.
+    public bool HasPrimaryTrailColor => !IsEmpty(trailColorPrimary);
+    public bool HasSecondaryTrailColor => !IsEmpty(trailColorSecondary);
+    public bool HasPrimaryTrailEmission => !IsEmpty(trailEmissionPrimary);
+    public bool HasSecondaryTrailEmission => !IsEmpty(trailEmissionSecondary);
+
+    static bool IsEmpty(SerializableColor c) => c == null || (c.r == 0 && c.g == 0 && c.b == 0 && c.a == 0);
+    static bool IsEmpty(TrailEmissionData e) => e == null || (IsEmpty(e.color) && e.intensity == 0);
 
     /// <summary>
     /// When false, TryApplyColors applies nothing and returns false.
