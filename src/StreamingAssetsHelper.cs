@@ -44,11 +44,12 @@ public static class StreamingAssetsHelper
     /// <param name="searchOption"> Whether to search only the top directory, or all subdirs. Ex: SearchOption.AllDirectories</param>
     public static Task<string[]> ReadStreamingAssetFiles(string path, string pattern, SearchOption searchOption)
     {
+        // Slashes are normalized first so the later Substring cuts at the same length on
+        // either separator style. Application.streamingAssetsPath is read here, on the calling
+        // thread, as the engine allows it only on the main thread.
+        string streamingAssetsPath = Application.streamingAssetsPath.Replace("\\", "/");
         return Task.Run(() =>
         {
-            // Slashes are normalized first so the later Substring cuts at the same length on
-            // either separator style.
-            string streamingAssetsPath = Application.streamingAssetsPath.Replace("\\", "/");
             string targetDirectory = Path.Combine(streamingAssetsPath, path).Replace("\\", "/");
 
             // An absent directory yields an empty array rather than an exception, so callers need
