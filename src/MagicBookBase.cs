@@ -223,20 +223,21 @@ public class MagicBookBase : WeaponBase
         if (HasStateAuthority)
         {
             GI.EventEntityDeath -= GIOnEventEntityDeath;
-            foreach (ParticleSystem t in chargeBalls)
+        }
+        // Spawned detaches the balls on every client, so every client deletes them.
+        foreach (ParticleSystem t in chargeBalls)
+        {
+            if (t != null)
             {
-                if (t != null)
-                {
-                    GI.Delete(t.gameObject);
-                }
+                GI.Delete(t.gameObject);
             }
-            
-            foreach (var ball in chargeBallsSpecial)
+        }
+        
+        foreach (var ball in chargeBallsSpecial)
+        {
+            if (ball != null)
             {
-                if (ball != null)
-                {
-                    GI.Delete(ball.gameObject);
-                }
+                GI.Delete(ball.gameObject);
             }
         }
         // magicArcAttack is unparented when the first sweep plays, so it is deleted on every
