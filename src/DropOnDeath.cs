@@ -37,9 +37,10 @@ public partial class DropOnDeath : NetworkBehaviour
 
     private void Start()
     {
-        // The hash comes from the position in Start, after Spawned, so an OverrideHash call made
-        // before Start is overwritten.
-        hash = Util.GetHashFromPosition(transform.position);
+        // The hash comes from the position in Start, after Spawned, unless an OverrideHash call
+        // made before Start has set it already.
+        if (hash == 0)
+            hash = Util.GetHashFromPosition(transform.position);
     }
 
     public void OverrideHash(int h)
