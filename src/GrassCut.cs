@@ -151,12 +151,12 @@ public partial class GrassCut : MonoBehaviour
                 // Below 0.1 there is no haptic; exactly 1 matches neither case and also gets none.
                 case < 1 and > 0.1f:
                     GameHandler.INSTANCE.DoHapticPulse(
-                        handIndex == 1 ? PlayerHand.HandType.Right : PlayerHand.HandType.Left,
+                        handIndex == 1 ? PlayerHand.HandType.Left : PlayerHand.HandType.Right,
                         0.08f * _normalizedVelMagnitude, 0.07f, 0.01f);
                     break;
                 case > 1:
                     GameHandler.INSTANCE.DoHapticPulse(
-                        handIndex == 1 ? PlayerHand.HandType.Right : PlayerHand.HandType.Left,
+                        handIndex == 1 ? PlayerHand.HandType.Left : PlayerHand.HandType.Right,
                         0.175f, 0.1f, 0.01f);
                     break;
             }
