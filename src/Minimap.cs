@@ -541,6 +541,11 @@ public partial class Minimap : MonoBehaviour
         if (cwg.IsEmptyOrBlocked(tile.tileId))
             return;
 
+        // The first tile placed on a floor becomes the grid origin. All tiles, icons and arrows
+        // are positioned relative to it, so it is set before any waiting icon is placed.
+        if (_offsetPosOfPreviousFloor == Vector3.one)
+            _offsetPosOfPreviousFloor = new Vector3(px, 0, py);
+
         // Check if any waiting objects can now be displayed
         for (int i = _tmpObjectQueueToAdd.Count - 1; i >= 0; i--)
         {
@@ -559,11 +564,6 @@ public partial class Minimap : MonoBehaviour
         }
         
         GameObject _minimapTile = Instantiate(minimapTile, transform, true);
-        // The first tile placed on a floor becomes the grid origin. All tiles, icons and arrows
-        // are positioned relative to it.
-        if (_offsetPosOfPreviousFloor == Vector3.one)
-            _offsetPosOfPreviousFloor = new Vector3(px, 0, py);
-
         _minimapTile.transform.localPosition = new Vector3(
             (-_offsetPosOfPreviousFloor.x + px) * _scaleOfTile,
             (-_offsetPosOfPreviousFloor.z + py) * _scaleOfTile,
