@@ -641,7 +641,7 @@ public class Settings : MonoBehaviour
         else if (settingName.Contains("graphics_shadows"))
         {
             UnityGraphicsBullshit.AdditionalLightCastShadows = settings["graphics_shadows"].Contains("enabled");
-            Camera.main.gameObject.GetComponent<UniversalAdditionalCameraData>().renderShadows = true;
+            Camera.main.gameObject.GetComponent<UniversalAdditionalCameraData>().renderShadows = settings["graphics_shadows"].Contains("enabled");
             UnityGraphicsBullshit.SoftShadowsEnabled = true;
             UnityGraphicsBullshit.SetAdditionalLightShadowResolutionTiers(128, 256, 512);
             GameHandler.INSTANCE.ToggleShadowsForObjectsInScene(true);

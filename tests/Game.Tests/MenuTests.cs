@@ -78,6 +78,8 @@ public class MenuTests
         HoldAngle(s).value = -30;
         Press(s.btnSnapTurn90);
         Press(s.btnPlayModeSeated);
+        Press(s.btnShadowsDisabled);
+        Assert.False(Camera.main.GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>().renderShadows);
         s.sliderMasterVolume.value = -10;
         s.sliderMusicVolume.value = -5;
         s.sliderSFXVolume.value = -25; // below -24 dB a group is silenced
