@@ -33,6 +33,8 @@ public class AIRunAwayFromPlayer : ADVRNetworkBehaviour
 
     private AI _ai;
     private AIWalkToEnemy _aiWalkToEnemy;
+    // The player seen first; the AI's own target becomes the flee point after the first search.
+    private PlayerLiving _fleeFromPlayer;
 
     #endregion
 
@@ -74,6 +76,7 @@ public class AIRunAwayFromPlayer : ADVRNetworkBehaviour
             return;
         }
         _seenPlayer = true;
+        _fleeFromPlayer = _ai.networkedCustomTarget.GetComponent<PlayerController>().playerLiving;
         if (!string.IsNullOrEmpty(fleeSound))
         {
             AudioManager.INSTANCE.PlaySoundNetwork(fleeSound, transform.position, 1, Random.Range(.95f, 1.1f), networkObject);
@@ -96,7 +99,7 @@ public class AIRunAwayFromPlayer : ADVRNetworkBehaviour
 
     private void TryFindFleePoint()
     {
-        var player = GameHandler.INSTANCE.playerLiving;
+        var player = _fleeFromPlayer;
         if (player == null)
             return;
 
