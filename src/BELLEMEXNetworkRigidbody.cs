@@ -301,6 +301,8 @@ public partial class BELLEMEXNetworkRigidbody : ADVRNetworkBehaviourSimple, IRem
             }
             else if (!nextData.hasValue && previousData.hasValue) {
                 ADVRDynamicNetworkTransform.BufferedState beforePreviousData = _bufferedPositions[GetBufferIndex(_currentTick - 2)];
+                // Without the state two ticks back the last state is held, not extrapolated from a stale or zero one.
+                if (!beforePreviousData.hasValue) beforePreviousData = previousData;
                 var position = syncMap.syncPosition
                     ? Vector3.LerpUnclamped(beforePreviousData.position, previousData.position, 2f)
                     : Vector3.zero;
